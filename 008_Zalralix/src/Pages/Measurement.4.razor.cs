@@ -1,0 +1,133 @@
+using System.Runtime.CompilerServices;
+
+using CorUI.Layout;
+
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.AI;
+
+using Newtonsoft.Json;
+
+using Jalsavo.CompactMeasurement.CompactMeasurement;
+using Jalsavo.DataVault.Entities.Business.Categories;
+using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
+using Jalsavo.DataVault.Entities.Business.Devices;
+using Jalsavo.DataVault.Entities.Business.Markers;
+using Jalsavo.DataVault.Entities.Business.Models;
+using Jalsavo.DataVault.Entities.Business.Models.RevolaModels;
+using Jalsavo.DataVault.Entities.Business.Tuples;
+using Jalsavo.DataVault.Entities.Repositories;
+using Jalsavo.ImageLab.Entities.Lab;
+using Jalsavo.Maths.Formulas;
+using Jalsavo.Maths.Statistical;
+using Jalsavo.Maths.Variable;
+
+using Zalralix.Components;
+using Zalralix.Modals;
+using Zalralix.Services;
+
+using Vizor.ECharts.CorUI;
+using Vizor.ECharts.CorUI.Models;
+
+namespace Zalralix.Pages;
+
+[Route("/measurement/{BundleId}/{SelectMeasurementId?}")]
+public partial class Measurement : ZalralixWindow, IDisposable
+{
+    /// <summary>
+    /// Streams only selections that carry a measurement tuple. Selections whose Measurement is null
+    /// are skipped, so the sequence may be empty even when selections exist.
+    /// </summary>
+    private async IAsyncEnumerable<MeasurementComponentMetaTuple> GetAllMeasurementComponentTuplesAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        await foreach (var selection in MeasurementComponentSelectionService.StreamSelectionsAsync(
+                           Measurement.InstrumentType,
+                           ScopeState.Value,
+                           cancellationToken))
+        {
+            var tup = selection.Measurement;
+
+            if (tup == null)
+                continue;
+
+            yield return tup;
+        }
+    }
+
+    /// <summary>
+    /// Starts one measurement on the hub device. Calls made while the hub service is unavailable or
+    /// a trigger is already in flight return without doing anything.
+    /// </summary>
+    private async Task TriggerHubMeasurementCoreAsync(ElementsHubDevice hubDevice)
+    {
+        if (ElementsHubService is not { IsAvailable: true } || _isTriggeringHubMeasurement)
+            return;
+
+        // The flag is set and rendered before the first await, so the page shows the busy state
+        // and repeated calls are ignored until the finally block clears it.
+        _isTriggeringHubMeasurement = true;
+        StateHasChanged();
+
+        try
+        {
+            var trigger        = await GetDefaultHubTrigger(hubDevice);
+            // Falls back to the "measure" key when the device reports no default trigger.
+            var triggerKey     = trigger?.Identifier ?? "measure";
+            List<ElementsHubParameter>? triggerParameters = null;
+
+            if (trigger?.Parameters.Any(parameter => parameter.Key == "remoteTrigger") == true)
+                triggerParameters = [new("remoteTrigger", true)];
+
+            string? measurementProfileIdentifier = null;
+            // A trigger that takes "metricGroupKeys" needs a licensed profile. The profile's
+            // MeasurementKey then replaces the trigger key.
+            if (trigger?.Parameters.Any(parameter => parameter.Key == "metricGroupKeys") == true)
+            {
+                var defaultProfile = await GetDefaultHubProfile(hubDevice);
+
+                if (defaultProfile == null)
+                {
+                    await AlertService.ShowError(
+                        L["Measurement failed"],
+                        L["No licensed measurement profile is available for this device."]);
+                    // Returns before claiming the receiver, so no measurement is sent without a
+                    // profile. The finally block still clears the busy flag.
+                    return;
+                }
+
+                measurementProfileIdentifier = defaultProfile.Identifier;
+                triggerKey = defaultProfile.MeasurementKey;
+            }
+
+            // The receiver is claimed before triggering, so results that arrive during the call
+            // reach this page.
+            HubReceiver.Claim(this);
+            await ElementsHubService.TriggerMeasurement(hubDevice.Identifier, triggerKey, triggerParameters,
+                ct: default,
+                measurementProfileIdentifier: measurementProfileIdentifier);
+        }
+        catch (Exception ex)
+        {
+            // Any failure, including one from the claim, is shown to the user rather than thrown.
+            await AlertService.ShowError(L["Measurement failed"], ex.Message);
+        }
+        finally
+        {
+            _isTriggeringHubMeasurement = false;
+            StateHasChanged();
+        }
+    }
+
+    private enum ToolSection
+    {
+        Table,
+        Comparisons,
+        Formulas,
+        Models,
+        ImageLab,
+        Schema,
+        CategoryBrowser,
+        CategoryManager,
+        Licences,
+    }
+}

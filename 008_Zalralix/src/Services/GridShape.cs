@@ -1,0 +1,13 @@
+namespace Zalralix.Services;
+
+/// <summary>
+/// The outline of a grid.
+/// </summary>
+public enum GridShape
+{
+    /// <summary>
+    /// Square outline.
+    /// </summary>
+    Square,
+    Circle
+}

@@ -1,0 +1,9 @@
+namespace Zalralix.Services;
+
+/// <summary>
+/// Receives events from the app and can trigger a screenshot.
+/// </summary>
+public interface IZalralixEventReceiverService
+{
+    void TakeScreenshot();
+}

@@ -1,0 +1,9 @@
+namespace Zalralix.Services.Intents;
+
+/// <summary>
+/// Marks an intent that belongs to a single job.
+/// </summary>
+public interface IJobScopedIntent
+{
+    string JobId { get; }
+}

@@ -1,0 +1,12 @@
+namespace Zalralix.Services.Intents;
+
+/// <summary>
+/// Where an intent came from.
+/// </summary>
+public enum IntentOrigin
+{
+    User,
+    Ai,
+    DeepLink,
+    External
+}

@@ -1,0 +1,16 @@
+namespace Zalralix.Services.Intents;
+
+/// <summary>
+/// Scope defaults to "app"; a start is in the foreground unless Background is set.
+/// </summary>
+public sealed record IntentStart(
+    IntentOrigin Origin,
+    string Scope = "app",
+    string? RequestId = null,
+    bool Background = false)
+{
+    public static IntentStart User(string scope) => new(IntentOrigin.User, scope);
+    public static IntentStart Ai(string scope) => new(IntentOrigin.Ai, scope);
+
+    internal bool IsBack { get; init; }
+}

@@ -1,0 +1,13 @@
+namespace Zalralix.Services.Open;
+
+/// <summary>
+/// How an item being imported is classified.
+/// </summary>
+public enum ImportItemKind
+{
+    File,
+    Dataset,
+    PartOfDataset,
+    Folder,
+    Unsupported
+}

@@ -1,0 +1,21 @@
+namespace Zalralix.Services.Open;
+
+/// <summary>
+/// Kinds of place shown in the open sidebar.
+/// </summary>
+public enum PlaceKind
+{
+    Home,
+    Desktop,
+    Documents,
+    Downloads,
+    Pictures,
+    Cloud,
+    FixedDrive,
+    RemovableDrive,
+    NetworkDrive,
+    OpticalDrive,
+    NetworkServer,
+    Pinned,
+    Recent
+}

@@ -1,0 +1,10 @@
+namespace Zalralix.Services;
+
+/// <summary>
+/// Prediction cells that have no result yet.
+/// </summary>
+public enum PredictionCellState
+{
+    Pending,
+    NoImage
+}

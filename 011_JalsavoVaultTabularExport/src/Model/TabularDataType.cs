@@ -1,0 +1,9 @@
+namespace Jalsavo.Vault.TabularExport.Model;
+
+public enum TabularDataType
+{
+    Text,
+    Number,
+    Boolean,
+    DateTime
+}

@@ -1,0 +1,7 @@
+namespace Jalsavo.Vault.TabularExport;
+
+public enum TabularTimeFormat
+{
+    Iso8601Utc,
+    Iso8601Local,
+}

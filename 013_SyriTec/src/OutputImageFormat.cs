@@ -1,0 +1,14 @@
+namespace SyriTec
+{
+    public enum OutputImageFormat
+    {
+        /// <summary>
+        /// Raw is the first member, so it is the enum's default (zero) value.
+        /// </summary>
+        Raw,
+        Mono8,
+        Mono12,
+        Bgr8,
+        Rgb8
+    }
+}

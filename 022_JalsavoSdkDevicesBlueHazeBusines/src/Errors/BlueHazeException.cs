@@ -1,0 +1,11 @@
+using Jalsavo.Sdk.Devices.Business.Errors;
+
+namespace Jalsavo.Sdk.Devices.BlueHaze.Business.Errors;
+
+public sealed class BlueHazeException : DeviceException
+{
+	public BlueHazeException(BlueHazeErrorCodes errorCode, string message, ExceptionCategory category)
+		: base(errorCode, message, category)
+	{
+	}
+}

@@ -1,0 +1,28 @@
+using System.Diagnostics;
+using CorUI.Services;
+
+namespace CorUI.Wpf;
+
+public sealed class WpfExternalLinkService : IExternalLinkService
+{
+    public Task<bool> OpenAsync(string url, CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(url))
+            return Task.FromResult(false);
+
+        try
+        {
+            // UseShellExecute hands the string to the shell, which opens it with its registered
+            // default handler.
+            var info = new ProcessStartInfo(url) { UseShellExecute = true };
+            using var process = Process.Start(info);
+            // Returns false when the shell starts no new process, and also when any exception is
+            // caught below.
+            return Task.FromResult(process is not null);
+        }
+        catch (Exception)
+        {
+            return Task.FromResult(false);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Zalralix.NativeCore.Services.Training;
+
+/// <summary>
+/// One rendered sample for training or preview; Png holds the encoded image bytes and Label the
+/// class it is fitted against.
+/// </summary>
+public record TrainingImage(string MeasurementId, string Label, byte[] Png);

@@ -1,0 +1,4 @@
+namespace CorUI.Services.Errors;
+
+/// <summary>Structured payload forwarded from Blazor's IPC when a render phase faults.</summary>
+public sealed record UnhandledUiError(string Message, string StackTrace);

@@ -1,0 +1,14 @@
+namespace Jalsavo.DataVault.Entities.Business.CompactMeasurement;
+
+/// <summary>
+/// The value type a compact formula evaluates to.
+/// </summary>
+public enum FormulaResultType
+{
+    /// <summary>
+    /// Decimal is zero, so an unset result type reads as Decimal.
+    /// </summary>
+    Decimal = 0x00,
+    Boolean = 0x01,
+    String = 0x02
+}

@@ -1,0 +1,13 @@
+namespace Jalsavo.DataVault.Entities.Business.Training;
+
+/// <summary>
+/// How the record is divided into training and evaluation sets.
+/// </summary>
+public enum TrainingSplitMode
+{
+    /// <summary>The record decides by a seeded percentage draw.</summary>
+    Automatic = 0x00,
+
+    /// <summary>Membership is taken from the persisted per measurement assignment.</summary>
+    Manual = 0x01
+}
