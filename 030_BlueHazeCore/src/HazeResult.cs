@@ -43,7 +43,7 @@ public static class HazeAnalysis
             throw new ArgumentException("Dark frame size differs.");
 
         Roi? autoRoi = options.AutoRoi
-            ? Roi.FindPatch(Sum(a, b), fraction: 0.7)
+            ? Roi.FindPatch(Sum(a, b), fill: 0.7)
             : null;
         Roi roi = autoRoi is { } found
             ? (options.RoiSize > 0
