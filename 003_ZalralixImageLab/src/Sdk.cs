@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using RilNetCalculations;
-using RilNetCalculations.Imaging;
 
 namespace Zalralix.ImageLab;
 

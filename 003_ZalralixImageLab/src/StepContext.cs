@@ -86,7 +86,7 @@ public sealed class StepContext
             Cv2.CvtColor(bgr, bgra, ColorConversionCodes.BGR2BGRA);
             using var alpha = new Mat(Height, Width, MatType.CV_8UC1);
             Marshal.Copy(Input.Alpha, 0, alpha.Data, Input.Alpha.Length);
-            Cv2.InsertChannel(alpha, bgra, index: 3);
+            Cv2.InsertChannel(alpha, bgra, coi: 3);
             return bgra;
         }
     }

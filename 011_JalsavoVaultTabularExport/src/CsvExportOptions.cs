@@ -2,19 +2,10 @@ using System.Globalization;
 
 namespace Jalsavo.Vault.TabularExport;
 
-/// <summary>Column delimiter of a CSV export.</summary>
-public enum CsvDelimiter { Semicolon, Comma, Tab }
-
-/// <summary>Decimal separator rendered into CSV cells.</summary>
-public enum CsvDecimalSeparator { Period, Comma }
-
-/// <summary>File encoding of an exported CSV.</summary>
-public enum CsvFileEncoding { Utf8, Utf8Bom }
-
 /// <summary>Options of the CSV export.</summary>
 public record CsvExportOptions {
     /// <summary>
-    /// Default value is Semicolon and Period, the first enum members.
+    /// Default value is Semicolon and Dot, the first enum members.
     /// </summary>
     public CsvDelimiter Delimiter { get; init; }
     public CsvDecimalSeparator DecimalSeparator { get; init; }
@@ -28,6 +19,6 @@ public record CsvExportOptions {
         culture ??= CultureInfo.CurrentCulture;
         // Semicolon is always chosen so comma decimals never collide with the delimiter.
         var commaDecimal = culture.NumberFormat.NumberDecimalSeparator == ",";
-        return new CsvExportOptions { DecimalSeparator = commaDecimal ? CsvDecimalSeparator.Comma : CsvDecimalSeparator.Period, Delimiter = CsvDelimiter.Semicolon };
+        return new CsvExportOptions { DecimalSeparator = commaDecimal ? CsvDecimalSeparator.Comma : CsvDecimalSeparator.Dot, Delimiter = CsvDelimiter.Semicolon };
     }
 }

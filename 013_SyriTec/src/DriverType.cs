@@ -6,5 +6,10 @@ namespace SyriTec;
 public enum DriverType
 {
     Usb,
-    GigE
+    GigE,
+
+    // Names the device drivers use for the same transport layers.
+    INTERFACE_USB = Usb,
+    USB3_VISION = Usb,
+    FRONT_END_BOARD = GigE
 }

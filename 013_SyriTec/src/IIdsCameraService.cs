@@ -25,6 +25,7 @@ namespace SyriTec
         void FrameAcquisition(CameraContainer idsCameraDevice);
         void SetTriggerMode(CameraContainer idsCameraDevice, bool value);
         void SetIntegrationTime(CameraContainer idsCameraDevice, float value);
+        double? SetFrameRateLimit(CameraContainer idsCameraDevice, double framesPerSecond);
         void SetCameraName(CameraContainer idsCameraDevice, string value);
         void SetCameraImageFormat(CameraContainer idsCameraDevice, peak.ipl.PixelFormatName cameraImageFormat);
         void FlipXAxis(CameraContainer idsCameraDevice, bool value);

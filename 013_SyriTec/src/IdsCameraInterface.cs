@@ -446,6 +446,23 @@ namespace SyriTec
             if (exposureTimeValue != null) idsCameraDevice.IntegrationTime = exposureTimeValue.Value;
         }
 
+        /// <summary>
+        /// Caps the free-running frame rate at the request, or at the camera's maximum for the
+        /// current exposure when that is lower. Returns the rate the camera took, or null when
+        /// the camera has no frame-rate node.
+        /// </summary>
+        public double? SetFrameRateLimit(CameraContainer idsCameraDevice, double framesPerSecond)
+        {
+            var frameRateNode = idsCameraDevice.NodeMap?.FindNode<FloatNode>("AcquisitionFrameRate");
+            if (frameRateNode == null)
+            {
+                return null;
+            }
+
+            frameRateNode.SetValue(Math.Min(framesPerSecond, frameRateNode.Maximum()));
+            return frameRateNode.Value();
+        }
+
         public void SetCameraName(CameraContainer idsCameraDevice, string value)
         {
             idsCameraDevice.NodeMap?.FindNode<StringNode>("DeviceUserID").SetValue(value);

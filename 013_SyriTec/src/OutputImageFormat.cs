@@ -9,6 +9,12 @@ namespace SyriTec
         Mono8,
         Mono12,
         Bgr8,
-        Rgb8
+        Rgb8,
+
+        /// <summary>
+        /// Names the device drivers use for the camera's own mono format, passed on unconverted.
+        /// </summary>
+        Mono = Raw,
+        U16 = Raw
     }
 }

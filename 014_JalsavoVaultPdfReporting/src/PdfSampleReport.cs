@@ -108,8 +108,8 @@ public static class PdfSampleReport
         ],
         Charts =
         [
-            new PdfChart("Area Histogram", SampleBarChartJson, ChartHeightPercent: 75),
-            new PdfChart("Hue Distribution", SampleRadarChartJson, ChartHeightPercent: 75),
+            new PdfChart("Area Histogram", SampleBarChartJson, HeightMm: 75),
+            new PdfChart("Hue Distribution", SampleRadarChartJson, HeightMm: 75),
         ],
         Images =
         [

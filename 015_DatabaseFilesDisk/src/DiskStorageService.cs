@@ -48,8 +48,8 @@ public class DiskStorageService : IMeasurementsFileStorageService
 		return filename;
 	}
 
-	/// Stores data to a file, returning the file's information and whether the file already existed or not.
-	public async Task<(PersistedFileInfo info, bool alreadyExists)> StoreFile(string vaultId, byte[] data, string mimeType)
+	/// Stores data to a file, returning the file's information and whether a new file was created (false when an existing one was reused).
+	public async Task<(PersistedFileInfo, bool isCreated)> StoreFile(string vaultId, byte[] data, string mimeType)
 	{
 		// The copy is hashed and written, so later changes to the caller's array don't affect the
 		// stored file.
@@ -74,7 +74,7 @@ public class DiskStorageService : IMeasurementsFileStorageService
 		bool fileExists = File.Exists( path );
 		// An existing file with this hash name is taken as the same content and is not rewritten,
 		// even under a different key.
-		bool alreadyExists = fileExists;
+		bool isCreated = !fileExists;
 
 		// If no file exists, write to disk
 		if ( !fileExists )
@@ -102,7 +102,7 @@ public class DiskStorageService : IMeasurementsFileStorageService
 			}
 		}
 
-		return (info, alreadyExists);
+		return (info, isCreated);
 	}
 
 	/// Loads a file from disk.

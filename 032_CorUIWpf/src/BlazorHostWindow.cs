@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components.WebView;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using CorUI.Services.StaticWebAssets;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Wpf;
 using System.Windows;
@@ -354,7 +355,12 @@ namespace CorUI.Wpf
                 coreWebView2.NavigationStarting += OnNavigationStarting;
                 coreWebView2.ProcessFailed += (_, e) => logger?.LogError("WebView2 process failed (kind={Kind}, reason={Reason}).", e.ProcessFailedKind, e.Reason);
 
-                var provider = new PhysicalFileProvider(_options.ContentRoot);
+                IFileProvider provider = new PhysicalFileProvider(_options.ContentRoot);
+                // Outside a publish, _content/* is found through the build's static web asset manifest.
+                if (ManifestStaticWebAssetFileProvider.TryLoadForEntryAssembly() is { } assets)
+                {
+                    provider = new CompositeFileProvider(provider, assets);
+                }
                 var manager = new WindowedWpfWebViewManager(
                     webView,
                     _scope.ServiceProvider,

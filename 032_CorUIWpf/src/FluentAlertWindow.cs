@@ -26,7 +26,7 @@ internal sealed class FluentAlertWindow : Window
         string      message,
         AlertStyle  style,
         string      primaryText,
-        string      secondaryText,
+        string?     secondaryText = null,
         InputMode   inputMode   = InputMode.None,
         string?     inputDefault    = null,
         string?     inputPlaceholder = null)

@@ -138,18 +138,18 @@ public sealed class FormulaBundleContext
     /// system infrastructure (display names, units, sizing, freezing) applies unchanged.
     /// </summary>
     public static Metric ToMetric(FormulaColumn column) => new(
-        Id: column.MetricId,
+        MetricId: column.MetricId,
         Category: FormulaMetrics.Category,
-        Name: new Dictionary<string, string> { ["en-US"] = column.Name },
+        Names: new Dictionary<string, string> { ["en-US"] = column.Name },
         DataType: column.ResultType switch
         {
-            FormulaResultType.Text => DataTypes.Text,
+            FormulaResultType.String => DataTypes.String,
             FormulaResultType.Boolean => DataTypes.Boolean,
-            _ => DataTypes.Float
+            _ => DataTypes.Decimal
         },
         Unit: column.Unit,
-        DecimalPlaces: column.ResultType == FormulaResultType.Numeric ? column.DecimalPlaces ?? 2 : null,
-        DisplayMode: DisplayMode.Front);
+        DecimalPlaces: column.ResultType == FormulaResultType.Decimal ? column.DecimalPlaces ?? 2 : null,
+        DisplayMode: DisplayMode.CalculatedVisible);
 }
 
 /// <summary>A row rule together with its parsed condition.</summary>

@@ -31,18 +31,18 @@ public sealed class FormulaSet
         // Deferred query: the synthetic metrics are created when Build enumerates them.
         var synthetic = columns.Select(column =>
             {
-                // Any result type other than YesNo or Text is exposed to formulas as a float,
-                // including Number.
+                // Any result type other than Boolean or String is exposed to formulas as a decimal,
+                // including Decimal.
                 var dataType = column.ResultType switch
                 {
-                    FormulaResultType.YesNo => DataTypes.Boolean,
-                    FormulaResultType.Text => DataTypes.String,
-                    _ => DataTypes.Float64,
+                    FormulaResultType.Boolean => DataTypes.Boolean,
+                    FormulaResultType.String => DataTypes.String,
+                    _ => DataTypes.Decimal,
                 };
                 return new Metric(column.MetricId, "formula", new Dictionary<string, string> { ["en-US"] = column.Name }, dataType);
             });
 
-        // Synthetic column metrics enter alias naming together with the real ones; Float64 columns
+        // Synthetic column metrics enter alias naming together with the real ones; Decimal columns
         // rank with real numeric metrics and claim names in input order.
         var aliases = MetricAliasMap.Build(metrics.Concat(synthetic));
 
@@ -126,7 +126,7 @@ public sealed class FormulaSet
             }
             else
             {
-                result = Evaluate(column.Parsed, rowValues, input);
+                result = Evaluate(column.Parsed, rowValues, input, null, false);
                 if (result.HasValue)
                 {
                     // Coercion runs before the value is stored, so later columns see the coerced
@@ -365,7 +365,7 @@ public sealed class FormulaSet
     {
         switch (resultType)
         {
-            case FormulaResultType.Number:
+            case FormulaResultType.Decimal:
             {
                 if (raw is bool or string)
                 {
@@ -382,10 +382,10 @@ public sealed class FormulaSet
                     return FormulaCellResult.Fail($"Formula returned {DescribeType(raw)} but the column type is number");
                 }
             }
-            case FormulaResultType.YesNo:
+            case FormulaResultType.Boolean:
                 // Yes/no columns accept only real booleans; 1 and "true" both fail.
                 return raw is bool ? FormulaCellResult.Success(raw) : FormulaCellResult.Fail($"Formula returned {DescribeType(raw)} but the column type is true/false");
-            case FormulaResultType.Text:
+            case FormulaResultType.String:
                 // Text columns accept any result; a null conversion becomes an empty string.
                 return FormulaCellResult.Success(Convert.ToString(raw, CultureInfo.InvariantCulture) ?? "");
             default:

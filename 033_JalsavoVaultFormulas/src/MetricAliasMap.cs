@@ -118,9 +118,9 @@ public class MetricAliasMap
     // Lower ranks claim their names first.
     private static int NamingRank(DataTypes dataType) => dataType switch
     {
-        DataTypes.Int64 or DataTypes.Float64 => 0,
-        DataTypes.String or DataTypes.Boolean or DataTypes.Timestamp => 1,
-        DataTypes.AggregateInt64 or DataTypes.AggregateFloat64 or DataTypes.AggregateDuration or DataTypes.AggregateString => 2,
+        DataTypes.Integer or DataTypes.Decimal => 0,
+        DataTypes.String or DataTypes.Boolean => 1,
+        DataTypes.IntegerArray or DataTypes.DecimalArray or DataTypes.StringArray => 2,
         _ => 3,
     };
 

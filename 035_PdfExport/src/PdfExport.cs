@@ -145,7 +145,7 @@ namespace PdfExport
                                 {
                                     Language = "en-US",
                                     IncludeFiles = true,
-                                    CompressionLevel = ExportCompressionLevel.Minimum
+                                    CompressionLevel = ExportCompressionLevel.Fastest
                                 }).Result;
 
                             // The bytes go to disk first because CreateEntryFromFile reads from a

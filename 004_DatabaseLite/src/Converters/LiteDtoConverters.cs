@@ -6,6 +6,7 @@ using Jalsavo.DataVault.Entities.Business.Measurements;
 using Database.Lite.Entities;
 using Jalsavo.DataVault.Entities.Base;
 using Jalsavo.DataVault.Entities.Business.Categories;
+using Jalsavo.DataVault.Entities.Business.Extensions;
 using Jalsavo.DataVault.Entities.Business.ImageLab;
 using Jalsavo.DataVault.Entities.Business.Schemas;
 using Jalsavo.DataVault.Entities.Business.Topography;
@@ -974,6 +975,42 @@ namespace Database.Lite.Converters
                 Warnings = liteDto.Warnings,
                 Error = liteDto.Error,
                 ComputedAt = new DateTimeOffset(DateTime.SpecifyKind(liteDto.ComputedAt, DateTimeKind.Utc))
+            };
+        }
+
+        #endregion
+
+        #region ExtensionResultLiteDto
+
+        public static ExtensionResultLiteDto ToLiteDto(this ExtensionResult result)
+        {
+            return new ExtensionResultLiteDto
+            {
+                Identifier = result.Identifier,
+                MeasurementId = result.MeasurementId,
+                ExtensionId = result.ExtensionId,
+                SourceKey = result.SourceKey,
+                ConfigurationHash = result.ConfigurationHash,
+                AlgorithmVersion = result.AlgorithmVersion,
+                Error = result.Error,
+                ComputedAt = result.ComputedAt.UtcDateTime,
+                Values = result.Values
+            };
+        }
+
+        public static ExtensionResult ToEntity(this ExtensionResultLiteDto liteDto)
+        {
+            return new ExtensionResult
+            {
+                Identifier = liteDto.Identifier,
+                MeasurementId = liteDto.MeasurementId,
+                ExtensionId = liteDto.ExtensionId,
+                SourceKey = liteDto.SourceKey,
+                ConfigurationHash = liteDto.ConfigurationHash,
+                AlgorithmVersion = liteDto.AlgorithmVersion,
+                Error = liteDto.Error,
+                ComputedAt = new DateTimeOffset(DateTime.SpecifyKind(liteDto.ComputedAt, DateTimeKind.Utc)),
+                Values = liteDto.Values
             };
         }
 

@@ -1,5 +1,5 @@
 using LiteDB;
-using Jalsavo.DataVault.Entities.Business.ImageRecipes;
+using Jalsavo.DataVault.Entities.Business.ImageLab;
 
 namespace Database.Lite.Entities
 {

@@ -1,3 +1,4 @@
+using Database.Lite.Converters;
 using Database.Lite.Entities;
 using LiteDB;
 using LiteDB.Async;

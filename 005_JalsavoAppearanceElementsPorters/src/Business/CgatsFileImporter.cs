@@ -179,7 +179,7 @@ public sealed partial class CgatsFileImporter : IImporter
                         // The metric ID carries the range and step, so a 400–700/10 set and a
                         // 380–730/10 set stay separate metrics.
                         components.Add(ColourRows.Single(CxfMetrics.SpectralMetricId(first, lastEntry, step), colorimetric.ToList()));
-                        var instrument = SpectralColorimetry.For(spectral.Select(entry => (double)entry.Item1).ToArray(), conditions, SpectralExtrapolation.Observed);
+                        var instrument = SpectralColorimetry.For(spectral.Select(entry => (double)entry.Item1).ToArray(), conditions, SpectralExtrapolation.None);
                         components.AddRange(ColourRows.Lab(instrument.Lab(colorimetric.Select(value => value / 100).ToArray())));
                         components.Add(ColourRows.Single("CXF_ILLUMINANT", conditions.Label));
                     }
@@ -210,8 +210,8 @@ public sealed partial class CgatsFileImporter : IImporter
                         components.Add(ColourRows.Single(metricId, numeric ? value : fields[fieldIndex]));
                         // TryAdd keeps the first definition. Whether the metric is Number or
                         // String follows the first row that reached it, even if later rows differ.
-                        metrics.TryAdd(metricId, new Metric(metricId, "device", Names(fieldName), numeric ? DataTypes.Number : DataTypes.String,
-                            DisplayUnits: numeric ? 2 : null));
+                        metrics.TryAdd(metricId, new Metric(metricId, "device", Names(fieldName), numeric ? DataTypes.Decimal : DataTypes.String,
+                            DecimalPlaces: numeric ? 2 : null));
                     }
 
                     // And the keywords the file spoke, so its own header says as well as its block did.
@@ -220,7 +220,7 @@ public sealed partial class CgatsFileImporter : IImporter
                         {
                             var metricId = MetricId(keyword);
                             components.Add(ColourRows.Single(metricId, published));
-                            metrics.TryAdd(metricId, new Metric(metricId, "device", Names(keyword), DataTypes.String, Preferred: DisplayMode.Text));
+                            metrics.TryAdd(metricId, new Metric(metricId, "device", Names(keyword), DataTypes.String));
                         }
 
                     // A row counts as empty only when it has no spectrum, no Lab, no geometry, no
@@ -228,7 +228,7 @@ public sealed partial class CgatsFileImporter : IImporter
                     if (components.Count == 0)
                         throw new IOException($"Set {sample} carries neither a spectrum nor L*a*b*.");
                     measurements.Add(ColourRows.Tuple(measurementId, ColourRows.StableKey("cgats", signature, $"{measurementId}|{sampleName}"), sampleName,
-                        block.Keywords.GetValueOrDefault("FILE_DESCRIPTOR"), sourceName: null, components: components));
+                        block.Keywords.GetValueOrDefault("FILE_DESCRIPTOR"), timestamp: null, comment: null, components: components));
                     results.Add(result with { Successful = true });
                 }
                 catch (Exception exception) when (exception is IOException or FormatException)

@@ -6,6 +6,7 @@ using Jalsavo.DataVault.Entities.Business.Meta;
 using Jalsavo.DataVault.Entities.Business.Tuples;
 using Jalsavo.SolneLia.Business.Colour;
 using Schema;
+using CieLab = Jalsavo.AppearanceElements.Porters.Cxf.Base.Colorimetry.CieLab;
 
 namespace Jalsavo.AppearanceElements.Porters.Cxf.Business;
 
@@ -15,7 +16,7 @@ namespace Jalsavo.AppearanceElements.Porters.Cxf.Business;
         /// One metric row whose source identifier and name are both the metric id, holding a single
         /// value of any type.
         /// </summary>
-        public static MeasurementComponent Single(string metricId, object? value, DateTimeOffset? timestamp) => new()
+        public static MeasurementComponent Single(string metricId, object? value, DateTimeOffset? timestamp = null) => new()
         {
             SourceIdentifier = metricId,
             Name = metricId,
@@ -110,7 +111,10 @@ namespace Jalsavo.AppearanceElements.Porters.Cxf.Business;
         /// <summary>
         /// CIELAB as L, a, b, C and h rows.
         /// </summary>
-        public static IEnumerable<MeasurementComponent> Lab(CieLab lab, DateTimeOffset? timestamp)
+        public static IEnumerable<MeasurementComponent> Lab(Jalsavo.SolneLia.Business.Colour.CieLab lab, DateTimeOffset? timestamp = null) =>
+            Lab(new CieLab(lab.L, lab.A, lab.B), timestamp);
+
+        public static IEnumerable<MeasurementComponent> Lab(CieLab lab, DateTimeOffset? timestamp = null)
         {
             yield return Single("LAB_L", lab.L, timestamp);
             yield return Single("LAB_A", lab.A, timestamp);
@@ -137,7 +141,7 @@ namespace Jalsavo.AppearanceElements.Porters.Cxf.Business;
                 SourceIdentifier = sourceIdentifier,
                 Name = name,
                 SourceTimestamp = timestamp,
-                Type = MeasurementTypes.Multiple,
+                Type = MeasurementTypes.Composite,
                 Components = components
             }
         };

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-
-using Schema = Jalsavo.AppearanceElements.Porters.Schema.V1_0_Pfa;
-using DataTypes = Jalsavo.AppearanceElements.Porters.Schema.V1_0_Pfa.DataTypes;
+using Schema;
 
 namespace Jalsavo.AppearanceElements.Porters.Cxf.Business;
 
@@ -33,42 +31,41 @@ public static class CxfMetrics
         return $"SPECTRAL_{startWavelength}_{endWavelength}_{increment}";
     }
 
-    public static IEnumerable<Schema.Metric> SpectralMetrics(int startWavelength, int endWavelength, int increment)
+    public static IEnumerable<Metric> SpectralMetrics(int startWavelength, int endWavelength, int increment)
     {
         var arrayId = SpectralMetricId(startWavelength, endWavelength, increment);
         // The category text uses an en dash, and it appears in the display names only, not in the
         // id.
         var category = $"{startWavelength}–{endWavelength} nm";
-        yield return new Schema.Metric(
+        yield return new Metric(
             arrayId,
             "color",
             Names($"Spectral Reflectance ({category})", $"Spektrale Reflexion ({category})"),
-            DataTypes.Doubles,
-            unit: "%",
-            tolerance: 2,
-            displayMode: Schema.DisplayMode.Percentage);
+            DataTypes.DecimalArray,
+            Unit: "%",
+            Format: MetricFormats.Percent,
+            IsArray: true);
 
         // The loop yields one element metric per sample, inclusive of endWavelength when the range
         // divides evenly. For 400–700 nm at 10 nm this gives 31 elements indexed 0..30. An
         // increment of zero or less never ends the loop.
         for (var wavelength = startWavelength; wavelength <= endWavelength; wavelength += increment)
         {
-            // The element id and partIndex must both use the same zero-based position, so that
+            // The element id and ArrayLocation must both use the same zero-based position, so that
             // "SPECTRAL_400_700_10[3]" is the 430 nm sample of array "SPECTRAL_400_700_10".
-            yield return new Schema.Metric(
+            yield return new Metric(
                 $"{arrayId}[{(wavelength - startWavelength) / increment}]",
                 "color",
                 Names($"{wavelength} nm", $"{wavelength} nm"),
-                DataTypes.Double,
-                metricArrayId: arrayId,
-                unit: "%",
-                tolerance: 2,
-                partIndex: (wavelength - startWavelength) / increment,
-                displayMode: Schema.DisplayMode.Percentage);
+                DataTypes.Decimal,
+                Parent: arrayId,
+                Unit: "%",
+                ArrayLocation: (wavelength - startWavelength) / increment,
+                Format: MetricFormats.Percent);
         }
     }
 
-    public static IEnumerable<Schema.Metric> StaticMetrics()
+    public static IEnumerable<Metric> StaticMetrics()
     {
         yield return DecimalMetric(LabL, "L*", "L*");
         yield return DecimalMetric(LabA, "a*", "a*");
@@ -84,24 +81,23 @@ public static class CxfMetrics
         yield return StringMetric(SerialNumber, "Serial Number", "Seriennummer");
     }
 
-    private static Schema.Metric DecimalMetric(string metricId, string englishName, string germanName, string? unit = null)
+    private static Metric DecimalMetric(string metricId, string englishName, string germanName, string? unit = null)
     {
-        return new Schema.Metric(
+        return new Metric(
             metricId,
             "color",
             Names(englishName, germanName),
-            DataTypes.Double,
-            unit: unit,
-            tolerance: 2);
+            DataTypes.Decimal,
+            Unit: unit);
     }
 
     /// <summary>
     /// Device details are text in the "device" group and carry no tolerance, unlike the numeric
     /// colour metrics.
     /// </summary>
-    private static Schema.Metric StringMetric(string metricId, string englishName, string germanName)
+    private static Metric StringMetric(string metricId, string englishName, string germanName)
     {
-        return new Schema.Metric(
+        return new Metric(
             metricId,
             "device",
             Names(englishName, germanName),

@@ -78,8 +78,10 @@ public static class AsyncHelper
     /// </summary>
     /// <typeparam name="T">The result type</typeparam>
     /// <param name="func">The async task-returning function to run</param>
+    /// <param name="exceptionAsResult">When true an exception of <paramref name="func"/> faults the returned task;
+    /// when false it is left unhandled on the worker thread</param>
     /// <returns>A task containing the result</returns>
-    public static Task<T> RunInThread<T>(Func<Task<T>> func, bool isBackground = false)
+    public static Task<T> RunInThread<T>(Func<Task<T>> func, bool isBackground = false, bool exceptionAsResult = true)
     {
         var tcs = new TaskCompletionSource<T>();
 
@@ -93,7 +95,7 @@ public static class AsyncHelper
                 var result = await func();
                 tcs.TrySetResult(result);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (exceptionAsResult)
             {
                 tcs.TrySetException(ex);
             }

@@ -116,7 +116,7 @@ public static class ExpressionHelper
 
             // The constant is typed as the member type so that Expression.Equal and the other
             // operators see matching operand types on both sides.
-            var constantExpression = Expression.Constant(Convert.ChangeType(filterValue, memberType), memberType);
+            var constantExpression = Expression.Constant(Convert.ChangeType(filterValue, Nullable.GetUnderlyingType(memberType) ?? memberType), memberType);
 
             Expression condition;
 

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using Entities;
+using Jalsavo.DataVault.Entities;
 using Jalsavo.AppearanceElements.Porters.Devices.Envi;
 using Jalsavo.Sdk.Porter;
 using Jalsavo.Sdk.Porter.Business;
@@ -32,15 +32,18 @@ public sealed partial class AixImporter : IImporter
             // Without a file name the display name falls back to "aix".
             var displayName = Path.GetFileNameWithoutExtension(_fileName ?? "aix");
             var metadata = new SpectralImageInfo(
-                displayName: displayName,
-                timestamp: CommentDate(aix.Comments) ?? Timestamp(aix.Xmp),
-                gloss3ReadingSerialNumber: Comment(aix.Comments, ScannerSerial()),
-                ambientTemperature: null,
-                sampleInformation: Comment(aix.Comments, CapturedBy()) is { } capturedBy ? capturedBy + " (AIX multispectral)" : "AIX multispectral",
-                dataSource: aix.Reconstructed
+                Name: displayName,
+                Timestamp: CommentDate(aix.Comments) ?? Timestamp(aix.Xmp),
+                Serial: Comment(aix.Comments, ScannerSerial()),
+                Sensor: Comment(aix.Comments, CapturedBy()) is { } capturedBy ? capturedBy + " (AIX multispectral)" : "AIX multispectral",
+                Firmware: null,
+                RecordingMode: null,
+                IntegrationTime: null,
+                TurnClockwise: false,
+                ReflectanceSource: aix.Reconstructed
                     ? $"reconstructed from {aix.Channels} channels (Samples2Spectrum)"
                     : "spectral frames (AIX)",
-                comment: aix.Comments.Count > 0 ? string.Join(Environment.NewLine, aix.Comments) : null);
+                Comment: aix.Comments.Count > 0 ? string.Join(Environment.NewLine, aix.Comments) : null);
             return Task.FromResult(new ImportPayload
             {
                 Results = [new ImportResult { MeasurementIdentifier = identifier, Successful = true }],

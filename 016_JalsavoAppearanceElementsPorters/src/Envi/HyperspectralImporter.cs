@@ -203,14 +203,14 @@ public sealed class HyperspectralImporter : IImporter
         // What the capture's metadata states wins over the cube's own header.
         var info = new SpectralImageInfo(
             Name: source.Name,
-            AcquiredAt: Timestamp(header, metadata),
-            SerialNumber: metadata.GetValueOrDefault("serial no") ?? metadata.GetValueOrDefault("sensor id") ?? header["sensorid"],
-            SensorType: (metadata.GetValueOrDefault("sensor type") ?? header.SensorType)?.Trim(),
+            Timestamp: Timestamp(header, metadata),
+            Serial: metadata.GetValueOrDefault("serial no") ?? metadata.GetValueOrDefault("sensor id") ?? header["sensorid"],
+            Sensor: (metadata.GetValueOrDefault("sensor type") ?? header.SensorType)?.Trim(),
             Firmware: metadata.GetValueOrDefault("firmware"),
-            Application: metadata.GetValueOrDefault("application"),
-            ExposureMs: Number(metadata.GetValueOrDefault("integration time") ?? header["tint"]),
-            RotateClockwise: TurnClockwise(source),
-            ReferenceSource: source.Cube.Computed ? "computed from raw, dark and white reference" : "reflectance file");
+            RecordingMode: metadata.GetValueOrDefault("application"),
+            IntegrationTime: Number(metadata.GetValueOrDefault("integration time") ?? header["tint"]),
+            TurnClockwise: TurnClockwise(source),
+            ReflectanceSource: source.Cube.Computed ? "computed from raw, dark and white reference" : "reflectance file");
 
         return SpectralImageTuples.Build(source.Cube, info, sourceId);
     }

@@ -322,7 +322,7 @@ public class IdtxLabCsvImporter : IImporter
         {
             SourceIdentifier = IdMetricIds.MeasurementImage, Name = "image.id",
             SourceTimestamp = timestamp, Type = MeasurementTypes.File,
-            Data = new FileBinaryData { Filename = filename, BinaryData = bytes, MimeType = "image/tiff" }
+            Data = new FileBinaryData { FileIdentifier = null, Filename = filename, BinaryData = bytes, MimeType = "image/tiff" }
         };
     }
 

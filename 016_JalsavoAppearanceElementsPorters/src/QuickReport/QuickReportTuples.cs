@@ -88,17 +88,16 @@ internal static class QuickReportTuples
                 Tags = measurement.Tags,
                 ModuleName = measurement.Device,
                 ModuleIdentifier = measurement.SerialNumber
+            },
+            // All single, curve and image elements sit under one composite component that shares the
+            // measurement's source id and timestamp.
+            Component = new MeasurementComponent
+            {
+                Type = MeasurementTypes.Composite,
+                SourceIdentifier = sourceId,
+                SourceTimestamp = timestamp,
+                Components = components
             }
-        };
-
-        // All single, curve and image elements sit under one composite component that shares the
-        // measurement's source id and timestamp.
-        meta.Component = new MeasurementComponent
-        {
-            Type = MeasurementTypes.Composite,
-            SourceIdentifier = sourceId,
-            SourceTimestamp = timestamp,
-            Components = components
         };
         return meta;
 

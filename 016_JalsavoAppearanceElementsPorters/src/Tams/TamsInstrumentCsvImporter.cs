@@ -201,8 +201,8 @@ public class TamsInstrumentCsvImporter : IImporter
                  pair < header.Length && column < TamsResultIds.Fields.Length;
                  pair++, column++)
             {
-                Keep(TamsResultIds.Fields[column].Id, header[pair]);
-                Keep(TamsResultIds.Fields[column].Name, Field(pair));
+                Keep(TamsResultIds.Fields[column].Unit, header[pair]);
+                Keep(TamsResultIds.Fields[column].Value, Field(pair));
             }
         }
 

@@ -154,7 +154,7 @@ public static class ParticleAnalysis
         using Mat roi = new(labels, new Rect(x, y, width, height));
         using Mat binary = new();
         // Neighbouring labels inside the box are excluded by matching this label exactly.
-        Cv2.Compare(roi, label, binary, CmpType.EQ);
+        Cv2.Compare(roi, label, binary, CmpTypes.EQ);
         Cv2.FindContours(binary, out Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
         if (contours.Length == 0)
         {

@@ -109,7 +109,7 @@ public static class ParticleCharacterization
         using var boundaries = new Mat();
         // Watershed writes -1 on ridge lines between basins; clearing those pixels in the mask
         // cuts touching particles apart.
-        Cv2.Compare(markers, Scalar.All(-1), boundaries, CmpType.EQ);
+        Cv2.Compare(markers, Scalar.All(-1), boundaries, CmpTypes.EQ);
         mask.SetTo(Scalar.All(0), boundaries);
     }
 
@@ -144,7 +144,7 @@ public static class ParticleCharacterization
             {
                 // Only pixels carrying this label are kept, since the bounding box can overlap
                 // other particles.
-                Cv2.Compare(crop, i, component, CmpType.EQ);
+                Cv2.Compare(crop, i, component, CmpTypes.EQ);
             }
             var contours = LargestContour(component, x, y);
             // Fewer than three points cannot enclose an area, so such objects count as rejected.

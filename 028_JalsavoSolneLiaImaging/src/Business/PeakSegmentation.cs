@@ -48,7 +48,7 @@ namespace Jalsavo.SolneLia.Imaging.Business
             using Mat localMax = new();
             // A pixel equal to its 5x5 neighbourhood maximum is a local maximum; a plateau yields
             // several such pixels, which are joined into one component below.
-            Cv2.Compare(heightMat, dilated, localMax, CmpType.GE);
+            Cv2.Compare(heightMat, dilated, localMax, CmpTypes.GE);
             using Mat prominent = new();
             Cv2.Threshold(heightMat, prominent, prominenceThreshold, 255, ThresholdTypes.Binary);
             // Brings the 0/255 float mask to 8-bit so it matches the Compare mask in BitwiseAnd.
@@ -122,7 +122,7 @@ namespace Jalsavo.SolneLia.Imaging.Business
 
             using Mat boundaryMask = new();
             // Selects the -1 border pixels that Watershed wrote.
-            Cv2.Compare(markers, -1.0, boundaryMask, CmpType.EQ);
+            Cv2.Compare(markers, -1.0, boundaryMask, CmpTypes.EQ);
             boundaryMask.ConvertTo(boundaryMask, MatType.CV_8UC1);
             Cv2.FindContours(boundaryMask, out Point[][] contours, out _, RetrievalModes.List, ContourApproximationModes.ApproxSimple);
             // Keeps contours with at least 3 points, longest first, up to the cap.

@@ -246,6 +246,6 @@ public sealed class RaaExportService : IRaaExportService
     {
         Language = "en",
         IncludeFiles = true,
-        CompressionLevel = ExportCompressionLevel.Normal
+        CompressionLevel = ExportCompressionLevel.Balanced
     };
 }

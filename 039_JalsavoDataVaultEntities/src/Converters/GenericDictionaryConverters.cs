@@ -196,8 +196,8 @@ public static class GenericDictionaryConverters
 
 			Type pType = property.PropertyType;
 
-			// single dimension arrays
-			if (pType != null && pType.IsArray && !pType.IsGenericType)
+			// single dimension arrays, stored as they are; a decoded file gives a list instead
+			if (pType != null && pType.IsArray && !pType.IsGenericType && pType.IsInstanceOfType(rawValue))
 			{
 				property.SetValue(obj, rawValue);
 			}
@@ -215,7 +215,7 @@ public static class GenericDictionaryConverters
 						for (int i = 0; i < rawList.Count; i++)
 						{
 							var itemObj = rawList[i] as Dictionary<string, object>;
-							var actualItem = FromDictionary(itemObj, elementType);
+							var actualItem = itemObj != null ? FromDictionary(itemObj, elementType) : Convert.ChangeType(rawList[i], elementType);
 							array.SetValue(actualItem, i);
 						}
 
@@ -278,10 +278,10 @@ public static class GenericDictionaryConverters
 				var actualItem = FromDictionary(rawkVal, concreteType);
 				property.SetValue(obj, actualItem);
 			}
-			else if (property.PropertyType.IsEnum)
+			else if ((Nullable.GetUnderlyingType(pType) ?? pType).IsEnum)
 			{
-				// Convert strings back to Enums
-				if (Enum.Parse(pType, StringHelpers.ToUpperCamelCase(rawValue.ToString())) is { } enumVal)
+				// Convert strings back to Enums (nullable ones too)
+				if (Enum.Parse(Nullable.GetUnderlyingType(pType) ?? pType, StringHelpers.ToUpperCamelCase(rawValue.ToString())) is { } enumVal)
 				{
 					property.SetValue(obj, enumVal);
 				}

@@ -10,7 +10,7 @@ namespace Jalsavo.DataVault.Entities.Helpers
 		/// access by name. TDto needs same-named members of compatible types.
 		/// </summary>
 		public static Expression<Func<TDto, bool>> ConvertBooleanExpression<TEntity, TDto>(
-			Expression<Func<TEntity, bool>> expression)
+			this Expression<Func<TEntity, bool>> expression)
 		{
 			var param = Expression.Parameter(typeof(TDto), expression.Parameters[0].Name);
 			var body = new ReplaceVisitor(expression.Parameters[0], param).Visit(expression.Body);
@@ -18,7 +18,7 @@ namespace Jalsavo.DataVault.Entities.Helpers
 		}
 
 		public static Expression<Func<TDto, object>> ConvertObjectExpression<TEntity, TDto>(
-			Expression<Func<TEntity, object>> expression)
+			this Expression<Func<TEntity, object>> expression)
 		{
 			var param = Expression.Parameter(typeof(TDto), expression.Parameters[0].Name);
 			var body = new ReplaceVisitor(expression.Parameters[0], param).Visit(expression.Body);

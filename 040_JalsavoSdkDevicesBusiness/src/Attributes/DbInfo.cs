@@ -52,5 +52,10 @@ namespace Jalsavo.Sdk.Devices.Business.Attributes
         public bool IsMetaData => _isMetaData;
 
         public string[] HierarchicalContainers => _hierarchicalContainers;
+
+        /// <summary>
+        /// The MIME type of a binary value, e.g. "image/png".
+        /// </summary>
+        public string? MimeType { get; set; }
     }
 }

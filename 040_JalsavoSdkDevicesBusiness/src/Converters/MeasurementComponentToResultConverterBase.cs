@@ -641,11 +641,11 @@ public abstract class MeasurementComponentToResultConverterBase<TResult> : IMeas
 
         if (property.PropertyType == typeof(byte[]))
         {
-            AddBinaryFile(parentComponent, dbInfo.DbLocationId, dbInfo.DbLocationName, value as byte[], "application/octet-stream");
+            AddBinaryFile(parentComponent, dbInfo.DbLocationId, dbInfo.DbLocationName, value as byte[], dbInfo.MimeType ?? "application/octet-stream");
         }
         else if (property.PropertyType == typeof(List<byte[]>))
         {
-            AddBinaryFiles(parentComponent, dbInfo.DbLocationId, dbInfo.DbLocationName, value as List<byte[]>, "application/octet-stream");
+            AddBinaryFiles(parentComponent, dbInfo.DbLocationId, dbInfo.DbLocationName, value as List<byte[]>, dbInfo.MimeType ?? "application/octet-stream");
         }
         else if (property.PropertyType == typeof(_3DPlotData))
         {

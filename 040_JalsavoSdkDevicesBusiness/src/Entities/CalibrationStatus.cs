@@ -8,6 +8,7 @@ namespace Jalsavo.Sdk.Devices.Business.Entities
         NotCalibrated = 0,
         CalibrationValid = 1,
         CalibrationRecommended = 2,
-        CalibrationOverdue = 3
+        CalibrationOverdue = 3,
+        Unknown = 4
     }
 }

@@ -11,6 +11,15 @@ namespace Jalsavo.Sdk.Devices.Business.Entities
         Boolean = 2,
         Double = 3,
         DoubleArray = 4,
-        EnumArray = 5
+        EnumArray = 5,
+        Text = 6,
+        WholeNumber = 7,
+        Number = 8,
+        DoubleList = 9,
+        StringOption = 10,
+        Default = 11,
+        NUMBER = 12,
+        Bool = 13,
+        Int = 14
     }
 }

@@ -8,6 +8,20 @@ public abstract class DeviceScanner : IDeviceScanner
     protected ScanFilter? ScanFilter { get; private set; }
 
     /// <summary>
+    /// The lifecycle passed by DevicesScanFactory; null for scanners built without it.
+    /// </summary>
+    protected ILifecycle? Lifecycle { get; }
+
+    protected DeviceScanner()
+    {
+    }
+
+    protected DeviceScanner(ILifecycle lifecycle)
+    {
+        Lifecycle = lifecycle;
+    }
+
+    /// <summary>
     /// The identifier and filter are stored before StartScanProcess runs so implementations can
     /// read them. StopScan does not clear them.
     /// </summary>

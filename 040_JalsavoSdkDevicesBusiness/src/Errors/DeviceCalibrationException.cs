@@ -9,22 +9,22 @@ public class DeviceCalibrationException : DeviceException
     {
     }
 
-    public DeviceCalibrationException(string errorCode, string message, ExceptionCategory category) : base(errorCode, message, category)
+    public DeviceCalibrationException(string errorCode, string message, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, category)
     {
     }
 	
     /// <summary>
     /// The enum code is turned into its error number by the base class.
     /// </summary>
-    public DeviceCalibrationException(Enum errorCode, string message, ExceptionCategory category) : base(errorCode, message, category)
+    public DeviceCalibrationException(Enum errorCode, string message, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, category)
     {
     }
 
-    public DeviceCalibrationException(string errorCode, string message, Exception innerException, ExceptionCategory category) : base(errorCode, message, innerException, category)
+    public DeviceCalibrationException(string errorCode, string message, Exception innerException, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, innerException, category)
     {
     }
 	
-    public DeviceCalibrationException(Enum errorCode, string message, Exception innerException, ExceptionCategory category) : base(errorCode, message, innerException, category)
+    public DeviceCalibrationException(Enum errorCode, string message, Exception innerException, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, innerException, category)
     {
     }
 }

@@ -9,22 +9,22 @@ public class DeviceCommunicationException : DeviceException
     {
     }
 
-    public DeviceCommunicationException(string errorCode, string message, ExceptionCategory category) : base(errorCode, message, category)
+    public DeviceCommunicationException(string errorCode, string message, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, category)
     {
     }
 	
     /// <summary>
     /// The code is turned into a number here, and then added in front of the message.
     /// </summary>
-    public DeviceCommunicationException(Enum errorCode, string message, ExceptionCategory category) : base(errorCode, message, category)
+    public DeviceCommunicationException(Enum errorCode, string message, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, category)
     {
     }
 
-    public DeviceCommunicationException(string errorCode, string message, Exception innerException, ExceptionCategory category) : base(errorCode, message, innerException, category)
+    public DeviceCommunicationException(string errorCode, string message, Exception innerException, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, innerException, category)
     {
     }
 	
-    public DeviceCommunicationException(Enum errorCode, string message, Exception innerException, ExceptionCategory category) : base(errorCode, message, innerException, category)
+    public DeviceCommunicationException(Enum errorCode, string message, Exception innerException, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, innerException, category)
     {
     }
 }

@@ -9,22 +9,22 @@ public class DeviceImageException : DeviceException
     {
     }
 
-    public DeviceImageException(string errorCode, string message, ExceptionCategory category) : base(errorCode, message, category)
+    public DeviceImageException(string errorCode, string message, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, category)
     {
     }
 	
     /// <summary>
     /// The message gets the number prefix from the base class.
     /// </summary>
-    public DeviceImageException(Enum errorCode, string message, ExceptionCategory category) : base(errorCode, message, category)
+    public DeviceImageException(Enum errorCode, string message, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, category)
     {
     }
 
-    public DeviceImageException(string errorCode, string message, Exception innerException, ExceptionCategory category) : base(errorCode, message, innerException, category)
+    public DeviceImageException(string errorCode, string message, Exception innerException, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, innerException, category)
     {
     }
 	
-    public DeviceImageException(Enum errorCode, string message, Exception innerException, ExceptionCategory category) : base(errorCode, message, innerException, category)
+    public DeviceImageException(Enum errorCode, string message, Exception innerException, ExceptionCategory category = ExceptionCategory.Unknown) : base(errorCode, message, innerException, category)
     {
     }
 }

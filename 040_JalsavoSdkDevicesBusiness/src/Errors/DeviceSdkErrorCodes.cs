@@ -14,5 +14,10 @@ namespace Jalsavo.Sdk.Devices.Business.Errors
         E13UnableToStartMultipleScans,
         E37ImageStreamNotFound,
         E71ScanStartFailed,
+        E03UnableToStartScan,
+        NoActiveConnection,
+        UnknownDevice,
+        BILT_DeviceNotFound,
+        ConnectException,
     }
 }

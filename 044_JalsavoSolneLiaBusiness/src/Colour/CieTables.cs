@@ -109,7 +109,11 @@ public static class CieTables
         void Single(string name, string file)
         {
             (double[] wl, List<double[]> cols) = Read(file);
-            illuminants[name] = new Spd(name, wl, cols[0]);
+            // A table shipped without data rows leaves its illuminant unloaded, as Several does.
+            if (cols.Count > 0)
+            {
+                illuminants[name] = new Spd(name, wl, cols[0]);
+            }
         }
 
         void Several(string[] names, string file)
@@ -173,7 +177,7 @@ public static class CieTables
         }
         // Columns, each over the same grid; a short row pads to zero. A table may hold more than one
         // spectrum — the fluorescents, the LEDs, x̄, ȳ, z̄ — and they come back in order.
-        int count = rows.Max(row => row.Length);
+        int count = rows.Count == 0 ? 0 : rows.Max(row => row.Length);
         List<double[]> columns = Enumerable.Range(0, count)
             .Select(column => rows.Select(row => column < row.Length ? row[column] : 0).ToArray())
             .ToList();

@@ -754,7 +754,7 @@ public sealed class MeasurementRun
         {
             Language = "en-US",
             IncludeFiles = includeFiles,
-            CompressionLevel = ExportCompressionLevel.High
+            CompressionLevel = ExportCompressionLevel.SmallestSize
         };
         (IEnumerable<ExportResult> results, byte[] rae) = await new RaeFileExporter()
             .ExportMeasurementsToByteArray(new[] { tuple }, options);

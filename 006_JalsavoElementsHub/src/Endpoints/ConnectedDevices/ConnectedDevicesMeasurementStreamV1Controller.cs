@@ -191,7 +191,7 @@ public class ConnectedDevicesMeasurementStreamV1Controller(IDevicesService devic
         {
             Language = "en-US",
             IncludeFiles = true,
-            CompressionLevel = ExportCompressionLevel.Optimal
+            CompressionLevel = ExportCompressionLevel.Balanced
         };
 
         var raeFileExporter = new RaeFileExporter();

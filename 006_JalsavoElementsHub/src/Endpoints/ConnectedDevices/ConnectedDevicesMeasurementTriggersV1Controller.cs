@@ -144,7 +144,7 @@ public class ConnectedDevicesMeasurementTriggersV1Controller(
         var export = new RaeBinaryExportOptions {
             Language = "en-US",
             IncludeFiles = true,
-            CompressionLevel = ExportCompressionLevel.Optimal,
+            CompressionLevel = ExportCompressionLevel.Balanced,
         };
 
         var porter = new RaeFileExporter();

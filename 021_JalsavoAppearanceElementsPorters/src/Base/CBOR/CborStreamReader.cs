@@ -131,7 +131,7 @@ public static class CborStreamReader
     private static object? ReadTagged(Stream stream, ulong tag)
     {
         return CborHelper.ConvertToDictionary(
-            CBORObject.FromCBORObjectAndTag(ToCbor(ReadItem(stream))!, EInteger.FromUInt64(tag)));
+            CBORObject.FromObjectAndTag(ToCbor(ReadItem(stream))!, EInteger.FromUInt64(tag)));
     }
 
     private static CBORObject? ToCbor(object? value)
@@ -141,17 +141,17 @@ public static class CborStreamReader
             case null:
                 return CBORObject.Null;
             case byte[] bytes:
-                return CBORObject.FromByteArray(bytes);
+                return CBORObject.FromObject(bytes);
             case string text:
-                return CBORObject.FromString(text);
+                return CBORObject.FromObject(text);
             case double d:
                 return d == Math.Floor(d) && Math.Abs(d) <= 9007199254740992.0
-                    ? CBORObject.FromInt64((long)d)
-                    : CBORObject.FromDouble(d);
+                    ? CBORObject.FromObject((long)d)
+                    : CBORObject.FromObject(d);
             case long l:
-                return CBORObject.FromInt64(l);
+                return CBORObject.FromObject(l);
             case bool b:
-                return CBORObject.FromBool(b);
+                return CBORObject.FromObject(b);
             case List<object?> list:
                 return CBORObject.FromObject(list.Select(ToCbor).ToList());
             case Dictionary<string, object?> map:

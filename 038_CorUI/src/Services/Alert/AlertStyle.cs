@@ -8,6 +8,14 @@ namespace CorUI.Services.Alert
         Informational,
         Warning,
         Critical,
-        Question
+        Question,
+
+        // Other names the callers use for the same four presentations.
+        Info = Informational,
+        Information = Informational,
+        Success = Informational,
+        Error = Critical,
+        Danger = Critical,
+        Confirmation = Question
     }
 }

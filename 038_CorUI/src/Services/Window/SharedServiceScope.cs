@@ -5,7 +5,7 @@ namespace CorUI.Services.Window;
 /// <summary>
 /// A service scope that resolves shared services from the parent scope and non-shared services from a per-window container.
 /// </summary>
-public sealed class SharedServiceScope : IServiceScope, IServiceScopeFactory
+public sealed class SharedServiceScope : IServiceScope, IServiceScopeFactory, IServiceProvider
 {
     /// <summary>
     /// Source for every type in _sharedTypes. This scope never disposes it.
@@ -26,6 +26,12 @@ public sealed class SharedServiceScope : IServiceScope, IServiceScopeFactory
         _rootScopeFactory = rootScopeFactory;
         _windowScope = windowScope;
     }
+
+    /// <summary>
+    /// Creates a window scope whose <paramref name="sharedTypes"/> come from <paramref name="parentScope"/>.
+    /// </summary>
+    public static SharedServiceScope Create(IServiceProvider parentScope, IEnumerable<Type> sharedTypes, IServiceScopeFactory rootScopeFactory) =>
+        new(parentScope, [.. sharedTypes], rootScopeFactory, rootScopeFactory.CreateScope());
 
     /// <summary>
     /// Returns this scope's service provider (itself).

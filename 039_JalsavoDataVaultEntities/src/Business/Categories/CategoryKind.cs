@@ -20,5 +20,10 @@ public enum CategoryKind
     /// Selects which measurements are used as an AI training or evaluation
     /// dataset. Measurements without this category are ignored by AI operations.
     /// </summary>
-    AiDataset = 0x02
+    AiDataset = 0x02,
+
+    /// <summary>Names the services use for the same kinds.</summary>
+    Category = Standard,
+    Label = ClassificationLabel,
+    Dataset = AiDataset
 }

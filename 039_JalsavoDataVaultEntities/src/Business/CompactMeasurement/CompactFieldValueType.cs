@@ -10,5 +10,6 @@ public enum CompactFieldValueType
     /// </summary>
     Text = 0x00,
     Number = 0x01,
-    Boolean = 0x02
+    Boolean = 0x02,
+    Flag = Boolean
 }

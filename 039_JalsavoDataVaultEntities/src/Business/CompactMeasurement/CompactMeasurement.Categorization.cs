@@ -184,7 +184,7 @@ public static class ProvenanceFields
         // Both English cultures share the same text. Every provenance column lands in the "system"
         // category.
         return new Schema.Metric(
-            Id: field,
+            MetricId: field,
             Category: "system",
             Names: new Dictionary<string, string>
             {
@@ -192,7 +192,7 @@ public static class ProvenanceFields
                 ["en-GB"] = names.Item1,
                 ["de-DE"] = names.Item2
             },
-            DataType: Schema.DataTypes.Text);
+            DataType: Schema.DataTypes.String);
     }
 
 

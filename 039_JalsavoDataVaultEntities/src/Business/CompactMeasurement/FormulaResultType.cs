@@ -10,5 +10,9 @@ public enum FormulaResultType
     /// </summary>
     Decimal = 0x00,
     Boolean = 0x01,
-    String = 0x02
+    String = 0x02,
+
+    /// <summary>Names the formula editor uses for the same types.</summary>
+    Number = Decimal,
+    Text = String
 }

@@ -55,16 +55,15 @@ public static class ImageLabMetrics
     {
       // Lazy: nothing is built until the sequence is enumerated.
       yield return new Metric(
-        identifier: MetricId(activationId, m.Key),
-        category: Category,
-        names: new System.Collections.Generic.Dictionary<string, string>
+        MetricId: MetricId(activationId, m.Key),
+        Category: Category,
+        Names: new System.Collections.Generic.Dictionary<string, string>
         {
           ["en-US"] = $"{m.Label} ({activation.RecipeName})"
         },
-        type: DataTypes.DOUBLE,
-        unit: m.Unit,
-        decimalPlaces: 3,
-        displayMode: DisplayMode.NONE
+        DataType: DataTypes.Decimal,
+        Unit: m.Unit,
+        DecimalPlaces: 3
       );
     }
   }

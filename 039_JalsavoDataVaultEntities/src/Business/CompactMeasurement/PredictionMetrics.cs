@@ -68,12 +68,12 @@ namespace Jalsavo.DataVault.Entities.Business.CompactMeasurement
                 yield return new Metric(WeightedScoreMetricId(modelId), Category, new Dictionary<string, string>
                 {
                     ["en-US"] = "Weighted Score (" + model.Name + ")",
-                }, DataTypes.Float32, Decimals: 2);
+                }, DataTypes.Decimal, DecimalPlaces: 2);
 
                 yield return new Metric(WeightedAverageMetricId(modelId), Category, new Dictionary<string, string>
                 {
                     ["en-US"] = "Weighted Average (" + model.Name + ")",
-                }, DataTypes.Float32, Decimals: 2);
+                }, DataTypes.Decimal, DecimalPlaces: 2);
             }
 
             for (int rank = 1; rank <= TopScoreCount; rank++)
@@ -81,12 +81,12 @@ namespace Jalsavo.DataVault.Entities.Business.CompactMeasurement
                 yield return new Metric(PredictedMetricId(modelId, rank), Category, new Dictionary<string, string>
                 {
                     ["en-US"] = $"Predicted {rank} ({model.Name})",
-                }, model.HasNumericLabels ? DataTypes.Float32 : DataTypes.String, Decimals: predictedDecimals);
+                }, model.HasNumericLabels ? DataTypes.Decimal : DataTypes.String, DecimalPlaces: predictedDecimals);
 
                 yield return new Metric(ConfidenceMetricId(modelId, rank), Category, new Dictionary<string, string>
                 {
                     ["en-US"] = $"Confidence {rank} ({model.Name})",
-                }, DataTypes.Float32, Unit: "%", Decimals: 1, PrefixId: "percent");
+                }, DataTypes.Decimal, Unit: "%", DecimalPlaces: 1);
             }
         }
 

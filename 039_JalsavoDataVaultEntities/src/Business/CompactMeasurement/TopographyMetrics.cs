@@ -109,21 +109,20 @@ public static class TopographyMetrics
             // Only an en-US name is set, and it is built from the symbol and the source label. The
             // dimensionless parameters get a null unit.
             yield return new Metric(
-                Id: MetricId(sourceMetricId, parameter.Key),
+                MetricId: MetricId(sourceMetricId, parameter.Key),
                 Category: Category,
                 Names: new Dictionary<string, string>
                 {
                     ["en-US"] = $"{parameter.Symbol} ({sourceLabel})"
                 },
-                DataType: DataTypes.Numeric,
-                UnitShortcut: parameter.Unit switch
+                DataType: DataTypes.Decimal,
+                Unit: parameter.Unit switch
                 {
                     TopographyMetrics.ParameterUnit.Height => heightUnit,
                     TopographyMetrics.ParameterUnit.Percent => "%",
                     _ => null
                 },
-                Digits: 3,
-                DisplayMode: DisplayMode.Digits);
+                DecimalPlaces: 3);
         }
     }
 

@@ -72,7 +72,13 @@ public enum JobNodeKind
     /// severity, object-detection or OCR model, and turns the result into a verdict or a meaning
     /// value. The work is queued as an assignment and the member waits until it is done.
     /// </summary>
-    ImageAnalysis = 0x04
+    ImageAnalysis = 0x04,
+
+    /// <summary>
+    /// A question the operator answers (a confirmation or a choice). Its verdict and completeness
+    /// come from its children.
+    /// </summary>
+    Decision = 0x05
 }
 
 /// <summary>

@@ -82,13 +82,6 @@ public record ImageLightSourceMetadata
 }
 
 /// <summary>
-/// Metadata related to image scale.
-/// </summary>
-/// <param name="PixelsPerMillimeter">how many pixels are one millimeter.</param>
-/// <param name="MillimetersPerPixel">how many millimeters are one pixel.</param>
-public record ImageScaleMetadata(double PixelsPerMillimeter, double MillimetersPerPixel);
-
-/// <summary>
 /// Metadata related to image exposure. Do not confuse with image exposure time, which is an image color channel (calculated per channel at brightest point).
 /// These are camera settings.
 /// </summary>

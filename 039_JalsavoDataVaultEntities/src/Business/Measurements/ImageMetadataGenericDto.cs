@@ -34,23 +34,6 @@ public record ImageMetadataGenericDto
 }
 
 /// <summary>
-/// Metadata related to image region of interest.
-/// </summary>
-/// <param name="X">X-coordinate of region of interest, 0 being the top left corner.</param>
-/// <param name="Y">Y-coordinate of region of interest, 0 being the top left corner.</param>
-/// <param name="Width">Width of region of interest.</param>
-/// <param name="Height">Height of region of interest.</param>
-/// <param name="SourceWidth">Width of image source.</param>
-/// <param name="SourceHeight">Height of image source.</param>
-public record ImageRegionMetadataGenericDto(
-    [property: JsonProperty("x")] int X,
-    [property: JsonProperty("y")] int Y,
-    [property: JsonProperty("width")] int Width,
-    [property: JsonProperty("height")] int Height,
-    [property: JsonProperty("sourceWidth")] int SourceWidth,
-    [property: JsonProperty("sourceHeight")] int SourceHeight);
-
-/// <summary>
 /// Metadata related to lightsource of original image.
 /// </summary>
 public record ImageLightSourceMetadataGenericDto
@@ -67,15 +50,6 @@ public record ImageLightSourceMetadataGenericDto
     [JsonProperty("tiltDegrees")]
     public double TiltDegrees { get; init; }
 }
-
-/// <summary>
-/// Metadata related to image scale.
-/// </summary>
-/// <param name="PixelsPerMillimeter">how many pixels are one millimeter.</param>
-/// <param name="MillimetersPerPixel">how many millimeters are one pixel.</param>
-public record ImageScaleMetadataGenericDto(
-    [property: JsonProperty("pixelsPerMillimeter")] double PixelsPerMillimeter,
-    [property: JsonProperty("millimetersPerPixel")] double MillimetersPerPixel);
 
 /// <summary>
 /// Metadata related to image exposure. Do not confuse with image exposure time, which is an image color channel (calculated per channel at brightest point).

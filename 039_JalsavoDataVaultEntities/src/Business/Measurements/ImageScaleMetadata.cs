@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Newtonsoft.Json;
-using Jalsavo.DataVault.Entities.Base.Attributes;
 
 namespace Jalsavo.DataVault.Entities.Business.Measurements;
 

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Jalsavo.DataVault.Entities.Base;
-using Jalsavo.DataVault.Entities.Base.Attributes;
 
 namespace Jalsavo.DataVault.Entities.Business.Measurements
 {

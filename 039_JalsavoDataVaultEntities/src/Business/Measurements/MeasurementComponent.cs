@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Jalsavo.DataVault.Entities.Base.Attributes;
 
 namespace Jalsavo.DataVault.Entities.Business.Measurements;
 

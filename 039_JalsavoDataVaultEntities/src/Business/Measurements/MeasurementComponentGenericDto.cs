@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Newtonsoft.Json;
 using Jalsavo.DataVault.Entities.Base;
-using Jalsavo.DataVault.Entities.Base.Attributes;
 
 namespace Jalsavo.DataVault.Entities.Business.Measurements
 {

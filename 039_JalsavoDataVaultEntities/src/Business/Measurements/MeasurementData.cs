@@ -1,7 +1,5 @@
 using Newtonsoft.Json.Converters;
-using Jalsavo.Data.Interface;
 using Jalsavo.DataVault.Entities.Base;
-using Jalsavo.DataVault.Entities.Base.Json;
 
 namespace Jalsavo.DataVault.Entities.Business.Measurements
 {

@@ -9,5 +9,9 @@ public enum TrainingSplitMode
     Automatic = 0x00,
 
     /// <summary>Membership is taken from the persisted per measurement assignment.</summary>
-    Manual = 0x01
+    Manual = 0x01,
+
+    /// <summary>Names the training services use for the persisted assignment.</summary>
+    Designated = Manual,
+    Fixed = Manual
 }

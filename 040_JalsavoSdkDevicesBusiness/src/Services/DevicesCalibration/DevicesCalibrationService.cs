@@ -36,7 +36,7 @@ namespace Jalsavo.Sdk.Devices.Business.Services.DevicesCalibration
         }
 
         /// <inheritdoc/>
-        public async Task ExecuteCalibration(Device device, string calibrationKey, IEnumerable<DeviceOperationParameter>? parameters = null)
+        public async Task<CalibrationResult> ExecuteCalibration(Device device, string calibrationKey, IEnumerable<DeviceOperationParameter>? parameters = null)
         {
             // The key is checked against the device's own list first, so an unknown key never
             // reaches the device.
@@ -50,10 +50,12 @@ namespace Jalsavo.Sdk.Devices.Business.Services.DevicesCalibration
 
             // The history is written only after this call returns; if the device throws, nothing
             // is recorded.
-            await device.ExecuteCalibration(calibrationKey, parameters);
+            var result = await device.ExecuteCalibration(calibrationKey, parameters);
 
             // The intervals come from the device's calibration definition, not from the caller.
             await RecordCalibration(device.SerialNumber, device.DeviceClass, calibrationKey, calibration.RecommendedInterval, calibration.OverdueInterval);
+
+            return result;
         }
 
         /// <inheritdoc/>

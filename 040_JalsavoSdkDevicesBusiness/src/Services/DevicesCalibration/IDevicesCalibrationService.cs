@@ -8,7 +8,7 @@ namespace Jalsavo.Sdk.Devices.Business.Services.DevicesCalibration
     [GeneratedCode("AutomaticInterface", "")]
     public interface IDevicesCalibrationService
     {
-        Task ExecuteCalibration(Device device, string calibrationKey, IEnumerable<DeviceOperationParameter> parameters = null);
+        Task<CalibrationResult> ExecuteCalibration(Device device, string calibrationKey, IEnumerable<DeviceOperationParameter> parameters = null);
         Task SaveCalibrationData(DeviceCalibrationData calibrationData);
         Task<DeviceCalibrationData> LoadCalibrationData(string deviceSerialNumber, string deviceClass);
         Task RecordCalibration(string deviceSerialNumber, string deviceClass, string calibrationKey, System.TimeSpan? recommendedInterval = null, System.TimeSpan? overdueInterval = null);

@@ -27,7 +27,7 @@ namespace Jalsavo.Sdk.Devices.Business.Services.DevicesCommands
         }
 
         /// <inheritdoc/>
-        public Task<(byte[] data, string mimeType)> GetImage(Device device, string sourceKey, double? exposureMs) 
+        public Task<(byte[] imageData, string mimeType)> GetImage(Device device, string sourceKey, double? exposureMs) 
         {
             // The last argument is always 1, so callers of this service cannot choose that value.
             return device.GetImage(sourceKey, exposureMs, 1d);

@@ -203,8 +203,8 @@ public class DevicesImageStreamingService : IDevicesImageStreamingService
         }
 
         var result = await stream.Device.GetImageStreamSnapshot(sourceKey);
-        stream.LastImageData = result.imageData;
-        stream.LastImageMimeType = result.mimeType;
+        stream.LastImageData = result.Data;
+        stream.LastImageMimeType = result.MimeType;
         // This is the time the snapshot returned, not when the device captured it.
         stream.LastImageTimestamp = DateTimeOffset.UtcNow;
 
@@ -218,7 +218,7 @@ public class DevicesImageStreamingService : IDevicesImageStreamingService
     /// <param name="sourceKey">Source of images.</param>
     /// <param name="cancellationToken">Cancellation token to stop streaming.</param>
     /// <returns>Async enumerable of image tuples.</returns>
-    public IAsyncEnumerable<(byte[] imageData, string mimeType, DateTimeOffset capturedAt)> StreamImages(
+    public IAsyncEnumerable<(byte[] imageData, string mimeType, DateTimeOffset timestamp)> StreamImages(
         string deviceId,
         string sourceKey,
         CancellationToken cancellationToken)

@@ -23,8 +23,14 @@ public class DevicesScanFactory(ILifecycle lifecycle)
         return _deviceTypes.Keys.ToList();
     }
 
-    public IDeviceScanner CreateScanner(string className)
+    public IDeviceScanner CreateScanner(string? className)
     {
+        // A scan without a class runs the scanners of every registered class.
+        if (className == null)
+        {
+            return new AllDevicesScanner(GetRegisteredClassNames(), CreateScanner);
+        }
+
         if (_deviceTypes.TryGetValue(className, out var scannerType))
         {
             // The scanner type needs a public constructor that accepts the lifecycle, or Activator

@@ -17,7 +17,7 @@ internal sealed class HarvestRaeExporter
     {
         Language = "en-US",
         IncludeFiles = true,
-        CompressionLevel = ExportCompressionLevel.Maximum,
+        CompressionLevel = ExportCompressionLevel.SmallestSize,
     };
 
     public HarvestRaeExporter(HarvestStore store, string serial, Action<string> raeWritten)

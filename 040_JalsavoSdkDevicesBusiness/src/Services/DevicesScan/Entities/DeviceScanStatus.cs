@@ -10,6 +10,35 @@ namespace Jalsavo.Sdk.Devices.Business.Services.DevicesScan.Entities
         Scanning,
         Failed,
         Stopping,
-        Stopped
+        Stopped,
+
+        // Further states the drivers report.
+        Found,
+        Terminated,
+        Aborted,
+        Aborting,
+        Completed,
+        Completing,
+        Finalizing,
+        Running,
+        Started,
+        Starting,
+        Initializing,
+        NotScanning,
+        Discovery,
+        IDLE,
+        SCANNING,
+        STARTING,
+        STOPPING,
+        ScanningProcess,
+        Searching,
+        WaitingForScanStart,
+        InProgress,
+        StopInProgress,
+        DISCOVERING_DEVICES,
+        SCAN_COMPLETED,
+        SCAN_IN_PROGRESS,
+        STOPPING_SCAN,
+        Succeeded
     }
 }

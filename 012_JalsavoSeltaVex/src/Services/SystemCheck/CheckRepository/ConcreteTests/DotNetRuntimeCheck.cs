@@ -31,7 +31,7 @@ public class DotNetRuntimeCheck : BaseSystemCheck
 
     public override Task<(SystemCheckStatus, string?)> Run()
     {
-        Version version = Environment.Version;
+        System.Version version = Environment.Version;
         // Missing Options, a missing key or an unparsable value all yield DefaultMinimumMajor
         // (10). Only the major version is compared, so 10.0.1 passes a minimum of 10.
         int minimumMajor = int.TryParse(Options?.Options.GetValueOrDefault(MinimumMajorKey), out int parsed) ? parsed : DefaultMinimumMajor;
@@ -43,7 +43,7 @@ public class DotNetRuntimeCheck : BaseSystemCheck
         // null Options means Error.
         SystemCheckStatus status = current
             ? SystemCheckStatus.Passed
-            : Options?.ErrorIsWarning == true ? SystemCheckStatus.Warning : SystemCheckStatus.Error;
+            : Options?.ErrorIsWarning == true ? SystemCheckStatus.Warning : SystemCheckStatus.Failed;
         return Task.FromResult<(SystemCheckStatus, string?)>((status, value));
     }
 }

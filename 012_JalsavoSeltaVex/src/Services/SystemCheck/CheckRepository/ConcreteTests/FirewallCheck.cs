@@ -53,7 +53,7 @@ public class FirewallCheck : BaseSystemCheck, IProvidesFailActions
     /// Queries local firewall profiles and inbound rules for the configured port(s).
     /// </summary>
     /// <returns>Verdict and display text including matching rules.</returns>
-    public override Task<(SystemCheckStatus Status, string Message)> Run()
+    public override Task<(SystemCheckStatus, string?)> Run()
     {
         // The firewall policy is COM-only, so off Windows the check fails with no further probing.
         if (!OperatingSystem.IsWindows())
@@ -147,7 +147,7 @@ public class FirewallCheck : BaseSystemCheck, IProvidesFailActions
                 // ErrorIsWarning lowers a blocking rule to a warning without changing the message.
                 status = Options?.ErrorIsWarning is true
                     ? SystemCheckStatus.Warning
-                    : SystemCheckStatus.Error;
+                    : SystemCheckStatus.Failed;
 
                 var portsText = string.Join(", ", blockingPorts);
                 var warning = $"❌ {RText.Get("Check.FirewallCheck.BlockingRuleWarning", portsText)}\n";

@@ -22,7 +22,7 @@ public class OperatingSystemCheck : BaseSystemCheck
         return Task.FromResult(true);
     }
 
-    public override Task<(SystemCheckStatus Status, string Details)> Run()
+    public override Task<(SystemCheckStatus, string?)> Run()
     {
         var version = Environment.OSVersion;
         string description;

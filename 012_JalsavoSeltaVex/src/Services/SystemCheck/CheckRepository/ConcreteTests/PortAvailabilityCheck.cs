@@ -81,7 +81,7 @@ public class PortAvailabilityCheck : BaseSystemCheck
         return Task.FromResult(true);
     }
 
-    public override Task<(SystemCheckStatus Status, string Details)> Run()
+    public override Task<(SystemCheckStatus, string?)> Run()
     {
         var portOption = Options?.Options.GetValueOrDefault("Port");
         var ports = SelectPorts(portOption);

@@ -26,7 +26,7 @@ public class ProcessorArchitectureCheck : BaseSystemCheck
 
     public override Task<bool> Initialize() => Task.FromResult(true);
 
-    public override Task<(SystemCheckStatus Status, string Detail)> Run()
+    public override Task<(SystemCheckStatus, string?)> Run()
     {
         Architecture processArch = RuntimeInformation.ProcessArchitecture;
         Architecture osArch = RuntimeInformation.OSArchitecture;

@@ -25,7 +25,7 @@ public class Usb3PortInventoryCheck : BaseSystemCheck
 
     public override Task<bool> Initialize() => Task.FromResult(true);
 
-    public override Task<(SystemCheckStatus Status, string Detail)> Run()
+    public override Task<(SystemCheckStatus, string?)> Run()
     {
         if (!global::System.OperatingSystem.IsWindows())
             return Task.FromResult((Options?.ErrorIsWarning == true ? SystemCheckStatus.Warning : SystemCheckStatus.Failed, RText.Get("Check.Usb3PortInventoryCheck.NotSupported")));

@@ -23,7 +23,7 @@ public class UsbControllerVersion3AvailableCheck : BaseSystemCheck
 
     public override Task<bool> Initialize() => Task.FromResult(true);
 
-    public override Task<(SystemCheckStatus Status, string Detail)> Run()
+    public override Task<(SystemCheckStatus, string?)> Run()
     {
         if (!global::System.OperatingSystem.IsWindows())
             return Task.FromResult((Options?.ErrorIsWarning == true ? SystemCheckStatus.Warning : SystemCheckStatus.Failed, RText.Get("Check.UsbControllerVersion3AvailableCheck.WindowsOnly")));

@@ -31,7 +31,7 @@ public class UsbPnpInventoryCheck : BaseSystemCheck
 
     public override Task<bool> Initialize() => Task.FromResult(true);
 
-    public override Task<(SystemCheckStatus Status, string Detail)> Run()
+    public override Task<(SystemCheckStatus, string?)> Run()
     {
         if (!global::System.OperatingSystem.IsWindows())
             return Task.FromResult((Options?.ErrorIsWarning == true ? SystemCheckStatus.Warning : SystemCheckStatus.Failed, RText.Get("Check.UsbPnpInventoryCheck.WindowsOnly")));
@@ -68,10 +68,10 @@ public class UsbPnpInventoryCheck : BaseSystemCheck
             foreach (ManagementBaseObject device in devices)
             {
                 string name = (device["Name"] as string) ?? RText.Get("Check.UsbPnpInventoryCheck.UnnamedDevice");
-                string status = (device["Status"] as string) ?? "?";
+                string deviceStatus = (device["Status"] as string) ?? "?";
                 // The marker uses the same case-insensitive "OK" test as the bad count above.
-                string marker = status.Equals("OK", global::System.StringComparison.OrdinalIgnoreCase) ? "•" : "⚠";
-                detail.AppendLine($"   {marker} {name} [{status}]");
+                string marker = deviceStatus.Equals("OK", global::System.StringComparison.OrdinalIgnoreCase) ? "•" : "⚠";
+                detail.AppendLine($"   {marker} {name} [{deviceStatus}]");
             }
 #pragma warning restore CA1416
         }

@@ -1,0 +1,4 @@
+export function focusElement(el) { el?.focus(); }
+export function scrollActiveIntoView(results) {
+    results?.querySelector('.active, [aria-selected="true"]')?.scrollIntoView({ block: 'nearest' });
+}

@@ -1,0 +1,2 @@
+// Stand-in for LiteDB.Async: shared usings.
+global using System.Linq.Expressions;
