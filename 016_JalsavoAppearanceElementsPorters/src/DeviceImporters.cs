@@ -5,6 +5,7 @@ using Jalsavo.AppearanceElements.Porters.Devices.Idtx;
 using Jalsavo.AppearanceElements.Porters.Devices.Optimap;
 using Jalsavo.AppearanceElements.Porters.Devices.QuickReport;
 using Jalsavo.AppearanceElements.Porters.Devices.Res;
+using Jalsavo.AppearanceElements.Porters.Devices.Spectrometers;
 using Jalsavo.AppearanceElements.Porters.Devices.Tams;
 using Jalsavo.AppearanceElements.Porters.Devices.X3p;
 
@@ -61,6 +62,8 @@ public static class DeviceImporters
                 new DeviceImport("TAMS", new TamsInstrumentCsvImporter()),
             ".csv" or ".txt" when QuickReportCsvImporter.IsQuickReportCsv(data) =>
                 new DeviceImport("Quick Report", new QuickReportCsvImporter()),
+            ".csv" or ".txt" when SpectrometerTextImporter.IsSpectrometerText(data) =>
+                new DeviceImport(SpectrometerText.Detect(data)!, new SpectrometerTextImporter(fileName)),
             // Anything else falls through to CxfImporter.
             _ => null
         };

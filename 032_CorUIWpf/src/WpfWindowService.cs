@@ -21,7 +21,8 @@ public sealed class WpfWindowService : IWindowService, IWindowVisibilityControll
         CorWindow.Initialize(this);
     }
 
-    public string ActiveWindowId { get; private set; } = "";
+    /// <summary>Null until a window first activates; until then every presenter takes new dialogs.</summary>
+    public string ActiveWindowId { get; private set; } = null!;
 
     public Task OpenWindow(WindowConfiguration config, bool asMainWindow = false) => OnUiThread(() =>
     {

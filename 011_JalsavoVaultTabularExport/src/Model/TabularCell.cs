@@ -5,5 +5,5 @@ public record TabularCell(object? Value, string? FillColor = null)
     /// <summary>
     /// Shared instance holding no value and no fill colour.
     /// </summary>
-    public static readonly TabularCell Empty = new TabularCell(null);
+    public static readonly TabularCell Empty = new TabularCell(Value: null);
 }

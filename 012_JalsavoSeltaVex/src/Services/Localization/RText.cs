@@ -69,7 +69,7 @@ public static class RText
             // longest first, so a text contained in another is not replaced inside it
             foreach (var entry in entries.OrderByDescending(e => e.Text.Length))
             {
-                var rendered = Service.GetStringFromKey(entry.Key, entry.Args) ?? SafeFormat(entry.Key, entry.Args);
+                var rendered = Lookup(entry.Key, entry.Args) ?? SafeFormat(entry.Key, entry.Args);
                 if (rendered != entry.Text)
                     message = message.Replace(entry.Text, rendered, StringComparison.Ordinal);
             }
@@ -85,9 +85,12 @@ public static class RText
 
     private static string? Resolve(string key, object[] args)
     {
-        var text = args.Length == 0 ? Service.GetStringFromKey(key) : Service.GetStringFromKey(key, args);
+        var text = Lookup(key, args);
         return text == null ? null : Record(key, args, text);
     }
+
+    private static string? Lookup(string key, object[] args)
+        => args.Length == 0 ? Service.GetStringFromKey(key) : Service.GetStringFromKey(key, args);
 
     private static string Record(string key, object[] args, string text)
     {

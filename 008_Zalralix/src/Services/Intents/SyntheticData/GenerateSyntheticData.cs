@@ -36,7 +36,7 @@ public sealed record GenerateSyntheticData(
         Kind = string.Equals(Kind, "device", StringComparison.OrdinalIgnoreCase) ? SyntheticKind.Device : SyntheticKind.Dataset,
         Name = Name,
         Dataset = Dataset ?? SyntheticDatasets.OrangePeel.Name,
-        Generation = new GenerationOptions(Count, HoldoutCount, 256, Seed, AllowWriteBeyond: false),
+        Generation = new GenerationOptions(Count, HoldoutCount, 256, Seed, WithoutSa: false),
         Device = new SyntheticDeviceOptions(MetricGroups ?? ["Gloss"], Count, Seed, SpreadFactor,
             new SyntheticDeviations(OutlierShare, OutlierSize, DriftPerReading, BatchSize, BatchShift),
             "synthetic", "SYNTH0001", 128),

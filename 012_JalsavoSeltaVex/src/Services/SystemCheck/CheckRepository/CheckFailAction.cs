@@ -17,10 +17,5 @@ namespace Jalsavo.SeltaVex.Services.SystemCheck.CheckRepository
         public string IconName { get; }
 
         public Func<Task> Action { get; }
-
-        /// <summary>
-        /// Runs the action.
-        /// </summary>
-        public Task Execute() => Action();
     }
 }
