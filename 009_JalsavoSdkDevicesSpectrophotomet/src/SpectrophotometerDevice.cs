@@ -341,7 +341,7 @@ public sealed class SpectrophotometerDevice(ILifecycle lifecycle) : ConnectedDev
         Task.FromResult<IEnumerable<DeviceCommandDefinition>>([]);
 
     /// <inheritdoc />
-    public override Task<(byte[] ImageData, string MimeType)> GetImage(
+    public override Task<(byte[] Data, string MimeType)> GetImage(
         string sourceKey,
         double? exposureTimeMilliseconds,
         double? quality = 1.0)
@@ -370,7 +370,7 @@ public sealed class SpectrophotometerDevice(ILifecycle lifecycle) : ConnectedDev
         => throw ImagingNotSupported();
 
     /// <inheritdoc />
-    public override Task<(byte[] ImageData, string MimeType)> GetImageStreamSnapshot(string sourceKey)
+    public override Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey)
         => throw ImagingNotSupported();
 
     /// <inheritdoc />
@@ -380,7 +380,7 @@ public sealed class SpectrophotometerDevice(ILifecycle lifecycle) : ConnectedDev
     /// enumerated, typically in a background task — rather than when the stream is
     /// requested.
     /// </remarks>
-    public override async IAsyncEnumerable<(byte[] ImageData, string MimeType, DateTimeOffset Timestamp)> StreamImages(
+    public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(
         string sourceKey,
         [System.Runtime.CompilerServices.EnumeratorCancellation]
         CancellationToken cancellationToken)

@@ -9,8 +9,6 @@ public static class Bluetooth
 
     public static Task<BluetoothLEScan> RequestLEScanAsync(BluetoothLEScanOptions options) =>
         throw new PlatformNotSupportedException("Bluetooth LE is not available.");
-
-    internal static void Raise(BluetoothAdvertisingEvent e) => AdvertisementReceived?.Invoke(null, e);
 }
 
 public sealed class BluetoothLEScanOptions
@@ -55,8 +53,6 @@ public sealed class BluetoothDevice
     public event EventHandler? GattServerDisconnected;
 
     public static Task<BluetoothDevice?> FromIdAsync(string id) => Task.FromResult<BluetoothDevice?>(null);
-
-    internal void OnDisconnected() => GattServerDisconnected?.Invoke(this, EventArgs.Empty);
 }
 
 public sealed class RemoteGattServer
@@ -92,8 +88,6 @@ public sealed class GattCharacteristic
     public Task StartNotificationsAsync() => throw new PlatformNotSupportedException();
 
     public Task StopNotificationsAsync() => Task.CompletedTask;
-
-    internal void OnValueChanged(byte[] value) => CharacteristicValueChanged?.Invoke(this, new GattCharacteristicValueChangedEventArgs(value));
 }
 
 public sealed class GattCharacteristicValueChangedEventArgs : EventArgs

@@ -141,7 +141,7 @@ namespace Jalsavo.AppearanceElements.Porters.Cxf.Business;
                 SourceIdentifier = sourceIdentifier,
                 Name = name,
                 SourceTimestamp = timestamp,
-                Type = MeasurementTypes.Composite,
+                Type = MeasurementTypes.Multiple,
                 Components = components
             }
         };

@@ -18,7 +18,7 @@ document.addEventListener('keydown', e => {
 });
 
 export function register(id, dotnet, bindings) {
-    if (!id) id = nextId++;
+    if (!(id > 0)) id = nextId++;
     registrations.set(id, { dotnet, bindings });
     return id;
 }
