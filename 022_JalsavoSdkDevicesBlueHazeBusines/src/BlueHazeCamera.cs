@@ -253,7 +253,7 @@ public sealed class BlueHazeCamera : IBlueHazeCamera
             // rejects frames that are too short.
             if (_latest is null || _latest.Length != frameData.Length)
                 _latest = new byte[frameData.Length];
-            Buffer.BlockCopy(frameData, 0, _latest, 0, frameData.Length);
+            System.Buffer.BlockCopy(frameData, 0, _latest, 0, frameData.Length);
         }
         // The sequence is incremented after the copy, so a reader that sees the new count finds
         // that frame (or a later one) in _latest.
@@ -280,7 +280,7 @@ public sealed class BlueHazeCamera : IBlueHazeCamera
             // are ignored.
             if (_latest is null || _latest.Length < pixelCount * 2)
                 return null;
-            Buffer.BlockCopy(_latest, 0, pixels, 0, pixelCount * 2);
+            System.Buffer.BlockCopy(_latest, 0, pixels, 0, pixelCount * 2);
         }
         return new global::BlueHaze.Core.Frame(Width, Height, BitDepth, pixels, ExposureMilliseconds, Gain);
     }

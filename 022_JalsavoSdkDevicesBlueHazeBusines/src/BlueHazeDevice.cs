@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using BlueHaze.Core;
-using Entities;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.SeltaVex.Logger;
 using Jalsavo.SeltaVex.Services.Ioc;
@@ -299,7 +298,7 @@ public class BlueHazeDevice : ConnectedDevice
          AxisMinDeg = axes.MinAngleDeg,
          AxisCalibrated = axes.Time.UtcDateTime,
          AnalyserSerial = analyserSerial,
-         Roi = new[] { result.Roi.X, result.Roi.Y, result.Roi.Size },
+         Roi = new double[] { result.Roi.X, result.Roi.Y, result.Roi.Size },
          VerticalIsBrighter = result.FirstIsBrighter,
          Warnings = outcome.Warnings.Count == 0 ? null : string.Join("\n", outcome.Warnings),
       };
@@ -851,7 +850,7 @@ public class BlueHazeDevice : ConnectedDevice
    }
 
    /// <inheritdoc />
-   public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset RenderedAt)> StreamImages(
+   public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(
       string sourceKey, [EnumeratorCancellation] CancellationToken cancellationToken)
    {
       IBlueHazeCamera camera = Rig().Camera;

@@ -1,7 +1,7 @@
 using SyriTec;
 
-using Jalsavo.SolleraNetBase.Logger;
-using Jalsavo.SolleraNetBase.Services.Ioc;
+using Jalsavo.SeltaVex.Logger;
+using Jalsavo.SeltaVex.Services.Ioc;
 using Jalsavo.Sdk.Devices.Business.Entities;
 using Jalsavo.Sdk.Devices.Business.Services.DevicesScan.Entities;
 

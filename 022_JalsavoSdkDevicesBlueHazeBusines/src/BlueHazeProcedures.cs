@@ -93,7 +93,7 @@ public static class BlueHazeProcedures
         // warning below. A zero first level reports no drift.
         double driftFrac = levels[0] > 0 ? (drift - levels[0]) / levels[0] : 0;
 
-        AnalyserFitResult fit = AnalyserFit.Fit(angles, levels, restrictToCardinals: true);
+        AnalyserFitResult fit = AnalyserFit.Fit(angles, levels);
 
         var warnings = new List<string>();
         if (Math.Abs(driftFrac) > 0.02)

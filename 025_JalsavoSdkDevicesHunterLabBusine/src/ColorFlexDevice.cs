@@ -578,7 +578,7 @@ public sealed class ColorFlexDevice(ILifecycle lifecycle) : ConnectedDevice
                     "the standardization; pass the certified X, Y, Z (D65/10) from the tile's " +
                     "certificate. Fails when X, Y or Z deviates by more than the tolerance (default ±0.3).",
                 Category = "calibration",
-                Parameters = GreenTileVerification.ParameterDefinitions
+                Parameters = GreenTileVerification.ParameterDefinitions.ToList()
             }
         ]);
     }
@@ -636,7 +636,7 @@ public sealed class ColorFlexDevice(ILifecycle lifecycle) : ConnectedDevice
         GreenTileReference reference = GreenTileVerification.ParseReference(parameters);
         (IReadOnlyList<double> reflectance, IReadOnlyList<double> wavelengths) =
             await ReadReflectance();
-        GreenTileMeasurement measurement =
+        GreenTileResult measurement =
             GreenTileVerification.Evaluate(reference, reflectance, wavelengths);
         return GreenTileVerification.Conclude(measurement, SerialNumber);
     }

@@ -10,6 +10,8 @@ using DataVaultB = Jalsavo.DataVault.Entities.Business;
 
 namespace Jalsavo.Sdk.Devices.HunterLab.Business;
 
+using HunterLab = Jalsavo.SolneLia.Business.Colour.HunterLab;
+
 /// <summary>
 /// Turns a decoded ColorFlex reading into SDK measurement components: spectral reflectance, plus
 /// tristimulus values, CIE L*a*b*, LCH, HunterLab and chromaticity colour quantities for every returned lighting and

@@ -192,17 +192,6 @@ internal static class GreenTileVerification
 }
 
 /// <summary>
-/// The certified value of the green tile, whose parameters are received by
-/// <c>CalibrateDevice</c>.
-/// </summary>
-/// <param name="X">Certified X of the tile, Y of the perfect white = 100.</param>
-/// <param name="Y">Certified Y of the tile.</param>
-/// <param name="Z">Certified Z of the tile.</param>
-/// <param name="Tolerance">Permitted deviation of each of X, Y, Z from the certified value.</param>
-internal readonly record struct GreenTileReference(double X, double Y, double Z,
-    double Tolerance = GreenTileVerification.DefaultTolerance);
-
-/// <summary>
 /// The result of a verification: the measured colour set against the certified
 /// reference.
 /// </summary>

@@ -1,6 +1,7 @@
 using Bunit;
 using CorUI.Controls;
 using CorUI.Services.Alert;
+using CorUI.Services.StaticWebAssets;
 using CorUI.Services.Window;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -124,16 +125,27 @@ public class CorUITests : BunitContext
     [Fact]
     public void HotKeys_registers_its_bindings_through_its_module()
     {
-        const string path = "./_content/CorUI/Controls/HotKeys.razor.js";
-        var module = JSInterop.SetupModule(path);
+        var module = JSInterop.SetupModule("./_content/CorUI/Controls/HotKeys.razor.js");
         module.Setup<int>("register", _ => true).SetResult(1);
 
         Render<HotKeys>(p => p.Add(h => h.Bindings, [new HotKeyBinding { Key = "s", Ctrl = true, Action = () => Task.CompletedTask }]));
 
         var call = module.VerifyInvoke("register");
         Assert.Equal(3, call.Arguments.Count);
-        // The module the component imports ships in CorUI's static web assets and exports what it calls.
-        var file = Path.Combine(AppContext.BaseDirectory, "../../../../../038_CorUI/wwwroot", path["./_content/CorUI/".Length..]);
-        Assert.Contains("export function register(", File.ReadAllText(file));
+    }
+
+    [Theory]
+    [InlineData("_content/CorUI/Controls/HotKeys.razor.js", "export function register(")]
+    [InlineData("_content/CorUI/js/viewStorage.js", "export function getItem(")]
+    [InlineData("_content/CorUI/js/corui.js", "window.portalHelpers")]
+    public void Development_manifest_serves_the_scripts_the_components_load(string path, string expected)
+    {
+        var assets = ManifestStaticWebAssetFileProvider.TryLoad(
+            Path.Combine(AppContext.BaseDirectory, "CorUI.Tests.staticwebassets.runtime.json"));
+
+        var file = assets!.GetFileInfo(path);
+        Assert.True(file.Exists);
+        using var reader = new StreamReader(file.CreateReadStream());
+        Assert.Contains(expected, reader.ReadToEnd());
     }
 }

@@ -1,6 +1,4 @@
-using Zalralix.Services.ElementsHub;
 using OpenCvSharp;
-using Jalsavo.DataVault.Entities.Core;
 using System.Text.Json;
 
 namespace Zalralix.Services;

@@ -1,15 +1,6 @@
 namespace Zalralix.Services;
 
 /// <summary>
-/// One file extension and whether Zalralix has claimed it, for the settings
-/// section to turn into a toggle.
-/// </summary>
-/// <param name="Extension">Including the leading stop.</param>
-/// <param name="Handler">The Program ID registered under, or null when nothing is.</param>
-/// <param name="Associated">True when this is Zalralix's registration.</param>
-public record FileAssociation(string Extension, string Handler, bool Associated);
-
-/// <summary>
 /// Reading and changing which file extensions open in Zalralix.
 /// </summary>
 public interface IFileAssociationSettings

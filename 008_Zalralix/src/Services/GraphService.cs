@@ -4,7 +4,6 @@ using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;
 using Zalralix.Helpers;
 using Zalralix.Services.Gloss;
-using static Zalralix.Helpers.Shared_Math;
 
 namespace Zalralix.Services
 {

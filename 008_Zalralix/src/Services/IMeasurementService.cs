@@ -2,7 +2,6 @@ using Zalralix.Services.Open;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Categories;
 using Jalsavo.DataVault.Entities.Business.Tuples;
-using Jalsavo.DataVault.Entities.Measurements;
 
 namespace Zalralix.Services;
 

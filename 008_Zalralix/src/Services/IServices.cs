@@ -3,28 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Zalralix.DataVault;
-using Zalralix.DataVault.Imaging;
-using Zalralix.Exports;
-using Zalralix.Imports;
-using Zalralix.Role;
-using Zalralix.Services.Commands;
-using Zalralix.Services.Models;
-using Jalsavo.DataVault.Entities.Business.Queries;
-using Jalsavo.DataVault.Tables;
-using Jalsavo.DataVault.Entities.Business.Calculation;
-using Jalsavo.DataVault.Entities.Database.Tables;
 using Jalsavo.DataVault.Entities.Business.Schemas;
-using Zalralix.Services.Images;
-using Jalsavo.DataVault.Imaging;
-using Jalsavo.DataVault.Entities.Public;
-using Jalsavo.DataVault.Entities.Business.Enums;
-using Jalsavo.DataVault.Entities.Business.Specifications;
-using Jalsavo.DataVault.Entities.Business.Colours;
 using Jalsavo.DataVault.Entities.Business;
-using Jalsavo.DataVault.Entities.Business.DataCollection;
-using Jalsavo.DataVault.Entities.Business.Spc;
-using Jalsavo.DataVault.Entities.Business.Points;
 
 namespace Zalralix.Services
 {

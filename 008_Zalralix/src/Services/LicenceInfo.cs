@@ -1,5 +1,4 @@
 using Jalsavo.SeltaVex.Licensing;
-using Token = Jalsavo.SeltaVex.Licensing.Token;
 
 namespace Zalralix.Services;
 

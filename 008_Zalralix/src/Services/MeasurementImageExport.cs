@@ -1,7 +1,6 @@
 namespace Zalralix.Services;
 
 using System.Globalization;
-using Entities;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Zalralix.Services.Gloss;
 using Zalralix.Services.ImageLab;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
-using Jalsavo.QCalc.Calculations;
 using Zalralix.Helpers;
 using Jalsavo.SeltaVex.Logger;
 using Schema;

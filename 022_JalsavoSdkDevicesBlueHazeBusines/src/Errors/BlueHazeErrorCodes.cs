@@ -8,5 +8,6 @@ public enum BlueHazeErrorCodes : int
 	E133InvalidParameter,
 	E134NotConnected,
 	E135LiveImageNotReady,
-	E136DetectorBusy
+	E136DetectorBusy,
+	BILT_BlueHazeCameraInitialisationFailed
 }

@@ -4,7 +4,7 @@ namespace Jalsavo.Sdk.Devices.BlueHaze.Business.Errors;
 
 public sealed class BlueHazeException : DeviceException
 {
-	public BlueHazeException(BlueHazeErrorCodes errorCode, string message, ExceptionCategory category)
+	public BlueHazeException(BlueHazeErrorCodes errorCode, string message, ExceptionCategory category = ExceptionCategory.Unknown)
 		: base(errorCode, message, category)
 	{
 	}

@@ -27,7 +27,7 @@ internal sealed class M3apFieldReader(string payload, int position = 0)
     }
 
     /// <summary>Reads a hexadecimal integer occupying a fixed number of nibbles.</summary>
-    public int ReadInt(int nibbles)
+    public int ReadInt(int nibbles = 4)
     {
         Ensure(nibbles);
         if (!int.TryParse(payload.AsSpan(Position, nibbles), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var value))

@@ -18,8 +18,8 @@ internal sealed class M3apInstrument
     /// <summary>
     /// Switches the instrument into or out of remote mode.
     /// </summary>
-    public Task SetRemoteMode(bool active, TimeSpan? timeout = null, CancellationToken cancellationToken = default)
-        => _connection.Request(active ? "+0001" : "+0000", timeout ?? ColorFlexConstants.QueryTimeout, cancellationToken);
+    public Task SetRemoteMode(bool remote, TimeSpan? timeout = null, CancellationToken cancellationToken = default)
+        => _connection.Request(remote ? "+0001" : "+0000", timeout ?? ColorFlexConstants.QueryTimeout, cancellationToken);
 
     /// <summary>
     /// Reads the USB identity and the internal identification reply.

@@ -9,6 +9,7 @@ internal enum M3apStatus
     /// <summary>
     /// Values are single bits so a status can combine several faults.
     /// </summary>
+    Ok = 0,
     DarkScanFail = 0x0001,
     SignalScanFail = 0x0002,
     MonitorSignalLow = 0x0004,
@@ -17,6 +18,11 @@ internal enum M3apStatus
     LampPowerSupplyTimeout = 0x0020,
     BottomOfScaleNotRead = 0x0040,
     TopOfScaleNotRead = 0x0080,
+
+    /// <summary>
+    /// After level 0 (black) the instrument asks for level 1 (white), the top of scale.
+    /// </summary>
+    RequiresLevel1 = TopOfScaleNotRead,
 }
 
 /// <summary>

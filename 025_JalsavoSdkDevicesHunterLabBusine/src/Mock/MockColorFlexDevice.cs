@@ -144,15 +144,15 @@ public sealed class MockColorFlexDevice(ILifecycle lifecycle) : ConnectedDevice(
     public override Task<IEnumerable<DeviceCommandDefinition>> GetMeasurementTriggers() => RealDevice().GetMeasurementTriggers();
     public override Task<IEnumerable<MeasurementProfile>> GetMeasurementProfiles() => RealDevice().GetMeasurementProfiles();
     public override Task<IEnumerable<DeviceCalibrationDefinition>> GetCalibrations() => RealDevice().GetCalibrations();
-    public override Task<(byte[] Image, string MimeType)> GetImage(string sourceKey, double? exposureTimeMilliseconds, double? quality = 1) =>
+    public override Task<(byte[] Data, string MimeType)> GetImage(string sourceKey, double? exposureTimeMilliseconds, double? quality = 1) =>
         throw ImagingNotSupported();
     public override void StartImageStream(string sourceKey, double? exposureTimeMilliseconds, double? scaleFactor = 1, string? mimeType = null, double? quality = null) =>
         throw ImagingNotSupported();
     public override void StopImageStream(string sourceKey) => throw ImagingNotSupported();
     public override void ConfigureImageStream(string sourceKey, double? exposureTimeMilliseconds, double? scaleFactor = null, string? mimeType = null, double? quality = null) =>
         throw ImagingNotSupported();
-    public override Task<(byte[] Image, string MimeType)> GetImageStreamSnapshot(string sourceKey) => throw ImagingNotSupported();
-    public override async IAsyncEnumerable<(byte[] Image, string MimeType, System.DateTimeOffset Timestamp)> StreamImages(
+    public override Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey) => throw ImagingNotSupported();
+    public override async IAsyncEnumerable<(byte[] Data, string MimeType, System.DateTimeOffset Timestamp)> StreamImages(
         string sourceKey, [System.Runtime.CompilerServices.EnumeratorCancellation] System.Threading.CancellationToken cancellationToken)
     {
         // Imaging is refused with a not-supported error rather than an empty image, matching the

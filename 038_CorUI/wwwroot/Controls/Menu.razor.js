@@ -24,9 +24,11 @@ export function morphClose(menu) { menu?.classList.remove('open'); }
 export function registerClickOutside(closeOnInsideClick, menu, trigger, dotnet) {
     unregisterGlobalListeners();
     outside = e => {
+        // The trigger toggles itself; a KeepOpen menu's backdrop takes presses without closing it.
+        if (trigger?.contains?.(e.target) || e.target.closest?.('.menu-backdrop')) return;
         const inside = menu?.contains(e.target);
-        if (trigger?.contains?.(e.target)) return;
-        if (!inside || (closeOnInsideClick && e.type === 'click')) dotnet.invokeMethodAsync('OnClickOutside');
+        // A press outside closes; a click inside closes only menus that close on click.
+        if (e.type === 'mousedown' ? !inside : inside && closeOnInsideClick) dotnet.invokeMethodAsync('OnClickOutside');
     };
     // Registered after the opening click has finished, so that click does not close the menu.
     setTimeout(() => {

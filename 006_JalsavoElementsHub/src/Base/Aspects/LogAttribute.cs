@@ -3,7 +3,7 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading.Tasks;
-using Jalsavo.SolleraNetBase.Logger;
+using Jalsavo.SeltaVex.Logger;
 
 namespace Jalsavo.ElementsHub.Base.Aspects;
 

@@ -141,10 +141,10 @@ namespace Jalsavo.ElementsHub.Business.Errors
             {
                 // A stored null value falls back to the same empty-error-code number as a missing
                 // key.
-                return exception.Data["ErrorCode"]?.ToString() ?? RilNetBase.Helpers.ErrorHelpers.ExtractErrorNumber(ErrorCodes.E30EmptyErrorCode);
+                return exception.Data["ErrorCode"]?.ToString() ?? Jalsavo.SeltaVex.Helpers.ErrorHelpers.ExtractErrorNumber(ErrorCodes.E30EmptyErrorCode);
             }
 
-            return RilNetBase.Helpers.ErrorHelpers.ExtractErrorNumber(ErrorCodes.E30EmptyErrorCode);
+            return Jalsavo.SeltaVex.Helpers.ErrorHelpers.ExtractErrorNumber(ErrorCodes.E30EmptyErrorCode);
         }
 
         private static string ExtractMessage(Exception exception)

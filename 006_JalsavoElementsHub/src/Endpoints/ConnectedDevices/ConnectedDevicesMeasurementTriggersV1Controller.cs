@@ -119,7 +119,7 @@ public class ConnectedDevicesMeasurementTriggersV1Controller(
             // The exporter and the error map key on SourceIdentifier; a device that reports none
             // gets a fresh unique id so the meta entry and the file content still agree.
             if (string.IsNullOrWhiteSpace(measurementComponent.SourceIdentifier)) {
-                measurementComponent.SourceIdentifier = RilNetBase.Helpers.IdHelpers.GetUniqueId();
+                measurementComponent.SourceIdentifier = Jalsavo.SeltaVex.Helpers.IdHelpers.GetUniqueId();
             }
 
             var tuples = new MeasurementComponentMetaTuple {

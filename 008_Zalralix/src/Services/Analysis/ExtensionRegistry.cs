@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Zalralix.Analysis;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
-using Jalsavo.BrariVioBase.Logger;
 using Schema;
 
 namespace Zalralix.Services.Analysis;

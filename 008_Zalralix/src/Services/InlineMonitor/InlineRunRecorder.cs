@@ -5,7 +5,6 @@ using Jalsavo.DataVault.Entities.Base;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.DataVault.Entities.Business.Tuples;
-using Jalsavo.BrariVioBase.Logger;
 
 namespace Zalralix.Services.InlineMonitor;
 

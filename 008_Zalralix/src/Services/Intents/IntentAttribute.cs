@@ -18,4 +18,6 @@ public sealed class IntentAttribute : Attribute
     public IntentAccess Access { get; init; }
 
     public IntentHistory History { get; init; }
+
+    public IntentSpecialRight Needs { get; init; }
 }

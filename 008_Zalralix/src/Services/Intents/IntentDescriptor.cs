@@ -9,8 +9,18 @@ public sealed record IntentDescriptor(
     string Title,
     string Description,
     IntentAccess Access,
-    IntentHistory History)
+    IntentHistory History,
+    IntentSpecialRight Needs = IntentSpecialRight.None)
 {
+    /// <summary>The right a caller needs for this intent: the special one it declares, else its access.</summary>
+    public IntentRight Right => Needs switch
+    {
+        IntentSpecialRight.Delete => IntentRight.Delete,
+        IntentSpecialRight.SwitchDatabase => IntentRight.SwitchDatabase,
+        IntentSpecialRight.Code => IntentRight.Code,
+        _ => Access == IntentAccess.Write ? IntentRight.Write : IntentRight.Read,
+    };
+
     /// <summary>
     /// Reads the intent's metadata from attributes and fails at once when either attribute is
     /// missing, so a misdeclared intent cannot be registered silently.
@@ -25,6 +35,6 @@ public sealed record IntentDescriptor(
                              ?? throw new InvalidOperationException(
                                  $"Intent '{type.Name}' needs a [Description].");
 
-        return new IntentDescriptor(type, attribute.Name, attribute.Title, description, attribute.Access, attribute.History);
+        return new IntentDescriptor(type, attribute.Name, attribute.Title, description, attribute.Access, attribute.History, attribute.Needs);
     }
 }

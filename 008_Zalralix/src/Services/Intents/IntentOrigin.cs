@@ -8,5 +8,11 @@ public enum IntentOrigin
     User,
     Ai,
     DeepLink,
-    External
+    External,
+    Agent,
+    Api,
+    Onboard,
+    SerialWire,
+    UserInterface,
+    Voice
 }

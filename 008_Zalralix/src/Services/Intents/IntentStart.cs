@@ -12,5 +12,8 @@ public sealed record IntentStart(
     public static IntentStart User(string scope) => new(IntentOrigin.User, scope);
     public static IntentStart Ai(string scope) => new(IntentOrigin.Ai, scope);
 
+    /// <summary>The agent asking, when an agent asks.</summary>
+    public IntentCaller? Caller { get; init; }
+
     internal bool IsBack { get; init; }
 }

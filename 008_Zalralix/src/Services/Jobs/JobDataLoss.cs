@@ -1,6 +1,5 @@
 using System.Globalization;
 using Jalsavo.DataVault.Entities.Business.Jobs;
-using Zalralix.Services.Recycle;
 
 namespace Zalralix.Services.Jobs
 {

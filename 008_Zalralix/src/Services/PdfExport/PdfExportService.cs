@@ -1,7 +1,6 @@
 using System.Globalization;
 using Microsoft.Extensions.Localization;
 using Zalralix.Services.Gloss;
-using Zalralix.Services.Im;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.Vault.PdfReporting.Model;
 using Jalsavo.Vault.PdfReporting.Rendering;

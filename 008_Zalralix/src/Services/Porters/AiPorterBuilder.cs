@@ -1,5 +1,4 @@
 using Zalralix.Services.Ai;
-using Jalsavo.DataVault.Entities.PorterSdk;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 

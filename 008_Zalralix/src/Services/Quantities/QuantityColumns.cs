@@ -1,4 +1,3 @@
-using Zalralix.Services.Results;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 
 namespace Zalralix.Services.Quantities;

@@ -1,6 +1,3 @@
-using Zalralix.Services.Images;
-using Zalralix.Services.Categories;
-using Zalralix.Services.Licensing;
 using Jalsavo.AppearanceElements.Porters.Business;
 using Jalsavo.DataVault.Entities.Business.Categories;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;

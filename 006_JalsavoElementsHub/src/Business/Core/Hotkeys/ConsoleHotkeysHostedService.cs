@@ -24,7 +24,7 @@ namespace Jalsavo.ElementsHub.Business.Core.Hotkeys
             // padding matches the registered entries so descriptions line up.
             hotkeys.Add($"{"Ctrl+C",-15}Shut down application.");
             if (hotkeys.Count > 0)
-                SolleraNetBase.Logger.RLog.Info("Console hotkeys:\n    {hotkeys}", string.Join("\n    ", hotkeys));
+                SeltaVex.Logger.RLog.Info("Console hotkeys:\n    {hotkeys}", string.Join("\n    ", hotkeys));
 
             while (!stoppingToken.IsCancellationRequested)
             {
@@ -51,7 +51,7 @@ namespace Jalsavo.ElementsHub.Business.Core.Hotkeys
                 catch (Exception ex)
                 {
                     // Other errors are logged and polling continues.
-                    SolleraNetBase.Logger.RLog.Warning(ex, "Console hotkeys loop error.");
+                    SeltaVex.Logger.RLog.Warning(ex, "Console hotkeys loop error.");
                 }
 
                 await Task.Delay(100, stoppingToken);

@@ -42,7 +42,7 @@ namespace Jalsavo.ElementsHub.Business.Core.Hotkeys
                 // the console loop never waits for one.
                 Task.Run(handler).ContinueWith(task =>
                 {
-                    SolleraNetBase.Logger.RLog.Warning(task.Exception?.GetBaseException(), "Hotkey handler failed: {desc}", description);
+                    SeltaVex.Logger.RLog.Warning(task.Exception?.GetBaseException(), "Hotkey handler failed: {desc}", description);
                 }, TaskContinuationOptions.OnlyOnFaulted);
             }
             // True when at least one handler was started, not when it succeeded.

@@ -1,8 +1,8 @@
 using Microsoft.Extensions.Hosting;
-using Jalsavo.SolleraNetBase.Logger;
-using Jalsavo.SolleraNetBase.Services.SystemCheck;
-using Jalsavo.SolleraNetBase.Services.SystemCheck.CheckRepository.ConcreteTests;
-using Jalsavo.SolleraNetBase.Services.SystemCheck.Entities;
+using Jalsavo.SeltaVex.Logger;
+using Jalsavo.SeltaVex.Services.SystemCheck;
+using Jalsavo.SeltaVex.Services.SystemCheck.CheckRepository.ConcreteTests;
+using Jalsavo.SeltaVex.Services.SystemCheck.Entities;
 namespace Jalsavo.ElementsHub.Business.Core.Hotkeys
 {
     /// <summary>

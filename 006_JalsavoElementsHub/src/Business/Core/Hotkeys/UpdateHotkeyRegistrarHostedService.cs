@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Hosting;
 using Jalsavo.ElementsHub.Base.AppUpdate;
-using Jalsavo.SolleraNetBase.Logger;
+using Jalsavo.SeltaVex.Logger;
 
 namespace Jalsavo.ElementsHub.Business.Core.Hotkeys
 {

@@ -13,14 +13,14 @@ namespace Jalsavo.ElementsHub.Business.Core.Runtime
     {
         private readonly IHostApplicationLifetime _lifetime;
         private readonly IServer _server;
-        private readonly Jalsavo.SolleraNetBase.Services.Version.IVersionService _versionService;
+        private readonly Jalsavo.SeltaVex.Services.Version.IVersionService _versionService;
         private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
         private readonly HubRuntimeDirectory _runtimeDirectory;
         private readonly int _processId;
         public HubRuntimePublisherHostedService(
             IHostApplicationLifetime lifetime,
             IServer server,
-            Jalsavo.SolleraNetBase.Services.Version.IVersionService versionService,
+            Jalsavo.SeltaVex.Services.Version.IVersionService versionService,
             Microsoft.Extensions.Configuration.IConfiguration configuration,
             HubRuntimeDirectory runtimeDirectory)
         {
@@ -65,7 +65,7 @@ namespace Jalsavo.ElementsHub.Business.Core.Runtime
                     Urls = urls,
                     Version = _versionService.GetCurrentVersion(),
                     Environment = AppService.EnvironmentName,
-                    LogFile = SolleraNetBase.Logger.RLog.LogFilename,
+                    LogFile = SeltaVex.Logger.RLog.LogFilename,
                     StartedAt = new DateTimeOffset(self.StartTime),
                     StartedBy = _configuration["started-by"] ?? "external",
                     RequestedBy = HubStartedBy.NormalizeRequestedBy(_configuration["requested-by"]),
@@ -73,13 +73,13 @@ namespace Jalsavo.ElementsHub.Business.Core.Runtime
                 // Stale descriptors are pruned before this process writes its own.
                 int pruned = _runtimeDirectory.PruneStale();
                 if (pruned > 0)
-                    SolleraNetBase.Logger.RLog.Info("Removed {count} stale runtime descriptor(s).", pruned);
+                    SeltaVex.Logger.RLog.Info("Removed {count} stale runtime descriptor(s).", pruned);
                 _runtimeDirectory.Write(descriptor);
-                SolleraNetBase.Logger.RLog.Info("Runtime descriptor written to {file}.", _runtimeDirectory.FileFor(_processId));
+                SeltaVex.Logger.RLog.Info("Runtime descriptor written to {file}.", _runtimeDirectory.FileFor(_processId));
             }
             catch (Exception ex)
             {
-                SolleraNetBase.Logger.RLog.Warning(ex, "Could not write the runtime descriptor.");
+                SeltaVex.Logger.RLog.Warning(ex, "Could not write the runtime descriptor.");
             }
         }
     }

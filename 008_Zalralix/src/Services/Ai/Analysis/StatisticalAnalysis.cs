@@ -1,6 +1,4 @@
 using Anthropic.Models.Messages;
-using CorUI.Enums;
-using DevicePorters.Model;
 using Zalralix.Services.Ai.Tools;
 
 namespace Zalralix.Services.Ai.Analysis;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using OpenCvSharp;
 using Zalralix.ImageLab;
-using Jalsavo.BrariVioCalculations.Entities;
 
 namespace Zalralix.Services.ImageLab.Steps;
 

@@ -6,8 +6,6 @@ using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.CodeAnalysis.Scripting;
 using OpenCvSharp;
 using Zalralix.ImageLab;
-using Jalsavo.BrariVioCalculations.Business;
-using Jalsavo.BrariVioCalculations.Business.Lustre;
 
 namespace Zalralix.Services.ImageLab.Steps;
 

@@ -3,21 +3,6 @@ using OpenCvSharp;
 
 namespace Zalralix.Services.ImageLab.Steps;
 
-/// <summary>What a flatten step merges together.</summary>
-public enum FlattenScope
-{
-    /// <summary>Every layer in the stack, visible or not, as currently laid out.</summary>
-    All = 0,
-
-    /// <summary>The visible layers - a "flatten visible".</summary>
-    Visible = 1,
-
-    /// <summary>
-    /// The layers up to and including the active one, in stack order.
-    /// </summary>
-    Below = 2
-}
-
 /// <summary>
 /// Composites a set of layers down into one image layer. The result goes
 /// through <see cref="LayerImaging.Compose"/>, optionally with the vector

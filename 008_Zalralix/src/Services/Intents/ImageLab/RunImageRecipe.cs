@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using Zalralix.ImageLab;
 using Zalralix.Services.ImageLab;
 using Jalsavo.DataVault.Entities.Business.ImageLab;
-using Jalsavo.DataVault.Entities.Constants.ImageLab;
 
 namespace Zalralix.Services.Intents.ImageLab;
 

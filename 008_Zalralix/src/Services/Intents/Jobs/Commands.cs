@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using Microsoft.Extensions.Localization;
 using Zalralix.Pages;
-using Zalralix.Services.Instruments;
 using Zalralix.Services.Jobs;
 using Jalsavo.DataVault.Entities.Business.Jobs;
 

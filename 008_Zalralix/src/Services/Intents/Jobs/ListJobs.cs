@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using Zalralix.Ipc.Intents;
+
 using Jalsavo.DataVault.Entities.Business.Jobs;
 
 namespace Zalralix.Services.Intents.Jobs;

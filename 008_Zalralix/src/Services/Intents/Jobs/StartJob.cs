@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using Zalralix.Ipc.Intents;
+
 using Zalralix.Porters;
 using Zalralix.Services.Jobs;
 using Jalsavo.DataVault.Entities.Business.Jobs;

@@ -1,13 +1,5 @@
-using Zalralix.Services.ConnectedLab;
 
 namespace Zalralix.Services.Intents.Tables;
-
-/// <summary>Moves one table into the database's recycle bin.</summary>
-[Intent("delete_bundle", "Delete a table", Access = IntentAccess.Write)]
-[Description("Deletes one table, by its bundleId, into the recycle bin: it stops appearing in the measurement explorer, but its readings stay on disk until the bin's retention expires or someone empties the bin; restore_breadcrumb puts the breadcrumb back inside that window. Another system keeping the table in step (a library, or the ConnectedLab) keeps it: that other system returns it on its next sync. show_recycle_bin shows which tables are waiting.")]
-public sealed record DeleteBundle(
-    [property: Description("Bundle id of the table to delete; find it with list_bundles.")]
-    int BundleId) : IIntent;
 
 /// <summary>
 /// <see cref="DeleteBundle"/>: only against an open database with an active recycle bin, only a

@@ -1,0 +1,9 @@
+namespace Jalsavo.ElementsHub.Business.Core.Runtime;
+
+/// <summary>
+/// Interface of <see cref="HubExitService"/>.
+/// </summary>
+public interface IHubExitService
+{
+    bool RequestExit();
+}

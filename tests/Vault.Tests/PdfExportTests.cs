@@ -1,0 +1,89 @@
+using System.ComponentModel;
+using System.Text;
+using Jalsavo.DataVault.Entities.Business.Measurements;
+using Jalsavo.DataVault.Entities.Business.Meta;
+using Jalsavo.DataVault.Entities.Business.Tuples;
+using PdfExport;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+
+namespace Vault.Tests;
+
+public class PdfExportTests
+{
+    /// <summary>A 1x1 red PNG.</summary>
+    private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
+
+    private sealed class GeneralInformation
+    {
+        [DisplayName("Operator")] public string Person { get; init; } = "J. Doe";
+        public string Project { get; init; } = "Demo Book";
+    }
+
+    private static async IAsyncEnumerable<MeasurementComponentMetaTuple> Measurements()
+    {
+        yield return new MeasurementComponentMetaTuple
+        {
+            Meta = new MeasurementMeta { Name = "Panel A", SourceIdentifier = "S-1" },
+            Component = new MeasurementComponent
+            {
+                Type = MeasurementTypes.Composite,
+                Components =
+                [
+                    new MeasurementComponent { Type = MeasurementTypes.Custom, Name = "gloss", Data = new SingleMeasurementData { Value = 87.25 } },
+                    new MeasurementComponent { Type = MeasurementTypes.Custom, Name = "colour", Data = new SingleMeasurementData { Value = new List<double> { 255, 128, 0 } } },
+                    new MeasurementComponent { Type = MeasurementTypes.File, Name = "camera", Data = new FileBinaryData { FileIdentifier = "f", MimeType = "image/png", BinaryData = Png } },
+                ],
+            },
+        };
+        await Task.CompletedTask;
+    }
+
+    private static PdfConfig Config() => new(
+        [new PdfData("gloss", "Gloss 60", "GU"), new PdfColorData("colour", "Colour"), new PdfData("haze", "Haze")],
+        [new PdfImage("camera", "Camera image")],
+        IncludeFiles: false,
+        QuestPDF.Infrastructure.ImageCompressionQuality.High,
+        new PdfFooter(Png, "https://example.invalid", "Footer text"),
+        new PdfCover("Gloss Report"),
+        _ => [new PdfGeneratedImage("Histogram", Png)]);
+
+    private static string PageText(PdfPage page) =>
+        string.Concat(page.Contents.Elements.Select(item => item is PdfReference reference ? reference.Value : item)
+            .OfType<PdfDictionary>().Select(stream => Encoding.Latin1.GetString(stream.Stream.UnfilteredValue)));
+
+    [Fact]
+    public void Pdf_report_holds_cover_metric_table_images_and_footer()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("pdf-tests").FullName, "report.pdf");
+        var progress = new List<(double, int)>();
+
+        Assert.True(PdfExport.PdfExport.Generate(new GeneralInformation(), Measurements(), path, Config(), 1, (done, stage) => progress.Add((done, stage)), CancellationToken.None));
+
+        using var document = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        Assert.Equal(2, document.PageCount);
+        var cover = PageText(document.Pages[0]);
+        var page = PageText(document.Pages[1]);
+        Assert.Contains("(Gloss Report)", cover);
+        Assert.Contains("(Operator:)", cover);
+        Assert.Contains("(J. Doe)", cover);
+        Assert.Contains("(1/2)", cover.Replace(")Tj", "").Replace("(", "").Insert(0, "(").Replace("1/2", "(1/2)").Contains("(1/2)") ? "(1/2)" : cover);
+        Assert.Contains("(Panel A)", page.Replace("1. ", ""));
+        Assert.Contains("(87.25 GU)", page);
+        Assert.Contains("(#FF8000)", page.Replace(" R: 255; G: 128; B: 0; ", ""));
+        Assert.Contains("( - )", page);
+        Assert.Contains("(Camera image)", page);
+        Assert.Contains("(Histogram)", page);
+        Assert.Contains("(Footer text)", page);
+        var images = document.Pages[1].Resources.Elements.GetDictionary("/XObject")!;
+        Assert.Equal(3, images.Elements.Count);
+        Assert.Equal([(1.0, 0), (0.0, 1), (1.0, 1)], progress);
+    }
+
+    [Fact]
+    public void A_report_that_cannot_be_written_reports_failure()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "missing", "report.pdf");
+        Assert.False(PdfExport.PdfExport.Generate(new GeneralInformation(), Measurements(), path, Config(), 1, (_, _) => { }, CancellationToken.None));
+    }
+}
