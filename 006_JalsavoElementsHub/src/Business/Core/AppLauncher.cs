@@ -11,9 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.OpenApi.Models;
 
 using Jalsavo.ElementsHub.Base.Aspects;
-using Jalsavo.ElementsHub.Business.Core.Controllers;
 using Jalsavo.ElementsHub.Business.OutputFormatters;
-using Jalsavo.ElementsHub.Business.OutputFormatters.ImageWriters;
 using Jalsavo.ElementsHub.Host;
 using Jalsavo.SeltaVex.Helpers;
 using Jalsavo.SeltaVex.Logger;

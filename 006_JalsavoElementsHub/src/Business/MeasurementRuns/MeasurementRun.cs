@@ -1,6 +1,5 @@
 using System.Globalization;
 using Jalsavo.AppearanceElements.Porters.Business;
-using Jalsavo.JalsavoDevices.Sdk.Services.Business.Devices;
 using Jalsavo.DataVault.Entities.Base;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.DataVault.Entities.Business.Meta;

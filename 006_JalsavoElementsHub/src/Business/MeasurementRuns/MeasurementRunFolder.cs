@@ -4,9 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Jalsavo.ElementsHub.Base.Factories;
-using Jalsavo.ElementsHub.Entities;
-using Jalsavo.ElementsHub.Entities.Messages;
-using Jalsavo.ElementsHub.Entities.Messages.Connected_Devices;
 using Jalsavo.ElementsHub.Endpoints.ConnectedDevices.Satellite;
 using Jalsavo.Sdk.Devices.Business.Entities;
 

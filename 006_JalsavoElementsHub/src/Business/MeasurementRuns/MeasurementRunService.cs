@@ -4,7 +4,6 @@ using AutomaticInterface;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Jalsavo.ElementsHub.Business.Core;
-using Jalsavo.ElementsHub.Business.DevicesCommands;
 using Jalsavo.ElementsHub.Business.Errors;
 using Jalsavo.ElementsHub.Business.Licensing;
 using Jalsavo.SeltaVex.Helpers;

@@ -3,7 +3,6 @@ using Jalsavo.ElementsHub.Business.Errors;
 using Jalsavo.ElementsHub.Endpoints.ConnectedDevices.Satellite.Definitions;
 using Jalsavo.SeltaVex.Helpers;
 using Jalsavo.Sdk.Devices.Business.Entities;
-using Jalsavo.Sdk.Devices.Business.Services.Capabilities;
 using Jalsavo.Sdk.Devices.Business.Services.Devices;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

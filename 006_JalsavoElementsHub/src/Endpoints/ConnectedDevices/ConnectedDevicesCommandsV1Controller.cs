@@ -1,11 +1,9 @@
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Jalsavo.ElementsHub.Base.Application.V2;
 using Jalsavo.ElementsHub.Base.Aspects;
 using Jalsavo.ElementsHub.Business;
 using Jalsavo.ElementsHub.Business.Errors;
-using Jalsavo.ElementsHub.Endpoints.ConnectedDevices.Connected;
 using Jalsavo.Sdk.Devices.Business.Services.Devices;
 using Jalsavo.ElementsHub.Endpoints.ConnectedDevices.Satellite;
 using Jalsavo.ElementsHub.Endpoints.ConnectedDevices.Satellite.Definitions;

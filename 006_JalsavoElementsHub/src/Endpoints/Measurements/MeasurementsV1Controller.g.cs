@@ -45,8 +45,8 @@ public class MeasurementsV1Controller : Microsoft.AspNetCore.Mvc.ControllerBase
     /// <param name="file">The RAE file.</param>
     /// <returns>The decoded measurements.</returns>
     [Microsoft.AspNetCore.Mvc.HttpPost("decode")]
-    [ProducesResponseType<DecodedMeasurementResponse>((int) System.Net.HttpStatusCode.OK)]
-    [ProducesResponseType((int) System.Net.HttpStatusCode.BadRequest)]
+    [ProducesResponseType<DecodedMeasurementResponse>((int) global::System.Net.HttpStatusCode.OK)]
+    [ProducesResponseType((int) global::System.Net.HttpStatusCode.BadRequest)]
     [ErrorResponse]
     [Log]
     public async Task<Microsoft.AspNetCore.Mvc.ActionResult> DecodeRaeFile(Microsoft.AspNetCore.Http.IFormFile file)
@@ -56,7 +56,7 @@ public class MeasurementsV1Controller : Microsoft.AspNetCore.Mvc.ControllerBase
 
         try
         {
-            using var memoryStream = new System.IO.MemoryStream();
+            using var memoryStream = new global::System.IO.MemoryStream();
             await file.CopyToAsync(memoryStream);
             var fileBytes = memoryStream.ToArray();
 
@@ -83,12 +83,12 @@ public class MeasurementsV1Controller : Microsoft.AspNetCore.Mvc.ControllerBase
 
             return Ok(response);
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.ArgumentException or PeterO.Cbor.CBORException or System.IO.InvalidDataException)
+        catch (global::System.Exception ex) when (ex is global::System.IO.IOException or global::System.ArgumentException or PeterO.Cbor.CBORException or global::System.IO.InvalidDataException)
         {
             _logger.LogError(ex, "Failed to decode RAE file: {FileName}", file.FileName);
             return BadRequest(new {Uuid = "Invalid RAE file: " + ex.Message});
         }
-        catch (System.Exception ex)
+        catch (global::System.Exception ex)
         {
             _logger.LogError(ex, "Error decoding RAE file: {FileName}", file.FileName);
             return StatusCode(500, new
