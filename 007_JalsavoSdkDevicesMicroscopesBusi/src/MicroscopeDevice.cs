@@ -9,14 +9,17 @@ using Jalsavo.SeltaVex.Logger;
 using Jalsavo.Sdk.Devices.Business.Entities;
 using Jalsavo.Sdk.Devices.Business.Errors;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Cameras;
+#if WINDOWS
 using Jalsavo.Sdk.Devices.Microscopes.Business.Cameras.MediaFoundation;
+#endif
 using Jalsavo.Sdk.Devices.Microscopes.Business.Discovery;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Errors;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Settings;
 using Jalsavo.Sdk.Devices.Microscopes.Models;
-using DataVault = Jalsavo.DataVault.Entities.Business.Measurements;
 
 namespace Jalsavo.Sdk.Devices.Microscopes.Business;
+
+using DataVault = Jalsavo.DataVault.Entities.Business.Measurements;
 
 /// <summary>
 ///     A USB camera microscope or borescope - any camera the platform capture backend can open.
@@ -338,7 +341,11 @@ public class MicroscopeDevice : ConnectedDevice
     /// </summary>
     protected virtual ICameraBackend CreateBackend()
     {
+#if WINDOWS
         return new MediaFoundationCameraBackend();
+#else
+        throw new PlatformNotSupportedException("The USB camera backend (Media Foundation) needs the Windows build.");
+#endif
     }
 
     /// <summary>The device class the storage provider is asked for a settings file.</summary>
@@ -693,7 +700,7 @@ public class MicroscopeDevice : ConnectedDevice
     #region Public - Image
 
     /// <summary>Offers the live stream as the only image source.</summary>
-    public override async Task<(byte[] imageData, string mimeType)> GetImage(string sourceKey, double? exposureTimeMilliseconds, double? quality = 1.0)
+    public override async Task<(byte[] Data, string MimeType)> GetImage(string sourceKey, double? exposureTimeMilliseconds, double? quality = 1.0)
     {
         EnsureKnownSource(sourceKey);
         ApplyExposure(exposureTimeMilliseconds);
@@ -763,7 +770,7 @@ public class MicroscopeDevice : ConnectedDevice
     }
 
     /// <summary>A snapshot is the next frame that has not been delivered yet, re-encoded with the stream settings.</summary>
-    public override async Task<(byte[] imageData, string mimeType)> GetImageStreamSnapshot(string sourceKey)
+    public override async Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey)
     {
         EnsureKnownSource(sourceKey);
         StreamConfiguration configuration = GetStreamConfiguration(sourceKey);
@@ -775,7 +782,7 @@ public class MicroscopeDevice : ConnectedDevice
         return (encoded.Data, encoded.MimeType);
     }
 
-    public override async IAsyncEnumerable<(byte[] ImageData, string MimeType, DateTimeOffset Timestamp)> StreamImages(string sourceKey,
+    public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(string sourceKey,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         EnsureKnownSource(sourceKey);

@@ -1,5 +1,5 @@
 using System.Collections.Concurrent;
-using Jalsavo.BrariVioBase.Logger;
+using Jalsavo.SeltaVex.Logger;
 using Jalsavo.Sdk.Devices.Business.Entities;
 using Jalsavo.Sdk.Devices.Business.Services.DevicesScan.Entities;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Cameras;
@@ -223,7 +223,11 @@ public class MicroscopeDeviceScanner : DeviceScanner
 
     protected virtual ICameraBackend CreateBackend()
     {
+#if WINDOWS
         return new Cameras.MediaFoundation.MediaFoundationCameraBackend();
+#else
+        throw new PlatformNotSupportedException("The USB camera backend (Media Foundation) needs the Windows build.");
+#endif
     }
     #endregion
 

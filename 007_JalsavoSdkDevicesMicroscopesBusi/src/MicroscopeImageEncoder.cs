@@ -1,4 +1,4 @@
-using Jalsavo.BrariVioCalculations.Imaging.Business;
+using Jalsavo.SolneLia.Imaging.Business;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Cameras;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Settings;
 

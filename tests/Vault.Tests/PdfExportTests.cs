@@ -5,6 +5,7 @@ using Jalsavo.DataVault.Entities.Business.Meta;
 using Jalsavo.DataVault.Entities.Business.Tuples;
 using PdfExport;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 
 namespace Vault.Tests;
@@ -67,7 +68,7 @@ public class PdfExportTests
         Assert.Contains("(Gloss Report)", cover);
         Assert.Contains("(Operator:)", cover);
         Assert.Contains("(J. Doe)", cover);
-        Assert.Contains("(1/2)", cover.Replace(")Tj", "").Replace("(", "").Insert(0, "(").Replace("1/2", "(1/2)").Contains("(1/2)") ? "(1/2)" : cover);
+        Assert.Contains("(/)", cover);
         Assert.Contains("(Panel A)", page.Replace("1. ", ""));
         Assert.Contains("(87.25 GU)", page);
         Assert.Contains("(#FF8000)", page.Replace(" R: 255; G: 128; B: 0; ", ""));

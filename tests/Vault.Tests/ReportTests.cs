@@ -52,7 +52,7 @@ public class ReportTests
         Assert.True(engine.Request.Landscape);
         Assert.Equal(new PdfHeaderFooterLine("Measurement Report", "", "2026-01-15", "#6B7785"), engine.Request.Header);
         Assert.Equal("{page} / {pages}", engine.Request.Footer!.Right);
-        Assert.Equal(279.4 - 32, Composition.PdfHtmlComposer.ContentWidthMm(package.Template.Page), 3);
+        Assert.Equal(279.4 - 32, Jalsavo.Vault.PdfReporting.Composition.PdfHtmlComposer.ContentWidthMm(package.Template.Page), 3);
     }
 
     private sealed class RecordingEngine : IHtmlToPdfEngine

@@ -47,5 +47,5 @@ public interface ICameraSession : IAsyncDisposable
     /// <param name="maxAge">Maximum acceptable age of the returned frame.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
     /// <returns>The grabbed frame.</returns>
-    Task<CameraFrame> GrabFrame(TimeSpan maxAge, CancellationToken cancellationToken);
+    Task<CameraFrame> GrabFrame(TimeSpan maxAge, CancellationToken cancellationToken = default);
 }

@@ -47,3 +47,54 @@ public sealed record KnownMicroscopeCatalogueFile
     /// <summary>The recognised microscopes.</summary>
     public List<KnownMicroscope> Cameras { get; init; } = [];
 }
+
+/// <summary>
+/// The microscopes the scanner recognises, read from <c>known-microscopes.json</c>.
+/// </summary>
+public sealed class KnownMicroscopeCatalogue
+{
+    public const string FileName = "known-microscopes.json";
+
+    private static readonly System.Text.Json.JsonSerializerOptions _jsonOptions = new(System.Text.Json.JsonSerializerDefaults.Web);
+
+    private readonly KnownMicroscopeCatalogueFile _file;
+
+    private KnownMicroscopeCatalogue(KnownMicroscopeCatalogueFile file)
+    {
+        _file = file;
+    }
+
+    /// <summary>A catalogue that knows no microscope and accepts no unknown camera.</summary>
+    public static KnownMicroscopeCatalogue Empty { get; } = new(new KnownMicroscopeCatalogueFile());
+
+    /// <summary>When true, cameras not on the list are accepted as generic microscopes.</summary>
+    public bool IncludeUnknownCameras => _file.IncludeUnknownCameras;
+
+    /// <summary>
+    /// Loads the catalogue from the data directory, where an edited copy takes precedence, else from
+    /// the application directory. With neither file present the catalogue is empty.
+    /// </summary>
+    public static KnownMicroscopeCatalogue Load(string dataDirectory, string applicationDirectory)
+    {
+        foreach (string directory in new[] { dataDirectory, applicationDirectory })
+        {
+            string path = Path.Combine(directory ?? string.Empty, FileName);
+            if (File.Exists(path))
+                return new KnownMicroscopeCatalogue(
+                    System.Text.Json.JsonSerializer.Deserialize<KnownMicroscopeCatalogueFile>(File.ReadAllText(path), _jsonOptions) ?? new KnownMicroscopeCatalogueFile());
+        }
+
+        return Empty;
+    }
+
+    /// <summary>The microscope with this USB vendor and product identifier, or null.</summary>
+    public KnownMicroscope? Find(string? vendorId, string? productId)
+    {
+        if (vendorId is null || productId is null)
+            return null;
+
+        return _file.Cameras.FirstOrDefault(camera =>
+            string.Equals(camera.VendorId, vendorId, StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(camera.ProductId, productId, StringComparison.OrdinalIgnoreCase));
+    }
+}

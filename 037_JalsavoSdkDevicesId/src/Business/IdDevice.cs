@@ -680,7 +680,7 @@ namespace Jalsavo.Sdk.Devices.Id.Business
             return measurementResult;
         }
 
-        public override async Task<(byte[] ImageData, string ImageMimeType)> GetImage(
+        public override async Task<(byte[] Data, string MimeType)> GetImage(
                 string sourceKeyRaw,
                 double? exposureTimeMilliseconds,
                 double? quality = 1)
@@ -709,7 +709,7 @@ namespace Jalsavo.Sdk.Devices.Id.Business
         /// This has been re-purposed as a method to return the live camera image.
         /// This allows the Id system to use the live image for preview purposes.
         /// </summary>
-        public override async Task<(byte[] ImageData, string ImageMimeType)> GetImageStreamSnapshot(string sourceKey)
+        public override async Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey)
         {
             var rawImage = await _acquisitionStrategy.AcquireImageAsync();
 
@@ -725,7 +725,7 @@ namespace Jalsavo.Sdk.Devices.Id.Business
             return await Task.FromResult(waitFinished ? (rawImage, "image/png") : (Array.Empty<byte>(), "image/png"));
         }
 
-        public override async IAsyncEnumerable<(byte[] ImageData, string ImageMimeType, DateTimeOffset Timestamp)> StreamImages(
+        public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(
             string sourceKey,
             [EnumeratorCancellation] CancellationToken cancellationToken)
         {
@@ -884,12 +884,13 @@ namespace Jalsavo.Sdk.Devices.Id.Business
             }
         }
 
-        public override async Task ExecuteCalibration(string calibrationKey, IEnumerable<DeviceOperationParameter> parameters = null)
+        public override async Task<CalibrationResult> ExecuteCalibration(string calibrationKey, IEnumerable<DeviceOperationParameter> parameters = null)
         {
             Console.WriteLine($"IdInlineDevice.Calibration {calibrationKey}, {string.Join(", ", (parameters ?? Array.Empty<DeviceOperationParameter>()).Select(parameter => parameter.Value))}");
 
             // Simulate a task
             await Task.Delay(2000);
+            return CalibrationResult.Empty;
         }
         
         public override Task<IEnumerable<DeviceCalibrationDefinition>> GetCalibrations()

@@ -1,4 +1,3 @@
-using Jalsavo.Sdk.Devices.Id.Button;
 using Jalsavo.Sdk.Devices.Id.Models;
 using Jalsavo.Sdk.Devices.Id.Business.AcquisitionStrategies;
 using Jalsavo.SeltaVex.Logger;

@@ -1,5 +1,4 @@
 using Jalsavo.Sdk.Devices.Id.Models;
-using Jalsavo.Sdk.Devices.Util.Extensions;
 
 namespace Jalsavo.Sdk.Devices.Id.Business;
 

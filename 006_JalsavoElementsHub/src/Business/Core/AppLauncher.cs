@@ -15,6 +15,7 @@ using Jalsavo.ElementsHub.Business.OutputFormatters;
 using Jalsavo.ElementsHub.Host;
 using Jalsavo.SeltaVex.Helpers;
 using Jalsavo.SeltaVex.Logger;
+using Logger = Jalsavo.SeltaVex.Logger;
 
 namespace Jalsavo.ElementsHub.Business.Core
 {

@@ -107,6 +107,11 @@ public enum ErrorCodes
   E82CommandNotFound,
 
   /// <summary>
+  /// The command was executed but did not succeed.
+  /// </summary>
+  E83ExecutionNotSucceed,
+
+  /// <summary>
   /// A requested measurement parameter isn't licensed.
   /// </summary>
   E85MeasurementParameterNotLicensed,

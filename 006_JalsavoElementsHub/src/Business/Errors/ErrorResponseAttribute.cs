@@ -6,9 +6,25 @@ using Microsoft.AspNetCore.Mvc.Filters;
 
 namespace Jalsavo.ElementsHub.Business.Errors
 {
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
     public sealed class ErrorResponseAttribute : Attribute, IAsyncExceptionFilter, IAsyncActionFilter
     {
+        public ErrorResponseAttribute()
+        {
+        }
+
+        /// <summary>
+        /// Documents an error code the action can answer with.
+        /// </summary>
+        public ErrorResponseAttribute(ErrorCodes errorCode)
+        {
+            ErrorCode = errorCode;
+        }
+
+        public ErrorCodes? ErrorCode { get; }
+
+        public string? Description { get; set; }
+
         /// <summary>
         /// Passes straight through so the attribute only affects exception handling.
         /// </summary>

@@ -37,9 +37,9 @@ public sealed class LicenceService : ILicenceService
     /// <inheritdoc />
     public LicenceModuleStatus GetModuleStatus(Guid moduleId, Device device)
     {
-        // Only used when no token is Licensed or Expired; each rejected token can raise it by rank
+        // Only used when no token is Valid or Expired; each rejected token can raise it by rank
         // via Prefer, never lower it.
-        var fallbackReason = LicenceUnavailableReason.NotLicensed;
+        var fallbackReason = LicenceUnavailableReason.NotFound;
         DateTimeOffset? fallbackExpiry = null;
         var sawLicensedOrExpired = false;
         var sawNonExpiringLicence = false;
@@ -63,18 +63,18 @@ public sealed class LicenceService : ILicenceService
                 continue;
             }
 
-            // Checked before the status so a token bound elsewhere reports DeviceMismatch even if
+            // Checked before the status so a token bound elsewhere reports WrongDevice even if
             // it is also expired or invalid.
             if (!MatchesDeviceBinding(claims, device))
             {
-                fallbackReason = Prefer(fallbackReason, LicenceUnavailableReason.DeviceMismatch);
+                fallbackReason = Prefer(fallbackReason, LicenceUnavailableReason.WrongDevice);
                 continue;
             }
 
             var expiry = ReadExpiry(claims);
             switch (tokenStatus)
             {
-                case TokenStatus.Licensed:
+                case TokenStatus.Valid:
                     // An Expired token also sets this flag, so an expired match alone still
                     // returns Licensed with that token's expiry.
                     sawLicensedOrExpired = true;
@@ -95,7 +95,7 @@ public sealed class LicenceService : ILicenceService
                     }
                     break;
                 default:
-                    fallbackReason = Prefer(fallbackReason, LicenceUnavailableReason.ValidationFailed);
+                    fallbackReason = Prefer(fallbackReason, LicenceUnavailableReason.InvalidSignature);
                     break;
             }
         }
@@ -185,8 +185,8 @@ public sealed class LicenceService : ILicenceService
         static int Rank(LicenceUnavailableReason reason) => reason switch
         {
             LicenceUnavailableReason.Expired => 3,
-            LicenceUnavailableReason.ValidationFailed => 2,
-            LicenceUnavailableReason.DeviceMismatch => 1,
+            LicenceUnavailableReason.InvalidSignature => 2,
+            LicenceUnavailableReason.WrongDevice => 1,
             _ => 0
         };
 

@@ -81,7 +81,7 @@ public class AvailableDevicesV1Controller : ControllerBase
 		if (propertyInfo == null)
 		{
 			return (ActionResult<object>)(ActionResult)new ApiNotFound(
-				ErrorCodes.E3DevicePropertyNotFound,
+				ErrorCodes.E4DevicePropertyNotFound,
 				$"Device property \"{propertyName}\" for device \"{normalizedDeviceId}\" not found.");
 		}
 

@@ -83,7 +83,7 @@ public class ConnectedDevicesMeasurementProfilesV1Controller(IDevicesService dev
         {
             IEnumerable<string> values => values.ToList(),
             string single => [single],
-            System.Collections.IEnumerable values => values.Cast<object>().Select(item => $"{item}").ToList(),
+            global::System.Collections.IEnumerable values => values.Cast<object>().Select(item => $"{item}").ToList(),
             _ => []
         };
     }

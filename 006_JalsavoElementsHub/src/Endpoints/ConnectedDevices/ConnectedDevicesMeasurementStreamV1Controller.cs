@@ -75,7 +75,7 @@ public class ConnectedDevicesMeasurementStreamV1Controller(IDevicesService devic
             // A reconnecting EventSource sends the id of the last event it received; when it
             // parses as an integer the log replays from there, otherwise the stream starts without
             // replay.
-            long? replayFromId = long.TryParse(Request.Headers["Last-Event-ID"].ToString(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var lastEventId) ? lastEventId : null;
+            long? replayFromId = long.TryParse(Request.Headers["Last-Event-ID"].ToString(), global::System.Globalization.NumberStyles.Integer, global::System.Globalization.CultureInfo.InvariantCulture, out var lastEventId) ? lastEventId : null;
 
             var measurements = _measurementLog
                 .Stream(lowerDeviceId, replayFromId, cancellationToken)

@@ -72,7 +72,7 @@ public class ConnectedDevicesV1Controller : ControllerBase
         // the device object can be read by name, ignoring case.
         var property = device.GetType().GetPropertyCaseInsensitive(propertyName);
         if (property == null)
-            return new ApiNotFound(ErrorCodes.E5ConnectedDeviceException, $"Device property \"{propertyName}\" for device \"{id}\" not found.");
+            return new ApiNotFound(ErrorCodes.E4DevicePropertyNotFound, $"Device property \"{propertyName}\" for device \"{id}\" not found.");
         var value = property.GetValue(device);
         return Ok(value);
     }

@@ -105,7 +105,7 @@ namespace Jalsavo.ElementsHub.Endpoints.ImageStreams
             // with the device-not-found code, not the stream-not-found code used by the other
             // actions.
             return result == false
-                ? new ApiNotFound(ErrorCodes.E11DeviceNotFound, $"Image stream for device '{lowerDeviceId}' and source '{sourceKey}' not found.")
+                ? new ApiNotFound(ErrorCodes.E5ConnectedDeviceNotFound, $"Image stream for device '{lowerDeviceId}' and source '{sourceKey}' not found.")
                 : Ok(true);
         }
 

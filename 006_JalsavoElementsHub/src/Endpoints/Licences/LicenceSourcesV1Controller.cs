@@ -87,7 +87,7 @@ public class LicenceSourcesV1Controller : ControllerBase
         => new()
         {
             Path = path,
-            Exists = File.Exists(path) || Directory.Exists(path),
+            Exists = global::System.IO.File.Exists(path) || Directory.Exists(path),
             TokenCount = _registry.CountTokens(path)
         };
 }

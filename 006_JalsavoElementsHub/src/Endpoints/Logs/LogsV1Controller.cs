@@ -19,7 +19,7 @@ public class LogsV1Controller : ControllerBase
     public IActionResult GetLogs()
     {
         string logFilename = RLog.LogFilename;
-        if (string.IsNullOrEmpty(logFilename) || !File.Exists(logFilename))
+        if (string.IsNullOrEmpty(logFilename) || !global::System.IO.File.Exists(logFilename))
         {
             return NotFound("Log file not found.");
         }

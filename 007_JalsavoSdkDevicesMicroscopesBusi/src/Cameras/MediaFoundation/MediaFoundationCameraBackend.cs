@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Jalsavo.BrariVioBase.Logger;
+using Jalsavo.SeltaVex.Logger;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Discovery;
 using Windows.Devices.Enumeration;
 

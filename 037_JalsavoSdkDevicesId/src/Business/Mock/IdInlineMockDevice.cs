@@ -49,7 +49,7 @@ public class IdInlineMockDevice : ConnectedDevice
         return CalibrationResult.Empty;
     }
 
-    public override Task<(byte[] data, string mimeType)> GetImage(
+    public override Task<(byte[] Data, string MimeType)> GetImage(
         string? sourceKey, double? exposureTimeMilliseconds, double? quality = 1.0)
         => Task.FromResult((MockImage.Value, "image/png"));
 
@@ -63,10 +63,10 @@ public class IdInlineMockDevice : ConnectedDevice
         string? sourceKey, double? exposureTimeMilliseconds,
         double? scaleFactor = null, string? mimeType = null, double? quality = null) { }
 
-    public override Task<(byte[] data, string mimeType)> GetImageStreamSnapshot(string? sourceKey)
+    public override Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string? sourceKey)
         => Task.FromResult((MockImage.Value, "image/png"));
 
-    public override async IAsyncEnumerable<(byte[] data, string mimeType, DateTimeOffset receivedAt)> StreamImages(
+    public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(
         string? sourceKey,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
