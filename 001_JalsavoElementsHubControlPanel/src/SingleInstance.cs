@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Pipes;
 
 using Jalsavo.ElementsHub.Runtime;
 
@@ -15,18 +16,27 @@ public sealed class SingleInstance : IDisposable
 	/// </summary>
 	private static readonly string _name = "Jalsavo.ElementsHub.ControlPanel." + HubRuntimeDirectory.EnvironmentName;
 
-	private readonly Mutex _mutex;
-	private readonly EventWaitHandle _showSignal;
-	private readonly EventWaitHandle _quitSignal;
-	private readonly EventWaitHandle _startSignal;
+	/// <summary>
+	/// Requests a later invocation hands to the running one over the signal pipe, one byte each.
+	/// </summary>
+	private const byte _show = (byte)'S';
+	private const byte _quit = (byte)'Q';
+	private const byte _startHub = (byte)'H';
+
+	/// <summary>
+	/// Named wait handles exist only on Windows, so the lock is an exclusively opened file (a
+	/// file lock the system drops when the process ends) and the hand-off a local pipe. The user
+	/// name is part of the pipe name, as the pipe is visible machine-wide on some platforms.
+	/// </summary>
+	private static string LockFile => Path.Combine(HubRuntimeDirectory.DefaultPath, "control-panel.lock");
+	private static readonly string _pipeName = _name + "." + Environment.UserName + ".Signal";
+
+	private readonly FileStream _lock;
 	private readonly CancellationTokenSource _stop = new();
 
-	private SingleInstance(Mutex mutex, EventWaitHandle showSignal, EventWaitHandle quitSignal, EventWaitHandle startSignal)
+	private SingleInstance(FileStream lockFile)
 	{
-		this._mutex = mutex;
-		this._showSignal = showSignal;
-		this._quitSignal = quitSignal;
-		this._startSignal = startSignal;
+		this._lock = lockFile;
 	}
 
 	/// <summary>
@@ -38,39 +48,58 @@ public sealed class SingleInstance : IDisposable
 	/// <returns>The owning instance, or <see langword="null"/> when this process must exit.</returns>
 	public static SingleInstance? TryAcquire(bool requestQuit, bool requestStartHub = false, string? requestedBy = null)
 	{
-		// Names under "Local\\" are scoped to the current session, which is what makes this one
-		// instance per session.
-		Mutex mutex = new(true, "Local\\" + _name, out bool owned);
-		EventWaitHandle show = new(false, EventResetMode.AutoReset, "Local\\" + _name + ".Show");
-		EventWaitHandle quit = new(false, EventResetMode.AutoReset, "Local\\" + _name + ".Quit");
-		EventWaitHandle startHub = new(false, EventResetMode.AutoReset, "Local\\" + _name + ".Start");
+		FileStream? lockFile = TryLock();
 
-		// A first launch with "--quit" has nobody to signal, so it releases the mutex it just won
+		// A first launch with "--quit" has nobody to signal, so it releases the lock it just won
 		// and exits.
-		if (owned && !requestQuit)
-			return new SingleInstance(mutex, show, quit, startHub);
+		if (lockFile is not null && !requestQuit)
+			return new SingleInstance(lockFile);
 
-		if (!owned)
+		if (lockFile is null)
 		{
-			// The file is written before the event is set, so the owner finds it when it wakes on
+			// The file is written before the signal is sent, so the owner finds it when it wakes on
 			// the start signal.
 			if (!requestQuit && requestStartHub)
 				WriteStartRequest(requestedBy);
 
-			(requestQuit ? quit : requestStartHub ? startHub : show).Set();
+			Signal(requestQuit ? _quit : requestStartHub ? _startHub : _show);
 		}
 		else
 		{
-			// ReleaseMutex is only valid for the owning thread, which is why it appears only on
-			// the owned branch.
-			mutex.ReleaseMutex();
+			lockFile.Dispose();
 		}
 
-		show.Dispose();
-		quit.Dispose();
-		startHub.Dispose();
-		mutex.Dispose();
 		return null;
+	}
+
+	private static FileStream? TryLock()
+	{
+		try
+		{
+			Directory.CreateDirectory(HubRuntimeDirectory.DefaultPath);
+			return new FileStream(LockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose);
+		}
+		catch (IOException)
+		{
+			return null;
+		}
+	}
+
+	/// <summary>
+	/// The owner may still be starting up and not listening yet, so the connection waits a while.
+	/// </summary>
+	private static void Signal(byte request)
+	{
+		try
+		{
+			using NamedPipeClientStream client = new(".", _pipeName, PipeDirection.Out);
+			client.Connect(10_000);
+			client.WriteByte(request);
+			client.Flush();
+		}
+		catch (Exception exception) when (exception is TimeoutException or IOException)
+		{
+		}
 	}
 
 	private static void WriteStartRequest(string? requestedBy)
@@ -118,42 +147,51 @@ public sealed class SingleInstance : IDisposable
 	/// <summary>
 	/// Starts listening for requests from later invocations.
 	/// </summary>
-	/// <param name="onShowRequested">Called when another invocation asked to bring the panel forward.</param>
-	/// <param name="onQuitRequested">Called when another invocation asked the panel to exit.</param>
-	/// <param name="onStartHubRequested">Called when another invocation asked the panel to start the hub.</param>
-	public void Listen(Action onShowRequested, Action onQuitRequested, Action<string?> onStartHubRequested)
+	/// <param name="onActivate">Called when another invocation asked to bring the panel forward.</param>
+	/// <param name="onQuit">Called when another invocation asked the panel to exit.</param>
+	/// <param name="onStartHub">Called when another invocation asked the panel to start the hub.</param>
+	public void Listen(Action onActivate, Action onQuit, Action<string?> onStartHub)
 	{
 		Thread thread = new(() =>
 		{
-			// WaitAny returns the lowest signalled index, so show wins over quit or start if
-			// several fire together; the stop handle is last.
-			WaitHandle[] handles = [this._showSignal, this._quitSignal, this._startSignal, this._stop.Token.WaitHandle];
-
-			while (true)
+			while (!this._stop.IsCancellationRequested)
 			{
-				switch (WaitHandle.WaitAny(handles))
+				int request;
+				try
 				{
-					case 0:
-						// Callbacks run on this background thread, so handlers must marshal to the
-						// UI thread themselves.
-						onShowRequested();
+					using NamedPipeServerStream server = new(_pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+					server.WaitForConnectionAsync(this._stop.Token).GetAwaiter().GetResult();
+					request = server.ReadByte();
+				}
+				catch (OperationCanceledException)
+				{
+					return;
+				}
+				catch (IOException)
+				{
+					continue;
+				}
+
+				// Callbacks run on this background thread, so handlers must marshal to the UI thread
+				// themselves.
+				switch (request)
+				{
+					case _show:
+						onActivate();
 						break;
 
-					case 1:
-						onQuitRequested();
+					case _quit:
+						onQuit();
 						break;
 
-					case 2:
-						onStartHubRequested(TakeStartRequest());
+					case _startHub:
+						onStartHub(TakeStartRequest());
 						break;
-
-					default:
-						return;
 				}
 			}
 		})
 		{
-			// Background, so a listener still blocked in WaitAny does not keep the process alive.
+			// Background, so a listener still waiting for a connection does not keep the process alive.
 			IsBackground = true,
 			Name = "ControlPanel.SingleInstance",
 		};
@@ -163,16 +201,10 @@ public sealed class SingleInstance : IDisposable
 	/// <inheritdoc />
 	public void Dispose()
 	{
-		// Cancel first so the listener thread leaves its loop before the handles it waits on are
-		// disposed.
+		// Cancel first so the listener thread leaves its loop; closing the file releases the lock
+		// and deletes it.
 		this._stop.Cancel();
-		this._showSignal.Dispose();
-		this._quitSignal.Dispose();
-		this._startSignal.Dispose();
-		// Must run on the thread that called TryAcquire, since a mutex is owned by the acquiring
-		// thread.
-		this._mutex.ReleaseMutex();
-		this._mutex.Dispose();
+		this._lock.Dispose();
 		this._stop.Dispose();
 	}
 }

@@ -9,5 +9,6 @@ public enum ImageLabMarkKind
     Point,
     Line,
     Area,
-    StrikeOut
+    StrikeOut,
+    Strike = StrikeOut
 }

@@ -11,4 +11,17 @@ public enum LayerOutput
 
     /// <summary>The result is added as a layer of its own and made the active layer.</summary>
     AddAndActivate,
+
+    /// <summary>The step adds no layer; it only reports values.</summary>
+    None,
+
+    /// <summary>The step's output joins the layer made by the step before it.</summary>
+    AddToPreceding,
+
+    // Names the Zalralix steps use for the same outputs.
+    New = AddLayer,
+    NewLayer = AddLayer,
+    Created = AddLayer,
+    Produce = AddLayer,
+    Replaced = ReplaceInput,
 }

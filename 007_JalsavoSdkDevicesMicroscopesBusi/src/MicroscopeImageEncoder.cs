@@ -21,7 +21,7 @@ internal static class MicroscopeImageEncoder
     /// <param name="scaleFactor"> Relative scaling (1.0 = unchanged). </param>
     /// <param name="quality"> Encoder quality, 0.0-1.0. </param>
     /// <returns> The encoded image and its final dimensions. </returns>
-    public static EncodedImage Encode(CameraFrame frame, ImageOrientation orientation, string mimeType, double scaleFactor = 1.0, double quality = 0.85)
+    public static EncodedImage Encode(CameraFrame frame, ImageOrientation orientation, string mimeType = "image/png", double scaleFactor = 1.0, double quality = 0.85)
     {
         using OpenCvSharp.Mat source = ImagingMats.FromBgr24(frame.Bgr24, frame.Width, frame.Height);
         using OpenCvSharp.Mat oriented = ApplyOrientation(source, orientation);

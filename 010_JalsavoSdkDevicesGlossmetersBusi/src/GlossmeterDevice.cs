@@ -1,4 +1,3 @@
-using Jalsavo.Sdk.Devices.Ble.Business.Characteristics;
 using Jalsavo.Sdk.Devices.Ble.Business.Entities;
 using Jalsavo.Sdk.Devices.Business.Entities;
 using Jalsavo.Sdk.Devices.Business.Errors;

@@ -12,16 +12,8 @@ global using System.Threading;
 global using System.Threading.Tasks;
 global using System.Runtime.InteropServices;
 
-global using InterSystems.Data.Common;
-
 global using ModelContextProtocol;
 
-global using Zalralix.Mcp.Json.Rpc;
-global using Zalralix.Services.Iris;
-global using Zalralix.Services.Rest;
 global using Zalralix.Services.Intents;
 
-global using RilNetBase;
-
-global using AtelierApiRequest = Zalralix.Services.Rest.Request;
-global using AtelierApiResponse = Zalralix.Services.Rest.Response;
+global using Jalsavo.SeltaVex;

@@ -143,7 +143,7 @@ internal static class McpRequestGuard
             var key = access.KeyOf(request.User);
             if (key is not null)
             {
-                // A tool is listed only when the key has its right set to something other than No;
+                // A tool is listed only when the key has its right set to something other than Off;
                 // Ask still lists it.
                 result.Tools = result.Tools.Where(tool => MissingRight(key, RightOf(tool.Name, intentRights)) is null).ToList();
             }
@@ -178,7 +178,7 @@ internal static class McpRequestGuard
                 // Only the destructive rights attach the tool's summary and output to the record,
                 // so the events list shows what was removed or switched.
                 var (outcome, note) = Outcome(result, withSummary: right is
-                    IntentRight.Delete or IntentRight.SwitchDatabase or IntentRight.RemoveUsers);
+                    IntentRight.Delete or IntentRight.SwitchDatabase);
                 access.Record(key, tool, outcome, note);
                 return result;
             }
@@ -244,7 +244,7 @@ internal static class McpRequestGuard
     private static string? MissingRight(McpStoredKey key, IntentRight? right)
     {
         // A null right means the tool is open to all, so nothing is missing.
-        return right is { } needed && key.Rights.For(needed) == IntentPermission.No ? IntentCallerRights.NameOf(needed) : null;
+        return right is { } needed && key.Rights.For(needed) == IntentPermission.Off ? IntentCallerRights.NameOf(needed) : null;
     }
 
     /// <summary>

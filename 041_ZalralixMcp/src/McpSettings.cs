@@ -46,18 +46,16 @@ public sealed class McpSettings
             }
 
             // Write, delete and switch survive only when mutating tools were globally on and the
-            // level was above ReadOnly; Full maps to Yes, other levels to Ask.
-            var open = level != McpLegacyLevel.ReadOnly && mutating;
-            var beginning = level == McpLegacyLevel.Full ? IntentPermission.Yes : IntentPermission.Ask;
+            // level was above Read; Full maps to WithoutAsking, other levels to Ask.
+            var open = level != McpLegacyLevel.Read && mutating;
+            var beginning = level == McpLegacyLevel.Full ? IntentPermission.WithoutAsking : IntentPermission.Ask;
             key.Rights = new global::Zalralix.Services.Intents.IntentCallerRights(
                 Read: read,
-                Write: open ? beginning : IntentPermission.No,
-                Delete: open && (key.LegacyDelete ?? false) ? beginning : IntentPermission.No,
+                Write: open ? beginning : IntentPermission.Off,
+                Delete: open && (key.LegacyDelete ?? false) ? beginning : IntentPermission.Off,
                 SwitchDatabase: open && (key.LegacySwitchDatabase ?? false)
-                    ? (key.LegacySwitchWithoutAsking ?? false) ? IntentPermission.Yes : IntentPermission.Ask
-                    : IntentPermission.No,
-                RemoveUsers: IntentPermission.No,
-                ChangeSettings: IntentPermission.Ask);
+                    ? (key.LegacySwitchWithoutAsking ?? false) ? IntentPermission.WithoutAsking : IntentPermission.Ask
+                    : IntentPermission.Off);
             RLog.Info("MCP key {Name} ({Id}) migrated from {Level} to rights: {Rights}.",
                 key.Name, key.Id, level, key.Rights);
         }

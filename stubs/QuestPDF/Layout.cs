@@ -362,10 +362,14 @@ internal sealed class TextElement : Element
         foreach (var line in Lines(context, area.Width))
         {
             var x = area.X;
-            foreach (var (text, font, color, width) in line)
+            // Neighbouring words of one style are drawn as one string, so the text reads back whole.
+            for (var i = 0; i < line.Count;)
             {
-                context.Graphics.DrawString(text, font, new XSolidBrush(color), x, y, XStringFormats.TopLeft);
-                x += width;
+                var (_, font, color, _) = line[i];
+                var run = line.Skip(i).TakeWhile(fragment => fragment.Font == font && fragment.Color == color).ToList();
+                context.Graphics.DrawString(string.Concat(run.Select(fragment => fragment.Text)), font, new XSolidBrush(color), x, y, XStringFormats.TopLeft);
+                x += run.Sum(fragment => fragment.Width);
+                i += run.Count;
             }
             y += LineHeight(line, context);
         }

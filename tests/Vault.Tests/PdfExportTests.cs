@@ -5,7 +5,7 @@ using Jalsavo.DataVault.Entities.Business.Meta;
 using Jalsavo.DataVault.Entities.Business.Tuples;
 using PdfExport;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Advanced;
+using PdfReference = PdfSharp.Pdf.Advanced.PdfReference;
 using PdfSharp.Pdf.IO;
 
 namespace Vault.Tests;
@@ -40,10 +40,10 @@ public class PdfExportTests
         await Task.CompletedTask;
     }
 
-    private static PdfConfig Config() => new(
+    private static PdfConfig Config(bool includeFiles = false) => new(
         [new PdfData("gloss", "Gloss 60", "GU"), new PdfColorData("colour", "Colour"), new PdfData("haze", "Haze")],
         [new PdfImage("camera", "Camera image")],
-        IncludeFiles: false,
+        includeFiles,
         QuestPDF.Infrastructure.ImageCompressionQuality.High,
         new PdfFooter(Png, "https://example.invalid", "Footer text"),
         new PdfCover("Gloss Report"),
@@ -68,17 +68,36 @@ public class PdfExportTests
         Assert.Contains("(Gloss Report)", cover);
         Assert.Contains("(Operator:)", cover);
         Assert.Contains("(J. Doe)", cover);
-        Assert.Contains("(/)", cover);
-        Assert.Contains("(Panel A)", page.Replace("1. ", ""));
+        Assert.Contains("(1/2)", cover);
+        Assert.Contains("(1. Panel A)", page);
         Assert.Contains("(87.25 GU)", page);
-        Assert.Contains("(#FF8000)", page.Replace(" R: 255; G: 128; B: 0; ", ""));
+        Assert.Contains("( R: 255; G: 128; B: 0; #FF8000)", page);
         Assert.Contains("( - )", page);
         Assert.Contains("(Camera image)", page);
         Assert.Contains("(Histogram)", page);
         Assert.Contains("(Footer text)", page);
-        var images = document.Pages[1].Resources.Elements.GetDictionary("/XObject")!;
-        Assert.Equal(3, images.Elements.Count);
+        // Camera image, generated image and footer logo; PDFsharp embeds the identical bytes once.
+        Assert.Equal(3, page.Split(" Do ").Length - 1);
+        Assert.Single(document.Pages[1].Resources.Elements.GetDictionary("/XObject")!.Elements);
         Assert.Equal([(1.0, 0), (0.0, 1), (1.0, 1)], progress);
+        document.Dispose();
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
+    [Fact]
+    public void With_files_the_measurements_are_attached_as_an_archive()
+    {
+        var folder = Directory.CreateTempSubdirectory("pdf-tests").FullName;
+        var path = Path.Combine(folder, "report.pdf");
+
+        Assert.True(PdfExport.PdfExport.Generate(new GeneralInformation(), Measurements(), path, Config(includeFiles: true), 1, (_, _) => { }, CancellationToken.None));
+
+        using (var document = PdfReader.Open(path, PdfDocumentOpenMode.Import))
+        {
+            Assert.Equal(2, document.PageCount);
+            Assert.Contains("export.raa", Encoding.Latin1.GetString(File.ReadAllBytes(path)));
+        }
+        Directory.Delete(folder, true);
     }
 
     [Fact]

@@ -34,7 +34,8 @@ public class ReportTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => new PdfReportRenderer().RenderAsync(report, PdfDefaultTemplate.CreatePackage()));
 
         var unknownSection = new PdfTemplatePackage { Template = new PdfTemplate { Id = "t", Name = "t", Sections = [new() { Key = "custom" }] } };
-        Assert.Throws<InvalidDataException>(() => new PdfReportRenderer().ComposeHtml(report, unknownSection));
+        // Scriban wraps the loader's error in its own runtime exception.
+        Assert.IsType<InvalidDataException>(Assert.ThrowsAny<Exception>(() => new PdfReportRenderer().ComposeHtml(report, unknownSection)).InnerException);
 
         var broken = new PdfTemplatePackage { Template = new PdfTemplate { Id = "t", Name = "t", HtmlOverrides = new() { ["document"] = "{{ for x in }}" } } };
         Assert.Throws<InvalidDataException>(() => new PdfReportRenderer().ComposeHtml(report, broken));

@@ -53,14 +53,14 @@ public sealed class VaultStorageTests : IDisposable
         var bundle = new MeasurementBundle { Name = "Book" };
         await _db.AddMeasurementBundle(_vaultId, bundle);
         var bundleId = (await _db.GetMeasurementBundles(_vaultId)).Single(b => b.Name == "Book").Identifier!;
-        foreach (var project in projects)
+        for (var i = 0; i < projects.Length; i++)
         {
             await _db.AddCompactMeasurement(_vaultId, new CompactMeasurement
             {
                 Identifier = ObjectId.NewObjectId().ToString(),
                 MeasurementBundleId = bundleId,
-                Meta = [new CompactData("Meta_Project", project)],
-                Data = [new CompactData("gloss", 80.5)],
+                Meta = [new CompactData("Meta_Project", projects[i])],
+                Data = [new CompactData("gloss", 80.5 + i)],
             });
         }
         return bundleId;
@@ -106,6 +106,11 @@ public sealed class VaultStorageTests : IDisposable
         Assert.Equal(2, await _db.GetCompactMeasurementCount(_vaultId, bundleId, [filter]));
         Assert.Equal(3, await _db.GetCompactMeasurementCount(_vaultId, bundleId));
         Assert.Equal(2, (await _db.GetCompactMeasurementIds(_vaultId, bundleId, [filter])).Count);
+
+        var page = await _db.FindCompactMeasurementsForColumn(_vaultId, bundleId, "gloss", false, 0, 2).ToListAsync();
+        Assert.Equal([82.5, 81.5], page.Select(row => row.GetDataFor("gloss")));
+        var filtered = await _db.FindCompactMeasurementsForColumn(_vaultId, bundleId, "gloss", true, 1, 5, [filter]).ToListAsync();
+        Assert.Equal([82.5], filtered.Select(row => row.GetDataFor("gloss")));
     }
 
     [Fact]

@@ -51,21 +51,21 @@ public sealed class CaptionButtons : StackPanel
 		// Titlebar hit testing is based on these roles, not on the buttons'
 		// routed events.  The pointer handlers below cover platforms and paths
 		// where Avalonia's native WM_NCHITTEST hook arrives only on release.
-		Border minimizeButton = this.Create(Icon.ChromeMinimize, WindowDecorationsElementRole.TitleBarMinimizeButton, out _);
+		Border minimizeButton = this.Create(Icon.Subtract, WindowDecorationsElementRole.MinimizeButton, out _);
 		minimizeButton.PointerReleased += (_, _) =>
 		{
 			if (!this._nativeClicks)
 				this.Minimize();
 		};
 
-		Border maximizeButton = this.Create(Icon.FullScreenMaximize, WindowDecorationsElementRole.TitleBarMaximizeButton, out this._maximizeIcon);
+		Border maximizeButton = this.Create(Icon.FullScreenMaximize, WindowDecorationsElementRole.MaximizeButton, out this._maximizeIcon);
 		maximizeButton.PointerReleased += (_, _) =>
 		{
 			if (!this._nativeClicks)
 				this.ToggleMaximize();
 		};
 
-		Border close = this.Create(Icon.Dismiss, WindowDecorationsElementRole.TitleBarCloseButton, out FluentIcon closeIcon);
+		Border close = this.Create(Icon.Dismiss, WindowDecorationsElementRole.CloseButton, out FluentIcon closeIcon);
 		close.PointerReleased += (_, _) =>
 		{
 			if (!this._nativeClicks)
@@ -207,7 +207,7 @@ public sealed class CaptionButtons : StackPanel
 		// caption button.
 		WindowDecorationProperties.SetElementRole(button, role);
 
-		if (role != WindowDecorationsElementRole.TitleBarCloseButton)
+		if (role != WindowDecorationsElementRole.CloseButton)
 		{
 			button.PointerEntered += (_, _) => button.Bind(Border.BackgroundProperty, this.GetResourceObservable("Brush.NavHover"));
 			button.PointerExited += (_, _) =>

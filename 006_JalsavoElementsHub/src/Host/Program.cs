@@ -36,13 +36,15 @@ public class Program
         AppLauncher.Initialize(appService);
         app.UseGlobalExceptionHandler();
         app.UseQuietLocalClientRequests();
-        app.UseStaticFiles();
         DefaultFilesOptions defaultFilesOptions = new();
         // With the built-in list cleared, index.html is the only file served for a directory
         // request.
         defaultFilesOptions.DefaultFileNames.Clear();
         defaultFilesOptions.DefaultFileNames.Add("index.html");
         app.UseDefaultFiles(defaultFilesOptions);
+        // Default files only rewrite the path, so they must run before the static files that serve
+        // it.
+        app.UseStaticFiles();
         app.MapGet("/app", context =>
         {
             context.Response.Redirect("/app/index.html");

@@ -1,5 +1,4 @@
 using CorUI;
-using CorUI.Interfaces;
 using InfiniLore.Lucide;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Zalralix.Components.Compare;
-using Zalralix.Constants;
 using Zalralix.Helpers;
 using Zalralix.Services;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;

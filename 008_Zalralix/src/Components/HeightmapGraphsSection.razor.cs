@@ -15,7 +15,7 @@ using Microsoft.JSInterop;
 using Zalralix;
 using Zalralix.Services;
 using Zalralix.Services.Gloss;
-using Jalsavo.SolneLia.Business.TopographyCalculations;
+using static Jalsavo.SolneLia.Business.TopographyCalculations;
 using Vizor.ECharts;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 

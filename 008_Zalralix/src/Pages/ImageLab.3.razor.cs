@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Globalization;
-using CorUI.Components;
 using CorUI.Services;
 using CorUI.Services.Alert;
 using Jalsavo.DataVault.Entities.Business.ImageLab;
-using Zalralix.Components.ImageLab;
 using Zalralix.Services;
 using Zalralix.Services.ImageLab;
 using Zalralix.Services.ImageLab.Steps;

@@ -47,16 +47,6 @@ public partial class ImageLab : ZalralixWindow, IAsyncDisposable
     List<DisposeWarning> _disposeWarnings = [];
     IReadOnlyList<EditorDiagnostic> _editorDiagnostics = [];
 
-    protected override void BuildRenderTree(RenderTreeBuilder builder)
-    {
-        builder.OpenComponent<Page>(0);
-        builder.AddComponentParameter(1, "Title", L["Image Lab"].Value);
-        builder.AddComponentParameter(2, "HasTransparentBackground", true);
-        builder.AddAttribute(3, "ToolbarItems", (RenderFragment)RenderToolbar);
-        builder.AddAttribute(4, "Content", (RenderFragment)dre);
-        builder.CloseComponent();
-    }
-
     void RenderToolbar(RenderTreeBuilder builder)
     {
         // The source picker is rendered only when sources exist. Its sequences 0–8 are distinct

@@ -7,20 +7,13 @@ using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Zalralix.Components;
 using Zalralix.ImageLab;
-using Zalralix.ImageLab.Apparatus;
 using Zalralix.Services.ImageLab;
-using Zalralix.Services.ImageLab.Images;
 using Zalralix.Services.ImageLab.Projects;
-using Zalralix.Services.ImageLab.Scripting;
 using Zalralix.Services.ImageLab.Steps;
 using Jalsavo.DataVault.Entities.Business.ImageLab;
-using Jalsavo.DataVault.Entities.Business.Study;
-using Jalsavo.DataVault.Services;
 using Jalsavo.SolneLia.Business.Particles;
 using Jalsavo.SolneLia.Entities;
-using Zalralix.ImageLab.Markup;
 using Zalralix.Services.Analysis;
-using TabularExport;
 
 namespace Zalralix.Pages;
 

@@ -5,7 +5,6 @@ using Zalralix.Components;
 using Zalralix.Components.Ai;
 using Zalralix.Services;
 using Zalralix.Services.ImageLab.Steps;
-using Zalralix.Util;
 using System;
 using System.Globalization;
 using System.Threading.Tasks;

@@ -193,9 +193,9 @@ public class InlineMonitor : ZalralixWindow, IDisposable
 
     public override int Height { get; set; } = 820;
 
-    public override int MinWidth { get; set; } = 560;
+    public int MinWidth { get; set; } = 560;
 
-    public override int MinHeight { get; set; } = 420;
+    public int MinHeight { get; set; } = 420;
 
     /// <summary>
     /// Opens the inline monitor window, or brings the one already open for the device to the front.

@@ -1,6 +1,5 @@
 using CorUI;
 using CorUI.Controls;
-using CorUI.Enums;
 using CorUI.Services;
 using CorUI.Services.Alert;
 using InfiniLore.Lucide;

@@ -1,12 +1,10 @@
 using System.Globalization;
 using System.Text.Json;
 using Microsoft.Extensions.Localization;
-using Zalralix.Pages.Controls;
 using Zalralix.Services;
 using Zalralix.Services.Jobs;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
-using Jalsavo.DataVault.Entities.Data;
 
 namespace Zalralix.Pages;
 

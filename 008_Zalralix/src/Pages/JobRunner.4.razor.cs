@@ -11,23 +11,11 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Zalralix.Components.Jobs;
-using Zalralix.Components.Imaging;
-using Zalralix.Infrastructure;
-using Zalralix.Panels.Jobs;
 using Zalralix.Services.Jobs;
-using Zalralix.Services.Licensing;
-using Zalralix.Sessions;
-using CorUI.Theming;
 using InfiniLore.Lucide;
-using Zalralix.Manual;
 using Jalsavo.DataVault.Entities.Business.Schemas;
-using Zalralix.Tools.Styling;
-using Zalralix.Templates;
-using Zalralix.Plugins;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
-using Jalsavo.DataVault.Entities.Common;
-using Jalsavo.DataVault.Entities.Components;
 using Schema;
 
 namespace Zalralix.Pages

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CorUI.Controls;
-using CorUI.Controls.FileManager;
 using InfiniLore.Lucide;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;

@@ -8,8 +8,7 @@ using CorUI;
 using CorUI.Services;
 using CorUI.Services.Alert;
 using CorUI.Services.Window;
-using CorUI.Tailwind.CoreComponents;
-using Zalralix.Components.Jobs.IssueList;
+using static Zalralix.Components.Jobs.IssueList;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
@@ -17,12 +16,10 @@ using Microsoft.JSInterop;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;
-using CorUI.Modal;
 using Zalralix.Services;
 using Zalralix.Services.Jobs;
 using Jalsavo.DataVault.Entities.Business.Jobs;
 using Jalsavo.DataVault.Entities.Business.Schemas;
-using Jalsavo.BrariVioBase.Logger;
 using Schema;
 
 namespace Zalralix.Pages;
@@ -31,8 +28,6 @@ namespace Zalralix.Pages;
    collects their readings, Report shows the evaluated result. */
 public partial class JobRunner : ZalralixWindow, IDisposable
 {
-    private enum Stage { Setup, Run, Report }
-
     // Any opener of the same job reuses its open window.
     public static async Task OpenFor(string jobId)
     {
@@ -131,7 +126,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
             // Completed and signed jobs open straight to the report. An unknown or missing id
             // falls back to Setup.
             if (!string.IsNullOrEmpty(JobId) && await JobService.GetJob(JobId) is { } job)
-                await EnterJob(job, job.Status is JobStatus.Completed or JobStatus.Signed ? Stage.Report : Stage.Run);
+                await EnterJob(job, job.Status is JobStatus.Completed or JobStatus.Signed ? Stage.Summary : Stage.Run);
             else
                 await EnterSetup();
         }

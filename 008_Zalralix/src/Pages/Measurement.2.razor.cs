@@ -1,40 +1,20 @@
 using Jalsavo.DataVault.Entities.Business.Categories;
-using Jalsavo.DataVault.Entities.Business.Schema;
-using Jalsavo.DataVault.Entities.Serialisers;
-using Jalsavo.SeltaVex.Entities;
-using Jalsavo.SeltaVex.Factories;
 using Jalsavo.SeltaVex.Helpers;
 using Jalsavo.SeltaVex.Logger;
-using Jalsavo.SeltaVex.Serialisers;
-using Jalsavo.RilNetCalculation.Entities;
-using Jalsavo.RilNetCalculation.Factories;
-using Jalsavo.RilNetCalculation.Functions.InstantFunctions;
-using Jalsavo.RilNetCalculation.MathsExpressions.Enums;
-using Formulas;
-using Formulas.Execution;
+using Jalsavo.Vault.Formulas;
 using Zalralix;
 using Zalralix.Components.DataTable;
-using Zalralix.Components.Dialogs;
-using Zalralix.Components.Pages;
-using Zalralix.Components.Pages.Models;
-using Zalralix.Components.Pages.PorterEditor;
-using Zalralix.Components.Schema.Editor;
 using Zalralix.Helpers;
-using Zalralix.Schema;
 using Zalralix.Services;
-using Zalralix.Services.Plugins;
 using CorUI;
 using CorUI.Controls;
-using CorUI.Entities;
 using CorUI.Services.Dialog;
 using CorUI.Services.Window;
 using CorUI.Services.ViewStorage;
 using Markdig;
-using CorUI.Converters.Open.Entities;
 using Microsoft.AspNetCore.Components;
 using System.Linq;
 using Zalralix.Components.Ai;
-using Zalralix.Components.OverlayWindows;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Localization;
 
@@ -55,7 +35,6 @@ public partial class Measurement : ZalralixWindow, IDisposable
     [Inject] public IUiPreferencesService UiPreferences { get; set; }
 
     [Parameter] public string BundleId { get; set; }
-    [Parameter] public string SelectMeasurementId { get; set; }
     public bool Loading { get; set; } = false;
     public string SelectedTabInDetailsPane { get; set; }
 

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 
-using CorUI.Layout;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -8,30 +7,16 @@ using Microsoft.Extensions.AI;
 
 using Newtonsoft.Json;
 
-using Jalsavo.CompactMeasurement.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Categories;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
-using Jalsavo.DataVault.Entities.Business.Devices;
-using Jalsavo.DataVault.Entities.Business.Markers;
-using Jalsavo.DataVault.Entities.Business.Models;
-using Jalsavo.DataVault.Entities.Business.Models.RevolaModels;
 using Jalsavo.DataVault.Entities.Business.Tuples;
-using Jalsavo.DataVault.Entities.Repositories;
-using Jalsavo.ImageLab.Entities.Lab;
-using Jalsavo.Maths.Formulas;
-using Jalsavo.Maths.Statistical;
-using Jalsavo.Maths.Variable;
 
 using Zalralix.Components;
-using Zalralix.Modals;
 using Zalralix.Services;
 
-using Vizor.ECharts.CorUI;
-using Vizor.ECharts.CorUI.Models;
 
 namespace Zalralix.Pages;
 
-[Route("/measurement/{BundleId}/{SelectMeasurementId?}")]
 public partial class Measurement : ZalralixWindow, IDisposable
 {
     /// <summary>

@@ -11,7 +11,6 @@ using Jalsavo.DataVault.Entities.Business.Schemas;
 
 namespace Zalralix.Pages;
 
-[Route("/measurement/{BundleId}/{SelectMeasurementId?}")]
 public partial class Measurement : ZalralixWindow, IDisposable
 {
     IDisposable? _aiWindowRegistration;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using CorUI.Controls;
-using CorUI.Models;
 using CorUI.Services;
 using CorUI.Services.Alert;
 using Microsoft.AspNetCore.Components;

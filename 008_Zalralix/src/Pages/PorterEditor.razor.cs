@@ -1,6 +1,5 @@
 using CorUI;
 using CorUI.Controls;
-using CorUI.Models;
 using CorUI.Services;
 using CorUI.Services.Alert;
 using Microsoft.AspNetCore.Components;

@@ -1,5 +1,4 @@
 using CorUI;
-using CorUI.Components.Extensions;
 using CorUI.Controls;
 using CorUI.Services.Alert;
 using InfiniLore.Lucide;

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using CorUI.Services.Alert;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
-using Zalralix.Components.Jobs.IssueList;
+using Zalralix.Components.Jobs;
 using Zalralix.Services;
 using Zalralix.Services.Jobs;
 using Jalsavo.DataVault.Entities.Business.Jobs;

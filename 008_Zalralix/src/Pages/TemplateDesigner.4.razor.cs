@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Zalralix.Components.Jobs;
 using Zalralix.Helpers;
 using Zalralix.Services.Jobs;
-using Zalralix.Services.Jobs.Analysis;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
 using Jalsavo.DataVault.Entities.Business.Schemas;

@@ -113,7 +113,7 @@ public interface IDataTableService
 
     double? GetReferenceValueForMetric(string metricId);
 
-    (double, double, double, double)? GetToleranceForMetric(string metricId);
+    (double WarnLower, double WarnUpper, double ErrLower, double ErrUpper)? GetToleranceForMetric(string metricId);
 
     string GetAcceptanceClass(object componentValue, string metricId);
 

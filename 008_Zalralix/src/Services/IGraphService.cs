@@ -37,7 +37,7 @@ public interface IGraphService
     /// </param>
     HeightmapGraphSnapshot BuildGlossInteractiveGraph(CompactMeasurement measurement, double hdrImageModifier,
         int indicatorPixelX, int indicatorPixelY, bool horizontalSlice, bool includeHdrImage = true, GlossPlot3DData plot = null,
-        HeightmapPalette palette = HeightmapPalette.GreyScale, (GlossPoint2d From, GlossPoint2d To)? freeLine = null);
+        HeightmapPalette palette = HeightmapPalette.GreyScale, (GlossPoint2d start, GlossPoint2d end)? freeLine = null);
 
     /// <summary>
     /// The interactive topography heightmap graph ported from the default Angular client's
@@ -50,8 +50,8 @@ public interface IGraphService
     /// </param>
     HeightmapGraphSnapshot BuildTextureInteractiveGraph(CompactMeasurement measurement,
         int indicatorPixelX, int indicatorPixelY, bool horizontalSlice, bool includeImage = true, GlossPlot3DData plot = null,
-        HeightmapPalette palette = HeightmapPalette.GreyScale, (GlossPoint2d From, GlossPoint2d To)? freeLine = null,
-        (float Low, float High)? colorRange = null);
+        HeightmapPalette palette = HeightmapPalette.GreyScale, (GlossPoint2d start, GlossPoint2d end)? freeLine = null,
+        (float lo, float hi)? colorRange = null);
 
     /// <summary>
     /// Two gloss heightmaps side by side on one shared scale, as one PNG, ported from MetrView 2's

@@ -9,8 +9,6 @@ public interface IMcpServerController
     bool IsRunning { get; }
     bool Enabled { get; }
     int Port { get; }
-    bool EnableReadTools { get; }
-    bool EnableMutatingTools { get; }
     /// <summary>
     /// Holds the text of the most recent failure.
     /// </summary>
@@ -18,5 +16,9 @@ public interface IMcpServerController
     /// <summary>
     /// Applies all settings together, so a change to one passes the others unchanged.
     /// </summary>
-    Task ApplyAsync(bool enabled, int port, bool enableReadTools, bool enableMutatingTools);
+    Task ApplyAsync(bool enabled, int port);
+    /// <summary>The clients connected now.</summary>
+    IReadOnlyList<McpConnectionInfo> Connections { get; }
+    /// <summary>Raised when the server state, the keys or the connected clients change.</summary>
+    event Action? Changed;
 }

@@ -128,10 +128,10 @@ public interface IMeasurementService
     async Task<bool> CanImportWithPorters() => false;
 
     /// <summary>
-    /// The default imports nothing and returns a null id and a null error together, which callers
+    /// The default imports nothing and returns a null id and a null file name together, which callers
     /// cannot tell apart from a cancelled choice.
     /// </summary>
-    async Task<(string? bundleId, string? error)> ImportWithPorterChoice(
+    async Task<(string? BundleId, string? FileName)> ImportWithPorterChoice(
         CancellationToken cancellationToken,
         Action<double> progressCallback) => (null, null);
 

@@ -9,3 +9,13 @@ public sealed record LiveImageStatus(
     LiveImageState State,
     HubActivityKind? PausedFor = null,
     Exception? Failure = null);
+
+/// <summary>Where a live image stands.</summary>
+public enum LiveImageState
+{
+    Starting,
+    WaitingForFrame,
+    Live,
+    Paused,
+    Failed
+}

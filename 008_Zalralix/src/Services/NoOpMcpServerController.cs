@@ -18,16 +18,16 @@ public sealed class NoOpMcpServerController : IMcpServerController
 
     public int Port => 0;
 
-    public bool EnableReadTools => false;
-
-    public bool EnableMutatingTools => false;
-
     public string? LastError => null;
 
     /// <summary>
     /// Ignores every argument and finishes at once; LastError stays null even when enabling is
     /// asked for.
     /// </summary>
-    public Task ApplyAsync(bool enabled, int port, bool enableReadTools, bool enableMutatingTools)
+    public Task ApplyAsync(bool enabled, int port)
         => Task.CompletedTask;
+
+    public IReadOnlyList<McpConnectionInfo> Connections => [];
+
+    public event Action? Changed { add { } remove { } }
 }

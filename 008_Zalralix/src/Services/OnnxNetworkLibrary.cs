@@ -156,3 +156,19 @@ public static class TestedImageNetworks
     /// </summary>
     public static TestedImageNetwork? For(string id) => All.FirstOrDefault(network => network.Id == id);
 }
+
+/// <summary>How a network's output is reduced to one feature vector.</summary>
+public enum OnnxOutputPooling
+{
+    None,
+    Mean,
+    ClassToken
+}
+
+/// <summary>How pixels are scaled before they enter a network.</summary>
+public enum OnnxInputNormalization
+{
+    ImageNet,
+    ZeroToOne,
+    MinusOneToOne
+}

@@ -3,6 +3,7 @@ using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.DataVault.Entities.Business.Meta;
 using Jalsavo.DataVault.Entities.Business.Tuples;
+using Jalsavo.AppearanceElements.Porters.Devices.Envi;
 using Jalsavo.SolneLia.Business.Colour;
 
 namespace Zalralix.Services;

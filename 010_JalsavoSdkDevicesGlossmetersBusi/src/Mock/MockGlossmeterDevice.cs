@@ -65,7 +65,7 @@ namespace Jalsavo.Sdk.Devices.Glossmeters.Business.Mock
             IEnumerable<DeviceOperationParameter>? parameters = null)
             => Task.FromResult(CalibrationResult.Empty);
 
-        public override Task<(byte[] ImageBytes, string MimeType)> GetImage(string sourceKey,
+        public override Task<(byte[] Data, string MimeType)> GetImage(string sourceKey,
             double? exposureTimeMilliseconds, double? quality = 1.0)
             => throw new NotSupportedException();
 
@@ -80,10 +80,10 @@ namespace Jalsavo.Sdk.Devices.Glossmeters.Business.Mock
             double? scaleFactor = null, string? mimeType = null, double? quality = null)
             => throw new NotSupportedException();
 
-        public override Task<(byte[] Bytes, string MimeType)> GetImageStreamSnapshot(string sourceKey)
+        public override Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey)
             => throw new NotSupportedException();
 
-        public override async IAsyncEnumerable<(byte[] Bytes, string MimeType, DateTimeOffset Timestamp)> StreamImages(
+        public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(
             string sourceKey, [EnumeratorCancellation] CancellationToken cancellationToken)
         {
             // The throw runs only when the caller starts enumerating, not when StreamImages is

@@ -30,7 +30,7 @@ namespace Jalsavo.Sdk.Devices.Glossmeters.Business.Mock
             _isScanning = true;
             // Fire-and-forget: StartScanProcess returns before the delayed device is emitted, so
             // callers see true while status is still Initializing.
-            RilNetBase.Helpers.AsyncHelper.RunAndForget(StartScanImplementation());
+            Jalsavo.SeltaVex.Helpers.AsyncHelper.RunAndForget(StartScanImplementation());
             return Task.FromResult(true);
         }
 
@@ -61,7 +61,7 @@ namespace Jalsavo.Sdk.Devices.Glossmeters.Business.Mock
             // The device is emitted even if StopScanProcess ran during the delay, because the flag
             // is not checked again after the await.
             DeviceFound?.Invoke(this, device);
-            RilNetBase.Logger.RLog.Info("MockGlossmeterDeviceScanner emitted device {Serial}.", device.SerialNumber);
+            Jalsavo.SeltaVex.Logger.RLog.Info("MockGlossmeterDeviceScanner emitted device {Serial}.", device.SerialNumber);
         }
     }
 }

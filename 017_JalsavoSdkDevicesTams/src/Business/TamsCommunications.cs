@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Jalsavo.SeltaVex;
-using Jalsavo.SeltaVex.Exceptions;
 using Jalsavo.SeltaVex.Helpers;
 using Jalsavo.Sdk.Devices.Business.Entities;
 using Jalsavo.Sdk.Devices.Business.Helpers;
@@ -506,7 +505,8 @@ public partial class TamsCommunication
     ROUGHNESS,
     WAVINESS,
 
-    ENDSUBTYPE = 0xFFFF
+    ENDSUBTYPE = 0xFFFF,
+    AF_Y_50 = 16
   }
 
   public struct ROI_Packet

@@ -4,6 +4,7 @@ using Jalsavo.SeltaVex.Logger;
 using Jalsavo.Sdk.Devices.Business.Entities;
 using Jalsavo.Sdk.Devices.Tams.Business.Converters;
 using Jalsavo.Sdk.Devices.Tams.Business.Harvest;
+using Jalsavo.Sdk.Devices.Tams.Business.Tams;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -279,7 +280,7 @@ namespace Jalsavo.Sdk.Devices.Tams.Business
 			return new MeasurementComponent { Type = MeasurementTypes.None };
 		}
 
-		public override async Task<(byte[] BinaryContent, string MimeContent)> GetImage(string? sourceKey, double? exposureTimeMilliseconds, double? quality)
+		public override async Task<(byte[] Data, string MimeType)> GetImage(string? sourceKey, double? exposureTimeMilliseconds, double? quality)
 		{
 			// Turns on the white display, then waits 2 seconds before starting live view. This
 			// runs only when the local flag says live view is off.

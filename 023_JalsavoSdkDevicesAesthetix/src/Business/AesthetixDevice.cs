@@ -39,7 +39,7 @@ public sealed class AesthetixDevice : ConnectedDevice
     private string _storedMimeType = "image/png"; // Default format
     private double _storedQuality = 0.85; // Default quality
 
-    public override async Task ExecuteCalibration(string calibrationKey, IEnumerable<DeviceOperationParameter>? parameters = null)
+    public override async Task<CalibrationResult> ExecuteCalibration(string calibrationKey, IEnumerable<DeviceOperationParameter>? parameters = null)
     {
         // Except for black, each calibration runs only when DeviceClass is "aesthetix". For any
         // other class the call returns without doing anything and without an error.
@@ -92,6 +92,7 @@ public sealed class AesthetixDevice : ConnectedDevice
                     $"The calibration key \"{calibrationKey}\" does not exist.",
                     ExceptionCategory.Validation);
         }
+        return CalibrationResult.Empty;
     }
 
     private async Task RunCalibration(AesthetixKernelCommunications.SUBTYPE calibrationType, IEnumerable<DeviceOperationParameter> parameters)
@@ -1036,14 +1037,14 @@ public sealed class AesthetixDevice : ConnectedDevice
         }
     }
 
-    public override Task<(byte[] imageBytes, string imageFormat)> GetImage(string sourceKeyRaw, double? exposureTimeMilliseconds, double? quality = 1d)
+    public override Task<(byte[] Data, string MimeType)> GetImage(string sourceKeyRaw, double? exposureTimeMilliseconds, double? quality = 1d)
     {
         // This method is deprecated for Aesthetix devices
         throw new DeviceImageException(AesthetixErrorCodes.E35AesthetixImageStreamRequired,
             "The get-image method is deprecated for Aesthetix devices. Please use the image-stream functionality instead.", ExceptionCategory.NotSupported);
     }
 
-    public override Task<(byte[] imageBytes, string imageFormat)> GetImageStreamSnapshot(string sourceKey)
+    public override Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey)
     {
         // Check if live view is active
         if (!KernelCommunications.IsLiveViewActive || !sourceKey.Equals(_storedSourceKey, StringComparison.InvariantCultureIgnoreCase))
@@ -1111,7 +1112,7 @@ public sealed class AesthetixDevice : ConnectedDevice
     }
 
     // Streams images from the firmware: polls for new frames and yields each captured image.
-    public override async IAsyncEnumerable<(byte[] imageBytes, string imageFormat, DateTimeOffset timestamp)> StreamImages(
+    public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(
         string sourceKey,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
@@ -1153,7 +1154,7 @@ public sealed class AesthetixDevice : ConnectedDevice
                 ? KernelCommunications.GetImage(sourceKey, _storedMimeType, _storedScaleFactor, _storedQuality)
                 : KernelCommunications.GetImage(sourceKey, _storedMimeType, _storedScaleFactor, _storedQuality, true);
 
-            emittedImage = (imageBytesTuple.imageBytes, imageBytesTuple.imageFormat, DateTimeOffset.UtcNow);
+            emittedImage = (imageBytesTuple.ImageData, imageBytesTuple.MimeType, DateTimeOffset.UtcNow);
 
             yield return emittedImage;
         }

@@ -36,6 +36,7 @@ internal static class AesthetixImageCodec
         /// size.
         /// </summary>
         public int PixelDataSize => Height * Width * Channels * BytesPerPixel;
+        public string Layout => $"{Width}x{Height}, {Channels} channel(s) of {BytesPerPixel} byte(s)";
     }
 
     internal static bool TryParseHeader(byte[] raw, out FrameInfo info)

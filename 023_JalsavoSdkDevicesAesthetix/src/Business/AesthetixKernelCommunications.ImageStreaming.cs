@@ -1,10 +1,10 @@
-using Jalsavo.SolleraNetBase.Extensions;
-using Jalsavo.SolleraNetBase.Helpers;
-using Jalsavo.SolleraNetBase.Logger;
-using Jalsavo.SolleraNetBase.Services.Ioc;
-using Jalsavo.SolleraNetBase.Services.Processes;
+using Jalsavo.SeltaVex.Extensions;
+using Jalsavo.SeltaVex.Helpers;
+using Jalsavo.SeltaVex.Logger;
+using Jalsavo.SeltaVex.Services.Ioc;
+using Jalsavo.SeltaVex.Services.Processes;
 using System.Net.Sockets;
-using Jalsavo.SolleraNetBase.Services.Network;
+using Jalsavo.SeltaVex.Services.Network;
 using SkiaSharp;
 
 namespace Jalsavo.Sdk.Devices.Aesthetix.Business;

@@ -1,9 +1,9 @@
-using Jalsavo.SolleraNetBase.Extensions;
-using Jalsavo.SolleraNetBase.Helpers;
-using Jalsavo.SolleraNetBase.Logger;
-using Jalsavo.SolleraNetBase.Services.Ioc;
-using Jalsavo.SolleraNetBase.Services.Network;
-using Jalsavo.SolleraNetBase.Services.Processes;
+using Jalsavo.SeltaVex.Extensions;
+using Jalsavo.SeltaVex.Helpers;
+using Jalsavo.SeltaVex.Logger;
+using Jalsavo.SeltaVex.Services.Ioc;
+using Jalsavo.SeltaVex.Services.Network;
+using Jalsavo.SeltaVex.Services.Processes;
 using Jalsavo.Sdk.Devices.Aesthetix.Business.DTOs;
 using Jalsavo.Sdk.Devices.Aesthetix.Business.Errors;
 using Jalsavo.Sdk.Devices.Business.Errors;
@@ -219,7 +219,7 @@ public partial class AesthetixKernelCommunications
 
         var processesService = Ioc.Resolve<IProcessesService>();
         KernelProcess = processesService.StartProcess(execPathWithName, commandLineParameters, execPath, environmentVariables,
-            useShellExecute: true, KernelOutputReceived, KernelErrorOutputReceived
+            logProcessStart: true, KernelOutputReceived, KernelErrorOutputReceived
         );
 
         KernelProcess.Exited += KernelProcessExited;

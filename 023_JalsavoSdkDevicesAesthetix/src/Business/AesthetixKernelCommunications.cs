@@ -1,9 +1,9 @@
-using Jalsavo.SolleraNetBase.Extensions;
-using Jalsavo.SolleraNetBase.Helpers;
-using Jalsavo.SolleraNetBase.Logger;
-using Jalsavo.SolleraNetBase.Services.Ioc;
-using Jalsavo.SolleraNetBase.Services.Network;
-using Jalsavo.SolleraNetBase.Services.Processes;
+using Jalsavo.SeltaVex.Extensions;
+using Jalsavo.SeltaVex.Helpers;
+using Jalsavo.SeltaVex.Logger;
+using Jalsavo.SeltaVex.Services.Ioc;
+using Jalsavo.SeltaVex.Services.Network;
+using Jalsavo.SeltaVex.Services.Processes;
 using Jalsavo.Sdk.Devices.Aesthetix.Business.DTOs;
 using Jalsavo.Sdk.Devices.Aesthetix.Business.Errors;
 using Jalsavo.Sdk.Devices.Aesthetix.Models;
@@ -19,7 +19,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
-using SOLLERA_Comms_Wrapper;
+using RIL_Comms_Wrapper;
 using System.Text;
 using System.Linq;
 using System.Security.Cryptography;
@@ -642,6 +642,8 @@ public partial class AesthetixKernelCommunications
         END_MEASUREMENT,
         END_SAMPLING,
         LED_FACTOR,
+        LED_INDV_ON,
+        LED_INDV_OFF,
         CC_TAMS_STD = 100,
         CC_RENAULT,
         CC_WS_BANDS,

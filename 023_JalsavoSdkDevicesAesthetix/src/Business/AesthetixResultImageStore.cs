@@ -28,7 +28,7 @@ internal static class AesthetixResultImageStore
             {
                 result.ImageScales[dbLocationName] = new ImageScaleMetadata { MillimetersPerPixel = scale };
             }
-            if (crop is { } margins && AesthetixImageCodec.TryParseHeader(rawInput, out AesthetixImageCodec.FrameInfo? frame))
+            if (crop is { } margins && AesthetixImageCodec.TryParseHeader(rawInput, out AesthetixImageCodec.FrameInfo frame))
             {
                 result.ImageCropRegions[dbLocationName] = new ImageRegionMetadata
                 {
@@ -95,7 +95,7 @@ internal static class AesthetixResultImageStore
     {
         // When the header parses, the log shows the frame layout; otherwise only the byte count is
         // reported.
-        string layout = AesthetixImageCodec.TryParseHeader(rawInput, out AesthetixImageCodec.FrameInfo? frame)
+        string layout = AesthetixImageCodec.TryParseHeader(rawInput, out AesthetixImageCodec.FrameInfo frame)
             ? frame.Layout
             : $"invalid header, {rawInput.Length} bytes";
         RLog.Error("Kernel image {Name} has no display encoding ({Layout}) and is missing from the measurement.",

@@ -1,9 +1,8 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Zalralix.Analysis;
-using Jalsavo.BrariVioCalculations.Business.Colour;
-using CieLab = Jalsavo.BrariVioCalculations.Business.Colour.CieLab;
-using Colour = Jalsavo.BrariVioCalculations.Business.Colour.ColourDifference;
+using Jalsavo.SolneLia.Business.Colour;
+using Colour = Jalsavo.SolneLia.Business.Colour.ColourDifference;
 
 namespace Zalralix.NativeCore.Analysis;
 

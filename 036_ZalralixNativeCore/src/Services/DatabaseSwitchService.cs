@@ -1,6 +1,5 @@
 using CorUI;
 using CorUI.Services.Window;
-using Zalralix.Pages;
 using Zalralix.Services;
 using Jalsavo.SeltaVex.Logger;
 

@@ -11,7 +11,6 @@ using LiteDB;
 using LiteDB.Async;
 using LiteDB.Engine;
 using Zalralix.Services;
-using Zalralix.Vault.Db;
 using Jalsavo.DataVault.Entities.Business.Vaults;
 using Jalsavo.SeltaVex.Logger;
 using Jalsavo.Vault.Database;

@@ -44,7 +44,7 @@ public class FormulaEnrichingMeasurementService : IMeasurementService
 
     public Task Initialize() => inner.Initialize();
 
-    public Task<(System.IO.Stream? file, string? fileName)> PickFile() => inner.PickFile();
+    public Task<(System.IO.Stream stream, string fileName)> PickFile() => inner.PickFile();
 
     public Task<IEnumerable<MeasurementBundle>> GetMeasurementBundles() => inner.GetMeasurementBundles();
 
@@ -65,7 +65,7 @@ public class FormulaEnrichingMeasurementService : IMeasurementService
 
     public Task DeleteMeasurementBundle(string id) => DeleteMeasurementBundle(id, null);
 
-    public Task DeleteMeasurementBundle(string id, System.IProgress<(int current, int total)>? progress)
+    public Task DeleteMeasurementBundle(string id, System.IProgress<(int Done, int Total)>? progress)
     {
         // Here the cache is invalidated before the delete rather than after, so it is dropped even
         // if the delete fails.
@@ -163,7 +163,7 @@ public class FormulaEnrichingMeasurementService : IMeasurementService
     /// <summary>
     /// This import is not followed by a cache invalidation, unlike the other import paths.
     /// </summary>
-    public Task<(string? importerId, string? bundleId)> ImportWithPorterChoice(CancellationToken cancellationToken, System.Action<double>? progressCallback)
+    public Task<(string? BundleId, string? FileName)> ImportWithPorterChoice(CancellationToken cancellationToken, System.Action<double>? progressCallback)
         => inner.ImportWithPorterChoice(cancellationToken, progressCallback);
 
     public Task<int> GetMeasurementCount(MeasurementBundle bundle, CancellationToken cancellationToken = default, IReadOnlyCollection<CompactFieldFilter>? filters = null)

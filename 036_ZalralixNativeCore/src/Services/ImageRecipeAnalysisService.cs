@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Zalralix.ImageLab;
-using Zalralix.ImageLab.Sdk;
 using Zalralix.Services;
 using Zalralix.Services.ImageLab;
 using Jalsavo.DataVault.Entities.Business;

@@ -23,7 +23,7 @@ public class ImageRecipeEnrichingMeasurementService(IMeasurementService inner, I
     }
 
     public Task Initialize() => inner.Initialize();
-    public Task<(Stream stream, string filename)> PickFile() => inner.PickFile();
+    public Task<(Stream stream, string fileName)> PickFile() => inner.PickFile();
     /// <summary>
     /// The list of bundles is not enriched. Only GetMeasurementBundle adds image-lab metric
     /// definitions.
@@ -43,7 +43,7 @@ public class ImageRecipeEnrichingMeasurementService(IMeasurementService inner, I
 
     public Task DeleteMeasurementBundle(string id) => inner.DeleteMeasurementBundle(id);
 
-    public Task DeleteMeasurementBundle(string id, IProgress<(int done, int total)>? progress) =>
+    public Task DeleteMeasurementBundle(string id, IProgress<(int Done, int Total)>? progress) =>
         inner.DeleteMeasurementBundle(id, progress);
 
     public Task<string> ImportMeasurementComponentMetaTuples(IAsyncEnumerable<MeasurementComponentMetaTuple> metaTuples,
@@ -99,7 +99,7 @@ public class ImageRecipeEnrichingMeasurementService(IMeasurementService inner, I
         Action<double> progressCallback, string? existingBundleId = null) =>
         inner.ImportPath(path, importerId, cancellationToken, progressCallback, existingBundleId);
 
-    public Task<(string fileName, string bundleId)> ImportWithPorterChoice(CancellationToken cancellationToken,
+    public Task<(string? BundleId, string? FileName)> ImportWithPorterChoice(CancellationToken cancellationToken,
         Action<double> progressCallback) =>
         inner.ImportWithPorterChoice(cancellationToken, progressCallback);
 

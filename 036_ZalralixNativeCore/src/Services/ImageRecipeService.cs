@@ -1,4 +1,3 @@
-using Zalralix.DataVault.Databases.Work;
 using Jalsavo.DataVault.Entities.Business.ImageLab;
 using Zalralix.Services;
 

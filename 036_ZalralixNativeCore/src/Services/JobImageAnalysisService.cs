@@ -1,6 +1,4 @@
-using Zalralix.DataVault.Databases.Work;
 using Zalralix.ImageLab;
-using Zalralix.NativeCore.Analytics;
 using Zalralix.Services;
 using Zalralix.Services.ImageLab;
 using Zalralix.Services.Jobs;

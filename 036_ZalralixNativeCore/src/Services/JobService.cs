@@ -1,4 +1,3 @@
-using Zalralix.Database;
 using Zalralix.Services;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;

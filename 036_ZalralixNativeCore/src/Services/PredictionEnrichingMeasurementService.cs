@@ -30,7 +30,7 @@ public class PredictionEnrichingMeasurementService : IMeasurementService
 
     public Task Initialize() => inner.Initialize();
 
-    public Task<(Stream File, string FileName)> PickFile() => inner.PickFile();
+    public Task<(Stream stream, string fileName)> PickFile() => inner.PickFile();
 
     public Task<IEnumerable<MeasurementBundle>> GetMeasurementBundles() => inner.GetMeasurementBundles();
 
@@ -48,7 +48,7 @@ public class PredictionEnrichingMeasurementService : IMeasurementService
 
     public Task DeleteMeasurementBundle(string id) => inner.DeleteMeasurementBundle(id);
 
-    public Task DeleteMeasurementBundle(string id, IProgress<(int Processed, int Total)>? progress)
+    public Task DeleteMeasurementBundle(string id, IProgress<(int Done, int Total)>? progress)
         => inner.DeleteMeasurementBundle(id, progress);
 
     public Task<string> ImportMeasurementComponentMetaTuples(IAsyncEnumerable<Jalsavo.DataVault.Entities.Business.Tuples.MeasurementComponentMetaTuple> metaTuples, string name, CancellationToken cancellationToken, Action<double>? progressCallback)
@@ -99,7 +99,7 @@ public class PredictionEnrichingMeasurementService : IMeasurementService
     public Task<string?> ImportPath(string path, string? importerId, CancellationToken cancellationToken, Action<double>? progressCallback, string? existingBundleId = null)
         => inner.ImportPath(path, importerId, cancellationToken, progressCallback, existingBundleId);
 
-    public Task<(string BundleId, string BundleName)> ImportWithPorterChoice(CancellationToken cancellationToken, Action<double>? progressCallback)
+    public Task<(string? BundleId, string? FileName)> ImportWithPorterChoice(CancellationToken cancellationToken, Action<double>? progressCallback)
         => inner.ImportWithPorterChoice(cancellationToken, progressCallback);
 
     public Task<int> GetMeasurementCount(MeasurementBundle bundle, CancellationToken cancellationToken = default, IReadOnlyCollection<CompactFieldFilter>? filters = null)

@@ -154,7 +154,7 @@ public sealed class RecycleBinService : IRecycleBinService, IDisposable
         return moved;
     }
 
-    public async Task<bool> RecycleTable(string bundleId, IProgress<(int Current, int Total)>? progress = null)
+    public async Task<bool> RecycleTable(string bundleId, IProgress<(int Done, int Total)>? progress = null)
     {
         await _db.WaitForInitialization();
 

@@ -1,12 +1,7 @@
-using Zalralix.Porter.Sdk;
 using Jalsavo.DataVault.Entities.Business.ImageLab;
 
-using Jalsavo.DataVault.Entities.Exceptions;
-using Jalsavo.DataVault.Entities.Extensions;
-using Jalsavo.DataVault.Entities.System.Filters;
 using Zalralix.Services;
 using System.Threading.Tasks;
-using Zalralix.Database.Extensions;
 
 namespace Zalralix.NativeCore.Services;
 

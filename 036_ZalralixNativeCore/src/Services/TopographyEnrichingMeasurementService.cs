@@ -169,7 +169,7 @@ public class TopographyEnrichingMeasurementService : IMeasurementService
 
     public Task Initialize() => _inner.Initialize();
 
-    public Task<(Stream Stream, string FileName)?> PickFile() => _inner.PickFile();
+    public Task<(Stream stream, string fileName)> PickFile() => _inner.PickFile();
 
     /// <summary>
     /// Listed bundles are passed through without enrichment; only GetMeasurementBundle adds
@@ -193,7 +193,7 @@ public class TopographyEnrichingMeasurementService : IMeasurementService
     public Task DeleteMeasurementBundle(string id)
         => _inner.DeleteMeasurementBundle(id);
 
-    public Task DeleteMeasurementBundle(string id, IProgress<(int Done, int Total)> progress)
+    public Task DeleteMeasurementBundle(string id, IProgress<(int Done, int Total)>? progress)
         => _inner.DeleteMeasurementBundle(id, progress);
 
     public Task<string> ImportMeasurementComponentMetaTuples(
@@ -260,7 +260,7 @@ public class TopographyEnrichingMeasurementService : IMeasurementService
     public Task<string> ImportPath(string path, string importerId, CancellationToken cancellationToken, Action<double>? progressCallback, string? existingBundleId = null)
         => _inner.ImportPath(path, importerId, cancellationToken, progressCallback, existingBundleId);
 
-    public Task<(string? BundleId, string? ImporterId)> ImportWithPorterChoice(CancellationToken cancellationToken, Action<double>? progressCallback)
+    public Task<(string? BundleId, string? FileName)> ImportWithPorterChoice(CancellationToken cancellationToken, Action<double>? progressCallback)
         => _inner.ImportWithPorterChoice(cancellationToken, progressCallback);
 
     public Task<int> GetMeasurementCount(MeasurementBundle? bundle, CancellationToken cancellationToken = default, IReadOnlyCollection<CompactFieldFilter>? filters = null)

@@ -734,7 +734,7 @@ namespace Jalsavo.Sdk.Devices.Id.Business
             while (!cancellationToken.IsCancellationRequested)
             {
                 var imageInfo = await GetImageStreamSnapshot(sourceKey);
-                yield return (imageInfo.ImageData, imageInfo.ImageMimeType, DateTimeOffset.UtcNow);
+                yield return (imageInfo.Data, imageInfo.MimeType, DateTimeOffset.UtcNow);
                 await Task.Delay(100, cancellationToken);
             }
         }

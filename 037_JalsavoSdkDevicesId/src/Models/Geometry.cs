@@ -22,5 +22,5 @@ namespace Jalsavo.Sdk.Devices.Id.Models
     /// <summary>
     /// A pixel found on an edge of the alignment target.
     /// </summary>
-    public readonly record struct EdgeCoordinate(int X, int Y);
+    public readonly record struct EdgeCoordinate(double X, double Y);
 }

@@ -1,4 +1,3 @@
-using System = global::System;
 
 namespace Jalsavo.ElementsHub.ControlPanel.Hub.Generated {
     #nullable enable annotations

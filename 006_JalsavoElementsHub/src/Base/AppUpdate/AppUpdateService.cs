@@ -152,7 +152,7 @@ public class AppUpdateService : IAppUpdateService
 
     // The update is applied after this process exits, so the host is stopped next to let that exit
     // happen.
-    await _updateManager.WaitExitThenApplyUpdatesAsync(NewVersion, false, true, arguments);
+    _updateManager.WaitExitThenApplyUpdates(NewVersion, false, true, arguments);
 
     RLog.Info("App updates: Version {version} applied, shutting down...", NewVersion.TargetFullRelease.Version);
     _hostApplicationLifetime.StopApplication();

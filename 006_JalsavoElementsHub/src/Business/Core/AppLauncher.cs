@@ -8,9 +8,12 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.OpenApi.Models;
+using Swashbuckle.AspNetCore.SwaggerGen;
 
 using Jalsavo.ElementsHub.Base.Aspects;
+using Jalsavo.ElementsHub.Base.Factories;
 using Jalsavo.ElementsHub.Business.OutputFormatters;
 using Jalsavo.ElementsHub.Host;
 using Jalsavo.SeltaVex.Helpers;
@@ -83,6 +86,51 @@ namespace Jalsavo.ElementsHub.Business.Core
 			};
 
 			Logger.RLog.Initialize(options);
+		}
+
+
+		/// <summary>
+		/// Binds the server (the default port, a free one, or the given "urls") and registers the
+		/// hub's services, the controllers with their JSON and image formatters, API versioning and
+		/// Swagger.
+		/// </summary>
+		[Log]
+		public static void ConfigureKestrel(WebApplicationBuilder webApplicationBuilder)
+		{
+			TrySelectFreePortIfDefaultInUse(webApplicationBuilder);
+
+			var services = webApplicationBuilder.Services;
+			ServiceRegistration.RegisterServices(services, webApplicationBuilder.Configuration);
+
+			// The image formatter comes first, so byte[] results are written as they are instead of
+			// as a base64 JSON string.
+			services
+				.AddControllers(options => options.OutputFormatters.Insert(0, new ImageOutputFormatter()))
+				.AddJsonOptions(options =>
+				{
+					options.JsonSerializerOptions.Converters.Add(new JsonLowerCamelCaseStringEnumConverter());
+					options.JsonSerializerOptions.Converters.Add(new UtcDateTimeOffsetConverter());
+					options.JsonSerializerOptions.Converters.Add(new UtcNullableDateTimeOffsetConverter());
+				});
+
+			services
+				.AddApiVersioning(options =>
+				{
+					options.DefaultApiVersion = new ApiVersion(1, 0);
+					options.AssumeDefaultVersionWhenUnspecified = true;
+					options.ReportApiVersions = true;
+				})
+				.AddMvc()
+				.AddApiExplorer(options =>
+				{
+					// Groups are named "v1", "v2", ... and the version is put into the route
+					// template, so documents show /v1/... instead of /v{version}/....
+					options.GroupNameFormat = "'v'VVV";
+					options.SubstituteApiVersionInUrl = true;
+				});
+
+			services.AddTransient<IConfigureOptions<SwaggerGenOptions>, ConfigureSwaggerOptions>();
+			services.AddSwaggerGen(options => options.OperationFilter<SwaggerDefaultValues>());
 		}
 
 

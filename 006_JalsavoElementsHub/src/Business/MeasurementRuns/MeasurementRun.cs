@@ -449,7 +449,7 @@ public sealed class MeasurementRun
 
         // After a failed or timed-out reading the lost device is released before it is acquired again.
         if (lost != null && interruption.Reason is
-                MeasurementRunInterruptionReason.FailureRun or MeasurementRunInterruptionReason.DeliveryTimeout)
+                MeasurementRunInterruptionReason.Failures or MeasurementRunInterruptionReason.ReadingTimeout)
         {
             await _context.Recovery!.Release(lost.Identifier);
         }
@@ -490,11 +490,11 @@ public sealed class MeasurementRun
             // Set only for recoveries after a failed or timed-out reading; it stops a device that
             // keeps failing from being recovered again and again without a reading in between.
             _reconnectedInStreak = interruption.Reason is
-                MeasurementRunInterruptionReason.FailureRun or MeasurementRunInterruptionReason.DeliveryTimeout;
+                MeasurementRunInterruptionReason.Failures or MeasurementRunInterruptionReason.ReadingTimeout;
             // The failure streak starts over with the reacquired device.
             _status = _status with
             {
-                State = _requestedEnd != null ? MeasurementRunState.Stopping : MeasurementRunState.Measuring,
+                State = _requestedEnd != null ? MeasurementRunState.Stopping : MeasurementRunState.Running,
                 ConnectedDeviceIdentifier = device.Identifier,
                 ConsecutiveFailures = 0
             };
@@ -661,8 +661,8 @@ public sealed class MeasurementRun
                 {
                     _interruption ??= new Interruption(
                         timedOut
-                            ? MeasurementRunInterruptionReason.DeliveryTimeout
-                            : MeasurementRunInterruptionReason.FailureRun,
+                            ? MeasurementRunInterruptionReason.ReadingTimeout
+                            : MeasurementRunInterruptionReason.Failures,
                         error.Code, error.Message);
                 }
 

@@ -189,4 +189,9 @@ public sealed class MeasurementRunRecovery(IDevicesService devices, IDevicesScan
         => string.Equals(device.DeviceClass, deviceClass, StringComparison.OrdinalIgnoreCase)
             && (string.Equals(device.SerialNumber, serialNumber, StringComparison.OrdinalIgnoreCase)
                 || (device.SerialNumbers?.Contains(serialNumber, StringComparer.OrdinalIgnoreCase) ?? false));
+
+    private static bool Matches(AvailableDevice device, string deviceClass, string serialNumber)
+        => string.Equals(device.DeviceClass, deviceClass, StringComparison.OrdinalIgnoreCase)
+            && (string.Equals(device.SerialNumber, serialNumber, StringComparison.OrdinalIgnoreCase)
+                || (device.SerialNumbers?.Contains(serialNumber, StringComparer.OrdinalIgnoreCase) ?? false));
 }

@@ -7,7 +7,7 @@ namespace Jalsavo.ElementsHub.Business.MeasurementRuns;
 /// measurement with the reconnected device.
 /// </summary>
 public sealed class MeasurementRunResumeRefusedException(MeasurementRequestRefusal refusal)
-    : Exception($"The measurement run can no longer be resumed: {refusal.Reason}")
+    : Exception($"The measurement run can no longer be resumed: {refusal.Message}")
 {
     /// <summary>
     /// The refusal that stopped the resume, kept so a caller can read its reason and details.

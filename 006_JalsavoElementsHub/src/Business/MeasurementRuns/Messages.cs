@@ -128,5 +128,15 @@ public enum MeasurementRunState
   /// <summary>
   /// Ended with an error.
   /// </summary>
-  Failed
+  Failed,
+
+  /// <summary>
+  /// Accepted; the first measurement has not started yet.
+  /// </summary>
+  Starting,
+
+  /// <summary>
+  /// The device is being acquired again after an interruption.
+  /// </summary>
+  Recovering
 }

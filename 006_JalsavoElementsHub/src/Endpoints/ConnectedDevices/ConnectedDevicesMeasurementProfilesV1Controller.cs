@@ -52,7 +52,7 @@ public class ConnectedDevicesMeasurementProfilesV1Controller(IDevicesService dev
         // a module ask the licence service, using this device.
         var licenceStatus = profile.RequiredLicenceModuleId.HasValue
             ? _licenceService.GetModuleStatus(profile.RequiredLicenceModuleId.Value, device)
-            : LicenceModuleStatus.Licensed();
+            : LicenceModuleStatus.Licensed(null);
 
         return new MeasurementProfileV1Dto
         {

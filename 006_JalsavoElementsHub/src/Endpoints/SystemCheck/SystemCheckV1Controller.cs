@@ -31,18 +31,18 @@ public class SystemCheckV1Controller : ControllerBase
 
         _systemCheckSvc.AddCheck(systemCheckRun,
             typeof(UsbControllerVersion3AvailableCheck),
-            sectionName: "USB Controller Version 3");
+            localizedName: "USB Controller Version 3");
 
         _systemCheckSvc.AddCheck(systemCheckRun,
             typeof(MinimumMemoryCheck),
             options: new () { Options = { { "minimum", "8" } } },
-            sectionName: "Minimum Memory");
+            localizedName: "Minimum Memory");
 
         // Only this check sets ErrorIsWarning.
         _systemCheckSvc.AddCheck(systemCheckRun,
             typeof(FreeMemoryCheck),
             options: new() { ErrorIsWarning = true, Options = { { "minimum", "2" } } },
-            sectionName: "Free Memory");
+            localizedName: "Free Memory");
 
         // Every check must be added before this call, and the run is mapped only after it
         // completes.

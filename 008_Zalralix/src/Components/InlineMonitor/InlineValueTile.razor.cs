@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Zalralix.Services.InlineMonitor;
-using Global = Zalralix.Resources.Views.Monitor.Global;
 
 namespace Zalralix.Components.InlineMonitor;
 

@@ -335,8 +335,8 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
 
         return entry.Kind switch
         {
-            EntryKind.Directory when entry.Dataset is not null => L[entry.Dataset],
-            EntryKind.Directory => L["Folder"],
+            EntryKind.Folder when entry.Dataset is not null => L[entry.Dataset],
+            EntryKind.Folder => L["Folder"],
             _ => OpenDialogFormat.Kind(entry.Extension) is { } label
                 ? L[label]
                 : entry.Extension.TrimStart('.').ToUpperInvariant(),

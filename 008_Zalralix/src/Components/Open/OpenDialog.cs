@@ -3,9 +3,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using CorUI;
-using CorUI.Colors;
 using CorUI.Controls;
-using Zalralix.Resources;
 using Zalralix.Services;
 using Zalralix.Services.Open;
 using Jalsavo.SeltaVex.Logger;
@@ -373,7 +371,7 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
         _current = listing.Path;
         _loading = false;
 
-        if (listing.Problem == LocationProblem.None)
+        if (listing.Problem == ListingProblem.None)
         {
             // Looking upward means re-reading the directory chain, which on a share is a roundtrip
             // per ancestor, so it runs off-thread
@@ -388,7 +386,7 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
             _currentDatasetFolder = null;
         }
 
-        if (listing.Problem == LocationProblem.None)
+        if (listing.Problem == ListingProblem.None)
         {
             Store.Visited(listing.Path);
         }
@@ -1038,7 +1036,7 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
     {
         // Items being imported or already imported are never removed, so a removal during an
         // import leaves them in the tray.
-        foreach (var item in _tray.Where(item => match(item) && item.State is not (TrayState.Importing or TrayState.Imported)).ToList())
+        foreach (var item in _tray.Where(item => match(item) && item.State is not (TrayState.Importing or TrayState.Done)).ToList())
         {
             item.Cancellation.Cancel();
             _tray.Remove(item);

@@ -15,5 +15,7 @@ public enum TrayState
     Importing,
     Done,
     Failed,
-    Skipped
+    Skipped,
+    Queued,
+    Cancelled
 }

@@ -150,3 +150,11 @@ public sealed class CodeSnapshot
         { return null; }
     }
 }
+
+/// <summary>What kind of code waits for review.</summary>
+public enum CodeReviewKind
+{
+    StepProject,
+    EmbeddedRecipe,
+    ExtensionFolder
+}

@@ -38,6 +38,9 @@ public sealed class LayerPreferences
     /// <summary>The result layer's name, if the workspace had one</summary>
     public string? Result { get; set; }
 
+    /// <summary>Further sources of the measurement the workspace loaded as layers</summary>
+    public List<LayerSource> Sources { get; set; } = new();
+
     /// <summary>
     /// Empty means nothing would change on Apply.
     /// </summary>
@@ -88,4 +91,13 @@ public sealed class LayerPreferences
         Order.Clear();
         Order.AddRange(stack.Layers.Select(layer => layer.Name));
     }
+}
+
+/// <summary>A further source of the measurement loaded as a layer beside the base image, by its source id or label.</summary>
+public sealed class LayerSource
+{
+    public string Source { get; set; } = "";
+
+    /// <summary>The layer's name; the source's label when empty.</summary>
+    public string? Name { get; set; }
 }

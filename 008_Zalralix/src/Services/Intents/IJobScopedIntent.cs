@@ -3,7 +3,7 @@ namespace Zalralix.Services.Intents;
 /// <summary>
 /// Marks an intent that belongs to a single job.
 /// </summary>
-public interface IJobScopedIntent
+public interface IJobScopedIntent : IIntent
 {
     string JobId { get; }
 }

@@ -167,3 +167,27 @@ namespace Zalralix.Services.Jobs
         }
     }
 }
+
+namespace Zalralix.Services.Jobs
+{
+    /// <summary>Whether the measurement data a job's readings point at is still there.</summary>
+    public enum JobDataState
+    {
+        Intact,
+        InRecycleBin,
+        Deleted
+    }
+
+    /// <summary>What an image analysis in a job step gives: values and texts by variable, the metrics they fill, a result image.</summary>
+    public sealed class JobImageAnalysisResult
+    {
+        public Dictionary<string, double> Values { get; } = [];
+        public Dictionary<string, string> Texts { get; } = [];
+        public List<JobAnalysisMetric> Metrics { get; } = [];
+        public List<string> Warnings { get; } = [];
+        public byte[]? ResultImage { get; set; }
+        public string? Error { get; set; }
+        public TimeSpan Duration { get; set; }
+        public bool Succeeded => Error is null;
+    }
+}

@@ -7,8 +7,8 @@ public interface IMarketplaceService
 {
     bool IsAvailable { get; }
     event Action? EntitlementsChanged;
-    Task<MarketplaceCatalogPage> Search(string type, string query, int page, CancellationToken cancellationToken = default);
-    Task<MarketplaceItemDetail> GetDetail(string slug, CancellationToken cancellationToken = default);
+    Task<MarketplaceCatalogPage?> Search(string type, string query, int page, CancellationToken cancellationToken = default);
+    Task<MarketplaceItemDetail?> GetDetail(string slug, CancellationToken cancellationToken = default);
     Task<string> AcquireFree(string contentId, CancellationToken cancellationToken = default);
     Task<string> Install(MarketplaceItem item, CancellationToken cancellationToken = default);
     /// <summary>

@@ -30,3 +30,11 @@ public sealed class ImportOptions
         };
     }
 }
+
+/// <summary>What an import does with a measurement the database already holds.</summary>
+public enum DuplicateHandling
+{
+    Skip,
+    Replace,
+    Keep
+}

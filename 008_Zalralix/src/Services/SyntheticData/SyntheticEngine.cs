@@ -46,3 +46,11 @@ public sealed record SyntheticResult(
     IReadOnlyList<SyntheticTable> Tables,
     string? Folder,
     int Count);
+
+/// <summary>Which synthetic data is generated: textured scans, a learning dataset, or device readings.</summary>
+public enum SyntheticKind
+{
+    Scan,
+    Dataset,
+    Device
+}

@@ -26,8 +26,7 @@ public sealed class TamsMetadataAdapter : IResultMetadataAdapter
             DbLocationId: dbInfo.DbLocationId,
             DbLocationName: dbInfo.DbLocationName,
             IsMetaData: dbInfo.IsMetaData,
-            HierarchicalContainers: dbInfo.HierarchicalContainers,
-            LegacyProperty: null);
+            HierarchicalContainers: dbInfo.HierarchicalContainers);
         return true;
     }
 

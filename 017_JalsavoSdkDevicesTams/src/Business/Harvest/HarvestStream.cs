@@ -1,5 +1,3 @@
-using Jalsavo.Sdk.Core.Contracts;
-
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Threading.Channels;

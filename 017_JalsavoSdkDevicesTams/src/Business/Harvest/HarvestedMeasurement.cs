@@ -1,5 +1,3 @@
-using Jalsavo.Sdk.Core.Contracts;
-
 namespace Jalsavo.Sdk.Devices.Tams.Business.Harvest;
 
 /// <summary>

@@ -2,6 +2,7 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Jalsavo.Sdk.Devices.Tams.Business.Tams;
 
 namespace Jalsavo.Sdk.Devices.Tams.Business.Harvest;
 

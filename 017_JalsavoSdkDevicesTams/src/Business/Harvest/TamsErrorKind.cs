@@ -11,5 +11,9 @@ public enum TamsErrorKind
     NoHarvestService,
     SerialMismatch,
     HttpError,
-    ProtocolError
+    ProtocolError,
+
+    // Names the client raises, joined to the kind they mean.
+    DeviceNotReachable = Unreachable,
+    InstrumentNotHarvestReady = NoHarvestService
 }

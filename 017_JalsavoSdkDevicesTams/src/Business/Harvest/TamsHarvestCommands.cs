@@ -5,6 +5,7 @@ using Jalsavo.Sdk.Devices.Business.Errors;
 using Jalsavo.Sdk.Devices.Tams.Business.Errors;
 using Jalsavo.Sdk.Devices.Tams.Business.Harvest.Contracts;
 using Jalsavo.SeltaVex.Helpers;
+using Jalsavo.Sdk.Devices.Tams.Business.Tams;
 
 namespace Jalsavo.Sdk.Devices.Tams.Business.Harvest;
 

@@ -11,7 +11,7 @@ public sealed class TamsInstrumentException(
     string message,
     int? statusCode = null,
     string responseBody = null,
-    Exception innerException = null) : Exception(message, innerException)
+    Exception cause = null) : Exception(message, cause)
 {
     /// <summary>Class of the failure.</summary>
     public TamsErrorKind Kind { get; } = kind;

@@ -56,7 +56,7 @@ public class TamsMockDevice : ConnectedDevice
         await Task.Delay(2000);
     }
 
-    public override Task<(byte[] imageBytes, string mimeType)> GetImage(string sourceKey,
+    public override Task<(byte[] Data, string MimeType)> GetImage(string sourceKey,
         double? exposureTimeMilliseconds, double? quality)
     {
         using SKBitmap bitmap = new(width: 2592, height: 1944);
@@ -112,8 +112,8 @@ public class TamsMockDevice : ConnectedDevice
     public override void StartImageStream(string sourceKey, double? exposureTimeMilliseconds, double? scaleFactor, string? mimeType = null, double? quality = null) => throw new NotSupportedException("Image streaming is not supported by the mock.");
     public override void StopImageStream(string sourceKey) => throw new NotSupportedException("Image streaming is not supported by the mock.");
     public override void ConfigureImageStream(string sourceKey, double? exposureTimeMilliseconds, double? scaleFactor = null, string? mimeType = null, double? quality = null) => throw new NotSupportedException("Image streaming is not supported by the mock.");
-    public override Task<(byte[] imageBytes, string mimeType)> GetImageStreamSnapshot(string sourceKey) => throw new NotSupportedException("Image streaming is not supported by the mock.");
-    public override IAsyncEnumerable<(byte[] imageBytes, string mimeType, DateTimeOffset timestamp)> StreamImages(string sourceKey, System.Threading.CancellationToken cancellationToken) => throw new NotSupportedException("Image streaming is not supported by the mock.");
+    public override Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey) => throw new NotSupportedException("Image streaming is not supported by the mock.");
+    public override IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(string sourceKey, System.Threading.CancellationToken cancellationToken) => throw new NotSupportedException("Image streaming is not supported by the mock.");
 
     public override async Task<MeasurementComponent> ExecuteMeasurement(string measurementKey,
         IEnumerable<DeviceOperationParameter>? parameters = null)

@@ -24,7 +24,7 @@ public sealed class OptimapDevice : ConnectedDevice, ITamsHarvestDevice
     {
         _lifecycle = lifecycle;
         // No measurement driver behind the agent.
-        _harvest = new TamsHarvestCommands(() => SerialNumber, modelSlug: "optimap", supportsMeasurement: false);
+        _harvest = new TamsHarvestCommands(() => SerialNumber, deviceClass: "optimap", offersBatchDeletion: false);
         ModelName = "Optimap";
     }
 
@@ -42,7 +42,7 @@ public sealed class OptimapDevice : ConnectedDevice, ITamsHarvestDevice
         {
             // A failed check throws DeviceCommunicationException, which is rethrown below as a
             // connect error.
-            TamsDeviceInfo info = await _harvest.CheckInstrument();
+            TamsDeviceInfo info = await _harvest.CheckInstrument(null, CancellationToken.None);
 
             ModelName = "Optimap";
             FirmwareVersion = info.Firmware;
@@ -109,12 +109,12 @@ public sealed class OptimapDevice : ConnectedDevice, ITamsHarvestDevice
     /// <summary>
     /// Every image and stream request throws the same E95 error, naming what was asked for.
     /// </summary>
-    public override Task<(byte[] imageBytes, string mimeType)> GetImage(string sourceKey, double? exposureTimeMilliseconds, double? quality = 1) => throw NotSupported("images");
+    public override Task<(byte[] Data, string MimeType)> GetImage(string sourceKey, double? exposureTimeMilliseconds, double? quality = 1) => throw NotSupported("images");
     public override void StartImageStream(string sourceKey, double? exposureTimeMilliseconds, double? scaleFactor = 1, string? mimeType = null, double? quality = null) => throw NotSupported("image streaming");
     public override void StopImageStream(string sourceKey) => throw NotSupported("image streaming");
     public override void ConfigureImageStream(string sourceKey, double? exposureTimeMilliseconds, double? scaleFactor = null, string? mimeType = null, double? quality = null) => throw NotSupported("image streaming");
-    public override Task<(byte[] imageBytes, string mimeType)> GetImageStreamSnapshot(string sourceKey) => throw NotSupported("image streaming");
-    public override IAsyncEnumerable<(byte[] imageBytes, string mimeType, DateTimeOffset timestamp)> StreamImages(string sourceKey, System.Threading.CancellationToken cancellationToken) => throw NotSupported("image streaming");
+    public override Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey) => throw NotSupported("image streaming");
+    public override IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(string sourceKey, System.Threading.CancellationToken cancellationToken) => throw NotSupported("image streaming");
 
     /// <summary>
     /// The exception is returned rather than thrown, so the expression-bodied members can throw it

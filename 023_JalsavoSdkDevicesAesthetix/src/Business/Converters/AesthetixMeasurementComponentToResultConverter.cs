@@ -6,7 +6,6 @@ using System.Reflection;
 using Jalsavo.Sdk.Devices.Aesthetix.Models;
 using Jalsavo.Sdk.Devices.Business.Attributes;
 using Jalsavo.Sdk.Devices.Business.Converters;
-using Jalsavo.DataVault.Entities.Base.Measuring;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.SeltaVex;
 using SkiaSharp;

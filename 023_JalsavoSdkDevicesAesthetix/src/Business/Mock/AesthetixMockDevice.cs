@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Jalsavo.AppearanceElements.Porters.Business;
 using Jalsavo.DataVault.Entities.Business.Measurements;
-using Jalsavo.SolleraNetBase.Logger;
+using Jalsavo.SeltaVex.Logger;
 using Jalsavo.Sdk.Devices.Aesthetix.Business.Errors;
 using Jalsavo.Sdk.Devices.Aesthetix.Business.Helpers;
 using Jalsavo.Sdk.Devices.Aesthetix.Models;
@@ -73,7 +73,7 @@ namespace Jalsavo.Sdk.Devices.Aesthetix.Business.Mock
 		}
 
 		/// <inheritdoc />
-		public override async Task ExecuteCalibration(
+		public override async Task<CalibrationResult> ExecuteCalibration(
 			string calibrationKey,
 			IEnumerable<DeviceOperationParameter>? parameters = null)
 		{
@@ -83,10 +83,11 @@ namespace Jalsavo.Sdk.Devices.Aesthetix.Business.Mock
 			// Same fixed two-second wait as commands, so calibrations take a realistic amount of
 			// time.
 			await Task.Delay(2_000);
+			return CalibrationResult.Empty;
 		}
 
 		/// <inheritdoc />
-		public override Task<(byte[] data, string mimeType)> GetImage(
+		public override Task<(byte[] Data, string MimeType)> GetImage(
 			string sourceKey,
 			double? exposureTimeMilliseconds,
 			double? quality = 1)
@@ -165,7 +166,7 @@ namespace Jalsavo.Sdk.Devices.Aesthetix.Business.Mock
 		}
 
 		/// <inheritdoc />
-		public override Task<(byte[] data, string mimeType)> GetImageStreamSnapshot(string sourceKey)
+		public override Task<(byte[] Data, string MimeType)> GetImageStreamSnapshot(string sourceKey)
 		{
 			// Snapshots ignore the stream configuration; each call draws a brand new image with no
 			// exposure time.
@@ -173,7 +174,7 @@ namespace Jalsavo.Sdk.Devices.Aesthetix.Business.Mock
 		}
 
 		/// <inheritdoc />
-		public override async IAsyncEnumerable<(byte[] data, string mimeType, DateTimeOffset timestampUtc)> StreamImages(
+		public override async IAsyncEnumerable<(byte[] Data, string MimeType, DateTimeOffset Timestamp)> StreamImages(
 			string sourceKey,
 			[EnumeratorCancellation] CancellationToken cancellationToken)
 		{

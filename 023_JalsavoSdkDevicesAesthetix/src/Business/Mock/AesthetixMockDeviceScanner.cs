@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Jalsavo.SolleraNetBase.Helpers;
+using Jalsavo.SeltaVex.Helpers;
 using Jalsavo.Sdk.Devices.Aesthetix.Business.Errors;
 using Jalsavo.Sdk.Devices.Business.Entities;
 using Jalsavo.Sdk.Devices.Business.Errors;

@@ -57,7 +57,7 @@ public partial class ExtensionEnrichingMeasurementService : IMeasurementService
 
     public Task Initialize() => inner.Initialize();
 
-    public Task<(Stream file, string name)> PickFile() => inner.PickFile();
+    public Task<(Stream stream, string fileName)> PickFile() => inner.PickFile();
 
     public Task<IEnumerable<MeasurementBundle>> GetMeasurementBundles() => inner.GetMeasurementBundles();
 
@@ -76,7 +76,7 @@ public partial class ExtensionEnrichingMeasurementService : IMeasurementService
     public Task UpdateMeasurementBundle(MeasurementBundle bundle) => inner.UpdateMeasurementBundle(registry.StripExtensionMetrics(bundle));
 
     public Task DeleteMeasurementBundle(string id) => inner.DeleteMeasurementBundle(id);
-    public Task DeleteMeasurementBundle(string id, IProgress<(int done, int total)> progress) => inner.DeleteMeasurementBundle(id, progress);
+    public Task DeleteMeasurementBundle(string id, IProgress<(int Done, int Total)>? progress) => inner.DeleteMeasurementBundle(id, progress);
 
     public Task<string> ImportMeasurementComponentMetaTuples(IAsyncEnumerable<MeasurementComponentMetaTuple> metaTuples, string name, CancellationToken cancellationToken, Action<double> progressCallback) => inner.ImportMeasurementComponentMetaTuples(metaTuples, name, cancellationToken, progressCallback);
 
@@ -126,7 +126,7 @@ public partial class ExtensionEnrichingMeasurementService : IMeasurementService
 
     public Task<IReadOnlyDictionary<string, string>> GetSourceIdentifiers(IReadOnlyCollection<string> measurementIds) => inner.GetSourceIdentifiers(measurementIds);
 
-    public Task<(string bundleId, string importerId)> ImportWithPorterChoice(CancellationToken cancellationToken, Action<double> progressCallback) => inner.ImportWithPorterChoice(cancellationToken, progressCallback);
+    public Task<(string? BundleId, string? FileName)> ImportWithPorterChoice(CancellationToken cancellationToken, Action<double> progressCallback) => inner.ImportWithPorterChoice(cancellationToken, progressCallback);
 
     public Task<int> GetMeasurementCount(MeasurementBundle bundle, CancellationToken cancellationToken = default, IReadOnlyCollection<CompactFieldFilter> filters = null) => inner.GetMeasurementCount(bundle, cancellationToken, filters);
 

@@ -35,6 +35,24 @@ public sealed class MarketplaceService : IMarketplaceService, IDisposable
     private readonly MarketplaceEntitlementStore _entitlements;
     private DateTime _lastSyncUtc = DateTime.MinValue;
 
+    public MarketplaceService(IUserAccountService userAccount, IPredictionService predictionService, IImageRecipeService recipeService,
+        ISchemaService schemaService, PdfTemplateStore templateStore)
+    {
+        _userAccount = userAccount;
+        _predictionService = predictionService;
+        _recipeService = recipeService;
+        _schemaService = schemaService;
+        _templateStore = templateStore;
+
+        var settingsDirectory = Path.Combine(Constants.ApplicationConfigPath, "Settings");
+        _entitlements = new MarketplaceEntitlementStore(Path.Combine(settingsDirectory, "MarketplaceEntitlements.json"));
+        // No config file gives the default endpoint; a config with an empty baseUrl gives no client.
+        var baseUrl = ReadConfiguredBaseUrl(Path.Combine(settingsDirectory, "Marketplace.json")) ?? MarketplaceClient.DefaultBaseUrl;
+        if (!string.IsNullOrWhiteSpace(baseUrl))
+            _client = new MarketplaceClient(baseUrl, async cancellationToken => _userAccount.IsSignedIn ? await _userAccount.GetAccessTokenAsync(cancellationToken) : null);
+        _userAccount.StateChanged += OnAccountStateChanged;
+    }
+
     public bool IsAvailable => _client != null;
     public event Action? EntitlementsChanged;
 

@@ -25,5 +25,7 @@ public enum CategoryKind
     /// <summary>Names the services use for the same kinds.</summary>
     Category = Standard,
     Label = ClassificationLabel,
-    Dataset = AiDataset
+    Dataset = AiDataset,
+    Generic = Standard,
+    SingleValue = Standard
 }

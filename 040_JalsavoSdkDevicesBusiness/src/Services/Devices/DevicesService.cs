@@ -89,6 +89,8 @@ public class DevicesService : IDevicesService
         return _availableDevices.Values.ToList();
     }
 
+    public event EventHandler<ConnectedDevice>? DeviceConnected;
+
     public event EventHandler<string>? DeviceDisconnected;
 
     public ConnectedDevice? GetConnectedDevice(string identifier)
@@ -119,6 +121,7 @@ public class DevicesService : IDevicesService
     {
         _connectedDevices = _connectedDevices.Add(device.Identifier, device);
         device.DeviceDisconnected += DeviceOnDeviceDisconnected;
+        DeviceConnected?.Invoke(this, device);
     }
 
     private void RemoveConnectedDevice(ConnectedDevice device)

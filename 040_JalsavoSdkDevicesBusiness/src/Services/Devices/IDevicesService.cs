@@ -33,6 +33,8 @@ namespace Jalsavo.Sdk.Devices.Business.Services.Devices
 
         Task<bool> DisconnectDevice(string identifier);
 
+        event EventHandler<ConnectedDevice> DeviceConnected;
+
         event EventHandler<string> DeviceDisconnected;
     }
 }

@@ -58,8 +58,8 @@ namespace Jalsavo.ElementsHub.Business.Core.Hotkeys
                 RLog.Info("System checks finished.");
                 foreach (var res in checkRun.Results)
                 {
-                    // Any status other than Ok is logged as a warning.
-                    Action<string> logTypeFunc = res.Status == SystemCheckStatus.Ok
+                    // Any status other than Passed is logged as a warning.
+                    Action<string> logTypeFunc = res.Status == SystemCheckStatus.Passed
                         ? message => RLog.Info(message)
                         : message => RLog.Warning(message);
                     // The check name is right-aligned in 20 characters. When Details is null, only

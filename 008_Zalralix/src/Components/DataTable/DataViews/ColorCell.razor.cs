@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Zalralix.Helpers;
 using Schema;
 using System.Collections;
-using Entities;
 
 namespace Zalralix.Components.DataTable.DataViews
 {

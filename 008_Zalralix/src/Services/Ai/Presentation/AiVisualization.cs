@@ -175,3 +175,29 @@ public sealed record AiTable(
     /// </summary>
     private static string EscapeMarkdown(string text) => Clean(text).Replace("|", @"\|");
 }
+
+/// <summary>What kind of chart the assistant draws.</summary>
+public enum AiChartKind
+{
+    Bar,
+    Line,
+    Scatter,
+    Histogram,
+    Box
+}
+
+/// <summary>The axis a marker value lies on.</summary>
+public enum AiChartAxis
+{
+    X,
+    Y
+}
+
+/// <summary>What a marker line stands for, which sets its colour.</summary>
+public enum AiChartMarkerKind
+{
+    Limit,
+    Warning,
+    Target,
+    Mean
+}

@@ -146,7 +146,7 @@ public sealed class AnthropicChatClient: IChatClient
     }
 
     public object? GetService(
-        Type serviceType,
+        System.Type serviceType,
         object? serviceKey = null)
     {
         // Keyed services are not supported, so any key returns null.

@@ -1,6 +1,5 @@
 using Jalsavo.DataVault.Entities.Business.Categories;
 using Zalralix.Services.Intents.Workflows;
-using Zalralix.Pages;
 
 namespace Zalralix.Services.Intents.Tables;
 

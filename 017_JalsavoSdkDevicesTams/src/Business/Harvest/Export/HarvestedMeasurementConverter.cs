@@ -13,6 +13,7 @@ using Jalsavo.AppearanceElements.Porters.Devices.Res;
 using Jalsavo.AppearanceElements.Porters.Devices.Tams;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.Sdk.Devices.Business.Attributes;
+using Jalsavo.Sdk.Devices.Business.Helpers;
 using Jalsavo.Sdk.Devices.Business.Models;
 using Jalsavo.Sdk.Devices.Tams.Business.Converters;
 using Jalsavo.Sdk.Devices.Tams.Business.Harvest.Contracts;
@@ -487,6 +488,23 @@ internal static partial class HarvestedMeasurementConverter
             JsonValueKind.Number => value.TryGetDouble(out number) && double.IsFinite(number),
             _ => false
         };
+    }
+
+    /// <summary>
+    /// The surface image is the one picture the DTO carries from the harvested files: an 8-bit
+    /// grey bitmap re-encoded as PNG, as the live link stores it.
+    /// </summary>
+    private static void ApplyImages(TamsCompositeResultDto dto, IReadOnlyDictionary<string, byte[]> files)
+    {
+        foreach (var name in HarvestContent.SurfaceImageFiles)
+        {
+            var file = files.FirstOrDefault(pair => string.Equals(pair.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+            if (file is not null && GreyBitmap.TryRead(file) is { } bitmap)
+            {
+                dto.SurfaceImage = PngEncoder.EncodeGray8(bitmap.Pixels, bitmap.Width, bitmap.Height);
+                return;
+            }
+        }
     }
 
     private static string MimeType(string fileName) => Path.GetExtension(fileName).ToLowerInvariant() switch
