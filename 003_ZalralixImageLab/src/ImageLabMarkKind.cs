@@ -9,6 +9,5 @@ public enum ImageLabMarkKind
     Point,
     Line,
     Area,
-    StrikeOut,
-    Strike = StrikeOut
+    StrikeOut
 }

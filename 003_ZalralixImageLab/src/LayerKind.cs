@@ -23,16 +23,4 @@ public enum LayerKind
     /// Any holds every flag, so a test like (kind &amp; Any) != 0 matches every kind.
     /// </summary>
     Any = Image | Mask | Raw | Labels | Vector,
-
-    // Names the Zalralix steps use for the same kinds.
-    Region = Mask,
-    Masks = Mask,
-    Label = Labels,
-    Color = Image,
-    Adjustment = Image,
-    Value = Raw,
-    Height = Raw,
-    Heatmap = Raw,
-    Shapes = Vector,
-    AnyImage = Image | Raw,
 }

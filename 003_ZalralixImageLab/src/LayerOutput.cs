@@ -17,11 +17,4 @@ public enum LayerOutput
 
     /// <summary>The step's output joins the layer made by the step before it.</summary>
     AddToPreceding,
-
-    // Names the Zalralix steps use for the same outputs.
-    New = AddLayer,
-    NewLayer = AddLayer,
-    Created = AddLayer,
-    Produce = AddLayer,
-    Replaced = ReplaceInput,
 }

@@ -13,15 +13,6 @@ public enum StepParameterEditor
     File,
     Layer,
     Custom,
-
-    // Names the Zalralix steps use for the same editors.
-    LayerRef = Layer,
-    LayerRegion = Layer,
-    LayerPicker = Layer,
-    CustomEditor = Custom,
-    Checkbox = Toggle,
-    Select = Choice,
-    FilePath = File,
 }
 
 /// <summary>Marks a public property of a step as one of its parameters.</summary>

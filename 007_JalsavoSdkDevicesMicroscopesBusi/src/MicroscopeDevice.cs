@@ -9,9 +9,7 @@ using Jalsavo.SeltaVex.Logger;
 using Jalsavo.Sdk.Devices.Business.Entities;
 using Jalsavo.Sdk.Devices.Business.Errors;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Cameras;
-#if WINDOWS
 using Jalsavo.Sdk.Devices.Microscopes.Business.Cameras.MediaFoundation;
-#endif
 using Jalsavo.Sdk.Devices.Microscopes.Business.Discovery;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Errors;
 using Jalsavo.Sdk.Devices.Microscopes.Business.Settings;
@@ -341,11 +339,9 @@ public class MicroscopeDevice : ConnectedDevice
     /// </summary>
     protected virtual ICameraBackend CreateBackend()
     {
-#if WINDOWS
+        if (!OperatingSystem.IsWindows())
+            throw new PlatformNotSupportedException("The USB camera backend (Media Foundation) runs on Windows only.");
         return new MediaFoundationCameraBackend();
-#else
-        throw new PlatformNotSupportedException("The USB camera backend (Media Foundation) needs the Windows build.");
-#endif
     }
 
     /// <summary>The device class the storage provider is asked for a settings file.</summary>

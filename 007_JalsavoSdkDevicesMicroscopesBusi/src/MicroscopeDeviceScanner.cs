@@ -223,11 +223,9 @@ public class MicroscopeDeviceScanner : DeviceScanner
 
     protected virtual ICameraBackend CreateBackend()
     {
-#if WINDOWS
+        if (!OperatingSystem.IsWindows())
+            throw new PlatformNotSupportedException("The USB camera backend (Media Foundation) runs on Windows only.");
         return new Cameras.MediaFoundation.MediaFoundationCameraBackend();
-#else
-        throw new PlatformNotSupportedException("The USB camera backend (Media Foundation) needs the Windows build.");
-#endif
     }
     #endregion
 

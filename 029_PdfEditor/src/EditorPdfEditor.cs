@@ -65,7 +65,7 @@ public class PdfTemplateDraft
     /// or removing entries in the draft leaves the package untouched. The asset byte arrays
     /// themselves are shared, not cloned.
     /// </summary>
-    public static PdfTemplateDraft FromPackage(PdfTemplatePackage package, bool isBuiltIn)
+    public static PdfTemplateDraft FromPackage(PdfTemplatePackage package, bool isBuiltIn = false)
     {
         // IsBuiltIn comes from the caller and is never written back by ToPackage, so the package
         // itself does not record whether a template is built in.

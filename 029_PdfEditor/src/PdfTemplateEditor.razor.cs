@@ -51,7 +51,7 @@ public partial class PdfTemplateEditor : IDisposable
         await SelectTemplate(Templates.FirstOrDefault()?.Id ?? "default");
     }
 
-    private async Task ReloadTemplates() => Templates = await Store.ListAsync();
+    private async Task ReloadTemplates() => Templates = [.. await Store.ListAsync()];
 
     private async Task SelectTemplate(string id)
     {

@@ -219,7 +219,7 @@ public class AbbottFirestoneChart : ComponentBase
                     FontWeight = FontWeight.Bold,
                     Color = "#808080"
                 },
-                NameLocation = NameLocation.Center,
+                NameLocation = NameLocation.Middle,
                 AxisLabel = new AxisLabel
                 {
                     Color = "#808080",
@@ -237,7 +237,7 @@ public class AbbottFirestoneChart : ComponentBase
                 Type = AxisType.Value,
                 Name = YAxisName,
                 NameGap = 28,
-                NameLocation = NameLocation.Center,
+                NameLocation = NameLocation.Middle,
                 NameTextStyle = new NameTextStyle
                 {
                     FontWeight = FontWeight.Bold,

@@ -250,7 +250,7 @@ public class DimensionSpectrumSection : ComponentBase, IDisposable
             Top = "0",
             // A scroll legend, so many curves stay in reach rather than wrapping over the chart.
             Type = LegendType.Scroll,
-            Data = Rows.Select(row => (object)row.Label).ToList(),
+            Data = Rows.Select(row => row.Label).ToList(),
             TextStyle = new TextStyle { Color = "#808080" },
         },
 
@@ -302,7 +302,7 @@ public class DimensionSpectrumSection : ComponentBase, IDisposable
                         // The label sits on the side with more room on the log axis: to the left
                         // of peaks above 3 mm, to the right below.
                         Name = name,
-                        Coord = new double[] { peak.X, Math.Round(peak.Y, 4) },
+                        Coord = new List<object> { peak.X, Math.Round(peak.Y, 4) },
                         ItemStyle = new ItemStyle { Color = row.Colour },
                         Label = new Label { Show = true, Formatter = name, Position = peak.X > 3 ? LabelPosition.Left : LabelPosition.Right, Color = row.Colour, FontSize = 11 },
                     },

@@ -259,7 +259,7 @@ public class GonioSection : ComponentBase, IDisposable
             Show = true,
             Top = "0",
             Type = LegendType.Scroll,
-            Data = Rows.Select(row => (object)row.Label!).ToList(),
+            Data = Rows.Select(row => row.Label!).ToList(),
             TextStyle = new TextStyle { Color = "#808080" },
         },
         Grid = new Grid

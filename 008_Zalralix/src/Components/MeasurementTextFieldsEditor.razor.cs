@@ -54,9 +54,9 @@ public class MeasurementTextFieldsEditor : ComponentBase
         builder.AddAttribute(6,"value",_name);
         builder.AddAttribute(7,"placeholder",L["No name"].Value);
         builder.AddAttribute(8,"oninput",EventCallback.Factory.Create<ChangeEventArgs>(this,e => { _name = e.Value?.ToString() ?? ""; }));
-        builder.AddAttribute(9,"onkeydown",EventCallback.Factory.Create<KeyboardEventArgs>(this,e => OnKey(e,nameof(Measurement.Meta_Name))));
-        builder.AddAttribute(10,"onfocus",EventCallback.Factory.Create<FocusEventArgs>(this,() => { _focused = nameof(Measurement.Meta_Name); }));
-        builder.AddAttribute(11,"onblur",EventCallback.Factory.Create<FocusEventArgs>(this,() => Leave(nameof(Measurement.Meta_Name))));
+        builder.AddAttribute(9,"onkeydown",EventCallback.Factory.Create<KeyboardEventArgs>(this,e => OnKey(e,MeasurementTextFields.Name)));
+        builder.AddAttribute(10,"onfocus",EventCallback.Factory.Create<FocusEventArgs>(this,() => { _focused = MeasurementTextFields.Name; }));
+        builder.AddAttribute(11,"onblur",EventCallback.Factory.Create<FocusEventArgs>(this,() => Leave(MeasurementTextFields.Name)));
         builder.CloseElement();
         builder.CloseElement();
 
@@ -69,9 +69,9 @@ public class MeasurementTextFieldsEditor : ComponentBase
         builder.AddAttribute(17,"placeholder",L["No comment"].Value);
         builder.AddAttribute(18,"value",_comment);
         builder.AddAttribute(19,"oninput",EventCallback.Factory.Create<ChangeEventArgs>(this,e => { _comment = e.Value?.ToString() ?? ""; }));
-        builder.AddAttribute(20,"onkeydown",EventCallback.Factory.Create<KeyboardEventArgs>(this,e => OnKey(e,nameof(Measurement.Meta_Comments))));
-        builder.AddAttribute(21,"onfocus",EventCallback.Factory.Create<FocusEventArgs>(this,() => { _focused = nameof(Measurement.Meta_Comments); }));
-        builder.AddAttribute(22,"onblur",EventCallback.Factory.Create<FocusEventArgs>(this,() => Leave(nameof(Measurement.Meta_Comments))));
+        builder.AddAttribute(20,"onkeydown",EventCallback.Factory.Create<KeyboardEventArgs>(this,e => OnKey(e,MeasurementTextFields.Comments)));
+        builder.AddAttribute(21,"onfocus",EventCallback.Factory.Create<FocusEventArgs>(this,() => { _focused = MeasurementTextFields.Comments; }));
+        builder.AddAttribute(22,"onblur",EventCallback.Factory.Create<FocusEventArgs>(this,() => Leave(MeasurementTextFields.Comments)));
         builder.CloseElement();
         builder.CloseElement();
 
@@ -88,8 +88,8 @@ public class MeasurementTextFieldsEditor : ComponentBase
             _saved.Clear();
         }
 
-        var name = Stored(nameof(Measurement.Meta_Name));
-        var comment = Stored(nameof(Measurement.Meta_Comments));
+        var name = Stored(MeasurementTextFields.Name);
+        var comment = Stored(MeasurementTextFields.Comments);
 
         // Switching to another measurement replaces both fields, even one with unsaved typing.
         if (Measurement.Identifier != _loadedId)
@@ -102,9 +102,9 @@ public class MeasurementTextFieldsEditor : ComponentBase
         {
             // For the same measurement, a field takes a changed stored value only when it isn't
             // focused, so a refresh never overwrites text being typed.
-            if (name != _storedName && _focused != nameof(Measurement.Meta_Name))
+            if (name != _storedName && _focused != MeasurementTextFields.Name)
                 _name = name;
-            if (comment != _storedComment && _focused != nameof(Measurement.Meta_Comments))
+            if (comment != _storedComment && _focused != MeasurementTextFields.Comments)
                 _comment = comment;
         }
 
@@ -132,19 +132,19 @@ public class MeasurementTextFieldsEditor : ComponentBase
     /// </summary>
     private async Task OnKey(KeyboardEventArgs e,string field)
     {
-        if (e.Key == "Enter" && (!e.ShiftKey || field != nameof(Measurement.Meta_Comments)))
+        if (e.Key == "Enter" && (!e.ShiftKey || field != MeasurementTextFields.Comments))
             await Save(field);
         else if (e.Key == "Escape")
         {
-            _name = Stored(nameof(Measurement.Meta_Name));
-            _comment = Stored(nameof(Measurement.Meta_Comments));
+            _name = Stored(MeasurementTextFields.Name);
+            _comment = Stored(MeasurementTextFields.Comments);
         }
     }
 
     private async Task Save(string field)
     {
         var bundleId = BundleId ?? Measurement.MeasurementBundleId;
-        var text = field == nameof(Measurement.Meta_Name) ? _name : _comment;
+        var text = field == MeasurementTextFields.Name ? _name : _comment;
         // Nothing is sent without a bundle or identifier, or when the cleaned text equals the
         // stored text, so leaving an untouched field makes no call.
         if (bundleId is null || Measurement.Identifier is null

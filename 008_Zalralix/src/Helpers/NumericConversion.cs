@@ -37,7 +37,7 @@ public static class NumericConversion
         metric?.Unit == "%" && string.Equals(metric.Format, "fraction", StringComparison.OrdinalIgnoreCase) ? 100 : 1;
 
     /// <summary>The unit the metric's stored numbers are in.</summary>
-    public static string DataUnit(Schema.Metric metric) => metric?.Unit ?? "";
+    public static string DataUnit(this Schema.Metric metric) => metric?.Unit ?? "";
 
     private static double? Parse(string? text) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : null;

@@ -1044,7 +1044,7 @@ public class Home : ZalralixWindow, IDisposable
             // time for jobs that never started. The first entry is the one named on the continue
             // button.
             _runningJobs = [.. all
-                .Where(job => job.Status is Jalsavo.DataVault.Entities.Business.Jobs.JobStatus.Running or
+                .Where(job => job.Status is Jalsavo.DataVault.Entities.Business.Jobs.JobStatus.InProgress or
                               Jalsavo.DataVault.Entities.Business.Jobs.JobStatus.Paused)
                 .OrderByDescending(job => job.StartedAt ?? job.CreatedAt)];
         }

@@ -174,7 +174,7 @@ public partial class JobMode : ZalralixWindow, IDisposable
 	{
 		// Drafts count as in progress alongside running jobs, for both the resume list and the
 		// Running filter.
-		return job.Status is JobStatus.Running or JobStatus.Draft;
+		return job.Status is JobStatus.InProgress or JobStatus.Draft;
 	}
 
 	private static string SearchText(Job job) => string.Join(' ',
@@ -223,8 +223,8 @@ public partial class JobMode : ZalralixWindow, IDisposable
 			parts.Add(L.Plural(counts[JobNodeKind.Point], "{0} point", "{0} points"));
 		if (counts.GetValueOrDefault(JobNodeKind.Series) > 0)
 			parts.Add(L.Plural(counts[JobNodeKind.Series], "{0} series", "{0} series"));
-		if (counts.GetValueOrDefault(JobNodeKind.Image) > 0)
-			parts.Add(L.Plural(counts[JobNodeKind.Image], "{0} image analysis", "{0} image analyses"));
+		if (counts.GetValueOrDefault(JobNodeKind.ImageAnalysis) > 0)
+			parts.Add(L.Plural(counts[JobNodeKind.ImageAnalysis], "{0} image analysis", "{0} image analyses"));
 		if (counts.GetValueOrDefault(JobNodeKind.Check) > 0)
 			parts.Add(L.Plural(counts[JobNodeKind.Check], "{0} check", "{0} checks"));
 		return parts.Count == 0 ? L["No steps yet"] : string.Join(" · ", parts);
@@ -236,7 +236,7 @@ public partial class JobMode : ZalralixWindow, IDisposable
 		// First match wins: sections, then image analysis, then series, otherwise a plain
 		// checklist.
 		return kinds.Contains(JobNodeKind.Section) ? "shapes" :
-			kinds.Contains(JobNodeKind.Image) ? "scan-eye" :
+			kinds.Contains(JobNodeKind.ImageAnalysis) ? "scan-eye" :
 			kinds.Contains(JobNodeKind.Series) ? "chart-no-axes-column" :
 			"list-checks";
 	}

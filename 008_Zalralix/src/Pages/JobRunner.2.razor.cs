@@ -38,8 +38,8 @@ public partial class JobRunner : ZalralixWindow
     /// sources are never triggered through the hub.
     /// </summary>
     private static bool IsMeasuring(JobNode node) =>
-        node.Kind == JobNodeKind.Measurement || node.Kind == JobNodeKind.Series ||
-        (node != null && node.Kind == JobNodeKind.Photo && node.ImageSource == JobImageSource.Camera);
+        node.Kind == JobNodeKind.Position || node.Kind == JobNodeKind.Series ||
+        (node != null && node.Kind == JobNodeKind.Position && node.ImageSource == JobImageSource.Photo);
 
     /// <summary>
     /// A null capacity means no upper limit, so such a step is never full.
@@ -62,7 +62,7 @@ public partial class JobRunner : ZalralixWindow
         return VerdictOf(node) switch
         {
             JobVerdict.Fail => "fail",
-            JobVerdict.Warn => "warn",
+            JobVerdict.Warning => "warn",
             JobVerdict.Pass => "pass",
             _ => "done"
         };
@@ -88,9 +88,9 @@ public partial class JobRunner : ZalralixWindow
             return L["Photo missing"];
         return node.Kind switch
         {
-            JobNodeKind.Measurement or JobNodeKind.Photo => $"{result.MeasurementIds.Count}/{Math.Max(1, node.RepeatCount)}",
+            JobNodeKind.Position or JobNodeKind.Position => $"{result.MeasurementIds.Count}/{Math.Max(1, node.RepeatCount)}",
             JobNodeKind.Series => node.MaxCount is { } max ? $"{result.MeasurementIds.Count}/{max}" : L["{0} (min. {1})", result.MeasurementIds.Count, node.MinCount],
-            JobNodeKind.Answer => result.Value switch
+            JobNodeKind.Decision => result.Value switch
             {
                 "true" => L["Confirmed"],
                 "yes" => L["Yes"],

@@ -100,7 +100,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
       // A pending draft wins over the stored value; with neither, the empty string is submitted.
       var value = (_answerDraft ?? ResultOf(step.Node).Value ?? "").Trim();
 
-      if (step.Node.Check == JobCheckKind.Numeric && value.Length > 0)
+      if (step.Node.Check == JobCheckKind.Number && value.Length > 0)
       {
          if (ParseNumber(value) is not { } number)
          {
@@ -140,7 +140,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
 
       // Only questions and unchecked steps auto-advance, to the next incomplete step after this
       // one; if none remains the view stays put.
-      if (step.Node.Kind == JobNodeKind.Question || step.Node.Check == JobCheckKind.None)
+      if (step.Node.Kind == JobNodeKind.Decision || step.Node.Check == JobCheckKind.None)
       {
          var next = _steps.FindIndex(_current + 1, candidate => !IsComplete(candidate.Node));
 
@@ -316,10 +316,10 @@ public partial class JobRunner : ZalralixWindow, IDisposable
 
       return rule.Statistic switch
       {
-         RuleStatistic.Every => L["Every reading of {0}", metric],
-         RuleStatistic.CountOfReadings => L["Number of readings"],
-         RuleStatistic.PercentageBelow => L["Share of {0} below {1}", metric, JobText.Number(rule.Threshold)],
-         RuleStatistic.PercentageAbove => L["Share of {0} above {1}", metric, JobText.Number(rule.Threshold)],
+         RuleStatistic.Each => L["Every reading of {0}", metric],
+         RuleStatistic.Count => L["Number of readings"],
+         RuleStatistic.ShareBelow => L["Share of {0} below {1}", metric, JobText.Number(rule.Threshold)],
+         RuleStatistic.ShareAbove => L["Share of {0} above {1}", metric, JobText.Number(rule.Threshold)],
          _ => Text.StatisticLabel(rule.Statistic) + " " + metric
       };
    }
@@ -328,7 +328,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
    {
       // Percentage rules report a share, so their unit is always "%" and the rule's lower limit is
       // not shown as a bound.
-      var thresholdRule = rule.Statistic is RuleStatistic.PercentageBelow or RuleStatistic.PercentageAbove;
+      var thresholdRule = rule.Statistic is RuleStatistic.ShareBelow or RuleStatistic.ShareAbove;
       var unit = thresholdRule ? "%" : MetricUnit(rule.MetricId);
       var value = (outcome?.Value).HasValue
          ? JobText.Number(outcome!.Value) + (string.IsNullOrWhiteSpace(unit) ? "" : unit == "%" ? " %" : " " + unit)
@@ -361,7 +361,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
 
       // Only per-reading rules can judge a single reading; the worst verdict across node and group
       // rules wins, and null means no such rule applied.
-      foreach (var rule in step.Node.Rules.Concat(step.Group?.Rules ?? []).Where(rule => rule.Statistic == RuleStatistic.Every))
+      foreach (var rule in step.Node.Rules.Concat(step.Group?.Rules ?? []).Where(rule => rule.Statistic == RuleStatistic.Each))
       {
          var outcome = JobEvaluator.EvaluateRule(rule, null, [reading],
             id => _references.GetValueOrDefault(id), _job?.HeaderValues);

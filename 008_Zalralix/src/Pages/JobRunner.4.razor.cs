@@ -84,7 +84,7 @@ namespace Zalralix.Pages
                 // Every status up to and including Open counts as provisional, so this comparison
                 // depends on the order of the JobStatus values; inserting a new status before Open
                 // changes which jobs show a final verdict.
-                toolbar.AddComponentParameter(6, "Provisional", _job.Status <= JobStatus.Open);
+                toolbar.AddComponentParameter(6, "Provisional", _job.Status <= JobStatus.Draft);
                 toolbar.CloseComponent();
                 // The markup content keeps the whitespace the equivalent markup would produce
                 // between the badge, spacer and menu.

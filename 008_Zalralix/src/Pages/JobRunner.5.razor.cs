@@ -664,7 +664,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                 switch (node.Kind)
                 {
                     // ---- Measurements: take readings at a point --------------------
-                    case JobNodeKind.Measurement:
+                    case JobNodeKind.Position:
                         __builder2.OpenElement(434, "div");
                         __builder2.AddAttribute(435, "class", "jr-part");
                         __builder2.AddAttribute(436, "b-wb7wplsm7g");
@@ -684,7 +684,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                             // Markers are placed only for Measurement steps on the same part.
                             // Series and other kinds never get a marker on the picture.
                             foreach (var (item, i) in _steps.Select((x, i) => (x, i))
-                                                            .Where(x => x.x.Node.Kind == JobNodeKind.Measurement &&
+                                                            .Where(x => x.x.Node.Kind == JobNodeKind.Position &&
                                                                         x.x.Group?.PartId is { } part && part == step.Group?.PartId))
                             {
                                 __builder2.OpenElement(445, "button");
@@ -820,7 +820,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                                 __builder2.AddContent(524, (string)(complete ? ((IStringLocalizer)L)["Done"] : ((IStringLocalizer)L)["Done, continue"]));
                                 __builder2.CloseElement();
                                 break;
-                            case JobCheckKind.ConfirmBox:
+                            case JobCheckKind.Confirm:
                                 __builder2.OpenElement(525, "button");
                                 // A confirm box counts as ticked only when the stored value is the
                                 // string "true".
@@ -875,7 +875,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                                 __builder2.CloseElement();
                                 __builder2.CloseElement();
                                 break;
-                            case JobCheckKind.Choices:
+                            case JobCheckKind.Choice:
                                 __builder2.OpenElement(561, "div");
                                 __builder2.AddAttribute(562, "class", "jr-answers");
                                 __builder2.AddAttribute(563, "b-wb7wplsm7g");
@@ -983,7 +983,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                         __builder2.AddAttribute(625, "class", "jr-analysis-actions");
                         __builder2.AddAttribute(626, "b-wb7wplsm7g");
                         // The photo button appears only for camera-sourced steps.
-                        if (node.ImageSource == JobImageSource.Camera)
+                        if (node.ImageSource == JobImageSource.Photo)
                         {
                             __builder2.OpenElement(627, "button");
                             __builder2.AddAttribute(628, "class", "primary jr-big");
@@ -1797,7 +1797,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     __builder2.AddAttribute(1120, "b-wb7wplsm7g");
                     __builder2.CloseElement();
                     foreach (var (item, i) in _steps.Select((x, i) => (x, i))
-                                                    .Where(x => x.x.Node.Kind == JobNodeKind.Measurement && x.x.Group?.PartId == group.PartId))
+                                                    .Where(x => x.x.Node.Kind == JobNodeKind.Position && x.x.Group?.PartId == group.PartId))
                     {
                         __builder2.OpenElement(1121, "button");
                         // Summary markers leave out the "current" class, since there is no current

@@ -30,7 +30,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
     {
         // Rules on every value or on the mean come first, since their limits apply directly to the
         // plotted readings. After that, any rule that names a metric is taken.
-        var rule = step.Node.Rules.FirstOrDefault(candidate => candidate.Statistic is RuleStatistic.All or RuleStatistic.Mean && !string.IsNullOrEmpty(candidate.MetricId))
+        var rule = step.Node.Rules.FirstOrDefault(candidate => candidate.Statistic is RuleStatistic.Each or RuleStatistic.Mean && !string.IsNullOrEmpty(candidate.MetricId))
                    ?? step.Node.Rules.FirstOrDefault(candidate => !string.IsNullOrEmpty(candidate.MetricId));
         // If no rule names a metric, the node's first metric is used, then the first key of any
         // reading.
@@ -48,10 +48,10 @@ public partial class JobRunner : ZalralixWindow, IDisposable
             var outcome = Outcome(candidate, step.Node.NodeId);
             // The limits resolved in the rule's outcome take precedence over the ones written on
             // the rule. Only rules on every value or on the minimum give a lower line.
-            if (candidate.Statistic is RuleStatistic.All or RuleStatistic.Min && (outcome?.Lower ?? candidate.Lower) is { } lowerValue)
+            if (candidate.Statistic is RuleStatistic.Each or RuleStatistic.Min && (outcome?.Lower ?? candidate.Lower) is { } lowerValue)
                 lower = lower is null ? lowerValue : Math.Max(lower.Value, lowerValue);
             // Only rules on every value or on the maximum give an upper line.
-            if (candidate.Statistic is RuleStatistic.All or RuleStatistic.Max && (outcome?.Upper ?? candidate.Upper) is { } upperValue)
+            if (candidate.Statistic is RuleStatistic.Each or RuleStatistic.Max && (outcome?.Upper ?? candidate.Upper) is { } upperValue)
                 upper = upper is null ? upperValue : Math.Min(upper.Value, upperValue);
         }
         return new ChartData(MetricName(metricId), values, lower, upper);
@@ -60,7 +60,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
     private static string VerdictClass(JobVerdict? verdict) => verdict switch
     {
         JobVerdict.Pass => "pass",
-        JobVerdict.Warn => "warn",
+        JobVerdict.Warning => "warn",
         JobVerdict.Fail => "fail",
         _ => "",
     };
@@ -68,7 +68,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
     private string HeroIcon => _job?.OverallVerdict switch
     {
         JobVerdict.Pass => "circle-check",
-        JobVerdict.Warn => "triangle-alert",
+        JobVerdict.Warning => "triangle-alert",
         JobVerdict.Fail => "circle-x",
         _ => "clipboard-check",
     };
@@ -119,7 +119,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
         var readings = ResultOf(step.Node).MeasurementIds.Where(_readings.ContainsKey).Select(id => _readings[id]).ToList();
         // Group rules on every value are re-evaluated against this step's readings alone, so the
         // observed value can be shown next to the failure.
-        foreach (var rule in step.Group.Rules.Where(rule => rule.Statistic == RuleStatistic.All))
+        foreach (var rule in step.Group.Rules.Where(rule => rule.Statistic == RuleStatistic.Each))
         {
             var outcome = JobEvaluator.EvaluateRule(rule, step.Node.NodeId, readings, id => _references.GetValueOrDefault(id), _job?.HeaderValues);
             if (outcome.Verdict == JobVerdict.Fail) yield return RuleName(rule) + ": " + JobText.Number(outcome.Value);

@@ -90,7 +90,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
 
     // The part rows whose part has an image to show.
     private IEnumerable<JobNode> SummaryGroups => (_job?.TemplateSnapshot?.Nodes ?? [])
-        .Where(node => node.Kind == JobNodeKind.PartRow && node.PartId is not null && _partImages.ContainsKey(node.PartId));
+        .Where(node => node.Kind == JobNodeKind.Group && node.PartId is not null && _partImages.ContainsKey(node.PartId));
 
     private JobTemplate SetupTemplate => _templates.FirstOrDefault(template => template.Identifier == _setupTemplateId);
 
@@ -126,7 +126,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
             // Completed and signed jobs open straight to the report. An unknown or missing id
             // falls back to Setup.
             if (!string.IsNullOrEmpty(JobId) && await JobService.GetJob(JobId) is { } job)
-                await EnterJob(job, job.Status is JobStatus.Completed or JobStatus.Signed ? Stage.Summary : Stage.Run);
+                await EnterJob(job, job.Status is JobStatus.Completed or JobStatus.Completed ? Stage.Summary : Stage.Run);
             else
                 await EnterSetup();
         }
@@ -281,7 +281,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
         _steps = [];
         foreach (var step in _job?.TemplateSnapshot?.Nodes ?? [])
         {
-            if (step.Kind != JobNodeKind.PartRow)
+            if (step.Kind != JobNodeKind.Group)
             {
                 _steps.Add(new StepView(step, null, null, 0, Text.NodeName(step)));
                 continue;
@@ -291,7 +291,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
             _partsById.TryGetValue(step.PartId ?? "", out var part);
             // Notes are not steps. The index counts only the positions kept, so it is the measure
             // order within the row.
-            foreach (var (position, index) in step.Children.Where(child => child.Kind != JobNodeKind.Note)
+            foreach (var (position, index) in step.Children.Where(child => child.Kind != JobNodeKind.Instruction)
                 .Select((position, index) => (position, index)))
             {
                 var point = part?.Points.FirstOrDefault(candidate => candidate.PointId == position.PartPointId);
@@ -303,7 +303,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
     // Each part row's part, from the job's snapshots or the part library, and its image.
     private async Task LoadPartImages()
     {
-        foreach (var group in (_job?.TemplateSnapshot?.Nodes ?? []).Where(node => node.Kind == JobNodeKind.PartRow && node.PartId is not null))
+        foreach (var group in (_job?.TemplateSnapshot?.Nodes ?? []).Where(node => node.Kind == JobNodeKind.Group && node.PartId is not null))
         {
             // Parts already resolved are not fetched again. The job's own snapshot is preferred
             // over the current library part.

@@ -24,13 +24,13 @@ namespace Zalralix.Pages
             [Description("Reads exactly the rows the user currently sees on the visible table page, honouring the active search, filters and sort order. For whole-table questions use get_table_summary or get_measurements instead. Result: { bundleId, total, skip, columns (headers as 'Name [unit]'), rows }. Each row is { id, index (1-based position in the bundle), name, values }, where values[i] belongs to columns[i] and null means no value.")]
             private async Task<MeasurementTable> GetVisibleMeasurements()
             {
-                var table = lqs.DataTableService;
+                var table = page.DataTableService;
                 var bundle = table.Bundle;
 
                 // With no bundle loaded there is nothing to read, so an empty table goes back with
                 // zero totals and the route's bundle id, or an empty string when that is null too.
                 if (bundle?.Identifier == null)
-                    return new MeasurementTable(lqs.BundleId ?? string.Empty, 0, 0, [], []);
+                    return new MeasurementTable(page.BundleId ?? string.Empty, 0, 0, [], []);
 
                 // One metric pool serves both the column headers and every row, so values[i]
                 // always lines up with columns[i].
@@ -48,19 +48,19 @@ namespace Zalralix.Pages
                 // Total is the whole bundle's count while rows hold only the visible page; skip
                 // lets the caller place that page, e.g. skip 50 with 25 rows covers positions 51
                 // to 75.
-                return new MeasurementTable(bundle.Identifier, lqs.TotalMeasurements, table.Skip, MeasurementSnapshots.ColumnHeaders(pool), rows);
+                return new MeasurementTable(bundle.Identifier, page.TotalMeasurements, table.Skip, MeasurementSnapshots.ColumnHeaders(pool), rows);
             }
 
             [AiTool("clear_selection", "Clear the selection", AiToolAccess.Write)]
             [Description("Deselects all measurements in the table and empties the details panel.")]
             private Task<string> ClearSelection() => OnUiThread(() =>
             {
-                lqs.DataTableService.ClearSelectedMeasurements();
+                page.DataTableService.ClearSelectedMeasurements();
                 // The details panel reads this field on its own, so it is reset as well as the
                 // table's selection list.
-                lqs.SelectedMeasurement = null;
+                page.SelectedMeasurement = null;
 
-                lqs.StateHasChanged();
+                page.StateHasChanged();
                 return "Selection cleared.";
             });
 
@@ -70,14 +70,14 @@ namespace Zalralix.Pages
             {
                 // Runs before the search text is set, so the table is on screen when the filter
                 // applies and the next visible-rows read returns its matches.
-                await lqs.EnsureTableShown();
+                await page.EnsureTableShown();
 
-                lqs._searchText = text;
+                page._searchText = text;
                 // Whitespace-only text counts as no search: the service gets null while the raw
                 // text stays in the search box, and the reply says the search was cleared.
-                lqs.DataTableService.SetSearchText(string.IsNullOrWhiteSpace(text) ? null : text);
+                page.DataTableService.SetSearchText(string.IsNullOrWhiteSpace(text) ? null : text);
 
-                lqs.StateHasChanged();
+                page.StateHasChanged();
                 return string.IsNullOrWhiteSpace(text) ? "Search cleared." : $"Searching for \"{text}\".";
             });
 
@@ -85,9 +85,9 @@ namespace Zalralix.Pages
             [Description("Removes the search text, category filters and column filters so every measurement of the bundle is shown again.")]
             private Task<string> ClearFilters() => OnUiThread(async () =>
             {
-                await lqs.ClearAllFilters();
+                await page.ClearAllFilters();
 
-                lqs.StateHasChanged();
+                page.StateHasChanged();
                 return "All filters cleared.";
             });
         }

@@ -216,7 +216,7 @@ public partial class TemplateDesigner : ZalralixWindow
             {
                 // A point with no earlier position gets a fresh Measurement node with default
                 // rules; a position whose point is gone is simply not re-added and is lost.
-                var position = existing.TryGetValue(pointid, out var found) ? found : new JobNode(JobNodeKind.Measurement);
+                var position = existing.TryGetValue(pointid, out var found) ? found : new JobNode(JobNodeKind.Position);
                 position.PartPointId = pointid;
                 // Names are refreshed from the part on every rebuild, so a point renamed in the
                 // part renames its position here too.

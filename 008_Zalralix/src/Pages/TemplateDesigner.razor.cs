@@ -79,9 +79,9 @@ public partial class TemplateDesigner : ZalralixWindow
     // Kinds offered when a step is added (Part is chosen from the part library)
     private static readonly JobNodeKind[] AddableKinds =
     {
-        JobNodeKind.Measurement,
+        JobNodeKind.Position,
         JobNodeKind.Check,
-        JobNodeKind.Analysis,
+        JobNodeKind.ImageAnalysis,
     };
 
     // What a measurement may ask; "$value" is the instrument's own reading.
@@ -124,7 +124,7 @@ public partial class TemplateDesigner : ZalralixWindow
 
         // Show the names of metrics that are not known built-ins (an AI column,
         // an uploaded recipe's metric), so a builder is not asked to guess ids.
-        foreach (var group in _template.Nodes.Where(node => node.Kind == JobNodeKind.Analysis))
+        foreach (var group in _template.Nodes.Where(node => node.Kind == JobNodeKind.ImageAnalysis))
         {
             await RefreshAnalysisMetrics(group);
         }
@@ -277,8 +277,8 @@ public partial class TemplateDesigner : ZalralixWindow
         {
             NodeId = NewId(),
             Kind = kind,
-            MinCount = kind == JobNodeKind.Measurement ? 3 : 1,
-            Check = kind == JobNodeKind.Check ? JobCheckKind.Confirmation : JobCheckKind.Information
+            MinCount = kind == JobNodeKind.Position ? 3 : 1,
+            Check = kind == JobNodeKind.Check ? JobCheckKind.Confirm : JobCheckKind.Information
         };
 
         // After the selected step when there is one, otherwise at the end
@@ -364,7 +364,7 @@ public partial class TemplateDesigner : ZalralixWindow
         string detail;
         switch (node.Kind)
         {
-            case JobNodeKind.Measurement:
+            case JobNodeKind.Position:
                 // With no maximum the text is a floor. With a maximum equal to the minimum it is
                 // an exact count. Otherwise it is a range, so 3 and 5 read "3–5 readings".
                 detail = node.MaxCount is not { } maximum
@@ -373,7 +373,7 @@ public partial class TemplateDesigner : ZalralixWindow
                         ? L["{0}–{1} readings", node.MinCount, maximum]
                         : LocalizerPlural.Plural(L, node.MinCount, "{0} reading", "{0} readings");
                 break;
-            case JobNodeKind.Part:
+            case JobNodeKind.Group:
                 var part = PartOf(node);
                 detail = part == null
                     ? L["No part chosen"]
@@ -382,7 +382,7 @@ public partial class TemplateDesigner : ZalralixWindow
             case JobNodeKind.Check:
                 detail = CheckLabel(node.Check);
                 break;
-            case JobNodeKind.Analysis:
+            case JobNodeKind.ImageAnalysis:
                 // OfType drops a recipe or model that is unset or not found. With both found the
                 // detail reads "recipe + model".
                 var analysis = new[] { _recipes.FirstOrDefault(recipe => recipe.Id == node.RecipeId)?.Name, _models.FirstOrDefault(model => model.Id == node.AiModelId)?.Name }.OfType<string>();
@@ -399,17 +399,17 @@ public partial class TemplateDesigner : ZalralixWindow
 
     private string KindHint(JobNodeKind kind) => kind switch
     {
-        JobNodeKind.Measurement => L["A number of readings over an area or on one spot, without a picture."],
-        JobNodeKind.Part => L["A part from the library with its measuring points on a picture."],
+        JobNodeKind.Position => L["A number of readings over an area or on one spot, without a picture."],
+        JobNodeKind.Group => L["A part from the library with its measuring points on a picture."],
         JobNodeKind.Check => L["An instruction or a check: confirm, yes/no, a choice, a number or text."],
-        JobNodeKind.Analysis => L["A photo or instrument image analysed with an Image Lab recipe and/or an AI Lab model."],
+        JobNodeKind.ImageAnalysis => L["A photo or instrument image analysed with an Image Lab recipe and/or an AI Lab model."],
         _ => ""
     };
 
     private string CheckLabel(JobCheckKind check) => check switch
     {
         JobCheckKind.Information => L["Read only"],
-        JobCheckKind.Confirmation => L["Confirm"],
+        JobCheckKind.Confirm => L["Confirm"],
         JobCheckKind.YesNo => L["Yes / No"],
         JobCheckKind.Text => L["Text"],
         JobCheckKind.Number => L["Number"],

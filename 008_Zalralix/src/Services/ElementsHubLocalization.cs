@@ -17,7 +17,7 @@ public static class ElementsHubErrors
     /// Hub exceptions keep their code; a timeout is given the code "timeout" so it gets the same
     /// sentence as one the Hub reports; anything else shows its own message with no code.
     /// </summary>
-    public static ElementsHubError Describe(Exception exception, IStringLocalizer localizer)
+    public static ElementsHubError Describe(this Exception exception, IStringLocalizer localizer)
     {
         // The Hub's own message is preferred over the exception message when it has one.
         if (exception is ElementsHubException harvest)

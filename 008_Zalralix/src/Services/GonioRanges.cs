@@ -3,11 +3,11 @@ using System.Linq;
 
 namespace Zalralix.Services;
 
-public sealed record GonioRanges(IReadOnlyList<(double, double)> Gloss,
-    IReadOnlyList<(double, double)> Haze, IReadOnlyList<(double, double)> Compensation)
+public sealed record GonioRanges(IReadOnlyList<(double Low, double High)> Gloss,
+    IReadOnlyList<(double Low, double High)> Haze, IReadOnlyList<(double Low, double High)> Compensation)
 {
     /// <summary>
     /// Yields gloss, then haze, then compensation ranges, in that order.
     /// </summary>
-    public IEnumerable<(double, double)> All => Gloss.Concat(Haze).Concat(Compensation);
+    public IEnumerable<(double Low, double High)> All => Gloss.Concat(Haze).Concat(Compensation);
 }

@@ -30,7 +30,7 @@ public interface ICategoryService
     /// Creates a category. Returns the existing one on a near duplicate name (e.g. differing only in
     /// capitalization), so two categories never quarrel over one column header.
     /// </summary>
-    Task<CategoryDefinition> CreateCategory(string name, string icon, string color, CategoryKind kind = CategoryKind.SingleValue,
+    Task<CategoryDefinition> CreateCategory(string name, string icon, string color, CategoryKind kind = CategoryKind.Standard,
         bool isNumeric = false);
 
     /// <summary>Updates a category's name, icon or color.</summary>

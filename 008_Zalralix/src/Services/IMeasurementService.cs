@@ -55,6 +55,41 @@ public interface IMeasurementService
     /// </summary>
     event EventHandler<string?>? BundleMeasurementsChanged;
 
+    /// <summary>Raises <see cref="BundleMeasurementsChanged"/> for a bundle changed outside the service.</summary>
+    void NotifyBundleMeasurementsChanged(string bundleId);
+
+    /// <summary>
+    /// Stores one harvested reading in the bundle: added when its source identifier is new, left as it is
+    /// when nothing changed, else held back with the conflict the caller settles through
+    /// <see cref="ApplyHarvestedChanges"/>.
+    /// </summary>
+    Task<HarvestedStoreResult> StoreHarvested(string bundleId, MeasurementComponentMetaTuple tuple, HarvestStoreOptions options, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Applies the held-back readings the user accepts; returns the source identifiers left unapplied.
+    /// </summary>
+    Task<IReadOnlySet<string>> ApplyHarvestedChanges(string bundleId, string harvestName, IReadOnlyList<ReimportConflict> conflicts,
+        IReadOnlySet<string> partial, Func<string, Task<MeasurementComponentMetaTuple?>> load, CancellationToken cancellationToken);
+
+    /// <summary>Renames the measurement with this source identifier; false when the bundle holds none.</summary>
+    Task<bool> RenameMeasurementBySourceIdentifier(string bundleId, string sourceIdentifier, string name, IReadOnlyDictionary<string, string>? texts = null);
+
+    /// <summary>Sets a text field of the given measurements; returns the number changed.</summary>
+    Task<int> SetMeasurementText(string bundleId, IReadOnlyCollection<string> measurementIds, string field, string value);
+
+    /// <summary>The source identifier of each given measurement that carries one, keyed by measurement id.</summary>
+    Task<IReadOnlyDictionary<string, string>> GetSourceIdentifiers(IReadOnlyCollection<string> measurementIds);
+
+    /// <summary>How many measurements of the bundle carry each value of a field.</summary>
+    Task<IReadOnlyDictionary<string, int>> CountFieldValues(MeasurementBundle bundle, string fieldKey,
+        IReadOnlyCollection<CompactFieldFilter>? filters = null, CancellationToken cancellationToken = default);
+
+    /// <summary>The problems the last import into the bundle ran into; consumed once.</summary>
+    IReadOnlyList<string> TakeImportProblems(string bundleId);
+
+    /// <summary>The bundle holding the measurement, or null.</summary>
+    Task<string?> GetBundleIdOfMeasurement(string measurementId);
+
     /// <summary>
     /// Returns the id of the bundle managed by <paramref name="managedBy"/>
     /// with this name, creating one on first use, so live imports land in one

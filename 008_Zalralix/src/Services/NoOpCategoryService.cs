@@ -24,7 +24,7 @@ public class NoOpCategoryService : ICategoryService
     /// </summary>
     public Task<CategoryDefinition> CreateCategory(
         string name, string icon, string color,
-        CategoryKind kind = CategoryKind.Generic, bool isNumeric = false) =>
+        CategoryKind kind = CategoryKind.Standard, bool isNumeric = false) =>
         Task.FromResult(new CategoryDefinition { Name = name, Icon = icon, Color = color, Kind = kind, IsNumeric = isNumeric });
 
     public Task UpdateCategory(CategoryDefinition category) => Task.CompletedTask;

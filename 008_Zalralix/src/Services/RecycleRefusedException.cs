@@ -9,4 +9,10 @@ public sealed class RecycleRefusedException : InvalidOperationException
     /// Getter only, with no setter, so the names cannot be replaced after construction.
     /// </summary>
     public IReadOnlyList<string> JobNames { get; }
+
+    public RecycleRefusedException(IReadOnlyList<string> jobNames)
+        : base("Open jobs use these measurements: " + string.Join(", ", jobNames))
+    {
+        JobNames = jobNames;
+    }
 }

@@ -88,7 +88,7 @@ public static class SpectralImportChoice
     public static SpectralImageImportOptions Options(
         SpectralImportRegions choice,
         IReadOnlyList<RoiTemplate> templates,
-        ReflectanceScale scale = ReflectanceScale.AsStored)
+        ReflectanceScale scale = ReflectanceScale.Automatic)
     {
         // An unknown mode falls back to the whole image, as a missing template does. The template
         // name is matched case-sensitively, the same way SaveTemplate compares names.
@@ -104,6 +104,6 @@ public static class SpectralImportChoice
 
         // The scale is a choice in its own right and is combined with whatever regions chosen,
         // so it cannot be nested inside the mode the way the templates and grid are.
-        return scale == ReflectanceScale.AsStored ? options : options with { Scale = scale };
+        return scale == ReflectanceScale.Automatic ? options : options with { Scale = scale };
     }
 }

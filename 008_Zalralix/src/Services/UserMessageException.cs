@@ -11,4 +11,18 @@ public sealed class UserMessageException : System.InvalidOperationException
 
     /// <summary>Arguments substituted into <see cref="Template"/> when it is localized for display.</summary>
     public object[] Arguments { get; }
+
+    public UserMessageException(string template, params object[] arguments)
+        : base(arguments is { Length: > 0 } ? string.Format(System.Globalization.CultureInfo.InvariantCulture, template, arguments) : template)
+    {
+        Template = template;
+        Arguments = arguments ?? [];
+    }
+
+    public UserMessageException(Exception inner, string template, params object[] arguments)
+        : base(arguments is { Length: > 0 } ? string.Format(System.Globalization.CultureInfo.InvariantCulture, template, arguments) : template, inner)
+    {
+        Template = template;
+        Arguments = arguments ?? [];
+    }
 }

@@ -109,9 +109,6 @@ public enum ReflectanceScale
 
     /// <summary>A percentage: 0 to 100.</summary>
     Percent,
-
-    /// <summary>Name the services use for <see cref="Automatic"/>.</summary>
-    AsStored = Automatic,
 }
 
 /// <summary>

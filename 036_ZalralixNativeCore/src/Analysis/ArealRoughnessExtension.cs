@@ -79,7 +79,7 @@ public sealed class ArealRoughnessExtension : IAnalysisExtension
             ["ja-JP"] = "パラメーター",
             ["zh-CN"] = "参数"
         },
-        ExtensionSettingKind.MultiSelect,
+        ExtensionSettingKind.MultiChoice,
         new JsonArray([.. Parameters.Select(parameter => JsonValue.Create(parameter.Key))]),
         [.. Parameters.Select(parameter => new ExtensionSettingOption(parameter.Key, new Dictionary<string, string> { ["en-US"] = parameter.Symbol }))]);
 
@@ -141,7 +141,7 @@ public sealed class ArealRoughnessExtension : IAnalysisExtension
         [.. TopographyBandChoice
             .Of(BandSetting, configuration)
             .SelectMany(band => ChosenParameters(configuration).Select(parameter => new ExtensionMetric(
-                Key: MetricId(source.MetricId, band, parameter.Key),
+                MetricId: MetricId(source.MetricId, band, parameter.Key),
                 Names: new Dictionary<string, string>
                 {
                     ["en-US"] = band.IdSegment is null
@@ -151,7 +151,7 @@ public sealed class ArealRoughnessExtension : IAnalysisExtension
                         ? $"{parameter.Symbol} ({source.Label})"
                         : $"{parameter.Symbol} ({source.Label}, {band.GermanLabel})"
                 },
-                DataType: ExtensionDataType.Number,
+                DataType: ExtensionDataType.Decimal,
                 Unit: parameter.Unit switch
                 {
                     ParameterUnit.Height => source.Unit,
@@ -206,7 +206,7 @@ public sealed class ArealRoughnessExtension : IAnalysisExtension
         MetricIdPrefix = MetricIdPrefix,
         Standard = Standard,
         ActiveByDefault = false,
-        Execution = ExtensionExecution.Local
+        Execution = ExtensionExecution.Background
     };
 
     /// <summary>

@@ -80,7 +80,7 @@ public sealed partial class ColorimetryExtension : IAnalysisExtension
         MetricIdPrefix = MetricIdPrefix,
         Standard = Standard,
         ActiveByDefault = true,
-        Execution = ExtensionExecution.Core
+        Execution = ExtensionExecution.OnRead
     };
 
     /// <summary>
@@ -227,8 +227,7 @@ public sealed partial class ColorimetryExtension : IAnalysisExtension
                 groups.Add(new ExtensionGroup(
                     $"{conditions.Label}|{spectrumIds}|{cam16?.Id}",
                     index == 0 ? [.. inputIds, .. columns] : inputIds,
-                    outputs,
-                    ArtifactHash: true));
+                    outputs));
             }
         }
 
@@ -313,7 +312,7 @@ public sealed partial class ColorimetryExtension : IAnalysisExtension
             {
                 try
                 {
-                    return SpectralColorimetry.For(spectrum.Wavelengths, conditions, SpectralExtrapolation.Linear);
+                    return SpectralColorimetry.For(spectrum.Wavelengths, conditions, SpectralExtrapolation.NearestValue);
                 }
                 catch (ArgumentException)
                 {

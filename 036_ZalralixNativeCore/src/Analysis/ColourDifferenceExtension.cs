@@ -47,7 +47,7 @@ public sealed partial class ColourDifferenceExtension : IAnalysisExtension
         MetricIdPrefix = MetricIdPrefix,
         Standard = "ISO/CIE 11664-6",
         ActiveByDefault = true,
-        Execution = ExtensionExecution.ProjectionTable,
+        Execution = ExtensionExecution.OnRead,
     };
 
     /// <summary>

@@ -39,7 +39,7 @@ namespace Zalralix.NativeCore.Analysis
                 ["ja-JP"] = "方向",
                 ["zh-CN"] = "方向",
             },
-            ExtensionSettingKind.Multiselect,
+            ExtensionSettingKind.MultiChoice,
             new JsonArray("vertical", "horizontal"),
             new[]
             {
@@ -95,8 +95,8 @@ namespace Zalralix.NativeCore.Analysis
                 ["ja-JP"] = "すべての行と列",
                 ["zh-CN"] = "所有行和列",
             },
-            ExtensionSettingKind.Boolean, JsonValue.Create(false),
-            Description: new Dictionary<string, string>
+            ExtensionSettingKind.Toggle, JsonValue.Create(false),
+            Descriptions: new Dictionary<string, string>
             {
                 ["en-US"] = "Averages over every line of the heightmap instead of a number of evenly "
                     + "spread ones; slower on large maps.",
@@ -142,8 +142,8 @@ namespace Zalralix.NativeCore.Analysis
                 ["zh-CN"] = "每个方向的线条数",
             },
             ExtensionSettingKind.Number, JsonValue.Create(11),
-            MinimumValue: 1, MaximumValue: 201, VisibleWhen: ("allLines", "false"),
-            Description: new Dictionary<string, string>
+            Minimum: 1, Maximum: 201, Visible: ("allLines", "false"),
+            Descriptions: new Dictionary<string, string>
             {
                 ["en-US"] = "Spread evenly across the heightmap, without the edges.",
                 ["de-DE"] = "Gleichmäßig über die Höhenkarte verteilt, ohne die Ränder.",
@@ -192,7 +192,7 @@ namespace Zalralix.NativeCore.Analysis
                 ["ja-JP"] = "パラメーター",
                 ["zh-CN"] = "参数",
             },
-            ExtensionSettingKind.Multiselect,
+            ExtensionSettingKind.MultiChoice,
             new JsonArray(Parameters.Select(parameter => (JsonNode?)JsonValue.Create(parameter.Key)).ToArray()),
             Parameters.Select(parameter =>
                 new ExtensionSettingOption(parameter.Key, new Dictionary<string, string>
@@ -308,9 +308,9 @@ namespace Zalralix.NativeCore.Analysis
                                 ["en-US"] = $"{symbol} ({English()})",
                                 ["de-DE"] = $"{symbol} ({German()})",
                             },
-                            ExtensionDataType.Real, unit,
-                            Decimals: 3,
-                            Description: $"{lines}; {band.Label}; {Simplified}"));
+                            ExtensionDataType.Decimal, unit,
+                            DecimalPlaces: 3,
+                            CalculationMethod: $"{lines}; {band.Label}; {Simplified}"));
                         outputs.Add(new ExtensionMetric(
                             MetricId(source.MetricId, direction, band, parameter.Key, deviation: true),
                             new Dictionary<string, string>
@@ -318,9 +318,9 @@ namespace Zalralix.NativeCore.Analysis
                                 ["en-US"] = $"σ {symbol} ({English()})",
                                 ["de-DE"] = $"σ {symbol} ({German()})",
                             },
-                            ExtensionDataType.Real, unit,
-                            Decimals: 3,
-                            Description: $"Standard deviation over the lines; {band.Label}; {Simplified}"));
+                            ExtensionDataType.Decimal, unit,
+                            DecimalPlaces: 3,
+                            CalculationMethod: $"Standard deviation over the lines; {band.Label}; {Simplified}"));
                     }
                 }
             }
@@ -456,7 +456,7 @@ namespace Zalralix.NativeCore.Analysis
             MetricIdPrefix = MetricIdPrefix,
             Standard = Standard,
             ActiveByDefault = false,
-            Execution = ExtensionExecution.BeforeUpload,
+            Execution = ExtensionExecution.Background,
         };
 
         /// <summary>

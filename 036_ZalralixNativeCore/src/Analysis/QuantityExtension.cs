@@ -56,7 +56,7 @@ public sealed partial class QuantityExtension : IAnalysisExtension
     Category = "quantities",
     MetricIdPrefix = "Q_",
     ActiveByDefault = true,
-    Execution = ExtensionExecution.PerSet
+    Execution = ExtensionExecution.OnRead
   };
 
   /// <summary>
@@ -80,11 +80,11 @@ public sealed partial class QuantityExtension : IAnalysisExtension
       // came from together, or neither.
       groups.Add( new ExtensionGroup( quantity.Id, inputs,
       [
-        new ExtensionMetric( quantity.MetricId, quantity.Names, ExtensionDataType.Number, quantity.Unit, quantity.Decimals, quantity.Standard is null ? null : [quantity.Standard],
+        new ExtensionMetric( quantity.MetricId, quantity.Names, ExtensionDataType.Decimal, quantity.Unit, quantity.Decimals, quantity.Standard is null ? null : [quantity.Standard],
           $"The value of the first of {string.Join( ", ", inputs )} a row carries" ),
         new ExtensionMetric( quantity.SourceMetricId, quantity.Names.ToDictionary( name => name.Key, name => name.Key.StartsWith( "de", StringComparison.Ordinal ) ? $"{name.Value} Quelle" : $"{name.Value} source" ),
-          ExtensionDataType.String, description: "The metric the row's value of the quantity comes from" )
-      ], Virtual: true ) );
+          ExtensionDataType.Text, CalculationMethod: "The metric the row's value of the quantity comes from" )
+      ] ) );
     }
 
     // An empty list means the bundle has no metric of any catalogued quantity.

@@ -37,7 +37,7 @@ public static class CsvTypeParser
     /// <summary>
     /// Parses <paramref name="raw"/>. Returns null if it is empty; otherwise a typed value:
     /// <see cref="Schema.DataTypes.String"/> for non-numbers (including zero-padded IDs),
-    /// <see cref="Schema.DataTypes.Number"/> for numbers, or
+    /// <see cref="Schema.DataTypes.Decimal"/> for numbers, or
     /// <see cref="Schema.DataTypes.Boolean"/> for booleans.
     /// </summary>
     public static ParsedCsvValue? ParseValue(string raw)
@@ -54,7 +54,7 @@ public static class CsvTypeParser
         double d;
         // Invariant first, so a de-DE device can't reinterpret a '.' as a thousands separator and ship a number 100x off.
         if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out d) && double.IsFinite(d))
-            return new ParsedCsvValue(d, Schema.DataTypes.Number, FractionDigits(raw));
+            return new ParsedCsvValue(d, Schema.DataTypes.Decimal, FractionDigits(raw));
 
         bool b;
         // bool.TryParse accepts "true"/"false" in any case and with surrounding whitespace, but
@@ -64,23 +64,23 @@ public static class CsvTypeParser
 
         int i;
         if (int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
-            return new ParsedCsvValue(i, Schema.DataTypes.Int);
+            return new ParsedCsvValue(i, Schema.DataTypes.Integer);
 
         decimal m;
         if (decimal.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out m))
-            return new ParsedCsvValue(m, Schema.DataTypes.Number, FractionDigits(raw));
+            return new ParsedCsvValue(m, Schema.DataTypes.Decimal, FractionDigits(raw));
 
         // '0,38' means 0.38.
         double lt;
         // Without AllowThousands a '.' is rejected here, so "1.234,5" is left for the grouped
         // check below.
         if (double.TryParse(raw, NumberStyles.Float, CommaDecimalFormat, out lt) && double.IsFinite(lt))
-            return new ParsedCsvValue(lt, Schema.DataTypes.Number, FractionDigits(raw));
+            return new ParsedCsvValue(lt, Schema.DataTypes.Decimal, FractionDigits(raw));
 
         double dt;
         if (GroupedCommaDecimal.IsMatch(raw) && double.TryParse(raw,
             NumberStyles.Float | NumberStyles.AllowThousands, CommaDecimalFormat, out dt) && double.IsFinite(dt))
-            return new ParsedCsvValue(dt, Schema.DataTypes.Number, FractionDigits(raw));
+            return new ParsedCsvValue(dt, Schema.DataTypes.Decimal, FractionDigits(raw));
 
         return new ParsedCsvValue(raw, Schema.DataTypes.String);
     }

@@ -1,5 +1,6 @@
 using CorUI;
 using CorUI.Services.Window;
+using Zalralix.Pages;
 using Zalralix.Services;
 using Jalsavo.SeltaVex.Logger;
 

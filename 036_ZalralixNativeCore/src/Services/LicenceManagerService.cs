@@ -204,7 +204,7 @@ namespace Zalralix.NativeCore.Services
         {
             TokenStatus.Expired => "licence is expired",
             TokenStatus.InvalidSignature => "invalid signature",
-            TokenStatus.VersionNotSupported or TokenStatus.VersionNotified or TokenStatus.VersionExpired => "unsupported licence version",
+            TokenStatus.InvalidTokenVersion or TokenStatus.TooOldTokenVersion or TokenStatus.TooNewTokenVersion => "unsupported licence version",
             _ => "not a valid licence"
         };
 

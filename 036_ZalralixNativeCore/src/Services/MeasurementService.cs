@@ -48,6 +48,7 @@ using System.Globalization;
 using CsvHelper;
 using CsvHelper.Configuration;
 using Zalralix.Porters;
+using Zalralix.Pages;
 using Zalralix.Services.Open;
 using ImportDatasets = Zalralix.Services.Open.ImportDatasets;
 using Jalsavo.AppearanceElements.Porters;
@@ -2076,10 +2077,10 @@ if (!string.IsNullOrEmpty(existingBundleId))
 
             // Only numeric CLR values make a Number column, shown with 2 decimals. Anything else,
             // including numeric text, becomes Text.
-            var metricDataType = data.Value is double or float or decimal or int or long ? DataTypes.Number : DataTypes.Text;
+            var metricDataType = data.Value is double or float or decimal or int or long ? DataTypes.Decimal : DataTypes.String;
             measurementBundle.Metrics.Add(new Schema.Metric(data.MetricId, "device", new Dictionary<string, string> { ["en-US"] = data.MetricId }, metricDataType)
             {
-                Decimals = metricDataType == DataTypes.Number ? 2 : null,
+                Decimals = metricDataType == DataTypes.Decimal ? 2 : null,
             });
         }
     }
@@ -2212,7 +2213,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
                         metricId: metadata.MetricId,
                         categoryId: "meta",
                         names: new() { { "en-US", metadata.MetricId } },
-                        dataType: Schema.DataTypes.Text));
+                        dataType: Schema.DataTypes.String));
                 }
             }
         }
@@ -3158,7 +3159,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
                     candidate.Confidence switch
                     {
                         PorterConfidence.Certain   => ImportConfidence.Certain,
-                        PorterConfidence.Plausible => ImportConfidence.Plausible,
+                        PorterConfidence.Possible => ImportConfidence.Plausible,
                         _                          => ImportConfidence.Extension
                     }));
             }

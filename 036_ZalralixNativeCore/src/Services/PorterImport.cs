@@ -60,11 +60,11 @@ public static class PorterImport
 
     // Hidden string metrics that record which porter produced a measurement.
     private static Metric Technical(string id, string english, string german) => new(
-        id: id,
-        category: "device",
-        localisation: new Dictionary<string, string> { ["en-US"] = english, ["en-GB"] = english, ["de-DE"] = german },
-        type: DataTypes.String,
-        display: DisplayMode.Hide);
+        MetricId: id,
+        Category: "device",
+        Names: new Dictionary<string, string> { ["en-US"] = english, ["en-GB"] = english, ["de-DE"] = german },
+        DataType: DataTypes.String,
+        DisplayMode: DisplayMode.Hidden);
 
     public static Metric ToMetric(PorterMetric metric)
     {
@@ -78,33 +78,32 @@ public static class PorterImport
         foreach ((string culture, string name) in metric.Names) localisation[culture] = name;
         (DataTypes Type, bool? IsArray, string? Legend) = metric.Type switch
         {
-            PorterValueType.Number => (DataTypes.Double, null, null),
+            PorterValueType.Number => (DataTypes.Decimal, null, null),
             PorterValueType.Text => (DataTypes.String, null, null),
-            PorterValueType.Choice => (DataTypes.String, null, null),
             PorterValueType.Integer => (DataTypes.Integer, null, null),
-            PorterValueType.Vector => (DataTypes.Float, true, null),
-            PorterValueType.File => (DataTypes.File, null, null),
-            PorterValueType.Heightmap => (DataTypes.File, (bool?)null, "heightmap:rainbow"),
-            _ => (DataTypes.Undefined, null, null),
+            PorterValueType.NumberArray => (DataTypes.Decimal, true, null),
+            PorterValueType.File => (DataTypes.Binary, null, null),
+            PorterValueType.Heightmap => (DataTypes.Binary, (bool?)null, "heightmap:rainbow"),
+            _ => (DataTypes.String, null, null),
         };
-        // Any display setting other than Hide or Primary leaves display unset.
+        // Any display setting other than Hidden or Normal leaves display unset.
         DisplayMode? display = metric.Display switch
         {
-            PorterDisplay.Hide => DisplayMode.Hide,
-            PorterDisplay.Primary => DisplayMode.Primary,
+            PorterDisplay.Hidden => DisplayMode.Hidden,
+            PorterDisplay.Normal => DisplayMode.Visible,
             _ => null,
         };
         return new Metric(
-            id: metric.Id,
-            category: metric.Category,
-            localisation: localisation,
-            type: Type,
-            unit: metric.Unit,
-            decimals: metric.Decimals,
-            description: metric.Description,
-            display: display,
-            isArray: IsArray,
-            legend: Legend);
+            MetricId: metric.Id,
+            Category: metric.Category,
+            Names: localisation,
+            DataType: Type,
+            Unit: metric.Unit,
+            DecimalPlaces: metric.Decimals,
+            Notes: metric.Description,
+            DisplayMode: display,
+            IsArray: IsArray,
+            VisualRepresentation: Legend);
     }
 
     // Serialises a heightmap as plot JSON; non-finite heights are written as 0 and left

@@ -29,7 +29,7 @@ namespace Jalsavo.Sdk.Devices.Id.Models
         [DbInfo("DT0001", "dateCreated", "generalInfo")]
         public DateTime DateCreated { get; set; }
 
-        [DbInfo("Dbl0044", "haze", "haze")]
+        [DbInfo("Dbl0044", "hazeValue", "haze")]
         public double Haze { get; set; }
 
         [DbInfo("DblL0017", "roiHaze", "haze")]
@@ -41,19 +41,19 @@ namespace Jalsavo.Sdk.Devices.Id.Models
         [DbInfo("DblL0018", "roiRawIdValues", "haze")]
         public double[] RoiRawIdValues { get; set; }
 
-        [DbInfo("Dbl0046", "sharpness", "sharpness")]
+        [DbInfo("Dbl0046", "sharpnessValue", "sharpness")]
         public double Sharpness { get; set; }
 
         [DbInfo("DblL0019", "roiSharpness", "sharpness")]
         public double[] RoiSharpnessValues { get; set; }
 
-        [DbInfo("Dbl0047", "clarity", "sharpness")]
+        [DbInfo("Dbl0047", "clarityValue", "sharpness")]
         public double Clarity { get; set; }
 
         [DbInfo("DblL0020", "roiClarity", "sharpness")]
         public double[] RoiClarityValues { get; set; }
 
-        [DbInfo("Dbl0048", "waviness", "waviness")]
+        [DbInfo("Dbl0048", "wavinessValue", "waviness")]
         public double Waviness { get; set; }
 
         [DbInfo("DblL0021", "roiWaviness", "waviness")]

@@ -70,7 +70,7 @@ public sealed class DeviceTools
         // The preferred profile needs the device object; when the identifier matches no connected
         // device, no profile is marked preferred.
         var device = hub.ConnectedDevices.FirstOrDefault(candidate => candidate.Identifier == deviceIdentifier);
-        var preferred = device is null ? null : hub.GetPreferredMeasurementProfile(device);
+        var preferred = device is null ? null : hub.GetPreferredMeasurementProfile(device.Identifier);
         return profiles.Select(profile => profile.ToDto(preferred)).ToList();
     }
 

@@ -75,7 +75,7 @@ public static class IntentTools
             };
 
             // Only mutating intents are marked destructive and get the note about asking the user.
-            var mutating = descriptor.Access == IntentAccess.Mutating;
+            var mutating = descriptor.Access == IntentAccess.Write;
             ProtocolTool = new Tool
             {
                 Name = descriptor.Name,
@@ -133,7 +133,7 @@ public static class IntentTools
             var result = await _runner.RunAsync(
                 intent,
                 new IntentStart(
-                    IntentOrigin.Mcp,
+                    IntentOrigin.External,
                     string.IsNullOrWhiteSpace(window) ? "app" : window!,
                     caller,
                     false)

@@ -53,11 +53,8 @@ public sealed class MeasurementTools(IMeasurementService measurements, ICategory
         List<BundleDto> dtos = new List<BundleDto>();
         foreach (MeasurementBundle bundle in bundles)
         {
-            // The empty with makes a separate record instance before MeasurementCount is set on
-            // it.
-            BundleDto dto = McpMapping.ToDto(bundle) with { };
-
-            dto.MeasurementCount = await this.measurementService.GetMeasurementCount(bundle, cancellationToken);
+            // The with makes a separate record instance carrying the MeasurementCount.
+            BundleDto dto = McpMapping.ToDto(bundle) with { MeasurementCount = await this.measurementService.GetMeasurementCount(bundle, cancellationToken) };
 
             /* The table's project, else the projects its measurements carry. */
             StoredCategoryDefault stored = bundle.CategoryDefaults.FirstOrDefault(candidate => candidate.CategoryId == "project");
@@ -302,8 +299,8 @@ public sealed class MeasurementTools(IMeasurementService measurements, ICategory
         // A field that is not in the pool, or has any other data type, is compared as text.
         CompactFieldValueType valueType = pool.GetMetric(field)?.DataType switch
         {
-            DataTypes.DecimalNumber or DataTypes.RealNumber => CompactFieldValueType.Number,
-            DataTypes.TrueOrFalse => CompactFieldValueType.Flag,
+            DataTypes.Decimal or DataTypes.Integer => CompactFieldValueType.Number,
+            DataTypes.Boolean => CompactFieldValueType.Flag,
             _ => CompactFieldValueType.Text,
         };
 

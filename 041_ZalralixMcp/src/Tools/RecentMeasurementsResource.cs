@@ -25,5 +25,5 @@ public sealed class RecentMeasurementsResource (McpMeasurementCollector collecto
 	[McpServerResource (UriTemplate = Uri, Name = "recent_measurements", MimeType = "application/json")]
 	[Description ("Metadata for measurements the hub reported recently, including device-initiated ones (e.g. a glossmeter button press). Notifications only - the values are not stored.")]
 	public string GetRecentMeasurements ()
-		=> JsonSerializer.Serialize (collector.GetRecent ());
+		=> JsonSerializer.Serialize (collector.GetRecent (null));
 }

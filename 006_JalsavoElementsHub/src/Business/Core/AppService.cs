@@ -20,6 +20,7 @@ using Jalsavo.Sdk.Devices.Spectrophotometers.Business.Mock;
 using Jalsavo.Sdk.Devices.HunterLab.Business;
 using Jalsavo.Sdk.Devices.HunterLab.Business.Mock;
 using Jalsavo.Sdk.Devices.Tams.Business;
+using Jalsavo.Sdk.Devices.Tams.Business.Mock;
 using Jalsavo.Sdk.Devices.Tams.Business.Optimap;
 using Jalsavo.ElementsHub.Base.AppUpdate;
 using Jalsavo.ElementsHub.Business.Devices;
@@ -346,8 +347,11 @@ public class AppService(
         // TAMS visits are completed from the hub's measurement event stream, which is what Harvest
         // marks.
         devicesService.RegisterDeviceClass<TamsDevice>("tams");
-        // Harvest is registered for both TAMS and Optimap, which have no mock registered here.
+        // Harvest is registered for both TAMS and Optimap.
         DeviceClassCapabilities.Register("tams", DeviceClassCapabilities.Harvest);
+        // The TAMS mock replays tams-mock.rae from the devices data directory.
+        devicesScanService.RegisterDeviceScanner<TamsMockDeviceScanner>("tams-mock");
+        devicesService.RegisterDeviceClass<TamsMockDevice>("tams-mock");
         devicesScanService.RegisterDeviceScanner<OptimapDeviceScanner>("optimap");
         // Optimap uses its own scanner and device types but the same Harvest capability as TAMS.
         devicesService.RegisterDeviceClass<OptimapDevice>("optimap");

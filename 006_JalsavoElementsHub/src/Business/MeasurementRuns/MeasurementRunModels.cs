@@ -48,10 +48,10 @@ public sealed record MeasurementRunStatus
     public int Interruptions { get; init; }
 
     /// <summary>
-    /// Starting and Recovering count as active as well as Running; any state added later is treated
-    /// as inactive unless it is added to this pattern.
+    /// Waiting (recovering its device) counts as active as well as Running; any state added later is
+    /// treated as inactive unless it is added to this pattern.
     /// </summary>
-    public bool IsActive => State is MeasurementRunState.Starting or MeasurementRunState.Running or MeasurementRunState.Recovering;
+    public bool IsActive => State is MeasurementRunState.Running or MeasurementRunState.Waiting;
 }
 
 /// <summary>

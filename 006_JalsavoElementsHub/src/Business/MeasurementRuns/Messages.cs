@@ -128,15 +128,5 @@ public enum MeasurementRunState
   /// <summary>
   /// Ended with an error.
   /// </summary>
-  Failed,
-
-  /// <summary>
-  /// Accepted; the first measurement has not started yet.
-  /// </summary>
-  Starting,
-
-  /// <summary>
-  /// The device is being acquired again after an interruption.
-  /// </summary>
-  Recovering
+  Failed
 }

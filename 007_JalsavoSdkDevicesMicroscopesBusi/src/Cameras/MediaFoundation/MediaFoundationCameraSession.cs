@@ -331,10 +331,10 @@ namespace Jalsavo.Sdk.Devices.Microscopes.Business.Cameras.MediaFoundation
         return;
       }
 
+      // The reader is asked for BGRA already; other formats are converted.
       using SoftwareBitmap bgra = bitmap.BitmapPixelFormat == BitmapPixelFormat.Bgra8
         ? SoftwareBitmap.Copy(bitmap)
         : SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8);
-      bitmap.Dispose();
 
       int width = bgra.PixelWidth;
       int height = bgra.PixelHeight;

@@ -102,7 +102,7 @@ public partial class AiChartView
         // explicit color.
         return new ChartOptions
         {
-            Color = Palette.Select(color => new Color(color)).ToList(),
+            Color = Palette.Cast<object>().ToList(),
             Tooltip = new Tooltip
             {
                 Trigger = chart.Kind is AiChartKind.Scatter or AiChartKind.Line
@@ -131,11 +131,11 @@ public partial class AiChartView
             {
                 Type = numericX ? AxisType.Value : AxisType.Category,
                 Data = !numericX
-                    ? categories.Cast<object>().ToList()
+                    ? categories.ToList()
                     : null,
                 Scale = numericX,
                 Name = chart.XLabel,
-                NameLocation = NameLocation.Center,
+                NameLocation = NameLocation.Middle,
                 NameGap = 28,
                 NameTextStyle = new NameTextStyle { Color = AxisColor },
                 AxisLabel = new AxisLabel { Color = AxisColor, HideOverlap = true },
@@ -148,7 +148,7 @@ public partial class AiChartView
                 // axis has to start at zero. A non-zero baseline fakes taller bars.
                 Scale = chart.Kind is not (AiChartKind.Bar or AiChartKind.Histogram),
                 Name = chart.YLabel,
-                NameLocation = NameLocation.Center,
+                NameLocation = NameLocation.Middle,
                 NameGap = 44,
                 NameTextStyle = new NameTextStyle { Color = AxisColor },
                 AxisLabel = new AxisLabel { Color = AxisColor },

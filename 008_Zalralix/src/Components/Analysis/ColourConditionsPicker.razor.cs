@@ -47,6 +47,7 @@ public partial class ColourConditionsPicker : IDisposable
     /// <summary>The local file dialog behind Import light source.</summary>
     [Inject] IFilePickerService? FilePicker { get; set; }
     [Inject] IStringLocalizer<Global>? Texts { get; set; }
+    IStringLocalizer<Global> L => Texts!;
 
     /// <summary>The measurement bundle the table's extension state is written to.</summary>
     [Parameter, EditorRequired]

@@ -184,7 +184,7 @@ public partial class CompareProfileChart : ComponentBase
             Name = XAxisName,
             NameGap = 26,
             NameTextStyle = new NameTextStyle { FontWeight = FontWeight.Bold, Color = "#808080" },
-            NameLocation = NameLocation.Center,
+            NameLocation = NameLocation.Middle,
             AxisLabel = new AxisLabel { Color = "#808080" },
             SplitLine = new SplitLine { LineStyle = new LineStyle { Color = "#7e7e7e8f" } }
         };
@@ -195,7 +195,7 @@ public partial class CompareProfileChart : ComponentBase
             Name = YAxisName,
             NameGap = 28,
             NameTextStyle = new NameTextStyle { FontWeight = FontWeight.Bold, Color = "#808080" },
-            NameLocation = NameLocation.Center,
+            NameLocation = NameLocation.Middle,
             AxisLabel = new AxisLabel { Color = "#808080" },
             AxisLine = new AxisLine { OnZero = false },
             // Explicit range wins; else the fixed bound; else auto-fit.

@@ -95,7 +95,7 @@ public class CompareSpectra : ComponentBase
             Show = true,
             Top = "0",
             Type = LegendType.Plain,
-            Data = Rows.Select(row => (object)row.Label).ToList(),
+            Data = Rows.Select(row => row.Label).ToList(),
             TextStyle = new TextStyle { Color = "#808080" }
         },
         Grid = new Grid

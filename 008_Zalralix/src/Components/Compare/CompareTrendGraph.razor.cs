@@ -256,7 +256,7 @@ public partial class CompareTrendGraph : ComponentBase, IDisposable
 		return new XAxis
 		{
 			Type = AxisType.Category,
-			Data = Measurements.Select(measurement => (object)MeasurementLabel(measurement)).ToList(),
+			Data = Measurements.Select(measurement => MeasurementLabel(measurement)).ToList(),
 			AxisLabel = new() { Color = (ColorOrFunction)"#808080" },
 			SplitLine = new() { LineStyle = new() { Color = (Color)"#7e7e7e8f" } },
 		};
@@ -321,7 +321,7 @@ public partial class CompareTrendGraph : ComponentBase, IDisposable
 		line.MarkLine = new MarkLine
 		{
 			Silent = true,
-			Symbol = (Icon)"none",
+			Symbol = "none",
 			Data = new List<object>
 			{
 				new { yAxis = reference.Value, name = L["Reference"].Value, lineStyle = new { color = "#66cc99", width = 2, type = "solid" }, label = new { formatter = L["Reference"].Value, position = "insideEndTop" } },

@@ -172,7 +172,7 @@ public class JobRow : ComponentBase
 
         // Only these two statuses show the bar and count; a completed job shows only its verdict
         // badge.
-        if (Job.Status == JobStatus.InProgress || Job.Status == JobStatus.NotStarted)
+        if (Job.Status == JobStatus.InProgress || Job.Status == JobStatus.Draft)
         {
             builder.OpenElement(31, "span");
             builder.AddAttribute(32, "class", "job-row-progress");

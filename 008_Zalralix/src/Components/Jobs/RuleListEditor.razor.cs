@@ -85,26 +85,26 @@ public class RuleListEditor : ComponentBase {
         // "$value" is the id used for a rule on the entered value itself, which has no entry in
         // Metrics.
         var name = metric?.Label ?? (rule.MetricId == "$value" ? L["Entered value"] : rule.MetricId);
-        var unit = rule.Statistic is RuleStatistic.ContinuousSharePercenAboveSet or RuleStatistic.ContinuousSharePercenBelowSet ? "%" : metric?.Unit;
+        var unit = rule.Statistic is RuleStatistic.ShareAbove or RuleStatistic.ShareBelow ? "%" : metric?.Unit;
         var scale = rule.ScaleFieldId is null ? null : HeaderFields.FirstOrDefault(field => field.FieldId == rule.ScaleFieldId)?.Label;
         var limits = JobText.Limits(rule.Lower, rule.Upper, scale is null ? unit : null);
         // For share rules the scale already appears in the threshold text, so the "× scale" suffix
         // is added to the limits only for the other statistics. With a scale, the unit is dropped
         // because the limit is a factor.
-        if (scale is not null && limits.Length > 0 && rule.Statistic is not (RuleStatistic.ContinuousSharePercenAboveSet or RuleStatistic.ContinuousSharePercenBelowSet)) limits += " × " + scale;
+        if (scale is not null && limits.Length > 0 && rule.Statistic is not (RuleStatistic.ShareAbove or RuleStatistic.ShareBelow)) limits += " × " + scale;
         var subject = rule.Statistic switch
         {
-            RuleStatistic.EachSampleMustPass => L["Every reading of {0}", name],
-            RuleStatistic.ContinuousCountSet => L["Number of readings"],
-            RuleStatistic.ContinuousSharePercenBelowSet => L["Share of {0} below {1}", name, Threshold(rule, scale)],
-            RuleStatistic.ContinuousSharePercenAboveSet => L["Share of {0} above {1}", name, Threshold(rule, scale)],
+            RuleStatistic.Each => L["Every reading of {0}", name],
+            RuleStatistic.Count => L["Number of readings"],
+            RuleStatistic.ShareBelow => L["Share of {0} below {1}", name, Threshold(rule, scale)],
+            RuleStatistic.ShareAbove => L["Share of {0} above {1}", name, Threshold(rule, scale)],
             _ => Text.StatisticLabel(rule.Statistic) + " " + name
         };
         // No limits means the value is only reported, unless a reference supplies the limits.
         if (limits.Length == 0) return rule.ReferenceId is null ? L["{0}: reported, not judged", subject] : L["{0}: limits from the reference", subject];
         // A share rule is summarised by its upper percentage only, for example "Share of DFT below
         // 1 × Nominal ≤ 20 %".
-        if (rule.Statistic is RuleStatistic.ContinuousSharePercenBelowSet or RuleStatistic.ContinuousSharePercenAboveSet && rule.Upper is { } upper)
+        if (rule.Statistic is RuleStatistic.ShareBelow or RuleStatistic.ShareAbove && rule.Upper is { } upper)
             return subject + " ≤ " + JobText.Number(upper)! + " %";
         return subject + " " + limits;
     }
@@ -129,19 +129,19 @@ public class RuleListEditor : ComponentBase {
         Rules.Add(new AcceptanceRule
         {
             RuleId = NewId(),
-            MetricId = statistic == RuleStatistic.ContinuousCountSet ? "" : DefaultMetric,
+            MetricId = statistic == RuleStatistic.Count ? "" : DefaultMetric,
             Statistic = statistic,
-            Lower = statistic == RuleStatistic.ContinuousCountSet ? 1 : null
+            Lower = statistic == RuleStatistic.Count ? 1 : null
         });
         return OnChanged.InvokeAsync();
     }
 
     private Task AddSpread()
     {
-        Rules.Add(new AcceptanceRule { RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.ContinuousMeanSet });
+        Rules.Add(new AcceptanceRule { RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.Mean });
         // A standard deviation needs several readings, so this rule only judges from the third
         // reading on.
-        Rules.Add(new AcceptanceRule { RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.ContinuousStandardDeviationSet, MinReadings = 3 });
+        Rules.Add(new AcceptanceRule { RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.StdDev, MinReadings = 3 });
         return OnChanged.InvokeAsync();
     }
 
@@ -155,18 +155,18 @@ public class RuleListEditor : ComponentBase {
         var nominal = scale is null ? null : (double?)1;
         Rules.Add(new AcceptanceRule
         {
-            RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.ContinuousMeanSet,
+            RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.Mean,
             Lower = nominal, ScaleFieldId = scale, Name = L["Mean ≥ nominal"]
         });
         Rules.Add(new AcceptanceRule
         {
-            RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.MinValueSet,
+            RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.Min,
             Lower = scale is null ? null : minimumPercent / 100d, ScaleFieldId = scale,
             Name = L["No reading below {0} % of nominal", minimumPercent]
         });
         Rules.Add(new AcceptanceRule
         {
-            RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.ContinuousSharePercenBelowSet,
+            RuleId = NewId(), MetricId = DefaultMetric, Statistic = RuleStatistic.ShareBelow,
             Threshold = nominal, Upper = shareBelow, ScaleFieldId = scale,
             Name = L["At most {0} % of readings below nominal", shareBelow]
         });
@@ -192,8 +192,8 @@ public class RuleListEditor : ComponentBase {
         // An unparseable value leaves the rule as it is, but OnChanged still fires.
         if (Enum.TryParse(value, out RuleStatistic statistic))
         {
-            var wasShare = rule.Statistic is RuleStatistic.ContinuousSharePercenBelowSet or RuleStatistic.ContinuousSharePercenAboveSet;
-            var isShare = statistic is RuleStatistic.ContinuousSharePercenBelowSet or RuleStatistic.ContinuousSharePercenAboveSet;
+            var wasShare = rule.Statistic is RuleStatistic.ShareBelow or RuleStatistic.ShareAbove;
+            var isShare = statistic is RuleStatistic.ShareBelow or RuleStatistic.ShareAbove;
             rule.Statistic = statistic;
             // Limits are cleared only when switching between share and non-share statistics,
             // because a share rule's Upper is a percentage while other rules hold limits in metric
@@ -256,7 +256,7 @@ public class RuleListEditor : ComponentBase {
 
     private void RenderRule(RenderTreeBuilder builder, AcceptanceRule rule)
     {
-        var isShare = rule.Statistic is RuleStatistic.ContinuousSharePercenBelowSet or RuleStatistic.ContinuousSharePercenAboveSet;
+        var isShare = rule.Statistic is RuleStatistic.ShareBelow or RuleStatistic.ShareAbove;
         var expanded = _expanded.Contains(rule.RuleId);
 
         builder.OpenElement(0, "div");
@@ -267,7 +267,7 @@ public class RuleListEditor : ComponentBase {
         builder.OpenRegion(4);
         RenderStatisticSelect(builder, rule);
         builder.CloseRegion();
-        if (rule.Statistic != RuleStatistic.ContinuousCountSet)
+        if (rule.Statistic != RuleStatistic.Count)
         {
             builder.OpenRegion(5);
             RenderMetricSelect(builder, rule);
@@ -397,7 +397,7 @@ public class RuleListEditor : ComponentBase {
         {
             builder.OpenElement(2, "span");
             builder.AddAttribute(3, "class", "rule-word");
-            builder.AddContent(4, rule.Statistic == RuleStatistic.ContinuousSharePercenBelowSet ? L["below"] : L["above"]);
+            builder.AddContent(4, rule.Statistic == RuleStatistic.ShareBelow ? L["below"] : L["above"]);
             builder.CloseElement();
             builder.AddContent(5, " ");
             NumberInput(builder, 6, "rule-number", L["Threshold"], L["Threshold"], rule.Threshold, value => rule.Threshold = value);
@@ -433,7 +433,7 @@ public class RuleListEditor : ComponentBase {
         builder.CloseElement();
         builder.CloseElement();
 
-        if (!isShare && rule.Statistic != RuleStatistic.ContinuousCountSet)
+        if (!isShare && rule.Statistic != RuleStatistic.Count)
         {
             OpenField(builder, 20, L["Warning band"]);
             builder.OpenElement(30, "span");
@@ -448,7 +448,7 @@ public class RuleListEditor : ComponentBase {
         // Enum order matters: this assumes statistics from ContinuousStandardDeviationSet through
         // ContinuousCountSet are not scaled, so reordering RuleStatistic changes which rules offer
         // scaling.
-        if (NumberFields.Count > 0 && (rule.Statistic < RuleStatistic.ContinuousStandardDeviationSet || rule.Statistic > RuleStatistic.ContinuousCountSet))
+        if (NumberFields.Count > 0 && (rule.Statistic < RuleStatistic.StdDev || rule.Statistic > RuleStatistic.Count))
         {
             OpenField(builder, 40, L["Limits relative to"]);
             ChoiceSelect(builder, 50, rule.ScaleFieldId, value => rule.ScaleFieldId = value, L["Absolute values"],
@@ -458,7 +458,7 @@ public class RuleListEditor : ComponentBase {
 
         // Same ordering assumption: only statistics declared before ContinuousStandardDeviationSet
         // may take limits from a reference.
-        if (References.Count > 0 && rule.Statistic < RuleStatistic.ContinuousStandardDeviationSet)
+        if (References.Count > 0 && rule.Statistic < RuleStatistic.StdDev)
         {
             OpenField(builder, 60, L["Limits from reference"]);
             ChoiceSelect(builder, 70, rule.ReferenceId, value => rule.ReferenceId = value, L["None"],
@@ -552,7 +552,7 @@ public class RuleListEditor : ComponentBase {
 
         builder.OpenElement(2, "button");
         builder.AddAttribute(3, "class", "small");
-        builder.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Add(RuleStatistic.EachSampleMustPass)));
+        builder.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Add(RuleStatistic.Each)));
         Icon(builder, 5, "plus", 14);
         builder.AddContent(6, " ");
         builder.AddContent(7, L["Add criterion"]);
@@ -583,12 +583,12 @@ public class RuleListEditor : ComponentBase {
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "menu-list button-list");
-        MenuItem(builder, 2, L["Every reading within limits"], () => Add(RuleStatistic.EachSampleMustPass));
-        MenuItem(builder, 3, L["Mean within limits"], () => Add(RuleStatistic.ContinuousMeanSet));
+        MenuItem(builder, 2, L["Every reading within limits"], () => Add(RuleStatistic.Each));
+        MenuItem(builder, 3, L["Mean within limits"], () => Add(RuleStatistic.Mean));
         MenuItem(builder, 4, L["Mean and standard deviation"], AddSpread);
         MenuItem(builder, 5, L["ISO 19840 (80/20 rule)"], () => AddShareRule(80, 20));
         MenuItem(builder, 6, L["IMO PSPC (90/10 rule)"], () => AddShareRule(90, 10));
-        MenuItem(builder, 7, L["Minimum number of readings"], () => Add(RuleStatistic.ContinuousCountSet));
+        MenuItem(builder, 7, L["Minimum number of readings"], () => Add(RuleStatistic.Count));
         builder.CloseElement();
     }
 

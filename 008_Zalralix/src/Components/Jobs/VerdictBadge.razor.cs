@@ -38,7 +38,7 @@ public class VerdictBadge : ComponentBase
     private string CssClass => Verdict switch
     {
         JobVerdict.Pass => "pass",
-        JobVerdict.Warn => "warn",
+        JobVerdict.Warning => "warn",
         JobVerdict.Fail => "fail",
         _ => "pending",
     };
@@ -46,7 +46,7 @@ public class VerdictBadge : ComponentBase
     private string Icon => Verdict switch
     {
         JobVerdict.Pass => "circle-check",
-        JobVerdict.Warn => "triangle-alert",
+        JobVerdict.Warning => "triangle-alert",
         JobVerdict.Fail => "circle-x",
         _ => "circle-dashed",
     };
@@ -57,7 +57,7 @@ public class VerdictBadge : ComponentBase
     private string Label => Provisional ? ProvisionalLabel : Verdict switch
     {
         JobVerdict.Pass => L["Pass"],
-        JobVerdict.Warn => L["Warning"],
+        JobVerdict.Warning => L["Warning"],
         JobVerdict.Fail => L["Fail"],
         _ => L["Not judged"],
     };
@@ -65,7 +65,7 @@ public class VerdictBadge : ComponentBase
     private string ProvisionalLabel => Verdict switch
     {
         JobVerdict.Pass => L["Passing so far"],
-        JobVerdict.Warn => L["Warning so far"],
+        JobVerdict.Warning => L["Warning so far"],
         JobVerdict.Fail => L["Failing so far"],
         _ => L["Not judged"],
     };

@@ -169,7 +169,7 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
                 // Only children that are still ready and not yet described are examined. Children
                 // that were excluded, failed or were already described are left as they are.
                 if (child.Description is null && child.State == TrayState.Ready)
-                    await DetectChild(folder, child);
+                    await DescribeChildAsync(folder, child);
             }
         });
     }

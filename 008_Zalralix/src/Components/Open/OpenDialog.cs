@@ -174,12 +174,12 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
 
         // The X button goes through Cancel, so an import under way keeps the window open
 
-        _closeGuard = () => CancelAsync(false);
+        _closeGuard = ConfirmCloseAsync;
         // The guard is kept in a field, so the same delegate stays referenced for as long as the
         // dialog lives.
         Window.SetCloseGuard(_closeGuard);
 
-        _dropHandler = FilesDroppedAsync;
+        _dropHandler = ImportAsync;
         DropRouter.FilesDropped = _dropHandler;
 
         _importableOnly = Store.ImportableOnly;
@@ -850,7 +850,7 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
                 break;
             // Ctrl+Enter imports the tray as it is, without adding the focused row.
             case "Enter" when ctrl:
-                await Import(null);
+                await ImportTrayAsync(null);
                 break;
             case "Enter":
                 if (_focus >= 0 && _focus < _visible.Count && _visible[_focus].IsContainer)
@@ -866,7 +866,7 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
                         await AddToTray(_visible[_focus].Path, _visible[_focus]);
                     }
 
-                    await Import(null);
+                    await ImportTrayAsync(null);
                 }
 
                 break;
@@ -1018,7 +1018,7 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
         StateHasChanged();
 
         // Detection runs on its own; the row shows how it goes
-        _ = Detect(item);
+        _ = DescribeAsync(item);
         await Task.CompletedTask;
     }
 

@@ -37,7 +37,7 @@ public static class ImageLabMarks
     {
         Line => ImageLabMarkKind.Line,
         Area => ImageLabMarkKind.Area,
-        Strike => ImageLabMarkKind.Strike,
+        Strike => ImageLabMarkKind.StrikeOut,
         _ => ImageLabMarkKind.Point,
     };
 
@@ -45,7 +45,7 @@ public static class ImageLabMarks
     {
         ImageLabMarkKind.Line => Line,
         ImageLabMarkKind.Area => Area,
-        ImageLabMarkKind.Strike => Strike,
+        ImageLabMarkKind.StrikeOut => Strike,
         _ => Point,
     };
 

@@ -34,7 +34,7 @@ public static class LayerImaging
                 // fully transparent where zero.
                 for (var i = 0; i < n; i++) { rgba[i*4] = rgba[i*4+1] = rgba[i*4+2] = rgba[i*4+3] = layer.Mask[i]; }
                 break;
-            case LayerKind.Heatmap:
+            case LayerKind.Raw:
                 var (lo, span) = ValueRange(layer.Values);
                 for (var i = 0; i < n; i++)
                 {
@@ -57,7 +57,7 @@ public static class LayerImaging
                     rgba[i*4] = r; rgba[i*4+1] = g; rgba[i*4+2] = b; rgba[i*4+3] = 255;
                 }
                 break;
-            case LayerKind.Adjustment:
+            case LayerKind.Image:
                 break;  // an adjustment draws no pixels; it only shapes what's under it
         }
         return rgba;

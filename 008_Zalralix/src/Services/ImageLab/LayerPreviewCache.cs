@@ -63,7 +63,7 @@ public sealed class LayerPreviewCache
         {
             LayerKind.Image => (layer.Rgb24!, layer.Alpha),
             LayerKind.Mask => (layer.Mask!, null),
-            LayerKind.Heatmap => (layer.Values!, null),
+            LayerKind.Raw => (layer.Values!, null),
             _ => (layer.Labels!, null)
         };
     }

@@ -15,5 +15,8 @@ public sealed record IntentStart(
     /// <summary>The agent asking, when an agent asks.</summary>
     public IntentCaller? Caller { get; init; }
 
+    /// <summary>Cancelled when the caller goes away, e.g. when an agent's key is revoked.</summary>
+    public CancellationToken CallerCancellation { get; init; }
+
     internal bool IsBack { get; init; }
 }

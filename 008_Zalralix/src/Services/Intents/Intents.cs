@@ -160,7 +160,7 @@ public sealed class IntentRunner : IIntentRunner
         var keepsCurrentOperation = descriptor.Access == IntentAccess.Read && descriptor.History == IntentHistory.None;
         // Child intents link to the parent's token, so cancelling the parent also cancels every
         // child.
-        var cancellation = parent is null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(parent.CancellationToken);
+        var cancellation = parent is null ? CancellationTokenSource.CreateLinkedTokenSource(start.CallerCancellation) : CancellationTokenSource.CreateLinkedTokenSource(parent.CancellationToken);
         if (foreground)
         {
             lock (_lock)
@@ -321,12 +321,16 @@ public static class IntentServiceCollectionExtensions
     {
         services.AddSingleton<IIntentLog, RLogIntentLog>();
         services.AddSingleton<INavigationSurfaces, NavigationSurfaces>();
+#if !PAGES_PENDING
         services.AddSingleton<IGlobalNavigationTargets, GlobalNavigationTargets>();
+#endif
         services.AddSingleton<NavigateHandler>();
         // NavigateHandler is registered once and exposed as a handler, so injecting it directly
         // shares the runner's instance.
         services.AddSingleton<IIntentHandler>(provider => provider.GetRequiredService<NavigateHandler>());
+#if !PAGES_PENDING
         services.AddIntentHandler<ImportFileHandler>();
+#endif
         services.AddSingleton<ITableWindows, TableWindows>();
         services.AddIntentHandler<SelectMeasurementsHandler>();
         services.AddIntentHandler<CompareMeasurementsHandler>();
@@ -338,9 +342,11 @@ public static class IntentServiceCollectionExtensions
         services.AddIntentHandler<ListJobTemplatesHandler>();
         services.AddIntentHandler<ListJobsHandler>();
         services.AddIntentHandler<GetJobHandler>();
+#if !PAGES_PENDING
         services.AddIntentHandler<StartJobHandler>();
         services.AddIntentHandler<OpenJobHandler>();
         services.AddIntentHandler<RecordJobValuesHandler>();
+#endif
         services.AddIntentHandler<AnswerJobStepHandler>();
         services.AddIntentHandler<FinishJobHandler>();
         services.AddIntentHandler<ExportJobHandler>();

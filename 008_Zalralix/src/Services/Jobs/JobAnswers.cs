@@ -23,7 +23,7 @@ public static class JobAnswers
 
         switch (node.Check)
         {
-            case JobCheckKind.Passfail:
+            case JobCheckKind.YesNo:
                 // A pass/fail node has no failing answer: anything not in the yes list, "no"
                 // included, is an error.
                 if (YesWords.Contains(text, StringComparer.OrdinalIgnoreCase)) return "true";
@@ -36,7 +36,7 @@ public static class JobAnswers
                 error = $"'{node.Name}' takes yes or no, not '{text}'.";
                 return null;
 
-            case JobCheckKind.Measurement:
+            case JobCheckKind.Number:
                 var number = ParseNumber(text);
                 // "R" round-trips the double, so 8,5 and 8.5 are both stored as "8.5" and parse
                 // back to the same value.

@@ -121,8 +121,8 @@ namespace Zalralix.Services.Jobs
                 job.Metadata[StatusBeforeKey] = job.Status.ToString();
                 // A run still running or idle cannot finish once its data is gone, so it is
                 // settled as Pass; the status it had is stored first.
-                if (job.Status is JobStatus.Running or JobStatus.Idle)
-                    job.Status = JobStatus.Pass;
+                if (job.Status is JobStatus.InProgress or JobStatus.Draft)
+                    job.Status = JobStatus.Completed;
             }
 
             if (state == JobDataState.Deleted)

@@ -90,7 +90,7 @@ public sealed class JobExportBuilder(IJobService jobs, IMeasurementService measu
 
             // Only Part nodes with a PartId resolve a part. The cache also stores null results, so
             // a part that cannot be found is looked up only once per export.
-            if (node.Kind == JobNodeKind.Part && node.PartId is not null
+            if (node.Kind == JobNodeKind.Group && node.PartId is not null
                 && !partsById.TryGetValue(node.PartId, out nodePart)) {
 
                 // The part snapshot stored on the job wins over the live part service. This keeps
@@ -143,7 +143,7 @@ public sealed class JobExportBuilder(IJobService jobs, IMeasurementService measu
                 Id = result.RuleId,
                 Name = _text.RuleName(rule, metricsById),
                 MetricId = result.MetricId ?? rule?.MetricId ?? "",
-                Statistic = (rule?.Statistic ?? RuleStatistic.Single).ToString(),
+                Statistic = (rule?.Statistic ?? RuleStatistic.Each).ToString(),
                 Value = result.Value,
                 Count = result.Count,
                 Lower = result.Lower,

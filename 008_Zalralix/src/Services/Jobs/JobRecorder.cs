@@ -34,7 +34,7 @@ public sealed class JobRecorder(
         var node = FindNode(job, nodeId) ?? throw new InvalidOperationException($"The job has no step '{nodeId}'.");
         EnsureRunning(job);
 
-        if (node.Kind is not JobNodeKind.Grid and not JobNodeKind.Color and not JobNodeKind.Batch)
+        if (node.Kind is not JobNodeKind.Position and not JobNodeKind.Position and not JobNodeKind.Series)
         {
             throw new InvalidOperationException($"'{StepName(node)}' does not take readings.");
         }
@@ -411,8 +411,8 @@ public sealed class JobRecorder(
         // still takes one reading.
         return node.Kind switch
         {
-            JobNodeKind.Grid or JobNodeKind.Color => Math.Max(1, node.RepeatCount),
-            JobNodeKind.Batch => node.MaxCount is > 0 ? node.MaxCount : null,
+            JobNodeKind.Position or JobNodeKind.Position => Math.Max(1, node.RepeatCount),
+            JobNodeKind.Series => node.MaxCount is > 0 ? node.MaxCount : null,
             _ => 0,
         };
     }
@@ -454,7 +454,7 @@ public sealed class JobRecorder(
 
     private static void MarkStarted(Job job)
     {
-        if (job.Status == JobStatus.Open)
+        if (job.Status == JobStatus.Draft)
         {
             job.Status = JobStatus.InProgress;
         }

@@ -65,7 +65,7 @@ public static class JobTemplateSamples
         JobNode Section(string name) => new()
         {
             NodeId = Id(),
-            Kind = JobNodeKind.Measurement,
+            Kind = JobNodeKind.Position,
             Name = name,
             MetricIds = ["Rt50"],
             MinCount = 10,
@@ -125,7 +125,7 @@ public static class JobTemplateSamples
                     Kind = JobNodeKind.Instruction,
                     Name = localizer["Check the gauge"],
                     Instructions = localizer["Verify the gauge on its reference plate before the survey."],
-                    Check = JobCheckKind.Confirmation
+                    Check = JobCheckKind.Confirm
                 },
                 Section(localizer["Flat bottom"]),
                 Section(localizer["Vertical side – port"]),
@@ -166,20 +166,20 @@ public static class JobTemplateSamples
                 NodeId = Id(),
                 Kind = JobNodeKind.Instruction,
                 Name = localizer["Gauge verified on the zero plate"],
-                Check = JobCheckKind.Confirmation
+                Check = JobCheckKind.Confirm
             },
             new JobNode
             {
                 NodeId = Id(),
                 Kind = JobNodeKind.Instruction,
                 Name = localizer["Surface clean and dry?"],
-                Check = JobCheckKind.Observation,
+                Check = JobCheckKind.Text,
                 ExpectedValue = "yes"
             },
             new JobNode
             {
                 NodeId = Id(),
-                Kind = JobNodeKind.Measurement,
+                Kind = JobNodeKind.Position,
                 Name = localizer["Inspection area"],
                 MetricIds = ["DFT"],
                 MinCount = 5,
@@ -214,7 +214,7 @@ public static class JobTemplateSamples
                         RuleId = Id(),
                         Name = localizer["At most 20 % of readings below NDFT"],
                         MetricId = "DFT",
-                        Statistic = RuleStatistic.PercentageBelow,
+                        Statistic = RuleStatistic.ShareBelow,
                         Threshold = 1.0,
                         Upper = 20,
                         ScaleFieldId = "ndft",
@@ -272,12 +272,12 @@ public static class JobTemplateSamples
                 Kind = JobNodeKind.Instruction,
                 Name = localizer["Calibrate the gloss meter"],
                 Instructions = localizer["Calibrate on the tile that belongs to the instrument."],
-                Check = JobCheckKind.Confirmation
+                Check = JobCheckKind.Confirm
             },
             new JobNode
             {
                 NodeId = Id(),
-                Kind = JobNodeKind.Measurement,
+                Kind = JobNodeKind.Position,
                 Name = localizer["Panel 1"],
                 MetricIds = ["GLOSS60"],
                 MinCount = 5,
@@ -291,7 +291,7 @@ public static class JobTemplateSamples
                         // limits but in the warning band.
                         RuleId = Id(),
                         MetricId = "GLOSS60",
-                        Statistic = RuleStatistic.Value,
+                        Statistic = RuleStatistic.Each,
                         Lower = 85,
                         Upper = 95,
                         WarningLower = 87,
@@ -310,7 +310,7 @@ public static class JobTemplateSamples
             new JobNode
             {
                 NodeId = Id(),
-                Kind = JobNodeKind.Measurement,
+                Kind = JobNodeKind.Position,
                 Name = localizer["Panel 2"],
                 MetricIds = ["GLOSS60"],
                 MinCount = 5,
@@ -323,7 +323,7 @@ public static class JobTemplateSamples
                         // (MinCount = MaxCount = 5).
                         RuleId = Id(),
                         MetricId = "GLOSS60",
-                        Statistic = RuleStatistic.Value,
+                        Statistic = RuleStatistic.Each,
                         Lower = 85,
                         Upper = 95,
                         WarningLower = 87,
@@ -344,7 +344,7 @@ public static class JobTemplateSamples
                 NodeId = Id(),
                 Kind = JobNodeKind.Instruction,
                 Name = localizer["Visual defects?"],
-                Check = JobCheckKind.Observation,
+                Check = JobCheckKind.Text,
                 ExpectedValue = "no",
                 PhotoRequired = false
             },
@@ -371,14 +371,14 @@ public static class JobTemplateSamples
                 Kind = JobNodeKind.Instruction,
                 Name = localizer["Cut the lattice"],
                 Instructions = localizer["Six cuts in each direction; spacing 1 mm up to 60 µm, 2 mm up to 120 µm, 3 mm above. Brush and apply the tape."],
-                Check = JobCheckKind.Confirmation
+                Check = JobCheckKind.Confirm
             },
             new JobNode
             {
                 NodeId = Id(),
-                Kind = JobNodeKind.Image,
+                Kind = JobNodeKind.ImageAnalysis,
                 Name = localizer["Photograph the cut"],
-                ImageSource = JobImageSource.RgbBrightfield,
+                ImageSource = JobImageSource.Device,
                 Optional = true,
                 // Image Lab recipe / AI model are chosen per node in the designer.
                 Instructions = localizer["Choose the Image Lab recipe or AI model for the cross-cut analysis in the designer."]
@@ -398,7 +398,7 @@ public static class JobTemplateSamples
                         RuleId = Id(),
                         Name = localizer["Class 0 or 1"],
                         MetricId = "$value",
-                        Statistic = RuleStatistic.Value,
+                        Statistic = RuleStatistic.Each,
                         Lower = 0,
                         Upper = 1
                     }
@@ -422,7 +422,7 @@ public static class JobTemplateSamples
                 // Exactly ten readings are allowed, and both rules require all ten (MinReadings =
                 // 10) before they are evaluated.
                 NodeId = Id(),
-                Kind = JobNodeKind.Measurement,
+                Kind = JobNodeKind.Position,
                 Name = localizer["Readings on the tile"],
                 MetricIds = ["GLOSS60"],
                 MinCount = 10,
@@ -446,7 +446,7 @@ public static class JobTemplateSamples
                     {
                         RuleId = Id(),
                         MetricId = "GLOSS60",
-                        Statistic = RuleStatistic.StandardDeviation,
+                        Statistic = RuleStatistic.StdDev,
                         Upper = 1.5,
                         MinReadings = 10
                     },

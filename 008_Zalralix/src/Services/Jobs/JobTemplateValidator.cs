@@ -107,7 +107,7 @@ public sealed class JobTemplateValidator
                     yield return Issue(this.localizer["The part has no measuring points. Place them in the part editor."], node);
                 }
                 break;
-            case JobNodeKind.Repeat:
+            case JobNodeKind.Series:
                 // A minimum above the maximum blocks the template. With no maximum and a minimum
                 // of zero there is only a warning, because the operator can still end the series.
                 if (node.MaxCount is { } max && max < node.MinCount)
@@ -119,7 +119,7 @@ public sealed class JobTemplateValidator
                     yield return Issue(this.localizer["Without a minimum the operator finishes the series by hand."], node, blocking: false);
                 }
                 break;
-            case JobNodeKind.Step:
+            case JobNodeKind.Instruction:
                 if (node.Check == JobCheckKind.Choice && node.Choices.Count == 0)
                 {
                     yield return Issue(this.localizer["Add the choices the operator picks from."], node);
@@ -129,7 +129,7 @@ public sealed class JobTemplateValidator
                     yield return Issue(this.localizer["A read-only step should have an instruction text or a picture."], node, blocking: false);
                 }
                 break;
-            case JobNodeKind.Analysis:
+            case JobNodeKind.ImageAnalysis:
                 // The branches are exclusive. If both a recipe and a model are set and the recipe
                 // is unknown, the model is not checked.
                 if (node.RecipeId == null && node.AiModelId == null)
@@ -163,7 +163,7 @@ public sealed class JobTemplateValidator
                 yield return Issue(this.localizer["A criterion has no metric."], node);
             }
             // Share and NotShare need a threshold. Other statistics may leave it null.
-            if (rule.Statistic is RuleStatistic.Share or RuleStatistic.NotShare && rule.Threshold == null)
+            if (rule.Statistic is RuleStatistic.ShareBelow or RuleStatistic.ShareAbove && rule.Threshold == null)
             {
                 yield return Issue(this.localizer["A share criterion needs a threshold."], node);
             }

@@ -30,10 +30,10 @@ public sealed class JobText
 
         return node.Kind switch
         {
-            JobNodeKind.Placement => localizer["Point {0}", index.GetValueOrDefault() + 1],
+            JobNodeKind.Position => localizer["Point {0}", index.GetValueOrDefault() + 1],
             JobNodeKind.Series => localizer["Series"],
             JobNodeKind.Instruction => localizer["Instruction"],
-            JobNodeKind.Image => localizer["Image analysis"],
+            JobNodeKind.ImageAnalysis => localizer["Image analysis"],
             _ => localizer["Part"],
         };
     }
@@ -41,20 +41,20 @@ public sealed class JobText
     public string KindLabel(JobNodeKind kind) => kind switch
     {
         JobNodeKind.Group => localizer["Part with points"],
-        JobNodeKind.Placement => localizer["Position"],
+        JobNodeKind.Position => localizer["Position"],
         JobNodeKind.Series => localizer["Series"],
         JobNodeKind.Instruction => localizer["Instruction"],
-        JobNodeKind.Image => localizer["Image analysis"],
+        JobNodeKind.ImageAnalysis => localizer["Image analysis"],
         _ => kind.ToString(),
     };
 
     public string KindIcon(JobNodeKind kind) => kind switch
     {
         JobNodeKind.Group => "shapes",
-        JobNodeKind.Placement => "crosshair",
+        JobNodeKind.Position => "crosshair",
         JobNodeKind.Series => "chart-no-axes-column",
         JobNodeKind.Instruction => "list-checks",
-        JobNodeKind.Image => "scan-eye",
+        JobNodeKind.ImageAnalysis => "scan-eye",
         _ => "circle",
     };
 
@@ -63,13 +63,13 @@ public sealed class JobText
         RuleStatistic.Each => localizer["Every reading"],
         RuleStatistic.Mean => localizer["Mean"],
         RuleStatistic.Median => localizer["Median"],
-        RuleStatistic.Minimum => localizer["Minimum"],
-        RuleStatistic.Maximum => localizer["Maximum"],
-        RuleStatistic.StandardDeviation => localizer["Standard deviation"],
+        RuleStatistic.Min => localizer["Minimum"],
+        RuleStatistic.Max => localizer["Maximum"],
+        RuleStatistic.StdDev => localizer["Standard deviation"],
         RuleStatistic.Range => localizer["Range"],
         RuleStatistic.Count => localizer["Number of readings"],
-        RuleStatistic.FractionBelow => localizer["Share below"],
-        RuleStatistic.FractionAbove => localizer["Share above"],
+        RuleStatistic.ShareBelow => localizer["Share below"],
+        RuleStatistic.ShareAbove => localizer["Share above"],
         _ => statistic.ToString(),
     };
 
@@ -123,14 +123,14 @@ public sealed class JobText
         // metric stay distinct.
         string statistic = rule.Statistic switch
         {
-            RuleStatistic.FractionBelow or RuleStatistic.FractionAbove =>
+            RuleStatistic.ShareBelow or RuleStatistic.ShareAbove =>
                 StatisticLabel(rule.Statistic) + " " + Number(rule.Threshold),
             _ => StatisticLabel(rule.Statistic)
         };
 
         // A share's limits are fractions shown with "%", not in the metric's unit.
-        bool percent = rule.Statistic is RuleStatistic.FractionBelow
-            or RuleStatistic.FractionAbove;
+        bool percent = rule.Statistic is RuleStatistic.ShareBelow
+            or RuleStatistic.ShareAbove;
         string limits = Limits(rule.Lower, rule.Upper,
             percent ? "%" : MetricUnit(rule.MetricId, metrics));
 

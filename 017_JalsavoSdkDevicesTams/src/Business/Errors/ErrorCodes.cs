@@ -22,5 +22,6 @@ public enum ErrorCodes
     E91TamsSerialNumberFilterRequired,
     E93TamsHarvestNotOffered,
     E94OptimapSerialNumberFilterRequired,
-    E95OptimapNotSupported
+    E95OptimapNotSupported,
+    E1InstrumentNotFound
 }

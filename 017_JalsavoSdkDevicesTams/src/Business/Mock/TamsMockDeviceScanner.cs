@@ -76,7 +76,7 @@ public class TamsMockDeviceScanner : DeviceScanner {
         // A fresh mock device replaces any earlier one on each scan; its serial is empty, so the
         // first reported device carries an empty serial.
         _tamsInstance = new TamsMockDevice(fs) {
-            DeviceClass = "tams", SerialNumber = "", SerialNumbers = Array.Empty<string>()
+            DeviceClass = "tams-mock", SerialNumber = "", SerialNumbers = Array.Empty<string>()
         };
 
         UpdateStatus(DeviceScanStatus.SCANNING);

@@ -122,7 +122,7 @@ public partial class ExtensionEnrichingMeasurementService : IMeasurementService
 
     public Task<Zalralix.Services.Open.ImportDescription> DescribeImport(string path, CancellationToken cancellationToken = default) => inner.DescribeImport(path, cancellationToken);
 
-    public Task<string> ImportPath(string path, string importerId, CancellationToken cancellationToken, Action<double> progressCallback, string existingBundleId = null, Zalralix.Services.Open.ImportOptions options = null) => inner.ImportPath(path, importerId, cancellationToken, progressCallback, existingBundleId, options);
+    public Task<string> ImportPath(string path, string importerId, CancellationToken cancellationToken, Action<double> progressCallback, string existingBundleId = null) => inner.ImportPath(path, importerId, cancellationToken, progressCallback, existingBundleId);
 
     public Task<IReadOnlyDictionary<string, string>> GetSourceIdentifiers(IReadOnlyCollection<string> measurementIds) => inner.GetSourceIdentifiers(measurementIds);
 
@@ -233,7 +233,7 @@ public partial class ExtensionEnrichingMeasurementService : IMeasurementService
         // References are resolved only when an active extension runs before display. Otherwise, or
         // when no delegate is set, or the bundle has no identifier, none are resolved.
         if (activeReferences == null || bundle.Identifier == null
-            || context.Groups.All(group => group.Active.Extension.Info.Execution != ExtensionExecution.BeforeDisplay))
+            || context.Groups.All(group => group.Active.Extension.Info.Execution != ExtensionExecution.OnRead))
         {
             return Array.Empty<ResolvedReference>();
         }

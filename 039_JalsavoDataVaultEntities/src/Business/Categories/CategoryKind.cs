@@ -25,7 +25,5 @@ public enum CategoryKind
     /// <summary>Names the services use for the same kinds.</summary>
     Category = Standard,
     Label = ClassificationLabel,
-    Dataset = AiDataset,
-    Generic = Standard,
-    SingleValue = Standard
+    Dataset = AiDataset
 }

@@ -126,5 +126,8 @@ public enum RuleStatistic
     Range = 0x06,
     Count = 0x07,
     ShareBelow = 0x08,
-    ShareAbove = 0x09
+    ShareAbove = 0x09,
+
+    /// <summary>The step's Image Lab recipe reports a pass.</summary>
+    ImageLabPass = 0x0A
 }

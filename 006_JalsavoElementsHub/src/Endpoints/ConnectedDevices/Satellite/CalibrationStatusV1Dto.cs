@@ -23,5 +23,10 @@ public enum CalibrationStatusV1Dto
   /// <summary>
   /// Calibration is overdue.
   /// </summary>
-  CalibrationOverdue
+  CalibrationOverdue,
+
+  /// <summary>
+  /// No calibration of this kind is on record for the device.
+  /// </summary>
+  Unknown
 }

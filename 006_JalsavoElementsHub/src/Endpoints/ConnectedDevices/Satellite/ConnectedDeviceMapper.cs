@@ -121,6 +121,7 @@ public static class ConnectedDeviceMapper
             CalibrationStatus.CalibrationValid => CalibrationStatusV1Dto.CalibrationValid,
             CalibrationStatus.CalibrationRecommended => CalibrationStatusV1Dto.CalibrationRecommended,
             CalibrationStatus.CalibrationOverdue => CalibrationStatusV1Dto.CalibrationOverdue,
+            CalibrationStatus.Unknown => CalibrationStatusV1Dto.Unknown,
             _ => throw new ArgumentOutOfRangeException(nameof(status), status, "Calibration status without an API value."),
         };
     }

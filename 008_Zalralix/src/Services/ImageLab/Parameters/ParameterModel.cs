@@ -23,7 +23,7 @@ public sealed class StepParameterDescriptor
     public string? CustomEditor { get; init; }
     public string? FileFilter { get; init; }
     public bool Optional { get; init; }
-    public LayerKind LayerKinds { get; init; } = LayerKind.AnyImage;
+    public LayerKind LayerKinds { get; init; } = (LayerKind.Image | LayerKind.Raw);
 
     public IReadOnlyList<object> Choices { get; init; } = Array.Empty<object>();
     public IReadOnlyList<StepParameterCondition> Conditions { get; init; } = Array.Empty<StepParameterCondition>();
@@ -363,17 +363,17 @@ public static class StepParameterModel
 
         if (type == typeof(bool))
         {
-            return StepParameterEditor.Checkbox;
+            return StepParameterEditor.Toggle;
         }
 
         if (type.IsEnum)
         {
-            return StepParameterEditor.Select;
+            return StepParameterEditor.Choice;
         }
 
         if (type == typeof(LayerReference))
         {
-            return StepParameterEditor.LayerPicker;
+            return StepParameterEditor.Layer;
         }
 
         if (type == typeof(string))

@@ -11,7 +11,7 @@ namespace Zalralix.Services.ImageLab.Steps;
 /// Segments the image and measures every distinct object it finds — droplet counts and areas in a
 /// contact angle test, particles in an analysis, and so on.
 /// </summary>
-[StepLayers(Input = LayerKind.Image, OutputKind = LayerKind.Mask, Output = LayerOutput.Produce, OutputName = "Objects")]
+[StepLayers(Input = LayerKind.Image, OutputKind = LayerKind.Mask, Output = LayerOutput.AddLayer, OutputName = "Objects")]
 public sealed class BlobAnalysisStep : ImageLabStep
 {
     public const string StepTypeId = "blob-analysis";

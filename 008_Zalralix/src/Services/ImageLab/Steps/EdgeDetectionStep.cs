@@ -8,7 +8,7 @@ namespace Zalralix.Services.ImageLab.Steps;
 /// Canny edge detection. Produces a 1-channel edge map as an additional layer, with the edge density
 /// reported as a metric.
 /// </summary>
-[StepLayers(Input = LayerKind.Image, OutputKind = LayerKind.Mask, Output = LayerOutput.New, OutputName = "Edges")]
+[StepLayers(Input = LayerKind.Image, OutputKind = LayerKind.Mask, Output = LayerOutput.AddLayer, OutputName = "Edges")]
 public sealed class EdgeDetectionStep : ImageLabStep
 {
     public const string StepTypeId = "edge-detection";

@@ -8,7 +8,7 @@ namespace Zalralix.Services.ImageLab.Steps;
 /// through <see cref="LayerImaging.Compose"/>, optionally with the vector
 /// layers drawn onto it, and the merged layers can be removed afterwards.
 /// </summary>
-[StepLayers(Input = LayerKind.Any, Output = LayerOutput.Replaced, OutputKind = LayerKind.Image,
+[StepLayers(Input = LayerKind.Any, Output = LayerOutput.ReplaceInput, OutputKind = LayerKind.Image,
     OutputName = "Flattened")]
 public sealed class FlattenStep : ImageLabStep
 {
@@ -111,7 +111,7 @@ public sealed class FlattenStep : ImageLabStep
         // Only Shapes layers among the merged ones carry vectors; a null Shapes list counts as
         // empty.
         IReadOnlyList<ImageLabOverlay> shapes = layers
-            .Where(layer => layer.Kind == LayerKind.Shapes)
+            .Where(layer => layer.Kind == LayerKind.Vector)
             .SelectMany(layer => layer.Shapes ?? [])
             .ToList();
         if (shapes.Count == 0)

@@ -18,7 +18,7 @@ public sealed class IntensityStatisticsStep : ImageLabStep
     /// <summary>
     /// Optionally restricts the measurement to a layer, such as the active ROI.
     /// </summary>
-    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Region,
+    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Mask,
         Optional = true)]
     public LayerReference Region { get; set; } = LayerReference.Automatic;
 

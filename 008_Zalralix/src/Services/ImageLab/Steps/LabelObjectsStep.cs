@@ -10,7 +10,7 @@ namespace Zalralix.Services.ImageLab.Steps;
 /// It emits the label map that <see cref="LayerKind.Labels"/> exists for, and
 /// reports how many objects it found.
 /// </summary>
-[StepLayers(Input = LayerKind.Region, Output = LayerOutput.Created,
+[StepLayers(Input = LayerKind.Mask, Output = LayerOutput.AddLayer,
     OutputKind = LayerKind.Labels, OutputName = "Objects")]
 public sealed class LabelObjectsStep : ImageLabStep
 {

@@ -29,7 +29,7 @@ public sealed class LustreAnalysisStep : ImageLabStep
     /// Restricts the analysis to a layer - point it at an ROI. A whole-frame
     /// reading mixes every defect in the patch into one number.
     /// </summary>
-    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Region,
+    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Mask,
         Optional = true)]
     public LayerReference Region { get; set; } = LayerReference.Automatic;
 

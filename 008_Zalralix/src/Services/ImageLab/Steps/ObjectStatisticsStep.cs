@@ -10,7 +10,7 @@ namespace Zalralix.Services.ImageLab.Steps;
 /// object and reports how many objects there are, their mean and the spread
 /// between them, and how the objects' values are distributed.
 /// </summary>
-[StepLayers(Input = LayerKind.Label, Output = LayerOutput.None)]
+[StepLayers(Input = LayerKind.Labels, Output = LayerOutput.None)]
 public sealed class ObjectStatisticsStep : ImageLabStep
 {
     /// <summary>The step's type id.</summary>
@@ -29,7 +29,7 @@ public sealed class ObjectStatisticsStep : ImageLabStep
     /// The layer whose values are measured; a colour layer is measured by its
     /// brightness. Any numeric layer can be chosen.
     /// </summary>
-    [StepParameter("Measure", Editor = StepParameterEditor.Layer, Layers = LayerKind.Color | LayerKind.Value)]
+    [StepParameter("Measure", Editor = StepParameterEditor.Layer, Layers = LayerKind.Image | LayerKind.Raw)]
     public LayerReference Source { get; set; } = LayerReference.Automatic;
 
     /// <summary>How many bars the distribution of the object values is counted into.</summary>
@@ -47,7 +47,7 @@ public sealed class ObjectStatisticsStep : ImageLabStep
             return;
         }
 
-        (float[]? values, string valueLabel, string? valueUnit) = Values(context.Layer(Source, LayerKind.Color | LayerKind.Value), context);
+        (float[]? values, string valueLabel, string? valueUnit) = Values(context.Layer(Source, LayerKind.Image | LayerKind.Raw), context);
         if (values is null)
         {
             context.Warn("The layer to measure has no values.");
@@ -117,10 +117,10 @@ public sealed class ObjectStatisticsStep : ImageLabStep
     private static (float[]? Values, string Label, string? Unit) Values(ImageLayer? source, StepContext context)
     {
         // A value layer supplies its own field directly; with no label it is called "value".
-        if (source is { Kind: LayerKind.Value, Values: { } field })
+        if (source is { Kind: LayerKind.Raw, Values: { } field })
             return (field, source.ValueLabel?.ToLowerInvariant() ?? "value", null);
 
-        if (source is { Kind: LayerKind.Color, Rgb24: { } rgb })
+        if (source is { Kind: LayerKind.Image, Rgb24: { } rgb })
         {
             // The buffer is sized from the context's dimensions, which the colour layer is assumed
             // to match.

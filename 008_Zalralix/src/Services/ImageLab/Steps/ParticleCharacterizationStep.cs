@@ -74,7 +74,7 @@ public sealed class ParticleCharacterizationStep : ImageLabStep
     [StepParameter("Histogram bins", Min = 5, Max = 100)]
     public int HistogramBins { get; set; } = 20;
 
-    [StepParameter("Restrict to", Layers = LayerKind.Masks, Editor = StepParameterEditor.LayerRegion, Optional = true)]
+    [StepParameter("Restrict to", Layers = LayerKind.Mask, Editor = StepParameterEditor.Layer, Optional = true)]
     public LayerReference Region { get; set; } = LayerReference.Automatic;
 
     public override void Execute(StepContext context)

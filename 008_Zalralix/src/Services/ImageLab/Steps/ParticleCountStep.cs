@@ -21,7 +21,7 @@ public sealed class ParticleCountStep : ImageLabStep
     public override string Icon => "chart-scatter";
     public override bool IsSupported => OperatingSystem.IsWindows();
 
-    [StepParameter("Color classes", Editor = StepParameterEditor.CustomEditor,
+    [StepParameter("Color classes", Editor = StepParameterEditor.Custom,
         CustomEditor = ColorClassesEditorKey)]
     public List<ParticleColorClass> ColorClasses { get; set; }
 

@@ -26,7 +26,7 @@ public sealed class PeakSegmentationStep : ImageLabStep
     [StepParameter("Min. prominence", Min = 0, Max = 1, Step = 0.05, HalfWidth = true)]
     public double MinProminence { get; set; } = 0.1;
 
-    [StepParameter("Restrict to", Editor = StepParameterEditor.LayerRef, Layers = LayerKind.Mask, Optional = true)]
+    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Mask, Optional = true)]
     public LayerReference Region { get; set; } = LayerReference.Automatic;
 
     public override void Execute(StepContext context)

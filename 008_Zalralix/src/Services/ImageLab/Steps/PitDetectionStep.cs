@@ -24,7 +24,7 @@ public sealed class PitDetectionStep : ImageLabStep
     [StepParameter("Max. area [mm²]", Min = 0.001, Max = 10, Step = 0.01, HalfWidth = true)]
     public double MaxAreaMm2 { get; set; } = 0.05;
 
-    [StepParameter("Restrict to", Editor = StepParameterEditor.LayerRef, Layers = LayerKind.Mask, Optional = true)]
+    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Mask, Optional = true)]
     public LayerReference Region { get; set; } = LayerReference.Automatic;
 
     public override void Execute(StepContext context)

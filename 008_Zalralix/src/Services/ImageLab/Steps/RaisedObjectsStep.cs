@@ -32,7 +32,7 @@ public sealed class RaisedObjectsStep : ImageLabStep
     /// Values are height in <see cref="HeightUnit"/>; objects are left unclassified where
     /// there is no height.
     /// </summary>
-    [StepParameter("Heights", Editor = StepParameterEditor.Layer, Layers = LayerKind.Height)]
+    [StepParameter("Heights", Editor = StepParameterEditor.Layer, Layers = LayerKind.Raw)]
     public LayerReference Heights { get; set; } = LayerReference.Automatic;
 
     /// <summary>An object counts as raised when its top stands at least this much above its
@@ -76,7 +76,7 @@ public sealed class RaisedObjectsStep : ImageLabStep
             return;
         }
 
-        var heights = context.Layer(Heights, LayerKind.Height)?.Values;
+        var heights = context.Layer(Heights, LayerKind.Raw)?.Values;
         if (heights == null)
         {
             context.Warn("No height map among the layers. Add the texture map as a layer (layers panel, or the recipe's sources) and choose it under Heights.");

@@ -17,7 +17,7 @@ public sealed class SharpnessStep : MatTransformStep
     public override string DisplayName => "Sharpness & texture";
     public override string Icon => "audio-waveform";
 
-    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Region,
+    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Mask,
         Optional = true)]
     public LayerReference Region { get; set; } = LayerReference.Automatic;
 

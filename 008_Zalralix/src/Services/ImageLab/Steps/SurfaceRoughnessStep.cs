@@ -17,7 +17,7 @@ public sealed class SurfaceRoughnessStep : ImageLabStep
     public override string Icon => "mountain";
 
     /// <summary>Binary mask; null/empty = the whole image.</summary>
-    [StepParameter("Restrict to", Editor = StepParameterEditor.LayerRef, Layers = LayerKind.Mask, Optional = true)]
+    [StepParameter("Restrict to", Editor = StepParameterEditor.Layer, Layers = LayerKind.Mask, Optional = true)]
     public LayerReference Region { get; set; } = LayerReference.Automatic;
 
     public override void Execute(StepContext context)

@@ -7,7 +7,7 @@ namespace Zalralix.Services.ImageLab.Steps;
 /// <summary>
 /// Segments the image into a binary mask by Otsu, adaptive or fixed thresholding and reports the covered area.
 /// </summary>
-[StepLayers(Input = LayerKind.Image, Output = LayerOutput.NewLayer, OutputKind = LayerKind.Mask, OutputName = "Threshold")]
+[StepLayers(Input = LayerKind.Image, Output = LayerOutput.AddLayer, OutputKind = LayerKind.Mask, OutputName = "Threshold")]
 public sealed class ThresholdStep : ImageLabStep
 {
     public const string StepTypeId = "threshold";

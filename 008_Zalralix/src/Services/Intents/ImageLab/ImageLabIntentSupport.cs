@@ -420,7 +420,7 @@ public static class ImageLabIntentSupport
         {
             // A string whose editor is FilePath is reported as a file path; other strings are
             // plain text.
-            return descriptor.Editor == StepParameterEditor.FilePath ? "file path" : "text";
+            return descriptor.Editor == StepParameterEditor.File ? "file path" : "text";
         }
         // Any type not mapped above falls back to its CLR name.
         return type.Name;

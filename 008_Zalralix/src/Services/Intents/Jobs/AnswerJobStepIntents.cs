@@ -37,7 +37,7 @@ public sealed class AnswerJobStepHandler : IntentHandler<AnswerJobStep>
 
         // Steps without a check, or with an awareness check, take no answer, so the answer text is
         // neither parsed nor rejected for them.
-        if (step.Check is not (JobCheckKind.None or JobCheckKind.Awareness))
+        if (step.Check is not (JobCheckKind.None or JobCheckKind.Confirm))
         {
             JobAnswers.Normalize(step, intent.Answer, out var problem);
             if (problem is not null)
@@ -55,7 +55,7 @@ public sealed class AnswerJobStepHandler : IntentHandler<AnswerJobStep>
 
         // The answer is normalized a second time rather than carried over from the check; its
         // problem is discarded because the check already refused any answer that has one.
-        var updated = step.Check is JobCheckKind.None or JobCheckKind.Awareness
+        var updated = step.Check is JobCheckKind.None or JobCheckKind.Confirm
             ? await recorder.CompleteStep(intent.JobId, step.NodeId)
             : await recorder.SetAnswer(intent.JobId, step.NodeId,
                 JobAnswers.Normalize(step, intent.Answer, out _));

@@ -113,7 +113,7 @@ public sealed class StartJobHandler(
             // A blank value is skipped here and left to MissingRequired, so it is never reported
             // as a type error.
             if (string.IsNullOrWhiteSpace(value) || Fit(field, value.Trim()) is not null) continue;
-            problems.Add(field.Kind is not JobFieldKind.Selection
+            problems.Add(field.Kind is not JobFieldKind.Choice
                 ? $"'{value}' is not a valid {field.Kind.ToString().ToLowerInvariant()} for '{field.Label}'."
                 : $"'{value}' is not a choice of '{field.Label}' ({string.Join(", ", field.Choices)}).");
         }
@@ -145,7 +145,7 @@ public sealed class StartJobHandler(
     // A text value fits the field's type, or nothing does.
     private static string? Fit(JobFieldDefinition field, string value) => field.Kind switch
     {
-        JobFieldKind.Selection when field.Choices.Count > 0
+        JobFieldKind.Choice when field.Choices.Count > 0
             => field.Choices.FirstOrDefault(choice => string.Equals(choice.Trim(), value, StringComparison.OrdinalIgnoreCase)),
         JobFieldKind.Number
             => JobAnswers.ParseNumber(value) is not null ? value : null,
@@ -212,7 +212,7 @@ public sealed class RecordJobValuesHandler(IJobService jobs, JobRecorder recorde
         var step = JobLookup.Step(job, intent.Step);
         // Only Write, Measure and Calculation steps take values; any other step kind is reported
         // as having no measuring step.
-        return step is not null && step.Kind is JobNodeKind.Write or JobNodeKind.Measure or JobNodeKind.Calculation
+        return step is not null && step.Kind is JobNodeKind.Position or JobNodeKind.Position or JobNodeKind.Position
             ? [Prerequisite.Met("step")]
             : [Prerequisite.Unmet("step", $"The job has no measuring step '{intent.Step}' (get_job).")];
     }

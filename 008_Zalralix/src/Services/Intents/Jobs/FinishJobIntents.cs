@@ -41,7 +41,7 @@ public sealed class FinishJobHandler : IntentHandler<FinishJob>
         // Headers never count as open. Any other node counts as open unless the evaluation marks
         // it complete with true; a missing entry is open too.
         var open = walked
-            .Where(node => node.Kind != JobNodeKind.Header
+            .Where(node => node.Kind != JobNodeKind.Group
                            && evaluation.NodeComplete.GetValueOrDefault(node.NodeId) is not true)
             .Select(node => string.IsNullOrWhiteSpace(node.Name) ? names.GetValueOrDefault(node.NodeId) ?? node.NodeId : node.Name)
             .ToList();

@@ -52,7 +52,7 @@ internal static class JobLookup
             .GroupBy(part => part.Identifier!).ToDictionary(group => group.Key, group => group.First());
         Dictionary<string, string> names = [];
         foreach (var point in nodes
-            .Where(node => node.Kind == JobNodeKind.PredefinedPoint && node.PartId is not null))
+            .Where(node => node.Kind == JobNodeKind.Group && node.PartId is not null))
         {
             // A point step whose part is not in the list contributes no names, so its children
             // fall back to their stored names.
@@ -116,7 +116,7 @@ internal static class JobLookup
             verdict = job.OverallVerdict?.ToString(),
             progress = evaluation is null
                 ? null
-                : $"{JobExportBuilder.Walk(job.TemplateSnapshot?.Nodes ?? new List<JobNode>()).Where(step => step.Kind != JobNodeKind.PredefinedPoint).Count(step => evaluation.NodeComplete.GetValueOrDefault(step.NodeId))}/{JobExportBuilder.Walk(job.TemplateSnapshot?.Nodes ?? new List<JobNode>()).Count(step => step.Kind != JobNodeKind.PredefinedPoint)}",
+                : $"{JobExportBuilder.Walk(job.TemplateSnapshot?.Nodes ?? new List<JobNode>()).Where(step => step.Kind != JobNodeKind.Group).Count(step => evaluation.NodeComplete.GetValueOrDefault(step.NodeId))}/{JobExportBuilder.Walk(job.TemplateSnapshot?.Nodes ?? new List<JobNode>()).Count(step => step.Kind != JobNodeKind.Group)}",
             createdAt = job.CreatedAt,
             completedAt = job.CompletedAt,
             bundle = job.ResultBundleId,

@@ -76,5 +76,8 @@ public sealed class NavigationSurface
     /// </summary>
     public Func<Task>? BringForward { get; init; }
 
+    /// <summary>What the surface shows, as a caller outside the window sees it.</summary>
+    public Task<WindowView> View() => Task.FromResult(new WindowView(Scope, Kind, Title));
+
     private readonly Func<Func<Task>, Task> _dispatch;
 }

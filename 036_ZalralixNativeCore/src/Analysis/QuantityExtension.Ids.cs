@@ -1,0 +1,6 @@
+namespace Zalralix.NativeCore.Analysis;
+
+public sealed partial class QuantityExtension
+{
+    public const string ExtensionId = "jalsavo.quantities";
+}
