@@ -22,5 +22,8 @@ public enum LayerKind
     /// <summary>
     /// Any holds every flag, so a test like (kind &amp; Any) != 0 matches every kind.
     /// </summary>
+    /// <summary>An adjustment layer: it draws no pixels, it only changes how the layers under it show.</summary>
+    Adjustment = 32,
+
     Any = Image | Mask | Raw | Labels | Vector,
 }

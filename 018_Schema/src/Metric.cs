@@ -61,7 +61,9 @@ public enum DataTypes {
     [EnumMember(Value = "byte-array")]
     ByteArray,
     [EnumMember(Value = "point-array")]
-    PointArray
+    PointArray,
+    [EnumMember(Value = "datetime")]
+    DateTime
 }
 
 /// <summary>

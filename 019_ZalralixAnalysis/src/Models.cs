@@ -44,7 +44,7 @@ public sealed record ExtensionInput(
 // ============================================================================
 
 /// <summary>How an output's value should be rendered.</summary>
-public enum ExtensionDataType { Decimal, Text, Boolean }
+public enum ExtensionDataType { Decimal, Text, Boolean, Spectrum }
 
 /// <summary>Reserved keys in an extension's results.</summary>
 public static class ExtensionResultKeys

@@ -87,6 +87,37 @@ public sealed class TamsHarvestTests : IDisposable
     }
 
     [Fact]
+    public async Task DiskHarvestWritesOneRaeAndSkipsItNextTime()
+    {
+        var service = ServiceFor(Serial);
+        var request = new HarvestRequest { Address = "192.168.1.50", Serial = Serial, Level = HarvestLevel.Rows, Output = HarvestOutput.Disk };
+
+        var first = await Finished(service, service.StartHarvest(request).Identifier);
+        var rae = Assert.Single(first.RaeFiles);
+        Assert.Equal(Path.Combine(_folder, "harvest", Serial, MeasId + ".rae"), rae);
+        Assert.Single((await new RaeFileImporter().ImportMeasurementsFromByteArray(await File.ReadAllBytesAsync(rae))).Measurements);
+
+        var second = await Finished(service, service.StartHarvest(request).Identifier);
+        Assert.Equal(1, second.MeasurementsAlreadyHeld);
+        Assert.Empty(second.RaeFiles);
+        Assert.Equal(1, second.Progress);
+    }
+
+    private static async Task<HarvestJobSnapshot> Finished(ITamsHarvestService service, string jobId)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (service.GetJob(jobId) is { Status: HarvestJobStatus.Running })
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The harvest did not finish.");
+            await Task.Delay(20);
+        }
+
+        var job = service.GetJob(jobId)!;
+        Assert.Equal(HarvestJobStatus.Completed, job.Status);
+        return job;
+    }
+
+    [Fact]
     public async Task HarvestOfAnotherInstrumentFailsOnTheSerial()
     {
         var service = ServiceFor("RTS9999");

@@ -110,10 +110,13 @@ public sealed class HubProcess : IDisposable
     }
 
     /// <summary>Reads server-sent event lines until one matches or the time is up.</summary>
-    public async Task<string> ReadEvents(string path, Func<string, bool> until, Func<Task>? whileOpen = null)
+    public async Task<string> ReadEvents(string path, Func<string, bool> until, Func<Task>? whileOpen = null, string? lastEventId = null)
     {
         using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        using var response = await Client.GetAsync(path, HttpCompletionOption.ResponseHeadersRead, cancellation.Token);
+        using var request = new HttpRequestMessage(HttpMethod.Get, path);
+        if (lastEventId != null)
+            request.Headers.Add("Last-Event-ID", lastEventId);
+        using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation.Token);
         Assert.Equal("text/event-stream", response.Content.Headers.ContentType?.MediaType);
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cancellation.Token));
         if (whileOpen != null)

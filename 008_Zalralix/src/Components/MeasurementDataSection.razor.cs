@@ -353,7 +353,7 @@ namespace Zalralix.Components
             var orderedGroups = new List<Group>();
 
             foreach (var metric in Bundle.Metrics) {
-                if (metric.DisplayMode == DisplayMode.Off) {
+                if (metric.DisplayMode == DisplayMode.Hidden) {
                     continue;
                 }
                 // Metrics whose data type falls in 4–6 or 11–13 never get a row, whatever their

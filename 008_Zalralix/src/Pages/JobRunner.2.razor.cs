@@ -398,7 +398,7 @@ public partial class JobRunner : ZalralixWindow
             // If nothing else names the metrics, the first six numeric metrics of the schema are
             // offered.
             ids = (schema.Metrics ?? new List<Metric>())
-                .Where(metric => metric.DataType == DataTypes.Double || metric.DataType == DataTypes.Integer)
+                .Where(metric => metric.DataType == DataTypes.Decimal || metric.DataType == DataTypes.Integer)
                 .Take(6).Select(metric => metric.MetricId).ToList();
         }
         // "$value" is excluded and duplicates are dropped, because metrics can appear in the node,

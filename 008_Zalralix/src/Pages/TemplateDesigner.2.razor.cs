@@ -39,7 +39,7 @@ public partial class TemplateDesigner
 
     // Header, array and spectral metrics are table-shaped, not a single acceptable value.
     private static bool IsJudgeable(Schema.Metric metric)
-        => metric.DataType is Schema.DataTypes.Integer or Schema.DataTypes.Float
+        => metric.DataType is Schema.DataTypes.Integer or Schema.DataTypes.Decimal
            && !(metric.IsArray ?? false)
            && !metric.MetricId.Contains('[')
            && !metric.MetricId.StartsWith("SPECTRAL", StringComparison.OrdinalIgnoreCase)

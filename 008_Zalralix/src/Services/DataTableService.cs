@@ -559,7 +559,7 @@ public class DataTableService : IDataTableService, IDisposable
             };
 
             var numericMetricIds = Bundle.Metrics
-                .Where(metric => metric.DataType == DataTypes.Numeric)
+                .Where(metric => metric.DataType == DataTypes.Decimal)
                 .Select(metric => metric.MetricId)
                 .ToHashSet();
 

@@ -17,7 +17,7 @@ public static class MetricDisplayNames
     /// Lookup order, e.g. for de-CH: exact "de-CH", then the first key starting with "de" (such as
     /// "de-DE"), then "en-US", then MetricId.
     /// </summary>
-    public static string DisplayName(Metric metric)
+    public static string DisplayName(this Metric metric)
     {
         var culture = CultureInfo.CurrentUICulture;
 
@@ -49,7 +49,7 @@ public static class MetricDisplayNames
     /// Resolves a meta column's label. When DisplayName only yields the raw id and that id starts with
     /// "Meta_", the remainder of the id is looked up in the localizer to get a friendly label.
     /// </summary>
-    public static string MetaDisplayName(Metric metric, IStringLocalizer localizer)
+    public static string MetaDisplayName(this Metric metric, IStringLocalizer localizer)
     {
         var displayName = DisplayName(metric);
 

@@ -42,7 +42,7 @@ public static class NumericMetricCatalog {
         => options.FirstOrDefault(option => option.Id == metricId)?.Label ?? metricId;
 
     private static bool IsSingleNumber(Metric metric)
-        => metric.DataType is DataTypes.Double or DataTypes.Int
+        => metric.DataType is DataTypes.Decimal or DataTypes.Integer
             && metric.IsArray != true
             && metric.MetricId is { Length: > 0 } id
             && !id.Contains('[')

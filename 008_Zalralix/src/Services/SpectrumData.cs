@@ -94,6 +94,23 @@ public static partial class SpectrumData
     }
 
     /// <summary>
+    /// One source's spectrum: the SPECTRUM series on its wavelengths, or one SPECTRAL_ raster by its id, read as
+    /// <see cref="Read"/> reads them. Null for any other id.
+    /// </summary>
+    public static IReadOnlyList<GraphCoord>? ReadSource(CompactMeasurement measurement, string metricId)
+    {
+        if (measurement is null || (metricId != Spectrum && !RasterId().IsMatch(metricId)))
+        {
+            return null;
+        }
+
+        return Read(new CompactMeasurement
+        {
+            Data = [.. measurement.Data.Where(data => data.MetricId == metricId || (metricId == Spectrum && data.MetricId == SpectrumWavelengths))],
+        });
+    }
+
+    /// <summary>
     /// The per wavelength standard deviation (HSI_SPECTRUM_STD) the measurement carries, or null
     /// when there is none, or when it does not line up with the spectrum one to one.
     /// </summary>

@@ -12,17 +12,24 @@ public sealed class UserMessageException : System.InvalidOperationException
     /// <summary>Arguments substituted into <see cref="Template"/> when it is localized for display.</summary>
     public object[] Arguments { get; }
 
-    public UserMessageException(string template, params object[] arguments)
-        : base(arguments is { Length: > 0 } ? string.Format(System.Globalization.CultureInfo.InvariantCulture, template, arguments) : template)
+    /// <summary>The message as it is shown.</summary>
+    public UserMessage Text { get; }
+
+    public UserMessageException(UserMessage text, Exception? inner = null)
+        : base(text.ToString(), inner)
     {
-        Template = template;
-        Arguments = arguments ?? [];
+        Text = text;
+        Template = text.Template;
+        Arguments = text.Arguments;
+    }
+
+    public UserMessageException(string template, params object[] arguments)
+        : this(new UserMessage(template, arguments ?? []))
+    {
     }
 
     public UserMessageException(Exception inner, string template, params object[] arguments)
-        : base(arguments is { Length: > 0 } ? string.Format(System.Globalization.CultureInfo.InvariantCulture, template, arguments) : template, inner)
+        : this(new UserMessage(template, arguments ?? []), inner)
     {
-        Template = template;
-        Arguments = arguments ?? [];
     }
 }

@@ -158,7 +158,7 @@ public sealed class ArealRoughnessExtension : IAnalysisExtension
                     ParameterUnit.Percent => "%",
                     _ => null
                 },
-                Decimals: 3,
+                DecimalPlaces: 3,
                 Standards: [Standard],
                 CalculationMethod: band.IdSegment is null
                     ? CalculationMethod

@@ -67,7 +67,7 @@ public class DatabaseSwitchService : IDatabaseSwitchService
             // A missing or unreadable manifest falls back to the name stored in the settings and
             // reports the vault as unencrypted.
             var manifest = VaultManifest.Load(recent.Path);
-            databases.Add(new DatabaseInfo(recent.Path, manifest?.Name ?? recent.Name, recent.LastOpened, isEncrypted: manifest?.IsEncrypted ?? false));
+            databases.Add(new DatabaseInfo(recent.Path, manifest?.Name ?? recent.Name, recent.LastOpened, IsActive: false, IsEncrypted: manifest?.IsEncrypted ?? false));
         }
 
         return databases;
@@ -85,8 +85,8 @@ public class DatabaseSwitchService : IDatabaseSwitchService
             dbProvider.VaultPath,
             manifest?.Name ?? Path.GetFileName(dbProvider.VaultPath),
             DateTime.UtcNow,
-            isActive: true,
-            isEncrypted: dbProvider.IsEncrypted);
+            IsActive: true,
+            IsEncrypted: dbProvider.IsEncrypted);
     }
 
     /// <summary>

@@ -38,6 +38,7 @@ namespace Zalralix.NativeCore.Services
         private StorageLiteDbService _storageDb;
         private PartLiteDbService _partDb;
         private JobLiteDbService _jobDb;
+        private ExtensionResultLiteDbService _extensionResultDb;
         private Jalsavo.DataVault.Entities.Business.Vaults.Vault _vault;
         private string _vaultPath;
         private bool _isDisposed;
@@ -143,6 +144,11 @@ namespace Zalralix.NativeCore.Services
         public IJobDbService JobDb
         {
             get => _jobDb ?? throw new InvalidOperationException("Database not initialized");
+        }
+
+        public IExtensionResultDbService ExtensionResultDb
+        {
+            get => _extensionResultDb ?? throw new InvalidOperationException("Database not initialized");
         }
 
         public IMeasurementsFileStorageService FileStorage
@@ -280,6 +286,7 @@ namespace Zalralix.NativeCore.Services
             _storageDb = new StorageLiteDbService(database);
             _partDb = new PartLiteDbService(database);
             _jobDb = new JobLiteDbService(database);
+            _extensionResultDb = new ExtensionResultLiteDbService(database);
 
             await _measurementsDb.Connect();
 

@@ -24,6 +24,7 @@ public interface IDbProvider
     IImageRecipeDbService ImageRecipeDb { get; }
     ITopographyDbService TopographyDb { get; }
     IStorageDbService StorageDb { get; }
+    IExtensionResultDbService ExtensionResultDb { get; }
     /// <summary>
     /// Members with a throwing default body are optional; a provider that does not override them
     /// throws NotSupportedException when they are used.

@@ -75,6 +75,30 @@ public class ImageRecipeEnrichingMeasurementService(IMeasurementService inner, I
     public Task<IReadOnlyCollection<string>> GetMeasurementSourceIdentifiers(string bundleId) =>
         inner.GetMeasurementSourceIdentifiers(bundleId);
 
+    public void NotifyBundleMeasurementsChanged(string bundleId) => inner.NotifyBundleMeasurementsChanged(bundleId);
+
+    public Task<HarvestedStoreResult> StoreHarvested(string bundleId, MeasurementComponentMetaTuple tuple, HarvestStoreOptions options, CancellationToken cancellationToken)
+        => inner.StoreHarvested(bundleId, tuple, options, cancellationToken);
+
+    public Task<IReadOnlySet<string>> ApplyHarvestedChanges(string bundleId, string harvestName, IReadOnlyList<ReimportConflict> conflicts, IReadOnlySet<string> partial, Func<string, Task<MeasurementComponentMetaTuple?>> load, CancellationToken cancellationToken)
+        => inner.ApplyHarvestedChanges(bundleId, harvestName, conflicts, partial, load, cancellationToken);
+
+    public Task<bool> RenameMeasurementBySourceIdentifier(string bundleId, string sourceIdentifier, string name, IReadOnlyDictionary<string, string>? texts = null)
+        => inner.RenameMeasurementBySourceIdentifier(bundleId, sourceIdentifier, name, texts);
+
+    public Task<int> SetMeasurementText(string bundleId, IReadOnlyCollection<string> measurementIds, string field, string value)
+        => inner.SetMeasurementText(bundleId, measurementIds, field, value);
+
+    public Task<IReadOnlyDictionary<string, string>> GetSourceIdentifiers(IReadOnlyCollection<string> measurementIds)
+        => inner.GetSourceIdentifiers(measurementIds);
+
+    public Task<IReadOnlyDictionary<string, int>> CountFieldValues(MeasurementBundle bundle, string fieldKey, IReadOnlyCollection<CompactFieldFilter>? filters = null, CancellationToken cancellationToken = default)
+        => inner.CountFieldValues(bundle, fieldKey, filters, cancellationToken);
+
+    public IReadOnlyList<string> TakeImportProblems(string bundleId) => inner.TakeImportProblems(bundleId);
+
+    public Task<string?> GetBundleIdOfMeasurement(string measurementId) => inner.GetBundleIdOfMeasurement(measurementId);
+
     public Task<int> DeleteMeasurementsBySourceIdentifiers(string bundleId, IReadOnlyCollection<string> sourceIdentifiers) =>
         inner.DeleteMeasurementsBySourceIdentifiers(bundleId, sourceIdentifiers);
 

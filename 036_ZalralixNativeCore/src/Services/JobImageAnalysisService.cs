@@ -94,11 +94,11 @@ public sealed class JobImageAnalysisService(
         // An unknown model identifier adds nothing rather than failing.
         if (!string.IsNullOrEmpty(aiModelId) && await _predictions.GetModel(aiModelId) is { } model)
         {
-            metrics.Add(new JobAnalysisMetric("ai.label", $"{model.Name}: class"));
+            metrics.Add(new JobAnalysisMetric("ai.label", $"{model.Name}: class", ""));
             metrics.Add(new JobAnalysisMetric("ai.confidence", $"{model.Name}: confidence", "%"));
             if (model.HasNumericLabels)
             {
-                metrics.Add(new JobAnalysisMetric("ai.score", $"{model.Name}: score"));
+                metrics.Add(new JobAnalysisMetric("ai.score", $"{model.Name}: score", ""));
             }
         }
 

@@ -118,7 +118,7 @@ public class JobService : IJobService {
             TemplateId = template.Identifier,
             TemplateVersion = template.Version,
             TemplateSnapshot = template,
-            Status = JobStatus.NotStarted,
+            Status = JobStatus.Draft,
             CreatedAt = DateTime.Now,
             ResultBundleId = bundleId,
             Operator = string.IsNullOrWhiteSpace(operatorName) ? null : operatorName.Trim(),
@@ -235,7 +235,7 @@ public class JobService : IJobService {
         // instead of opening the bundle once per measurement.
         if (linked.Count > BulkThreshold
             && await sr.GetMeasurementBundle(job.ResultBundleId) is { } vault) {
-            await foreach (var measurement in sr.GetSortedMeasurements(vault)) {
+            await foreach (var measurement in sr.GetSortedMeasurements(vault, null, true, default, 0, int.MaxValue)) {
                 if (measurement.Identifier != null && linked.Contains(measurement.Identifier)) {
                     readings[measurement.Identifier] = JobReadings.From(measurement);
                 }

@@ -152,7 +152,7 @@ namespace Zalralix.NativeCore.Services
             return new LicenceInfo(
                 Token: token,
                 Name: ResolveName(isFeature, targetId, Get(claims, "Module_Name")),
-                Kind: isFeature ? "Feature" : "Module",
+                Type: isFeature ? "Feature" : "Module",
                 TargetId: targetId,
                 TokenIdentifier: Get(claims, "TokenIdentifier"),
                 ValidUntil: ReadExpiry(claims),

@@ -90,6 +90,8 @@ public partial class MeasurementService : IMeasurementService
 
     private readonly Dictionary<string, IReadOnlyDictionary<string, IReadOnlyList<CategoryInstance>>> _importCategorySummaries;
 
+    private readonly Dictionary<string, List<string>> _importProblems = new();
+
     private const int CsvDetectionBytes = 262144;
     private const string CxfSchemaName = "CxF";
     private const string DeltaEFormulaColumnName = "dE*ab";
@@ -710,7 +712,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
                             // askOnChangeFor, or when the file wins, stored2 stays null and no
                             // conflict is raised.
                             var stored2 = !sourceWins && askOnChangeFor != null
-                                ? await Database.GetMeasurement(VaultIdInternal, meta.MeasurementIdentifier, decompress: false)
+                                ? await Database.GetMeasurement(VaultIdInternal, meta.MeasurementIdentifier, loadFiles: false)
                                 : null;
 
                             if (stored2 != null)
@@ -740,7 +742,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
                                 // This is the same lookup as stored2, made only when there was no
                                 // comparison. If the stored measurement is missing, the incoming
                                 // component is used.
-                                var re = await Database.GetMeasurement(VaultIdInternal, meta.MeasurementIdentifier, decompress: false);
+                                var re = await Database.GetMeasurement(VaultIdInternal, meta.MeasurementIdentifier, loadFiles: false);
 
                                 stored = re ?? tuple.Component;
                             }
@@ -819,6 +821,15 @@ if (!string.IsNullOrEmpty(existingBundleId))
     /// metric id with ordinal comparison. A metric missing from the file is shown as "(no value)".
     /// A metric new in the file keeps a null stored value.
     /// </summary>
+    /// <summary>The values a component alone gives, as a compact row, with no schema metrics to expand arrays.</summary>
+    private static CompactMeasurement ProcessOnly(MeasurementComponent component)
+    {
+        var row = new CompactMeasurement();
+        if (component?.Components != null)
+            ProcessComponentsRecursively(component.Components, row, [], new Schema.Schema("", "", []));
+        return row;
+    }
+
     private static List<ReimportChange> Changes(MeasurementComponent stored, MeasurementComponent incoming, SchemaFamilies schemas, IReadOnlyList<Metric>? declaredMetrics)
     {
         Dictionary<string, string> Values(CompactMeasurement row)
@@ -848,19 +859,18 @@ if (!string.IsNullOrEmpty(existingBundleId))
             if (existing == null || arriving == null || schema == null || declaredMetrics == null)
                 return (name, existing, arriving);
 
-            var metric = declaredMetrics.FirstOrDefault(m => m.MetricIds.Contains(name) || string.Equals(m.MetricName, name, StringComparison.OrdinalIgnoreCase));
+            var metric = declaredMetrics.FirstOrDefault(m => m.MetricId == name || string.Equals(m.Names.GetValueOrDefault("en-US"), name, StringComparison.OrdinalIgnoreCase));
 
             if (metric == null)
                 return (name, existing, arriving);
 
-            // The first of the metric's ids that the schema treats as a value component picks the
-            // format. Without one, the metric name is used.
-            var key = metric.MetricIds.FirstOrDefault(schema.ValueComponentKeys.Contains) ?? metric.MetricName;
+            // The declared metric's id picks the format.
+            var key = metric.MetricId;
 
             return (name,
                 ValueFormat.Decide(key, before[name].Trim(), metric, schema).Text,
                 ValueFormat.Decide(key, after[name].Trim(), metric, schema).Text);
-        }).Where(change => change.Item2 != change.Item3).OrderBy(change => change.Item1, StringComparer.Ordinal).Select(change => new ReimportChange(change.Item1, change.Item2, change.Item3 ?? "(no value)")).ToList();
+        }).Where(change => change.Item2 != change.Item3).OrderBy(change => change.Item1, StringComparer.Ordinal).Select(change => new ReimportChange(change.Item1, change.Item1, change.Item2, change.Item3 ?? "(no value)")).ToList();
     }
 
     /// <summary>
@@ -911,7 +921,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
 
                     // As in the first pass, files that are not stored yet make the tree come from
                     // the database copy, falling back to the file's own component.
-                    component = HasUnstoredFiles(tuple.Component) ? await Database.GetMeasurement(VaultIdInternal, item.StoredMeta.MeasurementIdentifier!, decompress: false) ?? tuple.Component : tuple.Component;
+                    component = HasUnstoredFiles(tuple.Component) ? await Database.GetMeasurement(VaultIdInternal, item.StoredMeta.MeasurementIdentifier!, loadFiles: false) ?? tuple.Component : tuple.Component;
                     meta = tuple.Meta;
                 }
 
@@ -974,7 +984,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
     {
         var porters = await LoadedPorters();
 
-        return PorterImport.Detect(porters, name, data, sibling).Where(candidate => candidate.Confidence != PorterMatch.None).ToList();
+        return PorterImport.Detect(porters, name, data, sibling).Where(candidate => candidate.Confidence != PorterConfidence.None).ToList();
     }
 
     /// <summary>
@@ -1035,7 +1045,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
         {
             var resolved = Path.GetFullPath(Path.Combine(directory, relative));
 
-            if (!resolved.StartsWith(Path.GetFullPath(directory).TrimEndingDirectorySeparator() + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(resolved))
+            if (!resolved.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(resolved))
                 return null;
 
             return File.ReadAllBytes(resolved);
@@ -1067,7 +1077,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
         // and the storage behind it must run with no synchronization context.
         await Task.Run(async () =>
         {
-            bundleId = await ImportDevicePayload(name, new DeviceImport("Porter " + porter.Label, PorterImport.Importer(porter, name, sibling, cancellationToken)), data: data, offset: null, cancellationToken, progressCallback, source: porter.Porter.Title + " (porter)");
+            bundleId = await ImportDevicePayload(name, new DeviceImport("Porter " + porter.Label, PorterImport.Importer(porter, name, sibling, cancellationToken)), data, null, cancellationToken, progressCallback, declaredSchemaName: porter.Porter.Title + " (porter)");
         }, cancellationToken);
 
         return (bundleId, name);
@@ -1635,11 +1645,14 @@ if (!string.IsNullOrEmpty(existingBundleId))
 
         var metricIds = new HashSet<string>();
         var categoryContext = await LoadCategoryImportContext();
-        var compactMeasurements = await ConvertMeasurementTupleToCompact(tuples.AsAsyncEnumerable(), measurementBundle, metricIds, families, cancellationToken, categoryContext, failOnAnyUnknownMetric: false, loggingName: name, sourceMetrics: payload.Metrics);
+        var compactMeasurements = await ConvertMeasurementTupleToCompact(tuples.AsAsyncEnumerable(), measurementBundle, metricIds, families, cancellationToken, categoryContext, sourceWins: false, askOnChangeFor: name, declaredMetrics: payload.Metrics);
         // Progress is reported once, as complete, after all tuples have been converted in one
         // pass.
         progressCallback(1d);
         StoreImportCategorySummary(measurementBundle.Identifier, categoryContext);
+        if (failures.Count > 0)
+            lock (_importProblems)
+                _importProblems[measurementBundle.Identifier] = [.. failures.Select(failure => $"{name}: {failure.ErrorMessage ?? failure.Exception?.Message}")];
 
         // The caller names the expected schema family; make sure that schema exists locally.
         if (declaredSchemaName is not null && payload.Metrics.Count > 0)
@@ -2080,7 +2093,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
             var metricDataType = data.Value is double or float or decimal or int or long ? DataTypes.Decimal : DataTypes.String;
             measurementBundle.Metrics.Add(new Schema.Metric(data.MetricId, "device", new Dictionary<string, string> { ["en-US"] = data.MetricId }, metricDataType)
             {
-                Decimals = metricDataType == DataTypes.Decimal ? 2 : null,
+                DecimalPlaces = metricDataType == DataTypes.Decimal ? 2 : null,
             });
         }
     }
@@ -2140,7 +2153,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
         var now = DateTimeOffset.Now;
         // The scope decides which pair gets written. A created batch gets only Created fields and
         // an imported batch only Imported fields, never both.
-        var creating = ProvenanceScope.Current == ProvenanceKind.Created;
+        var creating = ProvenanceScope.Current == ProvenanceKind.Capture;
 
         foreach (var row in rows)
         {
@@ -2180,7 +2193,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
         // provenance columns are declared.
         if (provenance?.Current == null) return;
 
-        var fields = ProvenanceScope.Current == ProvenanceKind.Created
+        var fields = ProvenanceScope.Current == ProvenanceKind.Capture
             ? new[] { "Meta_CreatedBy", "Meta_CreatedAt" }
             : new[] { "Meta_ImportedBy", "Meta_ImportedAt" };
 
@@ -2210,10 +2223,10 @@ if (!string.IsNullOrEmpty(existingBundleId))
                 else if (measurementBundle.Meta.All(m => m.MetricId != metadata.MetricId))
                 {
                     measurementBundle.Meta.Add(new Schema.Metric(
-                        metricId: metadata.MetricId,
-                        categoryId: "meta",
-                        names: new() { { "en-US", metadata.MetricId } },
-                        dataType: Schema.DataTypes.String));
+                        MetricId: metadata.MetricId,
+                        Category: "meta",
+                        Names: new() { { "en-US", metadata.MetricId } },
+                        DataType: Schema.DataTypes.String));
                 }
             }
         }
@@ -2417,15 +2430,15 @@ if (!string.IsNullOrEmpty(existingBundleId))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                Jalsavo.DataVault.Entities.Business.CompactMeasurement.CompactMeasurement compact;
-                try { compact = await Database.GetCompactMeasurement(VaultIdInternal, measurementId); }
+                (MeasurementComponent Component, MeasurementMeta Meta) stored;
+                try { stored = await Database.GetMeasurementAndMeta(VaultIdInternal, measurementId, true); }
                 catch (Exception) { continue; } // a measurement row may legitimately be absent
-                if (compact == null) continue;
+                if (stored.Component == null) continue;
 
                 yield return new MeasurementComponentMetaTuple
                 {
-                    Meta = BuildMeasurementMeta(measurementId, compact),
-                    Components = new List<MeasurementComponent> { new() { Data = compact } }
+                    Meta = BuildMeasurementMeta(measurementId, stored.Meta),
+                    Component = stored.Component with { Identifier = null }
                 };
                 copied++;
             }
@@ -2436,6 +2449,15 @@ if (!string.IsNullOrEmpty(existingBundleId))
         if (copied > 0) BundleMeasurementsChanged?.Invoke(this, targetBundleId);
         return copied;
     }
+
+    /// <summary>
+    /// The stored meta of a measurement as a new row's meta: its fields without its identifiers, so the copy
+    /// gets its own.
+    /// </summary>
+    private static MeasurementMeta BuildMeasurementMeta(string measurementId, MeasurementMeta meta) =>
+        meta == null
+            ? new MeasurementMeta()
+            : meta with { Identifier = null, MeasurementIdentifier = null };
 
     /// <inheritdoc />
     public async Task<IReadOnlyCollection<string>> GetMeasurementSourceIdentifiers(string bundleId)
@@ -2538,6 +2560,168 @@ if (!string.IsNullOrEmpty(existingBundleId))
         var deleted = await Database.DeleteCompactMeasurements(VaultIdInternal, measurementIds.ToList());
         if (deleted > 0) BundleMeasurementsChanged?.Invoke(this, bundleId);
         return deleted;
+    }
+
+    /// <inheritdoc />
+    public void NotifyBundleMeasurementsChanged(string bundleId) => BundleMeasurementsChanged?.Invoke(this, bundleId);
+
+    /// <inheritdoc />
+    public async Task<IReadOnlyDictionary<string, string>> GetSourceIdentifiers(IReadOnlyCollection<string> measurementIds)
+    {
+        var sources = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var measurementId in measurementIds)
+        {
+            try
+            {
+                if ((await Database.GetMeasurementMeta(VaultIdInternal, measurementId))?.SourceIdentifier is { } source)
+                    sources[measurementId] = source;
+            }
+            catch (Exception)
+            {
+                // No meta row, so nothing names it.
+            }
+        }
+
+        return sources;
+    }
+
+    /// <inheritdoc />
+    public async Task<string> GetBundleIdOfMeasurement(string measurementId)
+    {
+        foreach (var bundle in await Database.GetMeasurementBundles(VaultIdInternal))
+        {
+            if (await Database.GetCompactMeasurement(VaultIdInternal, bundle.Identifier, measurementId) != null)
+                return bundle.Identifier;
+        }
+
+        return null;
+    }
+
+    /// <inheritdoc />
+    public async Task<int> SetMeasurementText(string bundleId, IReadOnlyCollection<string> measurementIds, string field, string value)
+    {
+        var changed = 0;
+        foreach (var measurementId in measurementIds)
+        {
+            if (await Database.GetCompactMeasurement(VaultIdInternal, bundleId, measurementId) is not { } row)
+                continue;
+
+            SetText(row, field, value);
+            await Database.UpsertOrMoveCompactMeasurement(VaultIdInternal, row);
+            changed++;
+        }
+
+        if (changed > 0) BundleMeasurementsChanged?.Invoke(this, bundleId);
+        return changed;
+    }
+
+    /// <inheritdoc />
+    public async Task<bool> RenameMeasurementBySourceIdentifier(string bundleId, string sourceIdentifier, string name, IReadOnlyDictionary<string, string> texts = null)
+    {
+        var meta = await Database.GetMeasurementMetaBySourceIdentifier(VaultIdInternal, sourceIdentifier);
+        if (meta?.MeasurementIdentifier is null
+            || await Database.GetCompactMeasurement(VaultIdInternal, bundleId, meta.MeasurementIdentifier) is not { } row)
+            return false;
+
+        meta.Name = name;
+        await Database.UpdateMeasurementMeta(VaultIdInternal, meta);
+        row.Name = name;
+        foreach (var (field, text) in texts ?? new Dictionary<string, string>())
+            SetText(row, field, text);
+        await Database.UpsertOrMoveCompactMeasurement(VaultIdInternal, row);
+        BundleMeasurementsChanged?.Invoke(this, bundleId);
+        return true;
+    }
+
+    private static void SetText(CompactMeasurement row, string field, string value)
+    {
+        row.Meta.RemoveAll(data => data.MetricId == field);
+        if (value != null) row.Meta.Add(new CompactData(field, value));
+    }
+
+    /// <inheritdoc />
+    public async Task<IReadOnlyDictionary<string, int>> CountFieldValues(MeasurementBundle bundle, string fieldKey, IReadOnlyCollection<CompactFieldFilter> filters = null, CancellationToken cancellationToken = default)
+    {
+        var counts = new Dictionary<string, int>(StringComparer.Ordinal);
+        foreach (var id in await Database.GetCompactMeasurementIds(VaultIdInternal, bundle.Identifier, filters, cancellationToken))
+        {
+            if (await Database.GetCompactMeasurement(VaultIdInternal, bundle.Identifier, id) is not { } row)
+                continue;
+
+            var key = Convert.ToString(row.GetMetaFor(fieldKey) ?? row.GetDataFor(fieldKey), System.Globalization.CultureInfo.InvariantCulture) ?? "";
+            counts[key] = counts.GetValueOrDefault(key) + 1;
+        }
+
+        return counts;
+    }
+
+    /// <inheritdoc />
+    public IReadOnlyList<string> TakeImportProblems(string bundleId)
+    {
+        lock (_importProblems)
+            return _importProblems.Remove(bundleId, out var problems) ? problems : [];
+    }
+
+    /// <inheritdoc />
+    public async Task<HarvestedStoreResult> StoreHarvested(string bundleId, MeasurementComponentMetaTuple tuple, HarvestStoreOptions options, CancellationToken cancellationToken)
+    {
+        var source = tuple.Meta.SourceIdentifier ?? tuple.Component.SourceIdentifier;
+        var meta = source == null ? null : await Database.GetMeasurementMetaBySourceIdentifier(VaultIdInternal, source);
+        var held = meta?.MeasurementIdentifier != null && await Database.GetCompactMeasurement(VaultIdInternal, bundleId, meta.MeasurementIdentifier) != null;
+
+        if (!held)
+        {
+            // Extra files for a reading the table no longer holds have nothing to join.
+            if (options.Partial)
+                return new HarvestedStoreResult(HarvestedStoreKind.NotInTable, source);
+
+            await SyncMeasurementTuples(bundleId, new[] { tuple }.AsAsyncEnumerable(), cancellationToken);
+            return new HarvestedStoreResult(HarvestedStoreKind.Added, source);
+        }
+
+        var stored = await Database.GetMeasurement(VaultIdInternal, meta.MeasurementIdentifier, false);
+        var changes = Changes(stored, tuple.Component, await GetSchemaFamilies(), null)
+            .Where(change => options.AcceptedChanges == null || !options.AcceptedChanges.Contains(change.MetricId))
+            .ToList();
+
+        if (changes.Count > 0)
+            return new HarvestedStoreResult(HarvestedStoreKind.Changed, source, new ReimportConflict(source, tuple.Meta.Name ?? meta.Name, changes));
+
+        if (!options.Partial)
+            return new HarvestedStoreResult(HarvestedStoreKind.Unchanged, source);
+
+        // Same values with more files: the stored reading takes them in place.
+        await SyncMeasurementTuples(bundleId, new[] { tuple }.AsAsyncEnumerable(), cancellationToken);
+        return new HarvestedStoreResult(HarvestedStoreKind.Upgraded, source);
+    }
+
+    /// <inheritdoc />
+    public async Task<IReadOnlySet<string>> ApplyHarvestedChanges(string bundleId, string harvestName, IReadOnlyList<ReimportConflict> conflicts, IReadOnlySet<string> partial, Func<string, Task<MeasurementComponentMetaTuple>> load, CancellationToken cancellationToken)
+    {
+        ReimportResolution resolution;
+        try
+        {
+            resolution = await schemaImportInteraction.ResolveReimport(new ReimportContext(harvestName, conflicts));
+        }
+        catch (Exception ex)
+        {
+            RLog.Warning("Re-import decision for {File} failed, keeping the stored measurements: {Message}", harvestName, ex.Message);
+            resolution = ReimportResolution.KeepAll;
+        }
+
+        var remaining = new HashSet<string>(StringComparer.Ordinal);
+        var taken = new List<MeasurementComponentMetaTuple>();
+        foreach (var conflict in conflicts)
+        {
+            if (resolution.TakeNew.Contains(conflict.SourceIdentifier) && await load(conflict.SourceIdentifier) is { } tuple)
+                taken.Add(tuple);
+            else
+                remaining.Add(conflict.SourceIdentifier);
+        }
+
+        if (taken.Count > 0)
+            await SyncMeasurementTuples(bundleId, taken.AsAsyncEnumerable(), cancellationToken);
+        return remaining;
     }
 
     private static async IAsyncEnumerable<MeasurementComponentMetaTuple> WithSequentialIndices(IAsyncEnumerable<MeasurementComponentMetaTuple> metaTuples, int nextIndex)
@@ -2859,9 +3043,8 @@ if (!string.IsNullOrEmpty(existingBundleId))
         
         try
         {
-            // The component's history is journal decoration on the valuable path, and
-            // nothing in this call's callers displays it
-            component = await Database.GetMeasurement(VaultIdInternal, id, includeHistory: false);
+            // With its files, which the callers show.
+            component = await Database.GetMeasurement(VaultIdInternal, id, loadFiles: true);
         }
         catch (Exception exception)
         {
@@ -2959,7 +3142,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
         {
             try
             {
-                bundleId = await ImportEntry(entry, name, importerId, existingBundleId, cancellationToken, progressCallback);
+                bundleId = await Import(entry, importerId, name, existingBundleId, cancellationToken, progressCallback);
             }
             catch (Exception error) when (error is not OperationCanceledException)
             {
@@ -3049,7 +3232,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
                     return described with
                     {
                         Path         = path,
-                        Kind         = ImportItemKind.DatasetMember,
+                        Kind         = ImportItemKind.PartOfDataset,
                         DisplayName  = Path.GetFileName(path),
                         Format       = containing.Format,
                         DatasetFolder = containing.Folder,
@@ -3096,7 +3279,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
             options.Add(new ImportOption(
                 "archive",
                 format,
-                ImportOptionKind.Appearance,
+                ImportOptionKind.Archive,
                 ImportConfidence.Certain));
 
             recommended = "archive";
@@ -3159,8 +3342,8 @@ if (!string.IsNullOrEmpty(existingBundleId))
                     candidate.Confidence switch
                     {
                         PorterConfidence.Certain   => ImportConfidence.Certain,
-                        PorterConfidence.Possible => ImportConfidence.Plausible,
-                        _                          => ImportConfidence.Extension
+                        PorterConfidence.Possible => ImportConfidence.Possible,
+                        _                          => ImportConfidence.None
                     }));
             }
 
@@ -3169,7 +3352,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
                 recommended = ImportOptionIds.Porter(top.Key);
                 format      = top.Label;
                 // Ties at the winning confidence mark the choice as ambiguous, so the dialog can
-                // ask the user. For example, two Plausible candidates at the top give ambiguous =
+                // ask the user. For example, two Possible candidates at the top give ambiguous =
                 // true.
                 ambiguous   = candidates.Count(candidate => candidate.Confidence == top.Confidence) > 1;
             }
@@ -3183,7 +3366,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
                     "csv",
                     layout,
                     ImportOptionKind.Csv,
-                    recommended == null ? ImportConfidence.Certain : ImportConfidence.Plausible));
+                    recommended == null ? ImportConfidence.Certain : ImportConfidence.Possible));
 
                 // These assignments do not override an earlier recommendation or format.
                 recommended ??= "csv";

@@ -54,7 +54,7 @@ public partial class CompareTrendGraph : ComponentBase, IDisposable
 		}
 
 		DecimalMetrics = DataTableService.GetMetrics()
-			.Where(metric => metric.DataType == DataTypes.Decimal && metric.DisplayMode is null or DisplayMode.Show)
+			.Where(metric => metric.DataType == DataTypes.Decimal && metric.DisplayMode is null or DisplayMode.Visible)
 			.ToList();
 
 		// Preferences are read once per component instance. Later parameter updates must not

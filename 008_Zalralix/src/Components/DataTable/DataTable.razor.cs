@@ -879,7 +879,7 @@ public partial class DataTable : ComponentBase, IDisposable
         // OrderBy is stable, so pinned columns and unpinned columns each keep their existing
         // relative order.
         Columns = Columns.OrderBy(column => column.Pinned ? 0 : 1).ToList();
-        VisibleColumns = Columns.FindAll(column => (column.Metric.DisplayMode is null or DisplayMode.Normal)
+        VisibleColumns = Columns.FindAll(column => (column.Metric.DisplayMode is null or DisplayMode.Visible)
                                                    && !DataTableService.HiddenColumnIds.Contains(column.Id)
                                                    && !_emptyColumnIds.Contains(column.Id));
 
@@ -1276,7 +1276,7 @@ public partial class DataTable : ComponentBase, IDisposable
     }
 
     public IReadOnlyList<ColumnDefinition> ChooserColumns =>
-        Columns.FindAll(column => column.Metric.DisplayMode is null or DisplayMode.Normal);
+        Columns.FindAll(column => column.Metric.DisplayMode is null or DisplayMode.Visible);
 
     public bool IsColumnVisible(string columnId) => !DataTableService.HiddenColumnIds.Contains(columnId);
 
@@ -1312,7 +1312,7 @@ public partial class DataTable : ComponentBase, IDisposable
     
     /// Manually hidden columns offered in the header menu; only normally displayed metrics count.
     private List<ColumnDefinition> HiddenTableColumns() =>
-        Columns.FindAll(column => column.Metric.DisplayMode is null or DisplayMode.Normal
+        Columns.FindAll(column => column.Metric.DisplayMode is null or DisplayMode.Visible
                                   && DataTableService.HiddenColumnIds.Contains(column.Id));
 
     /// Toggles auto-hiding measurement columns that have no value in any loaded measurement; the setting is stored in

@@ -78,7 +78,7 @@ namespace Zalralix.Components.Schemas
                 Range: NullIfEmpty(Range),
                 Format: NullIfEmpty(Format),
                 ArrayLocation: ArrayLocation,
-                MimeType: BaseDataType == DataTypes.Image ? NullIfEmpty(MimeType) : null,
+                MimeType: BaseDataType == DataTypes.Binary ? NullIfEmpty(MimeType) : null,
                 StandardCompliance: StandardCompliance.Count > 0 ? StandardCompliance.ToArray() : null,
                 CalculationMethod: NullIfEmpty(CalculationMethod),
                 Notes: NullIfEmpty(Notes),
@@ -129,15 +129,15 @@ namespace Zalralix.Components.Schemas
 
         public static readonly DataTypes[] BaseDataTypes =
         {
-            DataTypes.String, DataTypes.Int, DataTypes.Float, DataTypes.UInt,
-            DataTypes.Image, DataTypes.File, DataTypes.Bool,
+            DataTypes.String, DataTypes.Integer, DataTypes.Decimal,
+            DataTypes.Binary, DataTypes.Boolean,
         };
 
         /// <summary>True when the data type is one of the array variants.</summary>
         public static bool IsArrayType(DataTypes type)
         {
-            return type is DataTypes.ArrayString or DataTypes.ArrayInt or DataTypes.ArrayFloat or DataTypes.ArrayUInt
-                or DataTypes.ArrayBool or DataTypes.ArrayImage or DataTypes.ArrayFile;
+            return type is DataTypes.StringArray or DataTypes.IntegerArray or DataTypes.DecimalArray
+                or DataTypes.BooleanArray or DataTypes.BinaryArray;
         }
 
         /// <summary>Strips the array variant, keeping the element type.</summary>
@@ -145,13 +145,11 @@ namespace Zalralix.Components.Schemas
         {
             return type switch
             {
-                DataTypes.ArrayString => DataTypes.String,
-                DataTypes.ArrayInt => DataTypes.Int,
-                DataTypes.ArrayFloat => DataTypes.Float,
-                DataTypes.ArrayUInt => DataTypes.UInt,
-                DataTypes.ArrayImage => DataTypes.Image,
-                DataTypes.ArrayFile => DataTypes.File,
-                DataTypes.ArrayBool => DataTypes.Bool,
+                DataTypes.StringArray => DataTypes.String,
+                DataTypes.IntegerArray => DataTypes.Integer,
+                DataTypes.DecimalArray => DataTypes.Decimal,
+                DataTypes.BinaryArray => DataTypes.Binary,
+                DataTypes.BooleanArray => DataTypes.Boolean,
                 _ => type,
             };
         }
@@ -166,17 +164,15 @@ namespace Zalralix.Components.Schemas
                 return BaseType(type);
             }
 
-            // Any type outside the seven known element types falls through unchanged, so
+            // Any type outside the five known element types falls through unchanged, so
             // WithArray(x, true) does not always return an array variant.
             return BaseType(type) switch
             {
-                DataTypes.String => DataTypes.ArrayString,
-                DataTypes.Int => DataTypes.ArrayInt,
-                DataTypes.Float => DataTypes.ArrayFloat,
-                DataTypes.UInt => DataTypes.ArrayUInt,
-                DataTypes.Image => DataTypes.ArrayImage,
-                DataTypes.File => DataTypes.ArrayFile,
-                DataTypes.Bool => DataTypes.ArrayBool,
+                DataTypes.String => DataTypes.StringArray,
+                DataTypes.Integer => DataTypes.IntegerArray,
+                DataTypes.Decimal => DataTypes.DecimalArray,
+                DataTypes.Binary => DataTypes.BinaryArray,
+                DataTypes.Boolean => DataTypes.BooleanArray,
                 _ => type,
             };
         }

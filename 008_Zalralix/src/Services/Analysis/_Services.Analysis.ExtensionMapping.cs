@@ -57,9 +57,9 @@ public static class ExtensionMapping
         new Dictionary<string, string>(metric.Names),
         metric.DataType switch
         {
-            ExtensionDataType.Spectrum => DataTypes.Array,
-            ExtensionDataType.Text => DataTypes.Text,
-            _ => DataTypes.Float
+            ExtensionDataType.Spectrum => DataTypes.DecimalArray,
+            ExtensionDataType.Text => DataTypes.String,
+            _ => DataTypes.Decimal
         },
         null,
         metric.Unit,
@@ -71,7 +71,16 @@ public static class ExtensionMapping
         metric.StandardCompliance?.ToArray(),
         metric.CalculationMethod,
         null,
-        DisplayMode.Default);
+        DisplayMode.Visible);
+
+    /// <summary>
+    /// The values an extension computed that belong to the group: its declared outputs and the "@replaces" directive.
+    /// </summary>
+    public static Dictionary<string, object?> FilterValues(IReadOnlyDictionary<string, object?> values, ExtensionGroup group)
+    {
+        var outputs = group.Outputs.Select(output => output.MetricId).Append(ExtensionResultKeys.Replaces).ToHashSet(StringComparer.Ordinal);
+        return values.Where(pair => outputs.Contains(pair.Key)).ToDictionary(pair => pair.Key, pair => pair.Value);
+    }
 
     /// <summary>The metric identifiers an extension's output states it replaces, when it says.</summary>
     public static IReadOnlyList<string> Replaced(IReadOnlyDictionary<string, object?> values)
@@ -113,5 +122,5 @@ public static class ExtensionMapping
         return start >= 0 && end > start + 1 ? axisLabel[(start + 1)..end] : null;
     }
 
-    static bool IsScalar(DataTypes dataType) => dataType is DataTypes.Float or DataTypes.Integer;
+    static bool IsScalar(DataTypes dataType) => dataType is DataTypes.Decimal or DataTypes.Integer;
 }

@@ -57,7 +57,7 @@ public static class LayerImaging
                     rgba[i*4] = r; rgba[i*4+1] = g; rgba[i*4+2] = b; rgba[i*4+3] = 255;
                 }
                 break;
-            case LayerKind.Image:
+            case LayerKind.Adjustment:
                 break;  // an adjustment draws no pixels; it only shapes what's under it
         }
         return rgba;

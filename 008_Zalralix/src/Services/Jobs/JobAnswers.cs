@@ -23,7 +23,7 @@ public static class JobAnswers
 
         switch (node.Check)
         {
-            case JobCheckKind.YesNo:
+            case JobCheckKind.Confirm:
                 // A pass/fail node has no failing answer: anything not in the yes list, "no"
                 // included, is an error.
                 if (YesWords.Contains(text, StringComparer.OrdinalIgnoreCase)) return "true";

@@ -36,7 +36,7 @@ namespace Zalralix.Services.Jobs
                 // Every output is fed forward, but only numeric ones become pickable metrics.
                 bundle.Metrics.AddRange(outputs.Select(output => ExtensionMapping.ToMetric(output, extension.Info)));
                 metrics.AddRange(outputs
-                    .Where(output => output.DataType == ExtensionDataType.Number)
+                    .Where(output => output.DataType == ExtensionDataType.Decimal)
                     .Select(output => new JobAnalysisMetric(output.MetricId,
                         ExtensionTexts.Localize(output.Names, output.MetricId), output.Unit, group)));
             }

@@ -95,7 +95,7 @@ public sealed class JobTemplateValidator
         var part = node.PartId == null ? null : this.parts.FirstOrDefault(candidate => candidate.Identifier == node.PartId);
         switch (node.Kind)
         {
-            case JobNodeKind.Series:
+            case JobNodeKind.Group:
                 if (part == null)
                 {
                     yield return Issue(this.localizer["Choose the part to measure."], node);

@@ -453,8 +453,8 @@ public class PdfExportService : IPdfExportService
     /// with Int, Double or Percentage.
     /// </summary>
     private static bool IsScalarMetric(Schema.Metric metric) =>
-        metric.DataType is Schema.DataTypes.Int or Schema.DataTypes.Double or Schema.DataTypes.Percentage or Schema.DataTypes.String &&
-        metric.DisplayMode is null or Schema.DisplayMode.Value;
+        metric.DataType is Schema.DataTypes.Integer or Schema.DataTypes.Decimal or Schema.DataTypes.Decimal or Schema.DataTypes.String &&
+        metric.DisplayMode is null or Schema.DisplayMode.Visible;
 
     private string MetaDisplayName(Schema.Metric metric)
     {
@@ -473,7 +473,7 @@ public class PdfExportService : IPdfExportService
             null => null,
             DateTime dateTime => dateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
             DateTimeOffset dateTimeOffset => dateTimeOffset.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-            _ when metric.DataType == Schema.DataTypes.Double &&
+            _ when metric.DataType == Schema.DataTypes.Decimal &&
                    Zalralix.Helpers.NumericConversion.ToNullableDouble(value) is { } number =>
                 !double.IsFinite(number)
                     ? null

@@ -19,7 +19,7 @@ public static class QuantityColumns
     {
         // Keyed on the metric id, not the name.
         var present = metrics.Where(metric => metric.MetricId is not null && !metric.MetricId.StartsWith(QuantityCatalogue.MetricIdPrefix, StringComparison.Ordinal))
-            .Where(metric => metric.DataType is Schema.DataTypes.number or Schema.DataTypes.numberArray)
+            .Where(metric => metric.DataType is Schema.DataTypes.Decimal or Schema.DataTypes.DecimalArray)
             .Select(metric => (metric.MetricId!, metric.Unit, metric.Quantity)).ToList();
 
         // Quantities with no accepted member present are dropped, so a quantity appears only when

@@ -87,11 +87,11 @@ public class TabularExportService : ITabularExportService
                    Unit = metric.Unit,
                    DataType = metric.DataType switch
                    {
-                       DataTypes.Double or DataTypes.Integer => TabularDataType.Number,
+                       DataTypes.Decimal or DataTypes.Integer => TabularDataType.Number,
                        DataTypes.DateTime => TabularDataType.DateTime,
                        _ => TabularDataType.Text
                    },
-                   DecimalPlaces = metric.DataType == DataTypes.Double ? metric.DecimalPlaces : null
+                   DecimalPlaces = metric.DataType == DataTypes.Decimal ? metric.DecimalPlaces : null
                };
     }
 

@@ -313,8 +313,10 @@ public sealed class TamsHarvestService : ITamsHarvestService
         await _store.WriteBundleJsonAsync(request.Serial, measId, bundle, cancellationToken);
         job.AddStageTime(HarvestStage.Rows, Stopwatch.GetElapsedTime(stage));
 
+        // A streamed upgrade carries only the files the requested level adds to the held one.
+        var upgradeFrom = request.Output == HarvestOutput.Stream && !request.Redownload ? held : null;
         var files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
-        foreach (var file in measurement.Files.Where(file => request.Level.Includes(file.Name)))
+        foreach (var file in measurement.Files.Where(file => request.Level.Includes(file.Name) && upgradeFrom?.Includes(file.Name) != true))
         {
             stage = Stopwatch.GetTimestamp();
             using var memory = new MemoryStream();

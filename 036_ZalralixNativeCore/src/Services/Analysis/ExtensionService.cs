@@ -257,7 +257,7 @@ namespace Zalralix.NativeCore.Services.Analysis
                             async (fileId) => await _dbProvider.MeasurementsDb.LoadFile(vaultId, fileId)),
                         null
                         );
-                    var values = await item.Extension.Compute(input);
+                    var values = await item.Extension.Compute(input, CancellationToken.None);
                     var result = new ExtensionResult
                     {
                         MeasurementId = item.Measurement.Identifier!,

@@ -38,7 +38,7 @@ public sealed class MarketplaceEntitlementStore
         {
             var entry = _document.Entitlements.FirstOrDefault(e => e.ContentId == contentId);
             if (entry == null)
-                return MarketplaceEntitlementState.Locked;
+                return MarketplaceEntitlementState.None;
 
             if (_document.RevokedJtis.Contains(entry.Jti))
                 return MarketplaceEntitlementState.Revoked;
@@ -47,7 +47,7 @@ public sealed class MarketplaceEntitlementStore
             if (now >= entry.ExpiresAtUnix || !VerifyToken(entry.Token, contentId))
                 return MarketplaceEntitlementState.Expired;
 
-            return MarketplaceEntitlementState.Valid;
+            return MarketplaceEntitlementState.Active;
         }
     }
 

@@ -44,7 +44,7 @@ public sealed class MeasurementAnalysisTools : AiToolset
         // first 40 are loaded.
         var wanted = metrics is { Length: > 0 } ? metrics as IReadOnlyList<string> : await NumericMetrics(bundleId);
         var sample = await sampler.Load(scope, wanted.Take(MaxMetrics).ToList(), groupBy, null, cancellationToken);
-        var groups = sample.Groups().Select(group => new GroupSummary(group.Key, group.Rows.Count,
+        var groups = sample.Groups().Select(group => new GroupSummary(group.Name, group.Rows.Count,
             sample.Metrics.Select((metric, index) => Summarize(metric, sample.Values(index, group.Rows)))
                   .OfType<MetricSummary>().ToList())).ToList();
         return new DescribeResult(bundleId, scope.Describe(sample.Rows.Count), sample.Truncated, sample.GroupField?.MetricId, groups);
@@ -170,7 +170,7 @@ public sealed class MeasurementAnalysisTools : AiToolset
     {
         var scope = new AnalysisScope(bundleId, measurementIds, filterField, filterEquals);
         var sample = await sampler.Load(scope, new[] { metric }, groupBy, orderBy, cancellationToken);
-        var groups = sample.Groups().Select(group => (Key: group.Key, Values: (IReadOnlyList<double>)sample.Values(0, group.Rows)))
+        var groups = sample.Groups().Select(group => (Key: group.Name, Values: (IReadOnlyList<double>)sample.Values(0, group.Rows)))
             .Where(group => group.Values.Count >= 2).Select(group =>
             {
                 // X is the position within the group after the sampler's ordering, not the stored
@@ -217,7 +217,7 @@ public sealed class MeasurementAnalysisTools : AiToolset
         var groups = sample.Groups().Select(group =>
         {
             var capability = Statistics.ProcessCapability(sample.Values(0, group.Rows), lsl, usl);
-            return new CapabilityGroup(group.Key, capability is null ? null : RoundCapability(capability), Assess(capability));
+            return new CapabilityGroup(group.Name, capability is null ? null : RoundCapability(capability), Assess(capability));
         }).ToList();
         return new CapabilityResult(Name(sample.Metrics[0]), Unit(sample.Metrics[0]), lsl, usl, scope.Describe(sample.Rows.Count), groups);
     }
@@ -256,7 +256,7 @@ public sealed class MeasurementAnalysisTools : AiToolset
 
     /// <summary>True for the metrics whose values are numbers.</summary>
     public static bool IsNumeric(Schema.Metric metric) =>
-        metric.DataType is DataTypes.Single or DataTypes.Double;
+        metric.DataType is DataTypes.Decimal or DataTypes.Decimal;
 
     /// <summary>The test of one condition on one value.</summary>
     static Func<double?, bool> Test(MetricCondition condition)

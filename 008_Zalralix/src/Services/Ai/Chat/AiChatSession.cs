@@ -22,7 +22,7 @@ public sealed class AiChatSession(
     IChatClientFactory clientFactory,
     IReadOnlyList<IAiToolset> toolsets,
     IAiWindowRegistry windows,
-    IAiPermissionStore permissionStore): IAiPermissionPrompt, IAiToolObserver, IAiConversation
+    IAiPermissionStore permissionStore): IAiPermissionPrompt, IAiToolObserver, IAiConversation, IAiPresenter
 {
     /// <summary>
     /// Upper bound on model invocations per turn, so a model that keeps requesting tools cannot
@@ -150,7 +150,7 @@ public sealed class AiChatSession(
     /// </summary>
     private async Task Run(CancellationToken token)
     {
-        var client = await clientFactory.GetClient(windows.Find(Key)?.Definition);
+        var client = await clientFactory.RequireClient();
         var gate = new AiPermissionGate(permissionStore, this);
         // The resolver may return null for a name the model invents; the gated client then skips
         // the permission check.
@@ -204,6 +204,10 @@ public sealed class AiChatSession(
 
         {message}
         """;
+
+    public void ShowChart(AiChart chart) => AddItem(new ChartItem(chart));
+
+    public void ShowTable(AiTable table) => AddItem(new TableItem(table));
 
     /// <summary>Shows a question and waits for the user answering it, or skipping it with an empty answer.</summary>
     public async Task<string> Ask(string question, IReadOnlyList<string> options, bool allowFreeText, CancellationToken cancellationToken)

@@ -26,6 +26,7 @@ public sealed class PermissionGatedChatClient(
     {
         // Lets tools know which session and hosting window the call belongs to.
         AiToolContext.SetSessionKey(context.Arguments, sessionKey);
+        if (observer is IAiPresenter presenter) AiToolContext.SetPresenter(context.Arguments, presenter);
 
         var tool = resolveTool(context.Function.Name);
 

@@ -5,6 +5,7 @@ namespace Zalralix.Services.Ai.Chat;
 /// </summary>
 public enum ToolCallState
 {
+    Pending,
     Running,
     Succeeded,
     Failed,

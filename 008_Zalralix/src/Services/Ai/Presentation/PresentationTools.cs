@@ -150,10 +150,10 @@ public sealed class PresentationTools : AiToolset
             AiChartKind.Histogram,
             "Distribution of " + MeasurementAnalysisTools.Name(sample.Metrics[0]),
             [new AiChartSeries("Count", columns.Select(bin => (double?)bin.Count).ToList(), columns.Select(bin => (double?)MeasurementAnalysisTools.Round((bin.From + bin.To) / 2)).ToList(), categories)],
-            categories: null,
-            xLabel: label,
-            yLabel: "Count",
-            markers: all);
+            Categories: null,
+            XLabel: label,
+            YLabel: "Count",
+            Markers: all);
     }
 
     private static AiChart Trend(Sample sample, string label, string? orderBy, IReadOnlyList<AiChartMarker> markers)
@@ -172,7 +172,7 @@ public sealed class PresentationTools : AiToolset
 
         return new AiChart(AiChartKind.Line,
             MeasurementAnalysisTools.Name(sample.Metrics[0]) + " over " + (string.IsNullOrWhiteSpace(orderBy) ? "measurement order" : orderBy),
-            series, categories: null, xLabel: "Measurement", yLabel: label, markers: markers);
+            series, Categories: null, XLabel: "Measurement", YLabel: label, Markers: markers);
     }
 
     private static AiChart Scatter(Sample sample, string xLabel, string yLabel, IReadOnlyList<AiChartMarker> markers)
@@ -191,7 +191,7 @@ public sealed class PresentationTools : AiToolset
 
         return new AiChart(AiChartKind.Scatter,
             MeasurementAnalysisTools.Name(sample.Metrics[1]) + " against " + MeasurementAnalysisTools.Name(sample.Metrics[0]),
-            series, categories: null, xLabel: xLabel, yLabel: yLabel, markers: markers);
+            series, Categories: null, XLabel: xLabel, YLabel: yLabel, Markers: markers);
     }
 
     private static AiChart Box(Sample sample, string label, IReadOnlyList<AiChartMarker> markers)
@@ -202,8 +202,8 @@ public sealed class PresentationTools : AiToolset
 
         return new AiChart(AiChartKind.Box,
             "Spread of " + MeasurementAnalysisTools.Name(sample.Metrics[0]),
-            series, categories: series.Select(entry => entry.Name).ToList(),
-            xLabel: sample.GroupField is null ? null : MeasurementAnalysisTools.Name(sample.GroupField), yLabel: label, markers: markers);
+            series, Categories: series.Select(entry => entry.Name).ToList(),
+            XLabel: sample.GroupField is null ? null : MeasurementAnalysisTools.Name(sample.GroupField), YLabel: label, Markers: markers);
     }
 
     private static AiChart Bar(Sample sample, string label, IReadOnlyList<AiChartMarker> markers)
@@ -216,8 +216,8 @@ public sealed class PresentationTools : AiToolset
         return new AiChart(AiChartKind.Bar,
             "Mean " + MeasurementAnalysisTools.Name(sample.Metrics[0]),
             [new AiChartSeries("Mean", groups.Select(group => (double?)MeasurementAnalysisTools.Round(group.Values.Average())).ToList())],
-            categories: groups.Select(group => group.Name).ToList(),
-            xLabel: sample.GroupField is null ? null : MeasurementAnalysisTools.Name(sample.GroupField), yLabel: label, markers: markers);
+            Categories: groups.Select(group => group.Name).ToList(),
+            XLabel: sample.GroupField is null ? null : MeasurementAnalysisTools.Name(sample.GroupField), YLabel: label, Markers: markers);
     }
 
     /// <summary>

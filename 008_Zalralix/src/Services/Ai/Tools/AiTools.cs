@@ -166,4 +166,24 @@ public static class AiToolContext
     /// </summary>
     public static string? GetSessionKey(AIFunctionArguments arguments) =>
         arguments.Context?.TryGetValue(SessionKeyEntry, out var value) == true ? value as string : null;
+
+    private static readonly object PresenterEntry = new();
+
+    /// <summary>Where charts and tables of this turn are shown: the chat the turn runs in.</summary>
+    public static void SetPresenter(AIFunctionArguments arguments, IAiPresenter presenter) =>
+        (arguments.Context ??= new Dictionary<object, object?>())[PresenterEntry] = presenter;
+
+    /// <summary>The turn's presenter; a tool called outside a chat cannot show anything.</summary>
+    public static IAiPresenter RequirePresenter(AIFunctionArguments arguments) =>
+        arguments.Context?.TryGetValue(PresenterEntry, out var value) == true && value is IAiPresenter presenter
+            ? presenter
+            : throw new InvalidOperationException("Charts and tables can only be shown in a chat.");
+}
+
+/// <summary>Shows a chart or table the assistant made in the chat.</summary>
+public interface IAiPresenter
+{
+    void ShowChart(Zalralix.Services.Ai.Presentation.AiChart chart);
+
+    void ShowTable(Zalralix.Services.Ai.Presentation.AiTable table);
 }
