@@ -388,4 +388,31 @@ public interface IMeasurementsDbService
     /// </summary>
     public Task<bool> DeleteMeasurementBundle(string vaultId, string id, IProgress<(int done, int total)> progress)
         => DeleteMeasurementBundle(vaultId, id);
+
+    // Recycle bin: recycled rows leave their table until they are restored or purged.
+
+    /// <summary>Moves the rows to the bin; returns the number moved.</summary>
+    Task<int> RecycleMeasurements(string vaultId, string bundleId, IReadOnlyCollection<string> measurementIds, string? deletedBy);
+
+    /// <summary>Moves the table with all its rows to the bin; false when there is no such table.</summary>
+    Task<bool> RecycleBundle(string vaultId, string bundleId, string? deletedBy, IProgress<(int Done, int Total)>? progress);
+
+    /// <summary>The rows in the bin, of one table or, with null, of all.</summary>
+    Task<IReadOnlyList<Jalsavo.DataVault.Entities.Business.RecycleBin.RecycledMeasurement>> GetRecycledMeasurements(string vaultId, string? bundleId);
+
+    Task<IReadOnlyList<Jalsavo.DataVault.Entities.Business.RecycleBin.RecycledTable>> GetRecycledTables(string vaultId);
+
+    Task<Jalsavo.DataVault.Entities.Business.RecycleBin.RecycleBinSize> GetRecycleBinSize(string vaultId);
+
+    Task<Jalsavo.DataVault.Entities.Business.RecycleBin.RecycleRestoreResult> RestoreMeasurements(string vaultId, IReadOnlyCollection<string> measurementIds);
+
+    Task<Jalsavo.DataVault.Entities.Business.RecycleBin.RecycleRestoreResult> RestoreBundle(string vaultId, string bundleId);
+
+    /// <summary>Deletes the rows in the bin for good; returns the number deleted.</summary>
+    Task<int> PurgeRecycledMeasurements(string vaultId, IReadOnlyCollection<string> measurementIds);
+
+    Task<int> PurgeRecycledBundle(string vaultId, string bundleId);
+
+    /// <summary>Deletes for good what was recycled before the cutoff.</summary>
+    Task<int> PurgeRecycledBefore(string vaultId, DateTimeOffset cutoff);
 }

@@ -25,7 +25,8 @@ public record Metric(
     DisplayMode? DisplayMode = null,
     Dictionary<string, string>? LongNames = null,
     bool? IsArray = null,
-    string? VisualRepresentation = null);
+    string? VisualRepresentation = null,
+    string? Quantity = null);
 
 
 /// <summary>

@@ -9,7 +9,7 @@ namespace CorUI;
 
 /// <summary>
 /// Hosts one window's content in a fixed order: the caption buttons (on Windows only), then the
-/// root or configured component, then the dialog presenter.
+/// root or configured component, then the dialog presenter, then the registered overlays.
 /// </summary>
 public class WindowHost : ComponentBase, IDisposable
 {
@@ -43,6 +43,9 @@ public class WindowHost : ComponentBase, IDisposable
 
     // Drives the document <html lang> attribute.
     [Inject] private IJSRuntime Js { get; set; } = default!;
+
+    // Overlays the application registered; each is rendered last, above the content and dialogs.
+    [Inject] private IEnumerable<WindowOverlay> Overlays { get; set; } = default!;
 
     protected override void OnInitialized()
     {
@@ -132,6 +135,12 @@ public class WindowHost : ComponentBase, IDisposable
         }
         builder.OpenComponent<Controls.DialogPresenter>(14);
         builder.CloseComponent();
+        foreach (var overlay in Overlays)
+        {
+            builder.OpenComponent<DynamicComponent>(15);
+            builder.AddComponentParameter(16, "Type", overlay.ComponentType);
+            builder.CloseComponent();
+        }
     }
 
     private void AddDynamicComponent(RenderTreeBuilder builder, int sequence, Type? componentType, IDictionary<string, object?>? parameters)

@@ -92,7 +92,13 @@ public sealed class HubProcess : IDisposable
     /// <summary>Scans the class and connects the first device found; returns its identifier.</summary>
     public async Task<string> Connect(string deviceClass)
     {
-        (await Post("v1/device-scans", new { deviceClass })).EnsureSuccessStatusCode();
+        var connected = (await Json("v1/devices")).EnumerateArray()
+            .FirstOrDefault(device => device.GetProperty("deviceClass").GetString() == deviceClass);
+        if (connected.ValueKind == JsonValueKind.Object)
+            return connected.GetProperty("identifier").GetString()!;
+        // A scan of the class that is still running answers 409 and goes on finding devices.
+        var scan = await Post("v1/device-scans", new { deviceClass });
+        Assert.True(scan.IsSuccessStatusCode || scan.StatusCode == HttpStatusCode.Conflict, await scan.Content.ReadAsStringAsync());
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (true)
         {
@@ -133,8 +139,13 @@ public sealed class HubProcess : IDisposable
 
     public bool WaitForExit(TimeSpan timeout) => Process.WaitForExit(timeout);
 
+    private bool _disposed;
+
     public void Dispose()
     {
+        if (_disposed)
+            return;
+        _disposed = true;
         Client.Dispose();
         if (!Process.HasExited)
         {

@@ -30,7 +30,11 @@ public class HubTests(SharedHub shared)
     [Fact]
     public async Task A_glossmeter_mock_scan_lists_the_mock_among_the_available_devices()
     {
-        var scan = await Body(await _hub.Post("v1/device-scans", new { deviceClass = "glossmeter-mock" }));
+        // A scan of the class that is still running from another test answers 409.
+        var started = await _hub.Post("v1/device-scans", new { deviceClass = "glossmeter-mock" });
+        Assert.True(started.IsSuccessStatusCode || started.StatusCode == HttpStatusCode.Conflict);
+        var scan = (await _hub.Json("v1/device-scans")).EnumerateArray()
+            .Single(s => s.GetProperty("scanFilter").GetProperty("deviceClass").GetString() == "glossmeter-mock");
         var scanId = scan.GetProperty("identifier").GetString();
 
         JsonElement found = default;
@@ -48,10 +52,10 @@ public class HubTests(SharedHub shared)
     [Fact]
     public async Task A_connected_mock_answers_its_properties_and_disconnects()
     {
-        var id = await _hub.Connect("colorflex-l2-mock");
+        var id = await _hub.Connect("aesthetix-mock");
 
-        Assert.Equal("CFL2-MOCK-001", (await _hub.Json($"v1/devices/{id}")).GetProperty("serialNumber").GetString());
-        Assert.Equal("CFL2-MOCK-001", await _hub.Client.GetStringAsync($"v1/devices/{id}/serialNumber"));
+        Assert.Equal("AEX8000000", (await _hub.Json($"v1/devices/{id}")).GetProperty("serialNumber").GetString());
+        Assert.Equal("AEX8000000", await _hub.Client.GetStringAsync($"v1/devices/{id}/serialNumber"));
         Assert.Contains(id, (await _hub.Json("v1/devices")).EnumerateArray().Select(d => d.GetProperty("identifier").GetString()));
 
         Assert.Equal(HttpStatusCode.OK, (await _hub.Client.DeleteAsync($"v1/devices/{id}")).StatusCode);
@@ -145,7 +149,7 @@ public class HubTests(SharedHub shared)
     [Fact]
     public async Task A_measurement_run_gives_its_events_and_deliveries()
     {
-        var id = await _hub.Connect("aesthetix-mock");
+        var id = await _hub.Connect("colorflex-l2-mock");
         var started = await _hub.Post($"v1/devices/{id}/measurement-runs", new { measurementKey = "measure", count = 2, intervalMs = 10 });
         Assert.True(started.IsSuccessStatusCode, await started.Content.ReadAsStringAsync());
         var run = (await Body(started)).GetProperty("identifier").GetString();
@@ -172,7 +176,7 @@ public class HubTests(SharedHub shared)
 
         Assert.Equal("measurement.rae", decoded.GetProperty("fileName").GetString());
         var measurement = decoded.GetProperty("measurements").EnumerateArray().Single();
-        Assert.Contains("GLOSS60", measurement.GetProperty("component").GetProperty("comp").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
+        Assert.Contains("GLOSS60", measurement.GetProperty("component").GetProperty("components").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 
 namespace Hub.Tests;
@@ -35,7 +36,7 @@ public class LifecycleTests
             Assert.True(first.WaitForExit(TimeSpan.FromSeconds(20)), first.Output);
         }
 
-        using var second = new HubProcess(data);
+        var second = new HubProcess(data);
         try
         {
             // The run finds its device again by scanning for it, and goes on measuring.

@@ -152,7 +152,7 @@ public class MeasurementTextFieldsEditor : ComponentBase
             return;
         try
         {
-            await MeasurementService.SetMeasurementText(bundleId,Measurement.Identifier,field,text);
+            await MeasurementService.SetMeasurementText(bundleId,[Measurement.Identifier],field,text);
             // The cleaned text is recorded only after the service call succeeds; on failure the
             // typed text stays and the next Enter or blur retries.
             _saved[field] = MeasurementTextFields.Clean(field,text) ?? "";

@@ -280,8 +280,8 @@ public class ProfileChart : ComponentBase, IAsyncDisposable
             if (end <= cursor) end = cursor + pad;
             var color = span.Zone.Kind switch
             {
-                ProfileZoneKind.High => "#d85a30",
-                ProfileZoneKind.Low => "#1d9e75",
+                ProfileZoneKind.Top => "#d85a30",
+                ProfileZoneKind.Valley => "#1d9e75",
                 _ => "#378add",
             };
             pieces.Add(new VisualMapPiece { Min = cursor, Max = end, Color = (ColorArray)color });

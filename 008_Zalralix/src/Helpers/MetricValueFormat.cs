@@ -32,12 +32,21 @@ public static class MetricValueFormat
         return new DisplayItems(shown, all.Count - shown.Count);
     }
 
-    static string Scalar(object value, Metric metric) => value switch
+    /// <summary>One value as text in the given culture, for copying: numbers with the metric's decimal places, lists joined with "; ".</summary>
+    public static string ToString(this object value, Metric metric, IFormatProvider culture) =>
+        value is IEnumerable enumerable and not string
+            ? string.Join("; ", enumerable.Cast<object?>().Select(item => item is null ? "" : Scalar(item, metric, culture)))
+            : Scalar(value, metric, culture);
+
+    static string Scalar(object value, Metric metric, IFormatProvider? culture = null)
     {
-        double number when metric.DecimalPlaces is { } places => number.ToString("F" + Math.Clamp(places, 0, 15), CultureInfo.CurrentCulture),
-        float number when metric.DecimalPlaces is { } places => number.ToString("F" + Math.Clamp(places, 0, 15), CultureInfo.CurrentCulture),
-        decimal number when metric.DecimalPlaces is { } places => number.ToString("F" + Math.Clamp(places, 0, 15), CultureInfo.CurrentCulture),
-        IFormattable formattable => formattable.ToString(null, CultureInfo.CurrentCulture),
-        _ => value.ToString() ?? "",
-    };
+        culture ??= CultureInfo.CurrentCulture;
+        var format = metric.DecimalPlaces is { } places ? "F" + Math.Clamp(places, 0, 15) : null;
+        return value switch
+        {
+            double or float or decimal when format != null => ((IFormattable)value).ToString(format, culture),
+            IFormattable formattable => formattable.ToString(null, culture),
+            _ => value.ToString() ?? "",
+        };
+    }
 }

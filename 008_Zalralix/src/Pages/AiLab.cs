@@ -154,8 +154,8 @@ public class AiLab : ZalralixWindow, IDisposable
     async Task LoadCategories()
     {
         var categories = await CategoryService.GetCategories();
-        _labelCategories = categories.Where(category => category.Kind == CategoryKind.Classification).ToList();
-        _filterCategories = categories.Where(category => category.Kind == CategoryKind.Nominal).ToList();
+        _labelCategories = categories.Where(category => category.Kind == CategoryKind.ClassificationLabel).ToList();
+        _filterCategories = categories.Where(category => category.Kind == CategoryKind.Standard).ToList();
         // A null argument is passed to request instances. Filtering by category happens locally in
         // InstancesOf and the related helpers.
         _instances = await CategoryService.GetInstances(null);

@@ -69,7 +69,7 @@ public partial class CategoryBrowser : ZalralixWindow, IDisposable
     async Task Reload()
     {
         var categories = await CategoryService.GetCategories();
-        _categories = categories.Where(category => category.Kind == CategoryKind.Instance).ToList();
+        _categories = categories.Where(category => category.Kind == CategoryKind.Standard).ToList();
 
         var categoryIds = _categories.Select(category => category.Identifier).ToHashSet();
         var instances = await CategoryService.GetInstances();

@@ -135,7 +135,7 @@ public partial class DatabaseBrowser : ZalralixWindow, IDisposable
 
         // Only categories of bundles are offered as filter values
         _categories = (await CategoryService.GetCategories())
-            .Where(category => category.Kind == CategoryKind.Bundle).ToList();
+            .Where(category => category.Kind == CategoryKind.Standard).ToList();
         var categoryIds = _categories.Select(category => category.Identifier).ToHashSet();
         _instances = (await CategoryService.GetInstances())
             .Where(instance => categoryIds.Contains(instance.CategoryId)).ToList();

@@ -117,7 +117,7 @@ public class FormulaManager : ZalralixWindow, IDisposable
          return;
 
       _previewMeasurements = [];
-      await foreach (var measurement in MeasurementService.GetSortedMeasurements(DataTableService.Bundle, take: 3))
+      await foreach (var measurement in MeasurementService.GetSortedMeasurements(DataTableService.Bundle, null, limit: 3))
          _previewMeasurements.Add(measurement);
    }
 
@@ -167,7 +167,7 @@ public class FormulaManager : ZalralixWindow, IDisposable
          item.ColorRuleDiagnostics.Clear();
          foreach (var condition in item.DisplayColorConditions)
          {
-            var validation = _validationSet.Validate(condition, allowValue: true);
+            var validation = _validationSet.Validate(condition, allowValueVariable: true);
             item.ColorRuleValidations.Add(validation);
             item.ColorRuleDiagnostics.Add(Diagnose(condition, validation));
          }
@@ -328,7 +328,7 @@ public class FormulaManager : ZalralixWindow, IDisposable
    /// Only metrics whose data type can take part in arithmetic or comparison are offered. Strings,
    /// dates, colors and locations are left out.
    /// </summary>
-   static bool IsComputable(Metric metric) => metric.DataType is not (DataTypes.String or DataTypes.DateTime or DataTypes.Color or DataTypes.Location or DataTypes._Location);
+   static bool IsComputable(Metric metric) => metric.DataType is not (DataTypes.String or DataTypes.Point);
 
    /// <summary>
    /// Computes the start of the word being typed and the completion entries for it. The start is
@@ -498,7 +498,7 @@ public class FormulaManager : ZalralixWindow, IDisposable
          item.DisplayColorConditions.Add("");
 
       item.DisplayColorConditions[index] = text;
-      var validation = _validationSet?.Validate(text, allowValue: true);
+      var validation = _validationSet?.Validate(text, allowValueVariable: true);
       while (item.ColorRuleValidations.Count <= index)
       {
          // Padding entries count as valid with no markers, so they do not mark an untouched rule

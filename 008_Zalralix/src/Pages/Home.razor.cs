@@ -680,7 +680,7 @@ public class Home : ZalralixWindow, IDisposable
     public override bool CanResize { get; set; }
     public override MacWindowOptions MacWindowOptions { get; set; } = new()
     {
-        MacTrafficLightStyle = MacTrafficLightStyle.FocusModeHidden,
+        MacTrafficLightStyle = MacTrafficLightStyle.Compact,
     };
     private bool Loading { get; set; }
     private double Progress { get; set; }
@@ -1044,8 +1044,7 @@ public class Home : ZalralixWindow, IDisposable
             // time for jobs that never started. The first entry is the one named on the continue
             // button.
             _runningJobs = [.. all
-                .Where(job => job.Status is Jalsavo.DataVault.Entities.Business.Jobs.JobStatus.InProgress or
-                              Jalsavo.DataVault.Entities.Business.Jobs.JobStatus.Paused)
+                .Where(job => job.Status is Jalsavo.DataVault.Entities.Business.Jobs.JobStatus.InProgress)
                 .OrderByDescending(job => job.StartedAt ?? job.CreatedAt)];
         }
         catch (InvalidOperationException)

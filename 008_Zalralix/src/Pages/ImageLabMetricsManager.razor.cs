@@ -405,7 +405,7 @@ public class ImageLabMetricsManager : ComponentBase, IDisposable
         List<ImageLabSource> sources = new();
 
         await foreach (CompactMeasurement measurement in MeasurementService
-            .GetSortedMeasurements(bundle, pageNumber: 0, pageSize: 200).WithCancellation(default))
+            .GetSortedMeasurements(bundle, null, skip: 0, limit: 200).WithCancellation(default))
         {
             foreach (ImageLabSource source in ImageLabImageLoader.DescribeSources(measurement, bundle)
                 .Where(source => sources.All(known => known.Id != source.Id)))

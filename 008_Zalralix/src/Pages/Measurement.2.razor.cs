@@ -255,7 +255,7 @@ public partial class Measurement : ZalralixWindow, IDisposable
         // The first hub device is the default. With no devices the shortcut does nothing.
         return HubDevices.Count == 0
             ? Task.CompletedTask
-            : TriggerHubMeasurement(HubDevices[0]);
+            : TriggerHubMeasurementCoreAsync(HubDevices[0]);
     }
 
     /// <summary>

@@ -337,7 +337,7 @@ public partial class Measurement : ZalralixWindow, IDisposable
 
     private Task OpenImageLab() =>
         Go(new Navigate("image-lab",
-            SelectMeasurement: SelectedMeasurement?.Identifier ?? DataTableService.SelectedMeasurements.FirstOrDefault()));
+            MeasurementId: SelectedMeasurement?.Identifier ?? DataTableService.SelectedMeasurements.FirstOrDefault()));
 
     private Task OpenImageLabCore(string? measurementId)
     {
@@ -348,7 +348,7 @@ public partial class Measurement : ZalralixWindow, IDisposable
     private Task OpenDetailsWindow(CompactMeasurement? measurement)
     {
         if (measurement?.Identifier != null)
-            return Go(new Navigate("measurement-details", SelectMeasurement: measurement.Identifier));
+            return Go(new Navigate("measurement-details", MeasurementId: measurement.Identifier));
         return Task.CompletedTask;
     }
 

@@ -19,24 +19,11 @@ namespace Zalralix.Pages;
 
 public partial class Measurement : ZalralixWindow, IDisposable
 {
-    /// <summary>
-    /// Streams only selections that carry a measurement tuple. Selections whose Measurement is null
-    /// are skipped, so the sequence may be empty even when selections exist.
-    /// </summary>
-    private async IAsyncEnumerable<MeasurementComponentMetaTuple> GetAllMeasurementComponentTuplesAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
+    /// <summary>One hub measurement as the sequence AppendMeasurementTuples takes.</summary>
+    private static async IAsyncEnumerable<MeasurementComponentMetaTuple> SingleTuple(MeasurementComponentMetaTuple tuple)
     {
-        await foreach (var selection in MeasurementComponentSelectionService.StreamSelectionsAsync(
-                           Measurement.InstrumentType,
-                           ScopeState.Value,
-                           cancellationToken))
-        {
-            var tup = selection.Measurement;
-
-            if (tup == null)
-                continue;
-
-            yield return tup;
-        }
+        yield return tuple;
+        await Task.CompletedTask;
     }
 
     /// <summary>
@@ -88,8 +75,8 @@ public partial class Measurement : ZalralixWindow, IDisposable
             // reach this page.
             HubReceiver.Claim(this);
             await ElementsHubService.TriggerMeasurement(hubDevice.Identifier, triggerKey, triggerParameters,
-                ct: default,
-                measurementProfileIdentifier: measurementProfileIdentifier);
+                cancellationToken: default,
+                profileId: measurementProfileIdentifier);
         }
         catch (Exception ex)
         {

@@ -80,7 +80,7 @@ public partial class Measurement : ZalralixWindow, IDisposable
     [
         new("section", "Switches the main area between the table and its tools. value: Table, Comparisons, Formulas, Models, CategoryBrowser, CategoryManager or Licences.",
             IntentHistory.Push, (intent, _) => ShowSectionCore(ParseSection(intent.Value)!.Value),
-            intent => [ParseSection(intent.Value) is not { } section || section is ToolSection.Image or ToolSection.Schema
+            intent => [ParseSection(intent.Value) is not { } section || section is ToolSection.ImageLab or ToolSection.Schema
                 ? Prerequisite.Unmet("section", $"'{intent.Value}' is not a section. Use Table, Comparisons, Formulas, Models, CategoryBrowser, CategoryManager or Licences; image-lab and schema-editor are targets of their own.")
                 : section != ToolSection.Licences || LicenceService?.IsAvailable == true
                     ? Prerequisite.Met("section")

@@ -36,7 +36,7 @@ namespace Zalralix.Pages
                 // always lines up with columns[i].
                 var pool = MeasurementSnapshots.MetricPool(bundle);
                 var rows = new List<MeasurementRow>();
-                await foreach (var measurement in table.GetSortedMeasurements())
+                await foreach (var measurement in table.GetSortedMeasurements(table.Configuration.SortColumnId, table.Configuration.SortAscending))
                 {
                     // A measurement with no identifier is looked up under the empty string; when
                     // no index is found the default of zero is passed, which is never a valid

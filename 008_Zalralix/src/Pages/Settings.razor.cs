@@ -134,8 +134,6 @@ public class Settings : ZalralixWindow, IDisposable
         {
             _mcpEnabled = Mcp.Enabled;
             _mcpPort = Mcp.Port;
-            _mcpReadTools = Mcp.EnableReadTools;
-            _mcpMutatingTools = Mcp.EnableMutatingTools;
             if (!string.IsNullOrEmpty(Mcp.LastError))
             {
                 _mcpMessage = Mcp.LastError;
@@ -334,7 +332,7 @@ public class Settings : ZalralixWindow, IDisposable
         _mcpMessage = null;
         try
         {
-            await Mcp.ApplyAsync(_mcpEnabled, _mcpPort, _mcpReadTools, _mcpMutatingTools);
+            await Mcp.ApplyAsync(_mcpEnabled, _mcpPort);
             // The controller can report failure through LastError without throwing, so it is read
             // after every apply.
             if (!string.IsNullOrEmpty(Mcp.LastError))
@@ -772,7 +770,7 @@ public class Settings : ZalralixWindow, IDisposable
         return builder =>
         {
             builder.OpenComponent<Card>(0);
-            builder.AddComponentParameter(1, "Severity", isError ? Card.CardSeverity.Error : Card.CardSeverity.Information);
+            builder.AddComponentParameter(1, "Severity", isError ? Card.CardSeverity.Error : Card.CardSeverity.Normal);
             builder.AddComponentParameter(2, "Content", (RenderFragment)(content => content.AddContent(0, message)));
             builder.CloseComponent();
         };

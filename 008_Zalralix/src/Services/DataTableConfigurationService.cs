@@ -66,6 +66,14 @@ public interface ITableConfigurationService
     Task SaveConfiguration(string bundleId, DataTableConfiguration configuration);
     Task<List<string>> GetHiddenColumnIds();
     Task SaveHiddenColumnIds(List<string> hiddenColumnIds);
+
+    /// <summary>The analysis extensions switched off for the whole database.</summary>
+    Task<List<string>> GetDisabledExtensionIds();
+    Task SaveDisabledExtensionIds(List<string> extensionIds);
+
+    /// <summary>The database's default configuration (JSON) per analysis extension.</summary>
+    Task<Dictionary<string, string>> GetExtensionDefaults();
+    Task SaveExtensionDefaults(Dictionary<string, string> defaults);
     
     /// <summary>
     /// Clears any in-memory configuration state. Called when switching to a different database.
@@ -83,6 +91,8 @@ public class InMemoryTableConfigurationService : ITableConfigurationService
 {
     private readonly Dictionary<string, DataTableConfiguration> _configurations = new();
     private List<string> _hiddenColumnIds = new();
+    private List<string> _disabledExtensionIds = new();
+    private Dictionary<string, string> _extensionDefaults = new();
     
     public Task<DataTableConfiguration> GetConfiguration(string bundleId)
     {
@@ -109,6 +119,22 @@ public class InMemoryTableConfigurationService : ITableConfigurationService
     {
         // Copies the input so later changes to the caller's list do not alter the saved state.
         _hiddenColumnIds = hiddenColumnIds.ToList();
+        return Task.CompletedTask;
+    }
+
+    public Task<List<string>> GetDisabledExtensionIds() => Task.FromResult(_disabledExtensionIds.ToList());
+
+    public Task SaveDisabledExtensionIds(List<string> extensionIds)
+    {
+        _disabledExtensionIds = extensionIds.ToList();
+        return Task.CompletedTask;
+    }
+
+    public Task<Dictionary<string, string>> GetExtensionDefaults() => Task.FromResult(new Dictionary<string, string>(_extensionDefaults));
+
+    public Task SaveExtensionDefaults(Dictionary<string, string> defaults)
+    {
+        _extensionDefaults = new Dictionary<string, string>(defaults);
         return Task.CompletedTask;
     }
 }

@@ -260,8 +260,8 @@ public class DataTableService : IDataTableService, IDisposable
         // Otherwise the model's input is missing for this row.
         return PredictionMetrics.FindImage(measurement, model.ImageSourceId) is not null
                || HeightmapPredictionSource.CarriesPlotData(measurement, model.ImageSourceId)
-            ? PredictionCellState.AwaitingInference
-            : PredictionCellState.ImageSourceMissing;
+            ? PredictionCellState.Pending
+            : PredictionCellState.NoImage;
     }
 
     public string DescribeMissingReferences(IReadOnlyList<string> missingReferences)
@@ -334,6 +334,12 @@ public class DataTableService : IDataTableService, IDisposable
             OnHiddenColumnsChanged?.Invoke();
         }
     }
+
+    /// <summary>The reference a row is read against: the first active one.</summary>
+    public ReferenceTolerance? ComparedReference(CompactMeasurement row) => ActiveReferences?.FirstOrDefault();
+
+    /// <summary>The reference's measurement as the table holds it; the table holds no rows, so callers read it from the store.</summary>
+    public CompactMeasurement? ReferenceMeasurement(ReferenceTolerance reference) => null;
 
     public async Task<CompactMeasurement?> GetMeasurement(string measurementId)
     {

@@ -10,4 +10,5 @@ public record ElementsHubDeviceClass(
     string Identifier,
     string Title,
     bool IsMock,
-    string ImageUrl);
+    string ImageUrl,
+    IReadOnlyList<string>? Capabilities = null);

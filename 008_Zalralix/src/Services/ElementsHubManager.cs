@@ -6,7 +6,8 @@ namespace Zalralix.Services;
 public record ElementsHubMeasurementTrigger(
     string Identifier,
     string Title,
-    IReadOnlyList<ElementsHubParameterDefinition> Parameters);
+    IReadOnlyList<ElementsHubParameterDefinition> Parameters,
+    string? Category = null);
 
 /// <summary>
 /// IsLicensed, LicenceStatus and LicenceExpiresAt are independent values; a null expiry date does

@@ -130,6 +130,25 @@ public sealed partial class HarvestImporter
             }
         }
 
+        // Storing is tried StoreAttempts times; a measurement that still fails is reported as not
+        // imported and null is returned.
+        async Task<HarvestedStoreResult?> Store(MeasurementComponentMetaTuple tuple, string measId, bool isUpgrade)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    return await feu.StoreHarvested(plan.BundleId, tuple, new HarvestStoreOptions(Partial: isUpgrade), cancellationToken);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    if (attempt < StoreAttempts) continue;
+                    notImported.Add(new HarvestNotImported(measId, StoreFailed, ex.Message));
+                    return null;
+                }
+            }
+        }
+
         async Task Import(HubHarvestReady ready, string jobId)
         {
             try

@@ -109,6 +109,10 @@ public interface IDataTableService
 
     Task<CompactMeasurement> GetMeasurement(string measurementId);
 
+    ReferenceTolerance? ComparedReference(CompactMeasurement row);
+
+    CompactMeasurement? ReferenceMeasurement(ReferenceTolerance reference);
+
     Task LoadComparisonConfig();
 
     double? GetReferenceValueForMetric(string metricId);

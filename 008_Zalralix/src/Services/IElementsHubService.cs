@@ -99,4 +99,19 @@ public interface IElementsHubService
 
     Task ExecuteCalibration(string deviceIdentifier, string calibrationKey, IEnumerable<ElementsHubParameter> parameters = null,
         CancellationToken cancellationToken = default);
+
+    /// <summary>The configuration file loaded on the device (devices that declare "configurationFile").</summary>
+    Task<ElementsHubDeviceConfiguration> GetConfiguration(string deviceIdentifier, CancellationToken cancellationToken = default);
+
+    /// <summary>Whether and when the device was tared (devices that declare "tareStatus").</summary>
+    Task<ElementsHubTareStatus> GetTareStatus(string deviceIdentifier, CancellationToken cancellationToken = default);
+
+    /// <summary>The frames of the device's live image, as its image stream sends them.</summary>
+    IAsyncEnumerable<ElementsHubLiveFrame> StreamLiveImage(string deviceIdentifier, CancellationToken cancellationToken = default);
+
+    /// <summary>The shapes the device draws over its live image; null when it draws none.</summary>
+    Task<ShapeOverlay?> GetLiveOverlay(string deviceIdentifier, CancellationToken cancellationToken = default);
+
+    /// <summary>The instrument's live measurement numbers; null when it has none right now.</summary>
+    Task<ElementsHubLiveReadout?> GetLiveReadout(string deviceIdentifier, CancellationToken cancellationToken = default);
 }

@@ -70,6 +70,13 @@ public interface IJobService
     /// </summary>
     Task<JobVerdict?> EvaluateReading(string referenceId, string metricId, double value);
 
+    /// <summary>
+    /// Brings the jobs holding the given readings (all jobs with null) in line with where their data is:
+    /// in the table, in the recycle bin, or gone. With <paramref name="leaving"/> the readings are about to
+    /// move to the bin.
+    /// </summary>
+    Task UpdateDataState(IReadOnlyCollection<string>? touched, string? deletedBy = null, string? table = null, bool leaving = false);
+
     #endregion
 
     /// <summary>

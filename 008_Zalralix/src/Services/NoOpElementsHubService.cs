@@ -127,4 +127,19 @@ public class NoOpElementsHubService : IElementsHubService
     public int HubPort { get; set; } = 42042;
 
     public string DeviceClass { get; set; } = string.Empty;
+
+    public Task<ElementsHubDeviceConfiguration> GetConfiguration(string deviceIdentifier, System.Threading.CancellationToken cancellationToken = default)
+        => Task.FromResult(new ElementsHubDeviceConfiguration(false, null, null, null));
+
+    public Task<ElementsHubTareStatus> GetTareStatus(string deviceIdentifier, System.Threading.CancellationToken cancellationToken = default)
+        => Task.FromResult(new ElementsHubTareStatus(false, null));
+
+    public IAsyncEnumerable<ElementsHubLiveFrame> StreamLiveImage(string deviceIdentifier, System.Threading.CancellationToken cancellationToken = default)
+        => AsyncEnumerable.Empty<ElementsHubLiveFrame>();
+
+    public Task<ShapeOverlay?> GetLiveOverlay(string deviceIdentifier, System.Threading.CancellationToken cancellationToken = default)
+        => Task.FromResult<ShapeOverlay?>(null);
+
+    public Task<ElementsHubLiveReadout?> GetLiveReadout(string deviceIdentifier, System.Threading.CancellationToken cancellationToken = default)
+        => Task.FromResult<ElementsHubLiveReadout?>(null);
 }

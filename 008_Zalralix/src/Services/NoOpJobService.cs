@@ -83,4 +83,6 @@ public class NoOpJobService : IJobService
     public Task<bool> DeleteJob(string id) => Task.FromResult(false);
 
     public Task<JobVerdict?> EvaluateReading(string referenceId, string metricId, double value) => Task.FromResult<JobVerdict?>(null);
+
+    public Task UpdateDataState(IReadOnlyCollection<string>? touched, string? deletedBy = null, string? table = null, bool leaving = false) => Task.CompletedTask;
 }

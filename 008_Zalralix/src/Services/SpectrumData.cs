@@ -98,6 +98,12 @@ public static partial class SpectrumData
     /// <see cref="Read"/> reads them. Null for any other id.
     /// </summary>
     public static IReadOnlyList<GraphCoord>? ReadSource(CompactMeasurement measurement, string metricId)
+        => IsSpectrumMetric(metricId) ? ReadSpectrumSource(measurement, metricId) : null;
+
+    /// <summary>Whether the metric holds a spectrum: SPECTRUM or a SPECTRAL_ raster.</summary>
+    public static bool IsSpectrumMetric(string metricId) => metricId == Spectrum || RasterId().IsMatch(metricId);
+
+    private static IReadOnlyList<GraphCoord>? ReadSpectrumSource(CompactMeasurement measurement, string metricId)
     {
         if (measurement is null || (metricId != Spectrum && !RasterId().IsMatch(metricId)))
         {
@@ -247,7 +253,7 @@ public static partial class SpectrumData
     /// measurement's series back as boxed values (numbers, JSON elements, the occasional numeric
     /// string), so this is the one place they are unboxed; an entry that is not a number becomes NaN.
     /// </summary>
-    private static List<double>? Numbers(object? value)
+    internal static List<double>? Numbers(object? value)
     {
         // A string is IEnumerable of characters, so it is ruled out before the generic enumeration
         // below.

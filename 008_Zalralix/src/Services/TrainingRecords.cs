@@ -3,10 +3,10 @@ namespace Zalralix.Services;
 /// <summary>Progress of a running model training.</summary>
 public record TrainingProgress(
     TrainingPhase Phase,
-    int Current,
-    int Total,
-    float? Accuracy,
-    float? CrossEntropy);
+    int Current = 0,
+    int Total = 0,
+    float? Accuracy = null,
+    float? CrossEntropy = null);
 
 /// <summary>Summary of the data gathered for a model training.</summary>
 public record TrainingDataSummary(

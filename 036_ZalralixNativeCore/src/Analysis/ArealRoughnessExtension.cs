@@ -159,7 +159,7 @@ public sealed class ArealRoughnessExtension : IAnalysisExtension
                     _ => null
                 },
                 DecimalPlaces: 3,
-                Standards: [Standard],
+                StandardCompliance: [Standard],
                 CalculationMethod: band.IdSegment is null
                     ? CalculationMethod
                     : $"{band.Label}: Gaussian band filter of the levelled surface as in the Texture tab (at most 512 samples per axis), then levelled again")))];

@@ -1,4 +1,5 @@
 using Zalralix.Services;
+using Zalralix.Services.Jobs;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
 
@@ -287,6 +288,35 @@ public class JobService : IJobService {
         }
 
         return VerdictClassifier.Classify(tolerance, value);
+    }
+
+    public async Task UpdateDataState(IReadOnlyCollection<string>? touched, string? deletedBy = null, string? table = null, bool leaving = false) {
+        var concerned = touched?.ToHashSet(StringComparer.Ordinal);
+        var recycled = (await sq.MeasurementsDb.GetRecycledMeasurements(VaultId, null))
+            .Select(item => item.MeasurementId).ToHashSet(StringComparer.Ordinal);
+        // Readings about to leave count as in the bin already.
+        if (leaving && concerned != null) {
+            recycled.UnionWith(concerned);
+        }
+
+        foreach (var job in await Database.GetJobs(VaultId)) {
+            var linked = job.Results.SelectMany(result => result.MeasurementIds).ToHashSet(StringComparer.Ordinal);
+            if (linked.Count == 0 || (concerned != null && !linked.Overlaps(concerned))) {
+                continue;
+            }
+
+            var live = string.IsNullOrEmpty(job.ResultBundleId)
+                ? new HashSet<string>(StringComparer.Ordinal)
+                : (await sq.MeasurementsDb.GetCompactMeasurementIds(VaultId, job.ResultBundleId)).ToHashSet(StringComparer.Ordinal);
+            if (leaving && concerned != null) {
+                live.ExceptWith(concerned);
+            }
+
+            var state = JobDataLoss.Classify(linked, live, recycled, concerned);
+            if (JobDataLoss.Change(job, state, DateTime.Now, deletedBy, table)) {
+                await UpdateJob(job);
+            }
+        }
     }
 
     /// <summary>

@@ -169,6 +169,56 @@ public class TableConfigurationService(IDbProvider? dbProvider) : ITableConfigur
         return _hiddenColumnIds ??= [];
     }
 
+    private string DisabledExtensionsFilePath => Path.Combine(_dbProvider!.VaultPath, "disabled-extensions.json");
+
+    private string ExtensionDefaultsFilePath => Path.Combine(_dbProvider!.VaultPath, "extension-defaults.json");
+
+    public async Task<List<string>> GetDisabledExtensionIds() => await Read<List<string>>(DisabledExtensionsFilePath) ?? [];
+
+    public Task SaveDisabledExtensionIds(List<string> extensionIds) => Write(DisabledExtensionsFilePath, extensionIds);
+
+    public async Task<Dictionary<string, string>> GetExtensionDefaults() => await Read<Dictionary<string, string>>(ExtensionDefaultsFilePath) ?? [];
+
+    public Task SaveExtensionDefaults(Dictionary<string, string> defaults) => Write(ExtensionDefaultsFilePath, defaults);
+
+    /// <summary>A missing or unreadable file reads as nothing stored.</summary>
+    private async Task<T?> Read<T>(string path)
+    {
+        await _lock.WaitAsync();
+        try
+        {
+            await _dbProvider!.WaitForInitialization();
+            return File.Exists(path) ? JsonSerializer.Deserialize<T>(await File.ReadAllTextAsync(path)) : default;
+        }
+        catch (Exception ex)
+        {
+            RLog.Error(ex, "Error loading {Path}", path);
+            return default;
+        }
+        finally
+        {
+            _lock.Release();
+        }
+    }
+
+    private async Task Write<T>(string path, T value)
+    {
+        await _lock.WaitAsync();
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            await File.WriteAllTextAsync(path, JsonSerializer.Serialize(value, SerializerOptions));
+        }
+        catch (Exception ex)
+        {
+            RLog.Error(ex, "Error saving {Path}", path);
+        }
+        finally
+        {
+            _lock.Release();
+        }
+    }
+
     private async Task<Dictionary<string, DataTableConfiguration>> LoadConfigurations()
     {
         if (_configurations != null)

@@ -11,6 +11,7 @@ namespace CorUI.Controls;
 /// Picks one value from a row of segments, either built from Items (with ItemTemplate or ToString)
 /// or from child SegmentedItem components when Items is null.
 /// </summary>
+[CascadingTypeParameter(nameof(TValue))]
 public class SegmentedControl<TValue>: ComponentBase
 {
     private readonly List<SegmentedItem<TValue>> _children = [];

@@ -104,7 +104,8 @@ public static class GenericDtoConverters
             GroupIdentifier = measurementMeta.GroupIdentifier,
             GroupLabel = measurementMeta.GroupLabel,
             SearchableText = measurementMeta.SearchableText,
-            CategoryAssignments = measurementMeta.CategoryAssignments
+            CategoryAssignments = measurementMeta.CategoryAssignments,
+            CategoryNames = measurementMeta.CategoryNames
         };
     }
 
@@ -130,7 +131,8 @@ public static class GenericDtoConverters
             GroupIdentifier = dto.GroupIdentifier,
             GroupLabel = dto.GroupLabel,
             SearchableText = dto.SearchableText,
-            CategoryAssignments = dto.CategoryAssignments
+            CategoryAssignments = dto.CategoryAssignments,
+            CategoryNames = dto.CategoryNames
         };
     }
 

@@ -89,7 +89,7 @@ public partial class AiResultTable : ComponentBase
         var cell = column < row.Count ? row[column] : null;
         // Blank text becomes null so empty strings group with missing cells instead of sorting as
         // text.
-        return AiTable.Number(cell) is double number ? number : AiTable.Text(cell, CultureInfo.InvariantCulture).NullIfEmpty();
+        return AiTable.Number(cell) is double number ? number : AiTable.Text(cell, CultureInfo.InvariantCulture) is { Length: > 0 } text ? text : null;
     }
 
     async Task Copy()

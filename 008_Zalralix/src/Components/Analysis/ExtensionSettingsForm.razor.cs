@@ -142,7 +142,7 @@ public class ExtensionSettingsForm : ComponentBase
         var condition = setting.Visible;
         if (condition == null) return true;
 
-        var other = Extension.Settings.FirstOrDefault(other => other.Key == condition.Value.Key);
+        var other = Extension.Settings.FirstOrDefault(other => other.Key == condition.Value.Setting);
         // The other setting's value is compared as JSON text with quotes trimmed and case ignored,
         // so a string "Fast" and a boolean true can both match. A condition on an undeclared key
         // never hides anything.

@@ -72,8 +72,8 @@ public class AssignCategoriesDialog : CorDialog, IDisposable
 		var categories = (await CategoryService.GetCategories())
 			.OrderBy(category => category.Kind switch
 			{
-				CategoryKind.Builtin => 1,
-				CategoryKind.InternalTag => 2,
+				CategoryKind.ClassificationLabel => 1,
+				CategoryKind.AiDataset => 2,
 				_ => 0
 			})
 			.ToList();

@@ -114,7 +114,7 @@ namespace Zalralix.Components.Categories
             // Only Variant categories take part, and only instances of those categories become
             // nodes.
             _categories = (await CategoryService.GetCategories())
-                .Where(category => category.Kind == CategoryKind.Variant)
+                .Where(category => category.Kind == CategoryKind.Standard)
                 .ToList();
             var categoryIds = _categories.Select(category => category.Identifier).ToHashSet();
             var rawInstances = await CategoryService.GetInstances(null);

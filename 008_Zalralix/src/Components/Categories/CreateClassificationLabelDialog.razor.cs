@@ -50,7 +50,7 @@ public class CreateClassificationLabelDialog : CorUI.CorDialog, IDisposable
         // The icon and palette entry are fixed here; only the name and the numeric flag come from
         // the user. Palette must hold at least seven entries or this index throws.
         var category = await CategoryService.CreateCategory( _name, "tag",
-            CategoryManager.Palette[6], CategoryKind.Classification, _isNumeric );
+            CategoryManager.Palette[6], CategoryKind.ClassificationLabel, _isNumeric );
         // TrySetResult is used because Dispose and Cancel also complete the source; whichever runs
         // first wins and later calls are no-ops instead of throwing.
         Completion?.TrySetResult( category );

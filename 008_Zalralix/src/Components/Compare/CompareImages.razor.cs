@@ -348,7 +348,7 @@ public class CompareImages : ComponentBase, IDisposable
             : await GlossCompactMeasurementParser.TryResolvePlot3D(
                 measurement, descriptor.MetricId, MeasurementService.LoadFile, CancellationToken.None);
 
-        var plot = resolved.Success ? resolved.Plot : null;
+        var plot = resolved.Found ? resolved.Plot : null;
         _plotCache[key] = plot;
         return plot;
     }
@@ -943,7 +943,7 @@ public class CompareImages : ComponentBase, IDisposable
         L[_imageTabsByMeasurement.Values.SelectMany(tabs => tabs).FirstOrDefault(tab => tab.Type == tabType)?.Label ?? tabType.ToString()];
 
     private string ImageLabel(int index) =>
-        SelectedTabType == ImageTabType.Led && index < LedLabels.Length
+        SelectedTabType == ImageTabType.LedImage && index < LedLabels.Length
             ? LedLabels[index]
             : L["Image {0}", index + 1];
 

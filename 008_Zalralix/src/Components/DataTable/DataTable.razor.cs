@@ -746,7 +746,7 @@ public partial class DataTable : ComponentBase, IDisposable
     {
         // This relies on the DataTypes values between Number and Boolean being contiguous. Metrics
         // with a visual representation are never sortable.
-        return column.Metric.DataType is >= DataTypes.Number and <= DataTypes.Boolean
+        return column.Metric.DataType is >= DataTypes.Decimal and <= DataTypes.Boolean
                && string.IsNullOrEmpty(column.Metric.VisualRepresentation);
     }
 
@@ -798,7 +798,7 @@ public partial class DataTable : ComponentBase, IDisposable
 
     private static string AlignClass(ColumnDefinition column)
     {
-        return column.Metric.DataType is DataTypes.Number or DataTypes.Integer || column.Id == "Meta_Index"
+        return column.Metric.DataType is DataTypes.Decimal or DataTypes.Integer || column.Id == "Meta_Index"
             ? "right-text"
             : "left-text";
     }

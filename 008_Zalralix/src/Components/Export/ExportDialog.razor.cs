@@ -38,8 +38,8 @@ namespace Zalralix.Components.Export
         /// <summary>Time/date-format options shown by the selectors.</summary>
         private static readonly TabularTimeFormat[] TimeFormats =
         [
-            TabularTimeFormat.LocalTime,
-            TabularTimeFormat.Utc
+            TabularTimeFormat.Iso8601Local,
+            TabularTimeFormat.Iso8601Utc
         ];
 
         /// <summary>Decimal-separator options shown by the CSV selector.</summary>
@@ -60,8 +60,8 @@ namespace Zalralix.Components.Export
         /// <summary>Text-encoding options shown by the CSV selector.</summary>
         private static readonly CsvFileEncoding[] Encodings =
         [
-            CsvFileEncoding.Utf8WithBom,
-            CsvFileEncoding.Utf8WithoutBom
+            CsvFileEncoding.Utf8Bom,
+            CsvFileEncoding.Utf8
         ];
 
         [Parameter] public string? BundleId { get; set; }
@@ -108,10 +108,10 @@ namespace Zalralix.Components.Export
         // Tabular export settings
         private bool _includeMetaColumns = true;
         private bool _applyColors = true;
-        private TabularTimeFormat _timeFormat = TabularTimeFormat.LocalTime;
+        private TabularTimeFormat _timeFormat = TabularTimeFormat.Iso8601Local;
         private CsvDelimiter _csvDelimiter;
         private CsvDecimalSeparator _csvDecimalSeparator;
-        private CsvFileEncoding _csvEncoding = CsvFileEncoding.Utf8WithBom;
+        private CsvFileEncoding _csvEncoding = CsvFileEncoding.Utf8Bom;
 
         private CancellationTokenSource? _cancellation;
 
@@ -127,7 +127,7 @@ namespace Zalralix.Components.Export
         /// </summary>
         private string DpiLabel(int dpi) => dpi == 0 ? L["Original"] : $"{dpi} dpi";
 
-        private string TimeFormatLabel(TabularTimeFormat format) => format == TabularTimeFormat.LocalTime ? L["Local time"] : "UTC";
+        private string TimeFormatLabel(TabularTimeFormat format) => format == TabularTimeFormat.Iso8601Local ? L["Local time"] : "UTC";
 
         private string DecimalSeparatorLabel(CsvDecimalSeparator separator) =>
             separator == CsvDecimalSeparator.Comma ? L["Comma (,)"] : L["Dot (.)"];
@@ -139,7 +139,7 @@ namespace Zalralix.Components.Export
             _ => L["Semicolon (;)"]
         };
 
-        private static string EncodingLabel(CsvFileEncoding encoding) => encoding == CsvFileEncoding.Utf8WithBom
+        private static string EncodingLabel(CsvFileEncoding encoding) => encoding == CsvFileEncoding.Utf8Bom
             ? "UTF-8 (BOM)"
             : "UTF-8";
 
@@ -178,7 +178,7 @@ namespace Zalralix.Components.Export
                 }
 
                 _measurements = [];
-                await foreach (var measurement in MeasurementService.GetSortedMeasurements(_bundle))
+                await foreach (var measurement in MeasurementService.GetSortedMeasurements(_bundle, null, limit: int.MaxValue))
                 {
                     // A measurement without an identifier is kept only when no subset was
                     // requested; with a subset, order follows GetSortedMeasurements, not the order

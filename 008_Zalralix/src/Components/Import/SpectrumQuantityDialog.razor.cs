@@ -55,7 +55,7 @@ public partial class SpectrumQuantityDialog : CorDialog, IDisposable
         (SpectrumQuantity.Transmittance, L["Transmittance in %"],
          L["Light passing through the sample relative to the reference; with the colour of the transmitted light."],
          "layers"),
-        (SpectrumQuantity.Raw, L["Raw counts"],
+        (SpectrumQuantity.RawCounts, L["Raw counts"],
          L["Detector counts or another quantity; stored without colour values."],
          "activity"),
     ];

@@ -8,7 +8,7 @@ namespace Zalralix.Components.Open;
 /// </summary>
 public sealed class OpenDialogRequest
 {
-    public IReadOnlyList<string> Preselected { get; init; } = [];
+    public IReadOnlyList<string> Preselected { get; set; } = [];
     public string? StartFolder { get; init; }
     public bool ChooseImporter { get; init; }
     public string? TargetBundleId { get; init; }

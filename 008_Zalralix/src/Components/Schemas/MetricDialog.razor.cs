@@ -22,7 +22,7 @@ public partial class MetricDialog : CorUI.CorDialog, IDisposable
         => Draft = Existing is not null ? MetricDraft.From(Existing) : new MetricDraft();
 
     private static readonly DisplayMode?[] DisplayModeOptions =
-        [null, DisplayMode.Visible, DisplayMode.Hidden, DisplayMode.Collapsed, DisplayMode.Expanded, DisplayMode.Advanced, DisplayMode.Internal];
+        [null, DisplayMode.Visible, DisplayMode.Hidden, DisplayMode.Technical, DisplayMode.CalculatedVisible, DisplayMode.CalculatedHidden, DisplayMode.Developer];
 
     public override string Title { get; set; } = "Metric";
     public override bool BackdropDismissable { get; set; } = false;
@@ -72,7 +72,7 @@ public partial class MetricDialog : CorUI.CorDialog, IDisposable
         if (Draft.Parent is null) return null;
         // A throwaway metric carrying only the draft parent, so GetEffective resolves what the
         // parent chain supplies rather than the draft's own values.
-        var draftMetric = new Metric("__draft__", "", [], DataTypes.String, parent: Draft.Parent);
+        var draftMetric = new Metric("__draft__", "", [], DataTypes.String, Parent: Draft.Parent);
         var inherited = MetricEditUtils.GetEffective(draftMetric, selector, AllMetrics);
         return string.IsNullOrEmpty(inherited)
             ? null

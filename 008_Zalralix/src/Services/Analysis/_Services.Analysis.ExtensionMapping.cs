@@ -13,7 +13,7 @@ namespace Zalralix.Services.Analysis;
 public static class ExtensionMapping
 {
     /// <summary>The studio's metrics, named plainly and carrying what it knows about them, for a script to work in.</summary>
-    public static ExtensionBundle ToExtensionBundle(MeasurementBundle bundle, Func<string, bool> isExtensionMetricId)
+    public static ExtensionBundle ToExtensionBundle(this MeasurementBundle bundle, Func<string, bool> isExtensionMetricId)
     {
         // Metrics without an id, and those an extension itself produced, are not sent down, so a
         // script never receives its own or another extension's output as input.

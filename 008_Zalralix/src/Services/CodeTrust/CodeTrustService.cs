@@ -79,7 +79,7 @@ public sealed class CodeTrustService : IDisposable
     /// </summary>
     public Task Approve(CodeReview review) => review.Kind switch
     {
-        CodeReviewKind.EmbeddedRecipe or CodeReviewKind.ExtensionFolder => _steps.Approve(review),
+        CodeReviewKind.EmbeddedRecipe or CodeReviewKind.StepProject => _steps.Approve(review),
         _ => _porters.Approve(review),
     };
 

@@ -156,5 +156,5 @@ public enum CodeReviewKind
 {
     StepProject,
     EmbeddedRecipe,
-    ExtensionFolder
+    PorterFolder
 }

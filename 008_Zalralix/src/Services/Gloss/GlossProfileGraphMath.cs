@@ -14,8 +14,8 @@ namespace Zalralix.Services.Gloss
             bool orientation,
             GlossPoint2d centerOfMass,
             GlossPoint2d indicatorCenter,
-            double? axisMax,
-            double? modifier)
+            double? axisMax = null,
+            double? modifier = null)
         {
             List<GraphCoord> graph = new List<GraphCoord>();
             double scaleFactor = 1;
@@ -85,8 +85,8 @@ namespace Zalralix.Services.Gloss
             GlossPlot3DData plotData3D,
             GlossPoint2d start,
             GlossPoint2d end,
-            double? axisMax,
-            double? modifier)
+            double? axisMax = null,
+            double? modifier = null)
         {
             List<GraphCoord> graph = new List<GraphCoord>();
 

@@ -44,14 +44,14 @@ public static class HeightmapTopographyMath
     /// <summary>
     /// Band-passed variant of <paramref name="plot"/>, decimated to at most
     /// <see cref="MaxBandDimension"/> per axis, with <paramref name="cutoffMm"/> being
-    /// the primary (roughness) cutoff. Null for <see cref="TopographyBand.Full"/> or when
+    /// the primary (roughness) cutoff. Null for <see cref="TopographyBand.Original"/> or when
     /// an axis can't be decimated down to a filterable size; callers fall back to the plot itself.
     /// </summary>
     public static GlossPlot3DData? BuildBandPlot(GlossPlot3DData? plot, TopographyBand band, double cutoffMm)
     {
         // Grids smaller than 8x8, or with fewer samples than Columns*Rows, are rejected before any
         // indexing.
-        if (band == TopographyBand.Full || plot is null || plot.Columns < 8 || plot.Rows < 8
+        if (band == TopographyBand.Original || plot is null || plot.Columns < 8 || plot.Rows < 8
             || plot.HeightData.Length < plot.Columns * plot.Rows)
             return null;
 
@@ -142,7 +142,7 @@ public static class HeightmapTopographyMath
         var curve = TopographyCalculations.MaterialRatioCurve(height, CurveSamples);
         var points = new GraphCoord[curve.Length];
         for (var i = 0; i < curve.Length; i++)
-            points[i] = new GraphCoord(curve[i].MaterialRatio * 100.0, curve[i].Height);
+            points[i] = new GraphCoord(curve[i].Material * 100.0, curve[i].Height);
 
         return new AbbottAnalysis(points, parameters);
     }

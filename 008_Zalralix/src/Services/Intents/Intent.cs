@@ -208,7 +208,7 @@ namespace Zalralix.Services.Intents
                 ? null
                 : await licence.IsUnlocked()
                     ? null
-                    : Prerequisite.Unmet(PrerequisiteName, ZalralixLicence.Required().Text, new Navigate("licence-manager"));
+                    : Prerequisite.Unmet(PrerequisiteName, ZalralixLicence.Required().Message, new Navigate("licence-manager"));
 
         /// <summary>Whether the result stopped at a missing licence.</summary>
         public static bool BlockedByLicence(IntentResult result) =>

@@ -221,7 +221,7 @@ public sealed class IntentRunner : IIntentRunner
         // Cancelled, back and history-free runs leave the stack alone; context.History may differ
         // from the descriptor's value.
         if (result.Succeeded && !cancelled && !start.IsBack && context.History != IntentHistory.None)
-            Record(start.Scope, intent, context.History);
+            Record(start.Scope, intent, context.History ?? IntentHistory.None);
         Log.Finished(result, intent, start, parent?.Id, watch.Elapsed);
         return result;
     }

@@ -41,7 +41,7 @@ public static class LegalDocuments
 
     private static string? Load(LegalDocument document, string language)
     {
-        var name = document == LegalDocument.Licence ? "licence-agreement" : "data-notice";
+        var name = document == LegalDocument.LicenceAgreement ? "licence-agreement" : "data-notice";
         // The resource name joins document, language and ".md", e.g.
         // "Zalralix.Legal.data-notice.de.md" for German.
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream($"Zalralix.Legal.{name}.{language}.md");

@@ -397,7 +397,7 @@ public class PdfExportService : IPdfExportService
         return new JpegEncoder
         {
             Quality = options.JpegQuality,
-            ColorType = JpegEncodingColor.Rgb,
+            ColorType = JpegColorType.Rgb,
         };
     }
 

@@ -11,7 +11,7 @@ namespace Zalralix.Services.Porters;
 /// <summary>
 /// Keeps the registered porter project folders, builds the porters in them and rebuilds them when their sources change.
 /// </summary>
-public sealed class PorterProjectService : IDisposable
+public sealed partial class PorterProjectService : IDisposable
 {
     private const int DebounceMilliseconds = 400;
 

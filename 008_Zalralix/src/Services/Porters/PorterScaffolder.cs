@@ -74,6 +74,37 @@ public static class PorterScaffolder
         return directory;
     }
 
+    /// <summary>The porter SDK contract as AI tools are given it (the AGENTS.md of a project).</summary>
+    public static string AgentsContract => Agents;
+
+    /// <summary>
+    /// Writes a porter project in <paramref name="directory"/> around one source file that someone
+    /// other than the user wrote, such as a draft of the AI porter writer. An existing folder is replaced.
+    /// </summary>
+    public static string CreateFromSource(string directory, string title, string sdkAssemblyPath, string code, string extension)
+    {
+        if (Directory.Exists(directory))
+        {
+            Directory.Delete(directory, recursive: true);
+        }
+
+        Directory.CreateDirectory(directory);
+        var id = Slug(title);
+        var manifest = new PorterManifest
+        {
+            Id = id, Title = title,
+            Description = "Reads " + title + " files into Zalralix.",
+            Version = "1.0.0",
+            ApiVersion = PorterSdkVersion.Current,
+            Extensions = string.IsNullOrEmpty(extension) ? [] : [extension.ToLowerInvariant()],
+        };
+        Write(Path.Combine(directory, "porter.json"), manifest.ToJson());
+        Write(Path.Combine(directory, Pascal(title) + "Importer.cs"), code);
+        Write(Path.Combine(directory, id + ".csproj"), Csproj(sdkAssemblyPath));
+        Write(Path.Combine(directory, "AGENTS.md"), Agents);
+        return directory;
+    }
+
     /// <summary>
     /// Writes the whole content to a sibling .tmp file first and then moves it over the target, so
     /// a reader never sees a half-written file; a failing write leaves the .tmp behind and the

@@ -74,7 +74,7 @@ public class FusionTrainer
         var validationRows = Embed(engine, validationImages, numericCount, trainingImages.Count,
                                    totalImages, progressCallback, cancellationToken);
 
-        progressCallback?.Invoke(new TrainingProgress(TrainingPhase.Converting, 0, 0));
+        progressCallback?.Invoke(new TrainingProgress(TrainingPhase.PreparingData, 0, 0));
         cancellationToken.ThrowIfCancellationRequested();
 
         // Every embedding has the length of the first one, since the same encoder produces them
@@ -192,7 +192,7 @@ public class FusionTrainer
             }
             finally { input.Image?.Dispose(); }
             progressCallback?.Invoke(new TrainingProgress(
-                TrainingPhase.Embedding,
+                TrainingPhase.Bottleneck,
                 offset + i + 1,
                 total));
         }

@@ -162,7 +162,7 @@ public class ModelTrainer
         }
         else if (metrics.Bottleneck is not null)
         {
-            progressCallback(new TrainingProgress(TrainingPhase.ExtractingBottleneck, metrics.Bottleneck.Index));
+            progressCallback(new TrainingProgress(TrainingPhase.Bottleneck, metrics.Bottleneck.Index));
         }
     }
 

@@ -314,7 +314,7 @@ public class TrainingService : ITrainingService
             // The trainer may return after cancellation; this prevents importing a model from a
             // cancelled run.
             token.ThrowIfCancellationRequested();
-            Report(new TrainingProgress(TrainingPhase.Packaging, 0, 0));
+            Report(new TrainingProgress(TrainingPhase.Saving, 0, 0));
 
             var existing = configuration.Identifier == null ? null : await Database.GetRecordsForConfiguration(vaultId, configuration.Identifier);
             // Version is one above the highest existing version for this configuration; an unsaved

@@ -54,5 +54,11 @@ namespace Jalsavo.DataVault.Entities.Business.CompactMeasurement
 
         /// <summary>Per-category tolerance/calculation defaults.</summary>
         public List<StoredCategoryDefault> CategoryDefaults { get; set; } = new();
+
+        /// <summary>The analysis extensions switched on for the table, with their configuration.</summary>
+        public List<StoredExtension> Extensions { get; set; } = new();
+
+        /// <summary>The Image Lab marks placed on the table's measurements.</summary>
+        public List<StoredImageLabMark> ImageLabMarks { get; set; } = new();
     }
 }

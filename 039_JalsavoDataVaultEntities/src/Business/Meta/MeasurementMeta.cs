@@ -70,5 +70,8 @@ namespace Jalsavo.DataVault.Entities.Business.Meta
 
         /// <summary>Category name → keyword value assignments.</summary>
         public Dictionary<string, string>? CategoryAssignments { get; set; }
+
+        /// <summary>Category name → instance name, so categories travel by name in an exported archive.</summary>
+        public Dictionary<string, string>? CategoryNames { get; set; }
     }
 }

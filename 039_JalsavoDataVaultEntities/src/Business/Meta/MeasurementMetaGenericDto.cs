@@ -63,4 +63,8 @@ public record MeasurementMetaGenericDto : IdentifiableGenericDto, IMeasurementMe
     /// </summary>
     [JsonProperty("cats")]
     public Dictionary<string, string>? CategoryAssignments { get; set; }
+
+    /// <summary>Category name → instance name, as an exported archive carries them.</summary>
+    [JsonProperty("catNames")]
+    public Dictionary<string, string>? CategoryNames { get; set; }
 };

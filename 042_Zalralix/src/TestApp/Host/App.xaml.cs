@@ -142,7 +142,7 @@ public partial class App : Application
         while (await timer.WaitForNextTickAsync())
         {
             // Only look again while no update is under way.
-            if (updates.Stage == UpdateStage.None)
+            if (updates.Stage == UpdateStage.Idle)
                 await updates.CheckForUpdate();
         }
     }
@@ -262,7 +262,7 @@ public partial class App : Application
     {
         ElementsHubExitBehavior.Ask => MessageBox.Show(RText.Get("StopElementsHubQuestion"), RText.Get("StopElementsHubTitle"),
                  MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes,
-        ElementsHubExitBehavior.LeaveRunning => false,
+        ElementsHubExitBehavior.KeepRunning => false,
         _ => true
     };
 

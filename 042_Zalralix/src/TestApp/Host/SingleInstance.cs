@@ -30,7 +30,9 @@ public static class SingleInstance
     {
         get
         {
-            var dataPath = Environment.GetEnvironmentVariable(Program.DataPathVariable);
+            // Program.DataPathVariable; named here as text because this file is built into the services
+            // assembly, which the executable holding Program references.
+            var dataPath = Environment.GetEnvironmentVariable("ZALRALIX_DATA_PATH");
 
             if (string.IsNullOrEmpty(dataPath))
             {

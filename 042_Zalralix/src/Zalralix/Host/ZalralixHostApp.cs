@@ -7,12 +7,14 @@ using System.Reflection;
 using System.Threading.Tasks;
 using CorUI;
 using CorUI.Services.Localization;
+#if WINDOWS
 using CorUI.Wpf;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
+#endif
 using Zalralix.Analysis;
 using Zalralix.Host.Localization;
 using Zalralix.Host.Services;
@@ -129,10 +131,12 @@ public class ZalralixHostApp : ICorUIApplication
         builder.Services.AddSingleton<IFileAssociationSettings, WindowsFileAssociationSettings>();
         builder.Services.AddSingleton<INetworkShareProvider, WindowsNetworkShareProvider>();
         // Unlike the title, the full version string is passed here, metadata included.
+#if WINDOWS
         builder.Services.AddSingleton(new WebView2HostingOptions { UserDataRoot = Constants.ApplicationConfigPath, AppVersion = AppHelpers.GetCurrentVersion(Assembly.GetExecutingAssembly()) });
         builder.Services.AddSingleton<IHtmlToPdfEngine, WebView2PdfEngine>();
+#endif
         builder.Services.AddSingleton<IElementsHubService, ElementsHubService>();
-        builder.Services.AddSingleton<Zalralix.Services.IHubHarvestService>(services => new HubHarvestService(services.GetRequiredService<IElementsHubService>()));
+        builder.Services.AddSingleton<Zalralix.Services.IHubHarvestService>(services => new HubHarvestService(() => services.GetRequiredService<IElementsHubService>().HubUrl, new System.Net.Http.HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan }));
         builder.Services.AddSingleton<Zalralix.Services.IHubRunService>(services => new HubRunService(services.GetRequiredService<IElementsHubService>()));
         builder.Services.AddSingleton<Zalralix.Services.InlineMonitor.IInlineMonitorStore, Zalralix.NativeCore.Services.InlineMonitorStore>();
         builder.Services.AddZalralixMcp(Constants.ApplicationConfigPath);
@@ -197,7 +201,9 @@ public class ZalralixHostApp : ICorUIApplication
         builder.Services.AddSingleton<ICategoryService, CategoryService>();
         builder.Services.AddSingleton<IStorageAnalysisService, StorageAnalysisService>();
         builder.Services.AddSingleton<IDatabaseSwitchService, DatabaseSwitchService>();
+#if WINDOWS
         builder.Services.AddSingleton<IVaultPasswordPrompt, WpfVaultPasswordPrompt>();
+#endif
         builder.Services.AddSingleton<ISchemaStoreClient, SchemaStoreClient>();
         builder.Services.AddSingleton<ISchemaService, SchemaService>();
         builder.Services.AddSingleton<ISchemaImportInteraction, DialogSchemaImportInteraction>();

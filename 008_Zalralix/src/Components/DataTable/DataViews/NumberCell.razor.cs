@@ -33,7 +33,7 @@ namespace Zalralix.Components.DataTable.DataViews
 
         public static string Format(object? data, Metric? metric, double? referenceValue = null, bool relativeValues = false)
         {
-            if (metric?.DataType != e_DataType.Number || data == null)
+            if (metric?.DataType != DataTypes.Decimal || data == null)
             {
                 return "";
             }

@@ -7,6 +7,7 @@ using Microsoft.Extensions.AI;
 using Zalralix.Services.Ai.Permissions;
 using Zalralix.Services.Ai.Providers;
 using Zalralix.Services.Ai.Tools;
+using Zalralix.Services.Ai.Presentation;
 using Zalralix.Services.Ai.Windows;
 
 namespace Zalralix.Services.Ai.Chat;

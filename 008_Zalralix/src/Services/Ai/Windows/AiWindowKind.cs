@@ -35,3 +35,10 @@ public sealed record AiWindowKind(string DisplayName, string Description)
     /// </summary>
     private static readonly ConcurrentDictionary<Type, AiWindowKind> Cache = new();
 }
+
+/// <summary>Names a window the assistant can see and act in, as the user calls it.</summary>
+[AttributeUsage(AttributeTargets.Class, Inherited = false)]
+public sealed class AiWindowAttribute(string displayName) : Attribute
+{
+    public string DisplayName { get; } = displayName;
+}

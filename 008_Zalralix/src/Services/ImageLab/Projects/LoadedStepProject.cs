@@ -19,6 +19,9 @@ public sealed class LoadedStepProject
     public List<string> RecipeFiles { get; } = new();
     public List<string> ImageFiles { get; } = new();
 
+    /// <summary>What of the project waits for the user's approval; null once all of it is allowed.</summary>
+    public Zalralix.Services.CodeTrust.CodeReview? PendingReview { get; set; }
+
     /// <summary>
     /// Counts steps across every compiled package, so a project whose builds all failed or found
     /// nothing reports zero.

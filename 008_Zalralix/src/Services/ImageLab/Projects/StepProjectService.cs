@@ -13,7 +13,7 @@ namespace Zalralix.Services.ImageLab.Projects;
 /// and watching the folders for file changes so the steps can be reloaded without restarting
 /// the application.
 /// </summary>
-public sealed class StepProjectService : IDisposable
+public sealed partial class StepProjectService : IDisposable
 {
     private readonly StepProjectStore store;
     private readonly StepPackageCompiler compiler;
@@ -586,11 +586,15 @@ public sealed class StepProjectStore
     {
         _configBasePath = configBasePath;
         _settingsPath = Path.Combine(_configBasePath, "imagelab-projects.json");
+        ApprovalsPath = Path.Combine(_configBasePath, "imagelab-approvals.json");
     }
 
     /// <summary>
     /// Returns the persisted settings, creating empty ones when none exist or they cannot be read.
     /// </summary>
+    /// <summary>Where the approved code fingerprints of the projects are kept.</summary>
+    public string ApprovalsPath { get; }
+
     public StepProjectSettings Load()
     {
         if (_current is not null) return _current;

@@ -68,7 +68,7 @@ public sealed class WatershedSeparationStep : MatTransformStep
         using Mat carved = new();
         // The watershed marks boundary pixels with -1; those pixels are cleared from the mask to
         // separate the objects.
-        Cv2.Compare(markers, Scalar.All(-1), carved, CmpType.EQ);
+        Cv2.Compare(markers, Scalar.All(-1), carved, CmpTypes.EQ);
         binary.SetTo(Scalar.All(0), carved);
 
         context.Report(new ImageLabMetric("watershed.objects", "Separated objects", objects - 1));

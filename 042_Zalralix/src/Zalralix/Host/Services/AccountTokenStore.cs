@@ -1,5 +1,5 @@
 using CorUI.Services.Keychain;
-using Jalsavo.SolleraNetBase.Identity;
+using Jalsavo.SeltaVex.Identity;
 
 namespace Zalralix.Host.Services;
 

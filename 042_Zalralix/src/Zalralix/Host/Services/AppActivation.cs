@@ -1,4 +1,4 @@
-using Jalsavo.SolleraNetBase.Logger;
+using Jalsavo.SeltaVex.Logger;
 
 namespace Zalralix.Host.Services;
 

@@ -1,8 +1,8 @@
 using CorUI.Services.Alert;
 using CorUI.Services.Errors;
 using Microsoft.Extensions.DependencyInjection;
-using Jalsavo.SolleraNetBase.Logger;
-using Jalsavo.SolleraNetBase.Services.Localization;
+using Jalsavo.SeltaVex.Logger;
+using Jalsavo.SeltaVex.Services.Localization;
 using Zalralix.Services;
 using System.Threading.Tasks;
 

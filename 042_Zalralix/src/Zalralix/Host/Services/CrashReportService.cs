@@ -1,6 +1,6 @@
 using Zalralix.Services;
-using Jalsavo.SolleraNetBase.Helpers;
-using Jalsavo.SolleraNetBase.Logger;
+using Jalsavo.SeltaVex.Helpers;
+using Jalsavo.SeltaVex.Logger;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -25,7 +25,7 @@ public sealed class CrashReportService
     private const string Category = "release";
 
     /// <summary>The report server of this build.</summary>
-    private const string ReportBaseUrl = "https://reports.example/";
+    private const string ReportBaseUrl = "https://#REPORT_SERVER#/";
 
     /// <summary>Optional per-run destination, used when the checked-in values are not set.</summary>
     private const string TestUrlVariable = "ZALRALIX_CRASH_REPORT_URL";

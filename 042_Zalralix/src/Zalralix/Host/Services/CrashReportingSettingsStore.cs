@@ -1,5 +1,5 @@
 using Zalralix.NativeCore;
-using Jalsavo.SolleraNetBase.Logger;
+using Jalsavo.SeltaVex.Logger;
 using Zalralix.Services;
 using System.IO;
 using System.Text.Json;

@@ -79,3 +79,9 @@ namespace Zalralix.Host.Services
         }
     }
 }
+
+namespace Zalralix.Host.Services
+{
+    [System.Text.Json.Serialization.JsonSerializable(typeof(ElementsHubSettingsStore.Settings))]
+    internal sealed partial class ElementsHubSettingsJsonContext : System.Text.Json.Serialization.JsonSerializerContext;
+}

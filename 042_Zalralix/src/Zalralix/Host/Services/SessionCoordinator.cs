@@ -286,7 +286,7 @@ public sealed class SessionCoordinator : ISessionCoordinator
             var mcp = _services.GetService<McpServerController>();
             if (mcp != null)
             {
-                await mcp.StartAsync();
+                await mcp.StartAsync(CancellationToken.None);
             }
 
             // The hub and recorder are set up once per process; later sign-ins only restart the
@@ -319,7 +319,7 @@ public sealed class SessionCoordinator : ISessionCoordinator
             var mcp = _services.GetService<McpServerController>();
             if (mcp != null)
             {
-                await mcp.StopAsync();
+                await mcp.StopAsync(CancellationToken.None);
             }
         }
         catch (Exception ex)

@@ -1,0 +1,128 @@
+using Jalsavo.ElementsHub.Client.Api;
+using Jalsavo.ElementsHub.ControlPanel;
+using Jalsavo.ElementsHub.ControlPanel.Hub;
+
+namespace ControlPanel.Tests;
+
+/// <summary>
+/// The supervisor and the API clients against a real hub process.
+/// </summary>
+public class HubTests(HubFixture hub)
+{
+    [Fact]
+    public void Supervisor_starts_the_hub_as_its_own()
+    {
+        HubStatus status = hub.Supervisor.Status;
+
+        Assert.Equal(HubState.Running, status.State);
+        Assert.True(status.IsOwned);
+        Assert.True(status.CanStop);
+        Assert.NotNull(status.Version);
+        Assert.True(hub.Supervisor.HasLiveOutput);
+    }
+
+    [Fact]
+    public async Task A_second_supervisor_finds_the_running_hub()
+    {
+        await using HubSupervisor other = new(ControlPanelOptions.Parse(["--hub", "/nonexistent/ElementsHub"]), HubFixture.RuntimeDirectory);
+
+        await other.InitializeAsync();
+
+        Assert.Equal(HubState.Running, other.Status.State);
+        Assert.Equal(hub.Supervisor.Status.ProcessId, other.Status.ProcessId);
+    }
+
+    [Fact]
+    public async Task Console_output_of_the_hub_reaches_the_buffer()
+    {
+        using HubApiClient api = new(() => hub.BaseUrl);
+        await api.GetDevicesAsync(TestContext.Current.CancellationToken);
+
+        Assert.Contains(hub.Supervisor.Output.Snapshot(), line => line.Contains(" INF] ") && line.Contains("v1/devices"));
+    }
+
+    [Fact]
+    public async Task Licence_sources_are_listed()
+    {
+        string folder = Directory.CreateTempSubdirectory("licences").FullName;
+        using (HttpClient http = new() { BaseAddress = hub.BaseUrl })
+            (await http.PutAsync("v1/licence-sources", JsonContent(new { path = folder }), TestContext.Current.CancellationToken)).EnsureSuccessStatusCode();
+
+        using HubApiClient api = new(() => hub.BaseUrl);
+        var sources = await api.GetLicenceSourcesAsync(TestContext.Current.CancellationToken);
+
+        Assert.Contains(sources!, s => s.Path == folder && s.Exists);
+    }
+
+    [Fact]
+    public async Task System_checks_run_on_the_hub()
+    {
+        using HubApiClient api = new(() => hub.BaseUrl);
+
+        SystemCheckRunInfo? run = await api.RunSystemChecksAsync(TestContext.Current.CancellationToken);
+
+        Assert.NotNull(run);
+        Assert.Contains(run.Runs, r => r.Name == "Minimum Memory" && r.Status is "passed" or "failed" or "warning");
+    }
+
+    [Fact]
+    public async Task Update_state_is_read_from_the_hub()
+    {
+        using HubApiClient api = new(() => hub.BaseUrl);
+
+        UpdateInfo? info = await api.CheckForUpdatesAsync(TestContext.Current.CancellationToken);
+
+        Assert.NotNull(info);
+        Assert.Equal(hub.Supervisor.Status.Version, info.CurrentVersion);
+        Assert.False(info.UpdateAvailable);
+    }
+
+    [Fact]
+    public async Task Without_a_running_hub_the_client_answers_null()
+    {
+        using HubApiClient api = new(() => null);
+
+        Assert.Null(await api.GetDevicesAsync(TestContext.Current.CancellationToken));
+    }
+
+    [Fact]
+    public async Task Generated_client_library_calls_the_hub()
+    {
+        string root = hub.BaseUrl.ToString().TrimEnd('/');
+
+        using AppUpdatesApi updates = new(root);
+        var info = await updates.GetUpdateInfoAsync(TestContext.Current.CancellationToken);
+        var checkedInfo = await updates.ApplyUpdateAsync(Jalsavo.ElementsHub.Client.Model.AppUpdateActions.Check, TestContext.Current.CancellationToken);
+        using LicencesApi licences = new(root);
+        var sources = await licences.GetSourcesAsync(TestContext.Current.CancellationToken);
+
+        Assert.Equal(hub.Supervisor.Status.Version, info.CurrentVersion);
+        Assert.Equal(info.CurrentVersion, checkedInfo.CurrentVersion);
+        Assert.NotNull(sources);
+        var error = await Assert.ThrowsAsync<Jalsavo.ElementsHub.Client.Client.ApiException>(() =>
+            updates.ApplyUpdateAsync(Jalsavo.ElementsHub.Client.Model.AppUpdateActions.Download, TestContext.Current.CancellationToken));
+        Assert.Equal(400, error.ErrorCode);
+    }
+
+    private static StringContent JsonContent(object value) =>
+        new(System.Text.Json.JsonSerializer.Serialize(value), System.Text.Encoding.UTF8, "application/json");
+}
+
+/// <summary>
+/// Stopping runs on a hub of its own, so the shared one stays up for the other tests.
+/// </summary>
+public class HubStopTests
+{
+    [Fact]
+    public async Task Stopping_asks_the_hub_to_exit()
+    {
+        await using HubSupervisor supervisor = await HubFixture.StartHubAsync();
+        int processId = supervisor.Status.ProcessId!.Value;
+
+        await supervisor.StopAsync();
+
+        Assert.Equal(HubState.Stopped, supervisor.Status.State);
+        Assert.Throws<ArgumentException>(() => System.Diagnostics.Process.GetProcessById(processId));
+        Assert.Contains(supervisor.Output.Snapshot(), line => line == "[Control Panel] Hub stopped.");
+    }
+}
