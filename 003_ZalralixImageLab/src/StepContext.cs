@@ -13,6 +13,8 @@ public sealed class StepContext
     private readonly List<string> _warnings = [];
     private readonly List<ImageLabHistogram> _histograms = [];
     private readonly List<ImageLabOverlay> _overlays = [];
+    private readonly List<ImageLabText> _texts = [];
+    private readonly List<ImageLabSavedImage> _savedImages = [];
 
     /// <summary>
     /// The input is held by name rather than by reference, because every write swaps in a new stack
@@ -47,6 +49,8 @@ public sealed class StepContext
     public IReadOnlyList<string> Warnings => _warnings;
     public IReadOnlyList<ImageLabHistogram> Histograms => _histograms;
     public IReadOnlyList<ImageLabOverlay> Overlays => _overlays;
+    public IReadOnlyList<ImageLabText> Texts => _texts;
+    public IReadOnlyList<ImageLabSavedImage> SavedImages => _savedImages;
 
     /// <summary>The declared input as three bytes per pixel, regardless of how its pixels are actually stored. Masks are expanded to gray; value and label maps are rendered as gray.</summary>
     public byte[] InputRgb24 => Input.Kind switch
@@ -239,6 +243,12 @@ public sealed class StepContext
     public ImageLayer AddLabels(string name, int[] labels, int labelCount, bool? activate = null)
         => Add(ImageLayer.FromLabels(Name(name, "Objects"), Width, Height, labels, labelCount), activate);
 
+    /// <summary>Adds the step's mask under the name its declaration gives, unless one is given.</summary>
+    public ImageLayer AddMask(byte[] values, string? name = null, bool? activate = null) => AddMask(name!, values, activate);
+
+    /// <summary>Adds the step's label map under the name its declaration gives, unless one is given.</summary>
+    public ImageLayer AddLabels(int[] values, int count, string? name = null, bool? activate = null) => AddLabels(name!, values, count, activate);
+
     /// <summary>Adds a Mat of the stack's size: a single-channel Mat as a mask, any other as an image.</summary>
     public ImageLayer AddMat(string name, Mat mat, bool? activate = null)
     {
@@ -321,6 +331,27 @@ public sealed class StepContext
     public void Report(ImageLabMetric metric) => _metrics.Add(metric);
 
     public void Warn(string message) => _warnings.Add(message);
+
+    /// <summary>Reports a result that is text rather than a number.</summary>
+    public void ReportText(string id, string label, string text) => _texts.Add(new ImageLabText(id, label, text));
+
+    /// <summary>Keeps an image the step made as a result of its own (not a layer of the stack); a Mat of any size.</summary>
+    public void SaveImage(string id, string label, Mat image)
+    {
+        var pixels = image.Cols * image.Rows;
+        ImageLayer layer;
+        if (image.Type() == MatType.CV_8UC1)
+        {
+            layer = ImageLayer.FromMask(label, image.Cols, image.Rows, MatBytes(image, pixels));
+        }
+        else
+        {
+            using var rgb = new Mat();
+            Cv2.CvtColor(image, rgb, image.Type() == MatType.CV_8UC4 ? ColorConversionCodes.BGRA2RGB : ColorConversionCodes.BGR2RGB);
+            layer = ImageLayer.FromImage(label, image.Cols, image.Rows, MatBytes(rgb, pixels * 3));
+        }
+        _savedImages.Add(new ImageLabSavedImage(id, label, layer));
+    }
 
     public void AddHistogram(ImageLabHistogram histogram) => _histograms.Add(histogram);
 

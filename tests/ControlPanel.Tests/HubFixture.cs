@@ -54,7 +54,8 @@ public sealed class HubFixture : IAsyncLifetime
     {
         HubSupervisor supervisor = new(ControlPanelOptions.Parse(["--hub", HubExecutable, "--hub-port", FreePort().ToString()]), RuntimeDirectory);
         await supervisor.StartAsync();
-        Assert.Equal(HubState.Running, supervisor.Status.State);
+        Assert.True(supervisor.Status.State == HubState.Running,
+            $"Hub not running ({supervisor.Status.State}, {supervisor.Status.Message}): " + string.Join(Environment.NewLine, supervisor.Output.Tail(15)));
         return supervisor;
     }
 

@@ -109,8 +109,13 @@ public class HubTests(HubFixture hub)
 }
 
 /// <summary>
-/// Stopping runs on a hub of its own, so the shared one stays up for the other tests.
+/// Stopping runs on a hub of its own, so the shared one stays up for the other tests; it starts
+/// after the parallel tests, not beside the shared hub's start-up.
 /// </summary>
+[CollectionDefinition(DisableParallelization = true)]
+public class StopCollection;
+
+[Collection(typeof(StopCollection))]
 public class HubStopTests
 {
     [Fact]

@@ -186,7 +186,7 @@ public partial class JobMode : ZalralixWindow, IDisposable
 		// Evaluated with no extra readings and a lookup that always returns null. Sections are
 		// excluded so the total matches StepCount.
 		var evaluation = JobEvaluator.Evaluate(job, new Dictionary<string, JobReading>(), _ => null);
-		var steps = JobExportBuilder.Walk(job.TemplateSnapshot?.Nodes ?? []).Where(node => node.Kind != JobNodeKind.Section).ToList();
+		var steps = JobExportBuilder.Walk(job.TemplateSnapshot?.Nodes ?? []).Where(node => node.Kind != JobNodeKind.Group).ToList();
 		// A step missing from NodeComplete counts as not done.
 		return (steps.Count(step => evaluation.NodeComplete.GetValueOrDefault(step.NodeId)), steps.Count);
 	}
@@ -208,7 +208,7 @@ public partial class JobMode : ZalralixWindow, IDisposable
 
 	private static int StepCount(JobTemplate template)
 	{
-		return JobExportBuilder.Walk(template.Nodes).Count(node => node.Kind != JobNodeKind.Section);
+		return JobExportBuilder.Walk(template.Nodes).Count(node => node.Kind != JobNodeKind.Group);
 	}
 
 	private static int RuleCount(JobTemplate template) => JobExportBuilder.AllRules(template).Count();
@@ -219,14 +219,14 @@ public partial class JobMode : ZalralixWindow, IDisposable
 			.ToDictionary(group => group.Key, group => group.Count());
 		var parts = new List<string>();
 		// Only kinds that occur are listed, e.g. 3 points and 1 check give "3 points · 1 check".
-		if (counts.GetValueOrDefault(JobNodeKind.Point) > 0)
-			parts.Add(L.Plural(counts[JobNodeKind.Point], "{0} point", "{0} points"));
+		if (counts.GetValueOrDefault(JobNodeKind.Position) > 0)
+			parts.Add(L.Plural(counts[JobNodeKind.Position], "{0} point", "{0} points"));
 		if (counts.GetValueOrDefault(JobNodeKind.Series) > 0)
 			parts.Add(L.Plural(counts[JobNodeKind.Series], "{0} series", "{0} series"));
 		if (counts.GetValueOrDefault(JobNodeKind.ImageAnalysis) > 0)
 			parts.Add(L.Plural(counts[JobNodeKind.ImageAnalysis], "{0} image analysis", "{0} image analyses"));
-		if (counts.GetValueOrDefault(JobNodeKind.Check) > 0)
-			parts.Add(L.Plural(counts[JobNodeKind.Check], "{0} check", "{0} checks"));
+		if (counts.GetValueOrDefault(JobNodeKind.Instruction) > 0)
+			parts.Add(L.Plural(counts[JobNodeKind.Instruction], "{0} check", "{0} checks"));
 		return parts.Count == 0 ? L["No steps yet"] : string.Join(" · ", parts);
 	}
 
@@ -235,7 +235,7 @@ public partial class JobMode : ZalralixWindow, IDisposable
 		var kinds = JobExportBuilder.Walk(template.Nodes).Select(node => node.Kind).ToHashSet();
 		// First match wins: sections, then image analysis, then series, otherwise a plain
 		// checklist.
-		return kinds.Contains(JobNodeKind.Section) ? "shapes" :
+		return kinds.Contains(JobNodeKind.Group) ? "shapes" :
 			kinds.Contains(JobNodeKind.ImageAnalysis) ? "scan-eye" :
 			kinds.Contains(JobNodeKind.Series) ? "chart-no-axes-column" :
 			"list-checks";

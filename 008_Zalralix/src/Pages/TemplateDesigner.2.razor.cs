@@ -114,7 +114,7 @@ public partial class TemplateDesigner
     {
         // A trivial step is judged together with its children, so their metric ids are offered as
         // well. Any other step offers only its own.
-        IEnumerable<JobNode> trivial = node.Kind != JobNodeKind.Trivial ? [node] : node.Children.Prepend(node);
+        IEnumerable<JobNode> trivial = node.Kind != JobNodeKind.Decision ? [node] : node.Children.Prepend(node);
         List<JobAnalysisMetric> named = [.. trivial.SelectMany(candidate => candidate.MetricIds).Distinct()
             .Select(id => new JobAnalysisMetric(id, MetricLabel(node, id),
                 SchemaMetrics(node).FirstOrDefault(metric => metric.Id == id)?.Unit, null))];
@@ -125,10 +125,10 @@ public partial class TemplateDesigner
                          && named.All(existing => existing.Id != id))
             .Distinct()
             .Select(id => KnownMetric(node, id)));
-        if (node.Kind == JobNodeKind.TakeImage)
+        if (node.Kind == JobNodeKind.ImageAnalysis)
         {
             named.AddRange(_analysisMetrics.GetValueOrDefault(node.NodeId) ?? []);
-            if (node.ImageSource == JobImageSource.NewImage)
+            if (node.ImageSource == JobImageSource.Photo)
             {
                 // Schema metrics are offered to an image step only when it takes a new image.
                 named.AddRange(SchemaMetrics(node));
@@ -152,7 +152,7 @@ public partial class TemplateDesigner
         }
         // With no node, every non-group step in the template is considered.
         List<JobNode> trivial = node != null
-            ? (node.Kind != JobNodeKind.Trivial ? [node] : node.Children.Prepend(node)).ToList()
+            ? (node.Kind != JobNodeKind.Decision ? [node] : node.Children.Prepend(node)).ToList()
             : JobExportBuilder.Walk(_template.Nodes).Where(candidate => candidate.Kind != JobNodeKind.Group).ToList();
         // Empty ids and "$value" are skipped here, as in StepMetrics, because they name no real
         // metric.
@@ -164,7 +164,7 @@ public partial class TemplateDesigner
             return preferred;
         }
         // Next, the first metric an image step's analysis knows.
-        JobNode? takeImage = trivial.FirstOrDefault(candidate => candidate.Kind == JobNodeKind.TakeImage);
+        JobNode? takeImage = trivial.FirstOrDefault(candidate => candidate.Kind == JobNodeKind.ImageAnalysis);
         JobAnalysisMetric? imageMetric = takeImage == null
             ? null : _analysisMetrics.GetValueOrDefault(takeImage.NodeId)?.FirstOrDefault();
         if (imageMetric != null)

@@ -80,14 +80,14 @@ public partial class TemplateDesigner : ZalralixWindow
     private static readonly JobNodeKind[] AddableKinds =
     {
         JobNodeKind.Position,
-        JobNodeKind.Check,
+        JobNodeKind.Instruction,
         JobNodeKind.ImageAnalysis,
     };
 
     // What a measurement may ask; "$value" is the instrument's own reading.
     private IReadOnlyList<JobAnalysisMetric> CheckValueMetrics => new[]
     {
-        new JobAnalysisMetric("$value", L["Entered value"])
+        new JobAnalysisMetric("$value", L["Entered value"], "")
     };
 
     protected override async Task OnInitializedAsync()
@@ -278,7 +278,7 @@ public partial class TemplateDesigner : ZalralixWindow
             NodeId = NewId(),
             Kind = kind,
             MinCount = kind == JobNodeKind.Position ? 3 : 1,
-            Check = kind == JobNodeKind.Check ? JobCheckKind.Confirm : JobCheckKind.Information
+            Check = kind == JobNodeKind.Instruction ? JobCheckKind.Confirm : JobCheckKind.None
         };
 
         // After the selected step when there is one, otherwise at the end
@@ -379,7 +379,7 @@ public partial class TemplateDesigner : ZalralixWindow
                     ? L["No part chosen"]
                     : $"{part.Name} · {LocalizerPlural.Plural(L, node.Children.Count, "{0} point", "{0} points")}";
                 break;
-            case JobNodeKind.Check:
+            case JobNodeKind.Instruction:
                 detail = CheckLabel(node.Check);
                 break;
             case JobNodeKind.ImageAnalysis:
@@ -401,14 +401,14 @@ public partial class TemplateDesigner : ZalralixWindow
     {
         JobNodeKind.Position => L["A number of readings over an area or on one spot, without a picture."],
         JobNodeKind.Group => L["A part from the library with its measuring points on a picture."],
-        JobNodeKind.Check => L["An instruction or a check: confirm, yes/no, a choice, a number or text."],
+        JobNodeKind.Instruction => L["An instruction or a check: confirm, yes/no, a choice, a number or text."],
         JobNodeKind.ImageAnalysis => L["A photo or instrument image analysed with an Image Lab recipe and/or an AI Lab model."],
         _ => ""
     };
 
     private string CheckLabel(JobCheckKind check) => check switch
     {
-        JobCheckKind.Information => L["Read only"],
+        JobCheckKind.None => L["Read only"],
         JobCheckKind.Confirm => L["Confirm"],
         JobCheckKind.YesNo => L["Yes / No"],
         JobCheckKind.Text => L["Text"],
@@ -480,7 +480,7 @@ public partial class TemplateDesigner : ZalralixWindow
             existing.TryGetValue(point.PointId, out var tree) ? tree : new JobNode
             {
                 NodeId = NewId(),
-                Kind = JobNodeKind.Point,
+                Kind = JobNodeKind.Position,
                 PartPointId = point.PointId,
                 RepeatCount = Math.Max(1, point.RepeatCount),
                 MetricIds = point.DefaultMetricIds.ToList(),

@@ -866,7 +866,7 @@ public class DataTableService : IDataTableService, IDisposable
         CancellationToken cancellationToken = default)
     {
         if (Bundle is null)
-            return new DistinctFieldValues([], Truncated: false, TooManyToList: false);
+            return new DistinctFieldValues([], HasBlanks: false, Truncated: false);
 
         // At most 1000 distinct values are asked for; the Truncated and TooManyToList flags report
         // what was cut.

@@ -29,10 +29,10 @@ public interface IHubRunService
     Task<HubRunStatus> Stop(string deviceIdentifier, string runId, CancellationToken cancellationToken);
 
     /// <summary>Follows the run's events, in order.</summary>
-    IAsyncEnumerable<HubRunEvent> Follow(string deviceIdentifier, string runId, long afterId, CancellationToken cancellationToken);
+    IAsyncEnumerable<HubRunEvent> Follow(string deviceIdentifier, string runId, long afterId, CancellationToken cancellationToken = default);
 
     /// <summary>Image-bearing readings currently unconsumed — the backlog a caller recovers.</summary>
-    Task<IReadOnlyList<long>> PendingDeliveries(string deviceIdentifier, string runId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<long>> PendingDeliveries(string deviceIdentifier, string runId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Image bytes are addressed by the reading's sequence, not by its event id.
@@ -61,7 +61,7 @@ public sealed record HubRunReading(
     DateTimeOffset Timestamp,
     IReadOnlyList<HubRunValue> Values,
     bool HasImage,
-    long Size) : HubRunEvent(Id);
+    long Size = 0) : HubRunEvent(Id);
 
 /// <summary>
 /// ConsecutiveFailures is reported by the hub as part of the event, so callers can use it without

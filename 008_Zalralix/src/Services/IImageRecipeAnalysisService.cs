@@ -14,4 +14,10 @@ public interface IImageRecipeAnalysisService
     /// </summary>
     Task<ImageRecipeActivation> ApplyToBundle(ImageRecipe recipe, string bundleId, ImageLabSource source, Action<int, int>? progress = null, CancellationToken cancellationToken = default);
     Task RemoveActivation(string activationId);
+
+    /// <summary>How far an activation has got: measurements computed, failed, and the most frequent error.</summary>
+    Task<ImageRecipeActivationStatus> GetStatus(ImageRecipeActivation activation);
 }
+
+/// <summary>The state of one recipe activation on a table.</summary>
+public sealed record ImageRecipeActivationStatus(int Computed, int Failed, string? MostFrequentError);

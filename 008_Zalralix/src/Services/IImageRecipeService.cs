@@ -10,4 +10,8 @@ public interface IImageRecipeService
     Task<List<ImageRecipe>> GetRecipes();
     Task<ImageRecipe> SaveRecipe(ImageRecipe recipe);
     Task DeleteRecipe(string id);
+
+    /// <summary>The saved recipe with this identifier, or null.</summary>
+    async Task<ImageRecipe?> GetRecipe(string id) =>
+        (await GetRecipes()).FirstOrDefault(recipe => string.Equals(recipe.Identifier, id, StringComparison.Ordinal));
 }

@@ -23,6 +23,16 @@ public interface IMeasurementService
 
     Task UpdateMeasurementBundle(MeasurementBundle bundle);
 
+    /// <summary>Renames a bundle (the name trimmed); false when the database holds no such bundle.</summary>
+    async Task<bool> RenameMeasurementBundle(string bundleId, string name)
+    {
+        var bundle = await GetMeasurementBundle(bundleId);
+        if (bundle is null) return false;
+        bundle.Name = name.Trim();
+        await UpdateMeasurementBundle(bundle);
+        return true;
+    }
+
     Task DeleteMeasurementBundle(string id);
 
     /// <summary>

@@ -132,6 +132,10 @@ namespace Zalralix.Services
         /// footprint can be reported separately.
         /// </summary>
         public long AttachmentBytes { get; init; }
+        /// <summary>The drive the vault lives on, its size and free space; zero when unknown.</summary>
+        public string? DriveName { get; init; }
+        public long DriveTotalBytes { get; init; }
+        public long DriveFreeBytes { get; init; }
     }
 
     /// <summary>

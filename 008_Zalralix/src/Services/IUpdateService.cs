@@ -14,4 +14,12 @@ public interface IUpdateService
     event Action? StateChanged;
     Task CheckForUpdate();
     Task DownloadAndApply();
+
+    /// <summary>Work the restart waits for (see <see cref="WorkInProgress"/>); none unless the host tracks it.</summary>
+    IReadOnlyList<string> WaitingFor => [];
+
+    /// <summary>Whether the update under way can still be called off.</summary>
+    bool CanCancel => false;
+
+    void Cancel() { }
 }

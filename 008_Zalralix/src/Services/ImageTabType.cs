@@ -15,5 +15,8 @@ public enum ImageTabType
     Waviness,
     Sample,
     Spot,
-    Images
+    Images,
+    MltLedLayers,
+    MltLedContributions,
+    MltLedContributionOverlay
 }

@@ -139,7 +139,7 @@ public static partial class MeasuredColour
                 // The basis is read again for each fallback set, from the same row accessor.
                 var basis = ColourBasis.Of(value, hasSpectrum);
                 if (basis == null
-                    || basis.Source is not (ColourBasisSource.ComputedFromSpectrum or ColourBasisSource.InstrumentComputed)
+                    || basis.Source is not (ColourBasisSource.ComputedFromSpectrum or ColourBasisSource.ReportedByInstrument)
                     || !SameConditions(basis.Conditions, conditions))
                     continue;
             }

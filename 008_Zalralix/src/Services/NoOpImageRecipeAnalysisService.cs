@@ -22,4 +22,7 @@ public class NoOpImageRecipeAnalysisService : IImageRecipeAnalysisService
 
     public Task RemoveActivation(string activationId)
         => Task.CompletedTask;
+
+    public Task<ImageRecipeActivationStatus> GetStatus(ImageRecipeActivation activation)
+        => Task.FromResult(new ImageRecipeActivationStatus(0, 0, null));
 }

@@ -95,7 +95,7 @@ public sealed class SpectralPreviewColour
         {
             // HoldEnds extends the outermost reflectances; the CoversVisible check that follows
             // still rejects a cube that falls short of the visible range.
-            engine = SpectralColorimetry.For(cube.Wavelengths, conditions, SpectralExtrapolation.HoldEnds);
+            engine = SpectralColorimetry.For(cube.Wavelengths, conditions, SpectralExtrapolation.NearestValue);
         }
 
         if (engine is null || !engine.CoversVisible)

@@ -70,7 +70,7 @@ public static class SpectralRoiRows
         Add("SPECTRUM_WAVELENGTHS", sampleBands.Select(band => cube.Wavelengths[band]).ToList());
         Add("HSI_SPECTRUM_STD", sampleBands.Select(band => Math.Round(statistics.Deviation[band] * 100d, 4)).ToList());
         if (cube.Wavelengths.Length >= 3
-            && SpectralColorimetry.For(cube.Wavelengths, ColourConditions.Default, SpectralExtrapolation.HoldEnds) is { } engine
+            && SpectralColorimetry.For(cube.Wavelengths, ColourConditions.Default, SpectralExtrapolation.NearestValue) is { } engine
             && engine.CoversVisible)
         {
             // Lab is taken from the full mean, not the filtered bands, and always under the

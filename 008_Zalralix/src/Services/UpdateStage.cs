@@ -8,5 +8,6 @@ public enum UpdateStage
     Idle,
     UpdateAvailable,
     Downloading,
-    Applying
+    Applying,
+    Installing
 }

@@ -55,8 +55,8 @@ public static class ImageLabBuiltInReferenceSets
     private static ReferenceSet JaltaVanCoarseness() => new()
     {
         Name = "JaltaVan Coarseness Index",
-        Mode = ReferenceSetMode.Calibration,
-        Modality = ImagingModality.DarkFieldReflected,
+        Mode = ReferenceSetMode.Ordinal,
+        Modality = ImagingModality.DarkField,
         RecipeSteps = CoarsenessRecipe(),
         FeatureWeights = Weights("size.areaWeightedDiameter", "size.d50", "size.d90", "size.d10", "particles.numberDensity"),
         References = Enumerable.Range(1, 6)
@@ -67,8 +67,8 @@ public static class ImageLabBuiltInReferenceSets
     private static ReferenceSet TalrevanAluTypes() => new()
     {
         Name = "Talrevan Alu-Typen",
-        Mode = ReferenceSetMode.Supervised,
-        Modality = ImagingModality.BrightFieldReflected,
+        Mode = ReferenceSetMode.Categorical,
+        Modality = ImagingModality.BrightField,
         RecipeSteps = AluRecipe(),
         FeatureWeights = Weights(
             "shape.meanCircularity",

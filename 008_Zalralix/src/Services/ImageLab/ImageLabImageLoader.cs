@@ -84,7 +84,8 @@ public sealed class ImageLabImageLoader(Func<string, Task<byte[]>> loadFile)
 	public async Task<LayerStack?> LoadFromMeasurement(
 		CompactMeasurement measurement,
 		ImageLabSource source,
-		CancellationToken cancellationToken = default)
+		CancellationToken cancellationToken = default,
+		MeasurementBundle? bundle = null)
 	{
 		if (source.IsHeightmap)
 		{
@@ -191,5 +192,55 @@ public sealed class ImageLabImageLoader(Func<string, Task<byte[]>> loadFile)
 
 		// Fully opaque images pass a null alpha, so no alpha layer is created for them.
 		return LayerStack.FromImage((int)image.Width, (int)image.Height, rgb, opaque ? null : alpha, label);
+	}
+
+	/// <summary>
+	/// Adds further sources of the measurement to the stack as layers, named as asked or after their source. A
+	/// source the measurement lacks, one that cannot be read, or one of another size is left out with a message.
+	/// </summary>
+	public async Task<(LayerStack Stack, IReadOnlyList<UserMessage> Messages, IReadOnlyList<string> Added)> AddSources(
+		LayerStack stack,
+		CompactMeasurement measurement,
+		MeasurementBundle? bundle,
+		ImageLabSource chosen,
+		IReadOnlyList<LayerSource> layers,
+		CancellationToken cancellationToken = default)
+	{
+		var available = DescribeSources(measurement, bundle ?? new MeasurementBundle { Name = "" });
+		var messages = new List<UserMessage>();
+		var added = new List<string>();
+		var result = stack;
+		foreach (var layer in layers)
+		{
+			cancellationToken.ThrowIfCancellationRequested();
+			var source = available.FirstOrDefault(candidate => string.Equals(candidate.Id, layer.Source, StringComparison.OrdinalIgnoreCase))
+				?? available.FirstOrDefault(candidate => string.Equals(candidate.Label, layer.Source, StringComparison.OrdinalIgnoreCase));
+			if (source is null)
+			{
+				messages.Add(new UserMessage("The measurement has no source \"{0}\" to add as a layer.", layer.Source));
+				continue;
+			}
+			var loaded = await LoadFromMeasurement(measurement, source, cancellationToken, bundle);
+			var picture = loaded?.Layers.LastOrDefault(candidate => candidate.HasPixels);
+			if (picture is null)
+			{
+				messages.Add(new UserMessage("The source \"{0}\" could not be read.", source.Label));
+				continue;
+			}
+			if (picture.Width != result.Width || picture.Height != result.Height)
+			{
+				messages.Add(new UserMessage("The source \"{0}\" is {1}×{2} pixels, not {3}×{4} like the image, so it was not added.",
+					source.Label, picture.Width, picture.Height, result.Width, result.Height));
+				continue;
+			}
+			var name = string.IsNullOrWhiteSpace(layer.Name) ? source.Label : layer.Name.Trim();
+			if (result.Find(name) is not null)
+			{
+				name = $"{name} ({source.Id})";
+			}
+			result = result with { Layers = [.. result.Layers, picture with { Name = name }] };
+			added.Add(name);
+		}
+		return (result, messages, added);
 	}
 }

@@ -76,7 +76,11 @@ public sealed class ImageLabPipelineRunner
                     stages.Add(new ImageLabStageResult(step.InstanceId, step.DisplayName,
                         LayerImaging.EncodePng(current), current.Width, current.Height,
                         context.Metrics, context.Overlays, context.Warnings,
-                        context.Histograms, current, stopwatch.Elapsed));
+                        context.Histograms, current, stopwatch.Elapsed)
+                    {
+                        Texts = context.Texts,
+                        SavedImages = context.SavedImages,
+                    });
                 }
                 catch (OperationCanceledException)
                 {

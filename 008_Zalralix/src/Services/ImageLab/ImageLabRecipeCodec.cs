@@ -258,6 +258,9 @@ public static class ImageLabRecipeCodec
     /// is what lets a genuinely malformed blob fall back to "no provenance" rather than throw
     /// out of the middle of <see cref="Load"/>.
     /// </summary>
+    /// <summary>Whether the text has the shape of a stored recipe's identifier (a database object id, 24 hex digits).</summary>
+    public static bool IsRecipeIdentifier(string? text) => text is { Length: 24 } && text.All(char.IsAsciiHexDigit);
+
     public static StepPinning? ReadPinning(string? parametersJson)
     {
         if (string.IsNullOrWhiteSpace(parametersJson))
@@ -353,4 +356,13 @@ public sealed record RecipeLoadResult(
     List<ImageLabStep> Steps,
     List<string> UnknownTypeIds,
     List<string> Warnings,
-    LayerPreferences Layers);
+    LayerPreferences Layers)
+{
+    /// <summary>The step types the recipe names that are not installed, as a phrase; null when there are none.</summary>
+    public string? MissingStepsMessage() => UnknownTypeIds.Count switch
+    {
+        0 => null,
+        1 => $"the step type '{UnknownTypeIds[0]}', which is not installed",
+        _ => $"the step types {string.Join(", ", UnknownTypeIds.Select(id => $"'{id}'"))}, which are not installed",
+    };
+}

@@ -15,8 +15,14 @@ public sealed record ImageLabStageResult(
 	IReadOnlyList<ImageLabHistogram> Histograms,
 	LayerStack? Stack,
 	TimeSpan Duration,
-	string? Error)
+	string? Error = null)
 {
+	/// <summary>The text results the step reported.</summary>
+	public IReadOnlyList<ImageLabText> Texts { get; init; } = [];
+
+	/// <summary>The images the step kept as results of their own.</summary>
+	public IReadOnlyList<ImageLabSavedImage> SavedImages { get; init; } = [];
+
 	/// <summary>True when the node produced a stack that downstream nodes can consume.</summary>
 	public bool HasLayers => Stack is not null;
 }

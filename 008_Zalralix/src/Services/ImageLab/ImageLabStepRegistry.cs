@@ -103,6 +103,12 @@ public sealed class ImageLabStepRegistry
     /// </summary>
     public Func<string, StepPinning, string?>? DriftReporter { get; set; }
 
+    /// <summary>Loads the project steps once; set by the step project service.</summary>
+    public Func<Task>? ProjectStepsLoader { get; set; }
+
+    /// <summary>Makes sure the project steps are loaded before a recipe naming them is read.</summary>
+    public Task EnsureProjectStepsLoaded() => ProjectStepsLoader?.Invoke() ?? Task.CompletedTask;
+
     /// <summary>
     /// Creates a project step with the embedded-sources factory and surfaces any per-step
     /// error. When the factory is unwired, both outputs stay null and the caller can fall

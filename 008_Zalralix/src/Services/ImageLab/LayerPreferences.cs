@@ -41,6 +41,9 @@ public sealed class LayerPreferences
     /// <summary>Further sources of the measurement the workspace loaded as layers</summary>
     public List<LayerSource> Sources { get; set; } = new();
 
+    /// <summary>The layers a run hands on as its results, by name</summary>
+    public List<string> Outputs { get; set; } = new();
+
     /// <summary>
     /// Empty means nothing would change on Apply.
     /// </summary>

@@ -113,7 +113,7 @@ public static class ScriptCompletionService
                     ? item.DisplayText
                     : item.Properties["InsertionText"],
                 KindOf(item),
-                Description: null))
+                Detail: null))
             .ToList();
 
         return (start, items);

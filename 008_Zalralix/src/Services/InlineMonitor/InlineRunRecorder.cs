@@ -643,7 +643,7 @@ public sealed class InlineRunRecorder
                         }
                     }
                     await measurements.AppendMeasurementTuples(record.BundleName, ToAsync(tuples),
-                        bundleIdentifier: record.BundleId);
+                        CancellationToken.None, existingBundleId: record.BundleId);
                     measurements.NotifyBundleMeasurementsChanged(record.BundleId);
 
                     // Only what is now in the database is confirmed and leaves the hub.

@@ -9,5 +9,8 @@ public enum ImportItemKind
     Dataset,
     PartOfDataset,
     Folder,
-    Unsupported
+    Unsupported,
+
+    /// <summary>A zip archive whose files are imported.</summary>
+    Archive
 }

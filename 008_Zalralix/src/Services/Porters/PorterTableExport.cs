@@ -42,9 +42,9 @@ public static class PorterTableExport
             option => option.Key,
             option => option.Default ?? option.Kind switch
             {
-                PorterOptionKind.Checkbox => "false",
+                PorterOptionKind.Toggle => "false",
                 PorterOptionKind.Number   => "0",
-                PorterOptionKind.Select   => option.Choices?.FirstOrDefault() ?? "",
+                PorterOptionKind.Choice   => option.Choices?.FirstOrDefault() ?? "",
                 _                         => ""
             });
     }

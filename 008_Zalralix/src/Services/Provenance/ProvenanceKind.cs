@@ -6,5 +6,8 @@ namespace Zalralix.Services.Provenance;
 public enum ProvenanceKind
 {
     Import,
-    Capture
+    Capture,
+
+    /// <summary>Written by the user (or an agent for them), neither imported nor captured.</summary>
+    Author
 }

@@ -101,8 +101,8 @@ public sealed class SyntheticDataService
         {
             // The label category is matched by name and kind, so repeated runs reuse one nominal
             // category per dataset instead of creating another.
-            var labelCategory = (await categories.GetCategories()).FirstOrDefault(category => category.Kind == CategoryKind.Nominal && category.Name == dataset.Name)
-                                ?? await categories.CreateCategory(dataset.Name, "tag", "#7c3aed", CategoryKind.Nominal, false);
+            var labelCategory = (await categories.GetCategories()).FirstOrDefault(category => category.Kind == CategoryKind.ClassificationLabel && category.Name == dataset.Name)
+                                ?? await categories.CreateCategory(dataset.Name, "tag", "#7c3aed", CategoryKind.ClassificationLabel, false);
             // Single throws unless exactly one "ai_dataset" instance has the system key "test".
             var testSplit = (await categories.GetInstances("ai_dataset")).Single(instance => instance.SystemKey == "test");
             // Holdout samples for every class are generated once, up front. Each class then takes

@@ -76,7 +76,8 @@ public static class SingleInstance
             pipe.Connect((int)ConnectTimeout.TotalMilliseconds);
             // Lets the primary bring its window to the front, which Windows would otherwise refuse
             // to a background process.
-            AllowSetForegroundWindow(AsfwAny);
+            if (OperatingSystem.IsWindows())
+                AllowSetForegroundWindow(AsfwAny);
             var json = JsonSerializer.SerializeToUtf8Bytes(payload);
             // The whole payload is one JSON array; the server reads up to end of stream, so
             // disposing the pipe ends the message.

@@ -11,6 +11,9 @@ public sealed class StepProjectScanner
     /// <summary>A recipe file — a JSON document.</summary>
     public const string RecipeExtension = ".imagerecipe.json";
 
+    /// <summary>Whether a folder of this name is one the scanner does not read: a dot-folder or a build folder.</summary>
+    public static bool IsSkippedFolder(string name) => name.StartsWith('.') || IgnoredFolders.Contains(name, StringComparer.OrdinalIgnoreCase);
+
     private static readonly string[] IgnoredFolders = ["bin", "obj", ".git", ".vs", ".idea", "node_modules", "packages"];
 
     private static readonly string[] ImageExtensions =

@@ -60,6 +60,7 @@ public sealed partial class StepProjectService : IDisposable
         this.registry = registry;
         registry.EmbeddedStepFactory = CreateFromEmbedded;
         registry.DriftReporter = DescribeDrift;
+        registry.ProjectStepsLoader = Initialize;
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using OpenCvSharp;
+using Jalsavo.SolneLia.Entities;
 using Zalralix.ImageLab;
 
 namespace Zalralix.Services.ImageLab.Steps;

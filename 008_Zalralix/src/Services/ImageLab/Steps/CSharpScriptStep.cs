@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.CodeAnalysis.CSharp.Scripting;
 using Microsoft.CodeAnalysis.Scripting;
 using OpenCvSharp;
+using Jalsavo.SolneLia.Business;
 using Zalralix.ImageLab;
 
 namespace Zalralix.Services.ImageLab.Steps;
@@ -201,7 +202,7 @@ public class CSharpScriptStep : ImageLabStep
             .WithReferences(
                 typeof(Mat).Assembly,
                 typeof(SurfaceCalculations).Assembly,
-                typeof(Jalsavo.BrariVioCalculations.Imaging.Business.ImagingMats).Assembly,
+                typeof(Jalsavo.SolneLia.Imaging.Business.ImagingMats).Assembly,
                 typeof(ImageLabScriptContext).Assembly,
                 typeof(Enumerable).Assembly)
             .WithImports(
@@ -209,9 +210,9 @@ public class CSharpScriptStep : ImageLabStep
                 "System.Linq",
                 "System.Collections.Generic",
                 "OpenCvSharp",
-                "Jalsavo.BrariVioCalculations.Business",
-                "Jalsavo.BrariVioCalculations.Business.Lustre",
-                "Jalsavo.BrariVioCalculations.Imaging.Business");
+                "Jalsavo.SolneLia.Business",
+                "Jalsavo.SolneLia.Business.Lustre",
+                "Jalsavo.SolneLia.Imaging.Business");
 
         // The globals type makes the members of ImageLabScriptContext callable in the script
         // without qualification.

@@ -39,7 +39,7 @@ public static class StepProjectIntentSupport
 	}
 
 	/// <summary>Resolves a file of a project to its full path, refusing anything that is not one of the project's own files: nothing outside its folder, and nothing in a folder Zalralix does not read; when <paramref name="forWriting"/> is set, only C# sources, Markdown, step.json and project.json are accepted. On failure the result names the mistake and the path is null.</summary>
-	public static (string Path, string Error) Resolve(StepProjectService projects, string project, string file, bool forWriting)
+	public static (string FilePath, string Error) Resolve(StepProjectService projects, string project, string file, bool allowMissingFile = false)
 	{
 		var loaded = Find(projects, project);
 		if (loaded is null)
@@ -62,7 +62,8 @@ public static class StepProjectIntentSupport
 		if (Path.GetRelativePath(root, full).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).SkipLast(1).Any(StepProjectScanner.IsSkippedFolder))
 			return (null, $"'{file}' lies in a build or hidden folder that Zalralix does not read.");
 
-		if (forWriting)
+		// A file that may not exist yet is one being written (or deleted), so only writable kinds pass.
+		if (allowMissingFile)
 		{
 			var name = Path.GetFileName(full);
 			// Extensions are matched case-insensitively against the end of the name, so "Step.CS"

@@ -76,6 +76,9 @@ public sealed class NavigationSurface
     /// </summary>
     public Func<Task>? BringForward { get; init; }
 
+    /// <summary>Closes the window; null for a window that cannot be closed from outside.</summary>
+    public Func<Task>? Close { get; init; }
+
     /// <summary>What the surface shows, as a caller outside the window sees it.</summary>
     public Task<WindowView> View() => Task.FromResult(new WindowView(Scope, Kind, Title));
 

@@ -1,0 +1,2 @@
+// The vault and licence services read one process-wide configuration folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]

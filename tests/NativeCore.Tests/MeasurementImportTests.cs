@@ -1,0 +1,60 @@
+using CorUI.Services;
+using Jalsavo.DataVault.Entities.Business.Schemas;
+using Zalralix.NativeCore;
+using Zalralix.NativeCore.Services;
+using Zalralix.Services;
+
+namespace NativeCore.Tests;
+
+/// <summary>A plain table imported into the vault database and listed back.</summary>
+public sealed class MeasurementImportTests : IDisposable
+{
+    private readonly string _config = Directory.CreateTempSubdirectory("vault-").FullName;
+
+    public MeasurementImportTests() => Constants.ConfigureApplicationConfigPath(_config);
+
+    public void Dispose() => Directory.Delete(_config, true);
+
+    [Fact]
+    public async Task A_csv_file_becomes_a_bundle_whose_rows_list_back()
+    {
+        var db = new DbProvider();
+        var picker = new NoPicker();
+        var schemas = new SchemaService(db, new NoSchemaStore(), picker);
+        var measurements = new MeasurementService(picker, db, schemas, new NoOpSchemaImportInteraction());
+        await measurements.Initialize();
+
+        var file = Path.Combine(_config, "panels.csv");
+        await File.WriteAllTextAsync(file, "Sample,Gloss 60,Haze\nA,91.5,12.25\nB,88,9.5\n");
+
+        var description = await measurements.DescribeImport(file);
+        Assert.True(description.CanImport);
+        var bundleId = await measurements.ImportPath(file, description.RecommendedId, CancellationToken.None, _ => { });
+
+        var bundle = Assert.Single(await measurements.GetMeasurementBundles());
+        Assert.Equal(bundleId, bundle.Identifier);
+        Assert.Equal(2, await measurements.GetMeasurementCount(bundle));
+        var rows = new List<Jalsavo.DataVault.Entities.Business.CompactMeasurement.CompactMeasurement>();
+        await foreach (var row in measurements.GetSortedMeasurements(bundle, null))
+            rows.Add(row);
+        Assert.Equal([1, 2], rows.Select(row => row.Index));
+        Assert.Contains(rows[0].Data, data => Convert.ToDouble(data.Value) == 91.5);
+        Assert.Contains(rows[1].Data, data => Convert.ToDouble(data.Value) == 9.5);
+    }
+
+    private sealed class NoPicker : IFilePickerService
+    {
+        public Task<IReadOnlyList<string>> PickFilesAsync(FilePickerOptions? options = null, CancellationToken cancellationToken = default) =>
+            Task.FromResult<IReadOnlyList<string>>([]);
+
+        public Task<string?> SaveFileAsync(FileSaveOptions? options = null, CancellationToken cancellationToken = default) =>
+            Task.FromResult<string?>(null);
+    }
+
+    /// <summary>The online schema lookup, which finds nothing here.</summary>
+    private sealed class NoSchemaStore : ISchemaStoreClient
+    {
+        public Task<DeviceSchema?> TryFetchSchema(string hash, CancellationToken cancellationToken = default) =>
+            Task.FromResult<DeviceSchema?>(null);
+    }
+}

@@ -1,0 +1,296 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using CorUI;
+using CorUI.Services.Keychain;
+using Jalsavo.SeltaVex.Identity;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using TestApp.Host;
+using Xunit;
+using Zalralix;
+using Zalralix.Host;
+using Zalralix.Host.Localization;
+using Zalralix.Host.Services;
+using Zalralix.Mcp;
+using Zalralix.NativeCore;
+using Zalralix.Pages;
+using Zalralix.Services;
+using Zalralix.Services.Legal;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZalralixHost.Tests;
+
+/// <summary>
+/// The data root of the whole test run, set the way Program.Main sets it from ZALRALIX_DATA_PATH
+/// before anything reads the configuration path. The identity provider is pointed at a closed local
+/// port, so restoring a session never leaves this machine.
+/// </summary>
+internal static class TestData
+{
+    public static readonly string Root = Directory.CreateTempSubdirectory("zalralix-host-").FullName;
+    public static readonly int McpPort = FreePort();
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("ZALRALIX_DATA_PATH", Root);
+        Constants.ConfigureApplicationConfigPath(Environment.GetEnvironmentVariable("ZALRALIX_DATA_PATH")!);
+        File.WriteAllText(Path.Combine(Root, "identity-settings.json"), """{ "Authority": "http://127.0.0.1:9" }""");
+        File.WriteAllText(Path.Combine(Root, "mcp-settings.json"), $$"""{ "Enabled": true, "Port": {{McpPort}} }""");
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// The services as App.OnStartup joins them, with the browser services of CorUI and a keychain in
+    /// memory where the Windows build adds the WPF ones (AddWpf).
+    /// </summary>
+    public static IHost BuildHost()
+    {
+        var builder = Host.CreateApplicationBuilder();
+        builder.Services.AddCorUIWeb();
+        builder.Services.AddSingleton<IKeychainService, MemoryKeychain>();
+        ZalralixHostApp.RegisterServices(builder);
+        return builder.Build();
+    }
+
+    public static void SignInAccount(IServiceProvider services, string subject)
+    {
+        var directory = services.GetRequiredService<AccountDirectory>();
+        directory.Remember(new UserProfile { Subject = subject, Name = "Test User" });
+        directory.SetActive(subject);
+    }
+}
+
+/// <summary>Keychain kept in memory for the test run.</summary>
+internal sealed class MemoryKeychain : IKeychainService
+{
+    private readonly ConcurrentDictionary<string, string> _values = new();
+    public Task<bool> Store(string key, string value) { _values[key] = value; return Task.FromResult(true); }
+    public Task<string?> Retrieve(string key) => Task.FromResult(_values.TryGetValue(key, out var value) ? value : null);
+    public Task<bool> Delete(string key) => Task.FromResult(_values.TryRemove(key, out _));
+    public Task<bool> Contains(string key) => Task.FromResult(_values.ContainsKey(key));
+    public Task<bool> StoreCredential(string service, string account, string password) => Store($"{service}/{account}", password);
+    public Task<string?> RetrievePassword(string service, string account) => Retrieve($"{service}/{account}");
+    public Task<bool> DeleteCredential(string service, string account) => Delete($"{service}/{account}");
+    public Task<bool> ContainsCredential(string service, string account) => Contains($"{service}/{account}");
+}
+
+public class StartChainTests
+{
+    [Fact]
+    public void StartWindowGoesThroughFirstStartTermsAndSignInToHome()
+    {
+        foreach (var state in new[] { "first-start.json", "terms-acceptance.json", "accounts.json" })
+            File.Delete(Path.Combine(TestData.Root, state));
+
+        using (var host = TestData.BuildHost())
+        {
+            var app = host.Services.GetRequiredService<ICorUIApplication>();
+            Assert.IsType<FirstStartWizard>(app.StartWindow);
+
+            host.Services.GetRequiredService<IFirstStartService>().MarkCompleted();
+            Assert.IsType<TermsWindow>(app.StartWindow);
+
+            host.Services.GetRequiredService<ITermsAcceptance>().Accept();
+            Assert.IsType<SignInScreen>(app.StartWindow);
+
+            TestData.SignInAccount(host.Services, "start-chain-user");
+        }
+
+        // The next start reads the stores from the data root and opens Home for the remembered account.
+        Assert.True(File.Exists(Path.Combine(TestData.Root, "first-start.json")));
+        using var restarted = TestData.BuildHost();
+        Assert.IsType<Home>(restarted.Services.GetRequiredService<ICorUIApplication>().StartWindow);
+    }
+
+    [Fact]
+    public async Task SecondStartHandsItsArgumentsToTheFirst()
+    {
+        Assert.True(SingleInstance.TryClaimPrimary());
+        Assert.False(SingleInstance.TryClaimPrimary());
+
+        var received = new TaskCompletionSource<string[]>();
+        SingleInstance.Listen(arguments => received.TrySetResult(arguments));
+        SingleInstance.SendToPrimary(["--lang=de", "data/sample.raa", "zalralix://intent/navigate?target=home&v=1"]);
+
+        var arguments = await received.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(["--lang=de", Path.GetFullPath("data/sample.raa"), "zalralix://intent/navigate?target=home&v=1"], arguments);
+    }
+
+    [Fact]
+    public async Task McpServerStartsOnceSignedIn()
+    {
+        using var host = TestData.BuildHost();
+        host.Services.GetRequiredService<IFirstStartService>().MarkCompleted();
+        host.Services.GetRequiredService<ITermsAcceptance>().Accept();
+        TestData.SignInAccount(host.Services, "mcp-user");
+
+        var mcp = host.Services.GetRequiredService<McpServerController>();
+        Assert.False(mcp.IsRunning);
+        host.Services.GetRequiredService<SessionCoordinator>().StartExternalAccessWhenSignedIn();
+
+        for (var waited = 0; !mcp.IsRunning && waited < 200; waited++)
+            await Task.Delay(100);
+        Assert.True(mcp.IsRunning, mcp.LastError);
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, TestData.McpPort);
+        await mcp.StopAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public void EveryServiceThePagesInjectIsRegistered()
+    {
+        using var host = TestData.BuildHost();
+        var registered = host.Services.GetRequiredService<IServiceProviderIsService>();
+        var missing = typeof(ZalralixWindow).Assembly.GetTypes()
+            .Where(type => typeof(IComponent).IsAssignableFrom(type))
+            .SelectMany(type => type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            .Where(property => property.IsDefined(typeof(InjectAttribute)))
+            .Select(property => property.PropertyType)
+            .Where(type => !type.ContainsGenericParameters && !registered.IsService(type))
+            .Distinct()
+            .Select(type => type.FullName)
+            .ToList();
+        Assert.Empty(missing);
+    }
+
+    [Fact]
+    public async Task MeasurementsNeedTheZalralixLicence()
+    {
+        using var host = TestData.BuildHost();
+        var measurements = host.Services.GetRequiredService<IMeasurementService>();
+        var refused = await Assert.ThrowsAnyAsync<Exception>(() => measurements.GetMeasurementBundles());
+        Assert.True(ZalralixLicence.IsRequired(refused), refused.ToString());
+    }
+}
+
+public class SettingsStoreTests
+{
+    [Fact]
+    public void SettingsAreReadBackAsSaved()
+    {
+        new CultureSettingsStore().SaveCulture("de-DE");
+        Assert.Equal("de-DE", CultureSettingsStore.LoadCulture());
+
+        new CrashReportingSettingsStore().SetSendReports(false);
+        Assert.False(new CrashReportingSettingsStore().SendReports);
+
+        FileAssociationSettingsStore.Save([".rae", ".csv"]);
+        Assert.True(FileAssociationSettingsStore.Load().SetEquals([".RAE", ".csv"]));
+
+        Assert.Equal("http://127.0.0.1:9", IdentitySettingsStore.Load().EffectiveAuthority);
+        Assert.Equal(IdentitySettingsStore.DefaultRealm, IdentitySettingsStore.Load().EffectiveRealm);
+    }
+
+    [Fact]
+    public void TermsOfAnEarlierVersionAreAskedAgain()
+    {
+        var path = Path.Combine(TestData.Root, "terms-acceptance.json");
+        new TermsAcceptanceStore().Accept();
+        Assert.True(new TermsAcceptanceStore().IsAccepted);
+
+        File.WriteAllText(path, """{ "Version": "2020-01-01" }""");
+        Assert.False(new TermsAcceptanceStore().IsAccepted);
+    }
+
+    [Fact]
+    public void EarlierHubDeviceClassNameIsMigrated()
+    {
+        var path = Path.Combine(TestData.Root, "elements-hub-settings.json");
+        File.WriteAllText(path, """{ "DeviceClass": "Aesthetix-Inline", "HubPort": 42050 }""");
+
+        var settings = ElementsHubSettingsStore.Load();
+        Assert.Equal("aido", settings.DeviceClass);
+        Assert.Equal(42050, settings.HubPort);
+        Assert.Contains("\"aido\"", File.ReadAllText(path));
+        File.Delete(path);
+    }
+}
+
+public class ElementsHubTests
+{
+    [Fact]
+    public async Task HubServiceReadsTheDevicesOfTheBuiltHub()
+    {
+        var port = TestData.FreePort();
+        var hubDll = HubAssembly();
+        var home = Directory.CreateTempSubdirectory("zalralix-hub-home-").FullName;
+        var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(hubDll);
+        start.ArgumentList.Add("--urls");
+        start.ArgumentList.Add($"http://127.0.0.1:{port}");
+        start.Environment["HOME"] = home;
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");
+        using var hub = Process.Start(start)!;
+        hub.OutputDataReceived += (_, _) => { };
+        hub.ErrorDataReceived += (_, _) => { };
+        hub.BeginOutputReadLine();
+        hub.BeginErrorReadLine();
+        try
+        {
+            ElementsHubSettingsStore.Save(new ElementsHubSettingsStore.Settings { HubUrl = $"127.0.0.1:{port}" });
+            using var host = TestData.BuildHost();
+            var service = Assert.IsType<ElementsHubService>(host.Services.GetRequiredService<IElementsHubService>());
+            Assert.Equal($"http://127.0.0.1:{port}", service.HubUrl);
+
+            string? version = null;
+            for (var attempt = 0; version == null && attempt < 60; attempt++)
+            {
+                version = await service.CheckConnection();
+                if (version == null) await Task.Delay(500);
+            }
+            Assert.NotNull(version);
+            Assert.Contains(await service.GetDeviceClasses(), deviceClass => deviceClass is { Identifier: "aido-mock", IsMock: true });
+
+            using var scanning = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            ElementsHubDevice? found = null;
+            await foreach (var devices in service.ScanForDevices("aido-mock", scanning.Token))
+            {
+                if ((found = devices.FirstOrDefault()) != null) break;
+            }
+            Assert.NotNull(found);
+
+            var changed = false;
+            service.ConnectedDevicesChanged += (_, _) => changed = true;
+            var connected = await service.ConnectDevice(found.Identifier);
+            Assert.Equal(found.SerialNumber, connected.SerialNumber);
+            Assert.True(changed);
+            Assert.Contains(service.ConnectedDevices, device => device.Identifier == found.Identifier);
+            Assert.Contains(await service.GetMeasurementTriggers(found.Identifier), trigger => trigger.Identifier == "measure");
+
+            // A bare hub is stopped through its exit endpoint; the launcher waits until its port is free.
+            await ElementsHubLauncher.Stop(hubDll, port, TimeSpan.FromSeconds(30));
+            Assert.False(await ElementsHubLauncher.IsListening(port));
+            Assert.True(hub.WaitForExit(30_000));
+        }
+        finally
+        {
+            if (!hub.HasExited) hub.Kill(true);
+            File.Delete(Path.Combine(TestData.Root, "elements-hub-settings.json"));
+        }
+    }
+
+    /// <summary>The hub built beside the tests, in the same configuration.</summary>
+    private static string HubAssembly()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        var configuration = directory.Parent!.Name;
+        while (!File.Exists(Path.Combine(directory.FullName, "Enterprise.slnx")))
+            directory = directory.Parent!;
+        return Path.Combine(directory.FullName, "006_JalsavoElementsHub", "bin", configuration, "net10.0", "ElementsHub.dll");
+    }
+}
