@@ -67,6 +67,25 @@ namespace Zalralix.Components
 
         private bool _busy;
 
+        private async Task SignIn()
+        {
+            if (_busy) return;
+            _busy = true;
+            try
+            {
+                await Accounts.SignInAsync();
+            }
+            catch (Exception ex)
+            {
+                await AlertService.ShowError(L["Sign in"], ex.Message);
+            }
+            finally
+            {
+                _busy = false;
+                await InvokeAsync(StateHasChanged);
+            }
+        }
+
         private async Task SignOut()
         {
             // Repeated clicks while a sign-out is in flight return here instead of starting a

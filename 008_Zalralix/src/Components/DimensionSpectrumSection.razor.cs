@@ -63,13 +63,13 @@ public class DimensionSpectrumSection : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         DataTable.SelectedMeasurements.CollectionChanged += OnSelectionChanged;
-        DataTable.OnActiveReferencesChanged += OnReferencesChanged;
+        DataTable.OnReferencesChanged += OnReferencesChanged;
     }
 
     public void Dispose()
     {
         DataTable.SelectedMeasurements.CollectionChanged -= OnSelectionChanged;
-        DataTable.OnActiveReferencesChanged -= OnReferencesChanged;
+        DataTable.OnReferencesChanged -= OnReferencesChanged;
     }
 
     /// <summary>
@@ -380,7 +380,7 @@ public class DimensionSpectrumSection : ComponentBase, IDisposable
     /// <summary>
     /// Absent values show as an en dash, in the table and in the band keys alike.
     /// </summary>
-    static string Format(double? value) => value is { } d ? d.Fixed(2, CultureInfo.CurrentCulture) : "–";
+    static string Format(double? value) => value is { } d ? NumericConversion.Fixed(d, 2, CultureInfo.CurrentCulture) : "–";
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -63,13 +63,13 @@ public class GonioSection : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         DataTable.SelectedMeasurements.CollectionChanged += OnSelectionChanged;
-        DataTable.OnActiveReferencesChanged += OnReferencesChanged;
+        DataTable.OnReferencesChanged += OnReferencesChanged;
     }
 
     public void Dispose()
     {
         DataTable.SelectedMeasurements.CollectionChanged -= OnSelectionChanged;
-        DataTable.OnActiveReferencesChanged -= OnReferencesChanged;
+        DataTable.OnReferencesChanged -= OnReferencesChanged;
     }
 
     private void OnReferencesChanged()

@@ -341,7 +341,7 @@ public class ProfileChart : ComponentBase, IAsyncDisposable
                 Dimension = 0,
                 SeriesIndex = 0,
                 Pieces = BuildZonePieces(),
-                OutOfRange = new VisualMapRange { Color = new Color[] { BaseColor } },
+                OutOfRange = new OutOfRange { Color = new Color[] { BaseColor } },
             },
             Series =
             [

@@ -530,7 +530,7 @@ public class AiLab : ZalralixWindow, IDisposable
 
         // Only the manual split can leave the validation set empty. The automatic split draws its
         // own validation share.
-        if (_selected.SplitMode == TrainingSplitMode.AiDatasetCategory && _summary.ValidationCount == 0)
+        if (_selected.SplitMode == TrainingSplitMode.Designated && _summary.ValidationCount == 0)
             warnings.Add(L["No measurements are assigned to the validation set."]);
 
         return warnings;
@@ -1060,7 +1060,7 @@ public class AiLab : ZalralixWindow, IDisposable
         builder.OpenElement(314, "div");
         builder.AddAttribute(315, "class", "menu-holder");
         builder.OpenComponent<OptionMenu<TrainingSplitMode>>(316);
-        builder.AddComponentParameter(317, "Items", new List<TrainingSplitMode> { TrainingSplitMode.Automatic, TrainingSplitMode.AiDatasetCategory });
+        builder.AddComponentParameter(317, "Items", new List<TrainingSplitMode> { TrainingSplitMode.Automatic, TrainingSplitMode.Designated });
         builder.AddComponentParameter(318, "Value", _selected.SplitMode);
         builder.AddComponentParameter(319, "ValueChanged", EventCallback.Factory.Create<TrainingSplitMode>(this,
             value => Update(() => _selected!.SplitMode = value)));

@@ -43,6 +43,11 @@ public class Settings : ZalralixWindow, IDisposable
     override public int Height { get; set; } = 700;
 
     private SettingsCategory _selectedCategory = SettingsCategory.General;
+
+    // Set by RequestMcpPage before the window opens; the next Settings window starts on the MCP page.
+    private static bool _mcpPageRequested;
+
+    public static void RequestMcpPage() => _mcpPageRequested = true;
     private string _currentCulture = string.Empty;
     private string _apiKey = string.Empty;
     private bool _showApiKey;
@@ -114,6 +119,11 @@ public class Settings : ZalralixWindow, IDisposable
     protected override void OnInitialized()
     {
         Title = L["Settings"];
+        if (_mcpPageRequested)
+        {
+            _mcpPageRequested = false;
+            _selectedCategory = SettingsCategory.McpServer;
+        }
         _currentCulture = UiCultures.Match(Culture.CurrentCulture.Name);
 
         if (ElementsHub.IsAvailable)

@@ -19,5 +19,3 @@ public interface IImageRecipeAnalysisService
     Task<ImageRecipeActivationStatus> GetStatus(ImageRecipeActivation activation);
 }
 
-/// <summary>The state of one recipe activation on a table.</summary>
-public sealed record ImageRecipeActivationStatus(int Computed, int Failed, string? MostFrequentError);

@@ -44,4 +44,7 @@ public interface ILicenceManagerService
 			licence.IsValid
 			&& licence.Type == "Feature"
 			&& string.Equals(licence.TargetId, featureId, StringComparison.OrdinalIgnoreCase));
+
+	/// <summary>The id of this machine that licences are bound to; null when the store does not know it.</summary>
+	Task<string?> GetHostId() => Task.FromResult<string?>(null);
 }

@@ -13,4 +13,7 @@ public interface ITopographyExportService
     /// The result reports whether the export was written.
     /// </summary>
     Task<bool> ExportX3p(GlossPlot3DData plot, string unit, CompactMeasurement measurement, string metricId);
+
+    /// <summary>The height map as X3P file content; null where this host cannot write X3P.</summary>
+    byte[]? ToX3p(GlossPlot3DData plot, string unit, CompactMeasurement measurement, string metricId) => null;
 }

@@ -17,6 +17,10 @@ public static class MetricDisplayNames
     /// Lookup order, e.g. for de-CH: exact "de-CH", then the first key starting with "de" (such as
     /// "de-DE"), then "en-US", then MetricId.
     /// </summary>
+    /// <summary>The unit to show after a display name: none when the metric has none, or when the name already carries it.</summary>
+    public static string? UnitAfter(string name, string? unit) =>
+        string.IsNullOrWhiteSpace(unit) || name.Contains(unit, StringComparison.Ordinal) ? null : unit;
+
     public static string DisplayName(this Metric metric)
     {
         var culture = CultureInfo.CurrentUICulture;

@@ -24,5 +24,5 @@ public class NoOpImageRecipeAnalysisService : IImageRecipeAnalysisService
         => Task.CompletedTask;
 
     public Task<ImageRecipeActivationStatus> GetStatus(ImageRecipeActivation activation)
-        => Task.FromResult(new ImageRecipeActivationStatus(0, 0, null));
+        => Task.FromResult(new ImageRecipeActivationStatus(0, 0, null, false, false));
 }

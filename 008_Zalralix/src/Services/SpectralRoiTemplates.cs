@@ -94,10 +94,10 @@ public static class SpectralImportChoice
         // name is matched case-sensitively, the same way SaveTemplate compares names.
         SpectralImageImportOptions options = choice.Mode switch
         {
-            "grid" => new SpectralImageImportOptions(GridInstead: true, Regions: []),
+            "grid" => new SpectralImageImportOptions(Grid: true, Regions: []),
             "template" =>
                 templates.FirstOrDefault(template => template.Name == choice.Template) is { } template
-                    ? new SpectralImageImportOptions(GridInstead: false, template.ToImportRegions(), Label: template.Name)
+                    ? new SpectralImageImportOptions(Grid: false, template.ToImportRegions(), TemplateName: template.Name)
                     : SpectralImageImportOptions.WholeImageOnly,
             _ => SpectralImageImportOptions.WholeImageOnly
         };

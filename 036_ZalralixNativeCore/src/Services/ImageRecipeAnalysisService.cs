@@ -159,6 +159,20 @@ public class ImageRecipeAnalysisService : IImageRecipeAnalysisService
     /// <summary>
     /// Stable hash of the recipe's step list (type, enabled flag and parameters).
     /// </summary>
+    public async Task<ImageRecipeActivationStatus> GetStatus(ImageRecipeActivation activation)
+    {
+        await m_DataProvider.WaitForInitialization();
+        var results = await m_DataProvider.ImageRecipeDb.GetResultsForActivation(m_DataProvider.VaultId, activation.Identifier!);
+        var failed = results.Values.Where(result => result.Error != null).ToList();
+        var recipe = await m_DataProvider.ImageRecipeDb.GetRecipe(activation.RecipeId);
+        return new ImageRecipeActivationStatus(
+            results.Count - failed.Count,
+            failed.Count,
+            failed.GroupBy(result => result.Error).OrderByDescending(group => group.Count()).FirstOrDefault()?.Key,
+            RecipeDeleted: recipe is null,
+            Stale: recipe is not null && ComputeRecipeHash(recipe) != activation.RecipeHash);
+    }
+
     public static string ComputeRecipeHash(ImageRecipe recipe)
     {
         var sb = new StringBuilder();

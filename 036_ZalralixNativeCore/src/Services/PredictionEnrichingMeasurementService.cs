@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Zalralix.Services;
+using Jalsavo.DataVault.Entities.Business.Tuples;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Jalsavo.DataVault.Entities.Business;
+using CompactMeasurement = Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 
 namespace Zalralix.Mcp.Dtos;
 

@@ -74,7 +74,7 @@ public static partial class AiChatExport
                     break;
 
                 case PermissionRequestItem permission:
-                    text.AppendLine($"> {localizer["The assistant wants to: {0}", permission.Title]} — {permission.Decision}");
+                    text.AppendLine($"> {localizer["The assistant wants to: {0}", permission.Request.Tool.Title]} — {permission.Decision}");
                     break;
 
                 case ErrorItem error:

@@ -814,7 +814,7 @@ public class CompareImages : ComponentBase, IDisposable
         CompareScale = PinnedScale ??
             (sharedMin is null || sharedMax is null
                 ? null
-                : new HeightmapScale(sharedMin.Value, sharedMax.Value));
+                : new HeightmapScale(sharedMin.Value, sharedMax.Value, false));
 
         var measurementA = MeasurementA!;
         var measurementB = MeasurementB!;

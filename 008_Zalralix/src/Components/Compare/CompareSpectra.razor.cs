@@ -25,6 +25,25 @@ namespace Zalralix.Components.Compare;
 /// </remarks>
 public class CompareSpectra : ComponentBase
 {
+    /// <summary>
+    /// Curves as CSV on one common grid: the X values of all curves within [minX, maxX], one
+    /// column per curve, empty where a curve has no point at that X.
+    /// </summary>
+    public static string Csv(IReadOnlyList<(string Label, IReadOnlyList<GraphCoord> Curve)> curves, double minX, double maxX,
+        CultureInfo culture, string xHeader)
+    {
+        var separator = culture.TextInfo.ListSeparator;
+        var lookups = curves.Select(curve => curve.Curve.Where(point => double.IsFinite(point.Y))
+            .GroupBy(point => point.X).ToDictionary(group => group.Key, group => group.First().Y)).ToList();
+        var grid = lookups.SelectMany(lookup => lookup.Keys).Where(x => x >= minX && x <= maxX).Distinct().Order();
+        var text = new System.Text.StringBuilder();
+        text.AppendLine(string.Join(separator, curves.Select(curve => curve.Label).Prepend(xHeader)));
+        foreach (var x in grid)
+            text.AppendLine(string.Join(separator, lookups.Select(lookup => lookup.TryGetValue(x, out var y) ? y.ToString(culture) : "")
+                .Prepend(x.ToString(culture))));
+        return text.ToString();
+    }
+
     private static readonly string[] SeriesColors =
     [
         "#6699cc", "#cc66cc", "#66cc99", "#cc9966", "#99cc66", "#ff00ff", "#A16C47", "#7ec8e3", "#e3a17e", "#8f7ee3"

@@ -190,7 +190,7 @@ namespace Zalralix.Components.Export
                 }
 
                 _content = await PdfExportService.GetAvailableContentAsync(_bundle, _measurements);
-                _templates = await TemplateStore.ListAsync();
+                _templates = [.. await TemplateStore.ListAsync()];
                 // Must run after _content is loaded; ApplyTemplate seeds the selections from it.
                 await ApplyTemplate(_selectedTemplateId);
             }

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.JSInterop;
 using Zalralix.Services.Intents.Devices;
 using Zalralix.Services.Intents.External;
@@ -22,6 +23,7 @@ public sealed class IntentRunner : IIntentRunner
     private const int MaxHistory = 50;
     private const int MaxRememberedRequests = 256;
     private readonly IIntentConfirmation? _confirmation;
+    private readonly IReadOnlyList<IIntentGate> _gates;
     private readonly Dictionary<Type, IIntentHandler> _handlers;
     private readonly Dictionary<Type, IntentDescriptor> _descriptors;
     private readonly object _lock = new();
@@ -30,10 +32,12 @@ public sealed class IntentRunner : IIntentRunner
     private readonly Dictionary<string, (string Fingerprint, IIntent Intent, Task<IntentResult> Result)> _requests = [];
     private readonly Queue<string> _requestOrder = new();
 
-    public IntentRunner(IEnumerable<IIntentHandler> handlers, IIntentLog log, IIntentConfirmation? confirmation = null)
+    public IntentRunner(IEnumerable<IIntentHandler> handlers, IIntentLog log, IIntentConfirmation? confirmation = null,
+        IEnumerable<IIntentGate>? gates = null)
     {
         Log = log;
         _confirmation = confirmation;
+        _gates = gates?.ToList() ?? [];
         _handlers = [];
         foreach (var handler in handlers) _handlers[handler.IntentType] = handler;
         _descriptors = _handlers.Keys.ToDictionary(type => type, IntentDescriptor.Of);
@@ -179,7 +183,12 @@ public sealed class IntentRunner : IIntentRunner
         {
             // All unmet prerequisites are collected, so the caller sees every reason at once;
             // prerequisites without a reason fall back to their name.
-            var blocking = (await handler.CheckAsync(intent, context)).Where(prerequisite => !prerequisite.Satisfied).ToList();
+            // The gates (the licence) stop an intent before its handler's own prerequisites are asked.
+            var blocking = new List<Prerequisite>();
+            foreach (var gate in _gates)
+                if (await gate.CheckAsync(intent, descriptor) is { } unmet) blocking.Add(unmet);
+            if (blocking.Count == 0)
+                blocking = (await handler.CheckAsync(intent, context)).Where(prerequisite => !prerequisite.Satisfied).ToList();
             if (blocking.Count > 0)
                 result = new IntentResult(id, descriptor.Name, IntentOutcome.Blocked,
                     string.Join("; ", blocking.Select(prerequisite => prerequisite.Reason ?? prerequisite.Name)), blocking);
@@ -357,11 +366,14 @@ public static class IntentServiceCollectionExtensions
         services.AddSingleton<IIntentConfirmation, AlertIntentConfirmation>();
         services.AddSingleton<IExternalRequests, ExternalRequests>();
         services.AddSingleton<IntentCatalog>();
+        services.TryAddSingleton<IZalralixLicence, ZalralixLicence>();
+        services.AddSingleton<IIntentGate, LicenceIntentGate>();
         services.AddSingleton<IIntentRunner>(provider =>
         {
             // Confirmation is resolved as optional, so without an IIntentConfirmation write
             // intents run without asking.
-            var runner = new IntentRunner(provider.GetServices<IIntentHandler>(), provider.GetRequiredService<IIntentLog>(), provider.GetService<IIntentConfirmation>());
+            var runner = new IntentRunner(provider.GetServices<IIntentHandler>(), provider.GetRequiredService<IIntentLog>(), provider.GetService<IIntentConfirmation>(),
+                provider.GetServices<IIntentGate>());
             // Handlers are keyed by intent type, so if two handle the same type the one registered
             // last wins.
             provider.GetRequiredService<INavigationSurfaces>().Closed += runner.ForgetScope;

@@ -11,6 +11,7 @@ public record MarketplaceItem
     public string? Publisher { get; init; }
     public string? Version { get; init; }
     public decimal? Price { get; init; }
+    public int DownloadCount { get; init; }
     public string? Currency { get; init; }
     public bool IsFree => Price is null or 0;
 }

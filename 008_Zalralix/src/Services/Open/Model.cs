@@ -20,7 +20,7 @@ public sealed record FileEntry(
     DateTime? Modified,
     bool Hidden,
     bool CloudOnly,
-    string? Dataset)
+    string? Dataset = null)
 {
     /// <summary>Extension including the dot, lower-cased. Empty for anything that isn't a file, and for extensionless files.</summary>
     public string Extension => Kind == EntryKind.File

@@ -303,10 +303,9 @@ public class PdfExportService : IPdfExportService
                 1,
                 indicatorX,
                 indicatorY,
-                respectSettings: true,
-                indicatorAvailable: true,
-                glossFromMeasurement: gloss,
-                paletteOverride: HeightmapPalette.GreyScale), cancellationToken);
+                horizontalSlice: true,
+                plot: gloss,
+                palette: HeightmapPalette.GreyScale), cancellationToken);
 
         if (snapshot.ImagePng != null)
         {

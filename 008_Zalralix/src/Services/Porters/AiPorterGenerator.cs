@@ -124,7 +124,7 @@ public sealed partial class AiPorterGenerator(IChatClientFactory ai, PorterProje
             var problem = Assess(last, test);
             attempts.Add(new(attempt, code, problem));
             if (problem is null)
-                return new(lastFolder, last, test, attempts, Accepted: true);
+                return new(lastFolder, last, test, attempts, Succeeded: true);
 
             // The next turn carries the problem and what the importer read, so the agent fixes
             // against concrete output.
@@ -133,7 +133,7 @@ public sealed partial class AiPorterGenerator(IChatClientFactory ai, PorterProje
 
         // The loop runs at least once, so the last folder and build are set here; the result is
         // returned unaccepted for the user to decide.
-        return new(lastFolder!, last!, test, attempts, Accepted: false);
+        return new(lastFolder!, last!, test, attempts, Succeeded: false);
     }
 
     /// <summary>What is wrong with an importer build and its test, or null when it is fine.</summary>

@@ -35,7 +35,13 @@ public sealed partial class PorterProjectService
     }
 
     /// <summary>Builds a porter project that is not registered, such as a draft; it is not listed in <see cref="Porters"/>.</summary>
-    public Task<LoadedPorter> BuildDraft(string folder) => Task.Run(() => Build(folder));
+    public async Task<LoadedPorter> BuildDraft(string folder)
+    {
+        // Drafts are porters too: without the Porters licence nothing is compiled.
+        if (_isLicensed is not null && !await _isLicensed())
+            return new LoadedPorter { Folder = folder, ManifestError = "Porters need the Zalralix Porters licence." };
+        return await Task.Run(() => Build(folder));
+    }
 
     /// <summary>Lets go of a draft's assembly.</summary>
     public static void Discard(LoadedPorter porter) => porter.LoadContext?.Unload();

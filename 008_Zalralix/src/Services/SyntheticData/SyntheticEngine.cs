@@ -29,7 +29,7 @@ public sealed record SyntheticRequest
 }
 
 /// <summary>One sample as a lightweight shape for the chart-only preview.</summary>
-public sealed record SyntheticPreview(string Label, byte[] Image, IReadOnlyDictionary<string, double> Values, bool Outlier, string Batch)
+public sealed record SyntheticPreview(string Label, byte[] Image, IReadOnlyDictionary<string, double> Values, bool Outlier = false, string Batch = "")
 {
     /// <summary>
     /// Assigning the positional parameter re-declares Image as an init property, so a

@@ -33,6 +33,15 @@ namespace Jalsavo.DataVault.Entities.Business.CompactMeasurement
 
         public List<PredictionModelSourceRecipe> SourceRecipes { get; set; } = new();
 
+        /// <summary>The numeric metrics the model takes beside the image, in input order.</summary>
+        public List<string> NumericMetricIds { get; set; } = new();
+
+        /// <summary>The range each numeric input covered in training.</summary>
+        public List<Training.NumericInputRange> NumericRanges { get; set; } = new();
+
+        /// <summary>The height scales of the heightmaps the model was trained on.</summary>
+        public List<Training.HeightmapScaleRange> HeightScales { get; set; } = new();
+
         /// <summary>The model's pipeline for a given data source, or null when there is none for it.</summary>
         public PredictionModelSourceRecipe? RecipeFor(string sourceId) => SourceRecipes.FirstOrDefault(recipe => recipe.SourceId == sourceId);
     }

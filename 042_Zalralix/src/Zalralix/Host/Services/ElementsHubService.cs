@@ -25,6 +25,9 @@ public sealed class ElementsHubService : IElementsHubService
     private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan StopTimeout = TimeSpan.FromSeconds(15);
 
+    /// <summary>The image source the live view streams from.</summary>
+    private const string LiveSourceKey = "live";
+
     private readonly HttpClient _http;
     private readonly ElementsHubSettingsStore.Settings _settings;
     private readonly List<string> _knownDeviceClasses = [];
@@ -292,6 +295,87 @@ public sealed class ElementsHubService : IElementsHubService
             new { calibrationKey, parameters = parameters?.Select(p => new { p.Key, p.Value }) }, cancellationToken);
     }
 
+    public async Task<ElementsHubDeviceConfiguration> GetConfiguration(string deviceIdentifier, CancellationToken cancellationToken = default)
+    {
+        var configuration = await Get<JsonElement>(DevicePath(deviceIdentifier, "configuration"), cancellationToken);
+        return ElementsHubDeviceConfiguration.From(
+            configuration.TryGetProperty("isLoaded", out var loaded) && loaded.ValueKind == JsonValueKind.True,
+            configuration.TryGetProperty("importedAt", out var imported) && imported.ValueKind == JsonValueKind.String ? imported.GetDateTimeOffset() : null,
+            configuration.TryGetProperty("configuration", out var content) && content.ValueKind == JsonValueKind.Object ? content.GetRawText() : null);
+    }
+
+    /// <summary>The device's <c>isTared</c> property; the hub does not report when it was tared.</summary>
+    public async Task<ElementsHubTareStatus> GetTareStatus(string deviceIdentifier, CancellationToken cancellationToken = default)
+        => new((await Get<JsonElement>(DevicePath(deviceIdentifier, "isTared"), cancellationToken)).ValueKind == JsonValueKind.True, null);
+
+    /// <summary>Starts the device's live image stream and reads its frames until the caller cancels; the stream is stopped then.</summary>
+    public async IAsyncEnumerable<ElementsHubLiveFrame> StreamLiveImage(string deviceIdentifier,
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        using (await Send(HttpMethod.Post, LivePath(deviceIdentifier, "start"), new { }, cancellationToken))
+        {
+        }
+
+        try
+        {
+            using var response = await _http.GetAsync($"{HubUrl.TrimEnd('/')}/v1/{LivePath(deviceIdentifier, "stream")}",
+                HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            response.EnsureSuccessStatusCode();
+            using var reader = new System.IO.StreamReader(await response.Content.ReadAsStreamAsync(cancellationToken));
+            var type = "";
+            while (await reader.ReadLineAsync(cancellationToken) is { } line)
+            {
+                if (line.StartsWith("event:", StringComparison.Ordinal))
+                {
+                    type = line[6..].Trim();
+                    continue;
+                }
+
+                if (!line.StartsWith("data:", StringComparison.Ordinal))
+                {
+                    continue;
+                }
+
+                var frame = JsonDocument.Parse(line[5..]).RootElement;
+                if (type == "error")
+                {
+                    throw new ElementsHubException("imageStream", frame.TryGetProperty("message", out var message) ? message.GetString() : "The live image stream failed.");
+                }
+
+                yield return new ElementsHubLiveFrame(
+                    Convert.FromBase64String(frame.GetProperty("data").GetString()),
+                    frame.TryGetProperty("mimeType", out var mimeType) ? mimeType.GetString() : null,
+                    frame.TryGetProperty("capturedAt", out var captured) && captured.ValueKind == JsonValueKind.String ? captured.GetDateTimeOffset() : DateTimeOffset.UtcNow);
+            }
+        }
+        finally
+        {
+            using var stopped = await Send(HttpMethod.Delete, LivePath(deviceIdentifier, null), null, CancellationToken.None, throwOnError: false);
+        }
+    }
+
+    public async Task<ShapeOverlay?> GetLiveOverlay(string deviceIdentifier, CancellationToken cancellationToken = default)
+    {
+        using var response = await Send(HttpMethod.Get, LivePath(deviceIdentifier, "overlay"), null, cancellationToken, throwOnError: false);
+        return response.StatusCode == System.Net.HttpStatusCode.OK
+            ? ShapeOverlays.Parse(await response.Content.ReadAsByteArrayAsync(cancellationToken))
+            : null;
+    }
+
+    public async Task<ElementsHubLiveReadout?> GetLiveReadout(string deviceIdentifier, CancellationToken cancellationToken = default)
+    {
+        using var response = await Send(HttpMethod.Get, LivePath(deviceIdentifier, "readout"), null, cancellationToken, throwOnError: false);
+        if (response.StatusCode != System.Net.HttpStatusCode.OK)
+        {
+            return null;
+        }
+
+        var readout = await Read<ReadoutDto>(response, cancellationToken);
+        return new ElementsHubLiveReadout(readout.Time,
+            (readout.Values ?? []).Select(v => new ElementsHubLiveReadoutValue(v.Key, v.Label, v.Value, v.Unit, v.Decimals ?? 2, v.Saturated)).ToList(),
+            readout.Note);
+    }
+
     private async Task RefreshConnectedDevices(CancellationToken cancellationToken)
     {
         var devices = (await Get<List<DeviceDto>>("devices", cancellationToken)).Select(ToDevice).ToList();
@@ -310,6 +394,9 @@ public sealed class ElementsHubService : IElementsHubService
     }
 
     private static string DevicePath(string deviceIdentifier, string path) => $"devices/{Uri.EscapeDataString(deviceIdentifier)}/{path}";
+
+    private static string LivePath(string deviceIdentifier, string? action)
+        => DevicePath(deviceIdentifier, action is null ? $"image-streams/{LiveSourceKey}" : $"image-streams/{LiveSourceKey}/{action}");
 
     private static ElementsHubDevice ToDevice(DeviceDto device)
         => new() { Identifier = device.Identifier, DeviceClass = device.DeviceClass, SerialNumber = device.SerialNumber };
@@ -387,6 +474,10 @@ public sealed class ElementsHubService : IElementsHubService
     private sealed record ParameterDto(string Key, string Type, string Description);
 
     private sealed record DefinitionDto(string Identifier, string Title, string Description, List<ParameterDto>? Parameters);
+
+    private sealed record ReadoutValueDto(string Key, string Label, double Value, string? Unit, int? Decimals, bool Saturated);
+
+    private sealed record ReadoutDto(DateTimeOffset Time, List<ReadoutValueDto>? Values, string? Note);
 
     private sealed record ProfileDto(string Identifier, string Title, string Description, string MeasurementKey, List<string>? MetricGroupKeys,
         string RequiredLicenceModuleId, bool IsLicensed, string LicenceStatus, DateTimeOffset? LicenceExpiresAt);
