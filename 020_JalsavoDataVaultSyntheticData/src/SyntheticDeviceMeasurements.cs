@@ -204,13 +204,13 @@ public static class SyntheticDeviceMeasurements
         };
     }
 
-    private static MeasurementComponent Single(string name, string metricId, object value) => new()
+    internal static MeasurementComponent Single(string name, string metricId, object value) => new()
     {
         Type = MeasurementTypes.Single, Name = name, SourceIdentifier = metricId,
         Data = new SingleMeasurementData { Value = value }
     };
 
-    private static MeasurementComponent Composite(string name, List<MeasurementComponent> children) => new()
+    internal static MeasurementComponent Composite(string name, List<MeasurementComponent> children) => new()
     {
         Type = MeasurementTypes.Composite, Name = name, Components = children
     };
@@ -218,7 +218,7 @@ public static class SyntheticDeviceMeasurements
     /// <summary>
     /// Returns two lowercase hex characters per byte, so 16 bytes give 32 characters.
     /// </summary>
-    private static string Hex(Random random, int bytes)
+    internal static string Hex(Random random, int bytes)
     {
         var data = new byte[bytes];
         random.NextBytes(data);

@@ -4,6 +4,7 @@ using Jalsavo.AppearanceElements.Porters.Business;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.DataVault.Entities.Business.Tuples;
 using Jalsavo.Sdk.Porter.Business;
+using static Jalsavo.DataVault.SyntheticData.SyntheticDeviceMeasurements;
 
 namespace Jalsavo.DataVault.SyntheticData;
 
@@ -105,23 +106,5 @@ public static class SyntheticMeasurements
         if (failure is not null)
             throw new InvalidOperationException("The synthetic measurement could not be written as RAE: " + failure.Exception?.Message, failure.Exception);
         return rae!;
-    }
-
-    private static MeasurementComponent Single(string name, string metricId, object value) => new()
-    {
-        Type = MeasurementTypes.Single, Name = name, SourceIdentifier = metricId,
-        Data = new SingleMeasurementData { Value = value }
-    };
-
-    private static MeasurementComponent Composite(string name, List<MeasurementComponent> children) => new()
-    {
-        Type = MeasurementTypes.Composite, Name = name, Components = children
-    };
-
-    private static string Hex(Random random, int bytes)
-    {
-        var data = new byte[bytes];
-        random.NextBytes(data);
-        return Convert.ToHexStringLower(data);
     }
 }

@@ -72,7 +72,7 @@ public sealed class McpServerController : IMcpServerController
 
     public string? LastError { get; private set; }
 
-    public async Task StartAsync(CancellationToken cancellationToken)
+    public async Task StartAsync(CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken);
         try
@@ -91,7 +91,7 @@ public sealed class McpServerController : IMcpServerController
         }
     }
 
-    public async Task StopAsync(CancellationToken cancellationToken)
+    public async Task StopAsync(CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken);
         try

@@ -67,6 +67,22 @@ public sealed class McpServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_key_without_the_read_right_sees_and_calls_only_the_server_info()
+    {
+        var key = await _controller.CreateKeyAsync("none", IntentCallerRights.None);
+        await using var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
+        {
+            Endpoint = new Uri($"http://127.0.0.1:{_port}/"),
+            AdditionalHeaders = new Dictionary<string, string> { ["Authorization"] = "Bearer " + key },
+        }));
+
+        Assert.Equal(["get_server_info"], (await client.ListToolsAsync()).Select(tool => tool.Name));
+        var refused = await client.CallToolAsync("list_measurement_bundles");
+        Assert.True(refused.IsError);
+        Assert.Contains("does not have the right", refused.Content.OfType<ModelContextProtocol.Protocol.TextContentBlock>().Single().Text);
+    }
+
+    [Fact]
     public async Task A_call_without_a_stored_key_is_refused()
     {
         using var http = new HttpClient();

@@ -33,13 +33,15 @@ public sealed class MeasurementImportTests : IDisposable
 
         var bundle = Assert.Single(await measurements.GetMeasurementBundles());
         Assert.Equal(bundleId, bundle.Identifier);
+        // The importer's id and the file's name reach the import each in its own place.
+        Assert.Equal("panels.csv", bundle.Name);
         Assert.Equal(2, await measurements.GetMeasurementCount(bundle));
         var rows = new List<Jalsavo.DataVault.Entities.Business.CompactMeasurement.CompactMeasurement>();
         await foreach (var row in measurements.GetSortedMeasurements(bundle, null))
             rows.Add(row);
-        Assert.Equal([1, 2], rows.Select(row => row.Index));
-        Assert.Contains(rows[0].Data, data => Convert.ToDouble(data.Value) == 91.5);
-        Assert.Contains(rows[1].Data, data => Convert.ToDouble(data.Value) == 9.5);
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(["A", 91.5, 12.25], rows[0].Data.Select(data => data.Value is string text ? text : (object)Convert.ToDouble(data.Value)));
+        Assert.Equal(["B", 88.0, 9.5], rows[1].Data.Select(data => data.Value is string text ? text : (object)Convert.ToDouble(data.Value)));
     }
 
     private sealed class NoPicker : IFilePickerService

@@ -77,7 +77,7 @@ namespace Zalralix.Pages
                 // A null import means the file parsed but held no recipe; it is reported
                 // separately from read or parse exceptions.
                 if (recipe == null) { await AlertService.ShowError(L["Image Lab"], L["The file does not contain a valid recipe."]); return; }
-                await LoadRecipe(recipe, persistRecent: true);
+                await LoadRecipe(recipe, false);
                 CloseProjectManager();
             }
             catch (Exception ex) { await AlertService.ShowError(L["Image Lab"], ex.Message); }

@@ -31,12 +31,16 @@ partial class ImageLab
 		_ => L["Transparency checkerboard"]
 	};
 
+	/// <summary>A metric's value with its own decimals (two by default), for the result tables.</summary>
+	static string Formatted(ImageLabMetric metric) =>
+		metric.Value.ToString("F" + Math.Clamp(metric.Decimals ?? 2, 0, 10), CultureInfo.CurrentCulture);
+
 	static string LayerIcon(LayerKind kind) => kind switch
 	{
 		LayerKind.Mask => "circle-half",
-		LayerKind.HeightMap => "mountain",
-		LayerKind.Particles => "scan-search",
-		LayerKind.Overlay => "spline",
+		LayerKind.Raw => "mountain",
+		LayerKind.Labels => "scan-search",
+		LayerKind.Vector => "spline",
 		_ => "image"
 	};
 
@@ -426,7 +430,7 @@ partial class ImageLab
 						sample.Error = L["The selected source could not be loaded."];
 						continue;
 					}
-					ImageLabResult result = await Runner.Run(stack, steps, token);
+					ImageLabRunResult result = await Runner.Run(stack, steps, token);
 					foreach (ImageLabStageResult stage in result.Stages)
 					{
 						if (stage.Error != null)
@@ -496,11 +500,11 @@ partial class ImageLab
 			return;
 		var lines = new List<string>
 		{
-			string.Join(";", new[] { L["Sample"].ToString() }.Concat(columns.Select(column => EscapeCsv(column.Label))))
+			string.Join(";", new[] { L["Sample"].ToString() }.Concat(columns.Select(column => CsvQuote(column.Label))))
 		};
 		// Rows follow the current ranking. A missing or NaN value is written as an empty cell.
 		// Numbers use invariant culture, so a decimal comma cannot clash with the ";" separator.
-		lines.AddRange(RankedSamples().Select(sample => string.Join(";", new[] { EscapeCsv(sample.Label) }.Concat(columns.Select(column =>
+		lines.AddRange(RankedSamples().Select(sample => string.Join(";", new[] { CsvQuote(sample.Label) }.Concat(columns.Select(column =>
 			sample.Metrics.TryGetValue(column.Id, out var metric) && !double.IsNaN(metric.Value)
 				? metric.Value.ToString(CultureInfo.InvariantCulture) : "")))));
 		await File.WriteAllLinesAsync(path, lines);

@@ -274,5 +274,61 @@ namespace Zalralix.Pages
             }
             _selfRef?.Dispose();
         }
+    
+		private async System.Threading.Tasks.Task AddCompareFiles()
+		{
+			var paths = await FilePicker.PickFilesAsync(new()
+			{
+				Title = L["Open image file"],
+				AllowMultiple = true,
+				Filter = "Images|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|All files|*.*",
+			});
+			foreach (var path in paths)
+			{
+				_compareSamples.Add(new ImageLabCompareSample
+				{
+					Label = System.IO.Path.GetFileNameWithoutExtension(path),
+					LoadImage = async token => await _loader.LoadFile(path, token),
+				});
+			}
+		}
+
+		private async Task OnCalibrationSelected(string? selection)
+		{
+			if (selection == CalibrationCustom)
+			{
+				var input = await AlertService.ShowInput(
+					L["Custom calibration"],
+					L["Micrometers per pixel"],
+					new AlertInputOptions
+					{
+						DefaultValue = _customMicrometersPerPixel?.ToString("0.####", CultureInfo.InvariantCulture),
+						Placeholder = "µm/px",
+					});
+				// Cancelling the dialog, text that is not an invariant-culture number, zero, negatives
+				// and NaN all return here before the selection changes, so the previous calibration
+				// stays in force. "!(value > 0d)" is used instead of "value <= 0d" because it also
+				// rejects NaN.
+				if (input is null
+					|| !double.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
+					|| !(value > 0d))
+				{
+					return;
+				}
+
+				_customMicrometersPerPixel = value;
+			}
+
+			// The selection is stored only after a custom value has been accepted, so it never names
+			// the custom option without a positive micrometre value behind it.
+			_calibrationSelection = selection;
+			if (_image is not null)
+			{
+				// The image is rebuilt with the new scale and the pipeline runs again so that areas
+				// and measurements use it. With no image loaded, only the choice is kept.
+				_image = _image.WithCalibration(SelectedMillimetersPerPixel());
+				await RunPipeline();
+			}
+		}
     }
 }

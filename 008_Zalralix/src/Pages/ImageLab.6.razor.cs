@@ -125,23 +125,6 @@ public partial class ImageLab : ZalralixWindow, IAsyncDisposable
     }
     ;
 
-    private RenderFragment StepCustomEditorTemplate(StepCustomEditorContext context) => __builder =>
-    {
-        {
-            IStepCustomEditor editor = context.Editor;
-            // A fresh context is built on each render, so the custom editor always gets the
-            // current step and callbacks; the lambda defers the run until the editor invokes it.
-            StepEditorContext ctx = new StepEditorContext(context.Step, MarkDirty, () => Runner.RunPipeline(), UniqueStepName);
-            // The component type comes from the editor, so any step type can supply its own
-            // editing UI without this page knowing the concrete type.
-            __builder.OpenComponent(14, editor.ComponentType);
-            __builder.AddAttribute(15, "Context", ctx);
-            __builder.CloseComponent();
-        }
-        ;
-    }
-    ;
-
     private void OnRankMetricChanged(string value)
     {
 		_rankMetricId = value;

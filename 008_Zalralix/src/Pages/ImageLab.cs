@@ -190,7 +190,7 @@ namespace Zalralix.Pages
                 // No max, so the minimum area has no upper bound in the browser.
                 RenderNumberInput(builder, null, null, cls.MinAreaPixels, async e =>
                 {
-                    cls.MinAreaPixels = ParseInt(e, cls.MinAreaPixels);
+                    cls.MinAreaPixels = ParseDouble(e, cls.MinAreaPixels);
                     await RunPipeline();
                 });
                 // A null maximum means no upper size limit, and the field shows ∞ as its

@@ -87,7 +87,7 @@ namespace Zalralix.Pages
         private ReferenceSample? _matchNearest;
         private string? _matchError;
         private bool _matching;
-        private ParticleColorClass _pickTarget = ParticleColorClass.None;
+        private ParticleColorClass? _pickTarget;
 
         private CancellationTokenSource? _runCancellation;
 

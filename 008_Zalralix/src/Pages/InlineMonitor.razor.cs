@@ -272,7 +272,7 @@ public class InlineMonitor : ZalralixWindow, IDisposable
         Recorder.SessionsChanged += OnSessionsChanged;
         // Resume runs after SessionsChanged is attached, so sessions it brings back are seen by
         // this window.
-        Recorder.Resume();
+        _ = Recorder.Resume(CancellationToken.None);
 
         var presets = await Store.GetPresets();
         _presets = [.. presets];
@@ -625,7 +625,7 @@ public class InlineMonitor : ZalralixWindow, IDisposable
             var presets = await Store.GetPresets();
             _presets = [.. presets];
             // A blank batch is passed as null rather than as whitespace.
-            var session = await Recorder.Start(_device, preset, string.IsNullOrWhiteSpace(_batch) ? null : _batch.Trim());
+            var session = await Recorder.Start(_device, preset, string.IsNullOrWhiteSpace(_batch) ? null : _batch.Trim(), CancellationToken.None);
             ShowSession(session);
         }
         catch (Exception ex)
@@ -710,7 +710,7 @@ public class InlineMonitor : ZalralixWindow, IDisposable
         _busy = true;
         try
         {
-            await Recorder.Stop(_session);
+            await Recorder.Stop(_session, CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -953,7 +953,7 @@ public class InlineMonitor : ZalralixWindow, IDisposable
     private bool IsMeasurementValue(string key) =>
         _metrics.TryGetValue(key, out var metric)
         && metric.Category is not ("device" or "recalculation")
-        && metric.DisplayMode is not (DisplayMode.CalculationOnly or DisplayMode.LimitOnly);
+        && metric.DisplayMode is not (DisplayMode.CalculatedHidden or DisplayMode.Technical);
 
     /// <summary>
     /// Connected devices without a run, for another window.
@@ -1246,7 +1246,7 @@ public class InlineMonitor : ZalralixWindow, IDisposable
                 try
                 {
                     // The run is a service of its own, so closing the window no longer stops it.
-                    await Recorder.Stop(_session);
+                    await Recorder.Stop(_session, CancellationToken.None);
                 }
                 catch (Exception ex)
                 {

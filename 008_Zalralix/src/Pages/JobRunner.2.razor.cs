@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 using CorUI;
 using Zalralix.Services;
 using Jalsavo.DataVault.Entities.Business.Jobs;
@@ -290,7 +291,20 @@ public partial class JobRunner : ZalralixWindow
 
     /// <summary>Opens the hub connection wizard in a CorUI window.</summary>
     private static Task OpenHubConnect() =>
-        CorWindow.Open<HubConnectWizard>(null, false);
+        CorWindow.Open<HubConnectWizard>((Action<HubConnectWizard>?)null, false);
+
+    /// <summary>
+    /// A reading from the hub goes to the current step, while this runner holds the receiver and
+    /// the job runs; it is appended to the job's result table and linked like a triggered one.
+    /// </summary>
+    private void OnHubMeasurement(object? sender, ElementsHubMeasurementEventArgs args)
+    {
+        if (!HubReceiver.IsActive(this) || !IsRunning || Current is not { } step || _job is null)
+            return;
+
+        var jobId = _job.Identifier;
+        _ = InvokeAsync(() => Record(step, () => Recorder.AddReading(jobId, step.Node.NodeId, args.Measurement)));
+    }
 
     /// <summary>
     /// The measurement button: gets the step's device's triggers, picks what the job

@@ -66,7 +66,7 @@ public partial class JobRunner : ZalralixWindow, IDisposable
       // Position is captured before removal so Undo can reinsert the reading at its old index; -1
       // (not found) becomes null, leaving placement to the recorder.
       var position = ResultOf(step.Node).MeasurementIds.IndexOf(measurementId);
-      await Record(step, () => Recorder.RemoveReading(jobId, nodeId, measurementId));
+      await Record(step, async () => { await Recorder.RemoveReading(jobId, nodeId, measurementId); return null; });
 
       ShowToast(L["The reading was removed from the step; the measurement stays in the table."], "info",
          L["Undo"], () => Record(_steps.First(candidate => candidate.Node.NodeId == nodeId), async () =>
@@ -333,14 +333,14 @@ public partial class JobRunner : ZalralixWindow, IDisposable
       var value = (outcome?.Value).HasValue
          ? JobText.Number(outcome!.Value) + (string.IsNullOrWhiteSpace(unit) ? "" : unit == "%" ? " %" : " " + unit)
          : "–";
-      var limits = JobText.Limits(outcome?.Lower ?? (thresholdRule ? null : rule.Lower), outcome?.Upper ?? rule.Upper);
+      var limits = JobText.Limits(outcome?.Lower ?? (thresholdRule ? null : rule.Lower), outcome?.Upper ?? rule.Upper, unit);
 
       // With readings present but fewer than MinReadings and no value yet, the cell says how many
       // are needed instead of showing limits.
       if (outcome?.Value is null && outcome?.Count > 0 && rule.MinReadings > outcome.Count)
          return L["from {0} readings", rule.MinReadings];
 
-      var target = JobText.Limits(outcome?.WarningLower, outcome?.WarningUpper);
+      var target = JobText.Limits(outcome?.WarningLower, outcome?.WarningUpper, unit);
 
       // Warning limits are appended as a target, e.g. "12.3 mm  (10 – 15 · target 11 – 14)".
       if (target.Length > 0)

@@ -190,7 +190,7 @@ namespace Zalralix.Pages
                 toolbar.CloseComponent();
             }));
             // The page body comes from a separate render method; only the toolbar is built here.
-            builder.AddAttribute(70, "Content", (RenderFragment)dtx);
+            builder.AddAttribute(70, "Content", (RenderFragment)RenderContent);
             builder.CloseComponent();
         }
 

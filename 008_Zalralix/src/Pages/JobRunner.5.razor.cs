@@ -45,7 +45,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
         // The captured reference lets other code move focus back to the container, so keyboard
         // shortcuts keep working after a click.
         __builder2.AddElementReferenceCapture(78, (__value) => {
-            keyElement = __value;
+            _root = __value;
         });
         // While loading, only the spinner is drawn. No stage content is built from half-loaded
         // fields.
@@ -95,7 +95,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                 {
                     __builder2.OpenElement(102, "button");
                     __builder2.AddAttribute(103, "class", "jr-template");
-                    __builder2.AddAttribute(104, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => StartFromTemplate(template))));
+                    __builder2.AddAttribute(104, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => ChooseTemplate(template))));
                     __builder2.AddAttribute(105, "b-wb7wplsm7g");
                     __builder2.OpenElement(106, "strong");
                     __builder2.AddAttribute(107, "b-wb7wplsm7g");
@@ -158,7 +158,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     __builder2.AddAttribute(141, "class", "jr-link");
                     // Clearing SetupTemplate sends the operator back to the picker. Header values
                     // already typed stay in their fields.
-                    __builder2.AddAttribute(142, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Action>(() => SetupTemplate = null)));
+                    __builder2.AddAttribute(142, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Action>(() => ClearTemplate())));
                     __builder2.AddAttribute(143, "b-wb7wplsm7g");
                     __builder2.AddContent(144, (string)((IStringLocalizer)L)["Change"]);
                     __builder2.CloseElement();
@@ -498,7 +498,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     // StepStateClass, and an indent for steps inside a group.
                     __builder2.AddAttribute(331, "class", "jr-rail-item " + (i == _current ? "current" : "") + " " + StepStateClass(item.Node) + " " + (item.Group is null ? "" : "nested"));
                     __builder2.AddAttribute(332, "title", item.Name);
-                    __builder2.AddAttribute(333, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => GoTo(i))));
+                    __builder2.AddAttribute(333, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => MoveTo(i))));
                     __builder2.AddAttribute(334, "b-wb7wplsm7g");
                     __builder2.OpenElement(335, "span");
                     __builder2.AddAttribute(336, "class", "jr-rail-state");
@@ -536,7 +536,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                 // The finish button is always clickable. "ready" only styles it once every step is
                 // complete.
                 __builder2.AddAttribute(354, "class", "jr-rail-finish " + (IsAllComplete ? "ready" : ""));
-                __builder2.AddAttribute(355, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(ShowSummary)));
+                __builder2.AddAttribute(355, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(GoToSummary)));
                 __builder2.AddAttribute(356, "b-wb7wplsm7g");
                 __builder2.OpenComponent<global::InfiniLore.Lucide.LucideIcon>(357);
                 __builder2.AddComponentParameter(358, "Name", "flag");
@@ -560,7 +560,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     __builder2.OpenElement(369, "button");
                     __builder2.AddAttribute(370, "class", "jr-strip-dot " + (i == _current ? "current" : "") + " " + StepStateClass(item.Node));
                     __builder2.AddAttribute(371, "title", item.Name);
-                    __builder2.AddAttribute(372, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => GoTo(i))));
+                    __builder2.AddAttribute(372, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => MoveTo(i))));
                     __builder2.AddAttribute(373, "b-wb7wplsm7g");
                     __builder2.CloseElement();
                 }
@@ -631,7 +631,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     __builder2.AddContent(418, " ");
                     __builder2.OpenElement(419, "button");
                     __builder2.AddAttribute(420, "class", "jr-link");
-                    __builder2.AddAttribute(421, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => UnskipStep(node))));
+                    __builder2.AddAttribute(421, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => Skip(false))));
                     __builder2.AddAttribute(422, "b-wb7wplsm7g");
                     __builder2.AddContent(423, (string)((IStringLocalizer)L)["Undo"]);
                     __builder2.CloseElement();
@@ -647,7 +647,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     {
                         __builder2.OpenComponent<Zalralix.Components.AsyncImage>(427);
                         // The step name serves as the file name of the reference image.
-                        __builder2.AddComponentParameter(428, "FileRef", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Jalsavo.DataVault.Entities.Business.CompactMeasurement.FileReference>(new FileReference(node.ImageFileId, node.Name)));
+                        __builder2.AddComponentParameter(428, "FileRef", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Jalsavo.DataVault.Entities.Business.CompactMeasurement.FileReference>(new FileReference(node.ImageFileId, node.Name, "", null)));
                         __builder2.AddComponentParameter(429, "Width", "260");
                         __builder2.AddComponentParameter(430, "Height", "170");
                         __builder2.CloseComponent();
@@ -693,7 +693,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                                 // the point is relative to the image size, not in pixels.
                                 __builder2.AddAttribute(447, "style", "left: " + Percent(item.Point.X) + "; top: " + Percent(item.Point.Y));
                                 __builder2.AddAttribute(448, "title", item.Name);
-                                __builder2.AddAttribute(449, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => GoTo(i))));
+                                __builder2.AddAttribute(449, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => MoveTo(i))));
                                 __builder2.AddAttribute(450, "b-wb7wplsm7g");
                                 // The marker shows the step's position within its group, 1-based,
                                 // not its overall step number.
@@ -805,7 +805,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                         __builder2.AddAttribute(515, "b-wb7wplsm7g");
                         switch (node.Check)
                         {
-                            case JobCheckKind.Confirm:
+                            case JobCheckKind.None:
                                 __builder2.OpenElement(516, "button");
                                 __builder2.AddAttribute(517, "class", "primary jr-big " + (complete ? "done" : ""));
                                 // Confirm steps are finished by the button alone; there is no
@@ -825,9 +825,9 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                                 // A confirm box counts as ticked only when the stored value is the
                                 // string "true".
                                 __builder2.AddAttribute(526, "class", "jr-confirm " + (result.Value == "true" ? "on" : ""));
-                                // Ticking a confirm box goes through the same AnswerYesNo(true)
+                                // Ticking a confirm box goes through the same AnswerYes()
                                 // path as a Yes answer.
-                                __builder2.AddAttribute(527, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => AnswerYesNo(true))));
+                                __builder2.AddAttribute(527, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => AnswerYes())));
                                 __builder2.AddAttribute(528, "b-wb7wplsm7g");
                                 __builder2.OpenElement(529, "span");
                                 __builder2.AddAttribute(530, "class", "jr-confirm-box");
@@ -852,7 +852,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                                 // AnswerClass adds per-answer styling, separate from the "on"
                                 // marker for the chosen answer.
                                 __builder2.AddAttribute(543, "class", "jr-answer " + (result.Value == "yes" ? "on" : "") + " " + AnswerClass(node, "yes"));
-                                __builder2.AddAttribute(544, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => AnswerYesNo(true))));
+                                __builder2.AddAttribute(544, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => AnswerYes())));
                                 __builder2.AddAttribute(545, "b-wb7wplsm7g");
                                 __builder2.OpenComponent<global::InfiniLore.Lucide.LucideIcon>(546);
                                 __builder2.AddComponentParameter(547, "Name", "thumbs-up");
@@ -864,7 +864,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                                 __builder2.AddMarkupContent(551, "\r\n                                                ");
                                 __builder2.OpenElement(552, "button");
                                 __builder2.AddAttribute(553, "class", "jr-answer " + (result.Value == "no" ? "on" : "") + " " + AnswerClass(node, "no"));
-                                __builder2.AddAttribute(554, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => AnswerYesNo(false))));
+                                __builder2.AddAttribute(554, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => AnswerNo())));
                                 __builder2.AddAttribute(555, "b-wb7wplsm7g");
                                 __builder2.OpenComponent<global::InfiniLore.Lucide.LucideIcon>(556);
                                 __builder2.AddComponentParameter(557, "Name", "thumbs-down");
@@ -885,7 +885,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                                     __builder2.AddAttribute(565, "class", "jr-answer " + (result.Value == choice ? "on" : "") + " " + AnswerClass(node, choice));
                                     // Picking a choice completes the step right away with that
                                     // choice as its value.
-                                    __builder2.AddAttribute(566, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => CompleteStep(choice))));
+                                    __builder2.AddAttribute(566, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => Answer(choice))));
                                     __builder2.AddAttribute(567, "b-wb7wplsm7g");
                                     __builder2.AddContent(568, choice);
                                     __builder2.CloseElement();
@@ -1115,7 +1115,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     __builder2.AddAttribute(697, "b-wb7wplsm7g");
                     __builder2.OpenComponent<Zalralix.Components.AsyncImage>(698);
                     // Photos are referred to by id only, with an empty file name.
-                    __builder2.AddComponentParameter(699, "FileRef", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Jalsavo.DataVault.Entities.Business.CompactMeasurement.FileReference>(new FileReference(photoId, "")));
+                    __builder2.AddComponentParameter(699, "FileRef", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Jalsavo.DataVault.Entities.Business.CompactMeasurement.FileReference>(new FileReference(photoId, "", "", null)));
                     __builder2.AddComponentParameter(700, "Width", "84");
                     __builder2.AddComponentParameter(701, "Height", "64");
                     __builder2.CloseComponent();
@@ -1156,7 +1156,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                 __builder2.AddAttribute(727, "value", result.Notes);
                 // Notes are saved on change (on leaving the box), not on every keystroke, and each
                 // change persists the whole job.
-                __builder2.AddAttribute(728, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, new global::System.Func<Microsoft.AspNetCore.Components.ChangeEventArgs, System.Threading.Tasks.Task>(async e => { result.Notes = (string?)e.Value; await PersistAsync(); })));
+                __builder2.AddAttribute(728, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, new global::System.Func<Microsoft.AspNetCore.Components.ChangeEventArgs, System.Threading.Tasks.Task>(async e => await SaveNotes((string?)e.Value ?? ""))));
                 __builder2.AddAttribute(729, "b-wb7wplsm7g");
                 __builder2.CloseElement();
                 __builder2.CloseElement();
@@ -1236,7 +1236,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                             __builder2.AddAttribute(770, "class", "jr-device");
                             __builder2.AddAttribute(771, "value", SelectedDevice(step)?.Identifier);
                             // Choosing a device is stored per step through SelectDevice.
-                            __builder2.AddAttribute(772, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Action<global::Microsoft.AspNetCore.Components.ChangeEventArgs>>(e => SelectDevice(step, e.Value?.ToString()))));
+                            __builder2.AddAttribute(772, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Action<global::Microsoft.AspNetCore.Components.ChangeEventArgs>>(e => OnDeviceChanged(e))));
                             __builder2.AddAttribute(773, "b-wb7wplsm7g");
                             foreach (var device in CandidateDevices(step))
                             {
@@ -1427,7 +1427,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                             __builder2.OpenElement(884, "button");
                             __builder2.AddAttribute(885, "class", "jr-existing-row");
                             // An existing measurement is added through its Estimated object.
-                            __builder2.AddAttribute(886, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => AddExisting(step, measurement.Measurement.Estimated))));
+                            __builder2.AddAttribute(886, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => AssignExisting(measurement))));
                             __builder2.AddAttribute(887, "b-wb7wplsm7g");
                             __builder2.OpenElement(888, "span");
                             __builder2.AddAttribute(889, "b-wb7wplsm7g");
@@ -1530,7 +1530,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                 __builder2.AddAttribute(948, "class", "jr-nav-button");
                 // Back is disabled on the first step.
                 __builder2.AddAttribute(949, "disabled", _current == 0);
-                __builder2.AddAttribute(950, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(GoPrevious)));
+                __builder2.AddAttribute(950, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(GoBack)));
                 __builder2.AddAttribute(951, "b-wb7wplsm7g");
                 __builder2.OpenComponent<global::InfiniLore.Lucide.LucideIcon>(952);
                 __builder2.AddComponentParameter(953, "Name", "chevron-left");
@@ -1608,7 +1608,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     // Next is highlighted only once the current step is complete, but it works
                     // either way.
                     __builder2.AddAttribute(993, "class", "jr-nav-button " + (complete ? "primary" : ""));
-                    __builder2.AddAttribute(994, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(GoNext)));
+                    __builder2.AddAttribute(994, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => MoveTo(_current + 1))));
                     __builder2.AddAttribute(995, "b-wb7wplsm7g");
                     __builder2.OpenElement(996, "span");
                     __builder2.AddAttribute(997, "b-wb7wplsm7g");
@@ -1625,7 +1625,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                 {
                     __builder2.OpenElement(1003, "button");
                     __builder2.AddAttribute(1004, "class", "jr-nav-button primary");
-                    __builder2.AddAttribute(1005, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(ShowSummary)));
+                    __builder2.AddAttribute(1005, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(GoToSummary)));
                     __builder2.AddAttribute(1006, "b-wb7wplsm7g");
                     __builder2.OpenElement(1007, "span");
                     __builder2.AddAttribute(1008, "b-wb7wplsm7g");
@@ -1996,7 +1996,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                     __builder2.AddAttribute(1248, "class", "jr-export");
                     // Every export is disabled while another action is busy.
                     __builder2.AddAttribute(1249, "disabled", _busy);
-                    __builder2.AddAttribute(1250, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => Export(format))));
+                    __builder2.AddAttribute(1250, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => ExportAs(format))));
                     __builder2.AddAttribute(1251, "b-wb7wplsm7g");
                     __builder2.OpenComponent<global::InfiniLore.Lucide.LucideIcon>(1252);
                     __builder2.AddComponentParameter(1253, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(format.Icon));
@@ -2171,7 +2171,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
             // "success"; any other kind shows the info icon.
             __builder2.AddAttribute(1358, "class", "jr-toast " + toast.Kind);
             // Clicking anywhere on a toast dismisses it.
-            __builder2.AddAttribute(1359, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Action>(() => Dismiss(toast))));
+            __builder2.AddAttribute(1359, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Action>(() => _toasts.Remove(toast))));
             __builder2.AddAttribute(1360, "b-wb7wplsm7g");
             __builder2.OpenComponent<global::InfiniLore.Lucide.LucideIcon>(1361);
             __builder2.AddComponentParameter(1362, "Name", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(toast.Kind == "error" ? "circle-alert" : toast.Kind == "success" ? "circle-check" : "info"));
@@ -2191,7 +2191,7 @@ public partial class JobRunner : ZalralixWindow, System.IDisposable
                 global::Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder2, 1370, "onclick", true);
                 // The action is read before Dismiss runs, so removing the toast cannot lose it. A
                 // toast with no action completes at once.
-                __builder2.AddAttribute(1371, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => { var action = toast.OnAction; Dismiss(toast); return action?.Invoke() ?? Task.CompletedTask; })));
+                __builder2.AddAttribute(1371, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Func<System.Threading.Tasks.Task>(() => RunToastAction(toast))));
                 __builder2.AddAttribute(1372, "b-wb7wplsm7g");
                 __builder2.AddContent(1373, toast.ActionLabel);
                 __builder2.CloseElement();

@@ -71,7 +71,15 @@ public partial class JobRunner : ZalralixWindow, IDisposable
     #endregion
 
     private Task GoBack() => MoveTo(_current - 1);
-    private Task SkipStep() => Skip(moved: true);
+    private Task SkipStep() => Skip(true);
+    private void SetHeader(JobFieldDefinition field, string value) => _header[field.FieldId] = value;
+
+    /// <summary>A header value as stored: numbers in invariant form, everything else trimmed.</summary>
+    private string Normalise(KeyValuePair<string, string> pair) =>
+        SetupTemplate?.HeaderFields.FirstOrDefault(field => field.FieldId == pair.Key) is { Kind: JobFieldKind.Number }
+        && ParseNumber(pair.Value) is { } number
+            ? number.ToString(System.Globalization.CultureInfo.InvariantCulture)
+            : pair.Value.Trim();
     private Task OnSkipSaveNext() => MoveTo(_current + 1);
     private Task OnReviewSummary() => GoToSummary();
 

@@ -355,7 +355,7 @@ public partial class PorterEditor : ZalralixWindow, IDisposable
    /// <summary>Opens a dialog and tests the porter against the chosen sample file.</summary>
    private async Task TestWithFile()
    {
-      string[] picked = await FilePicker.PickFilesAsync(new FilePickerOptions
+      IReadOnlyList<string> picked = await FilePicker.PickFilesAsync(new FilePickerOptions
       {
          Title = L["Test with file"],
          AllowMultiple = false

@@ -113,7 +113,18 @@ public sealed class IdentitySessionManager : IDisposable
 
     /// <summary>Performs an interactive sign-in (opens the browser and waits for the redirect).</summary>
     /// <returns>The signed-in user's profile.</returns>
-    public async Task<UserProfile> SignInAsync(CancellationToken cancellationToken = default)
+    public Task<UserProfile> SignInAsync(CancellationToken cancellationToken = default) =>
+        SignInAsync(new SignInRequest(), cancellationToken);
+
+    /// <summary>Opens the provider's registration page and signs the new account in.</summary>
+    public Task<UserProfile> RegisterAsync(CancellationToken cancellationToken = default) =>
+        SignInAsync(new SignInRequest { CreateAccount = true }, cancellationToken);
+
+    /// <summary>
+    /// Interactive sign-in with a pre-filled login (<c>login_hint</c>), or registration of a new
+    /// account first (<c>prompt=create</c>).
+    /// </summary>
+    public async Task<UserProfile> SignInAsync(SignInRequest request, CancellationToken cancellationToken = default)
     {
         // Discovery, binding the loopback port and waiting for the browser all happen outside the
         // lock, so token reads are not blocked during a long interactive sign-in.
@@ -140,6 +151,14 @@ public sealed class IdentitySessionManager : IDisposable
             "nonce=" + nonce,
             "code_challenge=" + challenge,
             "code_challenge_method=S256");
+        if (!string.IsNullOrEmpty(request.LoginHint))
+        {
+            authorizeUrl += "&login_hint=" + Uri.EscapeDataString(request.LoginHint);
+        }
+        if (request.CreateAccount)
+        {
+            authorizeUrl += "&prompt=create";
+        }
 
         _browser.OpenUrl(authorizeUrl);
         Dictionary<string, string> callback = await listener.WaitForCallbackAsync(

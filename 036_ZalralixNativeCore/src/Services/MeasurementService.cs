@@ -84,9 +84,14 @@ public partial class MeasurementService : IMeasurementService
 
     private Dictionary<string, CorWindow> _measurementWindows;
 
-    private static readonly HashSet<string> IgnoredInComparison;
+    private static readonly HashSet<string> IgnoredInComparison = new(StringComparer.Ordinal);
 
-    private static readonly (string, Func<MeasurementMeta, string>)[] LegacyCategoryFields;
+    private static readonly (string, Func<MeasurementMeta, string>)[] LegacyCategoryFields =
+    [
+        ("project", meta => meta.Project),
+        ("batch", meta => meta.Batch),
+        ("customer", meta => meta.Customer),
+    ];
 
     private readonly Dictionary<string, IReadOnlyDictionary<string, IReadOnlyList<CategoryInstance>>> _importCategorySummaries;
 
@@ -98,7 +103,8 @@ public partial class MeasurementService : IMeasurementService
     private const string DeltaEFormula = "math.sqrt((LAB_L - ref.LAB_L)*(LAB_L - ref.LAB_L) + (LAB_A - ref.LAB_A)*(LAB_A - ref.LAB_A) + (LAB_B - ref.LAB_B)*(LAB_B - ref.LAB_B))";
     private const string X3pCreatorMetric = "X3P_CREATOR";
 
-    private static readonly HashSet<string> PlaceholderAuthors;
+    // The creator our own topography export writes: a program, not a person.
+    private static readonly HashSet<string> PlaceholderAuthors = new(StringComparer.OrdinalIgnoreCase) { "Zalralix" };
 
     private const string DateMetric = "DT0001";
     private const int WholeFileDetectionBytes = 16777216;

@@ -20,8 +20,8 @@ public static class GlossCompactMeasurementParser
     /// <summary>The device's gloss value in GU.</summary>
     public const string GlossGuMetricId = "Dbl0006";
 
-    /// <summary>The centre-of-mass pixel, "x;y" or a two-number array.</summary>
-    public const string ComPixelMetricId = "ComPixel";
+    /// <summary>The centre-of-mass pixel (the instrument's "COM" point).</summary>
+    public const string ComPixelMetricId = "P0001";
 
     /// <summary>Pixel size taken when the plot names none.</summary>
     private const double FallbackMillimetersPerPixel = 0.01;
@@ -89,6 +89,9 @@ public static class GlossCompactMeasurementParser
         var value = measurement?.GetDataFor(ComPixelMetricId);
         double[]? numbers = value switch
         {
+            JsonElement { ValueKind: JsonValueKind.Object } point => [Coordinate(point, "X"), Coordinate(point, "Y")],
+            System.Collections.IDictionary point => [NumericConversion.ToNullableDouble(point["X"] ?? point["x"]) ?? double.NaN,
+                NumericConversion.ToNullableDouble(point["Y"] ?? point["y"]) ?? double.NaN],
             string text => text.Split([';', ',', ' '], StringSplitOptions.RemoveEmptyEntries)
                 .Select(part => double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : double.NaN)
                 .ToArray(),
@@ -102,6 +105,11 @@ public static class GlossCompactMeasurementParser
         pixel = new GlossPoint2d(numbers[0], numbers[1]);
         return true;
     }
+
+    private static double Coordinate(JsonElement point, string name) =>
+        point.EnumerateObject().FirstOrDefault(property => string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase)) is { Value.ValueKind: JsonValueKind.Number } found
+            ? found.Value.GetDouble()
+            : double.NaN;
 
     /// <summary>The first file stored under the metric.</summary>
     private static FileReference? FileOf(CompactMeasurement measurement, string metricId) =>

@@ -31,6 +31,17 @@ public static class JobDevices
             ? deviceClass[..^"-mock".Length]
             : deviceClass;
 
+    /// <summary>The class under its current name: "aesthetix-inline" is now "aido"; a -mock suffix stays.</summary>
+    public static string Current(string deviceClass)
+        => deviceClass.StartsWith("aesthetix-inline", StringComparison.OrdinalIgnoreCase)
+            ? "aido" + deviceClass["aesthetix-inline".Length..]
+            : deviceClass;
+
+    /// <summary>Whether two device classes are the same instrument, a mock counting as its real class.</summary>
+    public static bool SameClass(string? first, string? second)
+        => first != null && second != null
+           && string.Equals(Normalize(Current(first)), Normalize(Current(second)), StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// The measurement a job's node means when it names no metric: <c>GLOSS60</c> for the
     /// gloss-measuring classes, <c>null</c> for the rest.

@@ -45,6 +45,14 @@ public sealed class LoadedPorter
     public IReadOnlyList<PorterTableExporter> TableExporters { get; init; } = [];
     public string SourceHash { get; init; } = "";
     public StepPackageLoadContext? LoadContext { get; init; }
+    public DateTime BuiltAt { get; init; } = DateTime.Now;
+
+    /// <summary>The project's files relative to <see cref="Folder"/>, without build output.</summary>
+    public IReadOnlyList<string> Files => !Directory.Exists(Folder) ? [] : Directory
+        .EnumerateFiles(Folder, "*", SearchOption.AllDirectories)
+        .Select(file => Path.GetRelativePath(Folder, file))
+        .Where(file => !file.StartsWith("bin" + Path.DirectorySeparatorChar) && !file.StartsWith("obj" + Path.DirectorySeparatorChar))
+        .Order(StringComparer.OrdinalIgnoreCase).ToList();
 
     public string Id => Manifest?.Id ?? Path.GetFileName(Folder);
     public string Title => Manifest?.Title ?? Path.GetFileName(Folder);

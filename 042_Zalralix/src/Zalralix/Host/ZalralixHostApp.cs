@@ -9,10 +9,12 @@ using CorUI;
 using CorUI.Services.Localization;
 #if WINDOWS
 using CorUI.Wpf;
+#endif
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
+#if WINDOWS
 using Microsoft.Web.WebView2.Core;
 #endif
 using Zalralix.Analysis;
@@ -139,6 +141,10 @@ public class ZalralixHostApp : ICorUIApplication
         builder.Services.AddSingleton<Zalralix.Services.IHubHarvestService>(services => new HubHarvestService(() => services.GetRequiredService<IElementsHubService>().HubUrl, new System.Net.Http.HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan }));
         builder.Services.AddSingleton<Zalralix.Services.IHubRunService>(services => new HubRunService(services.GetRequiredService<IElementsHubService>()));
         builder.Services.AddSingleton<Zalralix.Services.InlineMonitor.IInlineMonitorStore, Zalralix.NativeCore.Services.InlineMonitorStore>();
+        builder.Services.AddSingleton<InlineRunRegistry>();
+        builder.Services.AddSingleton<InlineRunRecorder>();
+        builder.Services.AddSingleton<HubDeviceActivity>();
+        builder.Services.AddSingleton<CodeTrustService>();
         builder.Services.AddZalralixMcp(Constants.ApplicationConfigPath);
         builder.Services.AddSingleton<ICulturePersistence, CultureSettingsStore>();
         builder.Services.AddSingleton<SplashService>();
@@ -169,6 +175,8 @@ public class ZalralixHostApp : ICorUIApplication
         builder.Services.AddSingleton<IAnalysisExtension, ColourDifferenceExtension>();
         builder.Services.AddSingleton<IAnalysisExtension, QuantityExtension>();
         builder.Services.AddSingleton<IExtensionService, ExtensionService>();
+        builder.Services.AddSingleton<IExtensionRegistry, ExtensionRegistry>();
+        builder.Services.AddSingleton<IExtensionTableService, ExtensionTableService>();
 
         // MeasurementService stays singleton and the enriching decorators wrap that same instance,
         // so everything resolves the one decorated root.

@@ -71,6 +71,10 @@ public sealed record StepPackageBuild(
 /// </summary>
 public sealed class StepPackageCompiler
 {
+    /// <summary>The usings a package's sources get without writing them, as an SDK project's implicit usings.</summary>
+    private const string ImplicitUsings = "global using System; global using System.Collections.Generic; global using System.IO; "
+        + "global using System.Linq; global using System.Net.Http; global using System.Threading; global using System.Threading.Tasks;";
+
     private readonly Assembly[] _sdk;
     private readonly string _kind;
 
@@ -129,7 +133,7 @@ public sealed class StepPackageCompiler
 
         var parse = new Microsoft.CodeAnalysis.CSharp.CSharpParseOptions(Microsoft.CodeAnalysis.CSharp.LanguageVersion.Latest);
         var trees = sources.Select(pair => Microsoft.CodeAnalysis.CSharp.CSharpSyntaxTree.ParseText(pair.Value, parse, pair.Key,
-            System.Text.Encoding.UTF8)).ToList();
+            System.Text.Encoding.UTF8)).Append(Microsoft.CodeAnalysis.CSharp.CSharpSyntaxTree.ParseText(ImplicitUsings, parse)).ToList();
         var compilation = Microsoft.CodeAnalysis.CSharp.CSharpCompilation.Create(
             $"{_kind}.{id}.{hash[..8]}",
             trees,

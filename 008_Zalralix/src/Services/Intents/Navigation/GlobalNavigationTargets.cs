@@ -90,7 +90,7 @@ public sealed class GlobalNavigationTargets : IGlobalNavigationTargets
                 // they are already open.
                 if (!single)
                 {
-                    return CorUI.CorWindow.Open<TWindow>(null, false, null, null);
+                    return CorUI.CorWindow.Open<TWindow>((Action<TWindow>?)null, false, null, null);
                 }
 
                 return CorUI.CorWindow.OpenOrShow<TWindow>();

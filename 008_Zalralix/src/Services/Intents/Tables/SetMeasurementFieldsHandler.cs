@@ -140,7 +140,7 @@ public sealed class SetMeasurementFieldsHandler(IMeasurementService measurements
             // cannot shadow it; system categories also match their system name key.
             var category = available.FirstOrDefault(candidate => string.Equals(candidate.Identifier, key, StringComparison.OrdinalIgnoreCase))
                 ?? available.FirstOrDefault(candidate => string.Equals(candidate.Name, key, StringComparison.OrdinalIgnoreCase)
-                    || candidate.IsSystem && string.Equals(CategoryManager.SystemNameKey(candidate.Identifier), key, StringComparison.OrdinalIgnoreCase));
+                    || candidate.IsSystem && string.Equals(Zalralix.Pages.CategoryManager.SystemNameKey(candidate.Identifier), key, StringComparison.OrdinalIgnoreCase));
             if (category is null)
             {
                 return ([], Prerequisite.Unmet("category",

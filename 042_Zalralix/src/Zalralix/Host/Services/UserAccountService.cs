@@ -193,7 +193,7 @@ public sealed class UserAccountService : IUserAccountService, IDisposable
             {
                 if (session is not null)
                 {
-                    await session.SignOutAsync(removeSession: true, cancellationToken: cancellationToken);
+                    await session.SignOutAsync(endProviderSession: true, cancellationToken: cancellationToken);
                 }
             }
             catch (Exception ex)
@@ -285,7 +285,7 @@ public sealed class UserAccountService : IUserAccountService, IDisposable
 
         OnStateChanged();
 
-        return UnlockResult.Ok;
+        return UnlockResult.Unlocked;
     }
 
     public bool HasPin(string subject) => _directory.Get(subject)?.HasPin == true;
@@ -324,6 +324,8 @@ public sealed class UserAccountService : IUserAccountService, IDisposable
     }
 
     public void OpenAccountPortal() => BrowserHelper.OpenAccountPortal();
+
+    public void OpenRegistration() => BrowserHelper.OpenRegistration();
 
     /// <summary>The active identity session, else a browser manager used for opening the provider's own account pages.</summary>
     private IdentitySessionManager BrowserHelper => _session

@@ -1,0 +1,343 @@
+using System.Net;
+using System.Text;
+using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
+using Jalsavo.DataVault.Entities.Business.Jobs;
+using Schema;
+using Zalralix.ImageLab;
+using Zalralix.Porters;
+using Zalralix.Services;
+using Zalralix.Services.Ai;
+using Zalralix.Services.Ai.Chat;
+using Zalralix.Services.Gloss;
+using Zalralix.Services.ImageLab;
+using Zalralix.Services.ImageLab.Projects;
+using Zalralix.Services.Intents;
+using Zalralix.Services.Intents.Jobs;
+using Zalralix.Services.Jobs;
+using Zalralix.Services.Porters;
+using Zalralix.Services.SyntheticData;
+
+namespace Zalralix.Tests;
+
+public sealed class IntentTests
+{
+    [Fact]
+    public async Task An_intent_runs_through_the_dispatcher_past_the_licence_gate()
+    {
+        using var host = new Host();
+        var runner = host.Get<IIntentRunner>();
+
+        var result = await runner.RunAsync(new ListJobTemplates(), IntentStart.User("app"));
+
+        Assert.Equal(IntentOutcome.Completed, result.Outcome);
+        Assert.Equal("list_job_templates", result.Name);
+        Assert.True(result.Output!.ContainsKey("templates"));
+    }
+
+    [Fact]
+    public async Task An_intent_whose_prerequisite_fails_is_blocked_with_the_reason()
+    {
+        using var host = new Host();
+
+        var result = await host.Get<IIntentRunner>().RunAsync(new GetJob("no-such-job"), IntentStart.Ai("app"));
+
+        Assert.Equal(IntentOutcome.Blocked, result.Outcome);
+        Assert.Contains("no-such-job", result.Reason);
+    }
+}
+
+public sealed class ChatTests
+{
+    [Fact]
+    public async Task A_chat_turn_calls_a_tool_and_answers_with_its_result()
+    {
+        using var provider = new FakeOpenAi();
+        using var host = new Host();
+        host.Get<AiSettingsStore>().Save(new AiSettings { Provider = AiProvider.Custom, Model = "test-model", BaseUrl = provider.BaseUrl });
+        var session = host.Get<IAiChatService>().GetOrCreate("main");
+
+        await session.Send("Which windows are open?");
+
+        var call = Assert.Single(session.Items.OfType<ToolCallItem>());
+        Assert.Equal(ToolCallState.Succeeded, call.State);
+        Assert.Equal("No window is open.", session.Items.OfType<AssistantMessageItem>().Last().Text);
+        Assert.Equal(2, provider.Requests.Count);
+        Assert.Contains("\"tool\"", provider.Requests[1]);
+    }
+
+    [Fact]
+    public async Task A_provider_without_an_address_is_reported_as_not_configured()
+    {
+        using var host = new Host();
+        host.Get<AiSettingsStore>().Save(new AiSettings { Provider = AiProvider.Custom, Model = "test-model" });
+        var session = host.Get<IAiChatService>().GetOrCreate("main");
+
+        await session.Send("Hello");
+
+        Assert.Contains("not configured", Assert.Single(session.Items.OfType<ErrorItem>()).Message);
+    }
+
+    /// <summary>An OpenAI-compatible chat endpoint on 127.0.0.1: a tool call first, then a text answer once the tool result comes back.</summary>
+    private sealed class FakeOpenAi : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private readonly Task _serving;
+
+        public FakeOpenAi()
+        {
+            var port = FreePort();
+            BaseUrl = $"http://127.0.0.1:{port}/v1";
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            _listener.Start();
+            _serving = Task.Run(Serve);
+        }
+
+        public string BaseUrl { get; }
+
+        public List<string> Requests { get; } = [];
+
+        private async Task Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                Requests.Add(body);
+                var chunks = body.Contains("\"tool\"")
+                    ? new[]
+                    {
+                        """{"id":"c2","object":"chat.completion.chunk","created":1,"model":"test-model","choices":[{"index":0,"delta":{"role":"assistant","content":"No window is open."},"finish_reason":null}]}""",
+                        """{"id":"c2","object":"chat.completion.chunk","created":1,"model":"test-model","choices":[{"index":0,"delta":{},"finish_reason":"stop"}]}""",
+                    }
+                    : new[]
+                    {
+                        """{"id":"c1","object":"chat.completion.chunk","created":1,"model":"test-model","choices":[{"index":0,"delta":{"role":"assistant","tool_calls":[{"index":0,"id":"call_1","type":"function","function":{"name":"get_application_state","arguments":"{}"}}]},"finish_reason":null}]}""",
+                        """{"id":"c1","object":"chat.completion.chunk","created":1,"model":"test-model","choices":[{"index":0,"delta":{},"finish_reason":"tool_calls"}]}""",
+                    };
+                var text = string.Concat(chunks.Select(chunk => $"data: {chunk}\n\n")) + "data: [DONE]\n\n";
+                var bytes = Encoding.UTF8.GetBytes(text);
+                context.Response.ContentType = "text/event-stream";
+                context.Response.ContentLength64 = bytes.Length;
+                await context.Response.OutputStream.WriteAsync(bytes);
+                context.Response.Close();
+            }
+        }
+
+        private static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            _listener.Close();
+        }
+    }
+}
+
+public sealed class ImageLabTests
+{
+    /// <summary>20 × 20 black with a white 10 × 10 square: a quarter of the picture.</summary>
+    private static LayerStack Square()
+    {
+        var rgb = new byte[20 * 20 * 3];
+        for (var y = 5; y < 15; y++)
+            for (var x = 5; x < 15; x++)
+                rgb.AsSpan((y * 20 + x) * 3, 3).Fill(255);
+        return LayerStack.FromImage(20, 20, rgb);
+    }
+
+    [Fact]
+    public async Task A_pipeline_thresholds_a_small_image()
+    {
+        using var host = new Host();
+        var registry = host.Get<ImageLabStepRegistry>();
+        var steps = new[] { registry.CreateStep("grayscale")!, registry.CreateStep("threshold")! };
+
+        var run = await host.Get<ImageLabPipelineRunner>().Run(Square(), steps, CancellationToken.None);
+
+        var last = run.Stages[^1];
+        Assert.Null(last.Error);
+        Assert.Equal(25, last.Metrics.Single(metric => metric.Id == "threshold.coveredArea").Value, 3);
+        Assert.Contains(run.FinalStack!.Layers, layer => layer.Kind == LayerKind.Mask);
+    }
+
+    [Fact]
+    public async Task A_step_without_the_layer_it_needs_stops_the_run_at_that_stage()
+    {
+        using var host = new Host();
+        var steps = new[] { host.Get<ImageLabStepRegistry>().CreateStep("label-objects")! };
+
+        var run = await host.Get<ImageLabPipelineRunner>().Run(Square(), steps, CancellationToken.None);
+
+        Assert.Contains("needs a", run.Stages[^1].Error);
+    }
+}
+
+public sealed class JobTests
+{
+    private static Job Measured() => new()
+    {
+        Name = "Hull 7",
+        Status = JobStatus.Completed,
+        OverallVerdict = JobVerdict.Pass,
+        ResultBundleId = "bundle",
+        TemplateSnapshot = new JobTemplate
+        {
+            Name = "Hull roughness",
+            Nodes = [new JobNode { NodeId = "spot", Kind = JobNodeKind.Position, Name = "Spot 1", MetricIds = ["Dbl0006"] }],
+        },
+        Results = [new JobNodeResult { NodeId = "spot", MeasurementIds = ["m1", "m2"], Verdict = JobVerdict.Pass }],
+    };
+
+    private static Host Store() => new(store => store
+        .On(nameof(IMeasurementService.GetMeasurementBundle), _ => new MeasurementBundle
+        {
+            Identifier = "bundle", Name = "Hull 7",
+            Metrics = [new Metric("Dbl0006", "gloss", new() { ["en-US"] = "Gloss 60°" }, DataTypes.Decimal, Unit: "GU")],
+        })
+        .On(nameof(IMeasurementService.GetCompactMeasurement), args => new CompactMeasurement
+        {
+            Identifier = (string)args[1]!, Name = (string)args[1]!, MeasurementBundleId = "bundle",
+            Data = [new CompactData("Dbl0006", args[1] as string == "m1" ? 88.5 : 90.25)],
+        }));
+
+    [Fact]
+    public async Task A_job_run_exports_as_csv_and_json()
+    {
+        using var host = Store();
+        var exports = host.Get<IJobExportService>();
+        var csv = Path.Combine(host.Folder, "hull.csv");
+        var json = Path.Combine(host.Folder, "hull.json");
+
+        await exports.Export(Measured(), "zalralix.job.csv-readings", csv);
+        await exports.Export(Measured(), "zalralix.job.json", json);
+
+        var table = await File.ReadAllTextAsync(csv);
+        Assert.Contains("Gloss 60° [GU]", table);
+        Assert.Contains("88.5", table);
+        Assert.Contains("90.25", table);
+        var document = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(json));
+        Assert.Contains("Hull 7", document.RootElement.GetRawText());
+    }
+
+    [Fact]
+    public async Task An_unknown_export_format_is_refused_and_writes_nothing()
+    {
+        using var host = Store();
+        var path = Path.Combine(host.Folder, "hull.xyz");
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => host.Get<IJobExportService>().Export(Measured(), "no.such.format", path));
+
+        Assert.False(File.Exists(path));
+    }
+}
+
+public sealed class PorterTests
+{
+    [Fact]
+    public async Task A_scaffolded_porter_compiles_and_imports_a_file()
+    {
+        using var host = new Host();
+        var folder = PorterScaffolder.Create(host.Folder, "Acme Gloss", typeof(PorterImporter).Assembly.Location);
+        var build = new StepPackageCompiler([typeof(PorterImporter).Assembly], "Porter")
+            .Build("acme-gloss", Directory.GetFiles(folder, "*.cs"), []);
+        Assert.True(build.Succeeded, string.Join("; ", build.Errors.Select(error => error.Message)));
+        var porter = new LoadedPorter
+        {
+            Folder = folder,
+            Importers = build.Assembly!.GetTypes().Where(type => type.IsSubclassOf(typeof(PorterImporter)))
+                .Select(type => (PorterImporter)Activator.CreateInstance(type)!).ToList(),
+        };
+
+        var test = await PorterProjectService.Test(porter, "panel.csv",
+            Encoding.UTF8.GetBytes("Sample;Gloss 60\nA;88,5\nB;91\n"), null, CancellationToken.None);
+
+        Assert.True(test.Succeeded, test.Error);
+        Assert.Equal(["A", "B"], test.Context!.Measurements.Select(measurement => measurement.Name));
+        Assert.Equal(88.5, test.Context.Measurements[0].Values.Single().Value);
+    }
+
+    [Fact]
+    public async Task Without_the_porters_licence_no_porter_is_built()
+    {
+        using var host = new Host();
+        var porters = host.Get<PorterProjectService>();
+        var folder = PorterScaffolder.Create(host.Folder, "Acme Gloss", typeof(PorterImporter).Assembly.Location);
+
+        var porter = await porters.BuildDraft(folder);
+
+        Assert.False(porter.Succeeded);
+        Assert.Contains("licence", porter.ManifestError);
+    }
+}
+
+public sealed class SyntheticDataTests
+{
+    [Fact]
+    public async Task Synthetic_data_is_refused_without_its_licence()
+    {
+        using var host = new Host();
+        var service = new SyntheticDataService(host.Get<IMeasurementService>(), host.Get<ICategoryService>(), host.Get<ILicenceManagerService>());
+
+        var refusal = await Assert.ThrowsAsync<UserMessageException>(() => service.Generate(new SyntheticRequest { Kind = SyntheticKind.Device }));
+
+        Assert.Contains("licence", refusal.Message);
+        Assert.False(await service.IsLicensed());
+    }
+}
+
+public sealed class GlossTests
+{
+    /// <summary>A 12 × 10 height map whose left half stands 2 µm above the right, stored as the gloss plot file.</summary>
+    private static (CompactMeasurement Measurement, byte[] Plot) Stepped(string? json = null)
+    {
+        var heights = Enumerable.Range(0, 120).Select(i => i % 12 < 6 ? 2.0 : 0.0);
+        json ??= $$"""{"columns":12,"rows":10,"pixelSizeX":0.01,"pixelSizeY":0.01,"heightData":[{{string.Join(",", heights)}}]}""";
+        var measurement = new CompactMeasurement
+        {
+            Identifier = "m1",
+            Data = [new CompactData("Dbl0006", 80.0)],
+            Files = [new FileCollection("Pd3D0002", [new FileReference("plot", "plot.json", "application/json", "")])],
+        };
+        return (measurement, Encoding.UTF8.GetBytes(json));
+    }
+
+    [Fact]
+    public async Task Gloss_statistics_of_a_small_height_grid()
+    {
+        var (measurement, plotFile) = Stepped();
+
+        var (found, plot) = await GlossCompactMeasurementParser.TryResolveGlossPlot3D(measurement, _ => Task.FromResult(plotFile));
+        var abbott = HeightmapTopographyMath.ComputeAbbott(plot)!;
+        using var host = new Host();
+        var graph = host.Get<IGraphService>().BuildGlossInteractiveGraph(measurement, 1, 3, 5, horizontalSlice: true, plot: plot);
+
+        Assert.True(found);
+        Assert.Equal((12, 10), (plot!.Columns, plot.Rows));
+        Assert.Equal(80, GlossCompactMeasurementParser.TryParseGlossGu(measurement));
+        Assert.Equal((0, 100), (abbott.Curve[0].X, abbott.Curve[^1].X));
+        Assert.True(abbott.Curve.Zip(abbott.Curve.Skip(1)).All(pair => pair.First.Y >= pair.Second.Y));
+        Assert.True(abbott.Curve[0].Y - abbott.Curve[^1].Y > 1);
+        Assert.Equal(12, graph.ProfileLine.Count);
+        Assert.NotNull(graph.ImagePng);
+    }
+
+    [Fact]
+    public async Task A_plot_with_fewer_heights_than_its_size_is_not_read()
+    {
+        var (measurement, plotFile) = Stepped("""{"columns":12,"rows":10,"heightData":[1,2,3]}""");
+
+        var (found, plot) = await GlossCompactMeasurementParser.TryResolveGlossPlot3D(measurement, _ => Task.FromResult(plotFile));
+
+        Assert.False(found);
+        Assert.Null(plot);
+    }
+}
