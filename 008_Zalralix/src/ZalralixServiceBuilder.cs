@@ -48,9 +48,7 @@ public static class ZalralixServiceBuilder
 
         // Internal services
         services.AddSingleton<IUnzipperService, UnzipperService>();
-#if !PAGES_PENDING
         services.AddSingleton<ZalralixBridgeService>();
-#endif
         services.AddSingleton<IUpdateService, NoOpUpdateService>();
         services.AddSingleton<ICrashReportingSettings, NoOpCrashReportingSettings>();
         services.AddSingleton<Zalralix.Services.Provenance.IProvenanceSource, Zalralix.Services.Provenance.NoOpProvenanceSource>();

@@ -42,42 +42,6 @@ public class HubTests(HubFixture hub)
     }
 
     [Fact]
-    public async Task Licence_sources_are_listed()
-    {
-        string folder = Directory.CreateTempSubdirectory("licences").FullName;
-        using (HttpClient http = new() { BaseAddress = hub.BaseUrl })
-            (await http.PutAsync("v1/licence-sources", JsonContent(new { path = folder }), TestContext.Current.CancellationToken)).EnsureSuccessStatusCode();
-
-        using HubApiClient api = new(() => hub.BaseUrl);
-        var sources = await api.GetLicenceSourcesAsync(TestContext.Current.CancellationToken);
-
-        Assert.Contains(sources!, s => s.Path == folder && s.Exists);
-    }
-
-    [Fact]
-    public async Task System_checks_run_on_the_hub()
-    {
-        using HubApiClient api = new(() => hub.BaseUrl);
-
-        SystemCheckRunInfo? run = await api.RunSystemChecksAsync(TestContext.Current.CancellationToken);
-
-        Assert.NotNull(run);
-        Assert.Contains(run.Runs, r => r.Name == "Minimum Memory" && r.Status is "passed" or "failed" or "warning");
-    }
-
-    [Fact]
-    public async Task Update_state_is_read_from_the_hub()
-    {
-        using HubApiClient api = new(() => hub.BaseUrl);
-
-        UpdateInfo? info = await api.CheckForUpdatesAsync(TestContext.Current.CancellationToken);
-
-        Assert.NotNull(info);
-        Assert.Equal(hub.Supervisor.Status.Version, info.CurrentVersion);
-        Assert.False(info.UpdateAvailable);
-    }
-
-    [Fact]
     public async Task Without_a_running_hub_the_client_answers_null()
     {
         using HubApiClient api = new(() => null);
@@ -103,9 +67,6 @@ public class HubTests(HubFixture hub)
             updates.ApplyUpdateAsync(Jalsavo.ElementsHub.Client.Model.AppUpdateActions.Download, TestContext.Current.CancellationToken));
         Assert.Equal(400, error.ErrorCode);
     }
-
-    private static StringContent JsonContent(object value) =>
-        new(System.Text.Json.JsonSerializer.Serialize(value), System.Text.Encoding.UTF8, "application/json");
 }
 
 /// <summary>

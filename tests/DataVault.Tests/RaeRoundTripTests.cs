@@ -41,7 +41,7 @@ public class RaeRoundTripTests
                     new MeasurementComponent
                     {
                         Type = MeasurementTypes.Curve, SourceIdentifier = "spectrum",
-                        Data = new SingleMeasurementData { Value = new[] { 0.1, 0.2, 0.35 } }
+                        Data = new SingleMeasurementData { Value = new[] { 0.1, 2.0, 0.35 } }
                     },
                     new MeasurementComponent
                     {
@@ -100,7 +100,7 @@ public class RaeRoundTripTests
 
         var spectrum = root.Components[1];
         Assert.Equal(MeasurementTypes.Curve, spectrum.Type);
-        Assert.Equal(new[] { 0.1, 0.2, 0.35 }, Assert.IsType<SingleMeasurementData>(spectrum.Data).Value);
+        Assert.Equal(new[] { 0.1, 2.0, 0.35 }, Assert.IsType<SingleMeasurementData>(spectrum.Data).Value);
 
         var count = root.Components[2];
         Assert.Equal(MeasurementTypes.Value, count.Type);

@@ -169,7 +169,9 @@ public class HubTests(SharedHub shared)
     public async Task A_rae_file_decodes_to_its_measurements()
     {
         var id = await _hub.Connect("glossmeter-mock");
-        var rae = await (await _hub.Post($"v1/devices/{id}/measurement-triggers", new { measurementKey = "measure" })).Content.ReadAsByteArrayAsync();
+        var triggered = await _hub.Post($"v1/devices/{id}/measurement-triggers", new { measurementKey = "measure" });
+        Assert.True(triggered.IsSuccessStatusCode, await triggered.Content.ReadAsStringAsync());
+        var rae = await triggered.Content.ReadAsByteArrayAsync();
 
         using var form = new MultipartFormDataContent { { new ByteArrayContent(rae), "file", "measurement.rae" } };
         var decoded = await Body(await _hub.Client.PostAsync("v1/measurements/decode", form));

@@ -67,18 +67,23 @@ internal static class TestData
         return builder.Build();
     }
 
+    /// <summary>
+    /// An account that signed in before: remembered, active and with its refresh token in the
+    /// keychain. The provider is unreachable here, so the session goes on offline.
+    /// </summary>
     public static void SignInAccount(IServiceProvider services, string subject)
     {
         var directory = services.GetRequiredService<AccountDirectory>();
         directory.Remember(new UserProfile { Subject = subject, Name = "Test User" });
         directory.SetActive(subject);
+        services.GetRequiredService<IKeychainService>().Store(AccountTokenStore.KeyFor(subject), "refresh-token").Wait();
     }
 }
 
-/// <summary>Keychain kept in memory for the test run.</summary>
+/// <summary>Keychain kept in memory for the test run; like the system's, it outlives a host.</summary>
 internal sealed class MemoryKeychain : IKeychainService
 {
-    private readonly ConcurrentDictionary<string, string> _values = new();
+    private static readonly ConcurrentDictionary<string, string> _values = new();
     public Task<bool> Store(string key, string value) { _values[key] = value; return Task.FromResult(true); }
     public Task<string?> Retrieve(string key) => Task.FromResult(_values.TryGetValue(key, out var value) ? value : null);
     public Task<bool> Delete(string key) => Task.FromResult(_values.TryRemove(key, out _));
@@ -161,6 +166,8 @@ public class StartChainTests
             .SelectMany(type => type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             .Where(property => property.IsDefined(typeof(InjectAttribute)))
             .Select(property => property.PropertyType)
+            // The renderer supplies the JS runtime and navigation in each window.
+            .Where(type => type != typeof(Microsoft.JSInterop.IJSRuntime) && type != typeof(NavigationManager))
             .Where(type => !type.ContainsGenericParameters && !registered.IsService(type))
             .Distinct()
             .Select(type => type.FullName)

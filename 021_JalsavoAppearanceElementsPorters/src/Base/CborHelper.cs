@@ -23,7 +23,7 @@ public static class CborHelper
         if (cbor.IsNumber)
         {
             var number = cbor.AsNumber();
-            if (number.IsInteger() && number.CanFitInInt64())
+            if (cbor.Type == CBORType.Integer && number.CanFitInInt64())
             {
                 var whole = cbor.AsInt64Value();
                 var d = (double)whole;

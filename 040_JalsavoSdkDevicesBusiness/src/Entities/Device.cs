@@ -39,8 +39,6 @@ public abstract class Device
 
     protected void NotifyMeasurementPublished(MeasurementComponent measurement) => MeasurementPublished?.Invoke(this, measurement);
 
-    protected void NotifyTareChanged() => TareChanged?.Invoke(this, EventArgs.Empty);
-
     public abstract Task<bool> Connect(IEnumerable<DeviceOperationParameter>? parameters);
 
     public abstract Task<bool> Disconnect();

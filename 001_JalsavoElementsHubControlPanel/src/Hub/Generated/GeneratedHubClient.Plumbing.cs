@@ -122,7 +122,6 @@ namespace Jalsavo.ElementsHub.ControlPanel.Hub.Generated {
         public int StatusCode { get; }
         public IReadOnlyDictionary<string, IEnumerable<string>> Headers { get; }
         public Stream Stream { get; }
-        public bool IsPartial => StatusCode == 206;
 
         public FileResponse(int statusCode, IReadOnlyDictionary<string, IEnumerable<string>> headers, Stream stream, IDisposable? client, IDisposable? response)
         {

@@ -35,6 +35,8 @@ public static class AiServiceCollectionExtensions
         services.AddSingleton<IAiToolset, ApplicationTools>();
         services.AddSingleton<IAiToolset, DeviceAiTools>();
         services.AddSingleton<IAiToolset, IntentAiTools>();
+        // The table window's own tools, called on the open window the assistant names.
+        services.AddAiWindow<Zalralix.Pages.Measurement.AiWindowTools>();
 
         services.AddSingleton<IAiChatService, AiChatService>();
         return services;
