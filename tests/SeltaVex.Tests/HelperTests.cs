@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using Jalsavo.SeltaVex.Helpers;
+using Jalsavo.SeltaVex.Logger;
 using Jalsavo.SeltaVex.Services.Version;
 
 namespace SeltaVex.Tests;
@@ -48,5 +49,30 @@ public class HelperTests
     {
         Assert.Equal("2.4.1+884692e", AppHelpers.GetCurrentVersion(typeof(HelperTests).Assembly));
         Assert.Matches(@"^\d+\.\d+\.\d+(\+.+)?$", new VersionService().GetCurrentVersion());
+    }
+
+    [Fact]
+    public void RLog_WritesLevelTaggedLinesToItsFile()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "seltavex-tests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            RLog.Initialize(new RLogOptions { UseConsole = false, UseFile = true, LogPath = folder, LogFilename = "test.log" });
+            RLog.Debug("hidden below the minimum level");
+            RLog.Info("Hello {Name}", "world");
+            RLog.Error(new InvalidOperationException("boom"), "Failed {Step}", 3);
+            RLog.Close();
+
+            Assert.Equal(Path.Combine(folder, "test.log"), RLog.LogFilename);
+            var lines = File.ReadAllLines(RLog.LogFilename!);
+            Assert.Matches(@"^\[\d\d:\d\d:\d\d INF\] Hello world$", lines[0]);
+            Assert.Matches(@"^\[\d\d:\d\d:\d\d ERR\] Failed 3$", lines[1]);
+            Assert.Contains(lines, l => l.Contains("InvalidOperationException: boom"));
+            Assert.DoesNotContain(lines, l => l.Contains("hidden"));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 }

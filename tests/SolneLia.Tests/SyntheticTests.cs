@@ -25,4 +25,16 @@ public class SyntheticTests
         Assert.Equal(["orange-peel-unknown-0001", "orange-peel-unknown-0002"], holdout.Take(2).Select(sample => sample.Name));
         Assert.Equal(SyntheticDatasets.OrangePeel.Classes.Order(), holdout.Select(sample => sample.Label).Distinct().Order());
     }
+
+    /// <summary>A spectrum drawn from a seed repeats, and a reading of it stays within the noise.</summary>
+    [Fact]
+    public void Spectra_from_a_seed()
+    {
+        var sample = SyntheticSpectra.Sample(SyntheticSpectra.Cm25CgWavelengths, new Random(11));
+
+        Assert.Equal(sample.Reflectance, SyntheticSpectra.Sample(SyntheticSpectra.Cm25CgWavelengths, new Random(11)).Reflectance);
+        Assert.All(sample.Reflectance, value => Assert.InRange(value, 0.5, 100));
+        var reading = SyntheticSpectra.Reading(sample, new Random(12));
+        Assert.All(reading.Reflectance.Zip(sample.Reflectance), pair => Assert.InRange(pair.First - pair.Second, -1, 1));
+    }
 }
