@@ -21,6 +21,7 @@ using Zalralix.NativeCore;
 using Zalralix.Pages;
 using Zalralix.Services;
 using Zalralix.Services.Legal;
+using ElementsHub.Runs;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -261,11 +262,11 @@ public class ElementsHubTests
                 if (version == null) await Task.Delay(500);
             }
             Assert.NotNull(version);
-            Assert.Contains(await service.GetDeviceClasses(), deviceClass => deviceClass is { Identifier: "aido-mock", IsMock: true });
+            Assert.Contains(await service.GetDeviceClasses(), deviceClass => deviceClass is { Identifier: "glossmeter-mock", IsMock: true });
 
             using var scanning = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             ElementsHubDevice? found = null;
-            await foreach (var devices in service.ScanForDevices("aido-mock", scanning.Token))
+            await foreach (var devices in service.ScanForDevices("glossmeter-mock", scanning.Token))
             {
                 if ((found = devices.FirstOrDefault()) != null) break;
             }
@@ -278,6 +279,17 @@ public class ElementsHubTests
             Assert.True(changed);
             Assert.Contains(service.ConnectedDevices, device => device.Identifier == found.Identifier);
             Assert.Contains(await service.GetMeasurementTriggers(found.Identifier), trigger => trigger.Identifier == "measure");
+
+            // A run on the hub, followed to its end through the run service as registered.
+            var runs = host.Services.GetRequiredService<IHubRunService>();
+            var run = await runs.Start(found.Identifier, new HubRunStart { Count = 2, IntervalMs = 100 }, CancellationToken.None);
+            var events = new List<HubRunEvent>();
+            using (var following = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+                await foreach (var @event in runs.Follow(found.Identifier, run.Identifier, 0, following.Token))
+                    events.Add(@event);
+            Assert.Equal(2, events.OfType<HubRunReading>().Count());
+            var end = Assert.IsType<HubRunEnd>(events[^1]);
+            Assert.Equal(("completed", 2L), (end.Status.State, end.Status.Readings));
 
             // A bare hub is stopped through its exit endpoint; the launcher waits until its port is free.
             await ElementsHubLauncher.Stop(hubDll, port, TimeSpan.FromSeconds(30));
