@@ -19,7 +19,8 @@ internal static class HostServices
         services.AddSingleton<IDbProvider, DbProvider>();
         services.AddSingleton<ISchemaStoreClient, NoSchemaStore>();
         services.AddSingleton<ISchemaService, SchemaService>();
-        services.AddSingleton<ISchemaImportInteraction, DialogSchemaImportInteraction>();
+        // The unknown-schema question the host asks in a dialog is answered with the guess.
+        services.AddSingleton<ISchemaImportInteraction, NoOpSchemaImportInteraction>();
         services.AddSingleton<MeasurementService>();
         services.AddSingleton<IMeasurementService>(provider => provider.GetRequiredService<MeasurementService>());
         services.AddSingleton<IComparisonService, ComparisonService>();

@@ -82,4 +82,142 @@ public class PageTests : BunitContext, IAsyncLifetime
         var page = Render<LicenceManager>();
         Assert.Contains("licence", page.Markup, StringComparison.OrdinalIgnoreCase);
     }
+    [Fact]
+    public void Settings_opens_on_the_general_page_with_the_language()
+    {
+        var page = Render<Settings>();
+        Assert.Contains("Language", page.Markup);
+        Assert.Contains("English", page.Markup);
+    }
+
+    [Fact]
+    public void DatabaseBrowser_shows_the_open_vault()
+    {
+        var page = Render<DatabaseBrowser>();
+        page.WaitForAssertion(() => Assert.Contains(_config, page.Markup));
+    }
+
+    [Fact]
+    public void CategoryBrowser_lists_the_system_categories_without_instances()
+    {
+        var page = Render<CategoryBrowser>();
+        page.WaitForAssertion(() => Assert.Contains("Customer", page.Markup));
+        Assert.Contains("No instances yet", page.Markup);
+    }
+
+    [Fact]
+    public void CategoryManager_lists_the_system_categories()
+    {
+        var page = Render<CategoryManager>();
+        page.WaitForAssertion(() => Assert.Contains("AI classification", page.Markup));
+    }
+
+    [Fact]
+    public void FormulaManager_starts_without_formula_columns()
+    {
+        var page = Render<FormulaManager>();
+        page.WaitForAssertion(() => Assert.Contains("No formula columns yet", page.Markup));
+    }
+
+    [Fact]
+    public void SchemaManager_lists_the_built_in_schema()
+    {
+        var page = Render<SchemaManager>();
+        page.WaitForAssertion(() => Assert.Contains("Jalsavo Default", page.Markup));
+    }
+
+    [Fact]
+    public void PartEditor_asks_for_an_image_of_a_new_part()
+    {
+        var page = Render<PartEditor>();
+        page.WaitForAssertion(() => Assert.Contains("No image selected", page.Markup));
+    }
+
+    [Fact]
+    public void JobMode_offers_the_example_templates()
+    {
+        var page = Render<JobMode>();
+        page.WaitForAssertion(() => Assert.Contains("Hull roughness survey", page.Markup));
+    }
+
+    [Fact]
+    public void JobRunner_without_templates_points_to_job_mode()
+    {
+        var page = Render<JobRunner>();
+        page.WaitForAssertion(() => Assert.Contains("There are no templates yet", page.Markup));
+    }
+
+    [Fact]
+    public void TemplateDesigner_opens_a_new_template()
+    {
+        var page = Render<TemplateDesigner>();
+        page.WaitForAssertion(() => Assert.Contains("New template", page.Markup));
+    }
+
+    [Fact]
+    public async Task TemplateDesigner_does_not_save_a_template_without_a_name()
+    {
+        var page = Render<TemplateDesigner>();
+        page.WaitForAssertion(() => Assert.Contains("The template needs a name.", page.Markup));
+
+        _ = page.Find("button[title='Save']").ClickAsync(new());
+
+        Assert.Empty(await Services.GetRequiredService<Zalralix.Services.IJobService>().GetTemplates());
+    }
+
+    [Fact]
+    public void Importing_shows_its_progress_notice()
+    {
+        var page = Render<Importing>();
+        Assert.Contains("May take some time", page.Markup);
+    }
+
+    [Fact]
+    public void ImageLab_says_where_it_is_available()
+    {
+        var page = Render<ImageLab>();
+        page.WaitForAssertion(() => Assert.Contains("Image Lab", page.Markup));
+    }
+
+    [Fact]
+    public void AiLab_says_where_training_is_available()
+    {
+        var page = Render<AiLab>();
+        page.WaitForAssertion(() => Assert.Contains("AI Lab", page.Markup));
+    }
+
+    [Fact]
+    public void HubConnectWizard_reports_an_unreachable_hub()
+    {
+        var page = Render<HubConnectWizard>();
+        page.WaitForAssertion(() => Assert.Contains("Elements Hub is not reachable", page.Markup));
+    }
+
+    [Fact]
+    public void RecycleBin_starts_empty()
+    {
+        var page = Render<RecycleBin>();
+        page.WaitForAssertion(() => Assert.Contains("The recycle bin is empty", page.Markup));
+    }
+
+    [Fact]
+    public void ReferenceManager_starts_without_references()
+    {
+        var page = Render<ComparisonEditor>();
+        page.WaitForAssertion(() => Assert.Contains("No references yet", page.Markup));
+    }
+
+    [Fact]
+    public void ModelManager_starts_without_models()
+    {
+        var page = Render<ModelManager>();
+        page.WaitForAssertion(() => Assert.Contains("No AI models yet", page.Markup));
+    }
+
+    [Fact]
+    public void ModelExplorer_starts_without_trained_models()
+    {
+        var page = Render<ModelExplorer>();
+        page.WaitForAssertion(() => Assert.Contains("No trained models yet", page.Markup));
+    }
 }

@@ -314,14 +314,14 @@ namespace Zalralix.Components
             }
 
             builder.OpenComponent<TabbedView<string>>(13);
-            builder.AddComponentParameter(14, "Tabs", Tabs);
-            builder.AddComponentParameter(15, "SelectedTab", SelectedTab);
+            builder.AddComponentParameter(14, "Items", Tabs);
+            builder.AddComponentParameter(15, "SelectedItem", SelectedTab);
             // The parent's callback is wrapped with this component as receiver. The strip layout
             // never calls SelectTab, so visited-tab tracking there relies on the parameter update
             // reaching OnParametersSetAsync.
-            builder.AddComponentParameter(16, "SelectedTabChanged", EventCallback.Factory.Create<string>(this, SelectedTabChanged));
-            builder.AddComponentParameter(17, "TabLabel", (RenderFragment<string>)(tab => label => label.AddContent(0, L[tab].Value)));
-            builder.AddComponentParameter(18, "TabContent", (RenderFragment<string>)(selectedTab => panel => panel.AddContent(0, DetailPanels(selectedTab))));
+            builder.AddComponentParameter(16, "SelectedItemChanged", EventCallback.Factory.Create<string>(this, SelectedTabChanged));
+            builder.AddComponentParameter(17, "HeaderTemplate", (RenderFragment<string>)(tab => label => label.AddContent(0, L[tab].Value)));
+            builder.AddComponentParameter(18, "ContentTemplate", (RenderFragment<string>)(selectedTab => panel => panel.AddContent(0, DetailPanels(selectedTab))));
             builder.CloseComponent();
         }
 

@@ -41,6 +41,24 @@ public class DataTableService : IDataTableService, IDisposable
     private HashSet<string> _hiddenColumnIds = [];
     private readonly Dictionary<string, ToleranceValue?> _combinedTolerances = [];
 
+    public DataTableService(IMeasurementService measurementService, IComparisonService comparisonService,
+        ITableConfigurationService tableConfigurationService, IFormulaService formulaService,
+        IFormulaContextService formulaContextService, IPredictionService predictionService,
+        ITopographyAnalysisService topographyAnalysisService, ICategoryService categoryService)
+    {
+        _measurementService = measurementService;
+        _comparisonService = comparisonService;
+        _tableConfigurationService = tableConfigurationService;
+        _formulaService = formulaService;
+        _formulaContextService = formulaContextService;
+        _predictionService = predictionService;
+        _topographyAnalysisService = topographyAnalysisService;
+        _categoryService = categoryService;
+        SelectedMeasurements = [];
+        IdIndexMap = [];
+        IdNameMap = [];
+    }
+
     public MeasurementBundle? Bundle { get; private set; }
     public ObservableCollection<string> SelectedMeasurements { get; set; } = null!;
     public Dictionary<string, int> IdIndexMap { get; set; } = null!;

@@ -16,4 +16,7 @@ public partial class BrandBackdrop : ComponentBase
 
 	/// <summary>Additional CSS classes.</summary>
 	[Parameter] public string? Class { get; set; }
+
+	/// <summary>Whether dragging the backdrop moves the window.</summary>
+	[Parameter] public bool Draggable { get; set; } = true;
 }

@@ -78,7 +78,16 @@ public sealed class ElementsHubService : IElementsHubService
     }
 
     /// <summary>The device classes the hub reported last (see <see cref="GetDeviceClasses"/>).</summary>
-    public IReadOnlyList<string> KnownDeviceClasses => _knownDeviceClasses.ToList();
+    public IReadOnlyList<string> KnownDeviceClasses
+    {
+        get
+        {
+            lock (_knownDeviceClasses)
+            {
+                return _knownDeviceClasses.ToList();
+            }
+        }
+    }
 
     public IReadOnlyList<ElementsHubDevice> ConnectedDevices => _connectedDevices;
 

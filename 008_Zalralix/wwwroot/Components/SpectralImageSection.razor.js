@@ -1,0 +1,1 @@
+export function size(image) { return image ? [image.naturalWidth, image.naturalHeight] : [0, 0]; }
