@@ -101,6 +101,7 @@ public static class ZalralixServiceBuilder
         services.AddSingleton<ITrainingService, NoOpTrainingService>();
         services.AddSingleton<ICategoryService, NoOpCategoryService>();
         services.AddSingleton<IStorageAnalysisService, NoOpStorageAnalysisService>();
+        services.AddSingleton<IRecycleBinService, NoOpRecycleBinService>();
 
         // Database switch service — OSS ships a no-op; PRO swaps in the real implementation.
         services.AddSingleton<IDatabaseSwitchService, NoOpDatabaseSwitchService>();

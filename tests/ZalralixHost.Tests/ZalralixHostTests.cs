@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using CorUI;
 using CorUI.Services.Keychain;
 using Jalsavo.SeltaVex.Identity;
+using Jalsavo.SeltaVex.Services.Localization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -174,6 +175,14 @@ public class StartChainTests
             .Select(type => type.FullName)
             .ToList();
         Assert.Empty(missing);
+    }
+
+    [Fact]
+    public void HostTextsComeFromTheApplicationResources()
+    {
+        using var host = TestData.BuildHost();
+        ZalralixHostApp.ConfigureLocalization(host.Services);
+        Assert.Equal("Database in use", RText.Get("DatabaseLockedTitle"));
     }
 
     [Fact]

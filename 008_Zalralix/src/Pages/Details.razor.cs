@@ -3,6 +3,8 @@ using CorUI.Controls;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Zalralix.Components;
+using Zalralix.Services;
+using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 
 namespace Zalralix.Pages;
 
@@ -16,7 +18,17 @@ public class Details : CorDialog
     [Parameter] public string? BundleId { get; set; }
     [Parameter] public string? MeasurementId { get; set; }
 
+    [Inject] private IMeasurementService MeasurementService { get; set; } = null!;
+
     private string ViewType { get; set; } = "Data";
+    private CompactMeasurement? _measurement;
+
+    protected override async Task OnParametersSetAsync()
+    {
+        _measurement = BundleId is null || MeasurementId is null
+            ? null
+            : await MeasurementService.GetCompactMeasurement(BundleId, MeasurementId);
+    }
 
     public override int Width { get; set; } = 700;
     public override int Height { get; set; } = 700;
@@ -50,10 +62,10 @@ public class Details : CorDialog
         content.AddAttribute(8, "class", "details-content");
         content.OpenComponent<MeasurementDetails>(10);
         content.AddComponentParameter(11, "BundleId", BundleId);
-        content.AddComponentParameter(12, "MeasurementId", MeasurementId);
+        content.AddComponentParameter(12, "Measurement", _measurement);
         // Switching segments re-renders MeasurementDetails with the new view instead of creating a
         // new dialog.
-        content.AddComponentParameter(13, "ViewType", ViewType);
+        content.AddComponentParameter(13, "SelectedTab", ViewType);
         content.CloseComponent();
         content.CloseElement();
     }

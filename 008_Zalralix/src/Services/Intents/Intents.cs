@@ -330,16 +330,12 @@ public static class IntentServiceCollectionExtensions
     {
         services.AddSingleton<IIntentLog, RLogIntentLog>();
         services.AddSingleton<INavigationSurfaces, NavigationSurfaces>();
-#if !PAGES_PENDING
         services.AddSingleton<IGlobalNavigationTargets, GlobalNavigationTargets>();
-#endif
         services.AddSingleton<NavigateHandler>();
         // NavigateHandler is registered once and exposed as a handler, so injecting it directly
         // shares the runner's instance.
         services.AddSingleton<IIntentHandler>(provider => provider.GetRequiredService<NavigateHandler>());
-#if !PAGES_PENDING
         services.AddIntentHandler<ImportFileHandler>();
-#endif
         services.AddSingleton<ITableWindows, TableWindows>();
         services.AddIntentHandler<SelectMeasurementsHandler>();
         services.AddIntentHandler<CompareMeasurementsHandler>();
@@ -351,11 +347,9 @@ public static class IntentServiceCollectionExtensions
         services.AddIntentHandler<ListJobTemplatesHandler>();
         services.AddIntentHandler<ListJobsHandler>();
         services.AddIntentHandler<GetJobHandler>();
-#if !PAGES_PENDING
         services.AddIntentHandler<StartJobHandler>();
         services.AddIntentHandler<OpenJobHandler>();
         services.AddIntentHandler<RecordJobValuesHandler>();
-#endif
         services.AddIntentHandler<AnswerJobStepHandler>();
         services.AddIntentHandler<FinishJobHandler>();
         services.AddIntentHandler<ExportJobHandler>();

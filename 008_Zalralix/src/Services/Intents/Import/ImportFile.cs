@@ -16,7 +16,6 @@ public sealed record ImportFile(
     [property: Description("Full path of the file, or of a dataset folder, to import.")] string Path,
     [property: Description("Optional table (bundle) id to import into instead of a new table.")] string BundleId = null) : IIntent;
 
-#if !PAGES_PENDING
 public sealed class ImportFileHandler : IntentHandler<ImportFile>
 {
     private readonly IMeasurementService measurements;
@@ -118,4 +117,3 @@ public sealed class ImportFileHandler : IntentHandler<ImportFile>
         await measurements.OpenMeasurement(bundleId, title);
     }
 }
-#endif
