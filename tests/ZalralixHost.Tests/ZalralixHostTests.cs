@@ -31,7 +31,7 @@ namespace ZalralixHost.Tests;
 /// <summary>
 /// The data root of the whole test run, set the way Program.Main sets it from ZALRALIX_DATA_PATH
 /// before anything reads the configuration path. The identity provider is pointed at a closed local
-/// port, so restoring a session never leaves this machine.
+/// port, and the licence platform and marketplace are switched off, so nothing leaves this machine.
 /// </summary>
 internal static class TestData
 {
@@ -45,6 +45,9 @@ internal static class TestData
         Constants.ConfigureApplicationConfigPath(Environment.GetEnvironmentVariable("ZALRALIX_DATA_PATH")!);
         File.WriteAllText(Path.Combine(Root, "identity-settings.json"), """{ "Authority": "http://127.0.0.1:9" }""");
         File.WriteAllText(Path.Combine(Root, "mcp-settings.json"), $$"""{ "Enabled": true, "Port": {{McpPort}} }""");
+        Directory.CreateDirectory(Path.Combine(Root, "Settings"));
+        File.WriteAllText(Path.Combine(Root, "Settings", "LicencePlatform.json"), """{ "baseUrl": "" }""");
+        File.WriteAllText(Path.Combine(Root, "Settings", "Marketplace.json"), """{ "baseUrl": "" }""");
     }
 
     public static int FreePort()

@@ -89,7 +89,7 @@ public partial class JobRunner : ZalralixWindow
             return L["Photo missing"];
         return node.Kind switch
         {
-            JobNodeKind.Position or JobNodeKind.Position => $"{result.MeasurementIds.Count}/{Math.Max(1, node.RepeatCount)}",
+            JobNodeKind.Position => $"{result.MeasurementIds.Count}/{Math.Max(1, node.RepeatCount)}",
             JobNodeKind.Series => node.MaxCount is { } max ? $"{result.MeasurementIds.Count}/{max}" : L["{0} (min. {1})", result.MeasurementIds.Count, node.MinCount],
             JobNodeKind.Decision => result.Value switch
             {

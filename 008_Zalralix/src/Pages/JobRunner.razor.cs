@@ -123,10 +123,10 @@ public partial class JobRunner : ZalralixWindow, IDisposable
         try
         {
             _schemas.AddRange(await SchemaService.GetAllSchemas());
-            // Completed and signed jobs open straight to the report. An unknown or missing id
-            // falls back to Setup.
+            // Completed jobs open straight to the summary. An unknown or missing id falls back to
+            // Setup.
             if (!string.IsNullOrEmpty(JobId) && await JobService.GetJob(JobId) is { } job)
-                await EnterJob(job, job.Status is JobStatus.Completed or JobStatus.Completed ? Stage.Summary : Stage.Run);
+                await EnterJob(job, job.Status is JobStatus.Completed ? Stage.Summary : Stage.Run);
             else
                 await EnterSetup();
         }

@@ -14,9 +14,6 @@ public static class GlossCompactMeasurementParser
     /// <summary>The gloss height map.</summary>
     public const string GlossPlotMetricId = "Pd3D0002";
 
-    /// <summary>The texture height map.</summary>
-    public const string TexturePlotMetricId = "Pd3D0001";
-
     /// <summary>The device's gloss value in GU.</summary>
     public const string GlossGuMetricId = "Dbl0006";
 

@@ -401,17 +401,17 @@ public sealed class JobRecorder(
     }
 
     /// <summary>
-    /// Grids and colours stop at the recipe's reading count. Batches stop at their maximum
-    /// count when one is set and are open otherwise. Any other step takes no readings.
+    /// Positions stop at the recipe's reading count. Series stop at their maximum count when one
+    /// is set and are open otherwise. Any other step takes no readings.
     /// </summary>
     public static int? Capacity(JobNode node)
     {
-        // Capacity is null for a batch without a positive maximum, which means unlimited. It is
-        // zero for any other kind, so no reading fits. A grid or colour with a repeat count of 0
-        // still takes one reading.
+        // Capacity is null for a series without a positive maximum, which means unlimited. It is
+        // zero for any other kind, so no reading fits. A position with a repeat count of 0 still
+        // takes one reading.
         return node.Kind switch
         {
-            JobNodeKind.Position or JobNodeKind.Position => Math.Max(1, node.RepeatCount),
+            JobNodeKind.Position => Math.Max(1, node.RepeatCount),
             JobNodeKind.Series => node.MaxCount is > 0 ? node.MaxCount : null,
             _ => 0,
         };

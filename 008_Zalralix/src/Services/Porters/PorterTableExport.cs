@@ -83,7 +83,7 @@ public static class PorterTableExport
     /// </summary>
     private static bool IsListOrFile(DataTypes type)
     {
-        return type is DataTypes.BinaryArray or DataTypes.Binary or DataTypes.Binary or DataTypes.Binary or DataTypes.Binary or DataTypes.ByteArray or DataTypes.Binary;
+        return type is DataTypes.BinaryArray or DataTypes.Binary or DataTypes.ByteArray;
     }
 
     /// <summary>

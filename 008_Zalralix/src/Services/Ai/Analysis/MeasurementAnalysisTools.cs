@@ -256,7 +256,7 @@ public sealed class MeasurementAnalysisTools : AiToolset
 
     /// <summary>True for the metrics whose values are numbers.</summary>
     public static bool IsNumeric(Schema.Metric metric) =>
-        metric.DataType is DataTypes.Decimal or DataTypes.Decimal;
+        metric.DataType is DataTypes.Decimal;
 
     /// <summary>The test of one condition on one value.</summary>
     static Func<double?, bool> Test(MetricCondition condition)

@@ -210,9 +210,9 @@ public sealed class RecordJobValuesHandler(IJobService jobs, JobRecorder recorde
         var job = await jobs.GetJob(intent.JobId);
         if (job is null) return [Prerequisite.Unmet("job", $"There is no job '{intent.JobId}'.")];
         var step = JobLookup.Step(job, intent.Step);
-        // Only Write, Measure and Calculation steps take values; any other step kind is reported
-        // as having no measuring step.
-        return step is not null && step.Kind is JobNodeKind.Position or JobNodeKind.Position or JobNodeKind.Position
+        // Only Position steps take values; any other step kind is reported as having no measuring
+        // step.
+        return step is not null && step.Kind is JobNodeKind.Position
             ? [Prerequisite.Met("step")]
             : [Prerequisite.Unmet("step", $"The job has no measuring step '{intent.Step}' (get_job).")];
     }
