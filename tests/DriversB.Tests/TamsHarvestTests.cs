@@ -9,6 +9,8 @@ namespace DriversB.Tests;
 public sealed class TamsHarvestTests : IDisposable
 {
     private const string Serial = "RTS1234";
+    /// <summary>The instrument's address the harvest reads; the handler below answers in its place.</summary>
+    private const string Address = "127.0.0.1";
     private const string MeasId = "RTS1234_20260101120000SCAN";
     private static readonly byte[] OtfData = Encoding.ASCII.GetBytes("OTF 1.0 0.8 0.6\n");
 
@@ -62,7 +64,7 @@ public sealed class TamsHarvestTests : IDisposable
 
         var job = service.StartHarvest(new HarvestRequest
         {
-            Address = "192.168.1.50", Serial = Serial, Level = HarvestLevel.Rows, Output = HarvestOutput.Stream, MeasIds = [MeasId]
+            Address = Address, Serial = Serial, Level = HarvestLevel.Rows, Output = HarvestOutput.Stream, MeasIds = [MeasId]
         });
 
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -90,7 +92,7 @@ public sealed class TamsHarvestTests : IDisposable
     public async Task DiskHarvestWritesOneRaeAndSkipsItNextTime()
     {
         var service = ServiceFor(Serial);
-        var request = new HarvestRequest { Address = "192.168.1.50", Serial = Serial, Level = HarvestLevel.Rows, Output = HarvestOutput.Disk };
+        var request = new HarvestRequest { Address = Address, Serial = Serial, Level = HarvestLevel.Rows, Output = HarvestOutput.Disk };
 
         var first = await Finished(service, service.StartHarvest(request).Identifier);
         var rae = Assert.Single(first.RaeFiles);
@@ -122,7 +124,7 @@ public sealed class TamsHarvestTests : IDisposable
     {
         var service = ServiceFor("RTS9999");
 
-        var job = service.StartHarvest(new HarvestRequest { Address = "192.168.1.50", Serial = Serial, Output = HarvestOutput.Stream });
+        var job = service.StartHarvest(new HarvestRequest { Address = Address, Serial = Serial, Output = HarvestOutput.Stream });
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         await foreach (var _ in service.ReadEvents(job.Identifier, 0, timeout.Token))
         {

@@ -27,6 +27,7 @@ namespace Jalsavo.Sdk.Devices.Id.Business
         };
         private const int _currentConfigurationVersion = 1;
         private const double _astmTolerance = 0.1;
+        private bool _configurationImported;
         #endregion
 
         #region Public properties
@@ -103,6 +104,37 @@ namespace Jalsavo.Sdk.Devices.Id.Business
 
             DarkValue = configuration.DarkValue;
             AstmCorrectionPoints = configuration.AstmCorrectionPoints;
+            _configurationImported = true;
+        }
+
+        /// <summary>
+        /// The device measures only once a configuration has been imported.
+        /// </summary>
+        public override bool RequiresConfiguration => true;
+
+        public override bool HasConfiguration => _configurationImported;
+
+        public override string GetConfiguration()
+        {
+            return HasConfiguration ? JsonConvert.SerializeObject(ToConfiguration(), _jsonSettings) : null;
+        }
+
+        /// <summary>
+        /// Imports a configuration from its JSON text.
+        /// </summary>
+        public override Task ImportConfiguration(string json)
+        {
+            // A JSON literal null deserializes to null, which is caught below. Malformed JSON
+            // makes Newtonsoft throw its own exception instead.
+            var configuration = JsonConvert.DeserializeObject<IdDeviceConfigurationDto>(json, _jsonSettings);
+
+            if (configuration == null)
+            {
+                throw new InvalidDataException("Configuration file is empty or invalid.");
+            }
+
+            ApplyConfiguration(configuration);
+            return Task.CompletedTask;
         }
 
         /// <summary>
@@ -153,16 +185,7 @@ namespace Jalsavo.Sdk.Devices.Id.Business
             ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
 
             var json = await File.ReadAllTextAsync(filePath, cancellationToken);
-            // A JSON literal null deserializes to null, which is caught below. Malformed JSON
-            // makes Newtonsoft throw its own exception instead.
-            var configuration = JsonConvert.DeserializeObject<IdDeviceConfigurationDto>(json, _jsonSettings);
-
-            if (configuration == null)
-            {
-                throw new InvalidDataException("Configuration file is empty or invalid.");
-            }
-
-            ApplyConfiguration(configuration);
+            await ImportConfiguration(json);
         }
 
         /// <summary>
