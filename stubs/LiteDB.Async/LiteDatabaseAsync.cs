@@ -9,7 +9,7 @@ public class LiteDatabaseAsync : IDisposable
 
     public LiteDatabaseAsync(ConnectionString connectionString) => UnderlyingDatabase = new LiteDatabase(connectionString);
 
-    public ILiteDatabase UnderlyingDatabase { get; }
+    private ILiteDatabase UnderlyingDatabase { get; }
 
     public ILiteCollectionAsync<T> GetCollection<T>(string name) => new LiteCollectionAsync<T>(UnderlyingDatabase, UnderlyingDatabase.GetCollection<T>(name));
 

@@ -121,7 +121,6 @@ public static class TextStyleExtensions
 {
     public static TextStyle FontSize(this TextStyle style, float value) => style with { Size = value };
     public static TextStyle Bold(this TextStyle style) => style with { IsBold = true };
-    public static TextStyle FontColor(this TextStyle style, Color color) => style with { FontColor = color };
 }
 
 public sealed class ColumnDescriptor
@@ -149,7 +148,6 @@ public sealed class RowDescriptor
 
     public IContainer AutoItem() => Add(null);
     public IContainer RelativeItem(float size = 1) => Add(size);
-    public IContainer ConstantItem(float size) => Add(-size);
 }
 
 public sealed class TableColumnsDefinitionDescriptor
@@ -214,7 +212,6 @@ public sealed class ImageDescriptor
         return this;
     }
 
-    public ImageDescriptor FitWidth() => this;
     public ImageDescriptor WithCompressionQuality(ImageCompressionQuality quality) => this;
 }
 
@@ -232,12 +229,6 @@ public sealed class TextSpanDescriptor
     public TextSpanDescriptor Bold()
     {
         Span.Style = Span.Style.Bold();
-        return this;
-    }
-
-    public TextSpanDescriptor FontColor(Color color)
-    {
-        Span.Style = Span.Style.FontColor(color);
         return this;
     }
 }
@@ -280,7 +271,6 @@ public static class ElementExtensions
     public static IContainer PaddingVertical(this IContainer container, float value) => E(container).Attach(new PaddingElement(0, value, 0, value));
     public static IContainer PaddingHorizontal(this IContainer container, float value) => E(container).Attach(new PaddingElement(value, 0, value, 0));
     public static IContainer PaddingLeft(this IContainer container, float value) => E(container).Attach(new PaddingElement(value, 0, 0, 0));
-    public static IContainer PaddingRight(this IContainer container, float value) => E(container).Attach(new PaddingElement(0, 0, value, 0));
     public static IContainer PaddingTop(this IContainer container, float value) => E(container).Attach(new PaddingElement(0, value, 0, 0));
     public static IContainer PaddingBottom(this IContainer container, float value) => E(container).Attach(new PaddingElement(0, 0, 0, value));
 
@@ -300,9 +290,7 @@ public static class ElementExtensions
     public static IContainer AlignLeft(this IContainer container) => E(container).Attach(new AlignmentElement(0, null));
     public static IContainer AlignCenter(this IContainer container) => E(container).Attach(new AlignmentElement(1, null));
     public static IContainer AlignRight(this IContainer container) => E(container).Attach(new AlignmentElement(2, null));
-    public static IContainer AlignTop(this IContainer container) => E(container).Attach(new AlignmentElement(null, 0));
     public static IContainer AlignMiddle(this IContainer container) => E(container).Attach(new AlignmentElement(null, 1));
-    public static IContainer AlignBottom(this IContainer container) => E(container).Attach(new AlignmentElement(null, 2));
 
     public static IContainer Width(this IContainer container, float value) => E(container).Attach(new ConstraintElement { MinWidth = value, MaxWidth = value });
     public static IContainer MinWidth(this IContainer container, float value) => E(container).Attach(new ConstraintElement { MinWidth = value });

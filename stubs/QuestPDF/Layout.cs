@@ -139,7 +139,7 @@ internal sealed class ColumnElement : Element
 
 internal sealed class RowElement : Element
 {
-    /// <summary>Weight null = auto width, negative = constant width of -weight points.</summary>
+    /// <summary>Weight null = auto width.</summary>
     public List<(Element Item, double? Weight)> Items { get; } = [];
 
     private double[] Widths(DrawContext context, double width)
@@ -149,7 +149,6 @@ internal sealed class RowElement : Element
         for (var i = 0; i < Items.Count; i++)
         {
             if (Items[i].Weight is null) widths[i] = Items[i].Item.Measure(context, remaining, double.PositiveInfinity).Width;
-            else if (Items[i].Weight < 0) widths[i] = -Items[i].Weight!.Value;
             remaining -= widths[i];
         }
         var totalWeight = Items.Where(item => item.Weight > 0).Sum(item => item.Weight!.Value);

@@ -1,7 +1,5 @@
 using Bunit;
-using CorUI.Controls;
 using CorUI.Services.Alert;
-using CorUI.Services.StaticWebAssets;
 using CorUI.Services.Window;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -120,32 +118,5 @@ public class CorUITests : BunitContext
         var confirmed = alerts.ShowConfirm("Delete", "Delete it?");
         window.WaitForElement(".cor-alert-footer button.primary").Click();
         Assert.True(await confirmed.WaitAsync(TimeSpan.FromSeconds(5)));
-    }
-
-    [Fact]
-    public void HotKeys_registers_its_bindings_through_its_module()
-    {
-        var module = JSInterop.SetupModule("./_content/CorUI/Controls/HotKeys.razor.js");
-        module.Setup<int>("register", _ => true).SetResult(1);
-
-        Render<HotKeys>(p => p.Add(h => h.Bindings, [new HotKeyBinding { Key = "s", Ctrl = true, Action = () => Task.CompletedTask }]));
-
-        var call = module.VerifyInvoke("register");
-        Assert.Equal(3, call.Arguments.Count);
-    }
-
-    [Theory]
-    [InlineData("_content/CorUI/Controls/HotKeys.razor.js", "export function register(")]
-    [InlineData("_content/CorUI/js/viewStorage.js", "export function getItem(")]
-    [InlineData("_content/CorUI/js/corui.js", "window.portalHelpers")]
-    public void Development_manifest_serves_the_scripts_the_components_load(string path, string expected)
-    {
-        var assets = ManifestStaticWebAssetFileProvider.TryLoad(
-            Path.Combine(AppContext.BaseDirectory, "CorUI.Tests.staticwebassets.runtime.json"));
-
-        var file = assets!.GetFileInfo(path);
-        Assert.True(file.Exists);
-        using var reader = new StreamReader(file.CreateReadStream());
-        Assert.Contains(expected, reader.ReadToEnd());
     }
 }

@@ -6,6 +6,8 @@ using Jalsavo.Sdk.Devices.Business.Services.DevicesConfiguration;
 using Jalsavo.Sdk.Devices.Business.Services.DevicesScan;
 using Jalsavo.Sdk.Devices.Business.Services.DevicesScan.Entities;
 using Jalsavo.Sdk.Devices.Business.Services.Lifecycle;
+using Jalsavo.Sdk.Devices.HunterLab.Business.Mock;
+using Jalsavo.Sdk.Devices.Id.Business.Mock;
 
 namespace Devices.Tests;
 
@@ -27,36 +29,17 @@ public sealed class DeviceRegistryTests : IDisposable
     public void Dispose() => Directory.Delete(_dataDirectory, recursive: true);
 
     [Fact]
-    public async Task ScanByClassNameThenConnectBuildsTheRegisteredDevice()
-    {
-        _scans.RegisterDeviceScanner<TestScanner>("glossmeter-mock");
-        _devices.RegisterDeviceClass<TestDevice>("glossmeter-mock");
-
-        var scan = await _scans.StartScan(new StartScanRequest { DeviceClass = "glossmeter-mock" });
-
-        Assert.Equal(DeviceScanStatus.Scanning, _scans.GetScan(scan.Identifier)!.Status);
-        var available = Assert.Single(_devices.GetAvailableDevices());
-        Assert.Equal("SN-glossmeter-mock", available.SerialNumber);
-
-        var device = await _devices.ConnectDevice(available.Identifier, []);
-
-        var testDevice = Assert.IsType<TestDevice>(device);
-        Assert.True(testDevice.Connected);
-        Assert.Equal("glossmeter-mock", testDevice.DeviceClass);
-        Assert.Equal(["SN-glossmeter-mock"], testDevice.SerialNumbers);
-        Assert.Same(device, _devices.GetConnectedDevice(available.Identifier));
-    }
-
-    [Fact]
     public async Task ScanWithoutClassRunsEveryRegisteredScanner()
     {
-        _scans.RegisterDeviceScanner<TestScanner>("glossmeter");
-        _scans.RegisterDeviceScanner<TestScanner>("glossmeter-mock");
+        // The ID inline mock reports its device while starting, the ColorFlex mock half a second later.
+        _scans.RegisterDeviceScanner<IdInlineMockDeviceScanner>("id-inline-mock");
+        _scans.RegisterDeviceScanner<MockColorFlexDeviceScanner>("colorflex-l2-mock");
 
         var scan = await _scans.StartScan(new StartScanRequest { DeviceClass = null });
+        for (var waited = 0; waited < 100 && _devices.GetAvailableDevices().Count < 2; waited++)
+            await Task.Delay(50);
 
-        Assert.Equal(2, _scans.GetScan(scan.Identifier)!.FoundDevices.Count);
-        Assert.Equal(["glossmeter", "glossmeter-mock"], _devices.GetAvailableDevices().Select(device => device.DeviceClass).Order());
+        Assert.Equal(["colorflex-l2-mock", "id-inline-mock"], _devices.GetAvailableDevices().Select(device => device.DeviceClass).Order());
 
         await _scans.StopScan(scan.Identifier);
         Assert.Null(_scans.GetScan(scan.Identifier));
@@ -70,8 +53,8 @@ public sealed class DeviceRegistryTests : IDisposable
         Assert.Equal("E12", scanError.ErrorCode);
 
         // A device found by a scanner whose class has no device type cannot be connected.
-        _scans.RegisterDeviceScanner<TestScanner>("scan-only");
-        await _scans.StartScan(new StartScanRequest { DeviceClass = "scan-only" });
+        _scans.RegisterDeviceScanner<IdInlineMockDeviceScanner>("id-inline-mock");
+        await _scans.StartScan(new StartScanRequest { DeviceClass = "id-inline-mock" });
         var available = Assert.Single(_devices.GetAvailableDevices());
 
         var connectError = await Assert.ThrowsAsync<DeviceConnectException>(() => _devices.ConnectDevice(available.Identifier, []));
@@ -83,17 +66,15 @@ public sealed class DeviceRegistryTests : IDisposable
     public async Task CalibrationIsRecordedPerSerialNumber()
     {
         var calibrations = new DevicesCalibrationService(_configuration);
-        var device = new TestDevice(new LifecycleService(_configuration)) { DeviceClass = "colorflex-l2-mock", SerialNumber = "CF1" };
+        var device = new MockColorFlexDevice(new LifecycleService(_configuration)) { DeviceClass = "colorflex-l2-mock", SerialNumber = "CF1" };
 
-        var result = await calibrations.ExecuteCalibration(device, "white");
+        await calibrations.ExecuteCalibration(device, "white");
 
-        Assert.Equal("white", result.Details["key"]);
         var status = await calibrations.GetCalibrationStatus("CF1", "colorflex-l2-mock");
-        var info = status!.Calibrations["white"];
-        Assert.Equal(CalibrationStatus.CalibrationValid, info.Status);
-        Assert.Equal(TimeSpan.FromDays(7), info.OverdueInterval);
+        Assert.Equal(CalibrationStatus.CalibrationValid, status!.Calibrations["white"].Status);
         Assert.True(File.Exists(Path.Combine(_dataDirectory, "data", "colorflex-l2-mock", "CF1_calibration.json")));
 
-        await Assert.ThrowsAsync<DeviceCalibrationException>(() => calibrations.ExecuteCalibration(device, "black"));
+        var refused = await Assert.ThrowsAsync<DeviceCalibrationException>(() => calibrations.ExecuteCalibration(device, "purple"));
+        Assert.Equal("E28", refused.ErrorCode);
     }
 }

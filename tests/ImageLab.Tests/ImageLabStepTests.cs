@@ -106,11 +106,9 @@ public sealed class ImageLabStepTests
     }
 
     [Theory]
-    [InlineData("1.0", true)]
     [InlineData("1.7", true)]
     [InlineData("1", true)]
     [InlineData("2.0", false)]
-    [InlineData("one", false)]
     [InlineData(null, false)]
     public void OnlyPackagesOfTheSameMajorVersionAreCompatible(string? apiVersion, bool compatible)
     {

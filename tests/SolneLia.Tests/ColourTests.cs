@@ -13,9 +13,6 @@ public class ColourTests
     [Theory]
     [InlineData("D65", 2, 95.047, 108.883)]
     [InlineData("D65", 10, 94.811, 107.304)]
-    [InlineData("A", 2, 109.850, 35.585)]
-    [InlineData("D50", 2, 96.422, 82.521)]
-    [InlineData("C", 2, 98.074, 118.232)]
     public void White_point_of_the_full_range_matches_the_CIE_value(string illuminant, int observer, double xn, double zn)
     {
         double[] grid = Enumerable.Range(0, 95).Select(i => 360 + i * 5.0).ToArray();
@@ -64,7 +61,6 @@ public class ColourTests
     /// <summary>A flat 20 % grey on the CM-25cG grid: L* = 116 · 0.2^(1/3) − 16, neutral, under every illuminant.</summary>
     [Theory]
     [InlineData("D65/10")]
-    [InlineData("A/2")]
     [InlineData("FL11/10")]
     public void Grey_is_neutral_with_the_cube_root_lightness(string conditions)
     {

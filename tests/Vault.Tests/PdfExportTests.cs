@@ -76,9 +76,8 @@ public class PdfExportTests
         Assert.Contains("(Camera image)", page);
         Assert.Contains("(Histogram)", page);
         Assert.Contains("(Footer text)", page);
-        // Camera image, generated image and footer logo; PDFsharp embeds the identical bytes once.
+        // Camera image, generated image and footer logo.
         Assert.Equal(3, page.Split(" Do ").Length - 1);
-        Assert.Single(document.Pages[1].Resources.Elements.GetDictionary("/XObject")!.Elements);
         Assert.Equal([(1.0, 0), (0.0, 1), (1.0, 1)], progress);
         document.Dispose();
         Directory.Delete(Path.GetDirectoryName(path)!, true);

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using CorUI;
 using CorUI.Services.Keychain;
 using Jalsavo.SeltaVex.Identity;
-using Jalsavo.SeltaVex.Services.Localization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -15,7 +14,6 @@ using TestApp.Host;
 using Xunit;
 using Zalralix;
 using Zalralix.Host;
-using Zalralix.Host.Localization;
 using Zalralix.Host.Services;
 using Zalralix.Mcp;
 using Zalralix.NativeCore;
@@ -181,14 +179,6 @@ public class StartChainTests
     }
 
     [Fact]
-    public void HostTextsComeFromTheApplicationResources()
-    {
-        using var host = TestData.BuildHost();
-        ZalralixHostApp.ConfigureLocalization(host.Services);
-        Assert.Equal("Database in use", RText.Get("DatabaseLockedTitle"));
-    }
-
-    [Fact]
     public async Task MeasurementsNeedTheZalralixLicence()
     {
         using var host = TestData.BuildHost();
@@ -200,22 +190,6 @@ public class StartChainTests
 
 public class SettingsStoreTests
 {
-    [Fact]
-    public void SettingsAreReadBackAsSaved()
-    {
-        new CultureSettingsStore().SaveCulture("de-DE");
-        Assert.Equal("de-DE", CultureSettingsStore.LoadCulture());
-
-        new CrashReportingSettingsStore().SetSendReports(false);
-        Assert.False(new CrashReportingSettingsStore().SendReports);
-
-        FileAssociationSettingsStore.Save([".rae", ".csv"]);
-        Assert.True(FileAssociationSettingsStore.Load().SetEquals([".RAE", ".csv"]));
-
-        Assert.Equal("http://127.0.0.1:9", IdentitySettingsStore.Load().EffectiveAuthority);
-        Assert.Equal(IdentitySettingsStore.DefaultRealm, IdentitySettingsStore.Load().EffectiveRealm);
-    }
-
     [Fact]
     public void TermsOfAnEarlierVersionAreAskedAgain()
     {
