@@ -1,72 +1,84 @@
-using System.Reflection;
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using CorUI;
+using CorUI.Services.Keychain;
 using Microsoft.Extensions.DependencyInjection;
-using Zalralix;
+using Microsoft.Extensions.Hosting;
+using Zalralix.Host;
+using Zalralix.NativeCore;
 using Zalralix.Services;
-using Zalralix.Services.Intents.Navigation;
+
+// The data root is one for the whole run, so the tests open its vault one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Zalralix.Tests;
 
 /// <summary>
-/// The services as <see cref="ZalralixServiceBuilder"/> registers them, in a temporary configuration folder. What the
-/// desktop host adds on top (the measurement store, the window targets) stands in as <see cref="Stand{T}"/>.
+/// The services as App.OnStartup joins them (<see cref="ZalralixHostApp.RegisterServices"/>), over a temporary data
+/// root set the way Program.Main sets it from ZALRALIX_DATA_PATH. The identity provider is pointed at a closed local
+/// port, and the licence platform and marketplace are switched off, so nothing leaves this machine. The browser
+/// services of CorUI and a keychain in memory stand where the Windows build adds the WPF ones. Unless a test asks for
+/// the program's own licence, Zalralix answers as unlocked, and an unknown file's schema is taken as guessed.
 /// </summary>
 internal sealed class Host : IDisposable
 {
-    public Host(Action<Stand<IMeasurementService>>? measurements = null)
+    public static readonly string Root = Directory.CreateTempSubdirectory("zalralix-tests-").FullName;
+
+    [ModuleInitializer]
+    internal static void Initialize()
     {
-        Folder = Directory.CreateTempSubdirectory("zalralix-tests-").FullName;
-        var store = Stand<IMeasurementService>.Create(measurements);
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddZalralix(Folder);
-        services.AddSingleton(store);
-        services.AddSingleton(Stand<IGlobalNavigationTargets>.Create());
-        Services = services.BuildServiceProvider();
+        Environment.SetEnvironmentVariable("ZALRALIX_DATA_PATH", Root);
+        Constants.ConfigureApplicationConfigPath(Environment.GetEnvironmentVariable("ZALRALIX_DATA_PATH")!);
+        File.WriteAllText(Path.Combine(Root, "identity-settings.json"), """{ "Authority": "http://127.0.0.1:9" }""");
+        Directory.CreateDirectory(Path.Combine(Root, "Settings"));
+        File.WriteAllText(Path.Combine(Root, "Settings", "LicencePlatform.json"), """{ "baseUrl": "" }""");
+        File.WriteAllText(Path.Combine(Root, "Settings", "Marketplace.json"), """{ "baseUrl": "" }""");
     }
 
+    private readonly IHost _host;
+
+    public Host(bool unlocked = true)
+    {
+        Folder = Directory.CreateTempSubdirectory("zalralix-test-").FullName;
+        var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
+        builder.Services.AddCorUIWeb();
+        builder.Services.AddSingleton<IKeychainService, MemoryKeychain>();
+        ZalralixHostApp.RegisterServices(builder);
+        if (unlocked) builder.Services.AddSingleton<IZalralixLicence, Unlocked>();
+        builder.Services.AddSingleton<ISchemaImportInteraction, NoOpSchemaImportInteraction>();
+        _host = builder.Build();
+        // The vault opens as ZalralixHostApp opens it at start.
+        Get<IMeasurementService>().Initialize().GetAwaiter().GetResult();
+    }
+
+    /// <summary>A folder of this test's own, for the files it writes.</summary>
     public string Folder { get; }
 
-    public ServiceProvider Services { get; }
-
-    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+    public T Get<T>() where T : notnull => _host.Services.GetRequiredService<T>();
 
     public void Dispose()
     {
-        Services.Dispose();
+        _host.Dispose();
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
+    }
+
+    private sealed class Unlocked : IZalralixLicence
+    {
+        public event EventHandler? Changed { add { } remove { } }
+        public Task<bool> IsUnlocked() => Task.FromResult(true);
     }
 }
 
-/// <summary>An interface whose members answer with empty results, unless a test says what a member returns.</summary>
-public class Stand<T> : DispatchProxy where T : class
+/// <summary>Keychain kept in memory for the test run.</summary>
+internal sealed class MemoryKeychain : IKeychainService
 {
-    private readonly Dictionary<string, Func<object?[], object?>> _answers = new(StringComparer.Ordinal);
-
-    public static T Create(Action<Stand<T>>? configure = null)
-    {
-        var proxy = DispatchProxy.Create<T, Stand<T>>();
-        configure?.Invoke((Stand<T>)(object)proxy);
-        return proxy;
-    }
-
-    public Stand<T> On(string member, Func<object?[], object?> answer)
-    {
-        _answers[member] = answer;
-        return this;
-    }
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args)
-    {
-        var type = method!.ReturnType;
-        var answer = _answers.TryGetValue(method.Name, out var given) ? given(args ?? []) : null;
-        if (type == typeof(void)) return null;
-        if (type == typeof(Task)) return Task.CompletedTask;
-        if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-        {
-            var result = type.GetGenericArguments()[0];
-            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result)
-                .Invoke(null, [answer ?? (result.IsValueType ? Activator.CreateInstance(result) : null)]);
-        }
-        return answer ?? (type.IsValueType ? Activator.CreateInstance(type) : null);
-    }
+    private readonly ConcurrentDictionary<string, string> _values = new();
+    public Task<bool> Store(string key, string value) { _values[key] = value; return Task.FromResult(true); }
+    public Task<string?> Retrieve(string key) => Task.FromResult(_values.TryGetValue(key, out var value) ? value : null);
+    public Task<bool> Delete(string key) => Task.FromResult(_values.TryRemove(key, out _));
+    public Task<bool> Contains(string key) => Task.FromResult(_values.ContainsKey(key));
+    public Task<bool> StoreCredential(string service, string account, string password) => Store($"{service}/{account}", password);
+    public Task<string?> RetrievePassword(string service, string account) => Retrieve($"{service}/{account}");
+    public Task<bool> DeleteCredential(string service, string account) => Delete($"{service}/{account}");
+    public Task<bool> ContainsCredential(string service, string account) => Contains($"{service}/{account}");
 }

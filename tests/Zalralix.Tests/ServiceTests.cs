@@ -2,7 +2,6 @@ using System.Net;
 using System.Text;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
-using Schema;
 using Zalralix.ImageLab;
 using Zalralix.Porters;
 using Zalralix.Services;
@@ -35,14 +34,24 @@ public sealed class IntentTests
     }
 
     [Fact]
+    public async Task Without_a_licence_an_intent_stops_at_the_licence_gate()
+    {
+        using var host = new Host(unlocked: false);
+
+        var result = await host.Get<IIntentRunner>().RunAsync(new ListJobTemplates(), IntentStart.User("app"));
+
+        Assert.True(LicenceIntentGate.BlockedByLicence(result), result.Reason);
+    }
+
+    [Fact]
     public async Task An_intent_whose_prerequisite_fails_is_blocked_with_the_reason()
     {
         using var host = new Host();
 
-        var result = await host.Get<IIntentRunner>().RunAsync(new GetJob("no-such-job"), IntentStart.Ai("app"));
+        var result = await host.Get<IIntentRunner>().RunAsync(new GetJob("0123456789abcdef01234567"), IntentStart.Ai("app"));
 
         Assert.Equal(IntentOutcome.Blocked, result.Outcome);
-        Assert.Contains("no-such-job", result.Reason);
+        Assert.Contains("0123456789abcdef01234567", result.Reason);
     }
 }
 
@@ -183,47 +192,45 @@ public sealed class ImageLabTests
 
 public sealed class JobTests
 {
-    private static Job Measured() => new()
+    /// <summary>A finished job whose one spot holds the two rows of a CSV table imported as the open dialog imports it.</summary>
+    private static async Task<Job> Measured(Host host)
     {
-        Name = "Hull 7",
-        Status = JobStatus.Completed,
-        OverallVerdict = JobVerdict.Pass,
-        ResultBundleId = "bundle",
-        TemplateSnapshot = new JobTemplate
+        var measurements = host.Get<IMeasurementService>();
+        var file = Path.Combine(host.Folder, "panels.csv");
+        await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,88.5\nB,90.25\n");
+        var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { });
+        var bundle = (await measurements.GetMeasurementBundle(bundleId!))!;
+        return new Job
         {
-            Name = "Hull roughness",
-            Nodes = [new JobNode { NodeId = "spot", Kind = JobNodeKind.Position, Name = "Spot 1", MetricIds = ["Dbl0006"] }],
-        },
-        Results = [new JobNodeResult { NodeId = "spot", MeasurementIds = ["m1", "m2"], Verdict = JobVerdict.Pass }],
-    };
-
-    private static Host Store() => new(store => store
-        .On(nameof(IMeasurementService.GetMeasurementBundle), _ => new MeasurementBundle
-        {
-            Identifier = "bundle", Name = "Hull 7",
-            Metrics = [new Metric("Dbl0006", "gloss", new() { ["en-US"] = "Gloss 60°" }, DataTypes.Decimal, Unit: "GU")],
-        })
-        .On(nameof(IMeasurementService.GetCompactMeasurement), args => new CompactMeasurement
-        {
-            Identifier = (string)args[1]!, Name = (string)args[1]!, MeasurementBundleId = "bundle",
-            Data = [new CompactData("Dbl0006", args[1] as string == "m1" ? 88.5 : 90.25)],
-        }));
+            Name = "Hull 7",
+            Status = JobStatus.Completed,
+            OverallVerdict = JobVerdict.Pass,
+            ResultBundleId = bundleId,
+            TemplateSnapshot = new JobTemplate
+            {
+                Name = "Hull roughness",
+                Nodes = [new JobNode { NodeId = "spot", Kind = JobNodeKind.Position, Name = "Spot 1", MetricIds = [.. bundle.Metrics.Select(metric => metric.MetricId)] }],
+            },
+            Results = [new JobNodeResult { NodeId = "spot", MeasurementIds = await measurements.GetMeasurementIds(bundle), Verdict = JobVerdict.Pass }],
+        };
+    }
 
     [Fact]
     public async Task A_job_run_exports_as_csv_and_json()
     {
-        using var host = Store();
+        using var host = new Host();
+        var job = await Measured(host);
         var exports = host.Get<IJobExportService>();
         var csv = Path.Combine(host.Folder, "hull.csv");
         var json = Path.Combine(host.Folder, "hull.json");
 
-        await exports.Export(Measured(), "zalralix.job.csv-readings", csv);
-        await exports.Export(Measured(), "zalralix.job.json", json);
+        await exports.Export(job, "zalralix.job.csv-readings", csv);
+        await exports.Export(job, "zalralix.job.json", json);
 
         var table = await File.ReadAllTextAsync(csv);
-        Assert.Contains("Gloss 60° [GU]", table);
-        Assert.Contains("88.5", table);
-        Assert.Contains("90.25", table);
+        Assert.Contains(",Sample,Gloss 60", table);
+        Assert.Contains(",Spot 1,Position,1,,,A,88.5", table);
+        Assert.Contains(",Spot 1,Position,2,,,B,90.25", table);
         var document = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(json));
         Assert.Contains("Hull 7", document.RootElement.GetRawText());
     }
@@ -231,10 +238,10 @@ public sealed class JobTests
     [Fact]
     public async Task An_unknown_export_format_is_refused_and_writes_nothing()
     {
-        using var host = Store();
+        using var host = new Host();
         var path = Path.Combine(host.Folder, "hull.xyz");
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => host.Get<IJobExportService>().Export(Measured(), "no.such.format", path));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => host.Get<IJobExportService>().Export(new Job { Name = "Hull 7" }, "no.such.format", path));
 
         Assert.False(File.Exists(path));
     }
@@ -285,7 +292,7 @@ public sealed class SyntheticDataTests
     public async Task Synthetic_data_is_refused_without_its_licence()
     {
         using var host = new Host();
-        var service = new SyntheticDataService(host.Get<IMeasurementService>(), host.Get<ICategoryService>(), host.Get<ILicenceManagerService>());
+        var service = host.Get<SyntheticDataService>();
 
         var refusal = await Assert.ThrowsAsync<UserMessageException>(() => service.Generate(new SyntheticRequest { Kind = SyntheticKind.Device }));
 
