@@ -121,6 +121,7 @@ public static class ZalralixServiceBuilder
         // ImageLab - singletons.
         services.AddSingleton<ImageLabStepRegistry>();
         services.AddSingleton<ImageLabPipelineRunner>();
+        services.AddSingleton<ImageLabSessions>();
         services.AddSingleton<ImageRecipePreprocessor>();
 
         // Imaging — OSS NoOp.
@@ -230,6 +231,9 @@ public static class ZalralixServiceBuilder
             sp.GetRequiredService<PorterProjectService>(),
             sp.GetRequiredService<IStringLocalizer<Global>>(),
             sp.GetService<IHtmlToPdfEngine>()));
+
+        // Synthetic data generator - singleton, used by its page and its intent.
+        services.AddSingleton<Zalralix.Services.SyntheticData.SyntheticDataService>();
 
         // Intent services.
         services.AddZalralixIntents();

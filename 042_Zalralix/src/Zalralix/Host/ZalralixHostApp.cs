@@ -146,7 +146,6 @@ public class ZalralixHostApp : ICorUIApplication
         builder.Services.AddSingleton<HubDeviceActivity>();
         builder.Services.AddSingleton<CodeTrustService>();
         builder.Services.AddSingleton<HarvestImporter>();
-        builder.Services.AddSingleton<Zalralix.Services.SyntheticData.SyntheticDataService>();
         builder.Services.AddSingleton(_ => new Zalralix.Services.About.ProductInfoService());
         builder.Services.AddZalralixMcp(Constants.ApplicationConfigPath);
         builder.Services.AddSingleton<ICulturePersistence, CultureSettingsStore>();
