@@ -43,6 +43,7 @@ internal sealed class Host : IDisposable
         var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
         builder.Services.AddCorUIWeb();
         builder.Services.AddSingleton<IKeychainService, MemoryKeychain>();
+        builder.Services.AddSingleton<CorUI.Services.Window.IWindowService, NoWindows>();
         ZalralixHostApp.RegisterServices(builder);
         if (unlocked) builder.Services.AddSingleton<IZalralixLicence, Unlocked>();
         builder.Services.AddSingleton<ISchemaImportInteraction, NoOpSchemaImportInteraction>();
@@ -81,4 +82,11 @@ internal sealed class MemoryKeychain : IKeychainService
     public Task<string?> RetrievePassword(string service, string account) => Retrieve($"{service}/{account}");
     public Task<bool> DeleteCredential(string service, string account) => Delete($"{service}/{account}");
     public Task<bool> ContainsCredential(string service, string account) => Contains($"{service}/{account}");
+}
+
+/// <summary>Stands for the WPF window service (AddWpf); the browser one needs a renderer's JS runtime.</summary>
+internal sealed class NoWindows : CorUI.Services.Window.IWindowService
+{
+    public Task OpenWindow(CorUI.WindowConfiguration config, bool asMainWindow = false) => Task.CompletedTask;
+    public Task CloseWindow(string windowId) => Task.CompletedTask;
 }

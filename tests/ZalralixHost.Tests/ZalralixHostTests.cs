@@ -66,6 +66,7 @@ internal static class TestData
         var builder = Host.CreateApplicationBuilder();
         builder.Services.AddCorUIWeb();
         builder.Services.AddSingleton<IKeychainService, MemoryKeychain>();
+        builder.Services.AddSingleton<CorUI.Services.Window.IWindowService, NoWindows>();
         ZalralixHostApp.RegisterServices(builder);
         return builder.Build();
     }
