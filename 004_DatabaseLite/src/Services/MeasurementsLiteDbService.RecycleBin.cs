@@ -76,7 +76,8 @@ public partial class MeasurementsLiteDbService
                 ["row"] = row,
             });
             await rows.DeleteAsync(new ObjectId(id));
-            progress?.Report((++moved, measurementIds.Count));
+            moved++;
+            progress?.Report((moved, measurementIds.Count));
         }
 
         return moved;

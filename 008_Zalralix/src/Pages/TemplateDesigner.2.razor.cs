@@ -44,7 +44,7 @@ public partial class TemplateDesigner
            && !metric.MetricId.Contains('[')
            && !metric.MetricId.StartsWith("SPECTRAL", StringComparison.OrdinalIgnoreCase)
            && !metric.MetricId.Contains("HEADER", StringComparison.OrdinalIgnoreCase)
-           && !metric.Category.Contains("header", StringComparison.OrdinalIgnoreCase);
+           && !(metric.Category?.Contains("header", StringComparison.OrdinalIgnoreCase) ?? false);
 
     // A device class selects the schema whose name holds its keyword.
     private string? SchemaForDeviceClass(string deviceClass)

@@ -46,5 +46,5 @@ public interface ILicenceManagerService
 			&& string.Equals(licence.TargetId, featureId, StringComparison.OrdinalIgnoreCase));
 
 	/// <summary>The id of this machine that licences are bound to; null when the store does not know it.</summary>
-	Task<string?> GetHostId() => Task.FromResult<string?>(null);
+	Task<string?> GetHostId();
 }

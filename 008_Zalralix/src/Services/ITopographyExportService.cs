@@ -15,5 +15,5 @@ public interface ITopographyExportService
     Task<bool> ExportX3p(GlossPlot3DData plot, string unit, CompactMeasurement measurement, string metricId);
 
     /// <summary>The height map as X3P file content; null where this host cannot write X3P.</summary>
-    byte[]? ToX3p(GlossPlot3DData plot, string unit, CompactMeasurement measurement, string metricId) => null;
+    byte[]? ToX3p(GlossPlot3DData plot, string unit, CompactMeasurement measurement, string metricId);
 }

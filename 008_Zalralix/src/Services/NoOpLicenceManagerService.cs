@@ -24,4 +24,6 @@ public class NoOpLicenceManagerService : ILicenceManagerService
         => Task.FromResult(new LicenceImportResult(0, 0, 0, Array.Empty<string>()));
 
     public Task RemoveLicence(string token) => Task.CompletedTask;
+
+    public Task<string?> GetHostId() => Task.FromResult<string?>(null);
 }

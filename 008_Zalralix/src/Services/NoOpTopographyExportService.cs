@@ -12,4 +12,6 @@ public sealed class NoOpTopographyExportService : ITopographyExportService
 
     public Task<bool> ExportX3p(GlossPlot3DData plot, string unit, CompactMeasurement measurement, string metricId)
         => Task.FromResult(false);
+
+    public byte[]? ToX3p(GlossPlot3DData plot, string unit, CompactMeasurement measurement, string metricId) => null;
 }

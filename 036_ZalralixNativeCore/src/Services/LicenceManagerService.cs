@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.IO.Compression;
 using Zalralix.Services;
 using Zalralix.NativeCore.Licensing;
+using Jalsavo.SeltaVex.Helpers;
 using Jalsavo.SeltaVex.Licensing;
 using Jalsavo.SeltaVex.Logger;
 
@@ -111,6 +112,8 @@ namespace Zalralix.NativeCore.Services
             LicencesChanged?.Invoke(this, EventArgs.Empty);
             return Task.CompletedTask;
         }
+
+        public Task<string?> GetHostId() => Task.FromResult(SystemHelper.GetUniqueHardwareId());
 
         private static async Task<IReadOnlyList<string>> ReadTokens(string filePath)
         {

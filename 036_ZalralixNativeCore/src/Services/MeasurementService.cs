@@ -1369,7 +1369,7 @@ if (!string.IsNullOrEmpty(existingBundleId))
         {
             // A hierarchy without children is not skipped; it falls through and is handled
             // like any other component when it has a source identifier.
-            if (component.Type == MeasurementTypes.Hierarchy && component.Components != null)
+            if (component.Type is MeasurementTypes.Hierarchy or MeasurementTypes.Composite && component.Components != null)
             {
                 // Recursively process nested hierarchy components
                 ProcessComponentsRecursively(component.Components, compactMeasurement, metricIds, schema);

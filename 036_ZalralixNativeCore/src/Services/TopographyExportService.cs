@@ -44,6 +44,9 @@ public class TopographyExportService : ITopographyExportService
         return true;
     }
 
+    public byte[]? ToX3p(GlossPlot3DData plot, string unit, CompactMeasurement measurement, string metricId)
+        => BuildX3p(plot, unit, measurement, metricId);
+
     public static byte[] BuildX3p(GlossPlot3DData plot, string unit, CompactMeasurement? measurement, string metricId)
     {
         // A null scale means the unit is not a length; X3P heights must be in metres, so such data
