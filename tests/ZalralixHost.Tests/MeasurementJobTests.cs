@@ -1,6 +1,4 @@
 using System.Reflection;
-using CorUI;
-using CorUI.Services.Keychain;
 using Jalsavo.AppearanceElements.Porters.Devices.X3p;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
@@ -9,7 +7,6 @@ using Jalsavo.SeltaVex.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
-using Zalralix.Host;
 using Zalralix.Pages;
 using Zalralix.Services;
 using Zalralix.Services.Gloss;
@@ -23,16 +20,11 @@ namespace ZalralixHost.Tests;
 /// </summary>
 public class MeasurementJobTests
 {
-    private static IHost BuildHost()
+    private static IHost BuildHost() => TestData.BuildHost(services =>
     {
-        var builder = Host.CreateApplicationBuilder();
-        builder.Services.AddCorUIWeb();
-        builder.Services.AddSingleton<IKeychainService, MemoryKeychain>();
-        ZalralixHostApp.RegisterServices(builder);
-        builder.Services.AddSingleton<IZalralixLicence, Unlocked>();
-        builder.Services.AddSingleton<ISchemaImportInteraction, NoOpSchemaImportInteraction>();
-        return builder.Build();
-    }
+        services.AddSingleton<IZalralixLicence, Unlocked>();
+        services.AddSingleton<ISchemaImportInteraction, NoOpSchemaImportInteraction>();
+    });
 
     private sealed class Unlocked : IZalralixLicence
     {

@@ -59,15 +59,16 @@ internal static class TestData
 
     /// <summary>
     /// The services as App.OnStartup joins them, with the browser services of CorUI and a keychain in
-    /// memory where the Windows build adds the WPF ones (AddWpf).
+    /// memory where the Windows build adds the WPF ones (AddWpf); a test's own setup comes last.
     /// </summary>
-    public static IHost BuildHost()
+    public static IHost BuildHost(Action<IServiceCollection>? setup = null)
     {
         var builder = Host.CreateApplicationBuilder();
         builder.Services.AddCorUIWeb();
         builder.Services.AddSingleton<IKeychainService, MemoryKeychain>();
         builder.Services.AddSingleton<CorUI.Services.Window.IWindowService, NoWindows>();
         ZalralixHostApp.RegisterServices(builder);
+        setup?.Invoke(builder.Services);
         return builder.Build();
     }
 
