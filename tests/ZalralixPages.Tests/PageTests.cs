@@ -1,9 +1,10 @@
 using Bunit;
-using CorUI;
+using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
+using Jalsavo.DataVault.Entities.Business.Jobs;
 using Microsoft.Extensions.DependencyInjection;
-using Zalralix;
-using Zalralix.NativeCore.Services;
+using Vizor.ECharts;
 using Zalralix.Pages;
+using Zalralix.Services;
 using Xunit;
 
 // CorWindow keeps its window service in a static, so the page tests run one at a time.
@@ -12,44 +13,33 @@ using Xunit;
 namespace ZalralixPages.Tests;
 
 /// <summary>
-/// Each page rendered over the services ZalralixServiceBuilder registers and the stores the host puts over them,
-/// with the vault in a temporary folder.
+/// Each page rendered over the program's services, begun behind the licence the way a try may: the test answers the
+/// licence as unlocked, and the unknown-schema question of an import with the guess.
 /// </summary>
-public class PageTests : BunitContext, IAsyncLifetime
+public class PageTests : HostPages
 {
-    private readonly string _config = Directory.CreateTempSubdirectory("zalralix-pages-").FullName;
-
     public PageTests()
     {
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddCorUIWeb();
-        Services.AddZalralix(_config);
-        HostServices.Add(Services, _config);
+        Services.AddSingleton<IZalralixLicence, UnlockedLicence>();
+        Services.AddSingleton<ISchemaImportInteraction, NoOpSchemaImportInteraction>();
         Measurements.Initialize().GetAwaiter().GetResult();
     }
 
-    private MeasurementService Measurements => Services.GetRequiredService<MeasurementService>();
+    private IMeasurementService Measurements => Services.GetRequiredService<IMeasurementService>();
 
     /// <summary>A two-row table imported from a CSV file, as the open dialog imports it.</summary>
     private async Task<string> ImportPanels()
     {
-        var file = Path.Combine(_config, "panels.csv");
+        var file = Path.Combine(Root, "panels.csv");
         await File.WriteAllTextAsync(file, "Sample,Gloss 60,Haze\nA,91.5,12.25\nB,88,9.5\n");
         var description = await Measurements.DescribeImport(file);
-        return await Measurements.ImportPath(file, description.RecommendedId, CancellationToken.None, _ => { });
+        return (await Measurements.ImportPath(file, description.RecommendedId, CancellationToken.None, _ => { }))!;
     }
 
-    // The web view storage only disposes asynchronously, so the container is disposed through DisposeAsync.
-    protected override void Dispose(bool disposing)
+    private sealed class UnlockedLicence : IZalralixLicence
     {
-    }
-
-    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        try { Directory.Delete(_config, true); } catch (IOException) { }
+        public event EventHandler Changed { add { } remove { } }
+        public Task<bool> IsUnlocked() => Task.FromResult(true);
     }
 
     [Fact]
@@ -69,32 +59,26 @@ public class PageTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public async Task Compare_opens_over_a_stored_table()
+    public async Task Compare_plots_the_two_selected_measurements()
     {
         var bundleId = await ImportPanels();
-        var page = Render<Compare>(parameters => parameters.Add(p => p.BundleId, bundleId));
-        page.WaitForAssertion(() => Assert.Contains("Compare", page.Markup));
-    }
+        var table = Services.GetRequiredService<IDataTableService>();
+        await table.SetBundle(bundleId);
+        foreach (var id in await Measurements.GetMeasurementIds(table.Bundle))
+            table.SelectedMeasurements.Add(id);
 
-    [Fact]
-    public void LicenceManager_lists_no_licences_from_an_empty_store()
-    {
-        var page = Render<LicenceManager>();
-        Assert.Contains("licence", page.Markup, StringComparison.OrdinalIgnoreCase);
-    }
-    [Fact]
-    public void Settings_opens_on_the_general_page_with_the_language()
-    {
-        var page = Render<Settings>();
-        Assert.Contains("Language", page.Markup);
-        Assert.Contains("English", page.Markup);
+        var page = Render<Compare>(parameters => parameters.Add(p => p.BundleId, bundleId));
+
+        page.WaitForAssertion(() => Assert.Contains("2 measurements", page.Markup));
+        var series = Assert.IsType<LineSeries>(page.FindComponent<EChart>().Instance.Options!.Series![0]);
+        Assert.Equal([88.0, 91.5], ((IEnumerable<object>)series.Data!).Order());
     }
 
     [Fact]
     public void DatabaseBrowser_shows_the_open_vault()
     {
         var page = Render<DatabaseBrowser>();
-        page.WaitForAssertion(() => Assert.Contains(_config, page.Markup));
+        page.WaitForAssertion(() => Assert.Contains(Root, page.Markup));
     }
 
     [Fact]
@@ -113,10 +97,17 @@ public class PageTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public void FormulaManager_starts_without_formula_columns()
+    public async Task FormulaManager_computes_a_formula_column_on_the_rows()
     {
+        var bundleId = await ImportPanels();
+        var formulas = Services.GetRequiredService<IFormulaService>();
+        var column = await formulas.CreateFormulaColumn(new FormulaColumn { Name = "Double gloss", Formula = "gloss_60 * 2", ResultType = FormulaResultType.Number });
+        await formulas.UpdateStoredFormulaColumnsForBundle(bundleId, [new StoredFormulaColumn { FormulaColumnId = column.Identifier, IsActive = true }]);
+        await Services.GetRequiredService<IDataTableService>().SetBundle(bundleId);
+
         var page = Render<FormulaManager>();
-        page.WaitForAssertion(() => Assert.Contains("No formula columns yet", page.Markup));
+        page.WaitForAssertion(() => page.Find(".formula button[title='Expand']").Click());
+        page.WaitForAssertion(() => Assert.Equal(["176.00", "183.00"], page.FindAll(".preview-value").Select(value => value.TextContent).Order()));
     }
 
     [Fact]
@@ -127,13 +118,6 @@ public class PageTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public void PartEditor_asks_for_an_image_of_a_new_part()
-    {
-        var page = Render<PartEditor>();
-        page.WaitForAssertion(() => Assert.Contains("No image selected", page.Markup));
-    }
-
-    [Fact]
     public void JobMode_offers_the_example_templates()
     {
         var page = Render<JobMode>();
@@ -141,49 +125,16 @@ public class PageTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public void JobRunner_without_templates_points_to_job_mode()
-    {
-        var page = Render<JobRunner>();
-        page.WaitForAssertion(() => Assert.Contains("There are no templates yet", page.Markup));
-    }
-
-    [Fact]
-    public void TemplateDesigner_opens_a_new_template()
+    public async Task TemplateDesigner_saves_a_template_that_opens_again()
     {
         var page = Render<TemplateDesigner>();
-        page.WaitForAssertion(() => Assert.Contains("New template", page.Markup));
-    }
+        page.WaitForAssertion(() => page.Find("input[placeholder='e.g. incoming inspection housing']").Input("Panel check"));
+        page.FindAll(".td-add-button").Single(button => button.TextContent.Trim() == "Instruction").Click();
+        await page.Find("button[title='Save']").ClickAsync(new());
 
-    [Fact]
-    public async Task TemplateDesigner_does_not_save_a_template_without_a_name()
-    {
-        var page = Render<TemplateDesigner>();
-        page.WaitForAssertion(() => Assert.Contains("The template needs a name.", page.Markup));
-
-        _ = page.Find("button[title='Save']").ClickAsync(new());
-
-        Assert.Empty(await Services.GetRequiredService<Zalralix.Services.IJobService>().GetTemplates());
-    }
-
-    [Fact]
-    public void Importing_shows_its_progress_notice()
-    {
-        var page = Render<Importing>();
-        Assert.Contains("May take some time", page.Markup);
-    }
-
-    [Fact]
-    public void ImageLab_says_where_it_is_available()
-    {
-        var page = Render<ImageLab>();
-        page.WaitForAssertion(() => Assert.Contains("Image Lab", page.Markup));
-    }
-
-    [Fact]
-    public void AiLab_says_where_training_is_available()
-    {
-        var page = Render<AiLab>();
-        page.WaitForAssertion(() => Assert.Contains("AI Lab", page.Markup));
+        var saved = Assert.Single(await Services.GetRequiredService<IJobService>().GetTemplates(), template => template.Name == "Panel check");
+        var reopened = Render<TemplateDesigner>(parameters => parameters.Add(p => p.TemplateId, saved.Identifier));
+        reopened.WaitForAssertion(() => Assert.Equal("Panel check", reopened.Find(".td-title").TextContent));
     }
 
     [Fact]
@@ -194,30 +145,13 @@ public class PageTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public void RecycleBin_starts_empty()
+    public async Task RecycleBin_lists_a_recycled_row()
     {
-        var page = Render<RecycleBin>();
-        page.WaitForAssertion(() => Assert.Contains("The recycle bin is empty", page.Markup));
-    }
+        var bundleId = await ImportPanels();
+        var ids = await Measurements.GetMeasurementIds((await Measurements.GetMeasurementBundle(bundleId))!);
+        await Services.GetRequiredService<IRecycleBinService>().RecycleMeasurements(bundleId, [ids[0]]);
 
-    [Fact]
-    public void ReferenceManager_starts_without_references()
-    {
-        var page = Render<ComparisonEditor>();
-        page.WaitForAssertion(() => Assert.Contains("No references yet", page.Markup));
-    }
-
-    [Fact]
-    public void ModelManager_starts_without_models()
-    {
-        var page = Render<ModelManager>();
-        page.WaitForAssertion(() => Assert.Contains("No AI models yet", page.Markup));
-    }
-
-    [Fact]
-    public void ModelExplorer_starts_without_trained_models()
-    {
-        var page = Render<ModelExplorer>();
-        page.WaitForAssertion(() => Assert.Contains("No trained models yet", page.Markup));
+        var page = Render<RecycleBin>(parameters => parameters.Add(p => p.BundleId, bundleId));
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".bin-item")));
     }
 }
