@@ -155,3 +155,17 @@ public class PageTests : HostPages
         page.WaitForAssertion(() => Assert.Single(page.FindAll(".bin-item")));
     }
 }
+
+/// <summary>Home over the program's registration as it starts with no licence installed.</summary>
+public class UnlicensedPageTests : HostPages
+{
+    [Fact]
+    public void Home_opens_unlicensed_and_its_licence_manager_button_opens_the_licence_manager()
+    {
+        var page = Render<Home>();
+
+        page.Find("button[title='Licence Manager']").Click();
+
+        Assert.Contains(JSInterop.Invocations, call => call.Identifier == "open" && call.Arguments[0] is string url && url.EndsWith("/licence-manager"));
+    }
+}

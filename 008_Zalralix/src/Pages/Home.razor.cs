@@ -746,7 +746,7 @@ public class Home : ZalralixWindow, IDisposable
         // finishes may apply its results, so two focus events in a row cannot leave the older data
         // on screen.
         var sequence = ++_reloadSequence;
-        var bundles = (await MeasurementService.GetMeasurementBundles()).ToList();
+        var bundles = (await ReadMeasurementBundles()).ToList();
 
         // When database switching is unavailable, the current list is kept as it is rather than
         // cleared, so the database menu keeps whatever it already had.
@@ -762,6 +762,22 @@ public class Home : ZalralixWindow, IDisposable
         MeasurementBundles = bundles;
         KnownDatabases = knownDatabases;
         StateHasChanged();
+    }
+
+    /// <summary>
+    /// The tables of the database. Without a Zalralix licence every read is refused, so the list
+    /// stays empty and the start window still opens, with its way to the licence manager.
+    /// </summary>
+    private async Task<IEnumerable<MeasurementBundle>> ReadMeasurementBundles()
+    {
+        try
+        {
+            return await MeasurementService.GetMeasurementBundles();
+        }
+        catch (Exception ex) when (ZalralixLicence.IsRequired(ex))
+        {
+            return [];
+        }
     }
 
     protected override async Task OnInitializedAsync()
@@ -783,7 +799,7 @@ public class Home : ZalralixWindow, IDisposable
 
         // Incremental load: add each bundle as it's produced so the list renders
         // progressively instead of waiting for the whole thing.
-        foreach (var measurementBundle in await MeasurementService.GetMeasurementBundles())
+        foreach (var measurementBundle in await ReadMeasurementBundles())
         {
             MeasurementBundles.Add(measurementBundle);
             // Renders after each added bundle, so the list grows visibly while loading.
