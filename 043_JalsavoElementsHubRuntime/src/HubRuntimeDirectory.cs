@@ -25,7 +25,7 @@ public sealed class HubRuntimeDirectory
 
     /// <summary>The default directory: per-user under LocalApplicationData, split by build category and runtime name.</summary>
     public static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "Jalsavo Instruments Ltd",
         "Jalsavo Elements Hub" + (Category == "release" ? string.Empty : " - " + EnvironmentName),
         "Runtime");

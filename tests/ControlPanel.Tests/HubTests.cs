@@ -1,3 +1,4 @@
+using System.Reflection;
 using Jalsavo.ElementsHub.Client.Api;
 using Jalsavo.ElementsHub.ControlPanel;
 using Jalsavo.ElementsHub.ControlPanel.Hub;
@@ -90,5 +91,44 @@ public class HubStopTests
         Assert.Equal(HubState.Stopped, supervisor.Status.State);
         Assert.Throws<ArgumentException>(() => System.Diagnostics.Process.GetProcessById(processId));
         Assert.Contains(supervisor.Output.Snapshot(), line => line == "[Control Panel] Hub stopped.");
+    }
+
+    [Fact]
+    public async Task On_a_new_users_machine_the_panel_finds_and_stops_the_hub_it_starts()
+    {
+        // A new user's home has no .local/share yet.
+        string home = Directory.CreateTempSubdirectory("cp-new-user-").FullName, originalHome = Environment.GetEnvironmentVariable("HOME")!;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        try
+        {
+            await using HubSupervisor supervisor = await HubFixture.StartHubAsync();
+            await supervisor.StopAsync();
+
+            Assert.Equal(HubState.Stopped, supervisor.Status.State);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", originalHome);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", HubFixture.DataHome);
+            Directory.Delete(home, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Stop_ends_on_stopped_when_the_exit_event_comes_after_it()
+    {
+        await using HubSupervisor supervisor = await HubFixture.StartHubAsync();
+        TaskCompletionSource exited = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        supervisor.Output.LineAdded += line => { if (line.StartsWith("[Control Panel] Hub exited")) exited.TrySetResult(); };
+        // The child's Exited event runs under the lock of its Process: holding that lock over the
+        // stop makes the event come after it, as in one of four stops in the panel.
+        object child = typeof(HubSupervisor).GetField("_child", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(supervisor)!;
+
+        await Task.Run(() => { lock (child) supervisor.StopAsync().Wait(); }, TestContext.Current.CancellationToken);
+        await exited.Task.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken);
+        lock (child) { } // the event has run to its end
+
+        Assert.Equal(HubState.Stopped, supervisor.Status.State);
     }
 }

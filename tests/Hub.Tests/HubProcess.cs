@@ -22,13 +22,13 @@ public sealed class HubProcess : IDisposable
     public string DataDirectory { get; }
     private readonly StringBuilder _output = new();
 
-    public HubProcess(string? dataDirectory = null)
+    public HubProcess(string? dataDirectory = null, bool fromBuildOutput = false)
     {
         DataDirectory = dataDirectory ?? Directory.CreateTempSubdirectory("hub-tests-").FullName;
         var port = FreePort();
         var start = new ProcessStartInfo("dotnet")
         {
-            WorkingDirectory = Metadata("HubDirectory"),
+            WorkingDirectory = fromBuildOutput ? Path.GetDirectoryName(Metadata("HubDll")) : Metadata("HubDirectory"),
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             RedirectStandardInput = true,

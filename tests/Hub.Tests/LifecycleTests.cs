@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Hub.Tests;
 
 /// <summary>
-/// Jobs that stop the hub, each on hubs of its own.
+/// Jobs that start or stop the hub, each on hubs of its own.
 /// </summary>
 public class LifecycleTests
 {
@@ -18,6 +18,18 @@ public class LifecycleTests
 
         Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
         Assert.True(hub.WaitForExit(TimeSpan.FromSeconds(20)), hub.Output);
+        Directory.Delete(hub.DataDirectory, recursive: true);
+    }
+
+    [Fact]
+    public async Task Started_from_its_build_output_the_hub_serves_the_app()
+    {
+        using var hub = new HubProcess(fromBuildOutput: true);
+
+        var response = await hub.Client.GetAsync("app");
+        hub.Dispose();
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Directory.Delete(hub.DataDirectory, recursive: true);
     }
 

@@ -467,9 +467,9 @@ public sealed class HubSupervisor : IAsyncDisposable
         _child = null;
         process.Dispose();
 
-        // Exits during a deliberate stop or before a status was set are only logged, not reported
-        // as errors.
-        if (_status.State is HubState.NotStarted or HubState.Stopping)
+        // Exits during or after a deliberate stop (the event may come after Stopped is published) or
+        // before a status was set are only logged, not reported as errors.
+        if (_status.State is HubState.NotStarted or HubState.Stopping or HubState.Stopped)
         {
             Output.AppendNote($"Hub exited with code {exitCode}.");
             return;

@@ -80,7 +80,7 @@ public class AppService(
     /// &amp;quot;{productName} - {environmentName}&amp;quot; for local and beta builds.
     /// </summary>
     public static readonly string LocalAppData = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         _companyName.Replace(".", ""),
         $"{ProductName}{(Category == "release" ? string.Empty : $" - {EnvironmentName}")}");
 
