@@ -263,6 +263,7 @@ namespace Zalralix.Pages
             // page.
             StepProjects.Changed -= OnProjectsChanged;
             StepProjects.CompilingChanged -= OnCompilingChanged;
+            Sessions.Unregister(this);
             _runCancellation?.Cancel();
             try
             {

@@ -7,6 +7,7 @@ using Zalralix.Services;
 using Zalralix.Services.ImageLab;
 using Zalralix.Services.ImageLab.Projects;
 using Zalralix.Services.ImageLab.Steps;
+using Zalralix.Services.Intents.ImageLab;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.ImageLab;
 using Jalsavo.SolneLia.Business.Particles;
@@ -15,7 +16,7 @@ using System.Globalization;
 
 namespace Zalralix.Pages
 {
-    public partial class ImageLab : ZalralixWindow, IAsyncDisposable
+    public partial class ImageLab : ZalralixWindow, IAsyncDisposable, IImageLabSession
     {
         /// <summary>
         /// Dependencies are property-injected by the Blazor renderer before OnInitializedAsync
@@ -33,9 +34,12 @@ namespace Zalralix.Pages
         [Inject] private ICalibrationProfileService CalibrationService { get; set; }
         [Inject] private IReferenceSetService ReferenceSetService { get; set; }
         [Inject] private IImageRecipeAnalysisService AnalysisService { get; set; }
+        [Inject] private ImageLabSessions Sessions { get; set; }
 
         [Parameter] public string? BundleId { get; set; }
         [Parameter] public string? MeasurementId { get; set; }
+        /// <summary>The scope of the table window the lab is shown in; null in a window of its own.</summary>
+        [Parameter] public string Scope { get; set; }
 
         private ImageLabImageLoader? _loader;
 
@@ -153,7 +157,67 @@ namespace Zalralix.Pages
                     }
                 }
             }
+            Sessions.Register(this);
         }
+
+        IReadOnlyList<ImageLabSource> IImageLabSession.Sources => _sources;
+
+        /// <summary>
+        /// Steps are saved when they are the loaded recipe's, compared as a recipe stores them; a
+        /// built-in recipe is not tracked as loaded, so its steps count as unsaved like any others.
+        /// </summary>
+        bool IImageLabSession.HasUnsavedSteps => _steps.Count > 0 && (_loadedRecipe == null
+            || !ImageLabRecipeCodec.ToRecipe("", ImageLabRecipeCodec.Load(_loadedRecipe, Registry).Steps).Steps.Select(step => (step.TypeId, step.Enabled, step.ParametersJson))
+                .SequenceEqual(ImageLabRecipeCodec.ToRecipe("", _steps).Steps.Select(step => (step.TypeId, step.Enabled, step.ParametersJson))));
+
+        /// <summary>
+        /// An intent's change goes the way the user's own would: the source is selected, then a
+        /// recipe is loaded or the steps replaced; marks are read again with the bundle.
+        /// </summary>
+        Task IImageLabSession.Apply(ImageLabChange change) => InvokeAsync(async () =>
+        {
+            if (change.ReloadMarks && BundleId != null)
+            {
+                _bundle = await MeasurementService.GetMeasurementBundle(BundleId);
+            }
+            if (change.SourceId != null)
+            {
+                await OnSourceSelected(change.SourceId);
+            }
+            if (change.Recipe != null)
+            {
+                await LoadRecipe(change.Recipe, change.RecipeLoaded);
+            }
+            else if (change.Steps != null)
+            {
+                _steps.Clear();
+                _steps.AddRange(change.Steps);
+                _selectedStageId = null;
+                await RunPipeline();
+            }
+            else if (change.ReloadMarks)
+            {
+                await RunPipeline();
+            }
+            StateHasChanged();
+        });
+
+        Task<object> IImageLabSession.Describe() => Task.FromResult<object>(new
+        {
+            bundle_id = BundleId,
+            measurement_id = MeasurementId,
+            measurement = _measurement?.Name,
+            sources = _sources.Select(source => new { id = source.Id, label = source.Label, heightmap = source.IsHeightmap }).ToList(),
+            source = _selectedSourceId,
+            width = _image?.Width,
+            height = _image?.Height,
+            millimetres_per_pixel_x = _image?.MillimetersPerPixelX,
+            millimetres_per_pixel_y = _image?.MillimetersPerPixelY,
+            recipe = _loadedRecipe == null ? null : new { id = _loadedRecipe.Identifier, name = _loadedRecipe.Name },
+            steps = _steps.Select(ImageLabIntentSupport.DescribeStep).ToList(),
+            unsaved_steps = ((IImageLabSession)this).HasUnsavedSteps,
+            run = ImageLabIntentSupport.DescribeStages(_stages),
+        });
 
         /// <summary>
         /// The viewer is created only once the viewport element exists and has an id, and is
