@@ -1,14 +1,11 @@
 using System.Text.Json;
 using Bunit;
-using CorUI;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.DataVault.Entities.Business.Meta;
 using Jalsavo.DataVault.Entities.Business.Tuples;
 using Microsoft.Extensions.DependencyInjection;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using Zalralix;
-using Zalralix.NativeCore.Services;
 using Zalralix.Pages;
 using Zalralix.Services;
 using Zalralix.Services.Intents;
@@ -18,36 +15,13 @@ using Xunit;
 namespace ZalralixPages.Tests;
 
 /// <summary>The Image Lab page over a measurement with a photo, as the intents find it while it is open.</summary>
-public class ImageLabSessionTests : BunitContext, IAsyncLifetime
+public partial class PageTests
 {
-    private readonly string _config = Directory.CreateTempSubdirectory("zalralix-lab-").FullName;
-
-    public ImageLabSessionTests()
-    {
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddCorUIWeb();
-        Services.AddZalralix(_config);
-        HostServices.Add(Services, _config);
-        Services.GetRequiredService<MeasurementService>().Initialize().GetAwaiter().GetResult();
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-    }
-
-    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        try { Directory.Delete(_config, true); } catch (IOException) { }
-    }
-
     [Fact]
     public async Task Get_image_lab_describes_the_open_lab_of_its_table_window()
     {
-        var measurements = Services.GetRequiredService<MeasurementService>();
-        var file = Path.Combine(_config, "panels.csv");
+        var measurements = Measurements;
+        var file = Path.Combine(Root, "photo.csv");
         await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
         var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { });
         using var png = new MemoryStream();

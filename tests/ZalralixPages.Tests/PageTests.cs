@@ -16,7 +16,7 @@ namespace ZalralixPages.Tests;
 /// Each page rendered over the program's services, begun behind the licence the way a try may: the test answers the
 /// licence as unlocked, and the unknown-schema question of an import with the guess.
 /// </summary>
-public class PageTests : HostPages
+public partial class PageTests : HostPages
 {
     public PageTests()
     {
