@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using CorUI;
 using CorUI.Services.Keychain;
@@ -7,6 +6,7 @@ using Microsoft.Extensions.Hosting;
 using Zalralix.Host;
 using Zalralix.NativeCore;
 using Zalralix.Services;
+using Zalralix.TestDoubles;
 
 // The data root is one for the whole run, so the tests open its vault one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -45,7 +45,7 @@ internal sealed class Host : IDisposable
         builder.Services.AddSingleton<IKeychainService, MemoryKeychain>();
         builder.Services.AddSingleton<CorUI.Services.Window.IWindowService, NoWindows>();
         ZalralixHostApp.RegisterServices(builder);
-        if (unlocked) builder.Services.AddSingleton<IZalralixLicence, Unlocked>();
+        if (unlocked) builder.Services.AddSingleton<IZalralixLicence, UnlockedLicence>();
         builder.Services.AddSingleton<ISchemaImportInteraction, NoOpSchemaImportInteraction>();
         _host = builder.Build();
         // The vault opens as ZalralixHostApp opens it at start.
@@ -63,30 +63,4 @@ internal sealed class Host : IDisposable
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 
-    private sealed class Unlocked : IZalralixLicence
-    {
-        public event EventHandler? Changed { add { } remove { } }
-        public Task<bool> IsUnlocked() => Task.FromResult(true);
-    }
-}
-
-/// <summary>Keychain kept in memory for the test run.</summary>
-internal sealed class MemoryKeychain : IKeychainService
-{
-    private readonly ConcurrentDictionary<string, string> _values = new();
-    public Task<bool> Store(string key, string value) { _values[key] = value; return Task.FromResult(true); }
-    public Task<string?> Retrieve(string key) => Task.FromResult(_values.TryGetValue(key, out var value) ? value : null);
-    public Task<bool> Delete(string key) => Task.FromResult(_values.TryRemove(key, out _));
-    public Task<bool> Contains(string key) => Task.FromResult(_values.ContainsKey(key));
-    public Task<bool> StoreCredential(string service, string account, string password) => Store($"{service}/{account}", password);
-    public Task<string?> RetrievePassword(string service, string account) => Retrieve($"{service}/{account}");
-    public Task<bool> DeleteCredential(string service, string account) => Delete($"{service}/{account}");
-    public Task<bool> ContainsCredential(string service, string account) => Contains($"{service}/{account}");
-}
-
-/// <summary>Stands for the WPF window service (AddWpf); the browser one needs a renderer's JS runtime.</summary>
-internal sealed class NoWindows : CorUI.Services.Window.IWindowService
-{
-    public Task OpenWindow(CorUI.WindowConfiguration config, bool asMainWindow = false) => Task.CompletedTask;
-    public Task CloseWindow(string windowId) => Task.CompletedTask;
 }

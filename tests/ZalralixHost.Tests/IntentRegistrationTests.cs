@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using Zalralix.Services.Intents;
+using Zalralix.TestDoubles;
 
 namespace ZalralixHost.Tests;
 
@@ -18,11 +19,4 @@ public class IntentRegistrationTests
         Assert.Empty(built.Except(handlers.Select(handler => handler.GetType())).Select(type => type.Name));
         Assert.All(handlers, handler => Assert.NotNull(catalog.Find(IntentDescriptor.Of(handler.IntentType).Name)));
     }
-}
-
-/// <summary>Stands for the WPF window service (AddWpf) in TestData.BuildHost; the browser one needs a renderer's JS runtime.</summary>
-internal sealed class NoWindows : CorUI.Services.Window.IWindowService
-{
-    public Task OpenWindow(CorUI.WindowConfiguration config, bool asMainWindow = false) => Task.CompletedTask;
-    public Task CloseWindow(string windowId) => Task.CompletedTask;
 }

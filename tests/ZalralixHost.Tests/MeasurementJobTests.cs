@@ -11,6 +11,7 @@ using Zalralix.Pages;
 using Zalralix.Services;
 using Zalralix.Services.Gloss;
 using Zalralix.Services.Jobs;
+using Zalralix.TestDoubles;
 
 namespace ZalralixHost.Tests;
 
@@ -22,15 +23,9 @@ public class MeasurementJobTests
 {
     private static IHost BuildHost() => TestData.BuildHost(services =>
     {
-        services.AddSingleton<IZalralixLicence, Unlocked>();
+        services.AddSingleton<IZalralixLicence, UnlockedLicence>();
         services.AddSingleton<ISchemaImportInteraction, NoOpSchemaImportInteraction>();
     });
-
-    private sealed class Unlocked : IZalralixLicence
-    {
-        public event EventHandler? Changed { add { } remove { } }
-        public Task<bool> IsUnlocked() => Task.FromResult(true);
-    }
 
     /// <summary>A file imported as the open dialog imports it, with the importer its description recommends.</summary>
     private static async Task<(string BundleId, List<CompactMeasurement> Rows)> Import(IHost host, string path)

@@ -21,6 +21,7 @@ using Zalralix.Pages;
 using Zalralix.Services;
 using Zalralix.Services.Legal;
 using ElementsHub.Runs;
+using Zalralix.TestDoubles;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -83,20 +84,6 @@ internal static class TestData
         directory.SetActive(subject);
         services.GetRequiredService<IKeychainService>().Store(AccountTokenStore.KeyFor(subject), "refresh-token").Wait();
     }
-}
-
-/// <summary>Keychain kept in memory for the test run; like the system's, it outlives a host.</summary>
-internal sealed class MemoryKeychain : IKeychainService
-{
-    private static readonly ConcurrentDictionary<string, string> _values = new();
-    public Task<bool> Store(string key, string value) { _values[key] = value; return Task.FromResult(true); }
-    public Task<string?> Retrieve(string key) => Task.FromResult(_values.TryGetValue(key, out var value) ? value : null);
-    public Task<bool> Delete(string key) => Task.FromResult(_values.TryRemove(key, out _));
-    public Task<bool> Contains(string key) => Task.FromResult(_values.ContainsKey(key));
-    public Task<bool> StoreCredential(string service, string account, string password) => Store($"{service}/{account}", password);
-    public Task<string?> RetrievePassword(string service, string account) => Retrieve($"{service}/{account}");
-    public Task<bool> DeleteCredential(string service, string account) => Delete($"{service}/{account}");
-    public Task<bool> ContainsCredential(string service, string account) => Contains($"{service}/{account}");
 }
 
 public class StartChainTests

@@ -9,6 +9,7 @@ using Velopack;
 using Xunit;
 using Zalralix.Host;
 using Zalralix.NativeCore;
+using Zalralix.TestDoubles;
 
 namespace ZalralixPages.Tests;
 
@@ -57,17 +58,4 @@ public abstract class HostPages : BunitContext, IAsyncLifetime
 
     // The data root stays: the host's settings stores keep the path they first read.
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
-
-    private sealed class MemoryKeychain : IKeychainService
-    {
-        private readonly Dictionary<string, string> _items = [];
-        public Task<bool> Store(string key, string value) { _items[key] = value; return Task.FromResult(true); }
-        public Task<string?> Retrieve(string key) => Task.FromResult(_items.GetValueOrDefault(key));
-        public Task<bool> Delete(string key) => Task.FromResult(_items.Remove(key));
-        public Task<bool> Contains(string key) => Task.FromResult(_items.ContainsKey(key));
-        public Task<bool> StoreCredential(string service, string account, string password) => Store(service + "/" + account, password);
-        public Task<string?> RetrievePassword(string service, string account) => Retrieve(service + "/" + account);
-        public Task<bool> DeleteCredential(string service, string account) => Delete(service + "/" + account);
-        public Task<bool> ContainsCredential(string service, string account) => Contains(service + "/" + account);
-    }
 }

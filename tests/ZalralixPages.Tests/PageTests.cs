@@ -6,6 +6,7 @@ using Vizor.ECharts;
 using Zalralix.Pages;
 using Zalralix.Services;
 using Xunit;
+using Zalralix.TestDoubles;
 
 // CorWindow keeps its window service in a static, so the page tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,12 +35,6 @@ public partial class PageTests : HostPages
         await File.WriteAllTextAsync(file, "Sample,Gloss 60,Haze\nA,91.5,12.25\nB,88,9.5\n");
         var description = await Measurements.DescribeImport(file);
         return (await Measurements.ImportPath(file, description.RecommendedId, CancellationToken.None, _ => { }))!;
-    }
-
-    private sealed class UnlockedLicence : IZalralixLicence
-    {
-        public event EventHandler Changed { add { } remove { } }
-        public Task<bool> IsUnlocked() => Task.FromResult(true);
     }
 
     [Fact]
