@@ -152,15 +152,18 @@ public sealed class SingleInstance : IDisposable
 	/// <param name="onStartHub">Called when another invocation asked the panel to start the hub.</param>
 	public void Listen(Action onActivate, Action onQuit, Action<string?> onStartHub)
 	{
+		// Taken here, as the thread may go round once more after Dispose has disposed the source;
+		// the token still reads as cancelled then.
+		CancellationToken stop = this._stop.Token;
 		Thread thread = new(() =>
 		{
-			while (!this._stop.IsCancellationRequested)
+			while (!stop.IsCancellationRequested)
 			{
 				int request;
 				try
 				{
 					using NamedPipeServerStream server = new(_pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-					server.WaitForConnectionAsync(this._stop.Token).GetAwaiter().GetResult();
+					server.WaitForConnectionAsync(stop).GetAwaiter().GetResult();
 					request = server.ReadByte();
 				}
 				catch (OperationCanceledException)
