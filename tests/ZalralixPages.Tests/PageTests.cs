@@ -1,4 +1,5 @@
 using Bunit;
+using CorUI.Services.Alert;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
 using Microsoft.Extensions.DependencyInjection;
@@ -162,5 +163,27 @@ public class UnlicensedPageTests : HostPages
         page.Find("button[title='Licence Manager']").Click();
 
         Assert.Contains(JSInterop.Invocations, call => call.Identifier == "open" && call.Arguments[0] is string url && url.EndsWith("/licence-manager"));
+    }
+
+    [Fact]
+    public void Unlicensed_a_new_table_is_refused_with_the_licence_message()
+    {
+        var alerts = new Alerts();
+        Services.AddSingleton<IAlertService>(alerts);
+        var page = Render<Home>();
+
+        page.FindAll("button").First(button => button.TextContent.Contains("New Table")).Click();
+
+        page.WaitForAssertion(() => Assert.Equal(ZalralixLicence.RequiredMessage, alerts.Error));
+    }
+
+    /// <summary>Answers the new table's name and keeps the error shown, where the program shows dialogs.</summary>
+    private sealed class Alerts : IAlertService
+    {
+        public string? Error { get; private set; }
+        public Task ShowError(string title, string message) { Error = message; return Task.CompletedTask; }
+        public Task ShowMessage(string title, string message, AlertStyle style = AlertStyle.Informational) => Task.CompletedTask;
+        public Task<bool> ShowConfirm(string title, string message, AlertConfirmOptions? options = null) => Task.FromResult(false);
+        public Task<string?> ShowInput(string title, string message, AlertInputOptions? options = null) => Task.FromResult<string?>("Panels");
     }
 }

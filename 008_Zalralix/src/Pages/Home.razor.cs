@@ -941,12 +941,19 @@ public class Home : ZalralixWindow, IDisposable
             return;
 
         // Only a non-empty id counts as created. Otherwise the start window stays open and nothing
-        // is opened.
-        string measurementId = await MeasurementService.CreateMeasurementBundle(name.Trim());
-        if (!string.IsNullOrEmpty(measurementId))
+        // is opened. Without a licence the table is refused, and the refusal is shown.
+        try
         {
-            await MeasurementService.OpenMeasurement(measurementId, name);
-            await WindowContext.CloseAsync();
+            string measurementId = await MeasurementService.CreateMeasurementBundle(name.Trim());
+            if (!string.IsNullOrEmpty(measurementId))
+            {
+                await MeasurementService.OpenMeasurement(measurementId, name);
+                await WindowContext.CloseAsync();
+            }
+        }
+        catch (Exception ex) when (ZalralixLicence.IsRequired(ex))
+        {
+            await AlertService.ShowError(L["Error"], ex.Message);
         }
     }
     #endregion
