@@ -228,6 +228,7 @@ public sealed class HubSupervisor : IAsyncDisposable
             return;
         }
 
+        var processId = process.Id;
         // Set before reading starts so OnChildExited recognises this process as the current child.
         _child = process;
         process.BeginOutputReadLine();
@@ -235,15 +236,16 @@ public sealed class HubSupervisor : IAsyncDisposable
 
         var deadline = DateTime.UtcNow + _startTimeout;
 
-        while (!process.HasExited && DateTime.UtcNow < deadline)
+        // OnChildExited clears _child and disposes the process, so only the captured id is used here.
+        while (ReferenceEquals(_child, process) && DateTime.UtcNow < deadline)
         {
             // Running only counts once the Hub has written its descriptor for this process id and
             // answers the version probe.
-            if (_runtimeDirectory.TryRead(process.Id) is { } descriptor
+            if (_runtimeDirectory.TryRead(processId) is { } descriptor
                 && descriptor.LocalBaseUrl() is { } url
                 && await ProbeAsync(url, cancellationToken) is { } version)
             {
-                Output.AppendNote($"Hub running on {url} (process {process.Id}).");
+                Output.AppendNote($"Hub running on {url} (process {processId}).");
                 Publish(FromDescriptor(descriptor, url, version));
                 return;
             }
@@ -251,18 +253,20 @@ public sealed class HubSupervisor : IAsyncDisposable
             await Task.Delay(250, cancellationToken);
         }
 
-        if (!process.HasExited)
+        if (ReferenceEquals(_child, process))
         {
             Output.AppendNote($"The hub did not answer within {_startTimeout.TotalSeconds:0} s.");
+            var silentUrl = _runtimeDirectory.TryRead(processId)?.LocalBaseUrl();
 
             // The process is still alive but silent; it is owned, and stoppable only if it
             // published a descriptor with a URL.
             Publish(_status with
             {
                 State = HubState.Error,
-                ProcessId = process.Id,
+                BaseUrl = silentUrl,
+                ProcessId = processId,
                 IsOwned = true,
-                CanStop = _runtimeDirectory.TryRead(process.Id) is not null,
+                CanStop = silentUrl is not null,
                 Message = new HubMessage("Msg.NoAnswer")
             });
         }
