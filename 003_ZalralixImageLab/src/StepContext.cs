@@ -13,6 +13,7 @@ public sealed class StepContext
     private readonly List<string> _warnings = [];
     private readonly List<ImageLabHistogram> _histograms = [];
     private readonly List<ImageLabOverlay> _overlays = [];
+    private string? _vectorLayerName;
     private readonly List<ImageLabText> _texts = [];
     private readonly List<ImageLabSavedImage> _savedImages = [];
 
@@ -291,7 +292,7 @@ public sealed class StepContext
         // All overlays of one step go to the same vector layer, which is named after the declared
         // output or the step.
         var vectorName = _declaration.OutputName ?? _stepName;
-        var existing = Stack.Find(vectorName);
+        var existing = Stack.Find(_vectorLayerName ?? vectorName);
         // A layer of that name but of another kind is left alone; a new vector layer is added
         // under a unique name instead.
         if (existing is not null && existing.Kind == LayerKind.Vector)
@@ -302,7 +303,7 @@ public sealed class StepContext
             return;
         }
         // The vector layer never takes over as the active layer.
-        Add(ImageLayer.FromShapes(Stack.UniqueName(vectorName), Width, Height, [overlay]), activate: false);
+        _vectorLayerName = Add(ImageLayer.FromShapes(Stack.UniqueName(vectorName), Width, Height, [overlay]), activate: false).Name;
     }
 
     /// <summary>Crops every layer to one rectangle, dropping what lies outside it.</summary>
@@ -388,8 +389,10 @@ public sealed class StepContext
     private static byte[] MatBytes(Mat mat, int length)
     {
         var bytes = new byte[length];
-        // Only length bytes are copied from the start of the Mat's data.
-        Marshal.Copy(mat.Data, bytes, 0, length);
+        // Only length bytes are copied from the start of the Mat's data; a view into a larger Mat
+        // is cloned first, so that its rows lie back to back.
+        using var continuous = mat.IsContinuous() ? null : mat.Clone();
+        Marshal.Copy((continuous ?? mat).Data, bytes, 0, length);
         return bytes;
     }
 
