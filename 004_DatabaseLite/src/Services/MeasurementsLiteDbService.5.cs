@@ -175,6 +175,7 @@ public partial class MeasurementsLiteDbService : IMeasurementsDbService
             }
             else
             {
+                original = original.AddDays(1);
                 continue;
             }
             
@@ -372,7 +373,7 @@ public partial class MeasurementsLiteDbService : IMeasurementsDbService
                         // With a field name, only the first entry whose key equals it is taken
                         // from each array.
                         var value = array.FirstOrDefault(x => x.AsDocument["key"] == fieldName);
-                        if (!value.IsNull && !(value.IsArray) && !(value.IsDocument))
+                        if (value is not null && !value.IsNull && !(value.IsArray) && !(value.IsDocument))
                         {
                             WriteToSet(distinct, items, value.ToString());
                         }
@@ -428,7 +429,7 @@ public partial class MeasurementsLiteDbService : IMeasurementsDbService
             if (projection == null || cancellationToken.IsCancellationRequested)
                 return items;
             
-            foreach (var measurement in projection["$.measurements[*].meta[@ != 'index'].value"] as BsonArray)
+            foreach (var measurement in projection["$.measurements[*].meta[@.key != 'index'].value"] as BsonArray ?? new BsonArray())
             {
                 if (measurement.IsNull)
                     continue;
@@ -442,7 +443,7 @@ public partial class MeasurementsLiteDbService : IMeasurementsDbService
                     if (!string.IsNullOrEmpty(fieldName))
                     {
                         var value = array.FirstOrDefault(x => x.AsDocument["key"] == fieldName);
-                        if (!value.IsNull && !(value.IsArray) && !(value.IsDocument))
+                        if (value is not null && !value.IsNull && !(value.IsArray) && !(value.IsDocument))
                         {
                             items.Add(new CompactValueItem()
                             {
