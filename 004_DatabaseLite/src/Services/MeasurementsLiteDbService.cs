@@ -415,12 +415,14 @@ public partial class MeasurementsLiteDbService : IMeasurementsDbService
 
     public async Task Connect()
     {
+        if (_isDisposed)
+            throw new ObjectDisposedException(nameof(MeasurementsLiteDbService));
         IsConnected = true;
     }
 
     /// <summary>
     /// The _isDisposed guard ensures the database is disposed at most once. After that, Connect
-    /// only sets the flag again and leaves the database disposed.
+    /// throws, because the injected database cannot be reopened here.
     /// </summary>
     public Task Disconnect()
     {
