@@ -124,9 +124,10 @@ public sealed partial class CgatsFileImporter : IImporter
             // same block with more or fewer rows keeps the same stable keys. The field order stays
             // as written, so reordering DATA_FORMAT changes the signature.
             var signature = $"{string.Join("|", block.Keywords.OrderBy(entry => entry.Key, StringComparer.OrdinalIgnoreCase).Where(entry => !entry.Key.Equals("NUMBER_OF_SETS", StringComparison.OrdinalIgnoreCase)).Select(entry => $"{entry.Key}={entry.Value}"))}|{string.Join(",", block.Fields)}";
-            // The D50/2° default is used only for computing Lab from a spectrum. The L*a*b* branch
+            // An illuminant a condition keyword names without an observer is taken at two degrees, and D50/2° is the default where none
+            // is named; both are used only for computing Lab from a spectrum. The L*a*b* branch
             // below attaches an illuminant only when the file named one.
-            var conditions = descriptor ?? new ColourConditions("D50", 2);
+            var conditions = descriptor ?? Conditions(conditionsText + " 2 deg") ?? new ColourConditions("D50", 2);
             // And how it was seen, as the whole header names it.
             var geometry = Geometry(headerText);
 
