@@ -26,6 +26,15 @@ public class LifecycleV1Controller(
     {
         devicesConfigurationService.UpdatePaths(settings.DataDirectory, settings.LogDirectory);
         bool success = await lifecycleService.InitializeService();
+        if (!success)
+        {
+            return Problem(
+                title: "Initialization failed.",
+                type: null,
+                statusCode: StatusCodes.Status500InternalServerError,
+                detail: null);
+        }
+
         return Ok("Initialization complete.");
     }
 
