@@ -133,7 +133,7 @@ namespace Jalsavo.Sdk.Devices.Microscopes.Business.Cameras.MediaFoundation
         }
 
         var pnpObject = await Windows.Devices.Enumeration.Pnp.PnpObject.CreateFromIdAsync(
-          Windows.Devices.Enumeration.Pnp.PnpObjectType.DeviceInterface,
+          Windows.Devices.Enumeration.Pnp.PnpObjectType.Device,
           deviceInstanceId,
           new[] { ParentProperty });
 
