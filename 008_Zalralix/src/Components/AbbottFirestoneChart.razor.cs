@@ -81,14 +81,15 @@ public class AbbottFirestoneChart : ComponentBase
     }
 
     /// <summary>
-    /// A full rebuild is needed on first use and whenever CurveB appears or goes away. In every
-    /// other case only the series data is swapped, and only if a curve reference changed.
+    /// A full rebuild is needed on first use, whenever CurveA is null, and whenever CurveB appears
+    /// or goes away. In every other case only the series data is swapped, and only if a curve
+    /// reference changed.
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
         // While CurveA is null or empty, BuildChart leaves Options null, so this branch runs again
         // on every parameter set until a curve arrives.
-        if (Options == null || (CurveB != null) != _builtWithB)
+        if (Options == null || CurveA == null || (CurveB != null) != _builtWithB)
         {
             BuildChart();
             _rendered = (CurveA, CurveB);
