@@ -238,10 +238,9 @@ public class AiChat : ComponentBase, IDisposable
     /// </summary>
     private async Task Send(string text)
     {
-        // The IsBusy check sits here, before the question check. While a turn is running, free
-        // text therefore only reaches a pending question through OnInputKeyUp, which resolves
-        // before calling Send.
-        if (!_configured || String.IsNullOrWhiteSpace(text) || Session.IsBusy)
+        // The IsBusy check sits after the question check, so free text still reaches a pending
+        // question while a turn is running.
+        if (!_configured || String.IsNullOrWhiteSpace(text))
             return;
 
         // When a free-text question is pending, the text answers it instead of starting a turn.
@@ -253,6 +252,9 @@ public class AiChat : ComponentBase, IDisposable
             pending.Resolve(text.Trim());
             return;
         }
+
+        if (Session.IsBusy)
+            return;
 
         // Off the scoped-services thread: a turn can run for a long while, and blocking here would stop
         // the UI from taking the cancel/permission input the turn is waiting on.
@@ -268,6 +270,14 @@ public class AiChat : ComponentBase, IDisposable
         // CR/LF is stripped before the text is used. Shift+Enter was filtered out above, so a real
         // line break stays in the box.
         var text = _input.TrimEnd('\n', '\r');
+
+        // While a turn runs and nothing waits on free text, the line stays in the box for later.
+        if (Session.IsBusy && !HasPendingFreeTextQuestion)
+        {
+            _input = text;
+            return;
+        }
+
         _input = string.Empty;
 
         // A pending free-text question takes a non-blank line as its answer; anything else goes through Send.
