@@ -47,7 +47,7 @@ public partial class AiResultTable : ComponentBase
             if (_sortColumn is int column)
                 rows = _ascending
                     ? rows.OrderBy(row => SortKey(row, column), CellComparer.Instance)
-                    : rows.OrderByDescending(row => SortKey(row, column), CellComparer.Instance);
+                    : rows.OrderBy(row => SortKey(row, column) is null).ThenByDescending(row => SortKey(row, column), CellComparer.Instance);
 
             // Truncation comes after sorting, so the collapsed view shows the first twelve rows of
             // the current order.
