@@ -199,7 +199,7 @@ namespace Zalralix.Components.Categories
 
             for (var iteration = 0; iteration < 120; iteration++)
             {
-                foreach (var node in _nodes)
+                foreach (var node in newNodes)
                 {
                     var pushX = (centerX - node.X) * 0.005;
                     var pushY = (centerY - node.Y) * 0.005;
