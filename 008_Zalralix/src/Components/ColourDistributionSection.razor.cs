@@ -52,7 +52,7 @@ public partial class ColourDistributionSection : ComponentBase
             return;
         }
 
-        _loadedId = Measurement.Identifier;
+        var id = _loadedId = Measurement.Identifier;
         Charts = null;
         Error = null;
 
@@ -72,6 +72,12 @@ public partial class ColourDistributionSection : ComponentBase
             // Both the decoding and the thinning run on the thread pool; only the finished points
             // come back to the component.
             var points = await Task.Run(() => Points(SpectralPreviewCube.Read(bytes)));
+
+            // A newer measurement has been set while this one loaded; its own load owns the charts.
+            if (id != _loadedId)
+            {
+                return;
+            }
 
             // All pixels have a non-finite lightness, which the message ties to a spectral range
             // that misses the visible range.
@@ -103,6 +109,11 @@ public partial class ColourDistributionSection : ComponentBase
         }
         catch (Exception ex)
         {
+            if (id != _loadedId)
+            {
+                return;
+            }
+
             // The exception text is shown as is, in place of the charts.
             Error = ex.Message;
         }
