@@ -75,6 +75,7 @@ public partial class CompareProfileChart : ComponentBase
     private XAxis? _xAxis;
     private YAxis? _yAxis;
     private (IReadOnlyList<GraphCoord>? A, IReadOnlyList<GraphCoord>? B, ProfileStructure? SA, ProfileStructure? SB)? _rendered;
+    private (string X, string Y, double? Min, double? Max)? _renderedAxes;
 
     [Inject] private IStringLocalizer<Global> L { get; set; } = null!;
 
@@ -88,15 +89,18 @@ public partial class CompareProfileChart : ComponentBase
             // Recorded even when BuildChart returned early on empty input, so Options stays null
             // and every later call comes back here until both profiles have points.
             _rendered = (ProfileA, ProfileB, StructureA, StructureB);
+            _renderedAxes = (XAxisName, YAxisName, EffectiveYMin, EffectiveYMax);
             return;
         }
 
-        // Change detection compares references only, so a caller that mutates a list or structure
+        // Profiles and structures are compared by reference only, so a caller that mutates a list or structure
         // in place and passes the same instance gets no redraw; a new instance is needed.
         if (_rendered.HasValue && ReferenceEquals(_rendered.Value.A, ProfileA) && ReferenceEquals(_rendered.Value.B, ProfileB)
-            && ReferenceEquals(_rendered.Value.SA, StructureA) && ReferenceEquals(_rendered.Value.SB, StructureB))
+            && ReferenceEquals(_rendered.Value.SA, StructureA) && ReferenceEquals(_rendered.Value.SB, StructureB)
+            && _renderedAxes == (XAxisName, YAxisName, EffectiveYMin, EffectiveYMax))
             return;
         _rendered = (ProfileA, ProfileB, StructureA, StructureB);
+        _renderedAxes = (XAxisName, YAxisName, EffectiveYMin, EffectiveYMax);
         await UpdateChart();
     }
 
