@@ -36,6 +36,7 @@ public partial class CompareTrendGraph : ComponentBase, IDisposable
 	int _chartVersion;
 	bool _subscribedToReferences;
 	List<Jalsavo.DataVault.Entities.Business.CompactMeasurement.CompactMeasurement> _builtForMeasurements;
+	IReadOnlyDictionary<string, DateTimeOffset?> _builtForTimestamps;
 
 	/// <summary>
 	/// The time axis is only offered when at least one measurement has a known timestamp.
@@ -74,7 +75,7 @@ public partial class CompareTrendGraph : ComponentBase, IDisposable
 
 		// Stored ids, and ids from an earlier metric set, are dropped when they no longer match a
 		// shown decimal metric. This keeps the selection a subset of DecimalMetrics.
-		SelectedMetricIds.RemoveWhere(id => DecimalMetrics.All(metric => metric.MetricId != id));
+		var selectionTrimmed = SelectedMetricIds.RemoveWhere(id => DecimalMetrics.All(metric => metric.MetricId != id)) > 0;
 
 		// First visit: start with the first metric that has a reference value, since only those
 		// support pass/fail marks on the graph.
@@ -87,12 +88,13 @@ public partial class CompareTrendGraph : ComponentBase, IDisposable
 			SelectedMetricIds.Add(metric.MetricId);
 		}
 
-		// The chart is rebuilt only when a different list instance arrives. Changes made inside
-		// the same list are not picked up until a selection, axis mode or reference change
-		// triggers a rebuild.
-		if (!ReferenceEquals(_builtForMeasurements, Measurements))
+		// The chart is rebuilt when a different list or timestamp instance arrives, or when the
+		// selection was trimmed. Changes made inside the same list are not picked up until a
+		// selection, axis mode or reference change triggers a rebuild.
+		if (!ReferenceEquals(_builtForMeasurements, Measurements) || !ReferenceEquals(_builtForTimestamps, Timestamps) || selectionTrimmed)
 		{
 			_builtForMeasurements = Measurements;
+			_builtForTimestamps = Timestamps;
 			BuildChart();
 		}
 	}
