@@ -18,6 +18,8 @@ namespace Zalralix.Components.DataTable.DataViews
 
         protected override void OnParametersSet()
         {
+            Color = null;
+
             // A string is itself enumerable, so it is excluded here; otherwise its characters
             // would be read as the colour parts.
             if (Data is not IEnumerable source || source is string)
