@@ -174,14 +174,18 @@ public partial class ImportMeasurementsDialog : CorDialog
         // The skip offset is the count of rows already shown, so the next page continues where the
         // last ended; rows dropped for lacking an identifier still count in the source, so later
         // pages can overlap or shift if any are skipped.
+        var bundle = _selectedBundle;
         await foreach (var measurement in MeasurementService.GetSortedMeasurements(
-                           _selectedBundle,
+                           bundle,
                            "Meta_Index",
                            true,
                            default,
                            _measurements.Count,
                            PageSize))
         {
+            // Stops once another database is opened, so its rows are not mixed with this one's.
+            if (!ReferenceEquals(bundle, _selectedBundle))
+                break;
             if (measurement.Identifier != null)
                 _measurements.Add(measurement);
         }
