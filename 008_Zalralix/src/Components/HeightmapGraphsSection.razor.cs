@@ -739,12 +739,12 @@ public class HeightmapGraphsSection : ComponentBase, IAsyncDisposable
     {
         // The preview draws its default crosshair server-side, so it shows when
         // opened. The JS layer only exists to move the crosshair by dragging.
-        if (firstRender)
+        if (firstRender || (_hasPlot && Measurement?.Identifier != _boundMeasurementId))
         {
             RestorePreferences();
             if (ScaleSupported)
             {
-                ScaleService.Changed += OnScaleChanged;
+                if (!_scaleSubscribed) ScaleService.Changed += OnScaleChanged;
                 _scaleSubscribed = true;
                 _fixedScale = await ScaleService.GetFixed(Descriptor.MetricId, _band);
             }
@@ -1068,11 +1068,11 @@ public class HeightmapGraphsSection : ComponentBase, IAsyncDisposable
         // ComputeBandImageAsync, so rebuilding the snapshot PNG for a band would be wasted work.
         RefreshSnapshot(rebuildImage: _band == TopographyBand.Original && ScaleSupported);
         _ = ComputeBandImageAsync();
+        // The old curve is cleared first, so the spinner shows instead of parameters from the
+        // previous band.
+        _abbott = null;
         if (_view == HeightmapView.Analysis)
         {
-            // The old curve is cleared first, so the spinner shows instead of parameters from the
-            // previous band.
-            _abbott = null;
             _ = ComputeAbbottAsync();
         }
     }
