@@ -129,7 +129,13 @@ namespace Zalralix.Components
                 GraphsData = graphsData;
                 // The bundle is fetched after the graphs and before the tab list is built, because
                 // the heightmap tabs below are derived from it.
-                Bundle = await MeasurementService.GetMeasurementBundle(BundleId);
+                var bundle = await MeasurementService.GetMeasurementBundle(BundleId);
+                if (ct.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                Bundle = bundle;
 
                 var tabs = new List<string> { "Data" };
 
@@ -195,7 +201,7 @@ namespace Zalralix.Components
                     tabs.Add("History");
                 }
 
-                // This is the second cancellation check, covering the bundle fetch and tab
+                // This is the last cancellation check, covering the tab
                 // building. The new list is only published if no newer measurement has arrived in
                 // the meantime.
                 if (ct.IsCancellationRequested)
@@ -219,7 +225,7 @@ namespace Zalralix.Components
                 // renders visited tabs.
                 TrackVisitedTab();
 
-                // Loading stays true if either cancellation check returned early, so the spinner
+                // Loading stays true if any cancellation check returned early, so the spinner
                 // remains until the superseding call finishes.
                 Loading = false;
             }
