@@ -746,7 +746,13 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
             }
 
             _tray.Clear();
-            _tray.AddRange(before.Before);
+            _tray.AddRange(before.Before.Where(item => !item.Cancellation.IsCancellationRequested || item.Description != null));
+
+            // Items whose detection the first click cancelled go back in as new items, so they are detected again
+            foreach (var item in before.Before.Where(item => item.Cancellation.IsCancellationRequested && item.Description == null))
+            {
+                _ = AddToTray(item.Path, _listing?.Entries.FirstOrDefault(entry => string.Equals(entry.Path, item.Path, StringComparison.OrdinalIgnoreCase)));
+            }
 
             if (kept != null)
             {
