@@ -163,18 +163,19 @@ public class ProfileChart : ComponentBase, IAsyncDisposable
         if (Options == null)
         {
             BuildChart();
-            _rendered = (ProfileLine, MarkerIndex, Structure, EffectiveYMin, EffectiveYMax);
+            _rendered = (ProfileLine, MarkerIndex, Structure, EffectiveYMin, EffectiveYMax, XAxisName, YAxisName);
             return;
         }
 
         // The change check compares the line and structure by reference. A parent that mutates the
         // same list in place won't trigger an update and must pass a new instance.
-        if (_rendered is (var line, var index, var structure, var yMin, var yMax)
+        if (_rendered is (var line, var index, var structure, var yMin, var yMax, var xName, var yName)
             && ReferenceEquals(line, ProfileLine) && index == MarkerIndex
-            && ReferenceEquals(structure, Structure) && yMin == EffectiveYMin && yMax == EffectiveYMax)
+            && ReferenceEquals(structure, Structure) && yMin == EffectiveYMin && yMax == EffectiveYMax
+            && xName == XAxisName && yName == YAxisName)
             return;
 
-        _rendered = (ProfileLine, MarkerIndex, Structure, EffectiveYMin, EffectiveYMax);
+        _rendered = (ProfileLine, MarkerIndex, Structure, EffectiveYMin, EffectiveYMax, XAxisName, YAxisName);
         await UpdateChart();
     }
 
@@ -199,9 +200,13 @@ public class ProfileChart : ComponentBase, IAsyncDisposable
                 marker.Data = MarkerData();
             if (Options?.VisualMap is PiecewiseVisualMap piecewise)
                 piecewise.Pieces = BuildZonePieces();
+            var xAxis = Options?.XAxis;
+            if (xAxis is not null)
+                xAxis.Name = XAxisName;
             var yAxis = Options?.YAxis;
             if (yAxis is not null)
             {
+                yAxis.Name = YAxisName;
                 // When a bound becomes automatic, it is set to a function returning null rather
                 // than left null. This assumes a null property would keep ECharts' previous value
                 // instead of clearing it.
@@ -273,7 +278,7 @@ public class ProfileChart : ComponentBase, IAsyncDisposable
             // flat-end sample lands inside it rather than on its boundary (a zero-width
             // colour stop).
             var end = i < zones.Count - 1
-                ? Math.Max(spanHigh, Math.Min(cursor + pad, Math.Max(zones[i + 1].StartX, zones[i + 1].EndX)))
+                ? Math.Max(spanHigh, Math.Min(spanHigh + pad, Math.Min(zones[i + 1].StartX, zones[i + 1].EndX)))
                 : spanHigh;
             // This guarantees a positive width when the zone ends at or before the cursor. A zero
             // pad (one sample) can still produce an empty piece.
@@ -405,5 +410,5 @@ public class ProfileChart : ComponentBase, IAsyncDisposable
     private IJSObjectReference? _jsModule;
     private DotNetObjectReference<ProfileChart>? _objRef;
     private bool _pickRegistered;
-    private (IReadOnlyList<GraphCoord>? Line, int? Index, ProfileStructure? Structure, double? YMin, double? YMax)? _rendered;
+    private (IReadOnlyList<GraphCoord>? Line, int? Index, ProfileStructure? Structure, double? YMin, double? YMax, string XName, string YName)? _rendered;
 }
