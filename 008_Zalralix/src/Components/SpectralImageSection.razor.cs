@@ -58,6 +58,7 @@ namespace Zalralix.Components
                 return;
             }
             _loadedId = Measurement.Identifier;
+            var loading = _loadedId;
             // Clears the old cube before the awaits below, so a click arriving mid-load is ignored
             // by Pick instead of reading the previous measurement's pixels.
             _cube = null;
@@ -77,11 +78,21 @@ namespace Zalralix.Components
             }
             try
             {
-                ImageSrc = await MediaUrls.GetOrCreateUrl(image.Id, image.MimeType,
+                var src = await MediaUrls.GetOrCreateUrl(image.Id, image.MimeType,
                     () => MeasurementService.LoadFile(image.Id));
+                if (_loadedId != loading)
+                {
+                    return;
+                }
+                ImageSrc = src;
                 var bytes = await MeasurementService.LoadFile(preview.Id);
                 // Parsing runs off the render thread, since the cube can be large.
-                _cube = await Task.Run(() => SpectralPreviewCube.Read(bytes));
+                var cube = await Task.Run(() => SpectralPreviewCube.Read(bytes));
+                if (_loadedId != loading)
+                {
+                    return;
+                }
+                _cube = cube;
 
                 // Starts at the centre pixel so a spectrum shows before any click; for a 64 × 48
                 // cube that is (32, 24).
@@ -89,7 +100,10 @@ namespace Zalralix.Components
             }
             catch (Exception exception)
             {
-                Error = exception.Message;
+                if (_loadedId == loading)
+                {
+                    Error = exception.Message;
+                }
             }
         }
 
