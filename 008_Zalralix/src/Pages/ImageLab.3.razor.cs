@@ -301,8 +301,9 @@ partial class ImageLab
 		}
 		else
 		{
+			bool embed = await AskToEmbedProjectSources();
 			_loadedRecipe = await RecipeService.SaveRecipe(ImageLabRecipeCodec.ToRecipe(
-				_loadedRecipe.Name, _steps, _loadedRecipe.Identifier, null, false, null));
+				_loadedRecipe.Name, _steps, _loadedRecipe.Identifier, StepProjects, embed, _layers));
 		}
 		_applying = true;
 		_applyProgress = (0, 0);
