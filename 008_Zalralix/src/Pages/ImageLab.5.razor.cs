@@ -38,6 +38,7 @@ public partial class ImageLab : ZalralixWindow, IAsyncDisposable
     List<ReferenceSet> _referenceSets = [];
     string _activeReferenceSetId = "";
     Dictionary<string, double> _matchSampleFeatures = new();
+    string? _matchSampleD50Unit;
     List<ImageRecipe> _recipes = [];
     List<ImageRecipeActivation> _activations = [];
     readonly List<ImageLabCompareSample> _compareSamples = [];

@@ -408,6 +408,7 @@ namespace Zalralix.Pages
                     .Where(metric => !double.IsNaN(metric.Value))
                     .ToDictionary(metric => metric.Id, metric => metric.Value);
                 _matchSampleFeatures = sampleFeatures;
+                _matchSampleD50Unit = stage.Metrics.FirstOrDefault(metric => metric.Id == "size.d50")?.Unit;
                 List<ReferenceMatcher.ReferencePoint> references = _matchSet.References
                     .Select(reference => new ReferenceMatcher.ReferencePoint(reference.Label, reference.OrdinalIndex, reference.Features))
                     .ToList();
@@ -433,7 +434,7 @@ namespace Zalralix.Pages
 
         /// <summary>
         /// Returns null when the image has no X pixel size, because size metrics then have no
-        /// physical unit.
+        /// physical unit. The median size comes in µm, or in mm for coarse particles.
         /// </summary>
         private double? SampleD50Um()
         {
@@ -441,7 +442,7 @@ namespace Zalralix.Pages
             {
                 return null;
             }
-            return _matchSampleFeatures.TryGetValue("size.d50", out double valueMm) ? valueMm : null;
+            return _matchSampleFeatures.TryGetValue("size.d50", out double value) ? (_matchSampleD50Unit == "mm" ? value * 1000 : value) : null;
         }
 
         /// <summary>
