@@ -476,6 +476,13 @@ public class ImageLabMetricsManager : ComponentBase, IDisposable
 
     private async Task ChangeSource(RecipeEntry entry, string sourceId)
     {
+        // A recipe already computing keeps its source. Re-rendering puts the menu back.
+        if (_running.ContainsKey(entry.Key))
+        {
+            StateHasChanged();
+            return;
+        }
+
         // The choice is kept even when the recipe is off, so a later switch-on uses it. An active
         // recipe is computed again only when the source really differs.
         _chosenSource[entry.Key] = sourceId;
@@ -497,13 +504,17 @@ public class ImageLabMetricsManager : ComponentBase, IDisposable
         if (source == null)
             return;
 
-        // The total starts as the bundle's measurement count, so the bar appears before the first
-        // progress report. With no bundle the total is 0, and rendering uses a max of at least 1.
-        _running[entry.Key] = (0, DataTableService.Bundle == null ? 0 : await MeasurementService.GetMeasurementCount(DataTableService.Bundle));
+        // Marked running before anything is awaited, so Toggle turns a second click away.
+        _running[entry.Key] = (0, 0);
         StateHasChanged();
 
         try
         {
+            // The total starts as the bundle's measurement count, so the bar appears before the first
+            // progress report. With no bundle the total is 0, and rendering uses a max of at least 1.
+            _running[entry.Key] = (0, DataTableService.Bundle == null ? 0 : await MeasurementService.GetMeasurementCount(DataTableService.Bundle));
+            StateHasChanged();
+
             // A built-in recipe is saved as a new user recipe under its translated name before it
             // runs. Its steps are copied one by one, so the saved copy holds its own step objects.
             ImageRecipe recipe = entry.BuiltIn
