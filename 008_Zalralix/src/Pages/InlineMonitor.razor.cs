@@ -1342,7 +1342,7 @@ public class InlineMonitor : ZalralixWindow, IDisposable
             TextElement(builder, 37, "p", "im-muted", L["The table no longer exists."]);
             builder.CloseElement();
         }
-        else if (_session == null && BundleId != null)
+        else if (_session == null && BundleId != null && _endedSessions.Count == 0)
         {
             OpenScoped(builder, 41, "div", "im-center");
             builder.OpenComponent<Spinner>(44);
