@@ -201,7 +201,7 @@ public sealed partial class HarvestImporter
                         Directory.CreateDirectory(waitingFolder!);
                         // Files are numbered by arrival, for example the third waiting copy
                         // becomes 00002.rae.
-                        var path = Path.Combine(waitingFolder!, $"{waiting.Count:D5}.rae");
+                        var path = Path.Combine(waitingFolder!, $"{conflicts.Count:D5}.rae");
                         await File.WriteAllBytesAsync(path, rae);
                         // Keyed by source identifier because that is what the chooser asks for; a
                         // later copy with the same source replaces the earlier entry.
