@@ -80,16 +80,18 @@ public static class LayerImaging
                 // contributes about 0.25.
                 double srcA = src[i*4+3] / 255.0 * opacity;
                 if (srcA <= 0) continue;
+                double dstA = rgba[i*4+3] / 255.0;
+                double outA = srcA + dstA * (1 - srcA);
                 for (var c = 0; c < 3; c++)
                 {
                     double below = rgba[i*4+c] / 255.0;
                     double above = src[i*4+c] / 255.0;
-                    double blended = Blend(layer.Display.Blend, below, above);
+                    double blended = (1 - dstA) * above + dstA * Blend(layer.Display.Blend, below, above);
                     // The blend result is mixed over what is below by the source alpha, so a blend
-                    // mode only takes full effect where the layer is opaque.
-                    rgba[i*4+c] = (byte)Math.Clamp(Math.Round((below * (1 - srcA) + blended * srcA) * 255), 0, 255);
+                    // mode only takes full effect where the layer is opaque; what is below counts
+                    // by its own alpha.
+                    rgba[i*4+c] = (byte)Math.Clamp(Math.Round((below * dstA * (1 - srcA) + blended * srcA) / outA * 255), 0, 255);
                 }
-                double dstA = rgba[i*4+3] / 255.0;
                 // Standard "over" alpha: 0.5 onto 0.5 gives 0.75, and alpha never falls as layers
                 // are added.
                 rgba[i*4+3] = (byte)Math.Clamp(Math.Round((dstA + srcA - dstA * srcA) * 255), 0, 255);
