@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text;
+using System.Text.Json;
 using Zalralix.ImageLab;
 using OpenCvSharp;
 using Jalsavo.SolneLia.Business;
@@ -79,9 +80,9 @@ public sealed class StepProjectScaffolder
             $$"""
             {
               "id": "{{id}}",
-              "title": "{{title}}",
+              "title": "{{JsonEncodedText.Encode(title)}}",
               "description": "",
-              "author": "{{author}}",
+              "author": "{{JsonEncodedText.Encode(author)}}",
               "version": "1.0.0",
               "apiVersion": "{{ImageLabSdkVersion.Current}}",
               "icon": "puzzle",
@@ -104,7 +105,7 @@ public sealed class StepProjectScaffolder
             /// [StepParameter] shows up in the Image Lab as an editor; the values are persisted in
             /// recipes automatically.
             /// </summary>
-            [ImageLabStepInfo(Id = "{{id}}", Title = "{{title}}", Icon = "puzzle", Category = "Analysis")]
+            [ImageLabStepInfo(Id = "{{id}}", Title = "{{CSharpString(title)}}", Icon = "puzzle", Category = "Analysis")]
             public sealed class {{typeName}} : MatTransformStep
             {
                 [StepParameter("Blur kernel", Min = 1, Max = 31, Step = 2)]
@@ -124,7 +125,14 @@ public sealed class StepProjectScaffolder
                     }
 
                     using var gray = new OpenCvSharp.Mat();
-                    OpenCvSharp.Cv2.CvtColor(mat, gray, OpenCvSharp.ColorConversionCodes.BGR2GRAY);
+                    if (mat.Channels() == 1)
+                    {
+                        mat.CopyTo(gray);
+                    }
+                    else
+                    {
+                        OpenCvSharp.Cv2.CvtColor(mat, gray, OpenCvSharp.ColorConversionCodes.BGR2GRAY);
+                    }
                     OpenCvSharp.Cv2.MeanStdDev(gray, out var mean, out var deviation);
 
                     context.Report("{{id}}.mean", "Mean gray", mean.Val0);
@@ -584,6 +592,11 @@ public sealed class StepProjectScaffolder
         }
 
         return $"{path}-{suffix}";
+    }
+
+    private static string CSharpString(string value)
+    {
+        return value.Replace("\\", "\\\\").Replace("\"", "\\\"");
     }
 
     private static string TypeName(string title)
