@@ -23,7 +23,7 @@ public sealed class ParticleCountStep : ImageLabStep
 
     [StepParameter("Color classes", Editor = StepParameterEditor.Custom,
         CustomEditor = ColorClassesEditorKey)]
-    public List<ParticleColorClass> ColorClasses { get; set; }
+    public List<ParticleColorClass> ColorClasses { get; set; } = new();
 
     [StepParameter("Noise removal", Min = 0, Max = 15, HalfWidth = true, Order = -1)]
     public int NoiseRemovalKernel { get; set; }
