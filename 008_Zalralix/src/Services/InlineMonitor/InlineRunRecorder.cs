@@ -622,13 +622,16 @@ public sealed class InlineRunRecorder
 
                 foreach (var batch in pending.Chunk(DeliveryBatch))
                 {
+                    // Readings appended in an earlier pass whose confirmation failed are only
+                    // confirmed again.
+                    var fresh = batch.Where(sequence => !recording.Appended.ContainsKey(sequence)).ToArray();
                     // Each slot is written by a single index, so the parallel fetches need no lock
                     // and the original order within the batch is kept.
-                    var readings = new IReadOnlyList<MeasurementComponentMetaTuple>?[batch.Length];
-                    await Parallel.ForEachAsync(Enumerable.Range(0, batch.Length), Transfers, async (index, cancellationToken) =>
+                    var readings = new IReadOnlyList<MeasurementComponentMetaTuple>?[fresh.Length];
+                    await Parallel.ForEachAsync(Enumerable.Range(0, fresh.Length), Transfers, async (index, cancellationToken) =>
                     {
-                        var rae = await hub.Fetch(record.DeviceIdentifier, record.RunId, batch[index], cancellationToken);
-                        readings[index] = await Read(recording, batch[index], rae);
+                        var rae = await hub.Fetch(record.DeviceIdentifier, record.RunId, fresh[index], cancellationToken);
+                        readings[index] = await Read(recording, fresh[index], rae);
                     });
 
                     var tuples = readings.SelectMany(reading => reading ?? []).ToList();
@@ -645,11 +648,19 @@ public sealed class InlineRunRecorder
                     await measurements.AppendMeasurementTuples(record.BundleName, ToAsync(tuples),
                         CancellationToken.None, existingBundleId: record.BundleId);
                     measurements.NotifyBundleMeasurementsChanged(record.BundleId);
+                    foreach (var sequence in fresh)
+                    {
+                        recording.Appended.TryAdd(sequence, 0);
+                    }
 
                     // Only what is now in the database is confirmed and leaves the hub.
                     var stored = batch.Where(sequence => !recording.Unreadable.ContainsKey(sequence)).ToList();
                     await Parallel.ForEachAsync(stored, Transfers, async (sequence, cancellationToken) =>
                         await hub.Confirm(record.DeviceIdentifier, record.RunId, sequence, cancellationToken));
+                    foreach (var sequence in stored)
+                    {
+                        recording.Appended.TryRemove(sequence, out _);
+                    }
                     session.AddStored(stored.Count);
                 }
 
@@ -717,6 +728,7 @@ public sealed class InlineRunRecorder
         public IDisposable WorkInProgress { get; } = workInProgress;
         public Task Task { get; set; } = Task.CompletedTask;
         public ConcurrentDictionary<long, string> Unreadable { get; } = new();
+        public ConcurrentDictionary<long, byte> Appended { get; } = new();
         public int StorePending;
     }
 
