@@ -150,8 +150,8 @@ public sealed class StartJobHandler(
         JobFieldKind.Number
             => JobAnswers.ParseNumber(value) is not null ? value : null,
         JobFieldKind.Date
-            => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
-               || DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out date)
+            => DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out var date)
+               || DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
                 ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null,
         _ => value,
     };
