@@ -40,7 +40,7 @@ public static class JobTemplateJson
 	/// <summary>Parse leniency: field names are matched ignoring case.</summary>
 	public static JobTemplate Parse(string json, IReadOnlyCollection<Part> parts)
 	{
-		JsonObject root = JsonNode.Parse(json) as JsonObject ?? throw new JsonException("The template must be a JSON object.");
+		JsonObject root = JsonNode.Parse(json, new JsonNodeOptions { PropertyNameCaseInsensitive = true }) as JsonObject ?? throw new JsonException("The template must be a JSON object.");
 
 		// Renaming yields when the canonical field is already present, so a template that carries
 		// both "steps" and "nodes" keeps "nodes" and leaves "steps" to the deserializer.
