@@ -97,7 +97,7 @@ public sealed class JobText
             return localizer["Entered value"];
 
         // An unknown id, or no metric table at all, shows the raw id rather than failing.
-        return metrics != null && metrics.TryGetValue(metricId, out var metric)
+        return metrics != null && metricId != null && metrics.TryGetValue(metricId, out var metric)
             ? MetricDisplayNames.DisplayName(metric)
             : metricId;
     }
@@ -106,7 +106,7 @@ public sealed class JobText
     /// Null when the metric is unknown, which Limits treats as "no unit".
     /// </summary>
     public string MetricUnit(string metricId, IReadOnlyDictionary<string, Metric> metrics) =>
-        metrics != null && metrics.TryGetValue(metricId, out var metric) ? metric.Unit : null;
+        metrics != null && metricId != null && metrics.TryGetValue(metricId, out var metric) ? metric.Unit : null;
 
     // The rule's own name wins. Otherwise the statistic and the measurement
     // in words - a share's limits as a percentage, a count without the
