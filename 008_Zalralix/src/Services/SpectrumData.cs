@@ -264,7 +264,7 @@ public static partial class SpectrumData
             // Only a JSON array counts as a series; any other JSON element is not IEnumerable and
             // falls through to null.
             case JsonElement { ValueKind: JsonValueKind.Array } json:
-                return json.EnumerateArray().Select(element => element.TryGetDouble(out double x) ? x : double.NaN).ToList();
+                return json.EnumerateArray().Select(element => element.ValueKind == JsonValueKind.Number && element.TryGetDouble(out double x) ? x : double.NaN).ToList();
         }
 
         if (value is not System.Collections.IEnumerable sequence)
@@ -286,7 +286,7 @@ public static partial class SpectrumData
                 decimal x => (double)x,
                 int x => x,
                 long x => x,
-                JsonElement element when element.TryGetDouble(out double x) => x,
+                JsonElement { ValueKind: JsonValueKind.Number } element when element.TryGetDouble(out double x) => x,
                 IConvertible convertible => convertible.ToDouble(System.Globalization.CultureInfo.InvariantCulture),
                 _ => double.NaN
             });
