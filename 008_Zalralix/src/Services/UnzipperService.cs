@@ -75,7 +75,7 @@ public class UnzipperService : IUnzipperService, IDisposable
     public async Task OnZipEntryComplete(string filename)
     {
         // Called once per entry when it's completely decompressed
-        if (_currentStream.Length > 0)
+        if (_currentStream.Length > 0 || _currentFilename == null)
         {
             var data = _currentStream.ToArray();
             // The handler is awaited before the buffer is reset, so the data array is a copy that
