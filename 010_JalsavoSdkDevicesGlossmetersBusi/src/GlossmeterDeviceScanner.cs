@@ -33,7 +33,6 @@ public sealed class GlossmeterDeviceScanner : BleDeviceScanner
     /// <inheritdoc />
     protected override BleScanFilter BuildScanFilter(ScanFilter filter) => new()
     {
-        RequiredAdvertisingServices = new[] { GlossmeterServiceUuids.DeviceInfoService },
         OptionalServices = new[]
         {
             GlossmeterServiceUuids.MeasurementService,
