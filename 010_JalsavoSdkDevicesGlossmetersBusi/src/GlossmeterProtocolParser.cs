@@ -15,6 +15,7 @@ public sealed class GlossmeterProtocolParser
 {
     private readonly List<string> _lineBuffer = new();
     private bool _mergeWithPreviousLine;
+    private string _pendingWhitespace = string.Empty;
     private bool _skipMeasurement;
     private DateTimeOffset? _lastChunkAt;
 
@@ -103,8 +104,8 @@ public sealed class GlossmeterProtocolParser
                 && _lineBuffer.Count > 0
                 && !beginsWithNewLine)
             {
-                // Joined without a separator, e.g. "GLOSS6" then "0=12.3" gives "GLOSS60=12.3".
-                _lineBuffer[^1] += line;
+                // Joined with only the whitespace that ended the previous chunk, e.g. "GLOSS6" then "0=12.3" gives "GLOSS60=12.3".
+                _lineBuffer[^1] += _pendingWhitespace + line;
             }
             else
             {
@@ -114,6 +115,9 @@ public sealed class GlossmeterProtocolParser
 
         // A chunk not ending in a newline leaves its last line open for the next chunk.
         _mergeWithPreviousLine = !endsWithNewLine;
+        // Trailing whitespace trimmed from the open line is kept so the merge restores it.
+        var openLine = text[(text.LastIndexOf('\n') + 1)..];
+        _pendingWhitespace = openLine[openLine.TrimEnd().Length..];
 
         // A frame completes only when EOF is the last buffered line; anything after EOF in the
         // same chunk keeps it incomplete.
