@@ -39,7 +39,7 @@ public static class AppHelpers
         var mainVersion = parts[0].Split(".");
 
         // Keep first 3 segments (Major.Minor.Patch)
-        var appVersion = $"{mainVersion[0]}.{mainVersion[1]}.{mainVersion[2]}";
+        var appVersion = string.Join(".", mainVersion, 0, Math.Min(3, mainVersion.Length));
 
         // Semantic versioning allows build metadata after `+`
         if (parts.Length > 1)
