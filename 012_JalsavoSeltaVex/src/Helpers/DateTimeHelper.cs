@@ -2,6 +2,7 @@ namespace Jalsavo.SeltaVex.Helpers;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// DateTime helper docs
@@ -30,7 +31,7 @@ public static class DateTimeHelper
     {
         // The literal Z is valid only because the value is converted to UTC first; HH gives a
         // 24-hour clock.
-        return dateTimeOffset.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+        return dateTimeOffset.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -41,7 +42,7 @@ public static class DateTimeHelper
     {
         // DateTime.ToUniversalTime treats an Unspecified kind as local, and a Utc kind passes
         // through unchanged.
-        return dateTimeOffset.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+        return dateTimeOffset.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -50,7 +51,7 @@ public static class DateTimeHelper
     /// <param name="dateTimeOffset">The DateTime to convert</param>
     public static string ToUtcStringWithMilliseconds(this System.DateTimeOffset dateTimeOffset)
     {
-        return dateTimeOffset.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        return dateTimeOffset.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -60,7 +61,7 @@ public static class DateTimeHelper
     public static string ToUtcStringWithMilliseconds(this System.DateTime dateTimeOffset)
     {
         // fff is truncated rather than rounded, so 12.3456 seconds prints as 12.345.
-        return dateTimeOffset.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        return dateTimeOffset.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
