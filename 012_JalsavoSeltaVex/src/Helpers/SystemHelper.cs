@@ -133,7 +133,7 @@ public static class SystemHelper
 
    private static readonly ushort[] SolderedMemoryTypes =
    {
-      30, 31, 34, 35, 36
+      29, 30, 31, 35, 36
    };
 
    public static MemoryLayout GetMemoryLayoutWindows()
