@@ -42,10 +42,17 @@ public sealed class IdTokenValidator
         catch (SecurityTokenSignatureKeyNotFoundException)
         {
             // Key rotation: the token references a kid the cached JWKS does not know — refresh once.
-            principal = handler.ValidateToken(
-                idToken,
-                await BuildParametersAsync(metadata, forceKeyRefresh: true, cancellationToken),
-                out _);
+            try
+            {
+                principal = handler.ValidateToken(
+                    idToken,
+                    await BuildParametersAsync(metadata, forceKeyRefresh: true, cancellationToken),
+                    out _);
+            }
+            catch (Exception ex) when (ex is not OidcException)
+            {
+                throw new OidcException("invalid_id_token", ex.Message);
+            }
         }
         catch (Exception ex) when (ex is not OidcException)
         {
