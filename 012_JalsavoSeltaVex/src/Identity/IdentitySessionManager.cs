@@ -201,6 +201,7 @@ public sealed class IdentitySessionManager : IDisposable
     public async Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default)
     {
         await _sessionLock.WaitAsync(cancellationToken);
+        UserProfile? userBefore = CurrentUser;
         try
         {
             // The token is renewed one minute before it expires: with expires_in 300 it is reused
@@ -232,7 +233,10 @@ public sealed class IdentitySessionManager : IDisposable
         finally
         {
             _sessionLock.Release();
-            OnStateChanged();
+            if (!ReferenceEquals(userBefore, CurrentUser))
+            {
+                OnStateChanged();
+            }
         }
     }
 
