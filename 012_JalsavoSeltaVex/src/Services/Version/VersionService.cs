@@ -38,7 +38,7 @@ public class VersionService : IVersionService
 
         var parts  = raw.Split( '+' );
         var header = parts.First().Split( '.' );
-        var result = $"{header[0]}.{header[1]}.{header[2]}";
+        var result = string.Join( ".", header.Take( 3 ) );
         if ( parts.Length > 1 )
             result += "+" + parts[1];
 
