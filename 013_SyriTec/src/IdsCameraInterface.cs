@@ -317,6 +317,8 @@ namespace SyriTec
 
                     while (!token.IsCancellationRequested && idsCameraDevice.Status == "Running")
                     {
+                        Buffer? buffer = null;
+                        var bufferQueued = false;
                         try
                         {
                             if (isSoftTriggered)
@@ -326,7 +328,7 @@ namespace SyriTec
 
                             // Waits up to 3000 ms for a filled buffer; a timeout is caught below
                             // and the loop checks cancellation again.
-                            using var buffer = idsCameraDevice.DataStream?.WaitForFinishedBuffer(3000);
+                            buffer = idsCameraDevice.DataStream?.WaitForFinishedBuffer(3000);
                             
                             if (buffer == null)
                             {
@@ -409,6 +411,7 @@ namespace SyriTec
 
                             // Re-queue the buffer if your DataStream requires it
                             idsCameraDevice.DataStream?.QueueBuffer(buffer);
+                            bufferQueued = true;
                             
                             // Subscribers run on the acquisition thread, so slow handlers delay
                             // the next buffer wait.
@@ -420,6 +423,22 @@ namespace SyriTec
                         }
                         catch (Exception ex)
                         {
+                            Console.WriteLine(ex);
+                            if (buffer != null && !bufferQueued)
+                            {
+                                try
+                                {
+                                    idsCameraDevice.DataStream?.QueueBuffer(buffer);
+                                }
+                                catch (Exception requeueException)
+                                {
+                                    Console.WriteLine(requeueException);
+                                }
+                            }
+                        }
+                        finally
+                        {
+                            buffer?.Dispose();
                         }
                     }
                 }
@@ -493,6 +512,25 @@ namespace SyriTec
             pixelFormatNode.SetCurrentEntry(cameraImageFormat.ToString());
             // Updates the stored bit and byte counts to match the new format.
             GetCameraImageFormat(idsCameraDevice);
+
+            var dataStream = idsCameraDevice.DataStream;
+            if (dataStream != null)
+            {
+                dataStream.Flush(DataStreamFlushMode.DiscardAll);
+                foreach (var oldBuffer in dataStream.AnnouncedBuffers())
+                {
+                    dataStream.RevokeBuffer(oldBuffer);
+                }
+
+                var payloadSize =
+                    System.Convert.ToUInt32(idsCameraDevice.NodeMap!.FindNode<IntegerNode>("PayloadSize").Value());
+                var bufferCountMax = dataStream.NumBuffersAnnouncedMinRequired();
+                for (var i = 0; i < bufferCountMax; i++)
+                {
+                    var newBuffer = dataStream.AllocAndAnnounceBuffer(payloadSize, IntPtr.Zero);
+                    dataStream.QueueBuffer(newBuffer);
+                }
+            }
         }
 
         private static void GetCameraImageFormat(CameraContainer idsCameraDevice)
