@@ -188,10 +188,23 @@ public class DiskStorageService : IMeasurementsFileStorageService
 				{
 					plaintext = data;
 				}
-				// Overwrites in place; a crash mid-pass leaves files under a mix of old and new
+				// Each file is replaced through a temporary file; a crash mid-pass leaves files under a mix of old and new
 				// keys, which the magic check on each file tolerates only while the old key is
 				// still held.
-				await File.WriteAllBytesAsync( path, newEncryptionKey is not null ? BlobCrypto.Encrypt( plaintext, newEncryptionKey ) : plaintext, cancellationToken );
+				string temporaryPath = path + ".tmp";
+				try
+				{
+					await File.WriteAllBytesAsync( temporaryPath, newEncryptionKey is not null ? BlobCrypto.Encrypt( plaintext, newEncryptionKey ) : plaintext, cancellationToken );
+					File.Move( temporaryPath, path, true );
+				}
+				catch
+				{
+					if ( File.Exists( temporaryPath ) )
+					{
+						File.Delete( temporaryPath );
+					}
+					throw;
+				}
 				processed++;
 				progress?.Report( (double) processed / files.Count );
 			}
