@@ -171,7 +171,7 @@ public class OptimapResultsCsvImporter : IImporter
         {
             // Too few fields for the values: nothing but a rectangle, or nothing at all.
             0 or 4 when rest.Length < fieldCount => ([], rest),
-            4 when rest.All(IsPixelCoordinate) => ([], rest),
+            4 when rest.Length != fieldCount && rest.All(IsPixelCoordinate) => ([], rest),
             _ when rest.Length == fieldCount => (rest, []),
             _ when rest.Length == fieldCount + 4 => (rest[..fieldCount], rest[fieldCount..]),
             _ when rest.Length > fieldCount => (rest[..fieldCount], rest.Length % fieldCount == 4 ? rest[^4..] : []),
