@@ -112,11 +112,11 @@ public class QuickReportCsvImporter : IImporter
             throw new IOException("File is not a Quick Report CSV export.");
         }
 
-        // The first row is the header. Rows whose cells are all empty are dropped before any
-        // parsing.
+        // Rows whose cells are all blank are dropped before any parsing, and the first remaining
+        // row is the header.
         var rows = ReadRows(text, delimiter)
+            .Where(row => row.Any(cell => cell.Trim().Length > 0))
             .Skip(1)
-            .Where(row => row.Any(cell => cell.Length > 0))
             .ToList();
 
         // A decimal comma is only possible when the delimiter is not a comma, because a comma
@@ -126,7 +126,7 @@ public class QuickReportCsvImporter : IImporter
             && rows.Any(row => row.Where((cell, i) =>
                 i < columns.Count
                 && columns[i].Kind is ColumnKind.Value or ColumnKind.Curve
-                && DecimalComma.IsMatch(cell)).Any());
+                && DecimalComma.IsMatch(cell.Trim())).Any());
 
         var results = new List<ImportResult>();
         var measurements = new List<MeasurementComponentMetaTuple>();
