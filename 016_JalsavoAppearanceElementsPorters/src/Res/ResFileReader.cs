@@ -186,7 +186,7 @@ public static class ResFileReader
         // This is the inverse of the read scaling. For example, with Int16 and a factor of 0.01, a
         // height of 1.234 is stored as round(123.4) = 123. Math.Round rounds halves to even, so
         // 2.5 is stored as 2.
-        var scale = file.NumericType == ResNumericType.Double || file.ConversionFactor == 0 ? 1 : file.ConversionFactor;
+        var scale = file.NumericType == ResNumericType.Double || file.ConversionFactor == 0 || double.IsNaN(file.ConversionFactor) ? 1 : file.ConversionFactor;
         var body = bytes.AsSpan(HeaderSize);
         for (var i = 0; i < file.Values.Length; i++)
         {
@@ -397,7 +397,10 @@ public static class ResFileReader
         return Encoding.Latin1.GetString(field.Slice(1, field[0])).TrimEnd('\0').Trim();
     }
 
-    /// <summary>Writes a value as a Pascal string, truncating to the field.</summary>
+    /// <summary>
+    /// Writes a value as a Pascal string, or as null-terminated text when its length would read
+    /// as text, truncating to the field.
+    /// </summary>
     private static void WritePascalString(Span<byte> field, string value)
     {
         // Latin-1 replaces characters outside its range with '?'.
@@ -405,6 +408,14 @@ public static class ResFileReader
         // One byte is kept for the length, so a 16-byte field holds at most 15 characters and a
         // 64-byte field at most 63.
         var length = Math.Min(text.Length, field.Length - 1);
+        // A length of 32 or more is read back as text from byte 0, so such a value is written
+        // as null-terminated text.
+        if (length >= 32)
+        {
+            text.AsSpan(0, length).CopyTo(field);
+            field[length] = 0;
+            return;
+        }
         field[0] = (byte)length;
         text.AsSpan(0, length).CopyTo(field[1..]);
     }
