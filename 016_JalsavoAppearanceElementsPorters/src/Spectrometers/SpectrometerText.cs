@@ -36,7 +36,7 @@ public static partial class SpectrometerText
         {
             Avantes => ReadAvantes(lines, name),
             SpectraSuite or OceanView => ReadOcean(lines, name),
-            Craic => ReadCraic(lines),
+            Craic => ReadCraic(lines, name),
             TwoColumn => ReadTwoColumns(lines, name),
             _ => throw new InvalidDataException(fileName + " is no spectrometer text export.")
         };
@@ -184,7 +184,7 @@ public static partial class SpectrometerText
         return new SpectrometerReading(manufacturer, name, serial, created, integration, averaging, boxcar, extra, null, wavelengths, samples);
     }
 
-    private static SpectrometerReading ReadCraic(IReadOnlyList<string> lines)
+    private static SpectrometerReading ReadCraic(IReadOnlyList<string> lines, string name)
     {
         var all = lines.ToList();
         var measurement = all.FindIndex(line => line.StartsWith("SciMode", StringComparison.OrdinalIgnoreCase));
@@ -202,7 +202,7 @@ public static partial class SpectrometerText
             && DateTime.TryParse(date.Groups["date"].Value, CultureInfo.GetCultureInfo("en-US"), DateTimeStyles.AssumeLocal, out var local)
                 ? new DateTimeOffset(local) : (DateTimeOffset?)null;
         var (wavelengths, samples) = Columns(Pairs(all.Skip(measurement + 1)));
-        return new SpectrometerReading(Craic, serial, null, filed, integration, count, null, null, quantity, wavelengths, samples);
+        return new SpectrometerReading(Craic, name, serial, filed, integration, count, null, null, quantity, wavelengths, samples);
     }
 
     private static (IReadOnlyList<double> Wavelengths, IReadOnlyList<double> Samples) Columns(IEnumerable<(double Wavelength, double Sample)> pairs)
