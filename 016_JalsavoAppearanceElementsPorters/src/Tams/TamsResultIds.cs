@@ -76,7 +76,7 @@ public static class TamsResultIds
             {
                 ResAlgorithm.ClearCoatCurvature or ResAlgorithm.DullCurvature when Bands.Contains(field) => BandId("RT_K", field),
                 ResAlgorithm.ClearCoatTexture or ResAlgorithm.DullTexture when Bands.Contains(field) => BandId("RT_T", field),
-                ResAlgorithm.DullGmStandard => field.IndexOf('_') is > 0 and var index ? "RT_GM_" + field[..index].ToUpperInvariant() + "_" + GmBandId(field[(index + 1)..]) : null,
+                ResAlgorithm.DullGmStandard when field.IndexOf('_') is > 0 and var index && GmFigures.Contains(field[..index], StringComparer.OrdinalIgnoreCase) && GmBands.Contains(field[(index + 1)..]) => "RT_GM_" + field[..index].ToUpperInvariant() + "_" + GmBandId(field[(index + 1)..]),
                 _ => Common.GetValueOrDefault(field)
             }
             : Common.GetValueOrDefault(field);
