@@ -387,7 +387,7 @@ internal static partial class HarvestedMeasurementConverter
             {
                 // Integer targets are rounded with the default midpoint-to-even rule, so 2.5
                 // becomes 2 and 3.5 becomes 4.
-                property.SetValue(dto, property.PropertyType == typeof(int?) ? (int)Math.Round(value) : (float)value);
+                property.SetValue(dto, property.PropertyType == typeof(int?) ? (object)(int)Math.Round(value) : (float)value);
             }
         }
     }
