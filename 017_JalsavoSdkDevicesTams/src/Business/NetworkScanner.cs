@@ -93,9 +93,10 @@ public class NetworkScanner
 
         if (pingResults.Any(r => r))
         {
-            // Stores the local interface address, not the address of the matching host; that one
-            // is only in Networks.
-            TamsCommunication.TamsAddress = ip.ToString();
+            // Stores the address of the first matching host, rebuilt from its position in the range.
+            var index = Array.IndexOf(pingResults, true);
+            byte[] foundBytes = BitConverter.GetBytes(network + 1 + (uint)index).Reverse().ToArray();
+            TamsCommunication.TamsAddress = new IPAddress(foundBytes).ToString();
             return true;
         }
 
