@@ -116,6 +116,7 @@ namespace Jalsavo.Sdk.Devices.Tams.Business
 						Logger.RLog.Warning($"Autofocus calibration 'screen' timed out after {60000}ms");
 					}
 
+					TamsCommunications.ResetAutoFocusFlag();
 					TamsCommunications.Send_Data(COMMAND.CALIBRATION_REQUEST, SUBTYPE.CALIBRATION, "");
 
 					// Wait for auto focus to complete
@@ -126,10 +127,12 @@ namespace Jalsavo.Sdk.Devices.Tams.Business
 					return CalibrationResult.Empty;
 
 				case "gloss":
+					TamsCommunications.ResetAutoFocusFlag();
 					TamsCommunications.Send_Data(COMMAND.CALIBRATION_REQUEST, SUBTYPE.GLOSS, "");
 					break;
 
 				case "calibrate":
+					TamsCommunications.ResetAutoFocusFlag();
 					TamsCommunications.Send_Data(COMMAND.CALIBRATION_REQUEST, SUBTYPE.CALIBRATION, "");
 					break;
 			}
@@ -191,7 +194,15 @@ namespace Jalsavo.Sdk.Devices.Tams.Business
 					break;
 
 				case "configuration":
-					TamsCommunications.Send_Data(COMMAND.SETTINGS_REQUEST, SUBTYPE.CLEAR_COAT, "");
+					SUBTYPE configuration_type = SUBTYPE.CLEAR_COAT;
+					foreach (var parameter in parameters ?? Enumerable.Empty<DeviceOperationParameter>())
+					{
+						if (parameter.Key == "surface-type")
+						{
+							configuration_type = GetSurfaceType((string)parameter.Value);
+						}
+					}
+					TamsCommunications.Send_Data(COMMAND.SETTINGS_REQUEST, configuration_type, "");
 					break;
 
 				case "led":
@@ -256,6 +267,18 @@ namespace Jalsavo.Sdk.Devices.Tams.Business
 		/// </summary>
 		public override async Task<MeasurementComponent> ExecuteMeasurement(string measurementKey, IEnumerable<DeviceOperationParameter>? parameters = null)
 		{
+			foreach (var parameter in parameters ?? Enumerable.Empty<DeviceOperationParameter>())
+			{
+				if (parameter.Key == "surface-type")
+				{
+					TamsCommunications.Send_Data(COMMAND.SETTINGS_REQUEST, GetSurfaceType((string)parameter.Value), "");
+				}
+				else if (parameter.Key == "algorithm")
+				{
+					// Only clear coat algorithms are offered, so the clear coat algorithm command applies them.
+					TamsCommunications.Send_Data(COMMAND.ALGO_CC, GetAlgorithm((string)parameter.Value), "");
+				}
+			}
 			// Cleared before sending so the wait ignores any result left from an earlier
 			// measurement.
 			TamsCommunications.MeasurementReceived = false;
