@@ -3,6 +3,7 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using PeterO.Cbor;
 using PeterO.Numbers;
@@ -33,6 +34,7 @@ public static class CborStreamReader
 
     private static object? ReadItem(Stream stream, int initial)
     {
+        RuntimeHelpers.EnsureSufficientExecutionStack();
         var type = initial >> 5;
         var info = initial & 0x1f;
         switch (type)
@@ -136,6 +138,7 @@ public static class CborStreamReader
 
     private static CBORObject? ToCbor(object? value)
     {
+        RuntimeHelpers.EnsureSufficientExecutionStack();
         switch (value)
         {
             case null:
