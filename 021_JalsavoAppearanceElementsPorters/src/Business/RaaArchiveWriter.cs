@@ -250,7 +250,7 @@ public sealed class RaaArchiveWriter : IAsyncDisposable
     {
         try
         {
-            foreach (var file in Directory.EnumerateFiles(directory, "*" + TempExtension))
+            foreach (var file in Directory.EnumerateFiles(directory, "*.raa" + TempExtension))
             {
                 if (DateTime.UtcNow - File.GetLastWriteTimeUtc(file) > StaleTempAge)
                 {
