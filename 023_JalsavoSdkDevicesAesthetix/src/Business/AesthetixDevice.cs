@@ -357,6 +357,14 @@ public sealed class AesthetixDevice : ConnectedDevice
                 // Start from the values currently in effect and overlay only the supplied ones, so a partial update doesn't reset
                 // the others to their defaults.
                 var current = KernelCommunications.AesthetixDeviceSettings;
+                if (current is null)
+                {
+                    await RefreshDeviceSettings();
+                    current = KernelCommunications.AesthetixDeviceSettings
+                        ?? throw new DeviceCommunicationException(AesthetixErrorCodes.E38UnableToCommunicateWithHardware,
+                            "The instrument has not delivered its device settings. Please check the connection and retry.",
+                            ExceptionCategory.Device);
+                }
                 // Parameters not supplied keep the value currently in the device settings. The
                 // merge requires AesthetixDeviceSettings to be present.
                 var merged = AesthetixCalibrationTargets.Apply(
