@@ -135,11 +135,15 @@ public partial class AesthetixKernelCommunications
                             while (totalBytesRead < expectedLength)
                             {
                                 IAsyncResult dataReadArReceive = socket.BeginReceive(databuffer.SBuffer, totalBytesRead, expectedLength - totalBytesRead, SocketFlags.None, null, databuffer);
-                                dataReadArReceive.AsyncWaitHandle.WaitOne(3000, true);
-                                if (!wait)
-                                    break;
+                                bool dataWait = dataReadArReceive.AsyncWaitHandle.WaitOne(3000, true);
+                                if (!dataWait)
+                                    throw new TimeoutException();
 
-                                totalBytesRead += socket.EndReceive(dataReadArReceive);
+                                int bytesRead = socket.EndReceive(dataReadArReceive);
+                                if (bytesRead == 0)
+                                    throw new SocketException((int)SocketError.ConnectionReset);
+
+                                totalBytesRead += bytesRead;
                             }
 
                             dataMatched = true;
