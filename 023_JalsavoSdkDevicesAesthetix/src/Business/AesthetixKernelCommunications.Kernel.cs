@@ -229,8 +229,8 @@ public partial class AesthetixKernelCommunications
         KernelStageChanged?.Invoke(this, KernelStage ?? string.Empty);
 
         // The loop ends when the kernel prints its stage 3 line or writes to standard error.
-        // Exceptions are thrown on cancellation, on process exit, or when no stage change happens
-        // for 300 seconds.
+        // Exceptions are thrown on cancellation, on process exit, on a standard-error line, or when
+        // no stage change happens for 300 seconds.
         while (_kernelStarting && !_kernelError)
         {
             if (cancellationToken.IsCancellationRequested)
@@ -271,6 +271,14 @@ public partial class AesthetixKernelCommunications
         }
 
         deltaTimer.Stop();
+
+        if (_kernelError)
+        {
+            RLog.Error("Aesthetix kernel reported an error during start-up.");
+            throw new DeviceConnectException(AesthetixErrorCodes.E59KernelProcessExited,
+                "The kernel reported an error during start-up. The device connection may be unstable. Please reconnect the device and try again.",
+                ExceptionCategory.Hardware);
+        }
     }
 
     /// <summary>
@@ -344,6 +352,8 @@ public partial class AesthetixKernelCommunications
 
     private void KernelOutputReceived(string? line)
     {
+        if (line is null)
+            return;
         if (line.Contains("STAGE 1")) { KernelStage = "Stage 1: Starting"; }
         if (line.Contains("STAGE 2")) { KernelStage = "Stage 2: Hardware Initialized"; }
         // Reaching stage 3 is the only way the start-up wait completes successfully.
