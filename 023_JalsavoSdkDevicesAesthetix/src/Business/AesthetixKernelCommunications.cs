@@ -311,6 +311,9 @@ public partial class AesthetixKernelCommunications
             mainResult.AsyncWaitHandle.WaitOne(1000, true);
             imageResult.AsyncWaitHandle.WaitOne(1000, true);
 
+            KernelMainSocketErrorStatus = null;
+            KernelImageSocketErrorStatus = null;
+
             // A failure is kept in KernelMainSocketErrorStatus instead of being thrown, so the
             // image socket is still tried and both errors can be logged.
             try { _kernelMainSocket.EndConnect(mainResult); }
@@ -327,8 +330,8 @@ public partial class AesthetixKernelCommunications
             if (_kernelImageSocket.Connected)
                 AsyncHelper.RunInThread(() => { return Wait_For_Image_Data(_kernelImageSocket); });
 
-            // The error fields are never cleared on a new attempt, so an error from an earlier
-            // start still makes this report failure.
+            // The error fields are cleared at the start of each attempt, so only errors from this
+            // start make this report failure.
             if (KernelMainSocketErrorStatus != null || KernelImageSocketErrorStatus != null)
             {
                 if (KernelMainSocketErrorStatus != null)
