@@ -106,6 +106,6 @@ public readonly record struct Roi(int X, int Y, int Size)
         while (start > 0 && profile[start - 1] >= threshold) start--;
         int end = center;
         while (end < profile.Length - 1 && profile[end + 1] >= threshold) end++;
-        return (start, end);
+        return (start, end + 1);
     }
 }
