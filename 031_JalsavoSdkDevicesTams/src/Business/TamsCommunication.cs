@@ -8,6 +8,7 @@ using Jalsavo.Sdk.Devices.Tams.Models.Structures;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -531,9 +532,10 @@ public partial class TamsCommunication
 							var r2 = socket.BeginReceive(chunkObject.SBuffer, 0, toRead, SocketFlags.None, null, chunkObject);
 							r2.AsyncWaitHandle.WaitOne(3000, true);
 
-							if (!r.IsCompleted) break;
+							if (!r2.IsCompleted) break;
 
 							var count = socket.EndReceive(r2);
+							if (count == 0) break;
 							received.Write(chunkObject.SBuffer, 0, count);
 
 						}
@@ -1121,7 +1123,7 @@ public partial class TamsCommunication
 				break;
 
 			case "<Int_Time>":
-				TamsImageProperties.IntegrationTime = float.Parse(new string(Encoding.ASCII.GetChars(input)));
+				TamsImageProperties.IntegrationTime = float.Parse(new string(Encoding.ASCII.GetChars(input)), CultureInfo.InvariantCulture);
 				break;
 
 			case "<Img_Data>":
