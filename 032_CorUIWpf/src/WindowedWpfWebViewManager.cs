@@ -418,6 +418,13 @@ namespace CorUI.Wpf
             object? sender,
             CoreWebView2WebMessageReceivedEventArgs e)
         {
+            // Only documents served from the app origin may use the message channel.
+            if (!Uri.TryCreate(e.Source, UriKind.Absolute, out Uri? source)
+                || Uri.Compare(source, AppBaseUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+            {
+                return;
+            }
+
             string message;
             try
             {
