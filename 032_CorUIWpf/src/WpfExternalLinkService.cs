@@ -16,9 +16,9 @@ public sealed class WpfExternalLinkService : IExternalLinkService
             // default handler.
             var info = new ProcessStartInfo(url) { UseShellExecute = true };
             using var process = Process.Start(info);
-            // Returns false when the shell starts no new process, and also when any exception is
-            // caught below.
-            return Task.FromResult(process is not null);
+            // The shell may hand the link to a running process and return no handle; that still
+            // counts as opened. Returns false only when an exception is caught below.
+            return Task.FromResult(true);
         }
         catch (Exception)
         {
