@@ -117,8 +117,9 @@ internal sealed class NumericText : IScriptCustomBinaryOperation, IScriptConvert
     private static double? NumberOf(object value)
         => value is NumericText numeric
             ? numeric.Number
-            : value is double or float or decimal or int or long or short or byte or uint or ulong or ushort or sbyte
-                or System.Numerics.BigInteger
+            : value is System.Numerics.BigInteger big
+                ? (double)big
+                : value is double or float or decimal or int or long or short or byte or uint or ulong or ushort or sbyte
                     ? Convert.ToDouble(value, CultureInfo.InvariantCulture)
                     : null;
 
