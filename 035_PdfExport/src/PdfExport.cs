@@ -109,7 +109,7 @@ namespace PdfExport
                         if (cancellationToken.IsCancellationRequested)
                         {
                             // This only stops composing more pages. The check after
-                            // Document.Create turns it into a false result.
+                            // GeneratePdf turns it into a false result.
                             return;
                         }
 
@@ -163,7 +163,7 @@ namespace PdfExport
                     }
                 });
 
-                // Cancellation during composition skips rendering entirely.
+                // Cancellation before rendering skips it entirely.
                 if (cancellationToken.IsCancellationRequested)
                 {
                     return false;
@@ -179,6 +179,18 @@ namespace PdfExport
                 // Without attachments the PDF is written straight to filePath. With attachments it
                 // goes to the temp folder first.
                 document.GeneratePdf(pdfPath);
+
+                // Composition runs inside GeneratePdf, so a cancellation there leaves an incomplete PDF.
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    if (!options.IncludeFiles && File.Exists(filePath))
+                    {
+                        File.Delete(filePath);
+                    }
+
+                    return false;
+                }
+
                 progressUpdate.Invoke(1.0, 1);
 
                 if (options.IncludeFiles)
