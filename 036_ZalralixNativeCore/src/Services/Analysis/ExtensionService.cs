@@ -295,6 +295,16 @@ namespace Zalralix.NativeCore.Services.Analysis
                     RLog.Error(error, "Analysis extension {ExtensionId} failed for measurement {MeasurementId}, group {SourceKey}",
                         item.Extension.Info.Id, item.Measurement.Identifier ?? "?", item.Group.SourceKey);
                 }
+                finally
+                {
+                    lock (_queueGate)
+                    {
+                        if (generation == _resetGeneration)
+                        {
+                            _queuedKeys.Remove(item.Key);
+                        }
+                    }
+                }
             }
             // refresh for a trailing partial batch
             if (computedSinceLastEvent > 0)
