@@ -295,7 +295,17 @@ public class ComparisonService : IComparisonService
         var json = await File.ReadAllTextAsync(filePath[0]);
         
         // Content that is not a JSON object is rejected with null rather than an exception.
-        if (JsonSerializer.Deserialize(json) is not BsonDocument doc)
+        BsonValue parsed;
+        try
+        {
+            parsed = JsonSerializer.Deserialize(json);
+        }
+        catch (LiteException)
+        {
+            return null;
+        }
+
+        if (parsed is not BsonDocument doc)
             return null;
 
         var tolerance = BsonMapper.Global.ToObject<ReferenceTolerance>(doc);
