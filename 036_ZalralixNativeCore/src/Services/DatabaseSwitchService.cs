@@ -144,6 +144,8 @@ public class DatabaseSwitchService : IDatabaseSwitchService
         Directory.CreateDirectory(folder);
         new VaultManifest { Name = name, CreatedAt = DateTime.UtcNow }.Save(folder);
         await SwitchToDatabase(folder);
+        if (!DatabaseSettingsStore.PathsEqual(dbProvider.VaultPath, folder))
+            throw new IOException($"The database at {folder} could not be opened.");
     }
 
     public async Task ImportFromZip(string zipPath, string parentFolder)
@@ -167,6 +169,8 @@ public class DatabaseSwitchService : IDatabaseSwitchService
         }
 
         await SwitchToDatabase(folder);
+        if (!DatabaseSettingsStore.PathsEqual(dbProvider.VaultPath, folder))
+            throw new IOException($"The database at {folder} could not be opened.");
     }
 
     public async Task MoveDatabase(string targetFolder, IProgress<double> progress = null)
