@@ -581,7 +581,17 @@ namespace Zalralix.NativeCore.Services
                 // …then rebuild the database unencrypted.
                 _measurementsDb?.Disconnect();
 
-                RebuildWithPassword(vaultPath, currentPassword, null);
+                try
+                {
+                    RebuildWithPassword(vaultPath, currentPassword, null);
+                }
+                catch (Exception)
+                {
+                    // The manifest still carries the old salt, so put the files back under the old key.
+                    await fileStorage.ReEncryptFiles(vaultId,
+                        VaultCrypto.DeriveBlobKey(currentPassword, manifest.EncryptionSalt), null, CancellationToken.None);
+                    throw;
+                }
 
                 manifest.EncryptionSalt = null;
                 manifest.Save(vaultPath);
@@ -737,6 +747,8 @@ namespace Zalralix.NativeCore.Services
                 _initialized = new TaskCompletionSource<bool>();
                 _measurementsDb?.Disconnect();
 
+                var targetExisted = Directory.Exists(targetFolder);
+
                 try
                 {
                     try
@@ -754,7 +766,10 @@ namespace Zalralix.NativeCore.Services
                 catch (Exception)
                 {
                     // The move fell over – bring the vault back at its original location.
-                    TryDeleteDirectory(targetFolder);
+                    if (!targetExisted)
+                    {
+                        TryDeleteDirectory(targetFolder);
+                    }
 
                     try
                     {
@@ -770,10 +785,18 @@ namespace Zalralix.NativeCore.Services
                     throw;
                 }
 
-                // This runs outside the restore block, so a failure here leaves the gate parked
-                // with its task never completed.
-                await ConnectCore(targetFolder, password);
-                _initialized.SetResult(true);
+                // This runs outside the restore block, so a failure here faults the gate.
+                try
+                {
+                    await ConnectCore(targetFolder, password);
+                    _initialized.SetResult(true);
+                }
+                catch (Exception openEx)
+                {
+                    RLog.Error(openEx, "Could not open the database at its new location");
+                    _initialized.SetException(openEx);
+                    throw;
+                }
 
                 // After a plain rename the source no longer exists. Only the copy fallback leaves
                 // it behind to delete.
@@ -830,6 +853,8 @@ namespace Zalralix.NativeCore.Services
             var processedBytes = 0L;
 
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetZipPath)));
+
+            File.Delete(targetZipPath);
 
             using var archive = ZipFile.Open(targetZipPath, ZipArchiveMode.Create);
 
