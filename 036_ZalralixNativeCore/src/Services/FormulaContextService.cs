@@ -21,6 +21,9 @@ public class FormulaContextService : IFormulaContextService
     // InvalidateBundle().
     private readonly Dictionary<string, Dictionary<string, MetricAggregates>> _aggregatesCache = new();
     private readonly SemaphoreSlim _aggregatesLock = new(1, 1);
+    // Bumped by Reset() and InvalidateBundle(); a load only stores its result if no
+    // invalidation happened while it ran.
+    private long _aggregatesGeneration;
 
     public FormulaContextService(IDbProvider dbProvider, IFormulaService formulaService)
     {
@@ -76,7 +79,10 @@ public class FormulaContextService : IFormulaContextService
     public void Reset()
     {
         lock (_aggregatesCache)
+        {
+            _aggregatesGeneration++;
             _aggregatesCache.Clear();
+        }
     }
 
     public void InvalidateBundle(string? bundleId)
@@ -86,7 +92,10 @@ public class FormulaContextService : IFormulaContextService
             return;
 
         lock (_aggregatesCache)
+        {
+            _aggregatesGeneration++;
             _aggregatesCache.Remove(bundleId);
+        }
     }
 
     private async Task<IReadOnlyDictionary<string, double>?> BuildReferenceValues(MeasurementBundle bundle)
@@ -133,10 +142,12 @@ public class FormulaContextService : IFormulaContextService
         {
             // Re-check after acquiring the semaphore: another caller may have filled the entry
             // while this one waited.
+            long generation;
             lock (_aggregatesCache)
             {
                 if (_aggregatesCache.TryGetValue(bundleId, out var cached))
                     return cached;
+                generation = _aggregatesGeneration;
             }
 
             var measurements = new List<CompactMeasurement>();
@@ -148,7 +159,10 @@ public class FormulaContextService : IFormulaContextService
             var aggregates = FormulaBundleContext.ComputeAggregates(measurements);
 
             lock (_aggregatesCache)
-                _aggregatesCache[bundleId] = aggregates;
+            {
+                if (generation == _aggregatesGeneration)
+                    _aggregatesCache[bundleId] = aggregates;
+            }
 
             return aggregates;
         }
