@@ -342,8 +342,9 @@ private async Task<string> ImportCsv(string name, Stream fileStream, string exis
         var measurementBundle = !string.IsNullOrEmpty(existingBundleId)
             ? await GetMeasurementBundle(existingBundleId)
             : null;
+        var bundleExists = measurementBundle is not null;
         // If an existing id was given but no bundle with it is found, a new bundle is built
-        // instead; the update path below then runs for a bundle the database never held.
+        // instead; it is then added rather than updated below.
         measurementBundle ??= new MeasurementBundle
         {
             Identifier = ObjectId.NewObjectId().ToString(),
@@ -496,8 +497,8 @@ private async Task<string> ImportCsv(string name, Stream fileStream, string exis
             }
         }
 
-// The choice between update and add follows the argument, not whether the bundle was found.
-if (!string.IsNullOrEmpty(existingBundleId))
+// The choice between update and add follows whether the bundle was found.
+if (bundleExists)
         {
             await Database.UpdateMeasurementBundle(VaultIdInternal, measurementBundle);
         }
