@@ -365,6 +365,7 @@ public class PredictionService(IDbProvider dbProvider, ModelInferenceService inf
                     break;
                 }
                 item = dequeued;
+                _queuedKeys.Remove(item.Model.Identifier + "::" + item.ImageKey);
                 // The generation is captured together with the dequeue. A Reset after this point
                 // makes the comparison before the writes fail.
                 generation = _resetGeneration;
