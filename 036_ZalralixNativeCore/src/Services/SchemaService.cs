@@ -234,7 +234,7 @@ public class SchemaService : ISchemaService
         {
             // Layouts are matched by name only, so two layouts sharing a name both map to one
             // stored schema.
-            var existing = stored.FirstOrDefault(schema => schema.IsBuiltIn && schema.Name == layout.Name);
+            var existing = stored.FirstOrDefault(schema => schema.IsBuiltIn && schema.Name == (layout.Name ?? sourceHash));
 
             if (existing == null)
             {
