@@ -132,7 +132,7 @@ public class SpectralRoiTemplateService : ISpectralRoiTemplateService
         catch (Exception ex) when (ex is not UserMessageException)
         {
             RLog.Error(ex, "Error saving ROI templates");
-            return;
+            throw new UserMessageException(ex, "The region templates could not be saved: {0}", ex.Message);
         }
         finally
         {
