@@ -80,8 +80,8 @@ public sealed class VaultManifest
     /// </summary>
     public static VaultManifest Ensure(string vaultPath, string defaultName)
     {
-        // An unreadable manifest also counts as missing here, so it gets overwritten with a fresh
-        // one and any stored salt is lost.
+        // An unreadable manifest is not overwritten here; a fresh one is returned without being
+        // saved, so any stored salt stays on disk.
         VaultManifest? existing = Load(vaultPath);
         if (existing is not null)
         {
@@ -93,7 +93,10 @@ public sealed class VaultManifest
             Name = defaultName,
             CreatedAt = DateTime.UtcNow,
         };
-        manifest.Save(vaultPath);
+        if (!File.Exists(Path.Combine(vaultPath, FileName)))
+        {
+            manifest.Save(vaultPath);
+        }
         return manifest;
     }
 }
