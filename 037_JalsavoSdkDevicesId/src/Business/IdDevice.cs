@@ -574,14 +574,14 @@ namespace Jalsavo.Sdk.Devices.Id.Business
                     uncorrectedHazeValues[4] += hazeResults[imageIndex].UncorrectedValues[4];
                     uncorrectedHazeValues[5] += hazeResults[imageIndex].UncorrectedValues[5];
                     uncorrectedHazeValues[6] += hazeResults[imageIndex].UncorrectedValues[6];
-                    // Only transmission indices 0 to 5 are accumulated here. Index 6 stays 0, so
-                    // after averaging transmissionValues[6] is always 0.
+                    // Transmission indices 0 to 6 are accumulated here, one per transmission ROI.
                     transmissionValues[0] += transmissionResults[imageIndex].Values[0];
                     transmissionValues[1] += transmissionResults[imageIndex].Values[1];
                     transmissionValues[2] += transmissionResults[imageIndex].Values[2];
                     transmissionValues[3] += transmissionResults[imageIndex].Values[3];
                     transmissionValues[4] += transmissionResults[imageIndex].Values[4];
                     transmissionValues[5] += transmissionResults[imageIndex].Values[5];
+                    transmissionValues[6] += transmissionResults[imageIndex].Values[6];
                     wavinessValues[0] += wavinessResults[imageIndex].Values[0];
                     wavinessValues[1] += wavinessResults[imageIndex].Values[1];
                     wavinessValues[2] += wavinessResults[imageIndex].Values[2];
