@@ -35,8 +35,8 @@ public class MathCalculations
                 firstFound = true;
             }
 
-            // lastIndex is only set when a value above upperBound follows the first match; if none
-            // does, it stays 0 rather than the final index.
+            // lastIndex follows each value at or below upperBound after the first match; if no
+            // value above upperBound follows, it ends at the final index.
             if (xValues[i] > upperBound)
             {
                 if (firstFound)
@@ -44,6 +44,10 @@ public class MathCalculations
                     lastIndex = i - 1;
                     break;
                 }
+            }
+            else if (firstFound)
+            {
+                lastIndex = i;
             }
         }
 
