@@ -435,7 +435,7 @@ public static class MetricCalculations
             return;
         }
 
-        int roiCount = IdDevice.NumberOfIdRoIs;
+        int roiCount = IdDevice.NumberOfTransRoIs;
         double[] tareData = new double[roiCount];
 
         for (int roi = 0; roi < roiCount; roi++)
