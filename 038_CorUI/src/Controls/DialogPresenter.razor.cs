@@ -500,7 +500,7 @@ public class DialogPresenter : ComponentBase, IAsyncDisposable
 
         // Every presented layer is told whether it is topmost, so only the top dialog stays
         // interactive after any add or removal.
-        foreach (var entry in _dialogs.Where(entry => entry.Presented && !entry.Completed))
+        foreach (var entry in _dialogs.Where(entry => entry.Presented && !entry.Completed).ToList())
         {
             await _module.InvokeVoidAsync("setTopmost", entry.TravelReference, IsTopmost(entry), false);
         }
