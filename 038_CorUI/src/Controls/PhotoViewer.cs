@@ -89,6 +89,8 @@ namespace CorUI.Controls
             }
         }
 
+        protected override Task OnParametersSetAsync() => !Open && _show ? CloseAsync() : Task.CompletedTask;
+
         private async Task OnPortalReady()
         {
             // The portal raises this after every content render, but JS must be attached only once
@@ -106,9 +108,8 @@ namespace CorUI.Controls
             // The open animation starts before the full-size image has been resolved, so a slow
             // load never delays opening; the full image is awaited afterwards.
             var full = EnsureFullAsync(_index);
-            // This indexes Items directly, so opening with an empty list reaches here with index 0
-            // and no item to read.
-            await _module.InvokeVoidAsync("openFrom", _root, Items[_index].Id, _index);
+            // A null id is passed when the index does not point at an item, as with an empty list.
+            await _module.InvokeVoidAsync("openFrom", _root, Current?.Id, _index);
             await _module.InvokeVoidAsync("centerThumb", _root, _index);
             await full;
             await LoadNeighboursAsync();
