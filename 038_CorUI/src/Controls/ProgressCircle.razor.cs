@@ -29,7 +29,7 @@ namespace CorUI.Controls
         /// The result is always clamped to 0 through 100 before it reaches the style.
         /// </summary>
         private double Percent =>
-            Math.Clamp((Value * 100 - Min) / (Max - Min) * 100, 0, 100);
+            Math.Clamp((Value - Min) / (Max - Min) * 100, 0, 100);
 
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
