@@ -33,10 +33,29 @@ public class TabBarItem<TValue> : ComponentBase, IDisposable {
         Parent.Register(this);
     }
 
+    private bool _parametersSeen;
+    private TValue? _lastValue;
+    private string? _lastIcon;
+    private string? _lastLabel;
+    private int _lastBadgeCount;
+
     /// <summary>
     /// Lets the bar re-render when Label, Icon, BadgeCount or Value change.
     /// </summary>
     protected override void OnParametersSet() {
+        if (_parametersSeen
+            && System.Collections.Generic.EqualityComparer<TValue>.Default.Equals(_lastValue!, Value)
+            && _lastIcon == Icon
+            && _lastLabel == Label
+            && _lastBadgeCount == BadgeCount) {
+            return;
+        }
+
+        _parametersSeen = true;
+        _lastValue = Value;
+        _lastIcon = Icon;
+        _lastLabel = Label;
+        _lastBadgeCount = BadgeCount;
         Parent?.Refresh();
     }
 
