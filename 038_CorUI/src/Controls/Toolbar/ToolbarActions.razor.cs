@@ -201,7 +201,7 @@ namespace CorUI.Controls.Toolbar
                 builder.AddAttribute(65, "title", CloseLabel);
                 builder.AddAttribute(66, ScopeAttribute);
                 builder.OpenComponent<LucideIcon>(67);
-                builder.AddComponentParameter(68, "Name", "X");
+                builder.AddComponentParameter(68, "Name", "x");
                 builder.CloseComponent();
                 builder.CloseElement();
             }
