@@ -288,10 +288,10 @@ namespace CorUI
                     // removed below, while a required one stays in the URL as literal text.
                     if (param.Value != null)
                     {
-                        // Names match case-insensitively, so "{id}" takes property Id. Only the
-                        // bare "{Name}" and "{Name?}" forms are replaced. For example,
-                        // "/user/{id}" with Id = 42 becomes "/user/42".
-                        resolvedUrl = resolvedUrl.Replace("{" + param.Key + "}", param.Value.ToString() ?? "", StringComparison.OrdinalIgnoreCase);
+                        // Names match case-insensitively, so "{id}" takes property Id. The
+                        // "{Name}", "{Name?}" and constrained "{Name:constraint}" forms are
+                        // replaced. For example, "/user/{id}" with Id = 42 becomes "/user/42".
+                        resolvedUrl = System.Text.RegularExpressions.Regex.Replace(resolvedUrl, @"\{" + System.Text.RegularExpressions.Regex.Escape(param.Key) + @"(?::[^}]*)?\}", _ => param.Value.ToString() ?? "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         resolvedUrl = resolvedUrl.Replace("{" + param.Key + "?}", param.Value.ToString() ?? "", StringComparison.OrdinalIgnoreCase);
                     }
                 }
