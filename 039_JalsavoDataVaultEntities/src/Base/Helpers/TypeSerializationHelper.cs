@@ -104,10 +104,10 @@ public static class TypeSerializationHelper
         // Removes the assembly, version, culture and key from a generic argument. Example:
         // List`1[[System.Double, System.Private.CoreLib, Version=..., Culture=...,
         // PublicKeyToken=...]] becomes List`1[[System.Double]].
-        var pattern = @"(\[\[.*?)(, [^,]+, Version=.+?)(, Culture=.+?)(, PublicKeyToken=.+?)?\]\]";
-        var cleaned = Regex.Replace(input, pattern, "$1]]");
+        var pattern = @"(\[[^\[\],]+)(, [^,\[\]]+, Version=[^,\]]+)(, Culture=[^,\]]+)(, PublicKeyToken=[^,\]]+)?\]";
+        var cleaned = Regex.Replace(input, pattern, "$1]");
         pattern = @"(\[\[.*?\]\])(, \[\[.*?\]\])";
-        while (Regex.IsMatch(cleaned, pattern))
+        if (Regex.IsMatch(cleaned, pattern))
         {
             cleaned = Regex.Replace(cleaned, pattern, "$1$2");
         }
