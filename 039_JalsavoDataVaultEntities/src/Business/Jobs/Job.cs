@@ -50,7 +50,7 @@ public record Job
     public Dictionary<string, string> Metadata { get; set; } = new();
 
     /// <summary>
-    /// Copy constructor for record inheritance; initializes collection properties to new empty instances
+    /// Copy constructor for record inheritance; copies collection properties into new instances
     /// to prevent shared mutable state between copies.
     /// </summary>
     [SetsRequiredMembers]
@@ -72,13 +72,13 @@ public record Job
         Operator       = original.Operator;
         ResultBundleId = original.ResultBundleId;
         OverallVerdict = original.OverallVerdict;
-        // A `with` expression therefore yields a job with empty results, parts, header values,
-        // rule results and metadata; callers must copy these entries themselves if they need them.
-        Results        = new List<JobNodeResult>();
-        PartSnapshots  = new List<Part>();
-        HeaderValues   = new Dictionary<string, string>();
-        RuleResults    = new List<RuleResult>();
-        Metadata       = new Dictionary<string, string>();
+        // Collections are copied into new instances, so a `with` copy keeps the same entries
+        // without sharing the collection objects with the original.
+        Results        = new List<JobNodeResult>(original.Results);
+        PartSnapshots  = new List<Part>(original.PartSnapshots);
+        HeaderValues   = new Dictionary<string, string>(original.HeaderValues);
+        RuleResults    = new List<RuleResult>(original.RuleResults);
+        Metadata       = new Dictionary<string, string>(original.Metadata);
     }
 
     /// <summary>
