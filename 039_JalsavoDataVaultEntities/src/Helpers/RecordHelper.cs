@@ -63,7 +63,7 @@ namespace Jalsavo.DataVault.Entities.Helpers
             foreach (var selfProperty in selfProperties)
             {
                 var otherProperty = otherProperties.FirstOrDefault(p => p.Name == selfProperty.Name);
-                if (otherProperty != null && otherProperty.CanWrite)
+                if (otherProperty != null && selfProperty.CanWrite)
                 {
                     var propertyValue = otherProperty.GetValue(other);
                     selfProperty.SetValue(self, propertyValue);
