@@ -135,7 +135,7 @@ public class MeasurementComponentMigration
         // value.
         if (component.Data is not SingleMeasurementData data) return;
 
-        var dataIsNullables = data.Value as IEnumerable<double?>;
+        var dataIsNullables = data.Value as IEnumerable<double?> ?? (data.Value as JArray)?.ToObject<List<double?>>();
         var dataIsDoubles = data.Value as IEnumerable<double>;
 
         var newValue = new List<int>();
