@@ -184,7 +184,16 @@ public class DevicesService : IDevicesService
             DeviceSdkErrorCodes.E10DisconnectCancelledDeviceNotAvailable,
             "Unable to disconnect from device. Device is not available.", ExceptionCategory.NotAvailable);
         // If Disconnect throws, the device stays connected and subscribed.
-        await connectedDevice.Disconnect();
+        connectedDevice.DeviceDisconnected -= DeviceOnDeviceDisconnected;
+        try
+        {
+            await connectedDevice.Disconnect();
+        }
+        catch
+        {
+            connectedDevice.DeviceDisconnected += DeviceOnDeviceDisconnected;
+            throw;
+        }
         RemoveConnectedDevice(connectedDevice);
 
         return true;
