@@ -414,6 +414,10 @@ public class DevicesScanService : IDevicesScanService
             if (scan.FailedOn != null && now - scan.FailedOn.Value >= FailedScanRetention)
             {
                 _activeScans = _activeScans.Remove(scan.Identifier);
+                var scanIdentifier = scan.Identifier;
+                _ = scan.DeviceScanner.StopScan().ContinueWith(
+                    task => RLog.Error(task.Exception!, "Unable to stop the scanner of failed scan {ScanIdentifier}.", scanIdentifier),
+                    TaskContinuationOptions.OnlyOnFaulted);
                 RLog.Info("Failed scan {ScanIdentifier} dropped after the retention window.", scan.Identifier);
             }
         }
