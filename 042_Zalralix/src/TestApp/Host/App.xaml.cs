@@ -217,10 +217,9 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// async void: the override returns at the first await, so the host is still stopping when
-    /// base.OnExit runs.
+    /// The host is stopped on a nested message pump, so it has stopped before base.OnExit runs.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // When the ElementsHub was started by this session, ask whether to stop it.
         if (_host?.Services.GetService<IElementsHubService>() is ElementsHubService { StartedHub: true } elementsHub
@@ -248,7 +247,11 @@ public partial class App : Application
         {
             AppEvents.RaiseShutdownEvent();
 
-            await _host.StopAsync();
+            IHost host = _host;
+            DispatcherFrame stopFrame = new();
+            _ = Task.Run(() => host.StopAsync()).ContinueWith(_ => stopFrame.Continue = false,
+                TaskScheduler.Default);
+            Dispatcher.PushFrame(stopFrame);
             _host.Dispose();
         }
 
