@@ -232,6 +232,8 @@ public sealed class AccountDirectory
             // is NoPin and no attempt is counted.
             if (Find(subject) is not { PinHash: { } expected, PinSalt: { } saltBase64 } account)
                 return PinCheck.NoPin;
+            if (account.NeedsSignIn)
+                return PinCheck.LockedOut;
             var salt = Convert.FromBase64String(saltBase64);
             var actual = HashPin(pin, salt);
             // The comparison takes the same time however many bytes match.
