@@ -87,6 +87,7 @@ namespace Jalsavo.SolneLia.Business.Tams
                 results[bandConfig.Name] = bandResult;
             }
 
+            Results = results;
             return results;
         }
 
