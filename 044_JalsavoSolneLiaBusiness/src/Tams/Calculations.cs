@@ -245,7 +245,7 @@ namespace Jalsavo.SolneLia.Business.Tams
             double sum = 0;
 
             // The window runs from posX - size/2 inclusive to posX + size/2 exclusive. For an odd
-            // size, only size - 1 points are summed, but the sum is still divided by size. The
+            // size, only size - 1 points are summed, and the sums are divided by that count. The
             // window must stay within [0, dimX).
             for (int y = 0; y < dimY; y++)
             {
@@ -254,13 +254,13 @@ namespace Jalsavo.SolneLia.Business.Tams
                 {
                     moy += dataIn[y * dimX + x];
                 }
-                moy = moy / size;
+                moy = moy / (2 * (size / 2));
                 double ra = 0;
                 for (int x = posX - size / 2; x < posX + size / 2; x++)
                 {
                     ra += Math.Abs(dataIn[y * dimX + x] - moy);
                 }
-                ra = ra / size;
+                ra = ra / (2 * (size / 2));
                 sum += ra;
             }
             sum = sum / dimY;
@@ -288,13 +288,13 @@ namespace Jalsavo.SolneLia.Business.Tams
                 {
                     moy += dataIn[y * dimX + x];
                 }
-                moy = moy / size;
+                moy = moy / (2 * (size / 2));
                 double rq = 0;
                 for (int x = posX - size / 2; x < posX + size / 2; x++)
                 {
                     rq += Math.Pow((dataIn[y * dimX + x] - moy), 2);
                 }
-                rq /= size;
+                rq /= 2 * (size / 2);
                 rq = Math.Sqrt(rq);
                 sum += rq;
             }
@@ -345,11 +345,11 @@ namespace Jalsavo.SolneLia.Business.Tams
             int stepY = height / (dimY + 1);
             int length = kerX * kerY;
             int sizeGrid = dimX * dimY;
-            // The loops start at 1 and stop before dimX and dimY, so (dimX - 1) * (dimY - 1)
-            // kernels are summed. The sum is still divided by dimX * dimY.
-            for (int l = 1; l < dimY; l++)
+            // The loops start at 1 and run up to dimX and dimY, so dimX * dimY
+            // kernels are summed. The sum is divided by dimX * dimY.
+            for (int l = 1; l <= dimY; l++)
             {
-                for (int c = 1; c < dimX; c++)
+                for (int c = 1; c <= dimX; c++)
                 {
                     for (int k = 0; k < kerY; k++)
                     {
