@@ -136,7 +136,7 @@ namespace Jalsavo.SolneLia.Business.Tams
                 int j = lim / 2 + 1;
                 // The upper half of the array holds negative frequencies in the standard FFT
                 // order, mirroring the lower half.
-                for (int i = -(lim / 2) + 1; i < 0; i++)
+                for (int i = -((lim - 1) / 2); i < 0; i++)
                 {
                     int m = lim / Math.Abs(i);
                     p[j] = m;
