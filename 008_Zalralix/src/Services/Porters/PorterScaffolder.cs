@@ -55,8 +55,8 @@ public static class PorterScaffolder
         };
 
         Write(Path.Combine(directory, "porter.json"), manifest.ToJson());
-        // The title is inserted verbatim into comments and string literals of the template; a
-        // quote or line break in it ends up in the generated source unchanged.
+        // The title is inserted verbatim into comments of the template, and as an escaped literal
+        // where the template quotes it.
         Write(Path.Combine(directory, className + ".cs"), ImporterTemplate
             .Replace("{{Namespace}}", ns)
             .Replace("{{Title}}", title)
@@ -64,6 +64,7 @@ public static class PorterScaffolder
             .Replace("{{MetricPrefix}}", id.ToUpperInvariant().Replace('-', '_') + "_"));
         Write(Path.Combine(directory, jobClass + ".cs"), JobExporterTemplate
             .Replace("{{Namespace}}", ns)
+            .Replace("\"{{Title}}\"", Microsoft.CodeAnalysis.CSharp.SymbolDisplay.FormatLiteral(title, quote: true))
             .Replace("{{Title}}", title)
             .Replace("{{ClassName}}", jobClass));
         Write(Path.Combine(directory, id + ".csproj"), Csproj(sdkAssemblyPath));
