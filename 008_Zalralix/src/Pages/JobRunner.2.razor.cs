@@ -434,7 +434,7 @@ public partial class JobRunner : ZalralixWindow
     /// <summary>
     /// Schema metrics win over table metrics with the same id.
     /// </summary>
-    private Schema.Metric MetricOf(string metricId) =>
+    private Schema.Metric MetricOf(string metricId) => metricId is null ? null :
         _schemas.SelectMany(schema => schema.Metrics ?? new List<Schema.Metric>()).FirstOrDefault(metric => metric.MetricId == metricId)
             ?? _tableMetrics.GetValueOrDefault(metricId);
 
