@@ -17,8 +17,6 @@ public class TopographyAnalysisService(IDbProvider dbProvider) : ITopographyAnal
         lock (_queueGate)
         {
             _queue.Clear();
-            // Keys are only removed here, never when an item finishes. A measurement/metric pair
-            // is therefore queued at most once between resets.
             _queuedKeys.Clear();
             _resetGeneration++;
         }
@@ -127,6 +125,7 @@ public class TopographyAnalysisService(IDbProvider dbProvider) : ITopographyAnal
                     break;
                 }
                 item = next;
+                _queuedKeys.Remove(item.Measurement.Identifier + "::" + item.SourceMetricId);
                 generation = _resetGeneration;
             }
 
