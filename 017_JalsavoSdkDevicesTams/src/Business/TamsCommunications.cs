@@ -748,13 +748,18 @@ public partial class TamsCommunication
             {
               var i = socket.BeginReceive(returnBytes.SBuffer, offset, dataLengthInt32 - offset, SocketFlags.None,
                 null, returnBytes);
-              i.AsyncWaitHandle.WaitOne(3000, true);
-              if (!waitSucceeded)
+              if (!i.AsyncWaitHandle.WaitOne(3000, true))
               {
-                break;
+                throw new TimeoutException();
               }
 
-              offset += socket.EndReceive(i);
+              var bytesRead = socket.EndReceive(i);
+              if (bytesRead == 0)
+              {
+                throw new SocketException((int)SocketError.ConnectionReset);
+              }
+
+              offset += bytesRead;
             }
 
             isDataLengthParsed = true;
