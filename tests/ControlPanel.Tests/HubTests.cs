@@ -34,6 +34,17 @@ public class HubTests(HubFixture hub)
     }
 
     [Fact]
+    public async Task A_hub_that_exits_before_it_answers_ends_the_start_in_error()
+    {
+        // The shared hub holds the port, so this one fails to bind it and exits.
+        await using HubSupervisor other = new(ControlPanelOptions.Parse(["--hub", HubFixture.HubExecutable, "--hub-port", hub.BaseUrl.Port.ToString()]), HubFixture.RuntimeDirectory);
+
+        await other.StartAsync();
+
+        Assert.Equal(HubState.Error, other.Status.State);
+    }
+
+    [Fact]
     public async Task Console_output_of_the_hub_reaches_the_buffer()
     {
         using HubApiClient api = new(() => hub.BaseUrl);

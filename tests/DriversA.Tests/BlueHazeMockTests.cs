@@ -1,3 +1,4 @@
+using BlueHaze.Core;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.Sdk.Devices.BlueHaze.Business.Mock;
 using Jalsavo.Sdk.Devices.Business.Entities;
@@ -47,5 +48,14 @@ public sealed class BlueHazeMockTests : IDisposable
 
         var error = await Assert.ThrowsAsync<DeviceMeasureException>(() => device.ExecuteMeasurement("measure"));
         Assert.Equal("E132", error.ErrorCode);
+    }
+
+    [Fact]
+    public void ABrightRowOnePixelTallIsNoPatch()
+    {
+        var pixels = new ushort[64 * 64];
+        Array.Fill(pixels, (ushort)4000, 32 * 64, 64);
+
+        Assert.Null(Roi.FindPatch(new Frame(64, 64, 12, pixels, 1, 1)));
     }
 }

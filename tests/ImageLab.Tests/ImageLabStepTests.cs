@@ -94,6 +94,19 @@ public sealed class ImageLabStepTests
     }
 
     [Fact]
+    public void AMatCutFromAWiderOneIsStoredRowByRow()
+    {
+        var context = Run(new BrightAreasStep(), Drawn());
+        using var wide = new Mat(H, W * 2, MatType.CV_8UC1, Scalar.All(0));
+        using var left = wide[new Rect(0, 0, W, H)];
+        left.SetTo(Scalar.All(255));
+
+        var layer = context.AddMat("Left", left);
+
+        Assert.All(layer.Mask!, value => Assert.Equal(255, value));
+    }
+
+    [Fact]
     public void StackNamesStayUniqueAcrossRenameAndReorder()
     {
         var stack = Drawn().With(ImageLayer.FromMask("Mask", W, H, new byte[W * H])).WithActive("Mask");

@@ -44,6 +44,24 @@ public sealed class MeasurementImportTests : IDisposable
         Assert.Equal(["B", 88.0, 9.5], rows[1].Data.Select(data => data.Value is string text ? text : (object)Convert.ToDouble(data.Value)));
     }
 
+    [Fact]
+    public async Task A_csv_file_for_a_missing_bundle_becomes_a_new_bundle()
+    {
+        var db = new DbProvider();
+        var picker = new NoPicker();
+        var measurements = new MeasurementService(picker, db, new SchemaService(db, new NoSchemaStore(), picker), new NoOpSchemaImportInteraction());
+        await measurements.Initialize();
+
+        var file = Path.Combine(_config, "panels.csv");
+        await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
+        var description = await measurements.DescribeImport(file);
+        var bundleId = await measurements.ImportPath(file, description.RecommendedId, CancellationToken.None, _ => { }, LiteDB.ObjectId.NewObjectId().ToString());
+
+        var bundle = Assert.Single(await measurements.GetMeasurementBundles());
+        Assert.Equal(bundleId, bundle.Identifier);
+        Assert.Equal(1, await measurements.GetMeasurementCount(bundle));
+    }
+
     private sealed class NoPicker : IFilePickerService
     {
         public Task<IReadOnlyList<string>> PickFilesAsync(FilePickerOptions? options = null, CancellationToken cancellationToken = default) =>

@@ -85,6 +85,20 @@ public sealed class DeviceTests
     }
 
     [Fact]
+    public async Task Optimap_dull_tams_row_keeps_its_four_whole_number_values()
+    {
+        var payload = await Import("results.csv", Text("""
+            Serial_number,Date,Surface,ALGO,Project,Batch,Count,Meas_id
+            S1,2026/01/02-03:04:05,Dull,DULL_TAMS_STD,P,B,1,7,10,20,30,40
+            """), format: "Optimap");
+
+        var tuple = Assert.Single(payload.Measurements);
+        Assert.Equal(10.0, Value(tuple, "Flt0035"));
+        Assert.Equal(40.0, Value(tuple, "Flt0006"));
+        Assert.DoesNotContain(tuple.Component.Components!, c => c.SourceIdentifier == "RT_ROI_X_START");
+    }
+
+    [Fact]
     public async Task Tams_instrument_row_becomes_a_measurement()
     {
         var payload = await Import("tams.csv", Text("""
@@ -140,6 +154,14 @@ public sealed class DeviceTests
         Assert.Equal("Door panel", Value(tuple, "RES_SURFACE_NAME"));
         Assert.Equal(3, Value(tuple, "RES_COLUMNS"));
         Assert.Equal(4.5, Convert.ToDouble(Value(tuple, "Flt0001"), CultureInfo.InvariantCulture), 5);
+    }
+
+    [Fact]
+    public void Res_file_without_a_conversion_factor_keeps_its_heights_when_written_back()
+    {
+        var file = new ResFile { NumericType = ResNumericType.Int16, Columns = 3, Lines = 1, ConversionFactor = double.NaN, Values = [1, 2, 3] };
+
+        Assert.Equal(file.Values, ResFileReader.Read(ResFileReader.Write(file)).Values);
     }
 
     [Fact]

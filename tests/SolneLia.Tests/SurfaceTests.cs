@@ -29,6 +29,24 @@ public class SurfaceTests
         Assert.Equal(0, SurfaceCalculations.SskSkewness(surface), 9);
     }
 
+    /// <summary>
+    /// A wave nine points long on a nine-point grid, whose odd width puts a negative frequency in
+    /// the last slot: a long-wave filter far below its length leaves it whole.
+    /// </summary>
+    [Fact]
+    public void Long_wave_filter_keeps_a_wave_on_an_odd_grid()
+    {
+        const int size = 9;
+        double[] wave = new double[size * size];
+        for (int i = 0; i < wave.Length; i++)
+            wave[i] = Math.Cos(2 * Math.PI * (i % size) / size);
+
+        double[] filtered = TopographyCalculations.BandFilterSurface(wave, size, size, 1, null, 0.01)!;
+
+        for (int i = 0; i < wave.Length; i++)
+            Assert.Equal(wave[i], filtered[i], 3);
+    }
+
     [Fact]
     public void Level_surface_refuses_a_wrong_size_and_Sa_of_nothing_is_NaN()
     {

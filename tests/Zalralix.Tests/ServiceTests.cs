@@ -188,6 +188,39 @@ public sealed class ImageLabTests
 
         Assert.Contains("needs a", run.Stages[^1].Error);
     }
+
+    [Fact]
+    public async Task A_new_particle_count_step_runs_before_it_has_colour_classes()
+    {
+        using var host = new Host();
+        var steps = new[] { host.Get<ImageLabStepRegistry>().CreateStep("particle-count")! };
+
+        var run = await host.Get<ImageLabPipelineRunner>().Run(Square(), steps, CancellationToken.None);
+
+        Assert.Null(run.Stages[^1].Error);
+    }
+
+    [Fact]
+    public void A_half_transparent_layer_keeps_its_colour_on_an_empty_canvas()
+    {
+        var stack = LayerStack.FromImage(1, 1, [200, 100, 50]);
+        stack = stack.With(stack.Layers[0] with { Display = new LayerDisplay(Opacity: 0.5) });
+
+        Assert.Equal([200, 100, 50, 128], LayerImaging.Compose(stack));
+    }
+
+    [Fact]
+    public void A_step_package_with_a_quote_in_its_title_loads_and_compiles()
+    {
+        using var host = new Host();
+        var package = new StepProjectScaffolder().Create(host.Folder, "Say \"hi\"", "A\\B");
+
+        var manifest = StepManifestReader.Read<StepPackageManifest>(Path.Combine(package.PackagePath, "step.json"), out var problem);
+        Assert.Null(problem);
+        Assert.Equal(("Say \"hi\"", "A\\B"), (manifest!.Title, manifest.Author));
+        var build = new StepPackageCompiler().Build("say-hi", Directory.GetFiles(package.PackagePath, "*.cs"), []);
+        Assert.True(build.Succeeded, string.Join("; ", build.Errors.Select(error => error.Message)));
+    }
 }
 
 public sealed class JobTests
@@ -244,6 +277,27 @@ public sealed class JobTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => host.Get<IJobExportService>().Export(new Job { Name = "Hull 7" }, "no.such.format", path));
 
         Assert.False(File.Exists(path));
+    }
+
+    [Fact]
+    public void A_criterion_without_a_metric_is_named_beside_a_metric_table()
+    {
+        using var host = new Host();
+        var metrics = new Dictionary<string, Schema.Metric> { ["DFT"] = new("DFT", "Thickness", [], Schema.DataTypes.Decimal) };
+
+        var name = new JobText(host.Get<Microsoft.Extensions.Localization.IStringLocalizer<Global>>())
+            .RuleName(new AcceptanceRule { RuleId = "pass", MetricId = null!, Statistic = RuleStatistic.ImageLabPass }, metrics);
+
+        Assert.False(string.IsNullOrWhiteSpace(name));
+    }
+
+    [Fact]
+    public void A_template_with_capitalised_field_names_keeps_its_steps()
+    {
+        var template = JobTemplateJson.Parse("""{ "Title": "Hull", "Steps": [ { "Kind": "Instruction", "Name": "Wipe" } ] }""", []);
+
+        Assert.Equal("Hull", template.Name);
+        Assert.Equal("Wipe", Assert.Single(template.Nodes).Name);
     }
 }
 

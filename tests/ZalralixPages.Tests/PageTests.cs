@@ -4,6 +4,8 @@ using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
 using Microsoft.Extensions.DependencyInjection;
 using Vizor.ECharts;
+using Zalralix.Components;
+using Zalralix.Components.DataTable.DataViews;
 using Zalralix.Pages;
 using Zalralix.Services;
 using Xunit;
@@ -149,6 +151,28 @@ public partial class PageTests : HostPages
 
         var page = Render<RecycleBin>(parameters => parameters.Add(p => p.BundleId, bundleId));
         page.WaitForAssertion(() => Assert.Single(page.FindAll(".bin-item")));
+    }
+
+    [Fact]
+    public void AbbottFirestoneChart_drops_a_curve_the_parent_takes_away()
+    {
+        var chart = Render<AbbottFirestoneChart>(parameters => parameters.Add(p => p.CurveA, [new GraphCoord(0, 2), new GraphCoord(100, 1)]));
+        Assert.True(chart.HasComponent<EChart>());
+
+        chart.Render(parameters => parameters.Add(p => p.CurveA, null));
+
+        Assert.False(chart.HasComponent<EChart>());
+    }
+
+    [Fact]
+    public void ColorCell_keeps_no_colour_of_earlier_data()
+    {
+        var cell = Render<ColorCell>(parameters => parameters.Add(p => p.Data, new List<double> { 10, 20, 30 }));
+        Assert.Contains("rgb(10, 20, 30)", cell.Markup);
+
+        cell.Render(parameters => parameters.Add(p => p.Data, "n/a"));
+
+        Assert.DoesNotContain("rgb(", cell.Markup);
     }
 }
 
