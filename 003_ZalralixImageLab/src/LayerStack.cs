@@ -1,101 +1,169 @@
 namespace Zalralix.ImageLab;
 
 /// <summary>
-/// Per-layer display settings. Opacity is a factor from 0 to 1 that the presets below use as given.
+/// Workspace state: layers over a shared raster size, which layer the next operation reads, and which one the
+/// on-screen result lands in.
 /// </summary>
-public sealed record LayerDisplay(bool Visible = true, double Opacity = 1, LayerBlendMode Blend = LayerBlendMode.Normal)
-{
-    public static readonly LayerDisplay Default = new(true, 1);
-    /// <summary>
-    /// Masks start half transparent so the picture beneath stays visible.
-    /// </summary>
-    public static readonly LayerDisplay Mask = new(true, 0.5);
-    public static readonly LayerDisplay Hidden = new(false, 1);
-}
+/// <remarks>
+/// Two names are load-bearing and easy to conflate: the layer an operation *reads* (<see cref="ActiveLayerName"/>)
+/// and the layer its output *lands* in (<see cref="ResultLayerName"/>). Kept apart, the source stays put and only
+/// the result is replaced.
+/// </remarks>
 
-/// <summary>
-/// One layer of a stack. Kind decides which buffer is set: Rgb24 (3 bytes per pixel) with optional
-/// Alpha for Image, Mask for Mask, Values for Raw, Labels for Labels, Shapes for Vector.
-/// </summary>
-public sealed record ImageLayer
+public sealed record LayerStack
 {
-    public required string Name { get; init; }
-    public required LayerKind Kind { get; init; }
+    /// <summary>The layer the project was imported onto.</summary>
+    public const string SourceLayerName = "Image";
+
     public required int Width { get; init; }
     public required int Height { get; init; }
-    public byte[]? Rgb24 { get; init; }
-    public byte[]? Alpha { get; init; }
-    public byte[]? Mask { get; init; }
-    public float[]? Values { get; init; }
-    public string? ValueLabel { get; init; }
-    public int[]? Labels { get; init; }
-    public int LabelCount { get; init; }
-    public IReadOnlyList<ImageLabOverlay>? Shapes { get; init; }
-    public LayerDisplay Display { get; init; } = LayerDisplay.Default;
-    /// <summary>
-    /// Vector layers carry only outlines, so they have no pixel buffer even though Width and Height
-    /// are set.
-    /// </summary>
-    public bool HasPixels => Kind != LayerKind.Vector;
-    /// <summary>
-    /// Width times Height, e.g. 640 x 480 gives 307200; Rgb24 holds three times this many bytes.
-    /// </summary>
-    public int PixelCount => Width * Height;
+    public required IReadOnlyList<ImageLayer> Layers { get; init; }
 
-    public static ImageLayer FromImage(string name, int width, int height, byte[] rgb24, byte[]? alpha = null) => new()
-    {
-        Name = name,
-        Kind = LayerKind.Image,
-        Width = width,
-        Height = height,
-        Rgb24 = rgb24,
-        Alpha = alpha,
-    };
+    /// <summary>Which layer the next operation reads.</summary>
+    public required string ActiveLayerName { get; init; }
 
-    public static ImageLayer FromMask(string name, int width, int height, byte[] mask) => new()
-    {
-        Name = name,
-        Kind = LayerKind.Mask,
-        Width = width,
-        Height = height,
-        Mask = mask,
-        Display = LayerDisplay.Mask,
-    };
+    /// <summary>Which layer the result of a step lands in.</summary>
+    public string ResultLayerName { get; init; }
+
+    public double? MillimetersPerPixelX { get; init; }
+    public double? MillimetersPerPixelY { get; init; }
+
+    public string SourceLabel { get; init; } = "";
 
     /// <summary>
-    /// Raw measurement layers start hidden because the values are not displayable colours.
+    /// Falls back to the first layer when the active name matches nothing, so a stale name still
+    /// yields a layer; only an empty stack throws.
     /// </summary>
-    public static ImageLayer FromValues(string name, int width, int height, float[] values, string? valueLabel = null) => new()
+    public ImageLayer Active => Find(ActiveLayerName) ?? Layers.FirstOrDefault() ?? throw new InvalidOperationException("The stack has no layers.");
+
+    public static LayerStack FromImage(int width, int height, byte[] rgb24, byte[]? alpha = null, string sourceLabel = "")
     {
-        Name = name,
-        Kind = LayerKind.Raw,
-        Width = width,
-        Height = height,
-        Values = values,
-        ValueLabel = valueLabel,
-        Display = LayerDisplay.Hidden,
-    };
+        return new LayerStack
+        {
+            Width = width, Height = height,
+            Layers = [ImageLayer.FromImage(SourceLayerName, width, height, rgb24, alpha)],
+            ActiveLayerName = SourceLayerName,
+            SourceLabel = sourceLabel
+        };
+    }
+
+    public ImageLayer? Find(string name)
+    {
+        // A null name finds nothing rather than matching a layer.
+        return name == null ? null : Layers.FirstOrDefault(layer => layer.Name == name);
+    }
 
     /// <summary>
-    /// Label layers start at 0.6 opacity so the regions tint the image without hiding it.
+    /// Every layer carrying <paramref name="kind"/>'s data, in stack order. A layer can carry several kinds at
+    /// once, so this is where a pipeline reads a derivative from rather than the layer name.
     /// </summary>
-    public static ImageLayer FromLabels(string name, int width, int height, int[] labels, int labelCount) => new()
+    public IEnumerable<ImageLayer> OfKind(LayerKind kind)
     {
-        Name = name,
-        Kind = LayerKind.Labels,
-        Width = width,
-        Height = height,
-        Labels = labels,
-        LabelCount = labelCount,
-        Display = new LayerDisplay(true, 0.6),
-    };
+        // Kind is a flag set, so any shared bit counts; asking for a combined kind matches layers
+        // carrying either part.
+        return Layers.Where(layer => (layer.Kind & kind) != 0);
+    }
 
-    public static ImageLayer FromShapes(string name, int width, int height, IReadOnlyList<ImageLabOverlay> shapes) => new()
+    /// <summary>
+    /// A step's input: the active layer when it carries <paramref name="kind"/>, otherwise the topmost layer that
+    /// does.
+    /// </summary>
+    public ImageLayer? Resolve(LayerKind kind)
     {
-        Name = name,
-        Kind = LayerKind.Vector,
-        Width = width,
-        Height = height,
-        Shapes = shapes,
-    };
+        ImageLayer? active = Find(ActiveLayerName);
+        // Later layers sit higher in the stack, so LastOrDefault picks the topmost carrier; null
+        // when no layer carries the kind.
+        return active != null && (active.Kind & kind) != 0 ? active : OfKind(kind).LastOrDefault();
+    }
+
+    public LayerStack With(ImageLayer layer)
+    {
+        List<ImageLayer> replacement = Layers.ToList();
+        // Names act as keys: a layer with an existing name replaces it in place and keeps its
+        // position, otherwise it goes on top.
+        int existing = replacement.FindIndex(candidate => candidate.Name == layer.Name);
+        if (existing >= 0)
+        {
+            replacement[existing] = layer;
+        }
+        else
+        {
+            replacement.Add(layer);
+        }
+
+        return this with { Layers = replacement };
+    }
+
+    public LayerStack Without(string name)
+    {
+        // Active and result names are left as they were, so they can point at a missing layer
+        // afterwards; Active then falls back.
+        return this with { Layers = Layers.Where(layer => layer.Name != name).ToList() };
+    }
+
+    public LayerStack WithActive(string name) => this with { ActiveLayerName = name };
+
+    public LayerStack WithResult(string name) => this with { ResultLayerName = name };
+
+    public LayerStack WithCalibration(double? millimetersPerPixel)
+    {
+        return this with { MillimetersPerPixelX = millimetersPerPixel, MillimetersPerPixelY = millimetersPerPixel };
+    }
+
+    public LayerStack Reorder(string name, int index)
+    {
+        List<ImageLayer> replacement = Layers.ToList();
+        int from = replacement.FindIndex(layer => layer.Name == name);
+        if (from < 0)
+        {
+            return this;
+        }
+
+        ImageLayer moved = replacement[from];
+        replacement.RemoveAt(from);
+        // The index counts positions after removal and is clamped, so 99 on a three-layer stack
+        // puts the layer last.
+        replacement.Insert(Math.Clamp(index, 0, replacement.Count), moved);
+        return this with { Layers = replacement };
+    }
+
+    public LayerStack Rename(string name, string newName)
+    {
+        // An unknown name or a rename to itself leaves the stack unchanged.
+        if (Find(name) == null || name == newName)
+        {
+            return this;
+        }
+
+        // The new name is made unique against every layer, so renaming onto a taken name yields
+        // "Name 2" and so on.
+        string unique = UniqueName(newName);
+        return this with
+        {
+            Layers = Layers.Select(existing => existing.Name == name ? existing with { Name = unique } : existing).ToList(),
+            ActiveLayerName = ActiveLayerName == name ? unique : ActiveLayerName,
+            ResultLayerName = ResultLayerName == name ? unique : ResultLayerName
+        };
+    }
+
+    public string UniqueName(string proposed)
+    {
+        // Blank proposals become "Layer", and surrounding spaces are dropped before checking.
+        string baseName = string.IsNullOrWhiteSpace(proposed) ? "Layer" : proposed.Trim();
+        if (Find(baseName) == null)
+        {
+            return baseName;
+        }
+
+        // Suffixes start at 2, so with "Mask" and "Mask 2" taken the result is "Mask 3"; the loop
+        // ends because the layer count is finite.
+        for (int suffix = 2; ; suffix++)
+        {
+            string candidate = $"{baseName} {suffix}";
+            if (Find(candidate) == null)
+            {
+                return candidate;
+            }
+        }
+    }
 }
