@@ -128,7 +128,7 @@ public sealed class JobText
             _ => StatisticLabel(rule.Statistic)
         };
 
-        // A share's limits are fractions shown with "%", not in the metric's unit.
+        // A share's limits are percentages shown with "%", not in the metric's unit.
         bool percent = rule.Statistic is RuleStatistic.ShareBelow
             or RuleStatistic.ShareAbove;
         string limits = Limits(rule.Lower, rule.Upper,
