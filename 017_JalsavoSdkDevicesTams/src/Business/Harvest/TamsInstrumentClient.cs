@@ -241,7 +241,7 @@ public sealed class TamsInstrumentClient
         GetJsonAsync<TamsManifest>("manifest", cancellationToken);
 
     /// <summary>
-    /// The raw body of <c>/api/bundle/{measId}</c>, exactly as served. It is read
+    /// The raw body of <c>/bundle/{measId}</c>, exactly as served. It is read
     /// in full and checked to be valid JSON.
     /// </summary>
     public async Task<string> GetBundleJsonAsync(string measId, CancellationToken cancellationToken)
