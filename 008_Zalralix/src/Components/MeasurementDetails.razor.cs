@@ -201,9 +201,8 @@ namespace Zalralix.Components
                     tabs.Add("History");
                 }
 
-                // This is the last cancellation check, covering the tab
-                // building. The new list is only published if no newer measurement has arrived in
-                // the meantime.
+                // This is the last cancellation check, covering the tab building. The new list is
+                // only published if no newer measurement has arrived in the meantime.
                 if (ct.IsCancellationRequested)
                 {
                     return;
