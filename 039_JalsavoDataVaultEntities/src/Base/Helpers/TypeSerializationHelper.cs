@@ -105,13 +105,7 @@ public static class TypeSerializationHelper
         // List`1[[System.Double, System.Private.CoreLib, Version=..., Culture=...,
         // PublicKeyToken=...]] becomes List`1[[System.Double]].
         var pattern = @"(\[[^\[\],]+)(, [^,\[\]]+, Version=[^,\]]+)(, Culture=[^,\]]+)(, PublicKeyToken=[^,\]]+)?\]";
-        var cleaned = Regex.Replace(input, pattern, "$1]");
-        pattern = @"(\[\[.*?\]\])(, \[\[.*?\]\])";
-        if (Regex.IsMatch(cleaned, pattern))
-        {
-            cleaned = Regex.Replace(cleaned, pattern, "$1$2");
-        }
-        return cleaned;
+        return Regex.Replace(input, pattern, "$1]");
     }
 
     /// <summary>
