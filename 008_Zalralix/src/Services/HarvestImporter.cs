@@ -35,15 +35,15 @@ public sealed partial class HarvestImporter
     private const string LevelMetric = "TAMS_HARVEST_LEVEL";
     private const int HoldingsPage = 500;
 
-    private readonly IHubHarvestService fet;
-    private readonly IMeasurementService feu;
+    private readonly IHubHarvestService _hub;
+    private readonly IMeasurementService _measurements;
 
     internal TimeSpan RetryDelay { get; set; }
 
     public HarvestImporter(IHubHarvestService hub, IMeasurementService measurements)
     {
-        fet = hub;
-        feu = measurements;
+        _hub = hub;
+        _measurements = measurements;
         RetryDelay = TimeSpan.FromSeconds(1);
         WaitingRoot = Path.Combine(Path.GetTempPath(), "Zalralix", "Harvest");
     }
@@ -57,7 +57,7 @@ public sealed partial class HarvestImporter
     public async Task<IReadOnlyDictionary<string, string>> Holdings(string bundleId, IReadOnlyCollection<string> measIds, CancellationToken cancellationToken)
     {
         var holdings = new Dictionary<string, string>(StringComparer.Ordinal);
-        var bundle = await feu.GetMeasurementBundle(bundleId);
+        var bundle = await _measurements.GetMeasurementBundle(bundleId);
         // An unknown table yields no holdings, so the hub is told nothing is held and sends every
         // copy.
         if (bundle is null) return holdings;
@@ -67,7 +67,7 @@ public sealed partial class HarvestImporter
         for (var offset = 0; ; offset += HoldingsPage)
         {
             var returned = 0;
-            await foreach (var measurement in feu.GetSortedMeasurements(bundle, null, true, cancellationToken, offset, HoldingsPage))
+            await foreach (var measurement in _measurements.GetSortedMeasurements(bundle, null, true, cancellationToken, offset, HoldingsPage))
             {
                 returned++;
                 // The last value of the metric wins when a measurement carries it more than once;
@@ -122,7 +122,7 @@ public sealed partial class HarvestImporter
             try
             {
                 // Uses no token so a cancelled run still confirms what it was handed.
-                await fet.Confirm(plan.DeviceIdentifier, jobId, measId, CancellationToken.None);
+                await _hub.Confirm(plan.DeviceIdentifier, jobId, measId, CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ public sealed partial class HarvestImporter
             {
                 try
                 {
-                    return await feu.StoreHarvested(plan.BundleId, tuple, new HarvestStoreOptions(Partial: isUpgrade), cancellationToken);
+                    return await _measurements.StoreHarvested(plan.BundleId, tuple, new HarvestStoreOptions(Partial: isUpgrade), cancellationToken);
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
@@ -156,7 +156,7 @@ public sealed partial class HarvestImporter
                 byte[] rae;
                 try
                 {
-                    rae = await fet.Fetch(plan.DeviceIdentifier, jobId, ready.MeasId, cancellationToken);
+                    rae = await _hub.Fetch(plan.DeviceIdentifier, jobId, ready.MeasId, cancellationToken);
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
@@ -224,12 +224,12 @@ public sealed partial class HarvestImporter
         try
         {
             var holdings = await Holdings(plan.BundleId, plan.MeasIds, cancellationToken);
-            var jobId = await fet.Start(plan.DeviceIdentifier, new HubHarvestStart(plan.MeasIds, holdings, plan.Level, plan.Address, plan.Redownload), cancellationToken);
+            var jobId = await _hub.Start(plan.DeviceIdentifier, new HubHarvestStart(plan.MeasIds, holdings, plan.Level, plan.Address, plan.Redownload), cancellationToken);
             // Set only after the hub accepts the job, so a failed start leaves nothing to delete.
             waitingFolder = Path.Combine(WaitingRoot, jobId);
             RLog.Info("Harvest {Job} into table {Table}: {Count} measurement(s) at {Level}, {Held} held already.", jobId, plan.BundleId, plan.MeasIds.Count, plan.Level, holdings.Count);
 
-            await foreach (var item in fet.Follow(plan.DeviceIdentifier, jobId, cancellationToken))
+            await foreach (var item in _hub.Follow(plan.DeviceIdentifier, jobId, cancellationToken))
             {
                 switch (item)
                 {
@@ -267,7 +267,7 @@ public sealed partial class HarvestImporter
             try
             {
                 // The hub cancels the device's current job, so no job identity is needed here.
-                await fet.Cancel(plan.DeviceIdentifier, CancellationToken.None);
+                await _hub.Cancel(plan.DeviceIdentifier, CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -287,7 +287,7 @@ public sealed partial class HarvestImporter
             // folder.
             if (conflicts.Count > 0 && !cancelled)
             {
-                remaining = await feu.ApplyHarvestedChanges(plan.BundleId, plan.Title, conflicts, @partial,
+                remaining = await _measurements.ApplyHarvestedChanges(plan.BundleId, plan.Title, conflicts, @partial,
                     async source => waiting.TryGetValue(source, out var awaiting) && File.Exists(awaiting.Path)
                         ? await Read(await File.ReadAllBytesAsync(awaiting.Path))
                         : null, CancellationToken.None);
@@ -300,7 +300,7 @@ public sealed partial class HarvestImporter
             if (waitingFolder is not null) TryDelete(waitingFolder);
             // Sent in every outcome, since copies may have been stored before a failure or
             // cancellation.
-            feu.NotifyBundleMeasurementsChanged(plan.BundleId);
+            _measurements.NotifyBundleMeasurementsChanged(plan.BundleId);
         }
 
         // Waiting copies left unapplied are reported by hub identity, falling back to the source
