@@ -46,19 +46,19 @@ public partial class TamsCommunication
   private bool _autoFocusStarted;
   private bool _autoFocusCompleted;
 
-  private static ILifecycle fc;
+  private static ILifecycle _lifecycle;
 
   public static ILifecycle Lifecycle
   {
     set
     {
-      if (fc != null)
+      if (_lifecycle != null)
       {
         return;
       }
 
-      fc = value;
-      fc.Shutdown += Instance.LifecycleShutdown;
+      _lifecycle = value;
+      _lifecycle.Shutdown += Instance.LifecycleShutdown;
     }
   }
 
