@@ -40,7 +40,7 @@ public partial class AesthetixKernelCommunications
     /// </summary>
     [AllowNull]
     [MaybeNull]
-    private static ILifecycle cf;
+    private static ILifecycle _lifecycle;
 
     // Image streaming
     private byte[] _aspecImageLastFrame;
@@ -98,11 +98,11 @@ public partial class AesthetixKernelCommunications
         // not exist yet.
         set
         {
-            if (cf != null)
+            if (_lifecycle != null)
                 return;
 
-            cf = value;
-            cf.Shutdown += Instance.LifecycleShutdown;
+            _lifecycle = value;
+            _lifecycle.Shutdown += Instance.LifecycleShutdown;
         }
     }
 
