@@ -150,10 +150,10 @@ namespace PdfExport
 
                             // The bytes go to disk first because CreateEntryFromFile reads from a
                             // path.
-                            var damagePath = Path.Combine(tempPath, $"{measurement.Meta.SourceIdentifier}.rae");
-                            File.WriteAllBytes(damagePath, fileBytes);
+                            var raePath = Path.Combine(tempPath, $"{measurement.Meta.SourceIdentifier}.rae");
+                            File.WriteAllBytes(raePath, fileBytes);
 
-                            archive.CreateEntryFromFile(damagePath, $"{measurement.Meta.SourceIdentifier}.rae", CompressionLevel.SmallestSize);
+                            archive.CreateEntryFromFile(raePath, $"{measurement.Meta.SourceIdentifier}.rae", CompressionLevel.SmallestSize);
                         }
 
                         // The second argument is the stage: 0 while composing, 1 while rendering,
