@@ -1758,8 +1758,8 @@ public partial class MeasurementsLiteDbService : IMeasurementsDbService
         // The bundle id is parsed without the IsObjectId check used by
         // GetCompactMeasurement, so a null or malformed id is handled by the ObjectId
         // constructor rather than yielding an empty result.
-        ObjectId measurementByundleId = new ObjectId(measurementBundleId);
-        ILiteQueryableAsync<BsonDocument> queryable = collection.Query().Where("$.bundleId = @0", measurementByundleId);
+        ObjectId bundleObjectId = new ObjectId(measurementBundleId);
+        ILiteQueryableAsync<BsonDocument> queryable = collection.Query().Where("$.bundleId = @0", bundleObjectId);
         queryable = ApplyFieldFilters(queryable, filters);
 
         if (hasSortIndex && !string.IsNullOrWhiteSpace(metricId))
