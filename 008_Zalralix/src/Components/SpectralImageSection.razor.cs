@@ -58,7 +58,7 @@ namespace Zalralix.Components
                 return;
             }
             _loadedId = Measurement.Identifier;
-            var loading = _loadedId;
+            var loadingId = _loadedId;
             // Clears the old cube before the awaits below, so a click arriving mid-load is ignored
             // by Pick instead of reading the previous measurement's pixels.
             _cube = null;
@@ -80,7 +80,7 @@ namespace Zalralix.Components
             {
                 var src = await MediaUrls.GetOrCreateUrl(image.Id, image.MimeType,
                     () => MeasurementService.LoadFile(image.Id));
-                if (_loadedId != loading)
+                if (_loadedId != loadingId)
                 {
                     return;
                 }
@@ -88,7 +88,7 @@ namespace Zalralix.Components
                 var bytes = await MeasurementService.LoadFile(preview.Id);
                 // Parsing runs off the render thread, since the cube can be large.
                 var cube = await Task.Run(() => SpectralPreviewCube.Read(bytes));
-                if (_loadedId != loading)
+                if (_loadedId != loadingId)
                 {
                     return;
                 }
@@ -100,7 +100,7 @@ namespace Zalralix.Components
             }
             catch (Exception exception)
             {
-                if (_loadedId == loading)
+                if (_loadedId == loadingId)
                 {
                     Error = exception.Message;
                 }
