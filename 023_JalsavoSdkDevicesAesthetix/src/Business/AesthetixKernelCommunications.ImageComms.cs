@@ -135,8 +135,7 @@ public partial class AesthetixKernelCommunications
                             while (totalBytesRead < expectedLength)
                             {
                                 IAsyncResult dataReadArReceive = socket.BeginReceive(databuffer.SBuffer, totalBytesRead, expectedLength - totalBytesRead, SocketFlags.None, null, databuffer);
-                                bool dataWait = dataReadArReceive.AsyncWaitHandle.WaitOne(3000, true);
-                                if (!dataWait)
+                                if (!dataReadArReceive.AsyncWaitHandle.WaitOne(3000, true))
                                     throw new TimeoutException();
 
                                 int bytesRead = socket.EndReceive(dataReadArReceive);
