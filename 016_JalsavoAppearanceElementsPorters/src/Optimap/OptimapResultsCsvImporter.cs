@@ -96,8 +96,8 @@ public class OptimapResultsCsvImporter : IImporter
 
     private static MeasurementComponentMetaTuple CurrentRow(string[] fields)
     {
-        if (fields.Length < 8)
-            throw new FormatException($"expected at least {8} fields, found {fields.Length}");
+        if (fields.Length < CurrentGenericFields)
+            throw new FormatException($"expected at least {CurrentGenericFields} fields, found {fields.Length}");
 
         string serial = fields[0], rawTime = fields[1], surface = fields[2];
         string algo = fields[3], project = fields[4], batch = fields[5];
@@ -112,7 +112,7 @@ public class OptimapResultsCsvImporter : IImporter
         string reading = timestamp?.ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture) ?? rawTime;
 
         return Build($"optimap:{serial}:{measId}:{reading}", serial, timestamp, surface, algo, project, batch,
-            count, measId, layout, fields[8..]);
+            count, measId, layout, fields[CurrentGenericFields..]);
     }
 
     private static MeasurementComponentMetaTuple LegacyRow(string[] fields)
@@ -125,7 +125,7 @@ public class OptimapResultsCsvImporter : IImporter
         // Legacy rows have no serial or surface column, so the serial stays null and the surface
         // comes from the layout. The id is built from the index plus the date and time.
         return Build($"optimap:{index}:{date}-{time}", null, ParseDate(date + "-" + time), layout.Surface,
-            algo, project, batch, count, index, layout, fields[7..]);
+            algo, project, batch, count, index, layout, fields[LegacyGenericFields..]);
     }
 
     private static MeasurementComponentMetaTuple Build(string sourceId, string? serial, DateTimeOffset? timestamp,
@@ -323,16 +323,16 @@ public class OptimapResultsCsvImporter : IImporter
         => ParseInteger(text) is >= 0;
 
     private static bool IsCurrentHeader(string[] fields)
-        => fields.Length >= 8 && fields[0].Equals("Serial_number", StringComparison.OrdinalIgnoreCase)
+        => fields.Length >= CurrentGenericFields && fields[0].Equals("Serial_number", StringComparison.OrdinalIgnoreCase)
            && fields[3].Equals("ALGO", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// A legacy row starts with an integer measurement index and names a known CC_ or EC_RM_ algorithm in its seventh field.
     /// </summary>
     private static bool IsLegacyRow(string[] fields)
-        => fields.Length >= 7 && int.TryParse(fields[0], out _) && fields[6].StartsWith("CC_", StringComparison.Ordinal)
+        => fields.Length >= LegacyGenericFields && int.TryParse(fields[0], out _) && fields[6].StartsWith("CC_", StringComparison.Ordinal)
             ? Layouts.ContainsKey(fields[6])
-            : fields.Length >= 7 && int.TryParse(fields[0], out _) && fields[6].StartsWith("EC_RM_", StringComparison.Ordinal) && Layouts.ContainsKey(fields[6]);
+            : fields.Length >= LegacyGenericFields && int.TryParse(fields[0], out _) && fields[6].StartsWith("EC_RM_", StringComparison.Ordinal) && Layouts.ContainsKey(fields[6]);
 
     /// <summary>
     /// Splits on commas, trims every field and drops trailing empty fields.
