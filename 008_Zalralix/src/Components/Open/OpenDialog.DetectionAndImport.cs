@@ -24,7 +24,7 @@ public partial class OpenDialog : ZalralixWindow, IAsyncDisposable
     public override int Height { get; set; } = 760;
 
     // At most three descriptions are read at the same time.
-    private readonly SemaphoreSlim _detection = new(3, 3);
+    private readonly SemaphoreSlim _detection = new(DetectionConcurrency, DetectionConcurrency);
 
     // Ends the descriptions and imports still running when the dialog goes away.
     private readonly CancellationTokenSource _lifetime = new();
