@@ -1,7 +1,9 @@
 using System.Net;
 using System.Text;
+using CorUI.Services.Alert;
 using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
 using Jalsavo.DataVault.Entities.Business.Jobs;
+using Microsoft.Extensions.DependencyInjection;
 using Zalralix.ImageLab;
 using Zalralix.Porters;
 using Zalralix.Services;
@@ -52,6 +54,28 @@ public sealed class IntentTests
 
         Assert.Equal(IntentOutcome.Blocked, result.Outcome);
         Assert.Contains("0123456789abcdef01234567", result.Reason);
+    }
+
+    [Fact]
+    public async Task Consent_on_a_job_given_to_one_caller_does_not_cover_another()
+    {
+        var services = new ServiceCollection().AddSingleton<IAlertService>(new Answers(true, false)).BuildServiceProvider();
+        var confirmation = new AlertIntentConfirmation(services, new JobIntentConsent());
+        var intent = new FinishJob("job-1");
+        var descriptor = IntentDescriptor.Of(typeof(FinishJob));
+
+        Assert.True(await confirmation.ConfirmAsync(descriptor, intent, new IntentStart(IntentOrigin.Agent) { Caller = new IntentCaller("a", "Agent A", IntentCallerRights.Default) }, default));
+        Assert.False(await confirmation.ConfirmAsync(descriptor, intent, new IntentStart(IntentOrigin.Agent) { Caller = new IntentCaller("b", "Agent B", IntentCallerRights.Default) }, default));
+    }
+
+    /// <summary>Gives the user's answers to the confirmations in turn.</summary>
+    private sealed class Answers(params bool[] answers) : IAlertService
+    {
+        private readonly Queue<bool> _answers = new(answers);
+        public Task ShowError(string title, string message) => Task.CompletedTask;
+        public Task ShowMessage(string title, string message, AlertStyle style = AlertStyle.Informational) => Task.CompletedTask;
+        public Task<bool> ShowConfirm(string title, string message, AlertConfirmOptions? options = null) => Task.FromResult(_answers.Dequeue());
+        public Task<string?> ShowInput(string title, string message, AlertInputOptions? options = null) => Task.FromResult<string?>(null);
     }
 }
 

@@ -5,7 +5,8 @@ using Microsoft.Extensions.Localization;
 namespace Zalralix.Services.Intents;
 
 // Asks the user in a dialog before an intent runs. One confirmation covers a
-// whole job: once allowed, later intents on the same job run without asking.
+// whole job for the one that asked: once allowed, its later intents on the same
+// job run without asking.
 public sealed class AlertIntentConfirmation : IIntentConfirmation
 {
     private readonly IServiceProvider services;
@@ -28,16 +29,16 @@ public sealed class AlertIntentConfirmation : IIntentConfirmation
         CancellationToken cancellationToken)
     {
         // Acting on an allowed job again is not a second request for it, so
-        // the first confirmation covers the whole job. An intent without a
-        // job still asks every time.
-        if (intent is IJobScopedIntent job && jobConsent?.IsAllowed(job.JobId) == true)
+        // the first confirmation covers the whole job for the same origin and
+        // caller. An intent without a job still asks every time.
+        if (intent is IJobScopedIntent job && jobConsent?.IsAllowed(start, job.JobId) == true)
             return true;
 
         // Only an allowed job-scoped intent records consent; a denial records nothing, so the next
         // intent asks again.
         bool allowed = await AskAsync(descriptor, intent, start);
         if (allowed && intent is IJobScopedIntent granted)
-            jobConsent?.Allow(granted.JobId);
+            jobConsent?.Allow(start, granted.JobId);
 
         return allowed;
     }

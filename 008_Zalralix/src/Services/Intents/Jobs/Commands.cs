@@ -85,7 +85,7 @@ public sealed class StartJobHandler(
         });
         // Consent is granted only for voice and API starts, so these callers can go on to act on
         // the job they just created.
-        if (context.Origin is IntentOrigin.Voice or IntentOrigin.Api) consent.Allow(job.Identifier);
+        if (context.Origin is IntentOrigin.Voice or IntentOrigin.Api) consent.Allow(context.Start, job.Identifier);
 
         context.Output["jobId"] = job.Identifier;
         context.Output["bundleId"] = job.ResultBundleId;
