@@ -316,6 +316,16 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void A_running_job_whose_data_is_recycled_is_settled_as_aborted()
+    {
+        var job = new Job { Name = "Hull 7", Status = JobStatus.InProgress, OverallVerdict = JobVerdict.Pass };
+
+        Assert.True(JobDataLoss.Change(job, JobDataState.InRecycleBin, DateTime.Now, "tester", "panels"));
+
+        Assert.Equal(JobStatus.Aborted, job.Status);
+    }
+
+    [Fact]
     public void A_template_with_capitalised_field_names_keeps_its_steps()
     {
         var template = JobTemplateJson.Parse("""{ "Title": "Hull", "Steps": [ { "Kind": "Instruction", "Name": "Wipe" } ] }""", []);

@@ -120,9 +120,9 @@ namespace Zalralix.Services.Jobs
                 if (!string.IsNullOrWhiteSpace(table)) job.Metadata[TableKey] = table;
                 job.Metadata[StatusBeforeKey] = job.Status.ToString();
                 // A run still running or idle cannot finish once its data is gone, so it is
-                // settled as Pass; the status it had is stored first.
+                // settled as Aborted; the status it had is stored first.
                 if (job.Status is JobStatus.InProgress or JobStatus.Draft)
-                    job.Status = JobStatus.Completed;
+                    job.Status = JobStatus.Aborted;
             }
 
             if (state == JobDataState.Deleted)
