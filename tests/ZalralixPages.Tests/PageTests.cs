@@ -73,6 +73,15 @@ public partial class PageTests : HostPages
     }
 
     [Fact]
+    public void HistogramGraph_puts_its_categories_on_the_x_axis()
+    {
+        var graph = Render<HistogramGraph>(parameters => parameters.Add(p => p.GraphCoordinates, [[new GraphCoord(1, 4), new GraphCoord(2, 6)]]));
+
+        var options = graph.FindComponent<EChart>().Instance.Options!;
+        Assert.Equal((AxisType.Category, AxisType.Value), (((XAxis)options.XAxis!).Type, ((YAxis)options.YAxis!).Type));
+    }
+
+    [Fact]
     public void DatabaseBrowser_shows_the_open_vault()
     {
         var page = Render<DatabaseBrowser>();

@@ -154,7 +154,7 @@ public class HistogramGraph : ComponentBase
 
             XAxis = new XAxis
             {
-                Type = AxisType.Value,
+                Type = AxisType.Category,
                 Data = categories,
                 AxisLabel = new AxisLabel { Color = "#808080" },
                 SplitLine = new SplitLine { LineStyle = new LineStyle { Color = "#7e7e7e8f" } }
@@ -162,7 +162,7 @@ public class HistogramGraph : ComponentBase
 
             YAxis = new YAxis
             {
-                Type = AxisType.Category,
+                Type = AxisType.Value,
                 AxisLabel = new AxisLabel { Color = "#808080" },
                 SplitLine = new SplitLine { LineStyle = new LineStyle { Color = "#7e7e7e8f" } }
             },
