@@ -244,7 +244,7 @@ namespace Zalralix.NativeCore.Services
                 foreach (var key in missingKeys)
                 {
                     // The meta key doubles as the en-US display label.
-                    bundle.Meta.Add(new Metric(key, "meta", new Dictionary<string, string> { ["en-US"] = key }, DataTypes.Decimal, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
+                    bundle.Meta.Add(new Metric(key, "meta", new Dictionary<string, string> { ["en-US"] = key }, DataTypes.String, null, null, null, null, null, null, null, null, null, null, null, null, null, null));
                 }
 
                 await measurementsDb.UpdateMeasurementBundle(vaultId, bundle);
