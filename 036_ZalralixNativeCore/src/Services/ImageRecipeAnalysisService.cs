@@ -57,6 +57,14 @@ public class ImageRecipeAnalysisService : IImageRecipeAnalysisService
         MeasurementBundle? bundle = await m_MeasurementService.GetMeasurementBundle(bundleId)
             ?? throw new InvalidOperationException($"Bundle {bundleId} not found.");
 
+        // Compile steps
+        List<string> unknown;
+        var steps = ImageLabRecipeCodec.ToSteps(recipe, m_StepRegistry, out unknown);
+        // Unknown steps are rejected before the old activation is replaced, so a recipe with
+        // unknown steps leaves the bundle's previous activation and results in place.
+        if (unknown.Count > 0)
+            throw new InvalidOperationException($"The recipe contains unknown steps: {string.Join(", ", unknown)}");
+
         // Clear previous activation for this recipe.
         var previous = await m_DataProvider.ImageRecipeDb.GetActivations(vaultId, bundleId);
         foreach (var old in previous)
@@ -67,15 +75,6 @@ public class ImageRecipeAnalysisService : IImageRecipeAnalysisService
             if (old.RecipeId == recipe.Identifier && old.Identifier != null)
                 await m_DataProvider.ImageRecipeDb.DeleteActivation(vaultId, old.Identifier);
         }
-
-        // Compile steps
-        List<string> unknown;
-        var steps = ImageLabRecipeCodec.ToSteps(recipe, m_StepRegistry, out unknown);
-        // Unknown steps are rejected before the old activation is replaced? No: deletion has
-        // already happened, so a recipe with unknown steps leaves the bundle with no activation
-        // for it.
-        if (unknown.Count > 0)
-            throw new InvalidOperationException($"The recipe contains unknown steps: {string.Join(", ", unknown)}");
 
         var activation = await m_DataProvider.ImageRecipeDb.AddActivation(vaultId, new ImageRecipeActivation
         {
