@@ -1422,7 +1422,7 @@ if (bundleExists)
                 {
                     compactMeasurement.Data.Add(new CompactData(component.SourceIdentifier, value));
                     // Check for associated array metrics and process them
-                    var arrayMetrics = Array.FindAll(schema.Metrics, m => m.MetricId.Contains('[') && m.MetricId.StartsWith(component.SourceIdentifier) && m.ArrayLocation.HasValue);
+                    var arrayMetrics = Array.FindAll(schema.Metrics, m => m.MetricId.Contains('[') && m.MetricId.StartsWith(component.SourceIdentifier + "[", StringComparison.Ordinal) && m.ArrayLocation.HasValue);
                     for (var i = 0; i < arrayMetrics.Length; i++)
                     {
                         var arrayMetric = arrayMetrics[i];
