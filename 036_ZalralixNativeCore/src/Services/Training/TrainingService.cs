@@ -282,11 +282,11 @@ public class TrainingService : ITrainingService
 
     private async Task Run(TrainingConfiguration configuration, CancellationToken token)
     {
-        var vaultId = await GetVaultId();
         var tempZipPath = Path.Combine(Path.GetTempPath(), $"zalralix-training-{Guid.NewGuid():N}.zip");
 
         try
         {
+            var vaultId = await GetVaultId();
             Report(new TrainingProgress(TrainingPhase.PreparingData, 0, 0));
             var sourceRecipes = await _dataBuilder.SnapshotRecipes(configuration);
             var data = await _dataBuilder.Build(configuration, true, sourceRecipes, (current, total) => Report(new TrainingProgress(TrainingPhase.PreparingData, current, total)), token);
