@@ -1,8 +1,16 @@
+using System.Reflection;
 using CorUI.Services;
+using Jalsavo.DataVault.Entities.Business.Categories;
+using Jalsavo.DataVault.Entities.Business.CompactMeasurement;
+using Jalsavo.DataVault.Entities.Business.ImageLab;
+using Jalsavo.DataVault.Entities.Business.Measurements;
+using Jalsavo.DataVault.Entities.Business.Meta;
 using Jalsavo.DataVault.Entities.Business.Schemas;
+using Schema;
 using Zalralix.NativeCore;
 using Zalralix.NativeCore.Services;
 using Zalralix.Services;
+using Zalralix.Services.ImageLab;
 
 namespace NativeCore.Tests;
 
@@ -60,6 +68,63 @@ public sealed class MeasurementImportTests : IDisposable
         var bundle = Assert.Single(await measurements.GetMeasurementBundles());
         Assert.Equal(bundleId, bundle.Identifier);
         Assert.Equal(1, await measurements.GetMeasurementCount(bundle));
+    }
+
+    [Fact]
+    public async Task A_legacy_project_name_becomes_a_text_field_of_its_bundle()
+    {
+        var db = new DbProvider();
+        var picker = new NoPicker();
+        var measurements = new MeasurementService(picker, db, new SchemaService(db, new NoSchemaStore(), picker), new NoOpSchemaImportInteraction());
+        await measurements.Initialize();
+        var file = Path.Combine(_config, "panels.csv");
+        await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
+        var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { });
+
+        // A measurement filed before categories: its project is only the legacy text.
+        var added = await db.MeasurementsDb.AddMeasurement(db.VaultId, new MeasurementComponent { Type = MeasurementTypes.Single }, new MeasurementMeta { Project = "Lot 7" });
+        await db.MeasurementsDb.AddCompactMeasurement(db.VaultId, new CompactMeasurement { Identifier = added.Meta.MeasurementIdentifier, MeasurementBundleId = bundleId });
+        var migrate = typeof(CategoryMigrationService).GetMethod("MigrateLegacyStrings", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        await (Task<int>)migrate.Invoke(new CategoryMigrationService(db.MeasurementsDb, db.CategoryDb), [db.VaultId])!;
+
+        var bundle = await db.MeasurementsDb.GetMeasurementBundle(db.VaultId, bundleId);
+        var project = CategoryFields.MetaFieldKey(new CategoryDefinition { Identifier = CategoryDefinition.ProjectId, IsSystem = true });
+        Assert.Equal(DataTypes.String, Assert.Single(bundle!.Meta, metric => metric.MetricId == project).DataType);
+    }
+
+    [Fact]
+    public async Task A_failed_recipe_compile_keeps_the_earlier_activation()
+    {
+        var db = new DbProvider();
+        var picker = new NoPicker();
+        var measurements = new MeasurementService(picker, db, new SchemaService(db, new NoSchemaStore(), picker), new NoOpSchemaImportInteraction());
+        await measurements.Initialize();
+        var file = Path.Combine(_config, "panels.csv");
+        await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
+        var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { });
+        await db.ImageRecipeDb.AddActivation(db.VaultId, new ImageRecipeActivation { BundleId = bundleId, RecipeId = "recipe" });
+
+        var analysis = new ImageRecipeAnalysisService(db, measurements, new ImageLabStepRegistry(), new ImageLabPipelineRunner());
+        var recipe = new ImageRecipe { Identifier = "recipe", Steps = [new ImageRecipeStep { TypeId = "no-such-step" }] };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => analysis.ApplyToBundle(recipe, bundleId, new ImageLabSource("image", "Image", false)));
+
+        Assert.Single(await analysis.GetActivations(bundleId));
+    }
+
+    [Fact]
+    public void A_list_value_fills_only_its_own_array_elements()
+    {
+        var spectrum = new MeasurementComponent { Type = MeasurementTypes.Array, SourceIdentifier = "SPECTRUM", Data = new SingleMeasurementData { Value = new List<double> { 1.5, 2.5 } } };
+        var names = new Dictionary<string, string> { ["en-US"] = "" };
+        var schema = new Schema.Schema("", "", [
+            new Metric("SPECTRUM[0]", "color", names, DataTypes.Decimal, Parent: "SPECTRUM", ArrayLocation: 0),
+            new Metric("SPECTRUM_WAVELENGTHS[0]", "color", names, DataTypes.Decimal, Parent: "SPECTRUM_WAVELENGTHS", ArrayLocation: 0)]);
+        var row = new CompactMeasurement();
+
+        typeof(MeasurementService).GetMethod("ProcessComponentsRecursively", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [new List<MeasurementComponent> { spectrum }, row, new HashSet<string>(), schema]);
+
+        Assert.Equal(["SPECTRUM", "SPECTRUM[0]"], row.Data.Select(data => data.MetricId));
     }
 
     private sealed class NoPicker : IFilePickerService
