@@ -157,6 +157,17 @@ public sealed class DeviceTests
     }
 
     [Fact]
+    public async Task Res_text_and_fractional_values_are_stored_as_values()
+    {
+        var data = ResFileReader.Write(new ResFile { NumericType = ResNumericType.Double, Columns = 1, Lines = 1, PixelSizeX = 0.01, SurfaceName = "Door panel", Values = [1] });
+
+        var tuple = Assert.Single((await Import("scan.res", data, format: "RES")).Measurements);
+
+        Assert.Equal(MeasurementTypes.Value, tuple.Component.Components!.Single(c => c.SourceIdentifier == "RES_SURFACE_NAME").Type);
+        Assert.Equal(MeasurementTypes.Value, tuple.Component.Components!.Single(c => c.SourceIdentifier == "RES_PIXEL_SIZE_X").Type);
+    }
+
+    [Fact]
     public void Res_file_without_a_conversion_factor_keeps_its_heights_when_written_back()
     {
         var file = new ResFile { NumericType = ResNumericType.Int16, Columns = 3, Lines = 1, ConversionFactor = double.NaN, Values = [1, 2, 3] };

@@ -146,7 +146,7 @@ public class ResFileImporter : IImporter
 
             components.Add(new MeasurementComponent
             {
-                Type = MeasurementTypes.Integer,
+                Type = MeasurementTypes.Value,
                 SourceIdentifier = id,
                 Name = id,
                 SourceTimestamp = timestamp,
