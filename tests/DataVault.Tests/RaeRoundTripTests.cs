@@ -1,7 +1,9 @@
 using Jalsavo.AppearanceElements.Porters.Business;
 using Jalsavo.DataVault.Entities.Base;
+using Jalsavo.DataVault.Entities.Converters;
 using Jalsavo.DataVault.Entities.Business.Measurements;
 using Jalsavo.DataVault.Entities.Business.Meta;
+using Jalsavo.DataVault.Entities.Business.Training;
 using Jalsavo.DataVault.Entities.Business.Tuples;
 using Jalsavo.Sdk.Porter.Business;
 
@@ -145,5 +147,33 @@ public class RaeJsonExportTests
         Assert.Equal("file-9", (string?)component["data"]!["fileId"]);
         Assert.Equal("image/png", (string?)component["data"]!["mime"]);
         Assert.Equal("GU", (string?)component["meta"]!["unit"]);
+    }
+}
+
+public class GenericDictionaryReadTests
+{
+    private sealed class TypeFilter
+    {
+        public List<MeasurementTypes> Types { get; set; } = [];
+    }
+
+    [Fact]
+    public void Dictionary_of_lists_reads_back_as_typed_lists()
+    {
+        var stored = new Dictionary<string, object> { ["categoryFilters"] = new Dictionary<object, object> { ["grade"] = new List<object> { "A", "B" } } };
+
+        var configuration = (TrainingConfiguration)GenericDictionaryConverters.FromDictionary(stored, typeof(TrainingConfiguration));
+
+        Assert.Equal(["A", "B"], configuration.CategoryFilters["grade"]);
+    }
+
+    [Fact]
+    public void List_of_enums_reads_back_from_its_camel_case_names()
+    {
+        var stored = new Dictionary<string, object> { ["types"] = new List<object> { "fileReference", "value" } };
+
+        var filter = (TypeFilter)GenericDictionaryConverters.FromDictionary(stored, typeof(TypeFilter));
+
+        Assert.Equal([MeasurementTypes.FileReference, MeasurementTypes.Value], filter.Types);
     }
 }

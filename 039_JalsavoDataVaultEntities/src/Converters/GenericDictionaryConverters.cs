@@ -229,15 +229,15 @@ public static class GenericDictionaryConverters
 				var valueType = pType.GetGenericArguments()[1];
 
 				// The property type is instantiated directly, so it must be concrete with a
-				// parameterless constructor. Values that aren't maps go through
-				// Convert.ChangeType, which throws when no conversion exists.
+				// parameterless constructor. Values that aren't maps go through ConvertItem,
+				// which throws when no conversion exists.
 				var dictionary = (IDictionary)Activator.CreateInstance(pType);
 				foreach (DictionaryEntry entry in (IDictionary)rawValue)
 				{
 					var rawkVal = entry.Value as Dictionary<string, object>;
 
 					object vItem;
-					vItem = entry.Value == null ? null : rawkVal != null ? FromDictionary(rawkVal, valueType) : Convert.ChangeType(entry.Value, valueType);
+					vItem = entry.Value == null ? null : rawkVal != null ? FromDictionary(rawkVal, valueType) : ConvertItem(entry.Value, valueType);
 					dictionary[Convert.ChangeType(entry.Key, keyType)] = vItem;
 				}
 
@@ -255,7 +255,7 @@ public static class GenericDictionaryConverters
 					}
 					else if (item != null && elementType != null)
 					{
-						list.Add(Convert.ChangeType(item, elementType));
+						list.Add(ConvertItem(item, elementType));
 					}
 					else
 					{
@@ -326,6 +326,28 @@ public static class GenericDictionaryConverters
 		}
 
 		return obj;
+	}
+
+	/// <summary>
+	/// Reads back a list item or dictionary value that is not a map: a list item by item into the
+	/// declared list type, an enum from the lower camel case name ProcessValue writes, and
+	/// anything else through Convert.ChangeType.
+	/// </summary>
+	private static object ConvertItem(object item, Type type)
+	{
+		if (item is IList rawItems && !type.IsArray && typeof(IList).IsAssignableFrom(type))
+		{
+			var itemType = type.IsGenericType ? type.GetGenericArguments()[0] : typeof(object);
+			var list = (IList)Activator.CreateInstance(type);
+			foreach (var rawItem in rawItems)
+			{
+				list.Add(rawItem is Dictionary<string, object> dictItem ? FromDictionary(dictItem, itemType) : rawItem == null ? null : ConvertItem(rawItem, itemType));
+			}
+
+			return list;
+		}
+
+		return type.IsEnum ? Enum.Parse(type, StringHelpers.ToUpperCamelCase(item.ToString())) : Convert.ChangeType(item, type);
 	}
 
 	/// <summary>
