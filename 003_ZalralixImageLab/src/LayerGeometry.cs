@@ -41,6 +41,9 @@ public static class LayerGeometry
         {
             Width = width,
             Height = height,
+            // The same area now spans a different number of pixels, so each pixel covers more or less of it.
+            MillimetersPerPixelX = stack.MillimetersPerPixelX * stack.Width / width,
+            MillimetersPerPixelY = stack.MillimetersPerPixelY * stack.Height / height,
             Layers = stack.Layers.Select(layer => ResizeLayer(layer, width, height)).ToList(),
         };
     }

@@ -94,6 +94,14 @@ public sealed class ImageLabStepTests
     }
 
     [Fact]
+    public void ResizeScalesTheCalibrationWithThePixels()
+    {
+        var stack = LayerGeometry.Resize(Drawn().WithCalibration(0.01), W * 2, H / 2);
+
+        Assert.Equal((0.005, 0.02), (stack.MillimetersPerPixelX, stack.MillimetersPerPixelY));
+    }
+
+    [Fact]
     public void AMatCutFromAWiderOneIsStoredRowByRow()
     {
         var context = Run(new BrightAreasStep(), Drawn());
