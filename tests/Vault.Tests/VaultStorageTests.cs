@@ -114,6 +114,23 @@ public sealed class VaultStorageTests : IDisposable
     }
 
     [Fact]
+    public async Task Distinct_values_of_a_list_field_keep_each_list()
+    {
+        var bundleId = await AddBundleWithRows();
+        foreach (var spectrum in new[] { new List<double> { 1, 2 }, new List<double> { 3, 4 }, new List<double> { 1, 2 } })
+            await _db.AddCompactMeasurement(_vaultId, new CompactMeasurement
+            {
+                Identifier = ObjectId.NewObjectId().ToString(),
+                MeasurementBundleId = bundleId,
+                Data = [new CompactData("spectrum", spectrum)],
+            });
+
+        var distinct = await _db.GetDistinctCompactFieldValues(_vaultId, bundleId, "spectrum", 10);
+
+        Assert.Equal([[1.0, 2.0], [3.0, 4.0]], distinct.Values.Select(value => ((IEnumerable<object>)value!).Cast<double>().ToArray()));
+    }
+
+    [Fact]
     public async Task Deleting_removes_rows_metas_and_unreferenced_files()
     {
         var stored = await AddMeasurement("S-1", "A");

@@ -1101,8 +1101,9 @@ public partial class MeasurementsLiteDbService : IMeasurementsDbService
             }
 
             // Values are deduplicated by their string form. For example, the number 1 and the
-            // string "1" count as one value, and only the first one seen is kept.
-            if (!seen.Add(value.RawValue?.ToString() ?? value.ToString()))
+            // string "1" count as one value, and only the first one seen is kept. Lists and
+            // sub-documents compare by their JSON, as their raw form prints only its type name.
+            if (!seen.Add(value.IsArray || value.IsDocument ? value.ToString() : value.RawValue?.ToString() ?? value.ToString()))
             {
                 continue;
             }
@@ -1115,7 +1116,7 @@ public partial class MeasurementsLiteDbService : IMeasurementsDbService
                 continue;
             }
 
-            values.Add(value.RawValue!);
+            values.Add(BsonMapper.Global.Deserialize<object>(value));
         }
 
         return new DistinctColumnValues(values, hasBlanks, truncated);
