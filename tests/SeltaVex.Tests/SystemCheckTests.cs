@@ -38,6 +38,15 @@ public class SystemCheckTests
     }
 
     [Fact]
+    public async Task RunChecks_IsFalseWhenACheckFails()
+    {
+        var run = service.SpawnSystemCheckRun();
+        service.AddCheck(run, typeof(MinimumMemoryCheck), new SystemCheckOptions { Options = { { "minimum", "100000" } } });
+
+        Assert.False(await service.RunChecks(run));
+    }
+
+    [Fact]
     public void SpawnFromProfile_KeepsTaggedChecksOfThisPlatform()
     {
         var registry = typeof(DotNetRuntimeCheck).Assembly.GetTypes().Where(t => !t.IsAbstract);

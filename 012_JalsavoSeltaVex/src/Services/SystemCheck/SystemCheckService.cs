@@ -223,8 +223,8 @@ public class SystemCheckService : ISystemCheckService
                     .Name + ": " + ex.Message, onCheckUpdated );
             }
         }
-        // Always true; individual failures are reported only through the results.
-        return true;
+        // False once any check failed, including those that failed or timed out during Initialize.
+        return checkRun.Passed;
     }
 
     /// <summary>
