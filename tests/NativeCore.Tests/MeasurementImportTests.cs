@@ -73,13 +73,7 @@ public sealed class MeasurementImportTests : IDisposable
     [Fact]
     public async Task A_legacy_project_name_becomes_a_text_field_of_its_bundle()
     {
-        var db = new DbProvider();
-        var picker = new NoPicker();
-        var measurements = new MeasurementService(picker, db, new SchemaService(db, new NoSchemaStore(), picker), new NoOpSchemaImportInteraction());
-        await measurements.Initialize();
-        var file = Path.Combine(_config, "panels.csv");
-        await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
-        var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { });
+        var (db, _, bundleId) = await ImportOneRow();
 
         // A measurement filed before categories: its project is only the legacy text.
         var added = await db.MeasurementsDb.AddMeasurement(db.VaultId, new MeasurementComponent { Type = MeasurementTypes.Single }, new MeasurementMeta { Project = "Lot 7" });
@@ -95,13 +89,7 @@ public sealed class MeasurementImportTests : IDisposable
     [Fact]
     public async Task A_failed_recipe_compile_keeps_the_earlier_activation()
     {
-        var db = new DbProvider();
-        var picker = new NoPicker();
-        var measurements = new MeasurementService(picker, db, new SchemaService(db, new NoSchemaStore(), picker), new NoOpSchemaImportInteraction());
-        await measurements.Initialize();
-        var file = Path.Combine(_config, "panels.csv");
-        await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
-        var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { });
+        var (db, measurements, bundleId) = await ImportOneRow();
         await db.ImageRecipeDb.AddActivation(db.VaultId, new ImageRecipeActivation { BundleId = bundleId, RecipeId = "recipe" });
 
         var analysis = new ImageRecipeAnalysisService(db, measurements, new ImageLabStepRegistry(), new ImageLabPipelineRunner());
@@ -125,6 +113,19 @@ public sealed class MeasurementImportTests : IDisposable
             .Invoke(null, [new List<MeasurementComponent> { spectrum }, row, new HashSet<string>(), schema]);
 
         Assert.Equal(["SPECTRUM", "SPECTRUM[0]"], row.Data.Select(data => data.MetricId));
+    }
+
+    /// <summary>A vault holding one bundle imported from a one-row csv file.</summary>
+    private async Task<(DbProvider Db, MeasurementService Measurements, string BundleId)> ImportOneRow()
+    {
+        var db = new DbProvider();
+        var picker = new NoPicker();
+        var measurements = new MeasurementService(picker, db, new SchemaService(db, new NoSchemaStore(), picker), new NoOpSchemaImportInteraction());
+        await measurements.Initialize();
+        var file = Path.Combine(_config, "panels.csv");
+        await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
+        var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { });
+        return (db, measurements, bundleId);
     }
 
     private sealed class NoPicker : IFilePickerService
