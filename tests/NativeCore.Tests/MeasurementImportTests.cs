@@ -55,15 +55,7 @@ public sealed class MeasurementImportTests : IDisposable
     [Fact]
     public async Task A_csv_file_for_a_missing_bundle_becomes_a_new_bundle()
     {
-        var db = new DbProvider();
-        var picker = new NoPicker();
-        var measurements = new MeasurementService(picker, db, new SchemaService(db, new NoSchemaStore(), picker), new NoOpSchemaImportInteraction());
-        await measurements.Initialize();
-
-        var file = Path.Combine(_config, "panels.csv");
-        await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
-        var description = await measurements.DescribeImport(file);
-        var bundleId = await measurements.ImportPath(file, description.RecommendedId, CancellationToken.None, _ => { }, LiteDB.ObjectId.NewObjectId().ToString());
+        var (_, measurements, bundleId) = await ImportOneRow(LiteDB.ObjectId.NewObjectId().ToString());
 
         var bundle = Assert.Single(await measurements.GetMeasurementBundles());
         Assert.Equal(bundleId, bundle.Identifier);
@@ -115,8 +107,8 @@ public sealed class MeasurementImportTests : IDisposable
         Assert.Equal(["SPECTRUM", "SPECTRUM[0]"], row.Data.Select(data => data.MetricId));
     }
 
-    /// <summary>A vault holding one bundle imported from a one-row csv file.</summary>
-    private async Task<(DbProvider Db, MeasurementService Measurements, string BundleId)> ImportOneRow()
+    /// <summary>A vault holding one bundle imported from a one-row csv file, into the given bundle id when there is one.</summary>
+    private async Task<(DbProvider Db, MeasurementService Measurements, string BundleId)> ImportOneRow(string? existingBundleId = null)
     {
         var db = new DbProvider();
         var picker = new NoPicker();
@@ -124,7 +116,7 @@ public sealed class MeasurementImportTests : IDisposable
         await measurements.Initialize();
         var file = Path.Combine(_config, "panels.csv");
         await File.WriteAllTextAsync(file, "Sample,Gloss 60\nA,91.5\n");
-        var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { });
+        var bundleId = await measurements.ImportPath(file, (await measurements.DescribeImport(file)).RecommendedId, CancellationToken.None, _ => { }, existingBundleId);
         return (db, measurements, bundleId);
     }
 
